@@ -1,0 +1,36 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace SolleVia.PlatformClient;
+
+[JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true, GenerationMode = JsonSourceGenerationMode.Metadata)]
+[JsonSerializable(typeof(PlatformCallRegistration))]
+[JsonSerializable(typeof(PlatformCallStartRequest))]
+[JsonSerializable(typeof(PlatformCallResponse))]
+[JsonSerializable(typeof(PlatformCallDetailRecord))]
+[JsonSerializable(typeof(PlatformPosition[]))]
+[JsonSerializable(typeof(PlatformLocationRecord))]
+[JsonSerializable(typeof(WebSocketPlatformMediaSession.PlatformMediaMetadata))]
+[JsonSerializable(typeof(JsonElement))]
+[JsonSerializable(typeof(Dictionary<string, object>))]
+[JsonSerializable(typeof(List<object>))]
+[JsonSerializable(typeof(object[]))]
+[JsonSerializable(typeof(string[]))]
+[JsonSerializable(typeof(bool))]
+[JsonSerializable(typeof(byte))]
+[JsonSerializable(typeof(sbyte))]
+[JsonSerializable(typeof(short))]
+[JsonSerializable(typeof(ushort))]
+[JsonSerializable(typeof(int))]
+[JsonSerializable(typeof(uint))]
+[JsonSerializable(typeof(long))]
+[JsonSerializable(typeof(ulong))]
+[JsonSerializable(typeof(float))]
+[JsonSerializable(typeof(double))]
+[JsonSerializable(typeof(decimal))]
+[JsonSerializable(typeof(DateTime))]
+[JsonSerializable(typeof(DateTimeOffset))]
+[JsonSerializable(typeof(Guid))]
+internal partial class PlatformJsonContext : JsonSerializerContext
+{
+}

@@ -1,0 +1,11 @@
+namespace ObmeNo.Connectors.SIPY.Services;
+
+/// <summary>
+/// Link state and receive counter of the network interface behind a capture device.
+/// </summary>
+internal sealed record SipyNetworkInterfaceHealthSnapshot(
+    string DeviceName,
+    SipyNetworkLinkState LinkState,
+    long? BytesReceived,
+    string? InterfaceName = null,
+    string? InterfaceDescription = null);

@@ -1,0 +1,1201 @@
+using ObmeNo.Core;
+using ObmeNo.Core.SchemaDiscovery;
+using ObmeNo.Models.AppConnect;
+using ObmeNo.Models.SchemaDiscovery;
+using Microsoft.AspNetCore.Mvc;
+using Serilog;
+using System.Text;
+using System.Text.Json;
+
+namespace ObmeNo.Controllers
+{
+    /// <summary>
+    /// HTTP front for schema discovery: script download, connection test, discovery run and report
+    /// upload. Handled failures are returned in the body, not as error statuses.
+    /// </summary>
+    [ApiController]
+    [Route("schema-discovery")]
+    public class SchemaDiscoveryController : ControllerBase
+    {
+        private readonly ILogger _logger;
+        private readonly AppConnectService _appConnectService;
+        /// <summary>
+        /// Upload chooses among these three messages depending on whether the tenant is missing,
+        /// the chosen tenant has no usable connector, or no tenant has one.
+        /// </summary>
+        internal const string NoActiveConnectorErrorMessage =
+            "No active connector is registered for this agent. Add and activate any agency connector before uploading.";
+        internal const string TenantSelectionRequiredErrorMessage =
+            "Select a tenant before uploading.";
+        internal const string SelectedTenantNoActiveConnectorErrorMessage =
+            "The selected tenant no longer has an active connector. Refresh the page and try again.";
+
+        public SchemaDiscoveryController(ILogger logger, AppConnectService appConnectService)
+        {
+            _logger = logger;
+            _appConnectService = appConnectService;
+        }
+
+        /// <summary>
+        /// Picks the connector that will carry the upload for one tenant. It must be active and
+        /// have a non-blank token. When several qualify, the lowest Id wins, so repeated uploads
+        /// for a tenant go through the same connector. A null agent yields null, which the caller
+        /// reports as a missing connector.
+        /// </summary>
+        internal static ConnectorDto? FindActiveUploadConnector(AgentDto? agentDto, long tenantId)
+        {
+            if (agentDto == null)
+            {
+                return null;
+            }
+
+            return agentDto.Connectors
+                .Where(connector =>
+                    connector.TenantId == tenantId &&
+                    connector.IsActive &&
+                    !string.IsNullOrWhiteSpace(connector.Token))
+                .OrderBy(connector => connector.Id)
+                .FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Only decides which error text Upload shows. It does not pick a connector. It is true
+        /// when any tenant, not just the selected one, has a usable connector. A connector with a
+        /// missing, zero or negative tenant id does not count.
+        /// </summary>
+        internal static bool HasActiveUploadConnector(AgentDto? agentDto)
+        {
+            if (agentDto == null)
+            {
+                return false;
+            }
+
+            return agentDto.Connectors.Any(connector =>
+                connector.TenantId is > 0 &&
+                connector.IsActive &&
+                !string.IsNullOrWhiteSpace(connector.Token));
+        }
+
+        /// <summary>
+        /// Returns the read-only discovery script in two chunks. Engine defaults to SQL Server when
+        /// the query string omits it, and any non-Oracle value also gets the SQL Server script.
+        /// </summary>
+        [HttpGet("script")]
+        public ActionResult<SchemaDiscoveryScriptResponse> GetScript([FromQuery] SchemaDiscoveryEngine engine = SchemaDiscoveryEngine.SqlServer)
+        {
+            // The Oracle chunks come from OracleDiscoveryScript. The SQL Server text is built
+            // inline below.
+            if (engine == SchemaDiscoveryEngine.Oracle)
+            {
+                var oracleOut = new SchemaDiscoveryScriptResponse
+                {
+                    Chunk1Sql = OracleDiscoveryScript.Chunk1Sql,
+                    Chunk2Sql = OracleDiscoveryScript.Chunk2Sql
+                };
+                return Ok(oracleOut);
+            }
+
+            // Chunk 2 reads #Columns and #SampleTargets, which Chunk 1 creates as session temp
+            // tables. The chunks must run in order on the same connection, or Chunk 2 fails on
+            // missing objects. Keep column names in those temp tables in step across both chunks.
+            var sqlOut = new SchemaDiscoveryScriptResponse
+            {
+                Chunk1Sql = """
+/*
+SolleVia CAD connector discovery script - SQL Server
+
+Purpose:
+- Run once in the CAD database and send the full output back to SolleVia.
+- The output gives us enough schema, relationship, lookup, and sample-row context
+  to map the CAD source columns into the SolleVia CAD incident model, including
+  structured location sub-fields and extension fields used by tenant location masks.
+
+What this script does:
+- Reads SQL Server metadata for user tables and views.
+- Scores likely incident, note/narrative, responder/unit, personnel/user, and lookup objects.
+- Lists every column with possible SolleVia field hints.
+- Lists foreign-key relationships.
+- Reports whether incident-like objects already expose canonical location
+  sub-fields (street number, street name, city, county, etc.) as their own
+  columns, or only a composite/full address column.
+- Samples a bounded number of rows from the highest-scoring candidate objects.
+
+What this script does not do:
+- It does not update, insert, or delete data.
+- It does not create permanent objects.
+
+Recommended output:
+- Run this from the CAD database.
+- Preferred: run the whole file in SQL Server Management Studio or Azure Data Studio.
+  The GO marker splits the script into a schema-discovery chunk and a sample-row
+  chunk, so the schema output still returns if sampling one object fails.
+- If your query tool does not support GO, run Chunk 1 first, then run Chunk 2 in
+  the same query window/connection. The temporary tables from Chunk 1 are needed
+  by Chunk 2.
+- Send all result sets back as CSV, Excel, or a zipped export from the query tool.
+- If redaction is required, redact PII consistently but preserve null/non-null shape,
+  codes, timestamps, IDs, and non-sensitive lookup values.
+*/
+
+------------------------------------------------------------
+-- Chunk 1: schema, relationship, and sample-target discovery
+------------------------------------------------------------
+
+SET NOCOUNT ON;
+SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED;
+
+DECLARE @SampleRows int = 25;
+DECLARE @MaxIncidentObjects int = 4;
+DECLARE @MaxNoteObjects int = 3;
+DECLARE @MaxResponderObjects int = 3;
+DECLARE @MaxPersonnelObjects int = 3;
+DECLARE @MaxLookupObjects int = 6;
+
+IF OBJECT_ID('tempdb..#Columns') IS NOT NULL DROP TABLE #Columns;
+IF OBJECT_ID('tempdb..#ObjectScores') IS NOT NULL DROP TABLE #ObjectScores;
+IF OBJECT_ID('tempdb..#SortColumns') IS NOT NULL DROP TABLE #SortColumns;
+IF OBJECT_ID('tempdb..#SampleTargets') IS NOT NULL DROP TABLE #SampleTargets;
+
+------------------------------------------------------------
+-- Result set 1: Database context
+------------------------------------------------------------
+SELECT
+    'database_context' AS ResultSet,
+    DB_NAME() AS DatabaseName,
+    @@SERVERNAME AS ServerName,
+    SERVERPROPERTY('ProductVersion') AS SqlServerProductVersion,
+    SERVERPROPERTY('ProductLevel') AS SqlServerProductLevel,
+    SERVERPROPERTY('Edition') AS SqlServerEdition,
+    GETDATE() AS CollectedAtLocalTime,
+    GETUTCDATE() AS CollectedAtUtcTime,
+    @SampleRows AS SampleRowsPerObject;
+
+------------------------------------------------------------
+-- Result set 2: SolleVia target model reference
+------------------------------------------------------------
+SELECT
+    'sollevia_target_fields' AS ResultSet,
+    TargetArea,
+    FieldName,
+    Notes
+FROM (
+    VALUES
+        ('Incident', 'SysId', 'Stable source-system incident/call/event primary key. Required for de-duplication.'),
+        ('Incident', 'Number', 'Human-facing CAD incident, event, or call number.'),
+        ('Incident', 'CaseNumber', 'Report/case/OCA number when different from the CAD incident number.'),
+        ('Incident', 'IncidentType', 'Final/current call type, nature, problem, or event type.'),
+        ('Incident', 'InitialIncidentType', 'Original call type before reclassification.'),
+        ('Incident', 'InitialLocation', 'Original location before updates.'),
+        ('Incident', 'CallerNumber', 'Caller callback phone number.'),
+        ('Incident', 'CallerName', 'Reporting party or caller name.'),
+        ('Incident', 'Agency', 'Agency, department, jurisdiction, or ORI.'),
+        ('Incident', 'AgencyType', 'Law/fire/EMS/service class when available.'),
+        ('Incident', 'IncidentDate', 'Primary incident/create/open time.'),
+        ('Incident', 'Disposition', 'Close code, disposition code, or final outcome.'),
+        ('Incident', 'Location', 'Current/full incident address or location.'),
+        ('Incident', 'LocationName', 'Named place, commonplace, landmark, or facility tied to the incident location.'),
+        ('Incident', 'StreetNumber', 'Street number / house number / address number portion of the location.'),
+        ('Incident', 'StreetName', 'Street name / road / highway portion of the location.'),
+        ('Incident', 'Apartment', 'Apartment, suite, room, unit, or sub-address portion of the location.'),
+        ('Incident', 'Building', 'Building identifier or tower name for the incident location.'),
+        ('Incident', 'Floor', 'Floor, level, or story for the incident location.'),
+        ('Incident', 'City', 'City for the incident location.'),
+        ('Incident', 'Municipality', 'Municipality, township, borough, or jurisdiction for the incident location.'),
+        ('Incident', 'State', 'State or province for the incident location.'),
+        ('Incident', 'Zip', 'ZIP or postal code for the incident location.'),
+        ('Incident', 'Subdivision', 'Subdivision, neighborhood, or development name for the incident location.'),
+        ('Incident', 'CrossStreet1', 'First cross street for the incident location.'),
+        ('Incident', 'CrossStreet2', 'Second cross street for the incident location.'),
+        ('Incident', 'MapPage', 'Map page, grid, atlas page, or similar map reference.'),
+        ('Incident', 'County', 'County for the incident location.'),
+        ('Incident', 'AdditionalIncidentFields', 'Connector-specific extension fields, including directional/location components that do not fit the built-in location fields.'),
+        ('Incident', 'Priority', 'Priority/grade/response level.'),
+        ('Incident', 'Latitude', 'Latitude, preferably decimal degrees.'),
+        ('Incident', 'Longitude', 'Longitude, preferably decimal degrees.'),
+        ('Incident', 'CallPosition', 'PSAP position, workstation, terminal, or desk.'),
+        ('Incident', 'CallTakerId', 'Call taker/user/login ID.'),
+        ('Incident', 'CallTakerName', 'Call taker/user display name.'),
+        ('Incident', 'CallSource', '911, admin, radio, walk-in, phone, self-initiated, etc.'),
+        ('Incident', 'CallReceivedTime', 'Time the call was received/created.'),
+        ('Incident', 'CallPickupTime', 'Time the call was answered/picked up.'),
+        ('Incident', 'CallHangupTime', 'Time the call ended/hung up.'),
+        ('Incident', 'ClosedAt', 'Closed/cleared/completed timestamp used for polling.'),
+        ('Incident', 'DispatchQueueAt', 'Time entered dispatch queue or pending dispatch.'),
+        ('Incident', 'AdditionalContext', 'Useful extra text/context not covered by other fields.'),
+        ('Incident', 'ResponseArea', 'Beat, district, zone, area, sector, or response area.'),
+        ('Incident', 'RadioChannel', 'Radio channel/talkgroup when available.'),
+        ('Incident', 'RelatedSysId', 'Linked/parent/child incident key.'),
+        ('Incident', 'RelatedIncidentType', 'Linked/parent/child incident type.'),
+        ('Notes', 'NoteId', 'Stable narrative/comment/note primary key.'),
+        ('Notes', 'IncidentId', 'Foreign key back to source incident SysId.'),
+        ('Notes', 'Note', 'Narrative/comment/note text.'),
+        ('Notes', 'NoteBy', 'User/person/unit that entered the note.'),
+        ('Notes', 'NoteAt', 'Time the note was entered.'),
+        ('Responders', 'PersonnelId', 'Responder/personnel/badge/employee ID.'),
+        ('Responders', 'UnitName', 'Unit identifier.'),
+        ('Responders', 'DispatchedBy', 'Dispatcher/user that dispatched the unit.'),
+        ('Responders', 'DispatchedAt', 'Unit dispatched timestamp.'),
+        ('Responders', 'EnrouteAt', 'Unit enroute timestamp.'),
+        ('Responders', 'ArrivedAt', 'Unit arrived timestamp.'),
+        ('Responders', 'ClearedAt', 'Unit cleared timestamp.')
+) AS fields(TargetArea, FieldName, Notes)
+ORDER BY TargetArea, FieldName;
+
+------------------------------------------------------------
+-- Build normalized metadata for user tables and views
+------------------------------------------------------------
+SELECT
+    o.object_id AS ObjectId,
+    s.name AS SchemaName,
+    o.name AS ObjectName,
+    s.name + '.' + o.name AS FullName,
+    LOWER(s.name + '.' + o.name) AS FullNameLower,
+    CASE o.type WHEN 'U' THEN 'TABLE' WHEN 'V' THEN 'VIEW' ELSE o.type_desc END AS ObjectType,
+    c.column_id AS ColumnId,
+    c.name AS ColumnName,
+    LOWER(c.name) AS ColumnNameLower,
+    t.name AS DataType,
+    c.max_length AS MaxLength,
+    c.precision AS NumericPrecision,
+    c.scale AS NumericScale,
+    c.is_nullable AS IsNullable,
+    c.is_identity AS IsIdentity,
+    c.is_computed AS IsComputed,
+    CAST(NULL AS nvarchar(max)) AS SolleViaFieldHints,
+    CAST(NULL AS nvarchar(max)) AS ColumnRoleHints
+INTO #Columns
+FROM sys.objects o
+INNER JOIN sys.schemas s ON s.schema_id = o.schema_id
+INNER JOIN sys.columns c ON c.object_id = o.object_id
+INNER JOIN sys.types t ON t.user_type_id = c.user_type_id
+WHERE
+    o.type IN ('U', 'V')
+    AND o.is_ms_shipped = 0
+    AND s.name NOT IN ('sys', 'INFORMATION_SCHEMA');
+
+UPDATE #Columns
+SET SolleViaFieldHints =
+    STUFF(CONCAT(
+        CASE WHEN ColumnNameLower IN ('id', 'callid', 'incidentid', 'eventid', 'cadid', 'cfsid', 'callkey')
+               OR ColumnNameLower LIKE '%incident%id%'
+               OR ColumnNameLower LIKE '%event%id%'
+               OR ColumnNameLower LIKE '%call%id%'
+               OR ColumnNameLower LIKE '%recordserial%' THEN ', SysId/IncidentId' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%incident%num%'
+               OR ColumnNameLower LIKE '%event%num%'
+               OR ColumnNameLower LIKE '%call%num%'
+               OR ColumnNameLower LIKE '%cfs%'
+               OR ColumnNameLower LIKE '%cad%number%'
+               OR ColumnNameLower IN ('number', 'num1') THEN ', Number' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%case%'
+               OR ColumnNameLower LIKE '%report%'
+               OR ColumnNameLower LIKE '%oca%' THEN ', CaseNumber' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%type%'
+               OR ColumnNameLower LIKE '%nature%'
+               OR ColumnNameLower LIKE '%problem%'
+               OR ColumnNameLower LIKE '%class%'
+               OR ColumnNameLower LIKE '%offense%' THEN ', IncidentType/AgencyType' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%initial%'
+               OR ColumnNameLower LIKE '%original%' THEN ', InitialIncidentType/InitialLocation' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%caller%'
+               OR ColumnNameLower LIKE '%phone%'
+               OR ColumnNameLower LIKE '%callback%'
+               OR ColumnNameLower LIKE '%rp%' THEN ', CallerName/CallerNumber' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%agency%'
+               OR ColumnNameLower LIKE '%jurisdiction%'
+               OR ColumnNameLower LIKE '%department%'
+               OR ColumnNameLower LIKE '%ori%' THEN ', Agency/AgencyType' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%disposition%'
+               OR ColumnNameLower LIKE '%close%code%'
+               OR ColumnNameLower LIKE '%cancel%reason%'
+               OR ColumnNameLower LIKE '%outcome%' THEN ', Disposition' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%address%'
+               OR ColumnNameLower LIKE '%location%'
+               OR ColumnNameLower LIKE '%locdesc%'
+               OR ColumnNameLower LIKE '%fulladdr%'
+               OR ColumnNameLower LIKE '%full_addr%' THEN ', Location/InitialLocation' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%commonplace%'
+               OR ColumnNameLower LIKE '%place%'
+               OR ColumnNameLower LIKE '%premise%'
+               OR ColumnNameLower LIKE '%landmark%'
+               OR ColumnNameLower LIKE '%facility%'
+               OR ColumnNameLower LIKE '%businessname%'
+               OR ColumnNameLower LIKE '%locationname%' THEN ', LocationName' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%streetnum%'
+               OR ColumnNameLower LIKE '%streetno%'
+               OR ColumnNameLower LIKE '%housenum%'
+               OR ColumnNameLower LIKE '%house%num%'
+               OR ColumnNameLower LIKE '%addrnum%'
+               OR ColumnNameLower LIKE '%addressnum%' THEN ', StreetNumber' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%streetname%'
+               OR ColumnNameLower LIKE '%roadname%'
+               OR ColumnNameLower LIKE '%addrstreet%'
+               OR ColumnNameLower LIKE '%addressstreet%'
+               OR (ColumnNameLower LIKE '%street%' AND ColumnNameLower NOT LIKE '%streetnum%' AND ColumnNameLower NOT LIKE '%streetno%' AND ColumnNameLower NOT LIKE '%crossstreet%')
+               OR ColumnNameLower LIKE '%road%'
+               OR ColumnNameLower LIKE '%highway%' THEN ', StreetName' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%apartment%'
+               OR ColumnNameLower LIKE '%apt%'
+               OR ColumnNameLower LIKE '%suite%'
+               OR ColumnNameLower LIKE '%unit%'
+               OR ColumnNameLower LIKE '%room%'
+               OR ColumnNameLower LIKE '%subaddr%' THEN ', Apartment' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%building%'
+               OR ColumnNameLower LIKE '%bldg%'
+               OR ColumnNameLower LIKE '%tower%' THEN ', Building' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%floor%'
+               OR ColumnNameLower LIKE '%level%'
+               OR ColumnNameLower LIKE '%story%' THEN ', Floor' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%city%'
+               OR ColumnNameLower LIKE '%town%' THEN ', City' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%municip%'
+               OR ColumnNameLower LIKE '%township%'
+               OR ColumnNameLower LIKE '%borough%'
+               OR ColumnNameLower LIKE '%boro%'
+               OR ColumnNameLower LIKE '%jurisdiction%' THEN ', Municipality' ELSE '' END,
+        CASE WHEN ColumnNameLower = 'state'
+               OR ColumnNameLower LIKE '%province%'
+               OR ColumnNameLower LIKE '%statecode%' THEN ', State' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%zip%'
+               OR ColumnNameLower LIKE '%postal%' THEN ', Zip' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%subdivision%'
+               OR ColumnNameLower LIKE '%neighborhood%'
+               OR ColumnNameLower LIKE '%neighbourhood%'
+               OR ColumnNameLower LIKE '%development%' THEN ', Subdivision' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%crossstreet1%'
+               OR ColumnNameLower LIKE '%cross_street_1%'
+               OR ColumnNameLower LIKE '%xstreet1%'
+               OR ColumnNameLower LIKE '%intersect1%'
+               OR ColumnNameLower LIKE '%fromstreet%' THEN ', CrossStreet1' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%crossstreet2%'
+               OR ColumnNameLower LIKE '%cross_street_2%'
+               OR ColumnNameLower LIKE '%xstreet2%'
+               OR ColumnNameLower LIKE '%intersect2%'
+               OR ColumnNameLower LIKE '%tostreet%' THEN ', CrossStreet2' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%mappage%'
+               OR ColumnNameLower LIKE '%map_page%'
+               OR ColumnNameLower LIKE '%mapgrid%'
+               OR ColumnNameLower LIKE '%map_grid%'
+               OR ColumnNameLower LIKE '%atlas%'
+               OR ColumnNameLower LIKE '%grid%' THEN ', MapPage' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%county%' THEN ', County' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%predir%'
+               OR ColumnNameLower LIKE '%pre_dir%'
+               OR ColumnNameLower LIKE '%postdir%'
+               OR ColumnNameLower LIKE '%post_dir%'
+               OR ColumnNameLower LIKE '%directional%'
+               OR ColumnNameLower LIKE '%quadrant%'
+               OR ColumnNameLower LIKE '%compass%'
+               OR ColumnNameLower LIKE '%fromto%'
+               OR ColumnNameLower LIKE '%intersectdir%' THEN ', AdditionalIncidentFields (directional/location component)' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%lat%' THEN ', Latitude' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%lon%'
+               OR ColumnNameLower LIKE '%lng%' THEN ', Longitude' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%priority%'
+               OR ColumnNameLower LIKE '%grade%' THEN ', Priority' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%position%'
+               OR ColumnNameLower LIKE '%workstation%'
+               OR ColumnNameLower LIKE '%terminal%'
+               OR ColumnNameLower LIKE '%desk%' THEN ', CallPosition' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%taker%'
+               OR ColumnNameLower LIKE '%operator%'
+               OR ColumnNameLower LIKE '%entereduser%'
+               OR ColumnNameLower LIKE '%entered_by%'
+               OR ColumnNameLower LIKE '%createdby%' THEN ', CallTakerId/CallTakerName/NoteBy' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%source%'
+               OR ColumnNameLower LIKE '%origin%' THEN ', CallSource' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%received%'
+               OR ColumnNameLower LIKE '%recv%'
+               OR ColumnNameLower LIKE '%created%'
+               OR ColumnNameLower LIKE '%create%'
+               OR ColumnNameLower LIKE '%opened%'
+               OR ColumnNameLower LIKE '%entered%' THEN ', IncidentDate/CallReceivedTime/NoteAt' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%pickup%'
+               OR ColumnNameLower LIKE '%answer%' THEN ', CallPickupTime' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%hangup%'
+               OR ColumnNameLower LIKE '%disconnect%' THEN ', CallHangupTime' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%closed%'
+               OR ColumnNameLower LIKE '%cleared%'
+               OR ColumnNameLower LIKE '%complete%'
+               OR ColumnNameLower LIKE '%finished%' THEN ', ClosedAt/ClearedAt' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%queue%'
+               OR ColumnNameLower LIKE '%pending%' THEN ', DispatchQueueAt' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%beat%'
+               OR ColumnNameLower LIKE '%district%'
+               OR ColumnNameLower LIKE '%zone%'
+               OR ColumnNameLower LIKE '%sector%'
+               OR ColumnNameLower LIKE '%area%' THEN ', ResponseArea' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%radio%'
+               OR ColumnNameLower LIKE '%channel%'
+               OR ColumnNameLower LIKE '%talkgroup%' THEN ', RadioChannel' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%parent%'
+               OR ColumnNameLower LIKE '%child%'
+               OR ColumnNameLower LIKE '%related%'
+               OR ColumnNameLower LIKE '%linked%'
+               OR ColumnNameLower LIKE '%master%' THEN ', RelatedSysId/RelatedIncidentType' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%narrative%'
+               OR ColumnNameLower LIKE '%note%'
+               OR ColumnNameLower LIKE '%comment%'
+               OR ColumnNameLower LIKE '%remark%'
+               OR ColumnNameLower LIKE '%description%' THEN ', Note/AdditionalContext' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%unit%' THEN ', UnitName' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%personnel%'
+               OR ColumnNameLower LIKE '%employee%'
+               OR ColumnNameLower LIKE '%badge%'
+               OR ColumnNameLower LIKE '%officer%'
+               OR ColumnNameLower LIKE '%responder%' THEN ', PersonnelId' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%dispatch%' THEN ', DispatchedBy/DispatchedAt/DispatchQueueAt' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%enroute%'
+               OR ColumnNameLower LIKE '%en_route%' THEN ', EnrouteAt' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%arriv%' THEN ', ArrivedAt' ELSE '' END
+    ), 1, 2, ''),
+    ColumnRoleHints =
+    STUFF(CONCAT(
+        CASE WHEN ColumnNameLower LIKE '%incident%'
+               OR ColumnNameLower LIKE '%call%'
+               OR ColumnNameLower LIKE '%event%'
+               OR ColumnNameLower LIKE '%cfs%'
+               OR ColumnNameLower LIKE '%cad%'
+               OR ColumnNameLower LIKE '%address%'
+               OR ColumnNameLower LIKE '%location%'
+               OR ColumnNameLower LIKE '%street%'
+               OR ColumnNameLower LIKE '%city%'
+               OR ColumnNameLower LIKE '%county%'
+               OR ColumnNameLower LIKE '%zip%'
+               OR ColumnNameLower LIKE '%cross%'
+               OR ColumnNameLower LIKE '%intersect%' THEN ', Incident' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%narrative%'
+               OR ColumnNameLower LIKE '%note%'
+               OR ColumnNameLower LIKE '%comment%'
+               OR ColumnNameLower LIKE '%remark%' THEN ', Notes' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%unit%'
+               OR ColumnNameLower LIKE '%dispatch%'
+               OR ColumnNameLower LIKE '%enroute%'
+               OR ColumnNameLower LIKE '%arriv%'
+               OR ColumnNameLower LIKE '%clear%' THEN ', Responders' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%user%'
+               OR ColumnNameLower LIKE '%personnel%'
+               OR ColumnNameLower LIKE '%employee%'
+               OR ColumnNameLower LIKE '%badge%'
+               OR ColumnNameLower LIKE '%officer%' THEN ', Personnel/User' ELSE '' END,
+        CASE WHEN ColumnNameLower LIKE '%code%'
+               OR ColumnNameLower LIKE '%lookup%'
+               OR ColumnNameLower LIKE '%description%'
+               OR ColumnNameLower LIKE '%name%' THEN ', Lookup' ELSE '' END
+    ), 1, 2, '');
+
+------------------------------------------------------------
+-- Score objects by likely role
+------------------------------------------------------------
+SELECT
+    c.ObjectId,
+    c.SchemaName,
+    c.ObjectName,
+    c.FullName,
+    c.FullNameLower,
+    c.ObjectType,
+    COUNT(*) AS ColumnCount,
+    CAST(NULL AS bigint) AS ApproxRows,
+    SUM(CASE
+        WHEN c.FullNameLower LIKE '%incident%' OR c.FullNameLower LIKE '%call%' OR c.FullNameLower LIKE '%event%' OR c.FullNameLower LIKE '%cfs%' THEN 8 ELSE 0 END) +
+    SUM(CASE
+        WHEN c.ColumnNameLower LIKE '%incident%' OR c.ColumnNameLower LIKE '%call%' OR c.ColumnNameLower LIKE '%event%' OR c.ColumnNameLower LIKE '%cfs%' THEN 3 ELSE 0 END) +
+    SUM(CASE
+        WHEN c.SolleViaFieldHints LIKE '%SysId%' OR c.SolleViaFieldHints LIKE '%Number%' OR c.SolleViaFieldHints LIKE '%IncidentDate%' OR c.SolleViaFieldHints LIKE '%ClosedAt%' THEN 5 ELSE 0 END) +
+    SUM(CASE
+        WHEN c.SolleViaFieldHints LIKE '%Location%' OR c.SolleViaFieldHints LIKE '%Disposition%' OR c.SolleViaFieldHints LIKE '%Agency%' OR c.SolleViaFieldHints LIKE '%Caller%' THEN 4 ELSE 0 END) AS IncidentScore,
+    SUM(CASE
+        WHEN c.FullNameLower LIKE '%narrative%' OR c.FullNameLower LIKE '%note%' OR c.FullNameLower LIKE '%comment%' OR c.FullNameLower LIKE '%remark%' THEN 10 ELSE 0 END) +
+    SUM(CASE
+        WHEN c.ColumnNameLower LIKE '%narrative%' OR c.ColumnNameLower LIKE '%note%' OR c.ColumnNameLower LIKE '%comment%' OR c.ColumnNameLower LIKE '%remark%' THEN 6 ELSE 0 END) +
+    SUM(CASE
+        WHEN c.SolleViaFieldHints LIKE '%Note%' THEN 5 ELSE 0 END) AS NoteScore,
+    SUM(CASE
+        WHEN c.FullNameLower LIKE '%unit%' OR c.FullNameLower LIKE '%dispatch%' OR c.FullNameLower LIKE '%responder%' THEN 10 ELSE 0 END) +
+    SUM(CASE
+        WHEN c.ColumnNameLower LIKE '%unit%' OR c.ColumnNameLower LIKE '%dispatch%' OR c.ColumnNameLower LIKE '%enroute%' OR c.ColumnNameLower LIKE '%arriv%' OR c.ColumnNameLower LIKE '%clear%' THEN 5 ELSE 0 END) +
+    SUM(CASE
+        WHEN c.SolleViaFieldHints LIKE '%UnitName%' OR c.SolleViaFieldHints LIKE '%DispatchedAt%' OR c.SolleViaFieldHints LIKE '%EnrouteAt%' OR c.SolleViaFieldHints LIKE '%ArrivedAt%' OR c.SolleViaFieldHints LIKE '%ClearedAt%' THEN 5 ELSE 0 END) AS ResponderScore,
+    SUM(CASE
+        WHEN c.FullNameLower LIKE '%user%' OR c.FullNameLower LIKE '%personnel%' OR c.FullNameLower LIKE '%employee%' OR c.FullNameLower LIKE '%officer%' THEN 10 ELSE 0 END) +
+    SUM(CASE
+        WHEN c.ColumnNameLower LIKE '%user%' OR c.ColumnNameLower LIKE '%personnel%' OR c.ColumnNameLower LIKE '%employee%' OR c.ColumnNameLower LIKE '%badge%' OR c.ColumnNameLower LIKE '%officer%' OR c.ColumnNameLower LIKE '%login%' THEN 5 ELSE 0 END) AS PersonnelScore,
+    SUM(CASE
+        WHEN c.FullNameLower LIKE '%code%' OR c.FullNameLower LIKE '%lookup%' OR c.FullNameLower LIKE '%type%' OR c.FullNameLower LIKE '%disposition%' THEN 8 ELSE 0 END) +
+    SUM(CASE
+        WHEN c.ColumnNameLower IN ('code', 'description', 'name', 'type')
+              OR c.ColumnNameLower LIKE '%code%'
+              OR c.ColumnNameLower LIKE '%description%'
+              OR c.ColumnNameLower LIKE '%lookup%'
+              OR c.ColumnNameLower LIKE '%name%' THEN 4 ELSE 0 END) AS LookupScore,
+    CAST(NULL AS nvarchar(40)) AS RoleGuess,
+    CAST(NULL AS nvarchar(max)) AS MatchingSolleViaFields,
+    CAST(NULL AS nvarchar(max)) AS InterestingColumns
+INTO #ObjectScores
+FROM #Columns c
+GROUP BY c.ObjectId, c.SchemaName, c.ObjectName, c.FullName, c.FullNameLower, c.ObjectType;
+
+UPDATE os
+SET ApproxRows = p.ApproxRows
+FROM #ObjectScores os
+INNER JOIN (
+    SELECT object_id, SUM(rows) AS ApproxRows
+    FROM sys.partitions
+    WHERE index_id IN (0, 1)
+    GROUP BY object_id
+) p ON p.object_id = os.ObjectId;
+
+UPDATE #ObjectScores
+SET RoleGuess =
+    CASE
+        WHEN NoteScore >= IncidentScore AND NoteScore >= ResponderScore AND NoteScore >= PersonnelScore AND NoteScore >= LookupScore AND NoteScore > 0 THEN 'notes_or_narratives'
+        WHEN ResponderScore >= IncidentScore AND ResponderScore >= NoteScore AND ResponderScore >= PersonnelScore AND ResponderScore >= LookupScore AND ResponderScore > 0 THEN 'units_or_responders'
+        WHEN PersonnelScore >= IncidentScore AND PersonnelScore >= NoteScore AND PersonnelScore >= ResponderScore AND PersonnelScore >= LookupScore AND PersonnelScore > 0 THEN 'personnel_or_users'
+        WHEN LookupScore >= IncidentScore AND LookupScore >= NoteScore AND LookupScore >= ResponderScore AND LookupScore >= PersonnelScore AND LookupScore > 0 THEN 'lookup_or_codes'
+        WHEN IncidentScore > 0 THEN 'incidents_or_calls'
+        ELSE 'unknown'
+    END;
+
+UPDATE os
+SET MatchingSolleViaFields = STUFF((
+        SELECT DISTINCT ', ' + c2.SolleViaFieldHints
+        FROM #Columns c2
+        WHERE c2.ObjectId = os.ObjectId
+          AND NULLIF(c2.SolleViaFieldHints, '') IS NOT NULL
+        FOR XML PATH(''), TYPE
+    ).value('.', 'nvarchar(max)'), 1, 2, ''),
+    InterestingColumns = STUFF((
+        SELECT ', ' + c2.ColumnName
+        FROM #Columns c2
+        WHERE c2.ObjectId = os.ObjectId
+          AND (NULLIF(c2.SolleViaFieldHints, '') IS NOT NULL OR NULLIF(c2.ColumnRoleHints, '') IS NOT NULL)
+        ORDER BY c2.ColumnId
+        FOR XML PATH(''), TYPE
+    ).value('.', 'nvarchar(max)'), 1, 2, '')
+FROM #ObjectScores os;
+
+------------------------------------------------------------
+-- Result set 3: Scored object summary
+------------------------------------------------------------
+SELECT
+    'scored_object_summary' AS ResultSet,
+    RoleGuess,
+    ObjectType,
+    SchemaName,
+    ObjectName,
+    FullName,
+    ApproxRows,
+    ColumnCount,
+    IncidentScore,
+    NoteScore,
+    ResponderScore,
+    PersonnelScore,
+    LookupScore,
+    MatchingSolleViaFields,
+    InterestingColumns
+FROM #ObjectScores
+ORDER BY
+    CASE WHEN RoleGuess = 'incidents_or_calls' THEN 1
+         WHEN RoleGuess = 'notes_or_narratives' THEN 2
+         WHEN RoleGuess = 'units_or_responders' THEN 3
+         WHEN RoleGuess = 'personnel_or_users' THEN 4
+         WHEN RoleGuess = 'lookup_or_codes' THEN 5
+         ELSE 6 END,
+    IncidentScore + NoteScore + ResponderScore + PersonnelScore + LookupScore DESC,
+    FullName;
+
+------------------------------------------------------------
+-- Result set 4: Full column inventory with SolleVia hints
+------------------------------------------------------------
+SELECT
+    'column_inventory_with_hints' AS ResultSet,
+    os.RoleGuess,
+    c.ObjectType,
+    c.SchemaName,
+    c.ObjectName,
+    c.FullName,
+    c.ColumnId,
+    c.ColumnName,
+    c.DataType,
+    c.MaxLength,
+    c.NumericPrecision,
+    c.NumericScale,
+    c.IsNullable,
+    c.IsIdentity,
+    c.IsComputed,
+    c.SolleViaFieldHints,
+    c.ColumnRoleHints
+FROM #Columns c
+INNER JOIN #ObjectScores os ON os.ObjectId = c.ObjectId
+ORDER BY
+    CASE WHEN NULLIF(c.SolleViaFieldHints, '') IS NOT NULL THEN 0 ELSE 1 END,
+    os.IncidentScore + os.NoteScore + os.ResponderScore + os.PersonnelScore + os.LookupScore DESC,
+    c.SchemaName,
+    c.ObjectName,
+    c.ColumnId;
+
+------------------------------------------------------------
+-- Result set 5: Foreign keys and relationship hints
+------------------------------------------------------------
+SELECT
+    'foreign_keys' AS ResultSet,
+    fk.name AS ForeignKeyName,
+    parent_schema.name AS ParentSchema,
+    parent_object.name AS ParentObject,
+    parent_column.name AS ParentColumn,
+    referenced_schema.name AS ReferencedSchema,
+    referenced_object.name AS ReferencedObject,
+    referenced_column.name AS ReferencedColumn
+FROM sys.foreign_key_columns fkc
+INNER JOIN sys.foreign_keys fk
+    ON fk.object_id = fkc.constraint_object_id
+INNER JOIN sys.objects parent_object
+    ON parent_object.object_id = fkc.parent_object_id
+INNER JOIN sys.schemas parent_schema
+    ON parent_schema.schema_id = parent_object.schema_id
+INNER JOIN sys.columns parent_column
+    ON parent_column.object_id = fkc.parent_object_id
+   AND parent_column.column_id = fkc.parent_column_id
+INNER JOIN sys.objects referenced_object
+    ON referenced_object.object_id = fkc.referenced_object_id
+INNER JOIN sys.schemas referenced_schema
+    ON referenced_schema.schema_id = referenced_object.schema_id
+INNER JOIN sys.columns referenced_column
+    ON referenced_column.object_id = fkc.referenced_object_id
+   AND referenced_column.column_id = fkc.referenced_column_id
+WHERE
+    parent_object.is_ms_shipped = 0
+    AND referenced_object.is_ms_shipped = 0
+ORDER BY
+    ParentSchema,
+    ParentObject,
+    ForeignKeyName,
+    ParentColumn;
+
+------------------------------------------------------------
+-- Result set 6: Useful indexes on likely objects
+------------------------------------------------------------
+SELECT
+    'indexes_on_candidate_objects' AS ResultSet,
+    os.RoleGuess,
+    os.FullName,
+    i.name AS IndexName,
+    i.type_desc AS IndexType,
+    i.is_unique AS IsUnique,
+    i.is_primary_key AS IsPrimaryKey,
+    ic.key_ordinal AS KeyOrdinal,
+    col.name AS ColumnName,
+    ic.is_included_column AS IsIncludedColumn
+FROM #ObjectScores os
+INNER JOIN sys.indexes i ON i.object_id = os.ObjectId
+INNER JOIN sys.index_columns ic ON ic.object_id = i.object_id AND ic.index_id = i.index_id
+INNER JOIN sys.columns col ON col.object_id = ic.object_id AND col.column_id = ic.column_id
+WHERE
+    os.RoleGuess <> 'unknown'
+    AND i.name IS NOT NULL
+ORDER BY
+    os.RoleGuess,
+    os.FullName,
+    i.is_primary_key DESC,
+    i.is_unique DESC,
+    i.name,
+    ic.key_ordinal,
+    ic.index_column_id;
+
+------------------------------------------------------------
+-- Choose sort columns for dynamic sample result sets
+------------------------------------------------------------
+;WITH ranked_sort_columns AS (
+    SELECT
+        c.ObjectId,
+        c.ColumnName,
+        c.DataType,
+        ROW_NUMBER() OVER (
+            PARTITION BY c.ObjectId
+            ORDER BY
+                CASE
+                    WHEN c.ColumnNameLower LIKE '%closed%' OR c.ColumnNameLower LIKE '%clear%' OR c.ColumnNameLower LIKE '%complete%' THEN 1
+                    WHEN c.ColumnNameLower LIKE '%received%' OR c.ColumnNameLower LIKE '%created%' OR c.ColumnNameLower LIKE '%create%' OR c.ColumnNameLower LIKE '%opened%' THEN 2
+                    WHEN c.ColumnNameLower LIKE '%dispatch%' OR c.ColumnNameLower LIKE '%entered%' THEN 3
+                    WHEN c.DataType IN ('datetimeoffset', 'datetime2', 'datetime', 'smalldatetime', 'date', 'time') THEN 4
+                    ELSE 5
+                END,
+                c.ColumnId
+        ) AS SortRank
+    FROM #Columns c
+    WHERE
+        c.DataType IN ('datetimeoffset', 'datetime2', 'datetime', 'smalldatetime', 'date', 'time')
+        OR (
+            c.DataType IN ('char', 'nchar', 'varchar', 'nvarchar')
+            AND (
+                c.ColumnNameLower LIKE '%date%'
+                OR c.ColumnNameLower LIKE '%time%'
+                OR c.ColumnNameLower LIKE '%closed%'
+                OR c.ColumnNameLower LIKE '%clear%'
+                OR c.ColumnNameLower LIKE '%created%'
+                OR c.ColumnNameLower LIKE '%opened%'
+                OR c.ColumnNameLower LIKE '%received%'
+                OR c.ColumnNameLower LIKE '%dispatch%'
+                OR c.ColumnNameLower LIKE '%entered%'
+            )
+        )
+)
+SELECT ObjectId, ColumnName, DataType
+INTO #SortColumns
+FROM ranked_sort_columns
+WHERE SortRank = 1;
+
+CREATE TABLE #SampleTargets (
+    SampleOrder int IDENTITY(1,1) NOT NULL,
+    RoleGuess nvarchar(40) NOT NULL,
+    ObjectId int NOT NULL,
+    SchemaName sysname NOT NULL,
+    ObjectName sysname NOT NULL,
+    FullName nvarchar(517) NOT NULL,
+    SortColumn sysname NULL,
+    SortDataType sysname NULL
+);
+
+;WITH incident_targets AS (
+    SELECT TOP (@MaxIncidentObjects)
+        'incidents_or_calls' AS RoleGuess,
+        os.ObjectId,
+        os.SchemaName,
+        os.ObjectName,
+        os.FullName,
+        sc.ColumnName AS SortColumn,
+        sc.DataType AS SortDataType
+    FROM #ObjectScores os
+    LEFT JOIN #SortColumns sc ON sc.ObjectId = os.ObjectId
+    WHERE os.IncidentScore > 0
+    ORDER BY os.IncidentScore DESC, ISNULL(os.ApproxRows, 0) DESC, os.FullName
+),
+note_targets AS (
+    SELECT TOP (@MaxNoteObjects)
+        'notes_or_narratives' AS RoleGuess,
+        os.ObjectId,
+        os.SchemaName,
+        os.ObjectName,
+        os.FullName,
+        sc.ColumnName AS SortColumn,
+        sc.DataType AS SortDataType
+    FROM #ObjectScores os
+    LEFT JOIN #SortColumns sc ON sc.ObjectId = os.ObjectId
+    WHERE os.NoteScore > 0
+    ORDER BY os.NoteScore DESC, ISNULL(os.ApproxRows, 0) DESC, os.FullName
+),
+responder_targets AS (
+    SELECT TOP (@MaxResponderObjects)
+        'units_or_responders' AS RoleGuess,
+        os.ObjectId,
+        os.SchemaName,
+        os.ObjectName,
+        os.FullName,
+        sc.ColumnName AS SortColumn,
+        sc.DataType AS SortDataType
+    FROM #ObjectScores os
+    LEFT JOIN #SortColumns sc ON sc.ObjectId = os.ObjectId
+    WHERE os.ResponderScore > 0
+    ORDER BY os.ResponderScore DESC, ISNULL(os.ApproxRows, 0) DESC, os.FullName
+),
+personnel_targets AS (
+    SELECT TOP (@MaxPersonnelObjects)
+        'personnel_or_users' AS RoleGuess,
+        os.ObjectId,
+        os.SchemaName,
+        os.ObjectName,
+        os.FullName,
+        sc.ColumnName AS SortColumn,
+        sc.DataType AS SortDataType
+    FROM #ObjectScores os
+    LEFT JOIN #SortColumns sc ON sc.ObjectId = os.ObjectId
+    WHERE os.PersonnelScore > 0
+    ORDER BY os.PersonnelScore DESC, ISNULL(os.ApproxRows, 0) DESC, os.FullName
+),
+lookup_targets AS (
+    SELECT TOP (@MaxLookupObjects)
+        'lookup_or_codes' AS RoleGuess,
+        os.ObjectId,
+        os.SchemaName,
+        os.ObjectName,
+        os.FullName,
+        sc.ColumnName AS SortColumn,
+        sc.DataType AS SortDataType
+    FROM #ObjectScores os
+    LEFT JOIN #SortColumns sc ON sc.ObjectId = os.ObjectId
+    WHERE os.LookupScore > 0 AND ISNULL(os.ApproxRows, 0) <= 50000
+    ORDER BY os.LookupScore DESC, ISNULL(os.ApproxRows, 0) DESC, os.FullName
+),
+combined AS (
+    SELECT * FROM incident_targets
+    UNION ALL SELECT * FROM note_targets
+    UNION ALL SELECT * FROM responder_targets
+    UNION ALL SELECT * FROM personnel_targets
+    UNION ALL SELECT * FROM lookup_targets
+),
+deduped AS (
+    SELECT
+        *,
+        ROW_NUMBER() OVER (PARTITION BY ObjectId ORDER BY
+            CASE RoleGuess
+                WHEN 'incidents_or_calls' THEN 1
+                WHEN 'notes_or_narratives' THEN 2
+                WHEN 'units_or_responders' THEN 3
+                WHEN 'personnel_or_users' THEN 4
+                WHEN 'lookup_or_codes' THEN 5
+                ELSE 6
+            END
+        ) AS DedupRank
+    FROM combined
+)
+INSERT INTO #SampleTargets (RoleGuess, ObjectId, SchemaName, ObjectName, FullName, SortColumn, SortDataType)
+SELECT RoleGuess, ObjectId, SchemaName, ObjectName, FullName, SortColumn, SortDataType
+FROM deduped
+WHERE DedupRank = 1
+ORDER BY
+    CASE RoleGuess
+        WHEN 'incidents_or_calls' THEN 1
+        WHEN 'notes_or_narratives' THEN 2
+        WHEN 'units_or_responders' THEN 3
+        WHEN 'personnel_or_users' THEN 4
+        WHEN 'lookup_or_codes' THEN 5
+        ELSE 6
+    END,
+    FullName;
+
+------------------------------------------------------------
+-- Result set 7: Sample target manifest
+------------------------------------------------------------
+SELECT
+    'sample_target_manifest' AS ResultSet,
+    SampleOrder,
+    RoleGuess,
+    FullName,
+    SortColumn,
+    SortDataType,
+    @SampleRows AS RequestedSampleRows
+FROM #SampleTargets
+ORDER BY SampleOrder;
+
+------------------------------------------------------------
+-- Result set 8: CP-124 canonical location field readiness
+-- For each incident-scoring candidate object, shows whether the source schema
+-- exposes each canonical CADIncidentRecord location sub-field as its own column,
+-- versus only a composite/full address column (Location/InitialLocation hint).
+------------------------------------------------------------
+;WITH location_field_flags AS (
+    SELECT
+        os.ObjectId,
+        os.RoleGuess,
+        os.SchemaName,
+        os.ObjectName,
+        os.FullName,
+        MAX(CASE WHEN c.SolleViaFieldHints LIKE '%LocationName%' THEN 1 ELSE 0 END) AS HasLocationName,
+        MAX(CASE WHEN c.SolleViaFieldHints LIKE '%StreetNumber%' THEN 1 ELSE 0 END) AS HasStreetNumber,
+        MAX(CASE WHEN c.SolleViaFieldHints LIKE '%StreetName%' THEN 1 ELSE 0 END) AS HasStreetName,
+        MAX(CASE WHEN c.SolleViaFieldHints LIKE '%Apartment%' THEN 1 ELSE 0 END) AS HasApartment,
+        MAX(CASE WHEN c.SolleViaFieldHints LIKE '%Building%' THEN 1 ELSE 0 END) AS HasBuilding,
+        MAX(CASE WHEN c.SolleViaFieldHints LIKE '%Floor%' THEN 1 ELSE 0 END) AS HasFloor,
+        MAX(CASE WHEN c.SolleViaFieldHints LIKE '%City%' THEN 1 ELSE 0 END) AS HasCity,
+        MAX(CASE WHEN c.SolleViaFieldHints LIKE '%Municipality%' THEN 1 ELSE 0 END) AS HasMunicipality,
+        MAX(CASE WHEN c.SolleViaFieldHints LIKE '%State%' THEN 1 ELSE 0 END) AS HasState,
+        MAX(CASE WHEN c.SolleViaFieldHints LIKE '%Zip%' THEN 1 ELSE 0 END) AS HasZip,
+        MAX(CASE WHEN c.SolleViaFieldHints LIKE '%Subdivision%' THEN 1 ELSE 0 END) AS HasSubdivision,
+        MAX(CASE WHEN c.SolleViaFieldHints LIKE '%CrossStreet1%' THEN 1 ELSE 0 END) AS HasCrossStreet1,
+        MAX(CASE WHEN c.SolleViaFieldHints LIKE '%CrossStreet2%' THEN 1 ELSE 0 END) AS HasCrossStreet2,
+        MAX(CASE WHEN c.SolleViaFieldHints LIKE '%MapPage%' THEN 1 ELSE 0 END) AS HasMapPage,
+        MAX(CASE WHEN c.SolleViaFieldHints LIKE '%County%' THEN 1 ELSE 0 END) AS HasCounty,
+        MAX(CASE WHEN c.SolleViaFieldHints LIKE '%directional%' THEN 1 ELSE 0 END) AS HasDirectionalComponent,
+        MAX(CASE WHEN c.SolleViaFieldHints LIKE '%Location/InitialLocation%' THEN 1 ELSE 0 END) AS HasCompositeAddressColumn
+    FROM #Columns c
+    INNER JOIN #ObjectScores os ON os.ObjectId = c.ObjectId
+    WHERE os.IncidentScore > 0
+    GROUP BY os.ObjectId, os.RoleGuess, os.SchemaName, os.ObjectName, os.FullName
+),
+location_field_summary AS (
+    SELECT
+        *,
+        (HasLocationName + HasStreetNumber + HasStreetName + HasApartment + HasBuilding +
+         HasFloor + HasCity + HasMunicipality + HasState + HasZip + HasSubdivision +
+         HasCrossStreet1 + HasCrossStreet2 + HasMapPage + HasCounty) AS GranularFieldCount
+    FROM location_field_flags
+)
+SELECT
+    'cp124_location_readiness' AS ResultSet,
+    RoleGuess,
+    SchemaName,
+    ObjectName,
+    FullName,
+    HasLocationName,
+    HasStreetNumber,
+    HasStreetName,
+    HasApartment,
+    HasBuilding,
+    HasFloor,
+    HasCity,
+    HasMunicipality,
+    HasState,
+    HasZip,
+    HasSubdivision,
+    HasCrossStreet1,
+    HasCrossStreet2,
+    HasMapPage,
+    HasCounty,
+    HasDirectionalComponent,
+    HasCompositeAddressColumn,
+    GranularFieldCount,
+    CASE
+        WHEN GranularFieldCount = 0 AND HasCompositeAddressColumn = 0 THEN 'No location columns detected'
+        WHEN GranularFieldCount = 0 THEN 'Composite address column only (no granular sub-fields)'
+        WHEN HasCompositeAddressColumn = 0 THEN 'Granular sub-fields only (no composite address column)'
+        ELSE 'Both granular sub-fields and a composite address column present'
+    END AS ReadinessSummary
+FROM location_field_summary
+ORDER BY GranularFieldCount DESC, FullName;
+
+""",
+                Chunk2Sql = """
+
+------------------------------------------------------------
+-- Chunk 2: bounded sample rows from likely objects
+-- Run this only after Chunk 1 in the same query window/connection.
+------------------------------------------------------------
+
+SET NOCOUNT ON;
+SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED;
+
+DECLARE @SampleRows int = 25;
+
+------------------------------------------------------------
+-- Result sets 9+: Dynamic sample rows from likely objects
+------------------------------------------------------------
+DECLARE
+    @SampleOrder int,
+    @RoleGuess nvarchar(40),
+    @ObjectId int,
+    @SchemaName sysname,
+    @ObjectName sysname,
+    @FullName nvarchar(517),
+    @SortColumn sysname,
+    @SortDataType sysname,
+    @ColumnList nvarchar(max),
+    @Sql nvarchar(max);
+
+DECLARE sample_cursor CURSOR LOCAL FAST_FORWARD FOR
+SELECT SampleOrder, RoleGuess, ObjectId, SchemaName, ObjectName, FullName, SortColumn, SortDataType
+FROM #SampleTargets
+ORDER BY SampleOrder;
+
+OPEN sample_cursor;
+FETCH NEXT FROM sample_cursor INTO @SampleOrder, @RoleGuess, @ObjectId, @SchemaName, @ObjectName, @FullName, @SortColumn, @SortDataType;
+
+WHILE @@FETCH_STATUS = 0
+BEGIN
+    SELECT @ColumnList = STUFF((
+        SELECT
+            ', ' +
+            CASE
+                WHEN c.DataType IN ('text', 'ntext', 'xml')
+                    THEN 'TRY_CONVERT(nvarchar(max), t.' + QUOTENAME(c.ColumnName) + ') AS ' + QUOTENAME(c.ColumnName)
+                ELSE 't.' + QUOTENAME(c.ColumnName) + ' AS ' + QUOTENAME(c.ColumnName)
+            END
+        FROM #Columns c
+        WHERE
+            c.ObjectId = @ObjectId
+            AND c.DataType NOT IN ('image', 'binary', 'varbinary', 'timestamp', 'rowversion', 'geography', 'geometry', 'hierarchyid')
+        ORDER BY c.ColumnId
+        FOR XML PATH(''), TYPE
+    ).value('.', 'nvarchar(max)'), 1, 2, '');
+
+    IF NULLIF(@ColumnList, '') IS NOT NULL
+    BEGIN
+        SET @Sql = N'
+SELECT TOP (@SampleRows)
+    ''sample_rows'' AS SolleViaResultSet,
+    @SampleOrder AS SolleViaSampleOrder,
+    @RoleGuess AS SolleViaRoleGuess,
+    @FullName AS SolleViaSourceObject,
+    ' + @ColumnList + N'
+FROM ' + QUOTENAME(@SchemaName) + N'.' + QUOTENAME(@ObjectName) + N' AS t WITH (NOLOCK)' +
+            CASE
+                WHEN @SortColumn IS NOT NULL AND @SortDataType IN ('datetimeoffset', 'datetime2', 'datetime', 'smalldatetime', 'date', 'time')
+                    THEN N'
+ORDER BY t.' + QUOTENAME(@SortColumn) + N' DESC'
+                WHEN @SortColumn IS NOT NULL
+                    THEN N'
+ORDER BY TRY_CONVERT(datetime2, t.' + QUOTENAME(@SortColumn) + N') DESC'
+                ELSE N''
+            END + N';';
+
+        BEGIN TRY
+            EXEC sp_executesql
+                @Sql,
+                N'@SampleRows int, @SampleOrder int, @RoleGuess nvarchar(40), @FullName nvarchar(517)',
+                @SampleRows = @SampleRows,
+                @SampleOrder = @SampleOrder,
+                @RoleGuess = @RoleGuess,
+                @FullName = @FullName;
+        END TRY
+        BEGIN CATCH
+            SELECT
+                'sample_error' AS SolleViaResultSet,
+                @SampleOrder AS SolleViaSampleOrder,
+                @RoleGuess AS SolleViaRoleGuess,
+                @FullName AS SolleViaSourceObject,
+                ERROR_NUMBER() AS ErrorNumber,
+                ERROR_MESSAGE() AS ErrorMessage;
+        END CATCH;
+    END
+
+    FETCH NEXT FROM sample_cursor INTO @SampleOrder, @RoleGuess, @ObjectId, @SchemaName, @ObjectName, @FullName, @SortColumn, @SortDataType;
+END
+
+CLOSE sample_cursor;
+DEALLOCATE sample_cursor;
+"""
+            };
+
+            // The SQL Server path always returns both chunks. The script text is static, so no
+            // request data reaches it.
+            return Ok(sqlOut);
+        }
+
+        [HttpPost("test-connection")]
+        public async Task<ActionResult<SchemaDiscoveryConnectionTestResult>> TestConnection([FromBody] SchemaDiscoveryRequest request, CancellationToken cancellationToken)
+        {
+            try
+            {
+                // Any engine value other than Oracle goes to the SQL Server runner. A new runner
+                // is built per request with the shared logger.
+                var result = request.Engine == SchemaDiscoveryEngine.Oracle
+                    ? await new OracleSchemaDiscoveryRunner(_logger).TestConnectionAsync(request, cancellationToken)
+                    : await new SchemaDiscoveryRunner(_logger).TestConnectionAsync(request, cancellationToken);
+
+                return Ok(result);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error("Unexpected error testing schema discovery connection for {Host} db={Database} exceptionType={ExceptionType}",
+                    request.Host, request.Database, ex.GetType().FullName);
+                return Ok(new SchemaDiscoveryConnectionTestResult
+                {
+                    Success = false,
+                    ErrorMessage = "An unexpected error occurred while testing the connection."
+                });
+            }
+        }
+
+        [HttpPost("run")]
+        public async Task<ActionResult<SchemaDiscoveryResult>> Run([FromBody] SchemaDiscoveryRequest request, CancellationToken cancellationToken)
+        {
+            try
+            {
+                // Engine selection mirrors TestConnection. Anything but Oracle runs the SQL Server
+                // discovery.
+                var result = request.Engine == SchemaDiscoveryEngine.Oracle
+                    ? await new OracleSchemaDiscoveryRunner(_logger).RunAsync(request, cancellationToken)
+                    : await new SchemaDiscoveryRunner(_logger).RunAsync(request, cancellationToken);
+
+                return Ok(result);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error("Unexpected error running schema discovery for {Host} db={Database} exceptionType={ExceptionType}",
+                    request.Host, request.Database, ex.GetType().FullName);
+                return Ok(new SchemaDiscoveryResult
+                {
+                    Success = false,
+                    ErrorMessage = "An unexpected error occurred while running schema discovery."
+                });
+            }
+        }
+
+        [HttpPost("upload")]
+        public async Task<ActionResult<SchemaDiscoveryUploadResult>> Upload([FromBody] SchemaDiscoveryUploadRequest request, CancellationToken cancellationToken)
+        {
+            try
+            {
+                // "is not > 0" rejects null as well as zero and negative ids. That is why
+                // request.TenantId.Value below cannot throw.
+                if (request.TenantId is not > 0)
+                {
+                    return Ok(new SchemaDiscoveryUploadResult
+                    {
+                        Success = false,
+                        ErrorMessage = TenantSelectionRequiredErrorMessage
+                    });
+                }
+
+                var agentDto = await _appConnectService.Info(false, null);
+                var uploadConnector = FindActiveUploadConnector(agentDto, request.TenantId.Value);
+                if (uploadConnector == null)
+                {
+                    // Both branches fail the upload; they differ only in the hint. If another
+                    // tenant still has a usable connector, the selection is likely stale and the
+                    // user is told to refresh. If none does, the user is told to add and activate
+                    // a connector.
+                    return Ok(new SchemaDiscoveryUploadResult
+                    {
+                        Success = false,
+                        ErrorMessage = HasActiveUploadConnector(agentDto)
+                            ? SelectedTenantNoActiveConnectorErrorMessage
+                            : NoActiveConnectorErrorMessage
+                    });
+                }
+
+                // Serialized with default System.Text.Json options, so property names keep their
+                // C# casing.
+                var json = JsonSerializer.Serialize(request.Result);
+                var bytes = Encoding.UTF8.GetBytes(json);
+                // A millisecond UTC timestamp (17 digits) plus a 32-hex-digit GUID without dashes.
+                // Two uploads in the same millisecond still get distinct names.
+                var filename = $"schema-discovery-{DateTime.UtcNow:yyyyMMddHHmmssfff}-{Guid.NewGuid():N}.json";
+
+                // A null result means no presigned target was issued. The method returns a failure
+                // before any bytes are sent.
+                var tempUpload = await _appConnectService.GetDiagnosticTempUpload(uploadConnector.Token, "schema-discovery", filename, "application/json", cancellationToken);
+                if (tempUpload == null)
+                {
+                    return Ok(new SchemaDiscoveryUploadResult
+                    {
+                        Success = false,
+                        ErrorMessage = "Failed to obtain an upload URL."
+                    });
+                }
+
+                // Upload must finish before finalize. Finalize refers to tempUpload.ObjectKey,
+                // which only holds data after this call. An exception here skips finalize and
+                // falls to the catch below.
+                await _appConnectService.UploadBytesToPresignedUrl(tempUpload.URL, bytes, "application/json", cancellationToken);
+
+                // fileSizeBytes is the UTF-8 byte length that was uploaded, not the JSON character
+                // count. Any non-ASCII text makes the two differ, e.g. "é" counts as 2 bytes.
+                var finalizeMetadata = new Dictionary<string, object?>
+                {
+                    ["fileName"] = filename,
+                    ["fileSizeBytes"] = bytes.Length,
+                    ["uploadedAt"] = DateTime.UtcNow
+                };
+
+                // Uses the same connector token and "schema-discovery" category as
+                // GetDiagnosticTempUpload, so finalize addresses the object that was just
+                // uploaded.
+                await _appConnectService.FinalizeDiagnosticUploadAsync(uploadConnector.Token, "schema-discovery", tempUpload.ObjectKey, finalizeMetadata, cancellationToken);
+
+                return Ok(new SchemaDiscoveryUploadResult
+                {
+                    Success = true
+                });
+            }
+            catch (Exception ex)
+            {
+                _logger.Error("Unexpected error uploading schema discovery report exceptionType={ExceptionType}", ex.GetType().FullName);
+                return Ok(new SchemaDiscoveryUploadResult
+                {
+                    Success = false,
+                    ErrorMessage = "An unexpected error occurred while uploading the report."
+                });
+            }
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+
+namespace ObmeNo.Core;
+
+/// <summary>
+/// One entry per record a run handled, with the time it was processed and its outcome.
+/// </summary>
+public class ConnectorProcessedRecord
+{
+    public string Id { get; set; }
+    public DateTime ProcessedAt { get; set; }
+    public RecordStatus Status { get; set; }
+
+    public enum RecordStatus
+    {
+        SUCCESS,
+        FAILURE
+    }
+}

@@ -1,0 +1,8 @@
+namespace ObmeNo.Core.ConnectorUpgrades;
+/// <summary>
+/// One-shot gate that publishes the startup recovery result to waiters. Complete and Fail are
+/// idempotent: only the first result reaches the task, though a later call still overwrites what
+/// TryGetResult returns. Continuations run asynchronously so a waiter cannot run inline inside
+/// Complete. Fail records only the exception type name, not its message.
+/// </summary>
+internal sealed class ConnectorUpgradeStartupBarrier { private readonly TaskCompletionSource<ConnectorStartupRecoveryResult> _completion=new(TaskCreationOptions.RunContinuationsAsynchronously); private ConnectorStartupRecoveryResult? _result; public bool IsCompleted=>_completion.Task.IsCompleted; public Task<ConnectorStartupRecoveryResult> WaitAsync(CancellationToken cancellationToken)=>_completion.Task.WaitAsync(cancellationToken); public bool TryGetResult(out ConnectorStartupRecoveryResult result){result=Volatile.Read(ref _result); return result is not null;} public void Complete(ConnectorStartupRecoveryResult result){ArgumentNullException.ThrowIfNull(result);Volatile.Write(ref _result,result);_completion.TrySetResult(result);} public void Fail(Exception exception){ArgumentNullException.ThrowIfNull(exception);Complete(new ConnectorStartupRecoveryResult([], [new ConnectorStartupRecoveryDiagnostic(ConnectorStartupRecoveryCondition.StartupRecoveryFailed,"connector-upgrade-host","Connector startup recovery failed ("+SafeType(exception)+").")]));} private static string SafeType(Exception exception)=>exception.GetType().FullName??exception.GetType().Name; }

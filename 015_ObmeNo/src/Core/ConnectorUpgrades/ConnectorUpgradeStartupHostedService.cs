@@ -1,0 +1,6 @@
+namespace ObmeNo.Core.ConnectorUpgrades;
+/// <summary>
+/// Recovery failure is logged rather than thrown, so a failed recovery does not stop host startup.
+/// Only cancellation of the start token propagates. Each diagnostic is logged as a warning.
+/// </summary>
+internal sealed class ConnectorUpgradeStartupHostedService(ConnectorUpgradeStartupRecovery recovery,Serilog.ILogger logger):IHostedService{private readonly ConnectorUpgradeStartupRecovery _recovery=recovery;private readonly Serilog.ILogger _logger=logger; public async Task StartAsync(CancellationToken cancellationToken){ConnectorStartupRecoveryResult result;try{result=await _recovery.RecoverAsync(cancellationToken).ConfigureAwait(false);}catch(Exception exception)when(exception is not OperationCanceledException||!cancellationToken.IsCancellationRequested){_logger.Error("Connector package startup recovery failed; connector upgrades remain unavailable. Exception type: {ExceptionType}",exception.GetType().FullName);return;} foreach(var diagnostic in result.Diagnostics)_logger.Warning("Connector package startup recovery condition {RecoveryCondition} for {PackageId}: {RecoveryMessage}",diagnostic.Condition,diagnostic.PackageId,diagnostic.Message);} public Task StopAsync(CancellationToken cancellationToken)=>Task.CompletedTask;}

@@ -1,0 +1,18 @@
+namespace ObmeNo.Core
+{
+    /// <summary>
+    /// Represents supported comparison operators for a connector variable column.
+    /// </summary>
+    public enum ConnectorVariableConditionOperator
+    {
+        /// <summary>
+        /// Indicates that a variable's source column value must equal one of the specified values.
+        /// </summary>
+        Equals,
+
+        /// <summary>
+        /// Indicates that a variable's source column value must not equal one of the specified values.
+        /// </summary>
+        NotEquals,
+    }
+}

@@ -1,0 +1,87 @@
+namespace SolleVia.DataAgent.ConnectorContracts.SipRec;
+
+public enum SipRecCallDirection
+{
+    /// <summary>
+    /// Unknown is member 0, so default(SipRecCallDirection) is Unknown, not Inbound. The same holds
+    /// for the media direction and participant role enums.
+    /// </summary>
+    Unknown,
+    Inbound,
+    Outbound
+}
+
+public enum SipRecCallEndReason
+{
+    Bye,
+    Timeout,
+    ConnectorShutdown,
+    Error
+}
+
+public enum SipRecCallUpdateKind
+{
+    Reinvite,
+    MetadataEnriched,
+    ParticipantsChanged,
+    MediaChanged,
+    Other
+}
+
+public enum SipRecIngressMessageKind
+{
+    CallOpened,
+    CallUpdated,
+    CallEnded,
+    MediaFrame,
+    PrrRecord
+}
+
+public enum SipRecIngressPublishRejectionReason
+{
+    /// <summary>
+    /// None is member 0, so default(SipRecIngressPublishRejectionReason) is None.
+    /// </summary>
+    None,
+    DuplicateCallOpen,
+    LiveCorrelationConflict
+}
+
+/// <summary>
+/// There is one reason per queue: media, metadata and lifecycle.
+/// </summary>
+public enum SipRecIngressSubscriberOverloadReason
+{
+    MediaQueueFull,
+    MetadataQueueFull,
+    LifecycleQueueFull
+}
+
+public enum SipRecIngressSubscriptionKind
+{
+    DirectTyped,
+    PrrMetadata
+}
+
+public enum SipRecMediaDirection
+{
+    Unknown,
+    SendOnly,
+    ReceiveOnly,
+    SendReceive
+}
+
+public enum SipRecMetadataMode
+{
+    Partial,
+    Complete
+}
+
+public enum SipRecParticipantRole
+{
+    Unknown,
+    Caller,
+    CallTaker,
+    Supervisor,
+    ConferencedParty
+}

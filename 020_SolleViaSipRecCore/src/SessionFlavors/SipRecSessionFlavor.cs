@@ -1,0 +1,16 @@
+namespace SolleVia.SipRec.Core.SessionFlavors;
+
+/// <summary>
+/// Known SIPREC session flavors.
+/// </summary>
+public enum SipRecSessionFlavor
+{
+    /// <summary>Unknown or mixed interoperability session.</summary>
+    Generic,
+
+    /// <summary>NGA SIPREC profile.</summary>
+    Nga,
+
+    /// <summary>Twilio SIPREC profile.</summary>
+    Twilio
+}
