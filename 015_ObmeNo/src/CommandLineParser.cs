@@ -1,4 +1,5 @@
 using System.CommandLine;
+using BuildVersionInfo = ObmeNo.BuildInfo;
 using ObmeNo.Models.AppConnect;
 using Microsoft.Extensions.Configuration;
 
