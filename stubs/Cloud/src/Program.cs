@@ -42,12 +42,24 @@ app.Use(async (context, next) =>
         context.Response.RegisterForDisposeAsync(request.Body);
     }
     var allowed = definition.TokensFor(path, out var header);
-    if (allowed is not null && !(Definition.Bearer(request.Headers[header]) is { } token && allowed.Contains(token)))
-        context.Response.StatusCode = StatusCodes.Status401Unauthorized;
-    else
-        await next();
-    Log($"{request.Method} {path}{request.QueryString} -> {context.Response.StatusCode}"
-        + (file is null ? "" : $" stored {Path.GetFileName(file)}"));
+    var failed = false;
+    try
+    {
+        if (allowed is not null && !(Definition.Bearer(request.Headers[header]) is { } token && allowed.Contains(token)))
+            context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+        else
+            await next();
+    }
+    catch
+    {
+        failed = true;
+        throw;
+    }
+    finally
+    {
+        Log($"{request.Method} {path}{request.QueryString} -> {(failed ? 500 : context.Response.StatusCode)}"
+            + (file is null ? "" : $" stored {Path.GetFileName(file)}"));
+    }
 });
 
 // Coach host
@@ -167,7 +179,7 @@ app.MapPut("/radio/capture/v1/archive/bundles/{bundleId}", async (string bundleI
         roles[role] = new JsonObject
         {
             ["length"] = value?["length"]?.DeepClone(), ["sha256"] = value?["sha256"]?.DeepClone(),
-            ["receivedLength"] = 0, ["complete"] = false,
+            ["receivedLength"] = 0L, ["complete"] = false,
         };
     var created = bundles.TryAdd(bundleId, new JsonObject
     {
