@@ -12,6 +12,7 @@
 //     "Positions": [Position], "RadioTelephonyPositions": [Position], "Poll": agents/v1/poll reply,
 //     "Capture": { "EnrollmentCode", "Definition", "ConfigurationToken", "DeliveryToken",
 //                  "LeaseSeconds", "Sources" } }
+// The ConnectionsHub (SignalR) is at /hubs/connections; connectors connect with their token.
 // POST /connections/{connectorId}/InvokeLocalApi (or FetchLocalRecord) with a JSON body makes the
 // hub call that method on the agent connected with that connector's token and answers its result.
 
@@ -238,7 +239,7 @@ static IResult TempUpload(HttpRequest request, string? filename)
     });
 }
 
-static void Log(string line) => Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {line}");
+static void Log(string line) => Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} {line}");
 
 /// <summary>The agent definition file, read again whenever its write time changes.</summary>
 sealed class Definition(string path)
@@ -379,7 +380,7 @@ sealed class ConnectionsHub(Definition definition, HubConnections connections) :
         if (definition.ConnectorFor(token) is { } connectorId)
         {
             connections.ByConnector[connectorId] = Context.ConnectionId;
-            Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} HUB connector {connectorId} connected ({Context.ConnectionId})");
+            Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} HUB connector {connectorId} connected ({Context.ConnectionId})");
         }
         return Task.CompletedTask;
     }
@@ -388,9 +389,9 @@ sealed class ConnectionsHub(Definition definition, HubConnections connections) :
     {
         foreach (var pair in connections.ByConnector.Where(p => p.Value == Context.ConnectionId))
             connections.ByConnector.TryRemove(pair);
-        Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} HUB {Context.ConnectionId} disconnected");
+        Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} HUB {Context.ConnectionId} disconnected");
         return Task.CompletedTask;
     }
 
-    public void Heartbeat() => Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} HUB Heartbeat from {Context.ConnectionId}");
+    public void Heartbeat() => Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} HUB Heartbeat from {Context.ConnectionId}");
 }
