@@ -25,8 +25,11 @@ using Microsoft.AspNetCore.SignalR;
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.SetMinimumLevel(LogLevel.Warning).AddFilter("Microsoft.Hosting.Lifetime", LogLevel.Information);
 builder.Services.AddSignalR();
-var definition = new Definition(builder.Configuration["definition"]
+var definitionFile = Path.GetFullPath(builder.Configuration["definition"]
     ?? throw new ArgumentException("--definition <file> is required"));
+if (!File.Exists(definitionFile))
+    throw new FileNotFoundException("The definition file does not exist", definitionFile);
+var definition = new Definition(definitionFile);
 var store = new Store(builder.Configuration["store"] ?? "cloud-store");
 builder.Services.AddSingleton(definition).AddSingleton(store).AddSingleton<HubConnections>();
 var app = builder.Build();
