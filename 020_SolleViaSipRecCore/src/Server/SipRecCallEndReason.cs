@@ -1,7 +1,5 @@
 namespace SolleVia.SipRec.Core.Server;
 
-using SIPSorcery.SIP;
-
 /// <summary>
 /// Identifies the transport-level end reason for a tracked SIPREC dialog.
 /// </summary>

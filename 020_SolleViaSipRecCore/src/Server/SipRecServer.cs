@@ -1248,7 +1248,7 @@ public sealed class SipRecServer : IAsyncDisposable
     {
         var rawSip = request.ToString();
         var content = ParseContent(request, rawSip);
-        var flavor = _options.AutoDetectSourceFlavor && _options.SourceFlavor == SipRecSessionFlavor.Ambiguous
+        var flavor = _options.AutoDetectSourceFlavor && _options.SourceFlavor is SipRecSessionFlavor.Generic or SipRecSessionFlavor.Ambiguous
             ? SipRecSessionFlavorDetector.Detect(rawSip)
             : _options.SourceFlavor;
 

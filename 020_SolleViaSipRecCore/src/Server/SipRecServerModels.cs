@@ -1,7 +1,5 @@
 namespace SolleVia.SipRec.Core.Server;
 
-using SIPSorcery.SIP;
-
 /// <summary>
 /// Identifies the direction of a recorded call.
 /// </summary>

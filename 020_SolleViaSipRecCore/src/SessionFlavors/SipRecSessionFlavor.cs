@@ -9,8 +9,11 @@ public enum SipRecSessionFlavor
     Generic,
 
     /// <summary>NGA SIPREC profile.</summary>
-    Nga,
+    NextGenerationAnalytics,
 
     /// <summary>Twilio SIPREC profile.</summary>
-    Twilio
+    Twilio,
+
+    /// <summary>Not known in advance; each dialog's INVITE decides.</summary>
+    Ambiguous
 }
