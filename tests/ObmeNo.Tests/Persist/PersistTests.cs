@@ -49,6 +49,11 @@ public class PersistTests
         Assert.Equal(("Finalized", 2L), (cut!.Metadata.State, cut.Metadata.FrameCount));
         Assert.Equal([7, 8], cut.Frames.Select(f => (int)f.Sequence));
         Assert.Null(reader.OpenCall("unknown"));
+
+        // A day and more later, telephony retention removes both finalized buffers.
+        await using var retention = new TelephonyBufferRetentionService(NullLogger<TelephonyBufferRetentionService>.Instance, dir, options, () => DateTimeOffset.UtcNow.AddHours(25));
+        retention.RunCleanup();
+        Assert.Empty(Directory.EnumerateFileSystemEntries(dir));
     }
 
     [Fact]
