@@ -233,7 +233,10 @@ public interface ITelephonySessionLookup
 public enum TelephonyLifecycleEventKind
 {
     Created,
-    Ended
+    Ended,
+    RingStart,
+    BackendCallCreated,
+    CallSessionEnded
 }
 
 [ConnectorCapabilityContract("sipy.positions", "1.0.0")]

@@ -11,7 +11,8 @@ public enum ConnectorHealthStatus
     Degraded,
     Draining,
     Stopped,
-    Unhealthy
+    Unhealthy,
+    Ready
 }
 
 public enum ConnectorGenerationState
@@ -26,7 +27,15 @@ public enum ConnectorStopReason
     ConfigurationChanged,
     Upgrade,
     Rollback,
-    Faulted
+    Faulted,
+    AgentShutdown,
+    HostShutdown,
+    Update,
+    UpgradeCompleted,
+    CutoverRollback,
+    DependencyFailure,
+    Remove,
+    DrainDeadlineExceeded
 }
 
 public enum ConnectorLogLevel

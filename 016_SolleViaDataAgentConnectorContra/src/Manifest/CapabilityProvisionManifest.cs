@@ -185,3 +185,36 @@ public sealed record ConnectorUpgradeManifest
     [System.Text.Json.Serialization.JsonRequired]
     public int DrainTimeoutSeconds { get; init; }
 }
+
+/// <summary>
+/// Declares the data schema a package writes and the schema versions it can read.
+/// </summary>
+public sealed record ConnectorDataCompatibilityManifest
+{
+    /// <summary>
+    /// Gets the SemVer version of the data schema this package writes.
+    /// </summary>
+    public required string SchemaVersion { get; init; }
+
+    /// <summary>
+    /// Gets the range of data schema versions this package can read.
+    /// </summary>
+    public required ConnectorVersionRange ReadableSchemaVersions { get; init; }
+}
+
+/// <summary>
+/// Declares whether the host may roll this package back and to which installed versions.
+/// </summary>
+public sealed record ConnectorRollbackManifest
+{
+    /// <summary>
+    /// Gets a value indicating whether a rollback from this package is supported.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonRequired]
+    public bool Supported { get; init; }
+
+    /// <summary>
+    /// Gets the package versions this package can roll back to.
+    /// </summary>
+    public ConnectorVersionRange? CompatiblePackageVersions { get; init; }
+}

@@ -21,7 +21,7 @@ public static class ConnectorHostApi
 /// </summary>
 public enum ConnectorPackageDependencyKind
 {
-    BundledPrivate,
+    Bundled,
     HostShared,
     ConnectorPackage
 }
@@ -48,7 +48,11 @@ public enum ConnectorConditionOperator
 public enum ConnectorUpgradeStrategy
 {
     StopThenStart,
-    Drain
+    Drain,
+    HotSwap,
+    SideBySideDrain,
+    PrepareTargetDrainOld,
+    Cutover
 }
 
 /// <summary>

@@ -43,24 +43,26 @@ public enum SipRecIngressPublishRejectionReason
     /// None is member 0, so default(SipRecIngressPublishRejectionReason) is None.
     /// </summary>
     None,
-    DuplicateCallOpen,
-    LiveCorrelationConflict
+    CallAlreadyOwned,
+    CorrelationAlreadyOwned
 }
 
 /// <summary>
-/// There is one reason per queue: media, metadata and lifecycle.
+/// Full is a lifecycle message refused by a full queue; media is refused earlier, while the slots
+/// kept for lifecycle messages are still free; a PRR record is refused when its key cannot be
+/// queued.
 /// </summary>
 public enum SipRecIngressSubscriberOverloadReason
 {
-    MediaQueueFull,
-    MetadataQueueFull,
-    LifecycleQueueFull
+    Full,
+    MediaCapacityReserved,
+    PrrQueueFull
 }
 
 public enum SipRecIngressSubscriptionKind
 {
-    DirectTyped,
-    PrrMetadata
+    Media,
+    Prr
 }
 
 public enum SipRecMediaDirection
