@@ -833,8 +833,13 @@ public static class ConnectorReleaseSetResolver
                 ProviderPackageIds = action.ProviderPackageIds,
                 Action = action.Action,
                 OldGenerationReleaseCondition = ConnectorGenerationLeaseReleaseCondition.AllConsumerLeasesReleased,
-                RollbackAction = action.Action == ConnectorDependentActionKind.TargetedRestart
-                    ? ConnectorRuntimeRollbackAction.Reactivate : ConnectorRuntimeRollbackAction.Reload,
+                // The rollback each action kind allows, as ConnectorReleaseSetValidator checks it.
+                RollbackAction = action.Action switch
+                {
+                    ConnectorDependentActionKind.TargetedRestart => ConnectorRuntimeRollbackAction.TargetedRestartOnPreviousPackageGraph,
+                    ConnectorDependentActionKind.Unchanged => ConnectorRuntimeRollbackAction.None,
+                    _ => ConnectorRuntimeRollbackAction.Reload
+                },
                 Reason = string.Join(" ", action.Reasons),
                 ActivationOrder = orderByKey[RuntimeActionKey(action.ConsumerInstanceId)],
                 RollbackOrder = rollbackByKey[RuntimeActionKey(action.ConsumerInstanceId)]
