@@ -56,7 +56,7 @@ namespace SolleVia.PlatformClient
         /// <summary>Audio routing layout.</summary>
         [JsonConverter(typeof(JsonStringEnumConverter<PlatformMediaLayout>))]
         [JsonPropertyName("mediaLayout")]
-        public PlatformMediaLayout MediaLayout { get; init; } = PlatformMediaLayout.DUAL;
+        public PlatformMediaLayout MediaLayout { get; init; } = PlatformMediaLayout.SeparateParticipantChannels;
     }
 
     /// <summary>

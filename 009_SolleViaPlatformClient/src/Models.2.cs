@@ -5,13 +5,16 @@ namespace SolleVia.PlatformClient;
 
 public enum PlatformMediaLayout
 {
-    MONO,
-    DUAL
+    [JsonStringEnumMemberName("MONO")]
+    SharedCallChannel,
+    [JsonStringEnumMemberName("DUAL")]
+    SeparateParticipantChannels
 }
 
 public enum PlatformPositionType
 {
-    TELEPHONY,
+    [JsonStringEnumMemberName("TELEPHONY")]
+    User,
     SIMULATION,
     RADIO
 }

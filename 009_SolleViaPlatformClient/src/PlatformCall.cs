@@ -178,8 +178,8 @@ namespace SolleVia.PlatformClient
         public bool WasEverActive =>
             State == PlatformDialogState.Confirmed ||
             IsActive ||
-            FromParticipantState == PlatformParticipantState.ACTIVE ||
-            ToParticipantState == PlatformParticipantState.ACTIVE;
+            FromParticipantState == PlatformParticipantState.Connected ||
+            ToParticipantState == PlatformParticipantState.Connected;
 
         /// <summary>
         /// FirstSeen and LastSeen are set from observation, not from SIP timestamps.

@@ -59,19 +59,25 @@ public enum PlatformCallStatus
 {
     INITIATED,
     RINGING,
-    CONNECTED,
-    MISSED,
+    [JsonStringEnumMemberName("CONNECTED")]
+    Active,
+    [JsonStringEnumMemberName("MISSED")]
+    Abandoned,
     CANCELLED,
-    COMPLETED,
+    [JsonStringEnumMemberName("COMPLETED")]
+    Completed,
     FAILED
 }
 
 public enum PlatformCallType
 {
     UNKNOWN,
-    INCOMING,
-    OUTGOING,
-    INTERNAL,
+    [JsonStringEnumMemberName("INCOMING")]
+    Inbound,
+    [JsonStringEnumMemberName("OUTGOING")]
+    Outbound,
+    [JsonStringEnumMemberName("INTERNAL")]
+    Internal,
     TRANSFERRED_OUT,
     TRANSFERRED_IN
 }
@@ -81,7 +87,8 @@ public enum PlatformParticipantState
     CONNECTING,
     RINGING,
     EARLY_MEDIA,
-    ACTIVE,
+    [JsonStringEnumMemberName("ACTIVE")]
+    Connected,
     ON_HOLD,
     TRANSFERRED,
     MERGED,
