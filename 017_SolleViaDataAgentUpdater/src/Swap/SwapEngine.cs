@@ -52,8 +52,24 @@ internal sealed class SwapEngine(
     public async Task<string?> RunAsync(SwapRequest request, CancellationToken cancellationToken)
     {
         var sink = SinkFor(request.Lab);
-        var configuration = services.GetConfiguration(Service);
-        var image = ServiceImagePath.Parse(configuration.ImagePath);
+        ServiceConfiguration configuration;
+        ServiceImagePath image;
+        ServiceFailureActions failureActions;
+        string toImagePath;
+        try
+        {
+            configuration = services.GetConfiguration(Service);
+            image = ServiceImagePath.Parse(configuration.ImagePath);
+            toImagePath = image.Rewrite(request.ToExecutable, image.StateFolder);
+            failureActions = services.GetFailureActions(Service);
+        }
+        catch (Exception exception) when (exception is ServiceControlException or FormatException)
+        {
+            // Nothing has been changed yet, so there is nothing to undo.
+            logger.LogError(exception, "The agent service's configuration cannot be read or rewritten");
+            sink.Record(request.CommandId, "failed", request.ToVersion, UpdaterReasons.SwitchFailed, request.Forced);
+            return UpdaterReasons.SwitchFailed;
+        }
 
         // The agent has to be using the folder the ImagePath names, or the snapshot would be of
         // the wrong database.
@@ -71,10 +87,10 @@ internal sealed class SwapEngine(
             states.Read().Current?.Version ?? request.Before?.Agent.Version ?? "unknown",
             request.ToVersion,
             configuration.ImagePath,
-            image.Rewrite(request.ToExecutable, image.StateFolder),
+            toImagePath,
             image.StateFolder,
             configuration.StartType,
-            services.GetFailureActions(Service),
+            failureActions,
             Path.Combine(layout.BackupsRoot, operationId),
             BaselineOf(request.Before),
             request.Forced,
@@ -92,6 +108,8 @@ internal sealed class SwapEngine(
     /// </summary>
     public async Task RecoverAsync(CancellationToken cancellationToken)
     {
+        // Held only while such a journal is there: once an operator has cleared it, work goes on.
+        IsHeld = false;
         var journal = journals.Read(
             error =>
             {
