@@ -286,7 +286,7 @@ public sealed partial class PacketCaptureSource : IDisposable
                 // Preserves original pcap timestamps without loss
                 fileDevice.Open(new DeviceConfiguration
                 {
-                    TimestampResolution = TimestampResolution.NanosecondPrecision
+                    TimestampResolution = TimestampResolution.Nanosecond
                 });
                 if (_options.ApplyFilterToFiles)
                     TryApplyDeviceFilter(fileDevice);
@@ -3215,7 +3215,7 @@ public sealed partial class PacketCaptureSource : IDisposable
                 {
                     // Precision is read from the opened device. A device that throws while
                     // reporting it is recorded as Unknown instead of failing the start.
-                    session.Precision = device.TimestampResolution == TimestampResolution.NanosecondPrecision
+                    session.Precision = device.TimestampResolution == TimestampResolution.Nanosecond
                         ? PacketTimestampPrecision.Nanosecond
                         : PacketTimestampPrecision.Microsecond;
                 }
@@ -3441,7 +3441,7 @@ public sealed partial class PacketCaptureSource : IDisposable
                 {
                     device.Open(new DeviceConfiguration
                     {
-                        TimestampResolution = TimestampResolution.NanosecondPrecision
+                        TimestampResolution = TimestampResolution.Nanosecond
                     });
                 }
                 else
