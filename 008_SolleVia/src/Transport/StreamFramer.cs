@@ -1,6 +1,5 @@
 using SolleVia.Location.Core.Options;
 using SolleVia.Location.Core.Transport;
-using SolleVia.PacketCapture;
 using Microsoft.Extensions.Logging;
 
 namespace SolleVia.Transport;

@@ -22,12 +22,32 @@ public abstract class BaseLocationTransport : ILocationTransport
     protected sealed class DispatchDrain
     {
         private readonly HashSet<DispatchReservation> _reservations;
+        private readonly BaseLocationTransport _owner;
 
         internal IReadOnlySet<DispatchReservation> Reservations => _reservations;
 
-        internal DispatchDrain(IEnumerable<DispatchReservation> reservations)
+        internal DispatchDrain(BaseLocationTransport owner, IEnumerable<DispatchReservation> reservations)
         {
+            _owner = owner;
             _reservations = new HashSet<DispatchReservation>(reservations);
+        }
+
+        /// <summary>
+        /// Completes once every dispatch captured in this drain has finished. The wait runs off the
+        /// caller's thread; the execution context flows, so a drain awaited from inside one of its
+        /// own callbacks does not wait on itself.
+        /// </summary>
+        public Task WaitForCompletionAsync()
+        {
+            lock (_owner._dispatchLifecycleLock)
+            {
+                if (!_owner.HasPendingInvalidatedDispatchNoLock(this))
+                {
+                    return Task.CompletedTask;
+                }
+            }
+
+            return Task.Run(() => _owner.WaitForInvalidatedDispatches(this));
         }
     }
 
@@ -286,7 +306,7 @@ public abstract class BaseLocationTransport : ILocationTransport
         lock (_dispatchLifecycleLock)
         {
             Interlocked.Increment(ref _lifecycleGeneration);
-            dispatchDrain = new DispatchDrain(_activeDispatches);
+            dispatchDrain = new DispatchDrain(this, _activeDispatches);
         }
 
         lock (_bufferLock)

@@ -233,7 +233,7 @@ public class TcpTransport : BaseLocationTransport
           ex,
           $"Failed to connect to {_options.Host}:{_options.Port}",
           isRecoverable: true,
-          shouldDispatch: () => IsCurrentRun(runCts));
+          canDispatch: () => IsCurrentRun(runCts));
 
         if (startupToken.IsCancellationRequested)
         {
@@ -503,7 +503,7 @@ public class TcpTransport : BaseLocationTransport
           ex,
           $"Reconnection attempt failed for {_options.Host}:{_options.Port}",
           isRecoverable: true,
-          shouldDispatch: () => IsCurrentRun(runCts));
+          canDispatch: () => IsCurrentRun(runCts));
       }
     }
 
