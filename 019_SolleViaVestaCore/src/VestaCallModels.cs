@@ -2,8 +2,10 @@ namespace SolleVia.Vesta.Core;
 
 public enum VestaDirection
 {
-    ServerToConsole,
-    ConsoleToServer,
+    /// <summary>Server to console (northbound output): the stream that carries server data.</summary>
+    Outbound,
+    /// <summary>Console to server (southbound input).</summary>
+    Inbound,
 }
 
 public enum VestaTimeQuality
@@ -12,6 +14,12 @@ public enum VestaTimeQuality
     Valid,
     Invalid,
     Ambiguous,
+    /// <summary>Time derived from another message rather than read.</summary>
+    Inferred,
+    /// <summary>Time known only relative to another event.</summary>
+    Relative,
+    /// <summary>Date fields present but not in any recognised layout.</summary>
+    Unrecognized,
 }
 
 /// <summary>

@@ -94,7 +94,7 @@ internal sealed class VestaCallTracker
     {
         // Only outbound-direction stream messages that carry a call id and a known kind build
         // calls. Anything else changes no state.
-        if (message.Stream.Direction != VestaStreamDirection.Outbound || message.CallId is null || message.Kind == VestaEventKind.Unknown)
+        if (message.Stream.Direction != VestaDirection.Outbound || message.CallId is null || message.Kind == VestaEventKind.Unknown)
             return [];
         var outboundParent = OutboundParent(message);
         var call = ResolveCall(message, outboundParent, now, diagnostic);

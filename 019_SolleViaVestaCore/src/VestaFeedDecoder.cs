@@ -85,7 +85,7 @@ public sealed class VestaFeedDecoder : ICallFeedDecoder, IDisposable
                 return new([], [], diagnostics);
             }
 
-            VestaDirection direction = sourceServer ? VestaDirection.NorthboundOutput : VestaDirection.SouthboundInput;
+            VestaDirection direction = sourceServer ? VestaDirection.Outbound : VestaDirection.Inbound;
             if (context.EndReason is { } reason)
             {
                 if (!input.RawData.IsEmpty)
@@ -102,7 +102,7 @@ public sealed class VestaFeedDecoder : ICallFeedDecoder, IDisposable
 
                 // Only northbound output flows carry server data, so only their gaps mark tracked
                 // calls as partial.
-                if (gap && direction == VestaDirection.NorthboundOutput)
+                if (gap && direction == VestaDirection.Outbound)
                 {
                     LoseCoverage(flowId, input.ReceivedAt, now, store);
                 }
@@ -126,7 +126,7 @@ public sealed class VestaFeedDecoder : ICallFeedDecoder, IDisposable
                 if (_flows.Count >= _options.MaximumFlows)
                 {
                     KeyValuePair<string, Flow> stale = _flows.MinBy(f => f.Value.LastSeen);
-                    if (stale.Value.Direction == VestaDirection.NorthboundOutput)
+                    if (stale.Value.Direction == VestaDirection.Outbound)
                     {
                         LoseCoverage(stale.Key, input.ReceivedAt, now, store);
                     }
@@ -145,7 +145,7 @@ public sealed class VestaFeedDecoder : ICallFeedDecoder, IDisposable
             if (flow.Generation != context.GenerationId || flow.NextOffset != context.Offset)
             {
                 flow.Framer.Reset(true);
-                if (direction == VestaDirection.NorthboundOutput)
+                if (direction == VestaDirection.Outbound)
                 {
                     LoseCoverage(flowId, input.ReceivedAt, now, store);
                 }
@@ -182,7 +182,7 @@ public sealed class VestaFeedDecoder : ICallFeedDecoder, IDisposable
                         // Northbound location data that arrives without a call id is tied to a
                         // call through its location record, and the resolved id becomes part of
                         // the dedup key.
-                        if (direction == VestaDirection.NorthboundOutput && message.CallId is null && message.Ali is { } ali)
+                        if (direction == VestaDirection.Outbound && message.CallId is null && message.Ali is { } ali)
                         {
                             string? callId = _calls.ResolveAliCall(ali);
                             if (callId is not null)
@@ -227,7 +227,7 @@ public sealed class VestaFeedDecoder : ICallFeedDecoder, IDisposable
                     },
                     code =>
                     {
-                        if (direction == VestaDirection.NorthboundOutput)
+                        if (direction == VestaDirection.Outbound)
                         {
                             LoseCoverage(flowId, input.ReceivedAt, now, store);
                         }
@@ -246,7 +246,7 @@ public sealed class VestaFeedDecoder : ICallFeedDecoder, IDisposable
             {
                 // The stateful path validates before parsing; any framer/parser exception is fatal to this flow.
                 flow.Framer.Reset(true);
-                if (direction == VestaDirection.NorthboundOutput)
+                if (direction == VestaDirection.Outbound)
                 {
                     LoseCoverage(flowId, input.ReceivedAt, now, store);
                 }
@@ -304,7 +304,7 @@ public sealed class VestaFeedDecoder : ICallFeedDecoder, IDisposable
         foreach ((string id, Flow flow) in _flows.Where(f => now - f.Value.LastSeen >= _options.FlowRetention).ToArray())
         {
             _flows.Remove(id);
-            if (flow.Framer.HasIncomplete && flow.Direction == VestaDirection.NorthboundOutput)
+            if (flow.Framer.HasIncomplete && flow.Direction == VestaDirection.Outbound)
             {
                 LoseCoverage(id, flow.CapturedThrough, now, store);
                 diagnostics.Add(new VestaDiagnostic("incomplete-flow-expired", id));
@@ -322,7 +322,7 @@ public sealed class VestaFeedDecoder : ICallFeedDecoder, IDisposable
 
     private void ObserveCoverage(Flow flow, string? callId, DateTimeOffset capturedAt)
     {
-        if (flow.Direction != VestaDirection.NorthboundOutput) return;
+        if (flow.Direction != VestaDirection.Outbound) return;
         // After a proven gap, calls seen before it can no longer vouch, so the observed set
         // restarts at this message.
         if (flow.CoverageBroken)
@@ -355,7 +355,7 @@ public sealed class VestaFeedDecoder : ICallFeedDecoder, IDisposable
         if (_losses.Count >= _options.MaximumFlows)
         {
             KeyValuePair<string, CoverageLoss> oldest = _losses.First();
-            foreach (VestaCallSnapshot snapshot in _calls.ResolveCoverage(oldest.Key, _ => false, force: true))
+            foreach (VestaCallSnapshot snapshot in _calls.ResolveCoverage(oldest.Key, _ => false, expire: true))
             {
                 store(snapshot);
             }
@@ -377,7 +377,7 @@ public sealed class VestaFeedDecoder : ICallFeedDecoder, IDisposable
         {
             IReadOnlyCollection<VestaCallSnapshot> snapshots = _calls.ResolveCoverage(id, legs => _flows.Any(pair =>
                 pair.Key != loss.FlowId
-                && pair.Value.Direction == VestaDirection.NorthboundOutput
+                && pair.Value.Direction == VestaDirection.Outbound
                 && !pair.Value.CoverageBroken
                 && pair.Value.ReliableSince < loss.ReliableBefore
                 && pair.Value.CapturedThrough >= loss.CapturedAt

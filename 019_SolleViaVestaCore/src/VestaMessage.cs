@@ -1,5 +1,3 @@
-using SolleVia.Vesta.Core.Ali;
-using SolleVia.Vesta.Core.Events;
 
 namespace SolleVia.Vesta.Core;
 
