@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using SolleVia.Location.Core.Events;
 
 namespace SolleVia.Location.Runtime;
 

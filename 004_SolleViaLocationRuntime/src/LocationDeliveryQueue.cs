@@ -369,7 +369,7 @@ public sealed class LocationDeliveryQueue : IAsyncDisposable {
 
                 // Exhausted retries are reported as a retryable failure, with the number of
                 // attempts made.
-                if (outcome != LocationDeliveryOutcome.Success) {
+                if (outcome != LocationDeliveryOutcome.Published) {
                     ReportFailure(item, outcome, attempts);
                 }
 

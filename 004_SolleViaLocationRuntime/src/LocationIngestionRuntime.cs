@@ -1,6 +1,5 @@
 using System.Threading;
 using SolleVia.Location.Core.Models;
-using SolleVia.Sipy.Metadata.Adapters.Axon;
 
 namespace SolleVia.Location.Runtime;
 

@@ -1,5 +1,3 @@
-using Axon.Location.Models;
-using SolleVia.Location.Core.Events;
 
 namespace SolleVia.Location.Runtime;
 
