@@ -144,7 +144,6 @@ public class AliTabularParser : ILocationParser
         // X at position 1, Y at position 14
         double? lat = null;
         double? lon = null;
-        double? altitude = null;
 
         if (lines.Length >= 12)
         {
@@ -168,10 +167,6 @@ public class AliTabularParser : ILocationParser
             else
                 warnings.Add($"Could not parse latitude from line 12: '{latRaw}'");
 
-            // Altitude (optional): cols 36-40
-            var altRaw = TrimOrNull(SliceExact(l12, 36, 40));
-            if (altRaw is not null && double.TryParse(altRaw, CultureInfo.InvariantCulture, out var altVal))
-                altitude = altVal;
         }
         else
         {
@@ -228,7 +223,7 @@ public class AliTabularParser : ILocationParser
 
         // ── Build coordinates ──
         LocationCoordinates? coordinates = lat.HasValue && lon.HasValue
-            ? LocationCoordinates.FromLatLong(lat.Value, lon.Value, altitude)
+            ? LocationCoordinates.FromLatLong(lat.Value, lon.Value)
             : null;
 
         var record = new LocationRecord
