@@ -1,0 +1,99 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Microsoft.Extensions.Logging.Abstractions;
+using SolleVia.Location.Core.Options;
+using SolleVia.Location.Core.Transport;
+using Xunit;
+
+namespace ObmeNo.Tests.Location;
+
+public class LocationTransportTests
+{
+    private static async Task<string[]> Collect(ILocationTransport transport, int count, Func<Task> send)
+    {
+        var records = new ConcurrentQueue<string>();
+        var done = new TaskCompletionSource();
+        transport.DataReceived += (_, e) =>
+        {
+            records.Enqueue(Encoding.ASCII.GetString(e.RawData.Span));
+            if (records.Count >= count) done.TrySetResult();
+        };
+        await transport.StartAsync();
+        try
+        {
+            await send();
+            await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            return records.ToArray();
+        }
+        finally
+        {
+            await transport.StopAsync();
+            await transport.DisposeAsync();
+        }
+    }
+
+    [Theory]
+    [InlineData(FramingStrategy.StxEtx, "noise\x02REC1\x03\r\n[2]REC2[3]", "\x02REC1\x03|[2]REC2[3]")]
+    [InlineData(FramingStrategy.LineBased, "REC1\r\n\nREC2\rREC3\n", "REC1|REC2|REC3")]
+    [InlineData(FramingStrategy.IdleTimeout, "REC1\nREC2\n", "REC1\nREC2\n")]
+    [InlineData(FramingStrategy.EsnTerminated, "\nLINE A\nESN 123\nLINE B\nESN 456\n", "LINE A\nESN 123\n|LINE B\nESN 456\n")]
+    public async Task TcpServerFramesRecords(FramingStrategy framing, string sent, string expected)
+    {
+        var server = new TcpServerTransport(
+            new TcpServerOptions { FramingStrategy = framing, ListenAddress = "127.0.0.1", ListenPort = 0, ClientIdleTimeoutMs = 200 },
+            NullLogger<TcpServerTransport>.Instance);
+        using var client = new TcpClient();
+
+        var records = await Collect(server, expected.Split('|').Length, async () =>
+        {
+            await client.ConnectAsync(IPAddress.Loopback, server.BoundPort);
+            // Sent in two pieces so records and markers are split across reads.
+            var bytes = Encoding.ASCII.GetBytes(sent);
+            var stream = client.GetStream();
+            await stream.WriteAsync(bytes.AsMemory(0, bytes.Length / 2));
+            await stream.FlushAsync();
+            await Task.Delay(50);
+            await stream.WriteAsync(bytes.AsMemory(bytes.Length / 2));
+        });
+
+        Assert.Equal(expected.Split('|'), records);
+    }
+
+    [Fact]
+    public async Task TcpClientReadsFromDevice()
+    {
+        var device = new TcpListener(IPAddress.Loopback, 0);
+        device.Start();
+        var transport = new TcpTransport(
+            new TcpOptions { Host = "127.0.0.1", Port = ((IPEndPoint)device.LocalEndpoint).Port, FramingStrategy = FramingStrategy.StxEtx },
+            NullLogger<TcpTransport>.Instance);
+
+        var records = await Collect(transport, 2, async () =>
+        {
+            using var peer = await device.AcceptTcpClientAsync();
+            await peer.GetStream().WriteAsync(Encoding.ASCII.GetBytes("\x02" + "A1\x03\x02" + "B2\x03"));
+            await Task.Delay(200);
+        });
+        device.Stop();
+
+        Assert.Equal(["\x02" + "A1\x03", "\x02" + "B2\x03"], records);
+    }
+
+    [Fact]
+    public async Task FileWatcherReadsDroppedFile()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var watcher = new FileWatcherTransport(
+            new FileWatcherOptions { WatchDirectory = folder, FilePattern = "*.txt", FramingStrategy = FramingStrategy.StxEtx, FileStabilityDelayMs = 100 },
+            NullLogger<FileWatcherTransport>.Instance);
+        var file = Path.Combine(folder, "ali.txt");
+
+        var records = await Collect(watcher, 2, () => File.WriteAllTextAsync(file, "\x02" + "A1\x03\r\n\x02" + "B2\x03"));
+
+        Assert.Equal(["\x02" + "A1\x03", "\x02" + "B2\x03"], records);
+        Assert.True(File.Exists(file));
+        Directory.Delete(folder, true);
+    }
+}
