@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
+using PacketDotNet;
 using SolleVia.Location.Core.Options;
 using SolleVia.Location.Core.Transport;
 using Xunit;
@@ -95,5 +96,34 @@ public class LocationTransportTests
         Assert.Equal(["\x02" + "A1\x03", "\x02" + "B2\x03"], records);
         Assert.True(File.Exists(file));
         Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public async Task CaptureReplaysPcapFile()
+    {
+        var pcap = Path.GetTempFileName();
+        using (var file = new BinaryWriter(File.Create(pcap)))
+        {
+            file.Write([0xD4, 0xC3, 0xB2, 0xA1, 2, 0, 4, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0xFF, 0xFF, 0, 0, 1, 0, 0, 0]);
+            var payload = Encoding.ASCII.GetBytes("\x02" + "REC1\x03\x02" + "REC2\x03");
+            uint seconds = 1_710_512_525;
+            foreach (var (flags, seq, data) in new[] { (0x02, 100u, Array.Empty<byte>()), (0x18, 101u, payload), (0x11, 101u + (uint)payload.Length, Array.Empty<byte>()) })
+            {
+                var tcp = new TcpPacket(40000, 10001) { SequenceNumber = seq, Flags = (ushort)flags, WindowSize = 1024, PayloadData = data };
+                var ip = new IPv4Packet(IPAddress.Loopback, IPAddress.Loopback) { PayloadPacket = tcp, TimeToLive = 64 };
+                var frame = new EthernetPacket(new([0, 0, 0, 0, 0, 1]), new([0, 0, 0, 0, 0, 2]), EthernetType.IPv4) { PayloadPacket = ip };
+                frame.UpdateCalculatedValues();
+                var bytes = frame.Bytes;
+                file.Write(seconds++); file.Write(0u); file.Write(bytes.Length); file.Write(bytes.Length); file.Write(bytes);
+            }
+        }
+        var capture = new PacketCaptureTransport(
+            new PacketCaptureOptions { PcapFile = pcap, FilterIp = "127.0.0.1", FilterPort = 10001, FramingStrategy = FramingStrategy.StxEtx, ReplaySpeed = 100 },
+            NullLogger<PacketCaptureTransport>.Instance);
+
+        var records = await Collect(capture, 2, () => Task.CompletedTask);
+
+        Assert.Equal(["\x02" + "REC1\x03", "\x02" + "REC2\x03"], records);
+        File.Delete(pcap);
     }
 }
