@@ -126,4 +126,27 @@ public class LocationTransportTests
         Assert.Equal(["\x02" + "REC1\x03", "\x02" + "REC2\x03"], records);
         File.Delete(pcap);
     }
+
+    [Fact]
+    public async Task SerialPortReadsVirtualPort()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        string port = Path.Combine(folder, "vport0"), device = Path.Combine(folder, "vport1");
+        using var socat = System.Diagnostics.Process.Start("socat", $"pty,raw,echo=0,link={port} pty,raw,echo=0,link={device}");
+        for (var i = 0; i < 50 && !(File.Exists(port) && File.Exists(device)); i++) await Task.Delay(50);
+        var serial = new SerialPortTransport(
+            new SerialPortOptions { PortName = port, FramingStrategy = FramingStrategy.LineBased },
+            NullLogger<SerialPortTransport>.Instance);
+
+        try
+        {
+            var records = await Collect(serial, 2, () => File.AppendAllTextAsync(device, "REC1\r\nREC2\r\n"));
+            Assert.Equal(["REC1", "REC2"], records);
+        }
+        finally
+        {
+            socat.Kill();
+            Directory.Delete(folder, true);
+        }
+    }
 }
