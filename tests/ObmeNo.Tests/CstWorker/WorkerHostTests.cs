@@ -1,0 +1,240 @@
+using System.Collections.Concurrent;
+using System.IO.Pipes;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using SolleVia.DataAgent.Workers.CST.Core;
+using SolleVia.DataAgent.Workers.CST.Core.Protocol;
+using Xunit;
+
+namespace ObmeNo.Tests.CstWorker;
+
+public sealed class WorkerHostTests : IDisposable
+{
+    private const string Init = """{"id":"1","operation":"initialize","payload":{"serviceAccountName":"svc"}}""";
+    private static readonly byte[] Png = [137, 80, 78, 71, 13, 10, 26, 10, 0];
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    private readonly string _dir = Directory.CreateTempSubdirectory("cst-").FullName;
+    private string Root => Path.Combine(_dir, "root");
+
+    public WorkerHostTests()
+    {
+        Directory.CreateDirectory(Root);
+        File.WriteAllBytes(Path.Combine(Root, "a.png"), Png);
+        File.WriteAllBytes(Path.Combine(Root, "a.jpg"), [255, 216, 255, 0]);
+        File.WriteAllBytes(Path.Combine(_dir, "outside.png"), Png);
+    }
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    [Fact]
+    public async Task EachOperationIsAnsweredUnderItsIdAndShutdownEndsTheRun()
+    {
+        await using var worker = new Worker(Root);
+        var png = JsonConvert.ToString(Path.Combine(Root, "a.png"));
+        (string Request, string Reply)[] exchanges =
+        [
+            (Init, """{"id":"1","result":{"processBitness":64,"sdkVersion":"9.9"}}"""),
+            ("""{"id":"2","operation":"createIncident","payload":{"referenceId":"r1","problemNatureName":"Fire","address":"1 Main St"}}""",
+             """{"id":"2","result":{"cadIncidentId":42,"incidentNumber":"N42"}}"""),
+            ("""{"id":"3","operation":"updateIncident","payload":{"cadIncidentId":42,"fields":{"problemNatureName":"Medical"}}}""",
+             """{"id":"3","result":{"cadIncidentId":42,"updatedFields":["problemNatureName"]}}"""),
+            ("""{"id":"4","operation":"addNarrative","payload":{"incidentNumber":"N42","text":"hi"}}""",
+             """{"id":"4","result":{"cadIncidentId":42}}"""),
+            ($$$"""{"id":"5","operation":"addAttachment","payload":{"cadIncidentId":42,"filePath":{{{png}}},"contentType":"image/png"}}""",
+             """{"id":"5","result":{"cadIncidentId":42,"documentId":900,"incidentAttachmentId":5}}"""),
+            ("""{"id":"6","operation":"shutdown"}""", """{"id":"6","result":{}}"""),
+        ];
+
+        foreach (var (request, reply) in exchanges)
+        {
+            await worker.SendAsync(request);
+            Assert.Equal(reply, (await worker.ReadAsync()).ToString(Formatting.None));
+        }
+
+        Assert.Equal(WorkerStopReason.Shutdown, await worker.Run.WaitAsync(Wait));
+        Assert.Equal(["init svc", "create 1 Main St r1", "update 42 Medical", "narrative N42 hi", "attach 42 image/png 9", "dispose"], worker.Session.Calls);
+    }
+
+    [Theory]
+    // The allow-lists: an unknown payload field (the connector's old "location") and envelope field.
+    [InlineData("""{"id":"r","operation":"createIncident","payload":{"problemNatureName":"Fire","location":"1 Main St"}}""", "location")]
+    [InlineData("""{"id":"r","operation":"addNarrative","payload":{"cadIncidentId":1,"text":"t"},"extra":1}""", "extra")]
+    [InlineData("""{"id":"r","operation":"addAttachment","payload":{"cadIncidentId":1,"filePath":"{root}/../outside.png","contentType":"image/png"}}""", "must name a file in the attachment folder")]
+    [InlineData("""{"id":"r","operation":"addAttachment","payload":{"cadIncidentId":1,"filePath":"{root}/a.jpg","contentType":"image/png"}}""", "not the declared image type")]
+    public async Task RequestsOutsideTheAllowListsAreRefusedWithoutReachingTheSdk(string request, string refusal)
+    {
+        await using var worker = new Worker(Root);
+        await worker.SendAsync(Init);
+        await worker.ReadAsync();
+
+        await worker.SendAsync(request.Replace("{root}", Root));
+        var error = (await worker.ReadAsync())["error"]!;
+
+        Assert.Equal("invalid_request", (string?)error["code"]);
+        Assert.Contains(refusal, error.ToString());
+        Assert.Equal(["init svc"], worker.Session.Calls);
+    }
+
+    [Fact]
+    public async Task AnOversizeFrameIsAnsweredAndEndsTheRunAndIsNeverWritten()
+    {
+        await using var worker = new Worker(Root);
+        var length = FrameCodec.MaxFrameLength + 1;
+        await worker.SendRawAsync([(byte)(length >> 24), (byte)(length >> 16), (byte)(length >> 8), (byte)length]);
+
+        Assert.Equal("frame_too_large", (string?)(await worker.ReadAsync())["error"]!["code"]);
+        Assert.Equal(WorkerStopReason.FrameTooLarge, await worker.Run.WaitAsync(Wait));
+        await Assert.ThrowsAsync<FrameTooLargeException>(() => FrameCodec.WriteFrameAsync(Stream.Null, new byte[length], default));
+    }
+
+    [Fact]
+    public async Task AFullInboxAnswersBusyAndAFullBusyQueueEndsTheRunOverloaded()
+    {
+        // With the output held, the initialize reply stalls the SDK loop: 8 requests fill the
+        // inbox, the next 64 are answered busy, and one more overloads the worker.
+        await using var worker = new Worker(Root, holdOutput: true);
+        var closed = new TaskCompletionSource();
+        worker.Host.InputClosed += () => closed.TrySetResult();
+        await worker.SendAsync(Init);
+        await worker.Log.WaitForAsync("initialized");
+        for (var index = 0; index < 8 + 64 + 1; index++)
+            await worker.SendAsync($$$"""{"id":"q{{{index}}}","operation":"addNarrative","payload":{"cadIncidentId":1,"text":"t"}}""");
+        await closed.Task.WaitAsync(Wait);
+        worker.ReleaseOutput();
+
+        Assert.NotNull((await worker.ReadAsync())["result"]);
+        for (var index = 8; index < 8 + 64; index++)
+            Assert.Equal($$$"""{"id":"q{{{index}}}","error":{"code":"busy","message":"The worker already holds 8 queued requests."}}""", (await worker.ReadAsync()).ToString(Formatting.None));
+        Assert.Equal(WorkerStopReason.Overloaded, await worker.Run.WaitAsync(Wait));
+        Assert.Equal(8, worker.Session.Calls.Count(call => call.StartsWith("narrative")));
+    }
+
+    private sealed class Worker : IAsyncDisposable
+    {
+        private readonly AnonymousPipeServerStream _toWorker = new(PipeDirection.Out);
+        private readonly AnonymousPipeServerStream _fromWorker = new(PipeDirection.In);
+        private readonly AnonymousPipeClientStream _workerInput;
+        private readonly HeldStream _workerOutput;
+
+        public Worker(string root, bool holdOutput = false)
+        {
+            _workerInput = new AnonymousPipeClientStream(PipeDirection.In, _toWorker.ClientSafePipeHandle);
+            _workerOutput = new HeldStream(new AnonymousPipeClientStream(PipeDirection.Out, _fromWorker.ClientSafePipeHandle), holdOutput);
+            Host = new WorkerHost(() => Session, Log, null, root);
+            Run = Host.RunAsync(_workerInput, _workerOutput, CancellationToken.None);
+        }
+
+        public TestSession Session { get; } = new();
+        public TestLog Log { get; } = new();
+        public WorkerHost Host { get; }
+        public Task<WorkerStopReason> Run { get; }
+
+        public Task SendAsync(string json) => FrameCodec.WriteFrameAsync(_toWorker, Encoding.UTF8.GetBytes(json), default);
+
+        public async Task SendRawAsync(byte[] bytes) => await _toWorker.WriteAsync(bytes);
+
+        public async Task<JObject> ReadAsync() =>
+            JObject.Parse(Encoding.UTF8.GetString((await FrameCodec.ReadFrameAsync(_fromWorker, default).WaitAsync(Wait))!));
+
+        public void ReleaseOutput() => _workerOutput.Release();
+
+        public async ValueTask DisposeAsync()
+        {
+            _workerOutput.Release();
+            _toWorker.Dispose();
+            await Task.WhenAny(Run, Task.Delay(Wait));
+            _fromWorker.Dispose();
+            _workerInput.Dispose();
+            _workerOutput.Dispose();
+        }
+    }
+
+    /// <summary>The worker's output pipe, whose writes wait until Release when held.</summary>
+    private sealed class HeldStream(Stream inner, bool held) : Stream
+    {
+        private readonly TaskCompletionSource _released = Released(held);
+
+        private static TaskCompletionSource Released(bool held)
+        {
+            var source = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            if (!held) source.SetResult();
+            return source;
+        }
+
+        public void Release() => _released.TrySetResult();
+
+        public override async Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+        {
+            await _released.Task;
+            await inner.WriteAsync(buffer.AsMemory(offset, count), cancellationToken);
+        }
+
+        public override Task FlushAsync(CancellationToken cancellationToken) => inner.FlushAsync(cancellationToken);
+        public override void Flush() => inner.Flush();
+        public override void Write(byte[] buffer, int offset, int count) => WriteAsync(buffer, offset, count).GetAwaiter().GetResult();
+        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override bool CanRead => false;
+        public override bool CanSeek => false;
+        public override bool CanWrite => true;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) inner.Dispose();
+            base.Dispose(disposing);
+        }
+    }
+
+    private sealed class TestSession : ICstSdkSession
+    {
+        public ConcurrentQueue<string> Calls { get; } = new();
+
+        public SessionInfo Initialize(string serviceAccountName)
+        {
+            Calls.Enqueue("init " + serviceAccountName);
+            return new SessionInfo("9.9");
+        }
+
+        public CreatedIncident CreateIncident(CreateIncidentCommand command)
+        {
+            Calls.Enqueue($"create {command.Address} {command.ReferenceId}");
+            return new CreatedIncident(42, "N42");
+        }
+
+        public void UpdateIncident(int cadIncidentId, IncidentUpdate update) => Calls.Enqueue($"update {cadIncidentId} {update.ProblemNatureName}");
+
+        public int AddNarrative(int? cadIncidentId, string incidentNumber, string text)
+        {
+            Calls.Enqueue($"narrative {cadIncidentId?.ToString() ?? incidentNumber} {text}");
+            return cadIncidentId ?? 42;
+        }
+
+        public AttachedDocument AddAttachment(int cadIncidentId, byte[] content, AttachmentType type)
+        {
+            Calls.Enqueue($"attach {cadIncidentId} {type.ContentType} {content.Length}");
+            return new AttachedDocument(900, 5);
+        }
+
+        public void Dispose() => Calls.Enqueue("dispose");
+    }
+
+    private sealed class TestLog : IWorkerLog
+    {
+        private readonly ConcurrentQueue<string> _events = new();
+
+        public void Write(string level, string evt, Dictionary<string, string>? fields) => _events.Enqueue(evt);
+
+        public async Task WaitForAsync(string evt)
+        {
+            for (var waited = 0; !_events.Contains(evt); waited += 20)
+            {
+                Assert.True(waited < Wait.TotalMilliseconds, "no " + evt + " event");
+                await Task.Delay(20);
+            }
+        }
+    }
+}
