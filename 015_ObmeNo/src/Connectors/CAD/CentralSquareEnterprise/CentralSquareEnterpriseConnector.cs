@@ -185,7 +185,7 @@ public class CentralSquareEnterpriseConnector : IServiceConnector, ICadIncidentW
             request.AgencyName,
             request.DefaultAgencyName,
             request.ProblemNatureName,
-            Location = request.Location,
+            Address = request.Location,
             request.Latitude,
             request.Longitude,
             request.CallerLocation,
@@ -232,7 +232,7 @@ public class CentralSquareEnterpriseConnector : IServiceConnector, ICadIncidentW
 
         var reply = await WriteAsync("updateIncident", request.OperationId, new
         {
-            IncidentId = incidentId,
+            CadIncidentId = incidentId,
             Fields = new
             {
                 ProblemNatureName = request.ProblemNatureName
@@ -274,7 +274,7 @@ public class CentralSquareEnterpriseConnector : IServiceConnector, ICadIncidentW
 
         var reply = await WriteAsync("addNarrative", request.OperationId, new
         {
-            IncidentId = incidentId,
+            CadIncidentId = incidentId,
             // Without an incident id the narrative is addressed by its incident number.
             IncidentNumber = incidentId is null ? request.IncidentNumber : null,
             Text = request.Text
@@ -335,8 +335,8 @@ public class CentralSquareEnterpriseConnector : IServiceConnector, ICadIncidentW
         {
             var reply = await WriteAsync("addAttachment", request.OperationId, new
             {
-                IncidentId = incidentId,
-                staged.Path,
+                CadIncidentId = incidentId,
+                FilePath = staged.Path,
                 staged.Type.ContentType
             });
 
@@ -554,7 +554,7 @@ public class CentralSquareEnterpriseConnector : IServiceConnector, ICadIncidentW
         await using var connection = new CstWorkerConnection(process, _logger, _timings.Connection, _time);
 
         var reply = await connection.SendAsync(
-            "initialize", new { ServiceAccount = settings.ServiceAccount }, _timings.Initialize, stopping, stopping);
+            "initialize", new { ServiceAccountName = settings.ServiceAccount }, _timings.Initialize, stopping, stopping);
         if (reply.Delivery == CstWorkerDelivery.Succeeded)
         {
             var result = reply.Result?.ToObject<InitializeResult>();
@@ -628,11 +628,11 @@ public class CentralSquareEnterpriseConnector : IServiceConnector, ICadIncidentW
                 SetState(CstWorkerState.ConfigurationError);
                 _logger.Error("CentralSquare Enterprise worker exited with configuration error {ExitCode}", exitCode);
                 break;
-            case 6:
-                _logger.Error("CentralSquare Enterprise worker exited overloaded ({ExitCode}); the connector sent more than it reads", exitCode);
-                break;
             case 5:
-                _logger.Error("CentralSquare Enterprise worker exited after a failed initialize ({ExitCode})", exitCode);
+                _logger.Error("CentralSquare Enterprise worker exited after a host protocol error ({ExitCode})", exitCode);
+                break;
+            case 6:
+                _logger.Error("CentralSquare Enterprise worker exited after an invariant violation ({ExitCode})", exitCode);
                 break;
             default:
                 _logger.Warning("CentralSquare Enterprise worker exited with code {ExitCode}; restarting", exitCode);

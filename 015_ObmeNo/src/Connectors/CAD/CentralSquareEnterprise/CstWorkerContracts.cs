@@ -70,12 +70,3 @@ internal interface ICstWorkerProcess : IAsyncDisposable
 
     void Kill();
 }
-
-internal interface IPathSecurityReader
-{
-    PathSecurity ReadDirectory(string path);
-
-    PathSecurity ReadFile(string path);
-
-    IEnumerable<string> ListFiles(string directory);
-}
