@@ -3,6 +3,7 @@ using System.IO.Pipes;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using ObmeNo.Connectors.CAD.CentralSquareEnterprise;
 using SolleVia.DataAgent.Workers.CST.Core;
 using SolleVia.DataAgent.Workers.CST.Core.Protocol;
 using Xunit;
@@ -110,6 +111,44 @@ public sealed class WorkerHostTests : IDisposable
         Assert.Equal(8, worker.Session.Calls.Count(call => call.StartsWith("narrative")));
     }
 
+    [Fact]
+    public async Task TheConnectorsFramesAreReadByTheWorkerAndItsRepliesMatchedById()
+    {
+        await using var worker = new Worker(Root);
+        var process = new PipeProcess(worker);
+        await using var connection = new CstWorkerConnection(process, Serilog.Core.Logger.None, CstWorkerTimeouts.Default, TimeProvider.System);
+        Task<CstWorkerReply> Send(string operation, object payload, double seconds = 10) =>
+            connection.SendAsync(operation, payload, TimeSpan.FromSeconds(seconds), default, default);
+
+        Assert.Equal(64, (int)(await Send("initialize", new { ServiceAccountName = "svc" })).Result!["processBitness"]!);
+        // The connector's payloads, nulls and all, pass the worker's allow-lists.
+        var created = await Send("createIncident", new { ReferenceId = "r1", AgencyName = (string?)null, ProblemNatureName = "Fire", Address = "1 Main St", Latitude = (double?)null, TimeOccurred = "2026-01-02T03:04:05Z" });
+        Assert.Equal(42, (int)created.Result!["cadIncidentId"]!);
+        Assert.Equal(CstWorkerDelivery.Succeeded, (await Send("addNarrative", new { CadIncidentId = (int?)null, IncidentNumber = "N42", Text = "t" })).Delivery);
+        Assert.Equal(CstWorkerDelivery.Succeeded, (await Send("addAttachment", new { CadIncidentId = 42, FilePath = Path.Combine(Root, "a.png"), ContentType = "image/png" })).Delivery);
+        Assert.Equal(CstWorkerDelivery.TooLarge, (await Send("addNarrative", new { CadIncidentId = 42, Text = new string('x', FrameCodec.MaxFrameLength) })).Delivery);
+        var refused = await Send("addNarrative", new { IncidentId = 42, Text = "t" });
+        Assert.Equal((CstWorkerDelivery.Failed, "invalid_request", "incidentId"), (refused.Delivery, refused.Error!.Code, refused.Error.Value));
+
+        worker.Session.Hold.Reset();
+        Assert.Equal(CstWorkerDelivery.Lost, (await Send("updateIncident", new { CadIncidentId = 42, Fields = new { ProblemNatureName = "Medical" } }, 0.2)).Delivery);
+        worker.Session.Hold.Set();
+        // The late update reply answers nobody; the next reply still finds its request.
+        Assert.Equal(CstWorkerDelivery.Succeeded, (await Send("shutdown", new { })).Delivery);
+        Assert.Equal(["init svc", "create 1 Main St r1", "narrative N42 t", "attach 42 image/png 9", "update 42 Medical"], worker.Session.Calls);
+    }
+
+    private sealed class PipeProcess(Worker worker) : ICstWorkerProcess
+    {
+        public Stream Input => worker.Input;
+        public Stream Output => worker.Output;
+        public TextReader Log { get; } = new StringReader("");
+        public Task<int> Exited => worker.Run.ContinueWith(_ => 0);
+        public int Id => Environment.ProcessId;
+        public void Kill() => worker.Input.Dispose();
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
     private sealed class Worker : IAsyncDisposable
     {
         private readonly AnonymousPipeServerStream _toWorker = new(PipeDirection.Out);
@@ -129,6 +168,9 @@ public sealed class WorkerHostTests : IDisposable
         public TestLog Log { get; } = new();
         public WorkerHost Host { get; }
         public Task<WorkerStopReason> Run { get; }
+
+        public Stream Input => _toWorker;
+        public Stream Output => _fromWorker;
 
         public Task SendAsync(string json) => FrameCodec.WriteFrameAsync(_toWorker, Encoding.UTF8.GetBytes(json), default);
 
@@ -192,6 +234,7 @@ public sealed class WorkerHostTests : IDisposable
     private sealed class TestSession : ICstSdkSession
     {
         public ConcurrentQueue<string> Calls { get; } = new();
+        public ManualResetEventSlim Hold { get; } = new(true);
 
         public SessionInfo Initialize(string serviceAccountName)
         {
@@ -205,7 +248,11 @@ public sealed class WorkerHostTests : IDisposable
             return new CreatedIncident(42, "N42");
         }
 
-        public void UpdateIncident(int cadIncidentId, IncidentUpdate update) => Calls.Enqueue($"update {cadIncidentId} {update.ProblemNatureName}");
+        public void UpdateIncident(int cadIncidentId, IncidentUpdate update)
+        {
+            Hold.Wait();
+            Calls.Enqueue($"update {cadIncidentId} {update.ProblemNatureName}");
+        }
 
         public int AddNarrative(int? cadIncidentId, string incidentNumber, string text)
         {

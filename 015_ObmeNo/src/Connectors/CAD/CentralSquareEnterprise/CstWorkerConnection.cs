@@ -4,6 +4,9 @@ using SolleVia.DataAgent.Workers.CST.Core.Protocol;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
+// The tests drive the connection against the worker host.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ObmeNo.Tests")]
+
 namespace ObmeNo.Connectors.CAD.CentralSquareEnterprise;
 
 /// <summary>
