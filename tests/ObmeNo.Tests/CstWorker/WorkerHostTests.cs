@@ -135,7 +135,8 @@ public sealed class WorkerHostTests : IDisposable
         worker.Session.Hold.Set();
         // The late update reply answers nobody; the next reply still finds its request.
         Assert.Equal(CstWorkerDelivery.Succeeded, (await Send("shutdown", new { })).Delivery);
-        Assert.Equal(["init svc", "create 1 Main St r1", "narrative N42 t", "attach 42 image/png 9", "update 42 Medical"], worker.Session.Calls);
+        await worker.Run.WaitAsync(Wait);
+        Assert.Equal(["init svc", "create 1 Main St r1", "narrative N42 t", "attach 42 image/png 9", "update 42 Medical", "dispose"], worker.Session.Calls);
     }
 
     private sealed class PipeProcess(Worker worker) : ICstWorkerProcess
