@@ -14,7 +14,7 @@ public sealed class WorkerHostTests : IDisposable
 {
     private const string Init = """{"id":"1","operation":"initialize","payload":{"serviceAccountName":"svc"}}""";
     private static readonly byte[] Png = [137, 80, 78, 71, 13, 10, 26, 10, 0];
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    internal static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     private readonly string _dir = Directory.CreateTempSubdirectory("cst-").FullName;
     private string Root => Path.Combine(_dir, "root");
 
@@ -139,7 +139,7 @@ public sealed class WorkerHostTests : IDisposable
         Assert.Equal(["init svc", "create 1 Main St r1", "narrative N42 t", "attach 42 image/png 9", "update 42 Medical", "dispose"], worker.Session.Calls);
     }
 
-    private sealed class PipeProcess(Worker worker) : ICstWorkerProcess
+    internal sealed class PipeProcess(Worker worker) : ICstWorkerProcess
     {
         public Stream Input => worker.Input;
         public Stream Output => worker.Output;
@@ -150,7 +150,7 @@ public sealed class WorkerHostTests : IDisposable
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
-    private sealed class Worker : IAsyncDisposable
+    internal sealed class Worker : IAsyncDisposable
     {
         private readonly AnonymousPipeServerStream _toWorker = new(PipeDirection.Out);
         private readonly AnonymousPipeServerStream _fromWorker = new(PipeDirection.In);
@@ -194,7 +194,7 @@ public sealed class WorkerHostTests : IDisposable
     }
 
     /// <summary>The worker's output pipe, whose writes wait until Release when held.</summary>
-    private sealed class HeldStream(Stream inner, bool held) : Stream
+    internal sealed class HeldStream(Stream inner, bool held) : Stream
     {
         private readonly TaskCompletionSource _released = Released(held);
 
@@ -232,7 +232,7 @@ public sealed class WorkerHostTests : IDisposable
         }
     }
 
-    private sealed class TestSession : ICstSdkSession
+    internal sealed class TestSession : ICstSdkSession
     {
         public ConcurrentQueue<string> Calls { get; } = new();
         public ManualResetEventSlim Hold { get; } = new(true);
@@ -240,7 +240,7 @@ public sealed class WorkerHostTests : IDisposable
         public SessionInfo Initialize(string serviceAccountName)
         {
             Calls.Enqueue("init " + serviceAccountName);
-            return new SessionInfo("9.9");
+            return serviceAccountName == "bad" ? throw new CstSdkException("rejected", "CAD refused the login.") : new SessionInfo("9.9");
         }
 
         public CreatedIncident CreateIncident(CreateIncidentCommand command)
@@ -270,7 +270,7 @@ public sealed class WorkerHostTests : IDisposable
         public void Dispose() => Calls.Enqueue("dispose");
     }
 
-    private sealed class TestLog : IWorkerLog
+    internal sealed class TestLog : IWorkerLog
     {
         private readonly ConcurrentQueue<string> _events = new();
 
