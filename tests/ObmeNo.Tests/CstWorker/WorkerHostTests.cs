@@ -1,5 +1,5 @@
 using System.Collections.Concurrent;
-using System.IO.Pipes;
+using System.IO.Pipelines;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -82,7 +82,7 @@ public sealed class WorkerHostTests : IDisposable
     {
         await using var worker = new Worker(Root);
         var length = FrameCodec.MaxFrameLength + 1;
-        await worker.SendRawAsync([(byte)(length >> 24), (byte)(length >> 16), (byte)(length >> 8), (byte)length]);
+        await worker.Input.WriteAsync(new byte[] { (byte)(length >> 24), (byte)(length >> 16), (byte)(length >> 8), (byte)length });
 
         Assert.Equal("frame_too_large", (string?)(await worker.ReadAsync())["error"]!["code"]);
         Assert.Equal(WorkerStopReason.FrameTooLarge, await worker.Run.WaitAsync(Wait));
@@ -102,13 +102,14 @@ public sealed class WorkerHostTests : IDisposable
         for (var index = 0; index < 8 + 64 + 1; index++)
             await worker.SendAsync($$$"""{"id":"q{{{index}}}","operation":"addNarrative","payload":{"cadIncidentId":1,"text":"t"}}""");
         await closed.Task.WaitAsync(Wait);
-        worker.ReleaseOutput();
 
         Assert.NotNull((await worker.ReadAsync())["result"]);
         for (var index = 8; index < 8 + 64; index++)
             Assert.Equal($$$"""{"id":"q{{{index}}}","error":{"code":"busy","message":"The worker already holds 8 queued requests."}}""", (await worker.ReadAsync()).ToString(Formatting.None));
+        // The 8 queued requests are still served before the worker stops.
+        for (var index = 0; index < 8; index++)
+            Assert.Equal($$$"""{"id":"q{{{index}}}","result":{"cadIncidentId":1}}""", (await worker.ReadAsync()).ToString(Formatting.None));
         Assert.Equal(WorkerStopReason.Overloaded, await worker.Run.WaitAsync(Wait));
-        Assert.Equal(8, worker.Session.Calls.Count(call => call.StartsWith("narrative")));
     }
 
     [Fact]
@@ -152,83 +153,36 @@ public sealed class WorkerHostTests : IDisposable
 
     internal sealed class Worker : IAsyncDisposable
     {
-        private readonly AnonymousPipeServerStream _toWorker = new(PipeDirection.Out);
-        private readonly AnonymousPipeServerStream _fromWorker = new(PipeDirection.In);
-        private readonly AnonymousPipeClientStream _workerInput;
-        private readonly HeldStream _workerOutput;
+        private readonly Pipe _input = new();
+        private readonly Pipe _output;
 
         public Worker(string root, bool holdOutput = false)
         {
-            _workerInput = new AnonymousPipeClientStream(PipeDirection.In, _toWorker.ClientSafePipeHandle);
-            _workerOutput = new HeldStream(new AnonymousPipeClientStream(PipeDirection.Out, _fromWorker.ClientSafePipeHandle), holdOutput);
+            // A held output takes a frame and then waits until the test reads it.
+            _output = new Pipe(holdOutput ? new PipeOptions(pauseWriterThreshold: 1, resumeWriterThreshold: 1) : PipeOptions.Default);
+            Input = _input.Writer.AsStream();
+            Output = _output.Reader.AsStream();
             Host = new WorkerHost(() => Session, Log, null, root);
-            Run = Host.RunAsync(_workerInput, _workerOutput, CancellationToken.None);
+            Run = Host.RunAsync(_input.Reader.AsStream(), _output.Writer.AsStream(), CancellationToken.None);
         }
 
         public TestSession Session { get; } = new();
         public TestLog Log { get; } = new();
         public WorkerHost Host { get; }
         public Task<WorkerStopReason> Run { get; }
+        public Stream Input { get; }
+        public Stream Output { get; }
 
-        public Stream Input => _toWorker;
-        public Stream Output => _fromWorker;
-
-        public Task SendAsync(string json) => FrameCodec.WriteFrameAsync(_toWorker, Encoding.UTF8.GetBytes(json), default);
-
-        public async Task SendRawAsync(byte[] bytes) => await _toWorker.WriteAsync(bytes);
+        public Task SendAsync(string json) => FrameCodec.WriteFrameAsync(Input, Encoding.UTF8.GetBytes(json), default);
 
         public async Task<JObject> ReadAsync() =>
-            JObject.Parse(Encoding.UTF8.GetString((await FrameCodec.ReadFrameAsync(_fromWorker, default).WaitAsync(Wait))!));
-
-        public void ReleaseOutput() => _workerOutput.Release();
+            JObject.Parse(Encoding.UTF8.GetString((await FrameCodec.ReadFrameAsync(Output, default).WaitAsync(Wait))!));
 
         public async ValueTask DisposeAsync()
         {
-            _workerOutput.Release();
-            _toWorker.Dispose();
+            Input.Dispose();
             await Task.WhenAny(Run, Task.Delay(Wait));
-            _fromWorker.Dispose();
-            _workerInput.Dispose();
-            _workerOutput.Dispose();
-        }
-    }
-
-    /// <summary>The worker's output pipe, whose writes wait until Release when held.</summary>
-    internal sealed class HeldStream(Stream inner, bool held) : Stream
-    {
-        private readonly TaskCompletionSource _released = Released(held);
-
-        private static TaskCompletionSource Released(bool held)
-        {
-            var source = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            if (!held) source.SetResult();
-            return source;
-        }
-
-        public void Release() => _released.TrySetResult();
-
-        public override async Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
-        {
-            await _released.Task;
-            await inner.WriteAsync(buffer.AsMemory(offset, count), cancellationToken);
-        }
-
-        public override Task FlushAsync(CancellationToken cancellationToken) => inner.FlushAsync(cancellationToken);
-        public override void Flush() => inner.Flush();
-        public override void Write(byte[] buffer, int offset, int count) => WriteAsync(buffer, offset, count).GetAwaiter().GetResult();
-        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override bool CanRead => false;
-        public override bool CanSeek => false;
-        public override bool CanWrite => true;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing) inner.Dispose();
-            base.Dispose(disposing);
+            Output.Dispose();
         }
     }
 
