@@ -1,4 +1,3 @@
-using SolleVia.PacketCapture;
 using SolleVia.Sipy.Core.Monitoring;
 using SolleVia.Sipy.Core.Net;
 using SolleVia.Sipy.Core.Options;

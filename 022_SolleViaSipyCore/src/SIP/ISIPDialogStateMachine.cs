@@ -10,6 +10,9 @@ public enum DialogState
     /// <summary>The state is not known.</summary>
     Unknown,
 
+    /// <summary>The initial INVITE was seen and nothing answered it yet.</summary>
+    Initial,
+
     /// <summary>The dialog has been established but not yet confirmed.</summary>
     Early,
 
@@ -21,6 +24,9 @@ public enum DialogState
 
     /// <summary>The dialog has been confirmed.</summary>
     Confirmed,
+
+    /// <summary>The 2xx was acknowledged, so media flows.</summary>
+    Established,
 
     /// <summary>The dialog is waiting for completion.</summary>
     CompletionPending,

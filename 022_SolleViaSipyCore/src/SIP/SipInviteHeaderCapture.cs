@@ -1,3 +1,5 @@
+using SolleVia.Sipy.Core.Options;
+
 namespace SolleVia.Sipy.Core.SIP;
 
 internal sealed class SipInviteHeaderCapture

@@ -9,4 +9,10 @@ public sealed class TcpApplicationStreamSubscriberOverloadedException : InvalidO
     /// Gets the details of the subscriber overload event.
     /// </summary>
     public TcpApplicationStreamSubscriberOverload Overload { get; }
+
+    public TcpApplicationStreamSubscriberOverloadedException(TcpApplicationStreamSubscriberOverload overload)
+        : base($"TCP application stream subscriber '{overload.SubscriberId}' overloaded: {overload.QueueDepth} of {overload.Capacity} queued.")
+    {
+        Overload = overload;
+    }
 }

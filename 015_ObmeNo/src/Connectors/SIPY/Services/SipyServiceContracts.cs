@@ -106,12 +106,6 @@ public enum MixStrategy
     Clamp,
 }
 
-public enum ParticipantRole
-{
-    Caller,
-    CallTaker,
-}
-
 public enum RecordingMode
 {
     Mono,

@@ -1,0 +1,7 @@
+namespace SolleVia.Sipy.Core.SIP;
+
+public enum ParticipantRole
+{
+    Caller,
+    CallTaker,
+}
