@@ -109,6 +109,29 @@ internal sealed partial class ViperAmiBlockFramer(int maximumBlockBytes)
         _discarding = true;
     }
 
+    /// <summary>
+    /// Skips input of an abandoned block up to and including the next terminator, which may start
+    /// in the kept tail bytes. Returns what follows the terminator, or nothing when none was found.
+    /// </summary>
+    private ReadOnlySpan<byte> SkipToTerminator(ReadOnlySpan<byte> data)
+    {
+        var scanned = new byte[_discardTail + data.Length];
+        _buffer.AsSpan(0, _discardTail).CopyTo(scanned);
+        data.CopyTo(scanned.AsSpan(_discardTail));
+        var terminatorEnd = FindTerminatorEnd(scanned, 0);
+        if (terminatorEnd >= 0)
+        {
+            var consumed = terminatorEnd - _discardTail;
+            _discarding = false;
+            _discardTail = 0;
+            return data[consumed..];
+        }
+
+        _discardTail = Math.Min(TerminatorLookbehind, scanned.Length);
+        scanned.AsSpan(scanned.Length - _discardTail).CopyTo(_buffer);
+        return ReadOnlySpan<byte>.Empty;
+    }
+
     private void ClearBlock()
     {
         _count = 0;

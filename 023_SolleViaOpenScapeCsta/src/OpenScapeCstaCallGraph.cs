@@ -1033,10 +1033,10 @@ internal sealed class OpenScapeCstaCallGraph
         }
 
         return new OpenScapeCstaExpirationCounts(
-            CallStates: 0,
-            CompletedCallStates: expiredCalls.Length,
-            RecorderCallStates: expiredRecorderCalls.Length,
-            PendingTransactions: expiredTransactions.Length,
+            Streams: 0,
+            Calls: expiredCalls.Length,
+            RecorderCalls: expiredRecorderCalls.Length,
+            Transactions: expiredTransactions.Length,
             PendingAgentIdentities: expiredAgentIdentityKeys.Length);
     }
 

@@ -5,13 +5,13 @@ namespace SolleVia.OpenScape.Csta;
 /// </summary>
 internal enum OpenScapeCstaParseOutcome
 {
-    AcceptedRelevant,
+    Decoded,
     /// <summary>
-    /// Well-formed message that needs no state change; distinct from RejectedMalformed so it is not
+    /// Well-formed message that needs no state change; distinct from Malformed so it is not
     /// counted as a decoding failure.
     /// </summary>
-    AcceptedUninteresting,
-    RejectedMalformed
+    Unsupported,
+    Malformed
 }
 
 /// <summary>
@@ -21,7 +21,13 @@ internal sealed record OpenScapeCstaParseResult(
     OpenScapeCstaParseOutcome Outcome,
     OpenScapeCstaMessage? Message,
     string? Reason,
-    string? EventType = null);
+    string? EventType = null)
+{
+    public OpenScapeCstaParseResult(OpenScapeCstaParseOutcome outcome, string? reason, string? eventType = null)
+        : this(outcome, null, reason, eventType)
+    {
+    }
+}
 
 /// <summary>
 /// Raw call metadata derived from CSTA event payloads.
@@ -73,14 +79,11 @@ internal sealed record OpenScapeCstaCallSnapshot(
 /// </summary>
 internal enum OpenScapeCstaStateOutcome
 {
-    StartNewCall,
-    UpdateExistingCall,
-    /// <summary>
-    /// Covers both repeated events for a known call and events that fail validation; Reason carries
-    /// which applied.
-    /// </summary>
-    IgnoreDuplicateOrInvalid,
-    UnsupportedAsync
+    Applied,
+    Duplicate,
+    Conflict,
+    Ignored,
+    CapacityRejected
 }
 
 /// <summary>

@@ -249,7 +249,7 @@ internal sealed class OpenScapeCstaStreamProcessor
         // retires the whole association at once.
         bool connectionLost = message.CloseReason is
             TcpApplicationStreamCloseReason.Reset or
-            TcpApplicationStreamCloseReason.StreamLost;
+            TcpApplicationStreamCloseReason.GapTimeout;
 
         // A clean close retires the association only once both directions of
         // a two-stream association have closed; otherwise the idle sweep
