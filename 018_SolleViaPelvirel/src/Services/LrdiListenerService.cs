@@ -2,7 +2,6 @@ using SolleVia.Pelvirel.Models;
 using SolleVia.Pelvirel.Options;
 using SolleVia.Pelvirel.Parsing;
 using SolleVia.Pelvirel.Utilities;
-using SolleVia.Sipy.Telephony;
 using Microsoft.Extensions.Logging;
 using System.Net;
 using System.Net.Sockets;
