@@ -3,8 +3,6 @@ using SolleVia.PlatformClient;
 
 namespace SolleVia.Sipy.Runtime;
 
-public enum CallLineTypeDiscoveryMethod { Disabled, Regex }
-public enum CallLineTypeInputField { CalledNumber, InviteHeader }
 public sealed record CallLineTypeRegexRule(CallLineTypeInputField InputField, string Pattern, string? HeaderName = null);
 public sealed record CallLineTypeDiscoveryOptions
 {
