@@ -1,0 +1,167 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Text;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+using PacketDotNet;
+using SharpPcap;
+using SolleVia.Sipy.Core.Buffers;
+using SolleVia.Sipy.Core.Net;
+using SolleVia.Sipy.Core.Options;
+using SolleVia.Sipy.Core.RTP;
+using SolleVia.Sipy.Core.SIP;
+using Xunit;
+
+namespace ObmeNo.Tests.Sip;
+
+/// <summary>A captured call fed as raw frames through 022's PacketBuffer into the user agent server.</summary>
+public sealed class SipCaptureTests
+{
+    private const string CallerIp = "127.0.0.10";
+    private const string PbxIp = "127.0.0.20";
+
+    [Fact]
+    public async Task CapturedCallBuildsOneCallWhoseParticipantsGetTheirOwnRtpAndEndsOnBye()
+    {
+        using var packets = new PacketBuffer(NullLogger<PacketBuffer>.Instance, new FragmentCache(NullLogger<FragmentCache>.Instance));
+        using var media = new RTPMediaBuffer(NullLogger<RTPMediaBuffer>.Instance, Options.Create(new RTPOptions()));
+        using var uas = new SIPUserAgentServer(NullLogger<SIPUserAgentServer>.Instance);
+        packets.OnSIPPacketReceived += uas.BufferSIPPacket;
+        packets.OnRTPPacketReceived += media.BufferRTPPacket;
+        var calls = new ConcurrentQueue<SIPCall>();
+        var ended = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        uas.OnCallStarted += (call, _, _) =>
+        {
+            calls.Enqueue(call);
+            call.OnCallEmpty += (_, captureId, _) => ended.TrySetResult(captureId);
+        };
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var tasks = new[] { packets.ProcessBuffer(cts.Token), media.ProcessBuffer(cts.Token), uas.ProcessBuffer(media, cts.Token) };
+
+        const string callId = "call-1@127.0.0.10";
+        Udp(packets, CallerIp, 5060, PbxIp, 5060, Invite(callId));
+        Udp(packets, PbxIp, 5060, CallerIp, 5060, Ok(callId, "INVITE", 1, Sdp(PbxIp, 30000)));
+        Udp(packets, CallerIp, 5060, PbxIp, 5060, Request("ACK", callId, 1, "tag-b"));
+        var dialog = await WaitFor(() => calls.SingleOrDefault()?.Dialogs.Values.SingleOrDefault(d => d.CurrentState == DialogState.Established));
+
+        var received = new ConcurrentDictionary<string, ConcurrentBag<ushort>>();
+        foreach (var participant in new[] { dialog.From, dialog.To })
+            participant.SubscribeAndReplayBufferedPackets((_, _, packet, _) =>
+                received.GetOrAdd(participant.User, _ => new()).Add(packet.Packet.Header.SequenceNumber));
+        for (ushort seq = 1; seq <= 3; seq++)
+        {
+            Udp(packets, CallerIp, 20000, PbxIp, 30000, Rtp(seq, 0x1111));
+            Udp(packets, PbxIp, 30000, CallerIp, 20000, Rtp((ushort)(seq + 100), 0x2222));
+        }
+        await WaitFor(() => received.Values.Sum(b => b.Count) == 6 ? "all" : null);
+        Assert.Equal(new ushort[] { 1, 2, 3 }, received["911"].OrderBy(s => s));
+        Assert.Equal(new ushort[] { 101, 102, 103 }, received["5000"].OrderBy(s => s));
+
+        Udp(packets, PbxIp, 5060, CallerIp, 5060, Request("BYE", callId, 2, "tag-b", reverse: true));
+        Udp(packets, CallerIp, 5060, PbxIp, 5060, Ok(callId, "BYE", 2, null));
+        Assert.Equal(callId, await ended.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Single(calls);
+        Assert.Equal(DialogState.Completed, dialog.CurrentState);
+        cts.Cancel();
+        await Task.WhenAll(tasks).ContinueWith(_ => { });
+    }
+
+    [Fact]
+    public async Task TcpSipMessageSplitOverTwoSegmentsIsFramedOnce()
+    {
+        using var packets = new PacketBuffer(NullLogger<PacketBuffer>.Instance, new FragmentCache(NullLogger<FragmentCache>.Instance),
+            sipOptions: Options.Create(new SipOptions { EnableSipRec = true }));
+        var framed = new ConcurrentQueue<SIPPacket>();
+        packets.OnSIPPacketReceived += framed.Enqueue;
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var task = packets.ProcessBuffer(cts.Token);
+
+        var message = Encoding.ASCII.GetBytes(Invite("tcp-1@127.0.0.10"));
+        var cut = message.Length / 2;
+        Tcp(packets, 1000, message[..cut]);
+        Tcp(packets, 1000 + (uint)cut, message[cut..]);
+        packets.Complete();
+        await task;
+
+        var packet = Assert.Single(framed);
+        Assert.Equal("tcp-1@127.0.0.10", packet.CallId);
+        Assert.Contains("m=audio 20000", packet.Request!.Body);
+    }
+
+    private static async Task<T> WaitFor<T>(Func<T?> probe) where T : class
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            if (probe() is { } value) return value;
+            await Task.Delay(50);
+        }
+        throw new TimeoutException("Condition not reached.");
+    }
+
+    private static string Sdp(string ip, int port) =>
+        $"v=0\r\no=- 1 1 IN IP4 {ip}\r\ns=-\r\nc=IN IP4 {ip}\r\nt=0 0\r\nm=audio {port} RTP/AVP 0 101\r\na=rtpmap:101 telephone-event/8000\r\n";
+
+    private static string Invite(string callId) => Message(
+        $"INVITE sip:5000@{PbxIp} SIP/2.0", callId, 1, "INVITE", null, Sdp(CallerIp, 20000));
+
+    private static string Ok(string callId, string method, int cseq, string? sdp) =>
+        Message("SIP/2.0 200 OK", callId, cseq, method, "tag-b", sdp);
+
+    private static string Request(string method, string callId, int cseq, string toTag, bool reverse = false)
+    {
+        var text = Message($"{method} sip:5000@{PbxIp} SIP/2.0", callId, cseq, method, toTag, null);
+        // A BYE from the callee swaps From and To.
+        return reverse
+            ? text.Replace("From: <sip:911", "X: <sip:911").Replace("To: <sip:5000", "From: <sip:5000").Replace("X: <sip:911", "To: <sip:911")
+                .Replace(";tag=tag-a", ";tag=TMP").Replace(";tag=tag-b", ";tag=tag-a").Replace(";tag=TMP", ";tag=tag-b")
+            : text;
+    }
+
+    private static string Message(string firstLine, string callId, int cseq, string method, string? toTag, string? sdp) =>
+        $"{firstLine}\r\nVia: SIP/2.0/UDP {CallerIp}:5060;branch=z9hG4bK{cseq}{method}\r\n" +
+        $"From: <sip:911@{CallerIp}>;tag=tag-a\r\nTo: <sip:5000@{PbxIp}>{(toTag == null ? "" : ";tag=" + toTag)}\r\n" +
+        $"Call-ID: {callId}\r\nCSeq: {cseq} {method}\r\nContact: <sip:911@{CallerIp}:5060>\r\n" +
+        (sdp == null ? "Content-Length: 0\r\n\r\n" : $"Content-Type: application/sdp\r\nContent-Length: {sdp.Length}\r\n\r\n{sdp}");
+
+    private static byte[] Rtp(ushort sequence, uint ssrc)
+    {
+        var bytes = new byte[12 + 160];
+        bytes[0] = 0x80;
+        bytes[2] = (byte)(sequence >> 8);
+        bytes[3] = (byte)sequence;
+        bytes[8] = (byte)(ssrc >> 24);
+        bytes[9] = (byte)(ssrc >> 16);
+        bytes[10] = (byte)(ssrc >> 8);
+        bytes[11] = (byte)ssrc;
+        return bytes;
+    }
+
+    private static void Udp(PacketBuffer buffer, string source, ushort sourcePort, string destination, ushort destinationPort, string payload) =>
+        Udp(buffer, source, sourcePort, destination, destinationPort, Encoding.ASCII.GetBytes(payload));
+
+    private static void Udp(PacketBuffer buffer, string source, ushort sourcePort, string destination, ushort destinationPort, byte[] payload)
+    {
+        var udp = new UdpPacket(sourcePort, destinationPort) { PayloadData = payload };
+        Send(buffer, source, destination, udp);
+    }
+
+    private static void Tcp(PacketBuffer buffer, uint sequence, byte[] payload)
+    {
+        var tcp = new TcpPacket(40000, 5060) { SequenceNumber = sequence, Acknowledgment = true, Push = true, WindowSize = 65535, PayloadData = payload };
+        Send(buffer, CallerIp, PbxIp, tcp);
+    }
+
+    private static void Send(PacketBuffer buffer, string source, string destination, TransportPacket transport)
+    {
+        var ip = new IPv4Packet(IPAddress.Parse(source), IPAddress.Parse(destination)) { PayloadPacket = transport, TimeToLive = 64 };
+        var ethernet = new EthernetPacket(PhysicalAddress.Parse("02-00-00-00-00-01"), PhysicalAddress.Parse("02-00-00-00-00-02"), EthernetType.IPv4)
+        {
+            PayloadPacket = ip,
+        };
+        if (transport is UdpPacket udp) udp.UpdateCalculatedValues();
+        ip.UpdateCalculatedValues();
+        ip.UpdateIPChecksum();
+        buffer.BufferPacket(new RawCapture(LinkLayers.Ethernet, new PosixTimeval(DateTime.UtcNow), ethernet.Bytes));
+    }
+}
