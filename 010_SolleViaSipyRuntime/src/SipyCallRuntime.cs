@@ -197,7 +197,7 @@ public sealed class SipyCallRuntime : IAsyncDisposable
                     call.Snapshot,
                     ShutdownLifecycleSequence,
                     _timeProvider.GetUtcNow(),
-                    SipRecCallEndReason.SourceTransportClosed);
+                    SipRecCallEndReason.ConnectorShutdown);
                 await _sink.CloseAsync(call.Route, call.Handle, shutdownEnded,
                     CancellationToken.None).ConfigureAwait(false);
                 call.LastLifecycleSequence = shutdownEnded.Sequence;
