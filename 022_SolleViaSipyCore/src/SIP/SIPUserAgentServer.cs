@@ -84,12 +84,19 @@ public sealed class SIPUserAgentServer : IDisposable
         {
             try
             {
+                Task<bool>? waitForPacket = null;
                 while (true)
                 {
-                    var waitForPacket = _packets.Reader.WaitToReadAsync(cancellationToken).AsTask();
+                    // One wait stays outstanding across sweep ticks; the reader allows a single waiter.
+                    waitForPacket ??= _packets.Reader.WaitToReadAsync(cancellationToken).AsTask();
                     var completed = await Task.WhenAny(waitForPacket, Task.Delay(SweepInterval, cancellationToken)).ConfigureAwait(false);
-                    if (completed == waitForPacket && !await waitForPacket.ConfigureAwait(false))
-                        break;
+                    if (completed == waitForPacket)
+                    {
+                        if (!await waitForPacket.ConfigureAwait(false))
+                            break;
+                        waitForPacket = null;
+                    }
+                    cancellationToken.ThrowIfCancellationRequested();
                     while (_packets.Reader.TryRead(out var packet))
                     {
                         try

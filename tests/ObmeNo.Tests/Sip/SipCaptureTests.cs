@@ -41,9 +41,13 @@ public sealed class SipCaptureTests
 
         const string callId = "call-1@127.0.0.10";
         Udp(packets, CallerIp, 5060, PbxIp, 5060, Invite(callId));
-        Udp(packets, PbxIp, 5060, CallerIp, 5060, Ok(callId, "INVITE", 1, Sdp(PbxIp, 30000)));
+        Udp(packets, PbxIp, 5060, CallerIp, 5060, Ok(callId, "INVITE", 1, Sdp(PbxIp, 30000, eventType: 96)));
         Udp(packets, CallerIp, 5060, PbxIp, 5060, Request("ACK", callId, 1, "tag-b"));
         var dialog = await WaitFor(() => calls.SingleOrDefault()?.Dialogs.Values.SingleOrDefault(d => d.CurrentState == DialogState.Established));
+        // Each side sends DTMF with the payload type the other side announced.
+        Assert.True(dialog.From.TelephoneEventNegotiation.SupportsPayloadType(96));
+        Assert.False(dialog.From.TelephoneEventNegotiation.SupportsPayloadType(101));
+        Assert.True(dialog.To.TelephoneEventNegotiation.SupportsPayloadType(101));
 
         var received = new ConcurrentDictionary<string, ConcurrentBag<ushort>>();
         foreach (var participant in new[] { dialog.From, dialog.To })
@@ -63,6 +67,39 @@ public sealed class SipCaptureTests
         Assert.Equal(callId, await ended.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Single(calls);
         Assert.Equal(DialogState.Completed, dialog.CurrentState);
+        cts.Cancel();
+        await Task.WhenAll(tasks).ContinueWith(_ => { });
+    }
+
+    [Theory]
+    [InlineData("486")]
+    [InlineData("CANCEL")]
+    public async Task UnansweredInviteEndsTerminated(string ending)
+    {
+        using var packets = new PacketBuffer(NullLogger<PacketBuffer>.Instance, new FragmentCache(NullLogger<FragmentCache>.Instance));
+        using var media = new RTPMediaBuffer(NullLogger<RTPMediaBuffer>.Instance, Options.Create(new RTPOptions()));
+        using var uas = new SIPUserAgentServer(NullLogger<SIPUserAgentServer>.Instance);
+        packets.OnSIPPacketReceived += uas.BufferSIPPacket;
+        var ended = new TaskCompletionSource<SIPCall>(TaskCreationOptions.RunContinuationsAsynchronously);
+        uas.OnCallStarted += (call, _, _) => call.OnCallEmpty += (c, _, _) => ended.TrySetResult(c);
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var tasks = new[] { packets.ProcessBuffer(cts.Token), uas.ProcessBuffer(media, cts.Token) };
+
+        const string callId = "call-2@127.0.0.10";
+        Udp(packets, CallerIp, 5060, PbxIp, 5060, Invite(callId));
+        Udp(packets, PbxIp, 5060, CallerIp, 5060, Message("SIP/2.0 180 Ringing", callId, 1, "INVITE", "tag-b", null));
+        if (ending == "CANCEL")
+        {
+            Udp(packets, CallerIp, 5060, PbxIp, 5060, Message($"CANCEL sip:5000@{PbxIp} SIP/2.0", callId, 1, "CANCEL", null, null));
+            Udp(packets, PbxIp, 5060, CallerIp, 5060, Message("SIP/2.0 487 Request Terminated", callId, 1, "INVITE", "tag-b", null));
+        }
+        else
+        {
+            Udp(packets, PbxIp, 5060, CallerIp, 5060, Message("SIP/2.0 486 Busy Here", callId, 1, "INVITE", "tag-b", null));
+        }
+
+        var call = await ended.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Empty(call.Dialogs);
         cts.Cancel();
         await Task.WhenAll(tasks).ContinueWith(_ => { });
     }
@@ -99,8 +136,8 @@ public sealed class SipCaptureTests
         throw new TimeoutException("Condition not reached.");
     }
 
-    private static string Sdp(string ip, int port) =>
-        $"v=0\r\no=- 1 1 IN IP4 {ip}\r\ns=-\r\nc=IN IP4 {ip}\r\nt=0 0\r\nm=audio {port} RTP/AVP 0 101\r\na=rtpmap:101 telephone-event/8000\r\n";
+    private static string Sdp(string ip, int port, int eventType = 101) =>
+        $"v=0\r\no=- 1 1 IN IP4 {ip}\r\ns=-\r\nc=IN IP4 {ip}\r\nt=0 0\r\nm=audio {port} RTP/AVP 0 {eventType}\r\na=rtpmap:{eventType} telephone-event/8000\r\n";
 
     private static string Invite(string callId) => Message(
         $"INVITE sip:5000@{PbxIp} SIP/2.0", callId, 1, "INVITE", null, Sdp(CallerIp, 20000));
