@@ -4,6 +4,24 @@ namespace SolleVia.Sipy.Runtime.Metadata;
 
 public static class SipRecXmlIdentity
 {
+    /// <summary>
+    /// RFC 7865 participant ids are opaque tokens (base64 of a UUID). Some recorders put the
+    /// party's AOR or number there instead; such an id is not opaque. A blank id carries nothing
+    /// and counts as opaque.
+    /// </summary>
+    public static bool IsOpaqueParticipantId(string? value)
+    {
+        string? trimmed = value?.Trim();
+        if (string.IsNullOrEmpty(trimmed))
+        {
+            return true;
+        }
+
+        bool dialString = trimmed.Any(char.IsAsciiDigit) && trimmed.All(character =>
+            char.IsAsciiDigit(character) || character is '#' or '(' or ')' or '*' or '+' or '-' or '.');
+        return !dialString && AorUser(trimmed) is null;
+    }
+
     public static string? AorUser(string? value)
     {
         string? trimmed = value?.Trim();
