@@ -9,13 +9,16 @@ internal sealed record ArchiveBundleStatus(
     bool ReceiptReady,
     string? BlockedReason = null);
 
+/// <summary>One role of a bundle as the service reports it: expected length and hash, bytes received.</summary>
+internal sealed record ArchiveRoleStatus(long Length, string? Sha256, long ReceivedLength, bool Complete);
+
 /// <summary>
 /// Upload outcome for one role's part, with the length the service reports received.
 /// </summary>
 internal sealed record ArchivePartResult(string Role, long ReceivedLength, bool Complete);
 
 /// <summary>
-/// Result of one HTTP call; Bundle, Part, Jose and RetryAfter default to null, so callers check
+/// Result of one HTTP call; Bundle, PartResult, ReceiptJws and RetryAfter default to null, so callers check
 /// Outcome before reading them.
 /// </summary>
 internal sealed record ArchiveHttpResult(
@@ -23,6 +26,6 @@ internal sealed record ArchiveHttpResult(
     int Status,
     string? Code = null,
     ArchiveBundleStatus? Bundle = null,
-    ArchivePartResult? Part = null,
-    string? Jose = null,
+    ArchivePartResult? PartResult = null,
+    string? ReceiptJws = null,
     DateTimeOffset? RetryAfter = null);

@@ -39,7 +39,7 @@ public static class CaptureAdvancedSettings
         new("ArchiveTrustRefreshSeconds", 60, 86400, "Archive trust refresh (seconds)", "How often the signed key registry is relayed from Connections to Capture.")
     ];
 
-    public static CaptureIngestionOptions Resolve(CaptureIngestionOptions host, IReadOnlyDictionary<string, int> overrides)
+    public static CaptureIngestionOptions Resolve(CaptureIngestionOptions host, IReadOnlyDictionary<string, int>? overrides = null)
     {
         // Deep-copies the host options through a JSON round trip, so overrides never change the
         // caller's instance. This only works for properties that serialize and deserialize.

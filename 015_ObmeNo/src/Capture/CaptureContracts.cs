@@ -21,6 +21,7 @@ internal enum ArchiveHttpOutcome
     Retryable,
     Rejected,
     Unsupported,
+    Malformed,
 }
 
 /// <summary>
@@ -34,6 +35,7 @@ internal static class ArchivePhase
     public const string Created = "created";
     public const string AwaitingReceipt = "awaiting_receipt";
     public const string ReceiptStored = "receipt_stored";
+    public const string Retired = "retired";
 }
 
 /// <summary>

@@ -90,7 +90,7 @@ public sealed class CapturePairingTestController(PairingManager pairing) : Contr
                     "The responding Capture does not match the approved installation.");
             var receipt = pairing.RecordSuccessfulPeerTest(
                 authenticatedPeer,
-                confirmConfiguration: !request.PendingServer);
+                activeCertificateConfirmed: !request.PendingServer);
             // The peer's receipt is accepted against the revision read after the success was
             // recorded, not the one seen at the start.
             if (request.PendingClient)

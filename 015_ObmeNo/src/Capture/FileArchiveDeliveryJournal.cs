@@ -85,7 +85,7 @@ internal sealed class FileArchiveDeliveryJournal
 
     public async Task RetireAsync(ArchiveJournalEntry entry, CancellationToken ct)
     {
-        if (_writeFailure?.Invoke(entry with { Phase = ArchiveJournalPhase.Retired }) is { } failure) throw failure;
+        if (_writeFailure?.Invoke(entry with { Phase = ArchivePhase.Retired }) is { } failure) throw failure;
         await _lock.WaitAsync(ct).ConfigureAwait(false);
         // Retiring deletes the entry file; File.Delete does not throw when the file is already
         // gone.

@@ -21,4 +21,6 @@ public sealed class ManagedCaptureBinding
     public string CertificateReference { get; set; } = "";
     public string EnrollmentCode { get; set; } = "";
     public CaptureEndpointOptions LocalEndpoint { get; set; } = new();
+    /// <summary>Legacy connector binding; only read so the validator can refuse it.</summary>
+    public string? ConnectorId { get; set; }
 }

@@ -9,9 +9,9 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using SolleVia.Capture.Contracts;
+
 using SolleVia.DataAgent.ConnectorContracts;
-using ObmeNo.Pairing;
+
 
 namespace ObmeNo.Capture;
 
