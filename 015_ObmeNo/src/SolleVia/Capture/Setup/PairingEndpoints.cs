@@ -18,7 +18,7 @@ public sealed class PairingApiController(PairingManager pairing):ControllerBase
  /// Each request carries the revision the caller last read, which lets the manager refuse changes
  /// made against an outdated state.
  /// </summary>
- public sealed record RevisionRequest(long Revision);public sealed record PrepareRequest(long Revision,string Endpoint,int LifetimeDays);public sealed record ApprovalRequest(long Revision,PairingDocument Document,string Fingerprint,bool Migration);public sealed record ReceiptRequest(long Revision,MigrationReceipt Receipt);public sealed record RetireRequest(long Revision,Guid InstanceId,string Fingerprint);
+ public sealed record RevisionRequest(long Revision);public sealed record PrepareRequest(long Revision,string? Endpoint,int LifetimeDays);public sealed record ApprovalRequest(long Revision,PairingDocument Document,string Fingerprint,bool Migration);public sealed record ReceiptRequest(long Revision,MigrationReceipt Receipt);public sealed record RetireRequest(long Revision,Guid InstanceId,string Fingerprint);
  /// <summary>
  /// This route stays open when capture setup is disabled, so clients can always obtain the token
  /// that every later POST must present.
