@@ -1,5 +1,4 @@
 using SolleVia.Capture.Delivery.Grpc;
-using ILogger = Serilog.ILogger;
 
 namespace ObmeNo.Capture;
 

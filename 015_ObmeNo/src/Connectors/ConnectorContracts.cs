@@ -65,10 +65,3 @@ internal static class StartFailureReasons
     public const string WorkerFault = "worker_fault";
     public const string StopFailed = "stop_failed";
 }
-
-internal enum StartOutcomeState
-{
-    Starting,
-    Started,
-    Failed,
-}

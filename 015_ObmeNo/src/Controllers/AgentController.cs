@@ -1,4 +1,3 @@
-using SolleVia.Sipy.Core.Logging;
 using ObmeNo.Core;
 using ObmeNo.Core.Capabilities;
 using ObmeNo.Core.SSLChecker;

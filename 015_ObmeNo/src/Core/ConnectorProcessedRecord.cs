@@ -14,6 +14,13 @@ public class ConnectorProcessedRecord
     public enum RecordStatus
     {
         SUCCESS,
-        FAILURE
+        FAILURE,
+        // Other names connectors use for the same two outcomes.
+        Success = SUCCESS,
+        SENT = SUCCESS,
+        Uploaded = SUCCESS,
+        Failed = FAILURE,
+        FAILED = FAILURE,
+        Error = FAILURE
     }
 }

@@ -28,6 +28,11 @@ public class ConnectorVariableAttribute : Attribute
     {
     }
 
+    public ConnectorVariableAttribute(string name, Type type, string caption)
+        : this(name, false, type, caption)
+    {
+    }
+
     public string Name { get; set; }
 
     /// <summary>

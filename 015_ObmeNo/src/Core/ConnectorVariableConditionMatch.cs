@@ -14,5 +14,10 @@ namespace ObmeNo.Core
         /// Any condition can match.
         /// </summary>
         Any,
+
+        /// <summary>
+        /// The target shows only if its conditions hold: the same as <see cref="All"/>.
+        /// </summary>
+        OnlyIf = All,
     }
 }

@@ -14,5 +14,10 @@ namespace ObmeNo.Core
         /// Indicates that a variable's source column value must not equal one of the specified values.
         /// </summary>
         NotEquals,
+
+        /// <summary>
+        /// The same as <see cref="Equals"/>; the default of <see cref="VisibleIfAttribute.Operator"/>.
+        /// </summary>
+        EqualTo = Equals,
     }
 }

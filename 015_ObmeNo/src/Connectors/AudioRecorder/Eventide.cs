@@ -21,7 +21,7 @@ namespace ObmeNo.Connectors.AudioRecorder;
 ///     Handles retrieval and processing of audio recordings from an Eventide system.
 /// </summary>
 [DisallowConcurrentExecution]
-[Connector(version: "1.1.1", platform: "EVENTIDE")]
+[Connector(version: "1.1.1", type: "EVENTIDE")]
 [ConnectorVariable("host", false, typeof(string), "Recorder IP")]
 [ConnectorVariable("user", false, typeof(string), "User")]
 [ConnectorVariable("password", true, typeof(string), "Password")]

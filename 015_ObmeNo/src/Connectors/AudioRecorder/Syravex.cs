@@ -19,17 +19,17 @@ namespace ObmeNo.Connectors.AudioRecorder;
 /// recordings at the same time.
 /// </summary>
 [DisallowConcurrentExecution]
-[Connector(vendor: "SYRAVEX", version: "1.0.1")]
-[ConnectorVariable(name: "directory", secret: false, type: typeof(string), label: "Root Directory / Share")]
-[ConnectorVariable(name: "username", secret: false, type: typeof(string), label: "Username")]
-[ConnectorVariable(name: "password", secret: true, type: typeof(string), label: "Password")]
-[ConnectorVariable(name: "calltaker.positions", secret: false, type: typeof(string), label: "Call Taker Positions", Scope = VariableScope.Both)]
-[ConnectorVariable(name: "channel_numbers", secret: false, type: typeof(string), label: "Channel Numbers", Scope = VariableScope.Both)]
-[ConnectorVariable(name: "useagentid", secret: false, type: typeof(bool), label: "Use Agent Id instead of Position", Scope = VariableScope.Both)]
-[ConnectorVariable(name: "useagentname", secret: false, type: typeof(bool), label: "Use Agent Name instead of Position", Scope = VariableScope.Both)]
-[ConnectorVariable(name: "position.useemployeename", secret: false, type: typeof(bool), label: "Use Employee Name instead of Position", Scope = VariableScope.Both)]
-[ConnectorVariable(name: "usenewdirectorystructure", secret: false, type: typeof(bool), label: "Use New Version of Syravex XML Directory Structure", Scope = VariableScope.Both)]
-[ConnectorVariable(name: "max_folders_to_process", secret: false, type: typeof(int), label: "Maximum number of recent folders to process (default: 10)", Scope = VariableScope.Both)]
+[Connector(version: "1.0.1", type: "SYRAVEX")]
+[ConnectorVariable(name: "directory", isSensitive: false, type: typeof(string), caption: "Root Directory / Share")]
+[ConnectorVariable(name: "username", isSensitive: false, type: typeof(string), caption: "Username")]
+[ConnectorVariable(name: "password", isSensitive: true, type: typeof(string), caption: "Password")]
+[ConnectorVariable(name: "calltaker.positions", isSensitive: false, type: typeof(string), caption: "Call Taker Positions", Scope = VariableScope.Both)]
+[ConnectorVariable(name: "channel_numbers", isSensitive: false, type: typeof(string), caption: "Channel Numbers", Scope = VariableScope.Both)]
+[ConnectorVariable(name: "useagentid", isSensitive: false, type: typeof(bool), caption: "Use Agent Id instead of Position", Scope = VariableScope.Both)]
+[ConnectorVariable(name: "useagentname", isSensitive: false, type: typeof(bool), caption: "Use Agent Name instead of Position", Scope = VariableScope.Both)]
+[ConnectorVariable(name: "position.useemployeename", isSensitive: false, type: typeof(bool), caption: "Use Employee Name instead of Position", Scope = VariableScope.Both)]
+[ConnectorVariable(name: "usenewdirectorystructure", isSensitive: false, type: typeof(bool), caption: "Use New Version of Syravex XML Directory Structure", Scope = VariableScope.Both)]
+[ConnectorVariable(name: "max_folders_to_process", isSensitive: false, type: typeof(int), caption: "Maximum number of recent folders to process (default: 10)", Scope = VariableScope.Both)]
 public class Syravex : AudioRecorderJob
 {
     #region File Processing Configuration

@@ -13,7 +13,7 @@ namespace ObmeNo.Connectors.CAD
 	/// Runs never overlap, so a slow query cannot start a second run on top of the first.
 	/// </summary>
 	[DisallowConcurrentExecution]
-	[Connector(connectorVersion: "1.0.2", connectorVendor: "CUSHING")]
+	[Connector(version: "1.0.2", type: "CUSHING")]
 	[ConnectorVariable("db.host", false, typeof(string), "Host*")]
 	[ConnectorVariable("db.user", false, typeof(string), "Username*")]
 	[ConnectorVariable("db.password", true, typeof(string), "Password*")]

@@ -34,15 +34,15 @@ namespace ObmeNo.Connectors.CAD;
 /// - hours_back: The number of hours back to check for incidents. Default is 12.
 /// </summary>
 [DisallowConcurrentExecution]
-[ConnectorVariable("open_disposition_values", isEncrypted: false, type: typeof(string), friendlyName: "Open Disposition Values", DefaultValue = DefaultOpenDispositionValuesRaw, Scope = VariableScope.Both)]
-[ConnectorVariable("hours_back", isEncrypted: false, type: typeof(string), friendlyName: "Hours back to look for data (default: 12)", DefaultValue = "12", Scope = VariableScope.Both)]
-[ConnectorVariable("host", isEncrypted: false, type: typeof(string), friendlyName: "Host")]
-[ConnectorVariable("username", isEncrypted: false, type: typeof(string), friendlyName: "Username")]
-[ConnectorVariable("password", isEncrypted: true, type: typeof(string), friendlyName: "Password")]
-[ConnectorVariable("disable_closed_gate", isEncrypted: false, type: typeof(bool), friendlyName: "Disable Closed-Incident Gate (emergency rollback)", DefaultValue = "false", Scope = VariableScope.Both)]
-[ConnectorVariable("use_grid_code_as_response_area", isEncrypted: false, type: typeof(bool), friendlyName: "Map ResponseArea from the raw eForce grid code instead of the grid name", DefaultValue = "false", Scope = VariableScope.Both)]
-[ConnectorVariable("grid_hold_hours", isEncrypted: false, type: typeof(string), friendlyName: "Hours to hold an incident whose grid code the lookup cannot name; 0 disables the hold, max 24 (default: 2)", DefaultValue = "2", Scope = VariableScope.Both)]
-[Connector(version: "1.2.1", name: "EFORCE")]
+[ConnectorVariable("open_disposition_values", isSensitive: false, type: typeof(string), caption: "Open Disposition Values", DefaultValue = DefaultOpenDispositionValuesRaw, Scope = VariableScope.Both)]
+[ConnectorVariable("hours_back", isSensitive: false, type: typeof(string), caption: "Hours back to look for data (default: 12)", DefaultValue = "12", Scope = VariableScope.Both)]
+[ConnectorVariable("host", isSensitive: false, type: typeof(string), caption: "Host")]
+[ConnectorVariable("username", isSensitive: false, type: typeof(string), caption: "Username")]
+[ConnectorVariable("password", isSensitive: true, type: typeof(string), caption: "Password")]
+[ConnectorVariable("disable_closed_gate", isSensitive: false, type: typeof(bool), caption: "Disable Closed-Incident Gate (emergency rollback)", DefaultValue = "false", Scope = VariableScope.Both)]
+[ConnectorVariable("use_grid_code_as_response_area", isSensitive: false, type: typeof(bool), caption: "Map ResponseArea from the raw eForce grid code instead of the grid name", DefaultValue = "false", Scope = VariableScope.Both)]
+[ConnectorVariable("grid_hold_hours", isSensitive: false, type: typeof(string), caption: "Hours to hold an incident whose grid code the lookup cannot name; 0 disables the hold, max 24 (default: 2)", DefaultValue = "2", Scope = VariableScope.Both)]
+[Connector(version: "1.2.1", type: "EFORCE")]
 public class EForce : CADConnectorJob
 {
     // DateTimeFormat expects the following format: MM/dd/yyyy HH:mm:ss

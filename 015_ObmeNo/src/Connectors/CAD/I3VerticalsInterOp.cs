@@ -10,25 +10,24 @@ using Quartz;
 using Serilog;
 using Serilog.Events;
 using System.Data.Common;
-using ILogger = Serilog.ILogger;
 
 namespace ObmeNo.Connectors.CAD
 {
     // Runs must not overlap, because each one reads and writes the same cursor and pending set in
     // the run data.
     [DisallowConcurrentExecution]
-    [Connector(version: "1.0.0", cadId: "I3_VERTICALS_INTEROP")]
-    [ConnectorVariable(key: "db.host", isSecret: false, type: typeof(string), description: "Host")]
-    [ConnectorVariable(key: "db.integratedsecurity", isSecret: false, type: typeof(bool), description: "Use Integrated Security")]
-    [ConnectorVariable(key: "db.user", isSecret: false, type: typeof(string), description: "Username")]
-    [ConnectorVariable(key: "db.password", isSecret: true, type: typeof(string), description: "Password")]
-    [ConnectorVariable(key: "db.database", isSecret: false, type: typeof(string), description: "Database")]
-    [ConnectorVariable(key: "fallback_lookback_hours", isSecret: false, type: typeof(int), description: "First-run lookback in hours used only when no last-run cursor exists yet (default: 2)", DefaultValue = "2", Scope = VariableScope.Both)]
-    [ConnectorVariable(key: "max_lookback_hours", isSecret: false, type: typeof(int), description: "Maximum lookback in hours — caps how far back a stale cursor can reach (default: 24)", DefaultValue = "24", Scope = VariableScope.Both)]
-    [ConnectorVariable(key: "settle_minutes", isSecret: false, type: typeof(int), description: "Minutes to wait after close before delivering, so child rows committed just after the parent are included (default: 5)", DefaultValue = "5", Scope = VariableScope.Both)]
-    [ConnectorVariable(key: "excluded_call_sources", isSecret: false, type: typeof(string), description: "Comma-separated CALL_SOURCE values to skip (default: CASENUM-REQ)", DefaultValue = DefaultExcludedCallSourcesValue, Scope = VariableScope.Both)]
-    [ConnectorVariable(key: "command_timeout", isSecret: false, type: typeof(int), description: "SQL command timeout in seconds (leave blank for default 30s)", Scope = VariableScope.Both)]
-    [ConnectorVariable(key: "status_map", isSecret: false, type: typeof(string), description: "JSON map of Adm_Unit_Times_History.Status to responder field (dispatched/enroute/arrived/cleared)", DefaultValue = DefaultStatusMapJson, Scope = VariableScope.Both)]
+    [Connector(version: "1.0.0", type: "I3_VERTICALS_INTEROP")]
+    [ConnectorVariable(name: "db.host", isSensitive: false, type: typeof(string), caption: "Host")]
+    [ConnectorVariable(name: "db.integratedsecurity", isSensitive: false, type: typeof(bool), caption: "Use Integrated Security")]
+    [ConnectorVariable(name: "db.user", isSensitive: false, type: typeof(string), caption: "Username")]
+    [ConnectorVariable(name: "db.password", isSensitive: true, type: typeof(string), caption: "Password")]
+    [ConnectorVariable(name: "db.database", isSensitive: false, type: typeof(string), caption: "Database")]
+    [ConnectorVariable(name: "fallback_lookback_hours", isSensitive: false, type: typeof(int), caption: "First-run lookback in hours used only when no last-run cursor exists yet (default: 2)", DefaultValue = "2", Scope = VariableScope.Both)]
+    [ConnectorVariable(name: "max_lookback_hours", isSensitive: false, type: typeof(int), caption: "Maximum lookback in hours — caps how far back a stale cursor can reach (default: 24)", DefaultValue = "24", Scope = VariableScope.Both)]
+    [ConnectorVariable(name: "settle_minutes", isSensitive: false, type: typeof(int), caption: "Minutes to wait after close before delivering, so child rows committed just after the parent are included (default: 5)", DefaultValue = "5", Scope = VariableScope.Both)]
+    [ConnectorVariable(name: "excluded_call_sources", isSensitive: false, type: typeof(string), caption: "Comma-separated CALL_SOURCE values to skip (default: CASENUM-REQ)", DefaultValue = DefaultExcludedCallSourcesValue, Scope = VariableScope.Both)]
+    [ConnectorVariable(name: "command_timeout", isSensitive: false, type: typeof(int), caption: "SQL command timeout in seconds (leave blank for default 30s)", Scope = VariableScope.Both)]
+    [ConnectorVariable(name: "status_map", isSensitive: false, type: typeof(string), caption: "JSON map of Adm_Unit_Times_History.Status to responder field (dispatched/enroute/arrived/cleared)", DefaultValue = DefaultStatusMapJson, Scope = VariableScope.Both)]
     public class I3VerticalsInterOp : CADConnectorJob
     {
         internal const string LastClearedKey = "I3_INTEROP_LAST_CLEARED";

@@ -8,7 +8,6 @@ using ObmeNo.Models.Data;
 using Microsoft.Data.SqlClient;
 using Quartz;
 using Serilog.Events;
-using ILogger = Serilog.ILogger;
 
 namespace ObmeNo.Connectors.CAD;
 

@@ -22,7 +22,6 @@ using Polly;
 using Serilog;
 using Serilog.Events;
 using Serilog.Extensions.Logging;
-using ILogger = Serilog.ILogger;
 using ServerContracts = SolleVia.SipRec.Core.Server;
 
 namespace ObmeNo.Connectors.SIPREC;

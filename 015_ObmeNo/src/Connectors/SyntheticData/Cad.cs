@@ -54,7 +54,7 @@ internal static class Teitelbaum
         /// Returns a fresh randomized incident with its coordination id. The caller uses the id to
         /// pair the incident with its recording.
         /// </summary>
-        public (CADIncidentRecord incident, string coordinationId) Create()
+        public (CADIncidentRecord item, string identifier) Create()
         {
             // Refilling only when empty means every row is handed out once before any row repeats.
             // Order changes between passes.

@@ -59,8 +59,8 @@ public class ServiceEndpointsConfiguration
         Realtime =     FromUrl("Realtime Audio", "Real-time audio", realtimeUrl);
         // Indexing DataCenters throws KeyNotFoundException when dataCenter is not a known key; the
         // upload hosts have no default of their own.
-        CADUploads.Host = SolleViaCoreLib.Util.Constants.DataCenters[dataCenter].CADHostname;
-        AudioUploads.Host = SolleViaCoreLib.Util.Constants.DataCenters[dataCenter].AudioHostname;
+        CADUploads.Host = Constants.DataCenters[dataCenter].CadBucket;
+        AudioUploads.Host = Constants.DataCenters[dataCenter].FtpBucket;
         Connections = connectionsUrl == null
             ? null
             : FromUrl("SolleVia Connections", "Remote agent upgrades", connectionsUrl.ToString());

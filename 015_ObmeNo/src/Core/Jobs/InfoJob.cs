@@ -3,7 +3,6 @@ using ObmeNo.Models.AppConnect;
 using ObmeNo.Models.Data;
 using Quartz;
 using Serilog;
-using ILogger = Serilog.ILogger;
 
 
 namespace ObmeNo.Core.Jobs

@@ -1,4 +1,3 @@
-using ObmeNo.StructureSettings;
 using Microsoft.Data.SqlClient;
 using Quartz;
 using Serilog;
