@@ -295,6 +295,29 @@ public partial class WavUtils
     }
 
     /// <summary>
+    /// A factory of sample sources over the reader for the encodings the downmix handles: PCM,
+    /// IEEE float, and mu-law or A-law through <see cref="G711ToPcm16WaveProvider"/>.
+    /// </summary>
+    private static bool TryCreateStereoSampleSource(WaveFileReader reader, out Func<ISampleProvider> createSource)
+    {
+        switch (reader.WaveFormat.Encoding)
+        {
+            case WaveFormatEncoding.Pcm:
+            case WaveFormatEncoding.IeeeFloat:
+            case WaveFormatEncoding.Extensible:
+                createSource = () => reader.ToSampleProvider();
+                return true;
+            case WaveFormatEncoding.MuLaw:
+            case WaveFormatEncoding.ALaw:
+                createSource = () => new G711ToPcm16WaveProvider(reader).ToSampleProvider();
+                return true;
+            default:
+                createSource = null!;
+                return false;
+        }
+    }
+
+    /// <summary>
     /// Decodes 8-bit mu-law or A-law into 16-bit little-endian PCM; any encoding other than mu-law
     /// is decoded as A-law.
     /// </summary>
