@@ -1,8 +1,16 @@
+using System.Reflection;
+using System.Threading.Channels;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
+using ObmeNo.Configuration;
 using ObmeNo.Core;
+using ObmeNo.Core.AgentUpdater;
+using ObmeNo.Core.Jobs;
+using ObmeNo.Core.Logging;
+using ObmeNo.Core.Monitoring;
 using ObmeNo.Core.Utils;
 using ObmeNo.Models.AppConnect;
 using ObmeNo.Models.Data;
@@ -14,10 +22,17 @@ namespace ObmeNo;
 
 /// <summary>
 /// The agent's start: the command line first, then the ASP.NET Core host with Serilog, Autofac,
-/// the SQLite state database, the controllers under "api", the static UI and Quartz.
+/// the SQLite state database, the controllers under "api", the log stream hub, the static UI and
+/// Quartz with <see cref="FlexibleJobFactory"/>.
 /// </summary>
-public class Program
+public partial class Program
 {
+    /// <summary>
+    /// Registers the agent's core loop: the cloud service, the connector manager, the task manager,
+    /// the info job and the <see cref="Worker"/> that starts them (AgentCoreRegistration.cs).
+    /// </summary>
+    static partial void RegisterAgentCore(ContainerBuilder container);
+
     public static int Main(string[] args)
     {
         // The web host's own options (--urls, and those a test host passes) are not the agent's.
@@ -38,24 +53,36 @@ public class Program
             ContentRootPath = hostArgs.Any(a => a.StartsWith("--contentRoot", StringComparison.Ordinal)) ? null : AppContext.BaseDirectory
         });
 
-        Log.Logger = new LoggerConfiguration()
-            .MinimumLevel.Is(VerboseUtils.IsVerboseStartup(builder.Configuration)
-                ? Serilog.Events.LogEventLevel.Debug
-                : Serilog.Events.LogEventLevel.Information)
-            .WriteTo.Console()
-            .CreateLogger();
-        builder.Logging.ClearProviders();
-        builder.Logging.AddProvider(new SerilogLoggerProvider(Log.Logger));
-
         var stateDirectory = string.IsNullOrWhiteSpace(startupArgs.StateDirectory)
             ? AppContext.BaseDirectory
             : startupArgs.StateDirectory;
         var databaseName = string.IsNullOrWhiteSpace(startupArgs.Name) ? "database" : $"database-{startupArgs.Name}";
         var connectionString = $"Data Source={Path.Combine(stateDirectory, databaseName + ".db")}";
 
+        OtlpExporterRetry.ApplyDefault(builder.Configuration);
+        var dataAgentConfiguration = Bind<DataAgentConfiguration>(builder.Configuration, DataAgentConfiguration.SectionName);
+        // A relative data folder lies in the state folder, beside the database.
+        dataAgentConfiguration.DataPath = Path.GetFullPath(dataAgentConfiguration.DataPath, stateDirectory);
+        var monitoringConfiguration = Bind<MonitoringConfiguration>(builder.Configuration, MonitoringConfiguration.SectionName);
+
+        var logLevel = VerboseUtils.IsVerboseStartup(builder.Configuration) || dataAgentConfiguration.VerboseStartup
+            ? Serilog.Events.LogEventLevel.Debug
+            : Serilog.Events.LogEventLevel.Information;
+        Log.Logger = CreateAgentLogger(logLevel, dataAgentConfiguration, null);
+        builder.Logging.ClearProviders();
+        // Without a logger of its own the provider writes to Log.Logger as it stands at each event.
+        builder.Logging.AddProvider(new SerilogLoggerProvider());
+
         builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
         builder.Services.AddControllers(options => options.UseCentralRoutePrefix(new RouteAttribute("api")));
         builder.Services.AddHttpClient();
+        builder.Services.AddHttpClient("CADUpload");
+        builder.Services.AddHttpClient("BypassSSL")
+            .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
+            {
+                ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator
+            });
+        builder.Services.AddSignalR();
         builder.Services.AddDbContext<AppDBContext>(
             options => options.UseSqlite(connectionString),
             ServiceLifetime.Transient);
@@ -63,14 +90,54 @@ public class Program
         builder.Host.ConfigureContainer<ContainerBuilder>(container =>
         {
             container.RegisterInstance(startupArgs);
-            container.RegisterInstance(Log.Logger).As<ILogger>();
+            container.Register(_ => Log.Logger).As<ILogger>();
             container.RegisterInstance(TimeProvider.System);
             container.RegisterType<ShutdownStateStore>().As<IShutdownStateStore>().SingleInstance();
-            container.Register(_ => new StdSchedulerFactory().GetScheduler().GetAwaiter().GetResult())
+
+            container.RegisterInstance(dataAgentConfiguration);
+            container.RegisterInstance(monitoringConfiguration);
+            container.RegisterInstance(Bind<AppConnectConfiguration>(builder.Configuration, AppConnectConfiguration.SectionName));
+            container.RegisterInstance(Bind<HttpClientConfiguration>(builder.Configuration, HttpClientConfiguration.SectionName));
+            container.RegisterInstance(Bind<ConnectionsHubConfiguration>(builder.Configuration, ConnectionsHubConfiguration.SectionName));
+            container.RegisterInstance(Bind<RealtimeAudioConfiguration>(builder.Configuration, "RealtimeAudio"));
+            container.RegisterInstance(ConnectionsEndpoint.Resolve(
+                builder.Configuration[ConnectionsEndpoint.BaseUrlSetting], startupArgs.DataCenter, startupArgs.Host, out _));
+
+            container.RegisterInstance(Channel.CreateUnbounded<AgentDto>());
+            container.RegisterInstance(Channel.CreateUnbounded<InfoRequest>());
+
+            container.RegisterType<CloudLogLevelRouter>().SingleInstance();
+            container.RegisterType<AgentNameEnricher>().SingleInstance();
+            container.RegisterType<PacketCounterEnricher>().SingleInstance();
+            container.Register(c => new RollingMemorySink(TimeSpan.FromMinutes(10), c.Resolve<IHubContext<LogHub>>()))
+                .SingleInstance();
+            container.RegisterType<TelemetryHelper>().SingleInstance();
+            container.RegisterType<CustomLogger>().InstancePerLifetimeScope();
+            container.RegisterType<ConnectorJobDataFactory>().InstancePerLifetimeScope();
+
+            // Jobs are resolved by FlexibleJobFactory with a "logger" parameter; connectors by
+            // their class, from the scope ConnectorManager set up for them.
+            container.RegisterType<FlexibleJobFactory>().SingleInstance();
+            container.RegisterType<DatabaseCleanupJob>();
+            container.RegisterAssemblyTypes(typeof(Program).Assembly)
+                .Where(t => t.GetCustomAttribute<ConnectorAttribute>() != null)
+                .AsSelf()
+                .InstancePerLifetimeScope();
+            container.Register(c =>
+                {
+                    var scheduler = new StdSchedulerFactory().GetScheduler().GetAwaiter().GetResult();
+                    scheduler.JobFactory = c.Resolve<FlexibleJobFactory>();
+                    return scheduler;
+                })
                 .As<IScheduler>().SingleInstance();
+
+            RegisterAgentCore(container);
         });
 
         var app = builder.Build();
+
+        // The in-memory sink needs the hub, which exists only now.
+        Log.Logger = CreateAgentLogger(logLevel, dataAgentConfiguration, app.Services.GetRequiredService<RollingMemorySink>());
 
         using (var db = app.Services.GetRequiredService<AppDBContext>())
         {
@@ -96,6 +163,7 @@ public class Program
                 context.Context.Response.Headers.CacheControl = StaticAssetCache.CacheControlFor(context.Context.Request.Path)
         });
         app.MapControllers();
+        app.MapHub<LogHub>("/logHub");
 
         try
         {
@@ -111,6 +179,39 @@ public class Program
         {
             Log.CloseAndFlush();
         }
+    }
+
+    private static T Bind<T>(IConfiguration configuration, string sectionName) where T : new()
+    {
+        var settings = new T();
+        configuration.GetSection(sectionName).Bind(settings);
+        return settings;
+    }
+
+    /// <summary>
+    /// The agent's log: the console and a daily file under {DataPath}/logs, which the diagnostic
+    /// connector reads back, and the in-memory sink of the log stream once it exists.
+    /// </summary>
+    private static Serilog.Core.Logger CreateAgentLogger(
+        Serilog.Events.LogEventLevel level, DataAgentConfiguration dataAgentConfiguration, RollingMemorySink? rollingMemorySink)
+    {
+        var configuration = new LoggerConfiguration()
+            .MinimumLevel.Is(level)
+            .Enrich.FromLogContext()
+            .Enrich.With(new ShortenedSourceContextEnricher())
+            .WriteTo.Console()
+            .WriteTo.File(
+                Path.Combine(dataAgentConfiguration.DataPath, "logs", "agent-.log"),
+                rollingInterval: RollingInterval.Day,
+                fileSizeLimitBytes: LocalLogRetentionPolicy.FileSizeLimitBytes,
+                rollOnFileSizeLimit: true,
+                shared: true);
+        if (rollingMemorySink != null)
+        {
+            configuration.WriteTo.Sink(rollingMemorySink);
+        }
+
+        return configuration.CreateLogger();
     }
 
     private static readonly string[] HostOptions = ["--urls", "--environment", "--contentRoot"];
