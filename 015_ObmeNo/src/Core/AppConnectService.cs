@@ -1133,7 +1133,7 @@ public class AppConnectService
         // the send has completed.
         var responseString = await response.Content.ReadAsStringAsync(CancellationToken.None);
         if (response.IsSuccessStatusCode)
-            return new CallOwnershipTakeoverResult(response.StatusCode, true, code: null);
+            return new CallOwnershipTakeoverResult(response.StatusCode, true, Code: null);
 
         var code = ParseCallOwnershipTakeoverErrorCode(responseString);
         _logger.Warning(
