@@ -117,6 +117,28 @@ public class CoreJobsTests
     }
 
     [Fact]
+    public async Task SerialPortsListThePseudoTerminalsOfASocatPair()
+    {
+        using var host = new AgentHost();
+        var link = Path.Combine(host.StateDirectory, "tty-a");
+        using var socat = System.Diagnostics.Process.Start("socat", $"pty,raw,echo=0,link={link} pty,raw,echo=0");
+        try
+        {
+            for (var i = 0; i < 50 && !File.Exists(link); i++)
+                await Task.Delay(100);
+            var pty = new FileInfo(link).LinkTarget;
+
+            var ports = await host.CreateClient().GetFromJsonAsync<JsonElement>("/api/serialport");
+
+            Assert.Contains(ports.EnumerateArray(), p => p.GetProperty("name").GetString() == pty);
+        }
+        finally
+        {
+            socat.Kill();
+        }
+    }
+
+    [Fact]
     public async Task TheLogHubStreamsTheAgentsLogToItsListeners()
     {
         using var host = new AgentHost();
