@@ -12,11 +12,10 @@ using ObmeNo.Core.ConnectorUpgrades;
 using ObmeNo.Core.Logging;
 using ObmeNo.Models.AppConnect;
 using ObmeNo.Models.AppConnect.Diagnostic;
+using AudioRecording = ObmeNo.Models.AppConnect.AudioRecording;
 using ObmeNo.Models.Data;
 using ObmeNo.Models.Location;
 using ObmeNo.Models.Realtime;
-using SolleVia.Sipy.Core.Interfaces;
-using SolleVia.DataAgent.Contracts;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -1134,7 +1133,7 @@ public class AppConnectService
         // the send has completed.
         var responseString = await response.Content.ReadAsStringAsync(CancellationToken.None);
         if (response.IsSuccessStatusCode)
-            return new CallOwnershipTakeoverResult(response.StatusCode, true, code: null);
+            return new CallOwnershipTakeoverResult(response.StatusCode, true, Code: null);
 
         var code = ParseCallOwnershipTakeoverErrorCode(responseString);
         _logger.Warning(
