@@ -116,7 +116,7 @@ public sealed class PacketCaptureService : IDisposable
         var result = _source.StartCaptureFromDevicesWithResult(deviceNames, token);
         return new CaptureDeviceStartResult(result.CompletionTask, result.ActiveDeviceNames, result.FailedDeviceNames, result.FailureDiagnostic)
         {
-            DeviceFailures = result.DeviceFailures.Select(f => new CaptureDeviceStartFailure(f.DeviceName, f.Stage)).ToArray()
+            DeviceFailures = result.DeviceFailures.Select(f => new CaptureDeviceStartFailure(f.DeviceName, (CaptureDeviceStartFailureStage)f.Stage)).ToArray()
         };
     }
 
@@ -125,7 +125,7 @@ public sealed class PacketCaptureService : IDisposable
         var result = _source.ReopenCaptureDevicesWithResult(deviceNames, expectedCompletionTask);
         return new CaptureDeviceReopenResult(result.CompletionTask, result.GenerationMatched, result.ReopenedDeviceNames, result.AlreadyActiveDeviceNames, result.FailedDeviceNames)
         {
-            DeviceFailures = result.DeviceFailures.Select(f => new CaptureDeviceStartFailure(f.DeviceName, f.Stage)).ToArray()
+            DeviceFailures = result.DeviceFailures.Select(f => new CaptureDeviceStartFailure(f.DeviceName, (CaptureDeviceStartFailureStage)f.Stage)).ToArray()
         };
     }
 
