@@ -665,7 +665,7 @@ public sealed class PlatformSipyCallSink : ISipyCallSink, IAsyncDisposable {
             currentCallerMapsToRegisteredCaller);
         var calltaker = SelectParticipant(
             call,
-            SipRecParticipantRole.Calltaker,
+            SipRecParticipantRole.CallTaker,
             matchedParticipantId,
             registeredCurrentCalltakerParticipantId,
             registeredCurrentCallerParticipantId,
@@ -681,7 +681,7 @@ public sealed class PlatformSipyCallSink : ISipyCallSink, IAsyncDisposable {
         }
 
         var callerRole = SipRecParticipantRole.Caller;
-        var calltakerRole = SipRecParticipantRole.Calltaker;
+        var calltakerRole = SipRecParticipantRole.CallTaker;
         var selectedParticipantIds = call.Participants
             .Select(participant => participant.ParticipantId)
             .Where(participantId => !string.IsNullOrWhiteSpace(participantId))
@@ -825,12 +825,12 @@ public sealed class PlatformSipyCallSink : ISipyCallSink, IAsyncDisposable {
         var first = call.Participants[0];
         var second = call.Participants[1];
         return (first.Role, second.Role) switch {
-            (SipRecParticipantRole.Caller, SipRecParticipantRole.Calltaker)
-                or (SipRecParticipantRole.Unknown, SipRecParticipantRole.Calltaker)
+            (SipRecParticipantRole.Caller, SipRecParticipantRole.CallTaker)
+                or (SipRecParticipantRole.Unknown, SipRecParticipantRole.CallTaker)
                 or (SipRecParticipantRole.Caller, SipRecParticipantRole.Unknown) => (first, second),
-            (SipRecParticipantRole.Calltaker, SipRecParticipantRole.Caller)
+            (SipRecParticipantRole.CallTaker, SipRecParticipantRole.Caller)
                 or (SipRecParticipantRole.Unknown, SipRecParticipantRole.Caller)
-                or (SipRecParticipantRole.Calltaker, SipRecParticipantRole.Unknown) => (second, first),
+                or (SipRecParticipantRole.CallTaker, SipRecParticipantRole.Unknown) => (second, first),
             _ => null,
         };
     }
@@ -950,7 +950,7 @@ public sealed class PlatformSipyCallSink : ISipyCallSink, IAsyncDisposable {
     }
 
     private static bool CanSendRtp(SipRecMediaEndpoint endpoint) {
-        return endpoint.Direction != SipRecMediaDirection.Inactive;
+        return endpoint.Direction != SipRecMediaDirection.ReceiveOnly;
     }
 
     private static bool StreamBelongsToParticipant(
@@ -1102,9 +1102,7 @@ public sealed class PlatformSipyCallSink : ISipyCallSink, IAsyncDisposable {
                 : success == false ? PlatformCallStatus.Abandoned : PlatformCallStatus.Completed,
             CallType = mapped.Direction == SipRecCallDirection.Outbound
                 ? PlatformCallType.Outbound
-                : mapped.Direction == SipRecCallDirection.Internal
-                    ? PlatformCallType.Internal
-                    : PlatformCallType.Inbound,
+                : PlatformCallType.Inbound,
             ConnectorName = _options.ConnectorName,
             CreatedAt = call.StartedAt.UtcDateTime,
             UpdatedAt = ended,
@@ -1173,15 +1171,15 @@ public sealed class PlatformSipyCallSink : ISipyCallSink, IAsyncDisposable {
         // Frame roles are source roles, so they are flipped to match the swapped outbound mapping.
         if (state.Mapping.UsesOutboundParticipantOrientation) {
             sourceRole = sourceRole switch {
-                SipRecParticipantRole.Caller => SipRecParticipantRole.Calltaker,
-                SipRecParticipantRole.Calltaker => SipRecParticipantRole.Caller,
+                SipRecParticipantRole.Caller => SipRecParticipantRole.CallTaker,
+                SipRecParticipantRole.CallTaker => SipRecParticipantRole.Caller,
                 _ => sourceRole,
             };
         }
 
         return sourceRole switch {
             SipRecParticipantRole.Caller => state.Mapping.Caller.Id,
-            SipRecParticipantRole.Calltaker => state.Mapping.CallTaker.Id,
+            SipRecParticipantRole.CallTaker => state.Mapping.CallTaker.Id,
             _ => null,
         };
     }
@@ -1218,7 +1216,7 @@ public sealed class PlatformSipyCallSink : ISipyCallSink, IAsyncDisposable {
     private static string RoleName(SipRecParticipantRole role) =>
         role == SipRecParticipantRole.Caller
             ? "caller"
-            : role == SipRecParticipantRole.Calltaker
+            : role == SipRecParticipantRole.CallTaker
                 ? "calltaker"
                 : "unknown";
 
@@ -1248,14 +1246,12 @@ public sealed class PlatformSipyCallSink : ISipyCallSink, IAsyncDisposable {
         bool Success,
         string? FailureReason) {
         /// <summary>
-        /// Shutdown and metadata problems count as successful calls. A failed position resolution
-        /// and any other reason record failure with the event detail.
+        /// A BYE and a connector shutdown count as successful calls. Any other reason records
+        /// failure with the event detail.
         /// </summary>
         public static TerminalCdrOutcome For(SipRecCallEnded ended) => ended.Reason switch {
             // A session that ends with media or delegated termination already established a call.
-            SipRecCallEndReason.RemoteBye or SipRecCallEndReason.ProcessShutdown => new(true, null),
-            SipRecCallEndReason.MissingOrInvalidMetadata => new(true, null),
-            SipRecCallEndReason.PositionResolutionFailed => new(false, ended.Detail),
+            SipRecCallEndReason.Bye or SipRecCallEndReason.ConnectorShutdown => new(true, null),
             _ => new(false, ended.Detail),
         };
     }

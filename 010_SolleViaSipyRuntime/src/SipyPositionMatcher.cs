@@ -55,9 +55,9 @@ public static class SipyPositionMatcher
         // with any other role are never matched.
         var preferredRole = call.Direction == SipRecCallDirection.Inbound
             ? SipRecParticipantRole.Caller
-            : SipRecParticipantRole.Agent;
+            : SipRecParticipantRole.CallTaker;
         var fallbackRole = preferredRole == SipRecParticipantRole.Caller
-            ? SipRecParticipantRole.Agent
+            ? SipRecParticipantRole.CallTaker
             : SipRecParticipantRole.Caller;
 
         var participants = call.Participants

@@ -49,10 +49,10 @@ public static class SipyMetadataProjection
         string? durableWorkstation = null;
         if (options.Provider == "siprec_xml")
         {
-            // The recorded party is the caller for CallerToCallee and the callee otherwise.
-            var role = structural.Direction == SipRecCallDirection.CallerToCallee
+            // The recorded party is the caller for Inbound calls and the call taker otherwise.
+            var role = structural.Direction == SipRecCallDirection.Inbound
                 ? SipRecParticipantRole.Caller
-                : SipRecParticipantRole.Callee;
+                : SipRecParticipantRole.CallTaker;
             var participant = structural.Participants.FirstOrDefault(item => item.Role == role);
 
             if (options.AniSource == "SIPREC_CUSTOM")
@@ -100,8 +100,8 @@ public static class SipyMetadataProjection
             var corroborated = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (!string.IsNullOrWhiteSpace(structural.RecordedMediaId))
                 corroborated.Add(structural.RecordedMediaId);
-            if (!string.IsNullOrWhiteSpace(structural.MediaStreams.FirstOrDefault(item => item.State == SipRecMediaStreamState.Active)?.StreamLabel))
-                corroborated.Add(structural.MediaStreams.First(item => item.State == SipRecMediaStreamState.Active).StreamLabel!);
+            if (!string.IsNullOrWhiteSpace(structural.MediaStreams.FirstOrDefault(item => item.IsActive)?.Label))
+                corroborated.Add(structural.MediaStreams.First(item => item.IsActive).Label!);
             // An event is relevant when it matches either the NENA call id or the recorded media
             // id.
             var relevant = i3.Where(evt =>
@@ -114,7 +114,7 @@ public static class SipyMetadataProjection
                 .Where(evt =>
                     !string.Equals(evt.EventType, "Answer", StringComparison.OrdinalIgnoreCase) ||
                     !string.IsNullOrWhiteSpace(evt.MediaLabel) && corroborated.Contains(evt.MediaLabel) ||
-                    !string.IsNullOrWhiteSpace(evt.Position) && corroborated.Contains(evt.Position))
+                    !string.IsNullOrWhiteSpace(evt.Workstation) && corroborated.Contains(evt.Workstation))
                 .ToArray();
             var projected = I3MetadataProjector.Project(relevant,
                 structural.RecordedMediaId, options.AniSource);
@@ -158,11 +158,11 @@ public static class SipyMetadataProjection
             // Mirror the I3 caller name and agent beneath the matching roles.
             : structural.Participants.Select(participant => new SipRecCallParticipant(
                 participant.ParticipantId, participant.Role, participant.NameId,
-                participant.Role == (structural.Direction == SipRecCallDirection.CallerToCallee
-                    ? SipRecParticipantRole.Caller : SipRecParticipantRole.Callee)
+                participant.Role == (structural.Direction == SipRecCallDirection.Inbound
+                    ? SipRecParticipantRole.Caller : SipRecParticipantRole.CallTaker)
                     ? metadata.GetValueOrDefault("i3.caller_name") :
-                    participant.Role == (structural.Direction == SipRecCallDirection.CallerToCallee
-                        ? SipRecParticipantRole.Callee : SipRecParticipantRole.Caller)
+                    participant.Role == (structural.Direction == SipRecCallDirection.Inbound
+                        ? SipRecParticipantRole.CallTaker : SipRecParticipantRole.Caller)
                     ? metadata.GetValueOrDefault("i3.agent") : null)).ToArray();
 
         // Direction is copied through the initializer, because the constructor does not take it.
