@@ -70,6 +70,16 @@ public enum SIPSchemesEnum
     tel = 3,
 }
 
+/// <summary>
+/// Values a SIP call needs when it answers: a new tag for the To header of its responses.
+/// </summary>
+public static class CallProperties
+{
+    // RFC 3261 19.3: a tag is random with at least 32 bits of randomness.
+    public static string CreateNewTag() =>
+        Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
+}
+
 internal static class SIPText
 {
     public static SIPMethodsEnum ParseMethod(string method) =>
