@@ -1,10 +1,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using SolleVia.DataAgent.ConnectorContracts;
-using SolleVia.Location.Core.Parsing;
-using SolleVia.Location.Core.Pipeline;
 using ObmeNo.Core;
-using ObmeNo.Core.Telemetry;
 using ObmeNo.Models.Location;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Serilog;
 using ObmeNo.Core;
 using SolleVia.DataAgent.ConnectorContracts;
+using ObmeNo.Models.Location;
 
 namespace ObmeNo.Connectors.Location
 {
@@ -161,6 +162,78 @@ namespace ObmeNo.Connectors.Location
                 _sipyPrrDeliveryQueue = null;
             }
             if (queue is not null) await queue.DisposeAsync().ConfigureAwait(false);
+        }
+
+        private void OnPrrLocationEvent(ILocationPrrDelivery delivery)
+        {
+            // Deliveries that arrive once background work is no longer accepted are dropped.
+            using var producer = TryEnterBackgroundWorkProducer();
+            if (producer is null) return;
+            var queue = _sipyPrrDeliveryQueue;
+            if (queue is null) return;
+
+            var context = delivery.Context;
+            if (delivery.IsLocationBlocked)
+            {
+                _logger.Debug("[SipyPrr] Location discarded for a discard-list call (CaptureId={CaptureId})", context.CaptureId);
+                return;
+            }
+
+            var key = new PrrLocationQueueKey(delivery.ProviderGenerationId, context.CaptureId ?? context.CallId ?? context.XCallId ?? string.Empty);
+            foreach (var location in delivery.Locations)
+            {
+                DateTimeOffset timestamp;
+                if (location.TimestampMilliseconds is { } milliseconds)
+                {
+                    if (milliseconds < MinValidUnixMs || milliseconds > MaxValidUnixMs)
+                    {
+                        _logger.Warning("[SipyPrr] Skipping location with out-of-range timestamp {Timestamp} (CaptureId={CaptureId})", milliseconds, context.CaptureId);
+                        continue;
+                    }
+
+                    timestamp = DateTimeOffset.FromUnixTimeMilliseconds(milliseconds);
+                }
+                else
+                {
+                    timestamp = DateTimeOffset.UtcNow;
+                }
+
+                var request = new LocationRecordRequest
+                {
+                    SolleViaCallId = context.SolleViaCallId,
+                    ReferenceCallId = context.CallId,
+                    Ani = context.Ani,
+                    Timestamp = timestamp,
+                    Address = NormalizeWhitespace(location.FormattedAddress ?? location.Street),
+                    City = NormalizeWhitespace(location.City),
+                    State = NormalizeWhitespace(location.State),
+                    PostalCode = NormalizeWhitespace(location.PostalCode),
+                    Latitude = location.Latitude,
+                    Longitude = location.Longitude,
+                    PositionId = context.PositionId?.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    Source = PrrLocationSource,
+                    RawData = location.AuditJson
+                };
+                queue.Enqueue(key, request, delivery.DeliveryContext);
+            }
+
+            if (context.CompletedAtUtc is { } completedAtUtc)
+            {
+                queue.MarkCompleted(key, completedAtUtc);
+            }
+        }
+
+        /// <summary>The queue's delivery callback: one attempt through a fresh lease of the provider generation.</summary>
+        private async Task<PrrLocationDeliveryOutcome> PushPrrLocationAsync(PrrLocationQueueItem item, CancellationToken cancellationToken)
+        {
+            using var lease = item.DeliveryContext.AcquireLease();
+            var outcome = await PushProviderLocationAsync(item.Request, lease, cancellationToken).ConfigureAwait(false);
+            return outcome switch
+            {
+                ConnectorLocationDeliveryOutcome.Delivered => PrrLocationDeliveryOutcome.Delivered,
+                ConnectorLocationDeliveryOutcome.PermanentFailure => PrrLocationDeliveryOutcome.PermanentFailure,
+                _ => PrrLocationDeliveryOutcome.RetryableFailure
+            };
         }
 
         private void OnPrrLifecycleEvent(TelephonyLifecycleEvent evt)

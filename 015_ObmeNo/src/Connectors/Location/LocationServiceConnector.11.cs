@@ -1,35 +1,17 @@
 using System.Buffers;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
-using SolleVia.Location.Core.Framing;
-using SolleVia.Location.Core.Parsing;
-using SolleVia.Location.Core.Parsing.FixedWidth;
 using SolleVia.Location.Core.Transport;
 using SolleVia.PlatformClient;
-using SolleVia.Sipy.Core.Bridge;
 using SolleVia.Sipy.Core.Models;
 using SolleVia.Sipy.Core.Services;
 using SolleVia.Vesta.Core;
-using ObmeNo.Connectors.Common;
 using ObmeNo.Core;
 using ObmeNo.Core.ConnectorUpgrades;
 using ObmeNo.Models.AppConnect;
 using ObmeNo.Models.Realtime;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Http;
-using ContractsClientMessage = SolleVia.DataAgent.ConnectorContracts.V1.ClientMessage;
-using ContractsCloseMessage = SolleVia.DataAgent.ConnectorContracts.V1.CloseMessage;
-using ContractsConnection = SolleVia.DataAgent.ConnectorContracts.V1.Connection;
-using ContractsConnectionStateChange = SolleVia.DataAgent.ConnectorContracts.V1.ConnectionStateChange;
-using ContractsConnector = SolleVia.DataAgent.ConnectorContracts.V1.Connector;
-using ContractsEmergency = SolleVia.DataAgent.ConnectorContracts.V1.Emergency;
-using ContractsHeartbeatMessage = SolleVia.DataAgent.ConnectorContracts.V1.HeartbeatMessage;
-using ContractsLocationHeldResponse = SolleVia.DataAgent.ConnectorContracts.V1.LocationHeldResponse;
-using ContractsLocationResponse = SolleVia.DataAgent.ConnectorContracts.V1.LocationResponse;
-using ContractsParsing = SolleVia.DataAgent.ConnectorContracts.V1.Parsing;
-using ContractsRecoveryMessage = SolleVia.DataAgent.ConnectorContracts.V1.RecoveryMessage;
-using ContractsSeverResetMessage = SolleVia.DataAgent.ConnectorContracts.V1.SeverResetMessage;
-using ContractsStatisticsMessage = SolleVia.DataAgent.ConnectorContracts.V1.StatisticsMessage;
 
 namespace ObmeNo.Connectors.Location;
 

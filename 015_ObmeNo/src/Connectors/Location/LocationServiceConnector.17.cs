@@ -1,13 +1,7 @@
 using SolleVia.DataAgent.ConnectorContracts;
-using ObmeNo.Connectors.Location.Transports;
 using ObmeNo.Core;
 using ObmeNo.Models.Location;
 using ObmeNo.Models.Realtime;
-using ObmeNo.Observability;
-using ObmeNo.Observability.Metrics;
-using ObmeNo.Services;
-using ObmeNo.Services.Cad;
-using ObmeNo.Services.Cad.Realtime;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json;
@@ -16,31 +10,11 @@ using Polly.Retry;
 using System.Buffers;
 using System.Text.Json;
 using System.Timers;
-using Tracing = ObmeNo.Observability.Tracing;
 
 namespace ObmeNo.Connectors.Location
 {
     public partial class LocationServiceConnector : IServiceConnector, IVariableOptionsProvider
     {
-        private partial record MockLocationConfig
-        {
-            /// <summary>
-            /// Positional deconstruction, so a mock config can be unpacked into locals in this
-            /// order.
-            /// </summary>
-            public void Deconstruct(out int IntervalSeconds, out double OriginLatitude, out double OriginLongitude, out double MaxStepMeters, out double MaxDriftMeters, out string? City, out string? State, out string? Address)
-            {
-                IntervalSeconds = this.IntervalSeconds;
-                OriginLatitude = this.OriginLatitude;
-                OriginLongitude = this.OriginLongitude;
-                MaxStepMeters = this.MaxStepMeters;
-                MaxDriftMeters = this.MaxDriftMeters;
-                City = this.City;
-                State = this.State;
-                Address = this.Address;
-            }
-        }
-
         /// <summary>
         /// Queued unit of outbound work that pairs a location request with the delivery lease it
         /// was accepted under.
@@ -74,7 +48,7 @@ namespace ObmeNo.Connectors.Location
             }
         }
 
-        private sealed partial record PendingEarlyPhaseFallback(
+        private sealed record PendingEarlyPhaseFallback(
             string SolleViaCallId,
             string ReferenceCallId,
             string PositionId,

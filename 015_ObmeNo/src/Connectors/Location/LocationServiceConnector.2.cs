@@ -2,7 +2,6 @@ using System.IO.Ports;
 using SolleVia.Location.Core;
 using SolleVia.Location.Core.Options;
 using ObmeNo.Core;
-using ObmeNo.Logging;
 using ObmeNo.Models.AppConnect;
 using ObmeNo.Models.Realtime;
 using Serilog;

@@ -1,17 +1,8 @@
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using SolleVia.DataAgent.ConnectorContracts;
-using ObmeNo.Connectors.CdrLocation;
-using ObmeNo.Connectors.Modem;
 using ObmeNo.Core;
 using ObmeNo.Models.Realtime;
-using ObmeNo.Services.Correlation;
-using ObmeNo.Services.PositionAggregation;
-using Location.Configuration;
-using Location.Correlation;
-using Location.Core.Helpers;
-using Location.Models;
-using Location.WireCapture;
 using Microsoft.Extensions.Configuration;
 using NetworkInterface = ObmeNo.Models.Realtime.NetworkInterface;
 

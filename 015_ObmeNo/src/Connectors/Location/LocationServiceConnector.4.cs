@@ -1,24 +1,10 @@
 using System.Runtime.InteropServices;
-using SolleVia.DataAgent.ConnectorContracts.Messaging;
-using SolleVia.DataAgent.ConnectorContracts.Protocol;
 using SolleVia.Location.Core.Options;
 using SolleVia.Location.Core.Parsers;
 using SolleVia.Location.Core.Transport;
-using SolleVia.PlatformClient.Services;
 using SolleVia.Sipy.Core;
-using ObmeNo.Correlation;
 using ObmeNo.Core;
-using ObmeNo.Infrastructure;
 using ObmeNo.Models.Realtime;
-using ObmeNo.persist.Models;
-using ObmeNo.Services;
-using ObmeNo.Services.Cdr;
-using LocGeocode = SolleVia.Location.Core.Models.GeocodeResult;
-using LocNearbyPsap = SolleVia.Location.Core.Models.NearbyPsapResult;
-using LocOrigin = SolleVia.Location.Core.Models.RecordOrigin;
-using LocPostalCode = SolleVia.Location.Core.Models.PostalCodeResult;
-using LocPsapBoundary = SolleVia.Location.Core.Models.PsapBoundaryResult;
-using LocReverseGeocode = SolleVia.Location.Core.Models.ReverseGeocodeResult;
 using TransportNetworkInterface = ObmeNo.Models.Realtime.NetworkInterface;
 
 namespace ObmeNo.Connectors.Location;
@@ -85,7 +71,6 @@ public partial class LocationServiceConnector : IServiceConnector
         {
             var parser = ConfigurableFixedWidthParser.FromJson(
                 config.FixedWidthMappings,
-                fieldDelimiter: null,
                 coordinateOrder: config.CoordinateOrder);
 
             _logger.Information(
@@ -299,7 +284,7 @@ public partial class LocationServiceConnector : IServiceConnector
                 FilterIp = string.IsNullOrWhiteSpace(config.CaptureFilterIp) ? null : config.CaptureFilterIp,
                 FilterPort = config.CaptureFilterPort,
                 PromiscuousMode = true,
-                FramingStrategy = config.UsesVestaFeed ? FramingStrategy.EsnTerminated : config.FramingStrategy,
+                FramingStrategy = config.UsesVestaFeed ? FramingStrategy.None : config.FramingStrategy,
                 PendingGapTimeoutMs = config.UsesVestaFeed ? 5000 : 0,
                 IdleTimeoutMs = config.IdleTimeoutMs,
                 PcapFile = string.IsNullOrWhiteSpace(pcapFile) ? null : pcapFile,

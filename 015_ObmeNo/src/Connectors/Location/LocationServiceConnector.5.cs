@@ -2,19 +2,13 @@ using System.Text;
 using System.Text.Json;
 using SolleVia.DataAgent.ConnectorContracts;
 using SolleVia.Location.Core;
-using SolleVia.Location.Core.Exceptions;
 using SolleVia.Location.Core.Models;
 using SolleVia.Location.Core.Parsers;
 using SolleVia.Location.Core.Transport;
-using SolleVia.PlatformClient.Models;
-using SolleVia.RuntimeEnvironment.Plugins;
-using SolleVia.RuntimeEnvironment.TelemetryReporting;
 using Polly;
 using Serilog;
-using ObmeNo.Connectors.Services.Realtime;
 using ObmeNo.Core;
 using ObmeNo.Models.Realtime;
-using ObmeNo.Services;
 
 namespace ObmeNo.Connectors.Location;
 

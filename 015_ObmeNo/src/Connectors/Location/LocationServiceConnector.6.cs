@@ -4,20 +4,15 @@ using System.Net.Sockets;
 using Autofac;
 using Autofac.Core;
 using SolleVia.DataAgent.ConnectorContracts;
-using SolleVia.Location.Core.Interfaces;
 using SolleVia.Location.Core.Models;
 using SolleVia.PlatformClient;
-using SolleVia.SIPY.Core.Services;
-using SolleVia.SIPY.Runtime;
 using ObmeNo.Configuration;
 using ObmeNo.Core;
 using ObmeNo.Models;
 using ObmeNo.Models.Location;
-using ObmeNo.Models.RealTime;
 using Polly;
 using Quartz;
 using Serilog;
-using Hl7Constants = ObmeNo.Constants.Hl7Constants;
 
 #nullable enable
 

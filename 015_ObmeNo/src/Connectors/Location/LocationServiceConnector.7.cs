@@ -11,15 +11,9 @@ using System.Threading.Tasks;
 using Autofac;
 using SolleVia.DataAgent.ConnectorContracts;
 using ObmeNo.Core;
-using ObmeNo.Data;
-using ObmeNo.Data.Entities;
-using ObmeNo.Messages;
 using ObmeNo.Models;
 using ObmeNo.Models.Location;
 using ObmeNo.Models.Realtime;
-using ObmeNo.Services;
-using ObmeNo.Services.AdapterParsers;
-using ObmeNo.Connectors.Location.Parsers;
 using Quartz;
 using Serilog;
 

@@ -1,21 +1,13 @@
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using SolleVia.Location.Core.Correlation;
-using SolleVia.Location.Core.Correlation.Models;
 using SolleVia.Location.Core.Models;
 using SolleVia.Location.Core.Parsers;
-using SolleVia.Location.Core.Parsers.Ali;
-using SolleVia.Location.Core.Parsers.McBeta55;
-using SolleVia.Location.Core.Utils;
 using ObmeNo.Core;
 using ObmeNo.Models;
-using ObmeNo.Models.Auth;
 using ObmeNo.Models.Realtime;
 using ObmeNo.Models.Location;
-using ObmeNo.Services.Realtime;
 using SolleVia.Persist;
-using SolleVia.Persist.Database.Entities.Officers;
 using Serilog;
 
 namespace ObmeNo.Connectors.Location;

@@ -352,7 +352,7 @@ namespace ObmeNo.Connectors.Location
         private readonly object _sipyI3LifecycleLock = new();
         private readonly Dictionary<string, IDisposable> _sipyI3Subscriptions = new(StringComparer.OrdinalIgnoreCase);
         private readonly object _sipyPrrLifecycleLock = new();
-        private readonly List<(string ConnectorType, IDisposable Lifecycle, IDisposable Location)> _sipyPrrSubscriptions = [];
+        private readonly List<(string GenerationId, IDisposable LocationSubscription, IDisposable? LifecycleSubscription)> _sipyPrrSubscriptions = [];
         // ==================================================================
         // VESTA (TCP port 9000) CDR FEED
         // ==================================================================
@@ -495,6 +495,381 @@ namespace ObmeNo.Connectors.Location
                 // A bare throw rethrows the original start exception with its stack trace, after
                 // cleanup has run.
                 throw;
+            }
+        }
+
+        public bool IsRunning => Volatile.Read(ref _running) != 0;
+
+        /// <summary>True after a start failed once SIPY providers were published; ConnectorManager retries it.</summary>
+        internal bool ShouldRetryProviderStart => Volatile.Read(ref _providerStartFailed) != 0;
+
+        public async Task Stop()
+        {
+            await _sipyRebindGate.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                await StopCoreAsync().ConfigureAwait(false);
+            }
+            finally
+            {
+                _sipyRebindGate.Release();
+            }
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            if (_disposed)
+            {
+                return;
+            }
+
+            await Stop().ConfigureAwait(false);
+            _disposed = true;
+            _cancellationTokenSource.Dispose();
+        }
+
+        /// <summary>Starts again, under the gate, a connector whose start failed after SIPY providers were published.</summary>
+        internal async Task RetryProviderStartAsync(ConnectorDto configuration, CancellationToken cancellationToken)
+        {
+            await _sipyRebindGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+            try
+            {
+                // A start that succeeded while this call waited for the gate leaves nothing to retry.
+                if (Volatile.Read(ref _providerStartFailed) == 0)
+                {
+                    return;
+                }
+
+                // The failed start left an inactive clone; the retry runs with the expected configuration.
+                Configuration = SipyPackagedAgentOwner.Clone(configuration);
+                await StartVerifiedAsync().ConfigureAwait(false);
+            }
+            finally
+            {
+                _sipyRebindGate.Release();
+            }
+        }
+
+        /// <summary>
+        /// Takes the rebind gate for a SIPY cutover and hands it to the returned lease, which
+        /// releases it on Dispose. Configuration updates are refused while the lease is held.
+        /// </summary>
+        internal async ValueTask<ILocationSipyRebindLease> AcquireSipyRebindAsync(
+            ConnectorDto configured,
+            IReadOnlyList<ConnectorDto> providers,
+            CancellationToken cancellationToken)
+        {
+            await _sipyRebindGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+            try
+            {
+                var current = Configuration;
+                if (current is null || ConfigurationFingerprint(current) != ConfigurationFingerprint(configured))
+                {
+                    throw new InvalidOperationException("Location configuration changed before the SIPY rebind; retry the cutover.");
+                }
+
+                // Only a running connector is bound to providers; a stopped one has nothing to rebind.
+                var config = IsRunning ? _connectorConfig : null;
+                if (config != null)
+                {
+                    LocationSipySelection.RequireAvailable(
+                        config.SipyConnectorIds,
+                        config.SipyConnectorNames,
+                        providers.Where(LocationSipySelection.IsSipy)
+                            .Select(provider => (SipyPackagedAgentOwner.Id(provider), provider.Name.Trim())));
+                }
+
+                Volatile.Write(ref _rebindLeaseHeld, 1);
+                return new SipyRebindLease(this, config!);
+            }
+            catch
+            {
+                _sipyRebindGate.Release();
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Checks the connector against the SIPY providers the packaged owner has published. Before
+        /// the start (started false) only the selection is checked; after it the providers must
+        /// also be serving capabilities.
+        /// </summary>
+        private void VerifySipyActivation(bool started)
+        {
+            var providers = _packagedSipyOwner?.GetLocationActivationProviders();
+            if (providers is null)
+            {
+                return;
+            }
+
+            var config = started ? _connectorConfig : null;
+            if (config is null
+                && (Configuration is null || !TryBuildConfigurationSnapshot(Configuration, out config) || config is null))
+            {
+                return;
+            }
+
+            VerifySipyRebind(config, providers, requireSystemReadiness: started, restoreOnFailure: false);
+        }
+
+        /// <summary>
+        /// Binds the configuration to the given provider generations: an explicit selection must
+        /// name available providers, and with requireSystemReadiness every selected provider must
+        /// have an active capability of that generation. The correlation cache is rebuilt from the
+        /// new providers; restoreOnFailure puts the previous cache back when the check fails.
+        /// </summary>
+        private void VerifySipyRebind(
+            LocationConnectorConfig config,
+            IReadOnlyList<LocationSipyProviderGeneration> providers,
+            bool requireSystemReadiness,
+            bool restoreOnFailure)
+        {
+            if (!config.EnableCdrParsing
+                && !UsesSipy(config.TransportType, config.EnableSipyCorrelation, config.EarlyPhaseLocation.Enabled))
+            {
+                return;
+            }
+
+            var previousTargets = _correlationTargets;
+            try
+            {
+                LocationSipySelection.RequireAvailable(
+                    config.SipyConnectorIds,
+                    config.SipyConnectorNames,
+                    providers.Select(provider => (provider.InstanceId, provider.Name)));
+                InvalidateCorrelationTargets();
+                if (!requireSystemReadiness)
+                {
+                    return;
+                }
+
+                var activeGenerations = _locationCapabilities.Resolve<ILocationProviderCapability>(string.Empty)
+                    .Where(capability => capability.GenerationState == ConnectorGenerationState.Active)
+                    .Select(capability => capability.ProviderGenerationId)
+                    .ToHashSet(StringComparer.Ordinal);
+                foreach (var provider in providers.Where(provider => LocationSipySelection.Matches(
+                             config.SipyConnectorIds, config.SipyConnectorNames, provider.InstanceId, provider.Name)))
+                {
+                    if (!activeGenerations.Contains(provider.GenerationId))
+                    {
+                        throw new InvalidOperationException(
+                            $"SIPY provider '{provider.Name}' generation '{provider.GenerationId}' is not serving Location capabilities.");
+                    }
+                }
+            }
+            catch
+            {
+                if (restoreOnFailure)
+                {
+                    lock (_correlationTargetsLock)
+                    {
+                        _correlationTargets = previousTargets;
+                    }
+                }
+                throw;
+            }
+        }
+
+        /// <summary>Hash of everything an update can change, so equal configurations compare equal.</summary>
+        internal static string ConfigurationFingerprint(ConnectorDto configuration)
+        {
+            var json = Newtonsoft.Json.JsonConvert.SerializeObject(new
+            {
+                configuration.Id,
+                configuration.Type,
+                configuration.Name,
+                configuration.Token,
+                configuration.TenantId,
+                configuration.LogLevel,
+                configuration.IsActive,
+                Variables = configuration.Variables
+                    .OrderBy(variable => variable.AttributeKey, StringComparer.Ordinal)
+                    .Select(variable => new { variable.AttributeKey, variable.TypeName, variable.Value })
+            });
+            return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(json)));
+        }
+
+        /// <summary>True when the transport or a feature takes SIPY capabilities.</summary>
+        internal static bool UsesSipy(string transportType, bool sipyCorrelation, bool earlyPhase) =>
+            sipyCorrelation
+            || earlyPhase
+            || string.Equals(transportType, TransportTypeMock, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(transportType, TransportTypeSipyI3, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(transportType, TransportTypeSipyPrr, StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>Station-ID correlation config sent with a record, like the ESRN one.</summary>
+        private static Dictionary<string, object>? CreateStationIdConfiguration(string? stationId)
+        {
+            var configuration = new Dictionary<string, object> { ["correlationMode"] = CorrelationModeStationId };
+            if (!string.IsNullOrWhiteSpace(stationId))
+            {
+                configuration["stationId"] = stationId.Trim();
+            }
+
+            return configuration;
+        }
+
+        /// <summary>
+        /// Builds the configuration snapshot, parser and transports and starts the selected
+        /// ingestion. An invalid configuration leaves no scope, so the connector is not running.
+        /// </summary>
+        private async Task StartCoreAsync()
+        {
+            // A start replaces whatever an earlier run left.
+            await StopCoreAsync().ConfigureAwait(false);
+
+            var configuration = Configuration;
+            if (configuration is null)
+            {
+                _logger.Error("Location connector has no configuration");
+                return;
+            }
+
+            if (!TryBuildConfigurationSnapshot(configuration, out var config) || config is null)
+            {
+                return;
+            }
+
+            var usesTransport = config.TransportType is not (TransportTypeMock or TransportTypeSipyI3 or TransportTypeSipyPrr);
+            ILocationParser? parser = null;
+            if (usesTransport && !config.UsesVestaFeed)
+            {
+                parser = CreateParser(config);
+                if (parser is null)
+                {
+                    _logger.Error("Location parser '{ParserType}' could not be created; connector not started", config.ParserType);
+                    return;
+                }
+            }
+
+            IReadOnlyList<ILocationTransport> transports = [];
+            if (usesTransport)
+            {
+                transports = CreateTransports(config);
+                if (transports.Count == 0)
+                {
+                    _logger.Error("No {TransportType} transport could be created; connector not started", config.TransportType);
+                    return;
+                }
+            }
+
+            if (_cancellationTokenSource.IsCancellationRequested)
+            {
+                _cancellationTokenSource.Dispose();
+                _cancellationTokenSource = new CancellationTokenSource();
+            }
+
+            _scope = _scopeFactory.CreateScope();
+            _connectorConfig = config;
+            _parser = parser;
+            _transports = transports;
+            try
+            {
+                StartAcceptingBackgroundWorkProducers();
+                ApplyIndexDiscoveryConfiguration(config.EnableDiscoveryMode);
+                switch (config.TransportType)
+                {
+                    case TransportTypeMock:
+                        StartMockGeneration(config);
+                        break;
+                    case TransportTypeSipyI3:
+                        await StartSipyI3Ingestion().ConfigureAwait(false);
+                        break;
+                    case TransportTypeSipyPrr:
+                        await StartSipyPrrIngestion().ConfigureAwait(false);
+                        break;
+                    default:
+                        // The decoder must exist before the first capture chunk arrives.
+                        if (config.UsesVestaFeed)
+                        {
+                            StartVesta(config);
+                        }
+
+                        foreach (var transport in transports)
+                        {
+                            transport.DataReceived += OnDataReceived;
+                            transport.TransportError += OnTransportError;
+                            // VESTA needs the stream ends to account for gaps in the capture.
+                            if (config.UsesVestaFeed && transport is PacketCaptureTransport capture)
+                            {
+                                capture.CaptureStreamEnded += OnDataReceived;
+                            }
+                        }
+
+                        foreach (var transport in transports)
+                        {
+                            await transport.StartAsync(_cancellationTokenSource.Token).ConfigureAwait(false);
+                        }
+                        break;
+                }
+
+                SubscribeEarlyPhaseLifecycleEvents(config);
+                SubscribeSipyCapabilityChanges(config);
+                StartDataSilenceWatchdog(config);
+                _logger.Information(
+                    "Location Service Connector started ({TransportType}, parser {ParserType}, CDR {CdrParsing})",
+                    config.TransportType,
+                    config.UsesVestaFeed ? config.CdrParserType : config.ParserType,
+                    config.EnableCdrParsing);
+            }
+            catch
+            {
+                await StopCoreAsync().ConfigureAwait(false);
+                throw;
+            }
+        }
+
+        /// <summary>Undoes StartCoreAsync; safe to call when nothing is running.</summary>
+        private async Task StopCoreAsync()
+        {
+            var wasStarted = _scope != null;
+            Volatile.Write(ref _running, 0);
+            UnsubscribeSipyCapabilityChanges();
+            UnsubscribeEarlyPhaseLifecycleEvents();
+            StopMockGeneration();
+            UnsubscribeSipyI3Events();
+            UnsubscribeSipyPrrEvents();
+            _dataSilenceWatchdog?.Dispose();
+            _dataSilenceWatchdog = null;
+
+            var transports = _transports;
+            _transports = [];
+            foreach (var transport in transports)
+            {
+                transport.DataReceived -= OnDataReceived;
+                transport.TransportError -= OnTransportError;
+                if (transport is PacketCaptureTransport capture)
+                {
+                    capture.CaptureStreamEnded -= OnDataReceived;
+                }
+
+                try
+                {
+                    await transport.StopAsync(CancellationToken.None).ConfigureAwait(false);
+                    await transport.DisposeAsync().ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    _logger.Warning(ex, "Error stopping {TransportType} transport", transport.TransportType);
+                }
+            }
+
+            // Handlers already inside finish before the token is cancelled and the work awaited.
+            await StopAcceptingBackgroundWorkProducers().ConfigureAwait(false);
+            _cancellationTokenSource.Cancel();
+            CancelAllEarlyPhaseFallbacks("connector stopped");
+            await AwaitBackgroundTasksAsync().ConfigureAwait(false);
+            await StopVestaAsync().ConfigureAwait(false);
+            await StopSipyPrrDeliveryQueueAsync().ConfigureAwait(false);
+            ApplyIndexDiscoveryConfiguration(false);
+
+            _parser = null;
+            _connectorConfig = null;
+            _scope?.Dispose();
+            _scope = null;
+            if (wasStarted)
+            {
+                _logger.Information("Location Service Connector stopped");
             }
         }
     }

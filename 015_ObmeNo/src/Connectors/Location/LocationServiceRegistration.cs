@@ -43,7 +43,7 @@ public static class LocationServiceRegistration
     /// <param name="parserType">The parser type identifier</param>
     /// <param name="logger">Optional logger</param>
     /// <returns>Parser instance or null if not found</returns>
-    internal static ILocationParser? CreateParser(string parserType, ILogger? logger = null)
+    internal static ILocationParser? CreateParser(string parserType, Microsoft.Extensions.Logging.ILogger? logger = null)
     {
         // Scan all types from the parser assembly that implement ILocationParser
         var assembly = typeof(ILocationParser).Assembly;
