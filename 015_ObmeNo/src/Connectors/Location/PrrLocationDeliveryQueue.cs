@@ -53,17 +53,17 @@ internal sealed class PrrLocationDeliveryQueue : IAsyncDisposable
         lock (_gate)
         {
             if (_disposed) return false;
-            Prune(now);
-            if (!_calls.TryGetValue(key, out var call))
-            {
-                call = new CallQueue();
-                _calls.Add(key, call);
-            }
-
-            if (IsCompletedExpired(call, now))
+            if (_calls.TryGetValue(key, out var call) && IsCompletedExpired(call, now))
             {
                 _logger.Debug("[SipyPrr] Dropping location for call {CaptureId}; the call ended more than {Retention} ago", key.CaptureId, _completedRetention);
                 return false;
+            }
+
+            Prune(now);
+            if (!_calls.TryGetValue(key, out call))
+            {
+                call = new CallQueue();
+                _calls.Add(key, call);
             }
 
             if (!call.Seen.Add(request.Timestamp)) return false;
@@ -167,14 +167,14 @@ internal sealed class PrrLocationDeliveryQueue : IAsyncDisposable
     private bool IsExpired(CallQueue call, PrrLocationQueueItem item, DateTimeOffset now) =>
         IsCompletedExpired(call, now) || (call.CompletedAt is null && now - item.EnqueuedAt > _orphanedRetention);
 
-    /// <summary>Forgets idle calls past their retention; runs under the gate.</summary>
+    /// <summary>Forgets idle calls once the orphaned retention has passed since they ended or last changed; runs under the gate.</summary>
     private void Prune(DateTimeOffset now)
     {
         foreach (var (key, call) in _calls.ToArray())
         {
             if (!call.WorkerRunning
                 && call.Pending.Count == 0
-                && (IsCompletedExpired(call, now) || (call.CompletedAt is null && now - call.LastActivity > _orphanedRetention)))
+                && now - (call.CompletedAt ?? call.LastActivity) > _orphanedRetention)
             {
                 _calls.Remove(key);
             }

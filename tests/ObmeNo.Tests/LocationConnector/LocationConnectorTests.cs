@@ -1,0 +1,192 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using ObmeNo.Connectors.Location;
+using ObmeNo.Core;
+using ObmeNo.Models.AppConnect;
+using ObmeNo.Models.Data;
+using ObmeNo.Models.Location;
+using SolleVia.DataAgent.ConnectorContracts;
+using Xunit;
+
+namespace ObmeNo.Tests.LocationConnector;
+
+public class LocationConnectorTests
+{
+    private static ConnectorDto Dto(params (string Key, string Value)[] variables) => new()
+    {
+        Id = 12,
+        Token = "location-token",
+        Name = "ali",
+        LogLevel = "Information",
+        Type = "LOCATION",
+        CronExpression = "",
+        IsActive = true,
+        Variables = variables.Select(v => new ConnectorVariable
+        {
+            ConnectorId = 12,
+            AttributeKey = v.Key,
+            TypeName = v.Key == "sipy_connectors" ? LocationSipySelection.IdTypeName : "string",
+            Caption = v.Key,
+            Value = v.Value
+        }).ToList()
+    };
+
+    private static LocationServiceConnector Connector(ILocationSipyCapabilitySource sipy) => new(
+        new ServiceCollection().BuildServiceProvider().GetRequiredService<IServiceScopeFactory>(),
+        NullLoggerFactory.Instance,
+        new ConfigurationBuilder().Build(),
+        sipy,
+        Serilog.Core.Logger.None);
+
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    // One fixed-width record: ANI at 3-15, ESRN at 22-26, station at 32-34, padded past min_record_length.
+    private const string Record = "01(719)555-0142 ESRN 12345 STN P07 XXXXXXXXXXXXXXXXXXXXXXXXXX\n";
+    private const string Mappings = "[{\"fieldType\":\"ANI\",\"startPosition\":3,\"endPosition\":15},{\"fieldType\":\"ESRN\",\"startPosition\":22,\"endPosition\":26},{\"fieldType\":\"Station\",\"startPosition\":32,\"endPosition\":34}]";
+
+    [Theory]
+    [InlineData("ani", "7195550142", null)]
+    [InlineData("esrn", "12345", "esrn")]
+    [InlineData("station_id", "P07", "station_id")]
+    public async Task RecordFromTcpIsCorrelatedAndDeliveredThroughTheSipyProvider(string mode, string identifier, string? configMode)
+    {
+        var sipy = new FakeSipy();
+        var port = FreePort();
+        await using var connector = Connector(sipy);
+        connector.UpdateConfiguration(Dto(
+            ("transport_type", "tcp-server"), ("tcp_listen_address", "127.0.0.1"), ("tcp_listen_port", port.ToString()),
+            ("framing_strategy", "LineBased"), ("parser_type", "fixed-width"), ("fixed_width_mappings", Mappings),
+            ("enable_sipy_correlation", "true"), ("correlation_mode", mode), ("sipy_connectors", "")));
+        await connector.Start();
+        Assert.True(connector.IsRunning);
+
+        using (var client = new TcpClient())
+        {
+            await client.ConnectAsync(IPAddress.Loopback, port);
+            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes(Record));
+            var delivered = await sipy.Delivered.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal("call-1", delivered.SolleViaCallId);
+            Assert.Equal("ALI", delivered.Source);
+            Assert.Contains(identifier, sipy.Lookups);
+            if (configMode is null) Assert.Null(delivered.LocationConfigJson);
+            else Assert.Contains($"\"correlationMode\":\"{configMode}\"", delivered.LocationConfigJson);
+        }
+
+        await connector.Stop();
+        Assert.False(connector.IsRunning);
+    }
+
+    [Theory]
+    [InlineData("parser_type", "no-such-parser")]
+    [InlineData("transport_type", "carrier-pigeon")]
+    public async Task InvalidSettingLeavesTheConnectorStopped(string key, string value)
+    {
+        await using var connector = Connector(new FakeSipy());
+        var variables = new Dictionary<string, string>
+        {
+            ["transport_type"] = "tcp-server", ["tcp_listen_port"] = FreePort().ToString(), ["parser_type"] = "ali-tabular"
+        };
+        variables[key] = value;
+        connector.UpdateConfiguration(Dto(variables.Select(v => (v.Key, v.Value)).ToArray()));
+        await connector.Start();
+        Assert.False(connector.IsRunning);
+    }
+
+    [Theory]
+    [InlineData("serial", "10.0.0.5", "9000", "7", "The vesta-9000 CDR parser requires Wire Capture.")]
+    [InlineData("capture", "", "9000", "7", "VESTA requires explicit server IP addresses and a TCP port in 1..65535.")]
+    [InlineData("capture", "10.0.0.5", "70000", "7", "VESTA requires explicit server IP addresses and a TCP port in 1..65535.")]
+    [InlineData("capture", "10.0.0.5", "9000", "", "Select SIPY connectors explicitly before enabling CDR parsing.")]
+    [InlineData("capture", "10.0.0.5", "9000", "07", "Repair the SIPY connector selection before enabling CDR parsing.")]
+    [InlineData("capture", "10.0.0.5,127.0.0.2", "9000", "7,9", null)]
+    public void CdrConfigurationIsChecked(string transport, string servers, string port, string ids, string? error)
+    {
+        var dto = Dto(("enable_cdr_parsing", "true"), ("transport_type", transport), ("capture_filter_ip", servers),
+            ("capture_filter_port", port), ("sipy_connectors", ids));
+        Assert.Equal(error is null, LocationCdrConfiguration.TryValidate(dto, out var actual));
+        Assert.Equal(error, actual);
+    }
+
+    private static void Items(PrrLocationDeliveryQueue queue, PrrLocationQueueKey key, ILocationProviderDeliveryContext context, params int[] seconds)
+    {
+        foreach (var s in seconds)
+            queue.Enqueue(key, new LocationRecordRequest { Timestamp = DateTimeOffset.FromUnixTimeSeconds(s), Source = "PRR_LOCATION" }, context);
+    }
+
+    [Fact]
+    public async Task PrrLocationIsRetriedUntilDeliveredAndDuplicatesAreIgnored()
+    {
+        var attempts = new ConcurrentQueue<long>();
+        var delivered = new TaskCompletionSource();
+        await using var queue = new PrrLocationDeliveryQueue(Serilog.Core.Logger.None, (item, _) =>
+        {
+            attempts.Enqueue(item.Request.Timestamp.ToUnixTimeSeconds());
+            if (attempts.Count < 3) return Task.FromResult(PrrLocationDeliveryOutcome.RetryableFailure);
+            if (attempts.Count == 4) delivered.TrySetResult();
+            return Task.FromResult(PrrLocationDeliveryOutcome.Delivered);
+        }, TimeSpan.FromMinutes(1), TimeSpan.FromHours(24), TimeSpan.FromMilliseconds(20));
+        var key = new PrrLocationQueueKey("gen-1", "capture-1");
+        Items(queue, key, new FakeSipy(), 100, 100, 200);
+        await delivered.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal([100L, 100L, 100L, 200L], attempts.ToArray());
+    }
+
+    [Fact]
+    public async Task PrrLocationExpiresAfterItsCallsRetention()
+    {
+        var pushed = 0;
+        await using var queue = new PrrLocationDeliveryQueue(Serilog.Core.Logger.None, (_, _) =>
+        {
+            Interlocked.Increment(ref pushed);
+            return Task.FromResult(PrrLocationDeliveryOutcome.RetryableFailure);
+        }, TimeSpan.FromMilliseconds(50), TimeSpan.FromMilliseconds(150), TimeSpan.FromMilliseconds(20));
+        var ended = new PrrLocationQueueKey("gen-1", "ended");
+        queue.MarkCompleted(ended, DateTimeOffset.UtcNow.AddMinutes(-1));
+        Assert.False(queue.Enqueue(ended, new LocationRecordRequest { Timestamp = DateTimeOffset.UtcNow }, new FakeSipy()));
+
+        // A call that never ends is retried only until the orphaned retention passes.
+        Items(queue, new PrrLocationQueueKey("gen-1", "orphan"), new FakeSipy(), 1);
+        await Task.Delay(400);
+        var afterExpiry = Volatile.Read(ref pushed);
+        await Task.Delay(200);
+        Assert.InRange(afterExpiry, 2, 12);
+        Assert.Equal(afterExpiry, Volatile.Read(ref pushed));
+    }
+
+    private sealed class FakeSipy : ILocationSipyCapabilitySource, ITelephonySessionsCapability, ISipyPositionsCapability,
+        ILocationProviderDeliveryContext, ILocationProviderDeliveryLease
+    {
+        private static readonly TelephonySessionSnapshot Session = new("call-1", "ref-1", 7, "taker", DateTimeOffset.UtcNow);
+        public ConcurrentQueue<string> Lookups { get; } = new();
+        public TaskCompletionSource<ConnectorLocationRecord> Delivered { get; } = new();
+        public string ProviderInstanceId => "7";
+        public string ProviderGenerationId => "7:1";
+        public ConnectorGenerationState GenerationState => ConnectorGenerationState.Active;
+        public string ProviderName => "sipy";
+        public ILocationProviderDeliveryContext DeliveryContext => this;
+        public IReadOnlyList<T> Resolve<T>(string names) where T : class, ILocationProviderCapability => this is T t ? [t] : [];
+        public IDisposable SubscribeChanges(Action handler) => this;
+        public TelephonySessionSnapshot FindSessionByIdentifier(string identifier) { Lookups.Enqueue(identifier); return Session; }
+        public TelephonySessionSnapshot FindSessionByNenaCallId(string nenaCallId) => null!;
+        public bool IsLocationBlocked(string callTakerIdentifier) => false;
+        public TelephonySessionSnapshot FindSessionByPosition(long positionId) => positionId == 7 ? Session : null!;
+        public TelephonyPositionSnapshot FindPositionByStationId(string stationId) { Lookups.Enqueue(stationId); return new(7, "P7", stationId); }
+        public ILocationProviderDeliveryLease AcquireLease() => this;
+        public ValueTask<ConnectorLocationDeliveryOutcome> DeliverLocationAsync(ConnectorLocationRecord record, CancellationToken cancellationToken)
+        {
+            Delivered.TrySetResult(record);
+            return ValueTask.FromResult(ConnectorLocationDeliveryOutcome.Delivered);
+        }
+        public void Dispose() { }
+    }
+}
