@@ -163,6 +163,27 @@ public class LocationConnectorTests
         Assert.Equal(afterExpiry, Volatile.Read(ref pushed));
     }
 
+    [Theory]
+    [InlineData(11, true)]
+    [InlineData(9, false)]
+    public void SerialSilenceWatchdogWarnsAfterTenMinutesWithoutData(int minutesSinceData, bool warns)
+    {
+        var events = new ConcurrentQueue<Serilog.Events.LogEvent>();
+        var logger = new Serilog.LoggerConfiguration().WriteTo.Sink(new Sink(events)).CreateLogger();
+        var connector = new LocationServiceConnector(
+            new ServiceCollection().BuildServiceProvider().GetRequiredService<IServiceScopeFactory>(),
+            NullLoggerFactory.Instance, new ConfigurationBuilder().Build(), new FakeSipy(), logger);
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        typeof(LocationServiceConnector).GetField("_lastDataReceivedAt", flags)!.SetValue(connector, DateTime.UtcNow.AddMinutes(-minutesSinceData));
+        typeof(LocationServiceConnector).GetMethod("CheckSerialDataSilence", flags)!.Invoke(connector, ["/tmp/vport0"]);
+        Assert.Equal(warns, events.Any(e => e.Level == Serilog.Events.LogEventLevel.Warning && e.RenderMessage().Contains("/tmp/vport0")));
+    }
+
+    private sealed class Sink(ConcurrentQueue<Serilog.Events.LogEvent> events) : Serilog.Core.ILogEventSink
+    {
+        public void Emit(Serilog.Events.LogEvent logEvent) => events.Enqueue(logEvent);
+    }
+
     private sealed class FakeSipy : ILocationSipyCapabilitySource, ITelephonySessionsCapability, ISipyPositionsCapability,
         ILocationProviderDeliveryContext, ILocationProviderDeliveryLease
     {
