@@ -86,6 +86,30 @@ public class LocationConnectorTests
         Assert.False(connector.IsRunning);
     }
 
+    [Fact]
+    public async Task PrrLocationFromTheSipyFeedIsDeliveredForItsCall()
+    {
+        var sipy = new FakeSipy();
+        await using var connector = Connector(sipy);
+        connector.UpdateConfiguration(Dto(("transport_type", "sipyprr"), ("fixed_width_mappings", Mappings), ("sipy_connectors", "")));
+        await connector.Start();
+        Assert.NotNull(sipy.Prr);
+        sipy.Prr(new PrrDelivery(sipy, new PrrCallCorrelationSnapshot(null, "ref-9", "cap-9", "call-9", "7195550142", null, 3, null, true),
+            [new PrrLocationSnapshot(1710512525000, 38.2544, -104.6091, "1200 N Main St", null, "Pueblo", "CO", null, "{}")]));
+        var delivered = await sipy.Delivered.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(("call-9", "PRR_LOCATION", 38.2544, "1200 N Main St", DateTimeOffset.FromUnixTimeMilliseconds(1710512525000)),
+            (delivered.SolleViaCallId, delivered.Source, delivered.Latitude, delivered.Address, delivered.Timestamp));
+    }
+
+    private sealed record PrrDelivery(FakeSipy Sipy, PrrCallCorrelationSnapshot Context, IReadOnlyList<PrrLocationSnapshot> Locations) : ILocationPrrDelivery
+    {
+        public string ProviderInstanceId => Sipy.ProviderInstanceId;
+        public string ProviderGenerationId => Sipy.ProviderGenerationId;
+        public string ProviderName => Sipy.ProviderName;
+        public ILocationProviderDeliveryContext DeliveryContext => Sipy;
+        public bool IsLocationBlocked => false;
+    }
+
     [Theory]
     [InlineData("parser_type", "no-such-parser")]
     [InlineData("transport_type", "carrier-pigeon")]
@@ -185,8 +209,11 @@ public class LocationConnectorTests
     }
 
     private sealed class FakeSipy : ILocationSipyCapabilitySource, ITelephonySessionsCapability, ISipyPositionsCapability,
-        ILocationProviderDeliveryContext, ILocationProviderDeliveryLease
+        ILocationPrrFeedCapability, ILocationProviderDeliveryContext, ILocationProviderDeliveryLease
     {
+        public Action<ILocationPrrDelivery>? Prr { get; private set; }
+        public bool IsPrrFeedReady => true;
+        public IDisposable SubscribePrrLocation(Action<ILocationPrrDelivery> handler) { Prr = handler; return this; }
         private static readonly TelephonySessionSnapshot Session = new("call-1", "ref-1", 7, "taker", DateTimeOffset.UtcNow);
         public ConcurrentQueue<string> Lookups { get; } = new();
         public TaskCompletionSource<ConnectorLocationRecord> Delivered { get; } = new();
