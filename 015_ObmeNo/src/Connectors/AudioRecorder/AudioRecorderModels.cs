@@ -328,6 +328,15 @@ namespace ObmeNo.Connectors.AudioRecorder
     }
 
     /// <summary>
+    /// One INUM data object; its fields are kept as they arrive
+    /// </summary>
+    public class InumData
+    {
+        [JsonExtensionData]
+        public Dictionary<string, JsonElement>? Fields { get; set; }
+    }
+
+    /// <summary>
     /// JSON options configuration for consistent serialization
     /// </summary>
     public static class SyravexJsonOptions

@@ -245,3 +245,13 @@ public class B2BUADetector
         return !IsPublicIP(ip);
     }
 } 
+
+/// <summary>
+/// The participant identified as the B2BUA, with how it was found and how sure the detection is
+/// </summary>
+public class B2BUAParticipantInfo
+{
+    public string ParticipantId { get; set; } = string.Empty;
+    public string DetectionMethod { get; set; } = string.Empty;
+    public double Confidence { get; set; }
+}

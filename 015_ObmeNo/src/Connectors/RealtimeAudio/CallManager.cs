@@ -520,3 +520,21 @@ public class CallManager : IAsyncDisposable, IDisposable
 
     #endregion
 }
+
+/// <summary>
+/// Snapshot of the CallManager state returned by <see cref="CallManager.GetDiagnostics"/>
+/// </summary>
+public class CallManagerDiagnostics
+{
+    public int ActiveSessions { get; set; }
+    public int DialogMappings { get; set; }
+    public int CallLocks { get; set; }
+    public int ProcessedCSeqEntries { get; set; }
+    public int Positions { get; set; }
+    public int B2BUACorrelations { get; set; }
+    public CallCleanupStats? CleanupStats { get; set; }
+    public bool IsInitialized { get; set; }
+    public int InstanceId { get; set; }
+    public int ActiveInstances { get; set; }
+    public int TotalInstancesCreated { get; set; }
+}

@@ -78,7 +78,7 @@ internal sealed class SipRecCoreBridgeObserver : ISipRecServerObserver, IDisposa
                             MapEndReason(ended.Reason),
                             ended.Detail,
                             1),
-                        waitForDelivery: ended.Reason != CoreCallEndReason.ListenerResetRequired);
+                        waitForDelivery: ended.Reason != CoreCallEndReason.ServerStopping);
                     // Removal comes after the publish, so the ended snapshot is sent before the
                     // call's codecs are dropped; media arriving after this gets a codec with only
                     // its payload type.
@@ -168,13 +168,13 @@ internal sealed class SipRecCoreBridgeObserver : ISipRecServerObserver, IDisposa
                 snapshot.TenantId),
             snapshot.MetadataCompleteness switch
             {
-                CoreMetadataCompleteness.BasicXmlMetadataParsed => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecMetadataMode.XmlMetadataParsed,
-                _ => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecMetadataMode.BasicMetadataSynthesized,
+                CoreMetadataCompleteness.Complete => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecMetadataMode.Complete,
+                _ => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecMetadataMode.Partial,
             },
             participants,
             streams,
             nenaIdentifiers: FindNenaIdentifiers(participants),
-            recData: snapshot.RecordedMediaId,
+            recordedMediaId: snapshot.RecordedMediaId,
             xCallId: snapshot.XCallId)
         {
             Direction = snapshot.Direction switch
@@ -247,26 +247,26 @@ internal sealed class SipRecCoreBridgeObserver : ISipRecServerObserver, IDisposa
     private static SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecCallUpdateKind MapUpdateKind(CoreCallUpdateKind kind)
         => kind switch
         {
-            CoreCallUpdateKind.Refreshed => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecCallUpdateKind.Refreshed,
+            CoreCallUpdateKind.Reinvite => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecCallUpdateKind.Reinvite,
             CoreCallUpdateKind.MediaChanged => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecCallUpdateKind.MediaChanged,
-            CoreCallUpdateKind.MetadataChanged => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecCallUpdateKind.MetadataChanged,
-            _ => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecCallUpdateKind.Unknown,
+            CoreCallUpdateKind.MetadataChanged => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecCallUpdateKind.MetadataEnriched,
+            _ => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecCallUpdateKind.Other,
         };
 
     private static SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecCallEndReason MapEndReason(CoreCallEndReason reason)
         => reason switch
         {
-            CoreCallEndReason.ByeReceived => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecCallEndReason.ByeReceived,
-            CoreCallEndReason.InactivityTimeout => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecCallEndReason.InactivityTimeout,
-            CoreCallEndReason.ListenerResetRequired => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecCallEndReason.ListenerResetRequired,
-            _ => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecCallEndReason.AdapterStopped,
+            CoreCallEndReason.Bye => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecCallEndReason.Bye,
+            CoreCallEndReason.Timeout => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecCallEndReason.Timeout,
+            CoreCallEndReason.ServerStopping => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecCallEndReason.ConnectorShutdown,
+            _ => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecCallEndReason.Error,
         };
 
     private static SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecParticipantRole MapRole(CoreParticipantRole role)
         => role switch
         {
             CoreParticipantRole.Caller => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecParticipantRole.Caller,
-            CoreParticipantRole.Callee => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecParticipantRole.Callee,
+            CoreParticipantRole.CallTaker => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecParticipantRole.CallTaker,
             _ => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecParticipantRole.Unknown,
         };
 
@@ -276,7 +276,6 @@ internal sealed class SipRecCoreBridgeObserver : ISipRecServerObserver, IDisposa
             CoreMediaDirection.SendReceive => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecMediaDirection.SendReceive,
             CoreMediaDirection.SendOnly => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecMediaDirection.SendOnly,
             CoreMediaDirection.ReceiveOnly => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecMediaDirection.ReceiveOnly,
-            CoreMediaDirection.Inactive => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecMediaDirection.Inactive,
             _ => SolleVia.DataAgent.ConnectorContracts.SipRec.SipRecMediaDirection.Unknown,
         };
 
