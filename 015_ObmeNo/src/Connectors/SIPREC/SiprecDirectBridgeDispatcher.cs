@@ -275,7 +275,7 @@ internal sealed class SiprecDirectBridgeDispatcher : IDisposable
                         }
                     }
                     else if (item.Message is SipRecCallOpened colliding
-                        && result.RejectionReason == SipRecIngressPublishRejectionReason.CallIdCollision)
+                        && result.RejectionReason == SipRecIngressPublishRejectionReason.CorrelationAlreadyOwned)
                     {
                         _logger.Error(
                             "Direct SIPREC call {CallId} was rejected because X-Call-ID {XCallId} for TenantId {TenantId} is owned by another live SIP call",
