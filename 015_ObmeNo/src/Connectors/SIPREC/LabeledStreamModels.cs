@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using ObmeNo.Extensions;
 using Microsoft.Extensions.Logging;
 using NAudio.Wave;
 using SIPSorcery.Net;

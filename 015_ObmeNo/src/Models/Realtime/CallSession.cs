@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using ObmeNo.Connectors.RealtimeAudio;
 using ObmeNo.Core;
-using ObmeNo.Extensions;
 using Serilog;
 using SharpPcap.LibPcap;
 
@@ -33,8 +32,8 @@ public class CallSession : IAsyncDisposable, IDisposable
         _audioStreamProcessor = audioStreamProcessorFactory(this);
     }
 
-    private ObservableConcurrentDictionary<string, Participant> Participants { get; } = [];
-    private ObservableConcurrentDictionary<string, Dialog> Dialogs { get; } = [];
+    private ObservableConcurrentDictionary<string, Participant> Participants { get; } = new();
+    private ObservableConcurrentDictionary<string, Dialog> Dialogs { get; } = new();
 
     private ConcurrentDictionary<string, string> DialogIdByDialogKeys { get; } = [];
 
