@@ -203,8 +203,8 @@ public class SIPHandler
                              if (!String.IsNullOrEmpty(sipRequest.Body))
                              {
                                  _callManager.UpdateCallSessionUsingSDP(callSession, sipRequest.Body, sipRequest);
-                                 var dialogKey = SIPUtils.GenerateDialogKey(sipRequest.Header);
-                                 dialog = callSession.GetDialogByKey(dialogKey);
+                                 var ackDialogKey = SIPUtils.GenerateDialogKey(sipRequest.Header);
+                                 dialog = callSession.GetDialogByKey(ackDialogKey);
                                  return (callSession, dialog);
                              }
                          }
@@ -583,7 +583,7 @@ public class SIPHandler
                         if (!callSession.GetDialogs().Any(x => x.IsActive))
                         {
                             callSession.State = CallSession.CallState.Ending;
-                            await _callManager.EndCall(callSession, notify: true);
+                            await _callManager.EndCall(callSession);
                         }
                     }
 
