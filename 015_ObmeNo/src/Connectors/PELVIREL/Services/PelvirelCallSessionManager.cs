@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using SolleVia.Persist;
+using SolleVia.Sipy.Core.SIP;
 using SolleVia.Pelvirel.Events;
 using SolleVia.Pelvirel.Models;
 using ObmeNo.Connectors.PELVIREL.Models;

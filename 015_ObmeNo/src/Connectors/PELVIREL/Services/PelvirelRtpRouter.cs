@@ -1,4 +1,5 @@
 using SolleVia.Persist;
+using SolleVia.Sipy.Core.SIP;
 using SolleVia.Sipy.Core.RTP;
 using SolleVia.Pelvirel.Events;
 using ObmeNo.Connectors.SIPY.Services;
@@ -167,7 +168,7 @@ public class PelvirelRtpRouter : IDisposable
   private static string GenerateParticipantId(PelvirelLrdiSession session, RtpDirection direction)
     => ResolveParticipantId(session.MaxCtGuid, direction == RtpDirection.ToCallTaker
       ? ParticipantRole.Caller
-      : ParticipantRole.Operator);
+      : ParticipantRole.CallTaker);
 
   /// <summary>
   /// Uses the same participant identity shape as the SIPY path.
