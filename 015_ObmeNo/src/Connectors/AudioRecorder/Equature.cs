@@ -1,6 +1,4 @@
 using ObmeNo.Core;
-using ObmeNo.Core.AppConnect.AudioRecording;
-using ObmeNo.Core.Attributes;
 using ObmeNo.Core.Jobs;
 using ObmeNo.Core.Utils;
 using CsvHelper;
@@ -108,7 +106,7 @@ public class Equature(
         if (context.MergedJobDataMap.TryGetString("delete_files", out var deleteFilesVariable) && 
             !string.IsNullOrEmpty(deleteFilesVariable))
         {
-            deleteFiles = deleteFilesVariable.ConvertToBool();
+            deleteFiles = Core.Utils.Utils.ConvertToBool(deleteFilesVariable);
         }
 
         // Validate network share requirements

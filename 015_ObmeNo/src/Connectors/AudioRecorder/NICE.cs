@@ -1,8 +1,8 @@
+using Microsoft.EntityFrameworkCore;
 using CsvHelper;
 using CsvHelper.Configuration;
 using CsvHelper.Configuration.Attributes;
 using CsvHelper.TypeConversion;
-using ObmeNo.Api;
 using ObmeNo.Core;
 using ObmeNo.Core.Jobs;
 using ObmeNo.Core.Utils;
@@ -105,19 +105,19 @@ namespace ObmeNo.Connectors.AudioRecorder;
 
 			int timeOffsetMinutes = 0;
 			int timeOffsetSeconds = 0;
-			var cdrRecordsStandaloneVox = context.IsConnectorParameterTrue("cdr_records_standalone_vox");
+			var cdrRecordsStandaloneVox = QuartzUtils.IsConnectorParameterTrue(context, "cdr_records_standalone_vox");
 			// This is stored on the instance because IsCdr reads it from the matcher delegates.
 			// DisallowConcurrentExecution keeps concurrent runs of this job from overwriting it.
-			_cdrDetectionByLocation = context.IsConnectorParameterTrue("cdr_detection_by_location");
+			_cdrDetectionByLocation = QuartzUtils.IsConnectorParameterTrue(context, "cdr_detection_by_location");
 
 			MatchCdrToVoxFn matchCdrToVox;
 			string matchStrategy;
-			if (context.IsConnectorParameterTrue("cdr_records_by_CVSC04"))
+			if (QuartzUtils.IsConnectorParameterTrue(context, "cdr_records_by_CVSC04"))
 			{
 				matchCdrToVox = MatchCdrToVoxByCVSC04;
 				matchStrategy = "CVSC04";
 			}
-			else if (context.IsConnectorParameterTrue("cdr_records_by_channel"))
+			else if (QuartzUtils.IsConnectorParameterTrue(context, "cdr_records_by_channel"))
 			{
 				matchCdrToVox = MatchCdrToVoxByChannel;
 				matchStrategy = "Channel";
@@ -165,11 +165,11 @@ namespace ObmeNo.Connectors.AudioRecorder;
 			DateTimeOffset timeBegin;
 				
 			var timeInterval = Utils.CalculateTimeInterval(
-				context.IsConnectorParameterTrue("time_fixed"),
-				context.TrimmedParam("time_back"),
+				QuartzUtils.IsConnectorParameterTrue(context, "time_fixed"),
+				QuartzUtils.TrimmedParam(context, "time_back"),
 				DefaultTimeBack,
-				context.TrimmedParam("time_begin"),
-				context.TrimmedParam("time_end"),
+				QuartzUtils.TrimmedParam(context, "time_begin"),
+				QuartzUtils.TrimmedParam(context, "time_end"),
 				Logger);
 			// A null interval means the time settings could not be resolved, so the run ends with
 			// no results.
@@ -189,9 +189,9 @@ namespace ObmeNo.Connectors.AudioRecorder;
 			var connection = DirectoryAuthenticationUtils.MaybeConnect(
 				Logger,
 				niceDirectory,
-				context.IsConnectorParameterTrue("integrated_security"),
-				context.TrimmedParam("nice.username"),
-				context.TrimmedParam("nice.password"));
+				QuartzUtils.IsConnectorParameterTrue(context, "integrated_security"),
+				QuartzUtils.TrimmedParam(context, "nice.username"),
+				QuartzUtils.TrimmedParam(context, "nice.password"));
 			try
 			{
 				await DoProcess(
@@ -543,7 +543,7 @@ namespace ObmeNo.Connectors.AudioRecorder;
 			context.MergedJobDataMap.TryGetString(PositionFieldDelimiterKey, out var delimiter);
 			context.MergedJobDataMap.TryGetString(UnknownPositionFallbackFieldKey, out var unknownPositionFallbackField);
 
-			var mergeFields = context.IsConnectorParameterTrue(MergePositionFieldsKey);
+			var mergeFields = QuartzUtils.IsConnectorParameterTrue(context, MergePositionFieldsKey);
 			var secondary = secondaryPositionField?.Trim() ?? string.Empty;
 			var fallback = unknownPositionFallbackField?.Trim() ?? string.Empty;
 			var voxPositionField = ResolveVoxPositionField(context, positionField);
@@ -981,7 +981,7 @@ namespace ObmeNo.Connectors.AudioRecorder;
 			Serilog.ILogger? logger = null)
 		{
 			// Zero and negative values fail this test and fall through to the default.
-			if (context.TryParseParam<int>("csv.hours_back", null, out var configured) && configured > 0)
+			if (int.TryParse(QuartzUtils.TrimmedParam(context, "csv.hours_back"), out var configured) && configured > 0)
 			{
 				return configured;
 			}

@@ -54,7 +54,7 @@ public class Stancil : AudioRecorderJob
         }
 
         var directory = context.MergedJobDataMap.GetString("directory")!;
-        var integratedSecurity = context.IsConnectorParameterTrue("integrated_security");
+        var integratedSecurity = QuartzUtils.IsConnectorParameterTrue(context, "integrated_security");
         context.MergedJobDataMap.TryGetString("username", out string? userName);
         context.MergedJobDataMap.TryGetString("password", out string? password);
         context.MergedJobDataMap.TryGetString("calltaker.positions", out string? callTakerPositions);

@@ -209,7 +209,7 @@ public class SyntheticVLR : AudioRecorderJob
             keys.AddRange(response.S3Objects.Where(o => matches(o.Key)).Select(o => o.Key));
             // All pages are read before any processing, so the returned list is complete; an empty
             // listing gives an empty list and the run returns no records.
-            continuationToken = response.IsTruncated ? response.NextContinuationToken : null;
+            continuationToken = response.IsTruncated == true ? response.NextContinuationToken : null;
         }
         while (continuationToken != null);
 

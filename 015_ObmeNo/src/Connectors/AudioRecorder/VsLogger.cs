@@ -90,7 +90,7 @@ namespace ObmeNo.Connectors.AudioRecorder
             using var connection = DirectoryAuthenticationUtils.MaybeConnect(
                 Logger,
                 connectorConfig!.Directory,
-                context.IsConnectorParameterTrue("integrated_security"),
+                QuartzUtils.IsConnectorParameterTrue(context, "integrated_security"),
                 connectorConfig.Username,
                 connectorConfig.Password
             );
