@@ -26,6 +26,8 @@ public sealed class FileSystemAudioBufferSink : IAudioBufferSink
     private readonly AudioBufferOptions _options;
     private readonly ILogger<FileSystemAudioBufferSink> _logger;
     private readonly ConcurrentDictionary<string, CallState> _calls = new(StringComparer.Ordinal);
+    // Pumps of ended calls still finalizing; DisposeAsync waits for them too.
+    private readonly ConcurrentDictionary<Task, byte> _endingPumps = new();
     private int _disposed;
 
     public FileSystemAudioBufferSink(string baseDir, AudioBufferOptions options, ILogger<FileSystemAudioBufferSink> logger)
@@ -91,6 +93,11 @@ public sealed class FileSystemAudioBufferSink : IAudioBufferSink
 
         state.EndReason = endReason;
         state.Queue.Writer.TryComplete();
+        if (state.Pump is { } pump)
+        {
+            _endingPumps[pump] = 0;
+            _ = pump.ContinueWith(done => _endingPumps.TryRemove(done, out _), TaskScheduler.Default);
+        }
     }
 
     public void SetAssistCallId(string localCallId, string assistCallId)
@@ -182,7 +189,7 @@ public sealed class FileSystemAudioBufferSink : IAudioBufferSink
         if (Interlocked.Exchange(ref _disposed, 1) != 0)
             return;
 
-        var pumps = new List<Task>();
+        var pumps = new List<Task>(_endingPumps.Keys);
         foreach (var callId in _calls.Keys)
         {
             if (!_calls.TryRemove(callId, out var state))
