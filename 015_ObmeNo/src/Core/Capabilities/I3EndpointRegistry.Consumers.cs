@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using SolleVia.DataAgent.ConnectorContracts;
 using SolleVia.DataAgent.ConnectorContracts.I3;
 using ObmeNo.Connectors.SIPY.Services;
+using SolleVia.Sipy.Runtime.Metadata;
 
 namespace ObmeNo.Core.Capabilities;
 

@@ -7,6 +7,7 @@ using ObmeNo.Connectors.SIPY.Services;
 using ObmeNo.Models.AppConnect;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
+using SolleVia.Sipy.Runtime.Metadata;
 
 namespace ObmeNo.Core.Capabilities;
 

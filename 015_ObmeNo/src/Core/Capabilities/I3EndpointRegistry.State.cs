@@ -3,6 +3,7 @@ using System.Text;
 using SolleVia.DataAgent.ConnectorContracts;
 using ObmeNo.Connectors.SIPY.Services;
 using Serilog;
+using SolleVia.Sipy.Runtime.Metadata;
 
 namespace ObmeNo.Core.Capabilities;
 

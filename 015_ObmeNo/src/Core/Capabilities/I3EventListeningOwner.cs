@@ -2,6 +2,7 @@ using ObmeNo.Connectors;
 using ObmeNo.Connectors.SIPY.Services;
 using Microsoft.Extensions.Hosting;
 using Serilog;
+using SolleVia.Sipy.Runtime.Metadata;
 
 namespace ObmeNo.Core.Capabilities;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using SolleVia.Sipy.Runtime.Metadata;
 
 namespace ObmeNo.Core.Capabilities;
 
@@ -12,7 +13,7 @@ internal interface II3EndpointListener : IAsyncDisposable
     /// <summary>
     /// Emitted when decoded I3 bytes arrive from a remote sender.
     /// </summary>
-    event Func<string, string, ObmeNo.Connectors.SIPY.Services.I3LogEvent, bool>?
+    event Func<string, string, I3LogEvent, bool>?
         EventReceived;
 
     /// <summary>

@@ -1,6 +1,7 @@
 using SolleVia.DataAgent.ConnectorContracts;
 using ObmeNo.Connectors.SIPY;
 using ObmeNo.Connectors.SIPY.Services;
+using SolleVia.Sipy.Runtime.Metadata;
 
 namespace ObmeNo.Core.Capabilities;
 

@@ -8,23 +8,14 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using Autofac;
-using SolleVia.Sipy.Core.Manager;
-using SolleVia.Sipy.Core.SDP;
 using SolleVia.Sipy.Core.SIP;
 using SolleVia.Sipy.Core.SIP.Transfer;
 using SolleVia.Sipy.Core.SipRec;
 using SolleVia.Sipy.Core.SipRec.Contracts;
-using SolleVia.Sipy.Core.Utils;
-using SolleVia.Sipy.Runtime.AssistWs;
-using SolleVia.Sipy.Runtime.AssistWs.Models;
-using ObmeNo.Common;
 using ObmeNo.Core;
-using ObmeNo.Core.Persistence;
-using ObmeNo.Core.Services;
 using ObmeNo.Models;
 using ObmeNo.Models.AppConnect;
 using ObmeNo.Models.Realtime;
-using ObmeNo.Services;
 using Serilog;
 
 namespace ObmeNo.Connectors.SIPY.Services
@@ -67,25 +58,25 @@ namespace ObmeNo.Connectors.SIPY.Services
 
                 // The connect awaits, so the session may end meanwhile; each await is followed by
                 // another active check.
-                await erv.ConnectForCallAsync(session).ConfigureAwait(false);
+                await _webSocketManager.ConnectForCallAsync(session).ConfigureAwait(false);
 
                 // A connect that finishes after the session ended is torn down here, otherwise its
                 // socket state would outlive the call.
                 if (!IsActiveSession(session))
                 {
                     LoggerExtensions.CallInformation(_logger, session.CallId, "WebSocket connection completed after session ended; disconnecting orphaned state");
-                    await erv.DisconnectForCallAsync(session).ConfigureAwait(false);
+                    await _webSocketManager.DisconnectForCallAsync(session).ConfigureAwait(false);
                     _wsStartByCaptureId.TryRemove(session.CaptureId, out startTask);
                     return;
                 }
 
                 // Waits at most 3 seconds for the socket to open. Activity is checked first
                 // because the session may have ended during the wait.
-                var opened = await erv.WaitUntilOpenAsync(session.CaptureId, TimeSpan.FromSeconds(3)).ConfigureAwait(false);
+                var opened = await _webSocketManager.WaitUntilOpenAsync(session.CaptureId, TimeSpan.FromSeconds(3)).ConfigureAwait(false);
                 if (!IsActiveSession(session))
                 {
                     LoggerExtensions.CallInformation(_logger, session.CallId, "WebSocket session ended while waiting for open; disconnecting state");
-                    await erv.DisconnectForCallAsync(session).ConfigureAwait(false);
+                    await _webSocketManager.DisconnectForCallAsync(session).ConfigureAwait(false);
                     _wsStartByCaptureId.TryRemove(session.CaptureId, out startTask);
                     return;
                 }
@@ -190,7 +181,7 @@ namespace ObmeNo.Connectors.SIPY.Services
 
             // Draining before the socket opens is meaningless and would spin the full
             // timeout, so give a half-established stream a bounded chance to open first.
-            var opened = await erv.WaitUntilOpenAsync(captureId, TimeSpan.FromSeconds(2));
+            var opened = await _webSocketManager.WaitUntilOpenAsync(captureId, TimeSpan.FromSeconds(2));
 
             if (!opened)
             {
@@ -204,17 +195,17 @@ namespace ObmeNo.Connectors.SIPY.Services
                 {
                     // The timeout is looked up per capture on each pass, so every wait uses the
                     // current value.
-                    var drained = await erv.WaitUntilDrainedAsync(captureId, erv.GetDrainTimeout(captureId));
+                    var drained = await _webSocketManager.WaitUntilDrainedAsync(captureId, _webSocketManager.GetDrainTimeout(captureId));
                     if (!drained)
                     {
                         LoggerExtensions.CallWarning(_logger, callId, "Drain timed out; forcing WebSocket closure");
                         // After a timeout the drain is forced complete so that disconnect does not
                         // block on outstanding data.
-                        erv.ForceCompleteDrain(captureId);
+                        _webSocketManager.ForceCompleteDrain(captureId);
                         break;
                     }
 
-                    if (erv.TryBeginEndAfterDrain(captureId))
+                    if (_webSocketManager.TryBeginEndAfterDrain(captureId))
                     {
                         LoggerExtensions.CallInformation(_logger, callId, "RTP drain completed");
                         break;
@@ -238,7 +229,7 @@ namespace ObmeNo.Connectors.SIPY.Services
 
                 // Skip WebSocket drain initiation for radio sessions.
                 if (!IsRadioSession(session))
-                    erv.NotifyCaptureComplete(session.CaptureId, session.SolleViaCallId);
+                    _webSocketManager.NotifyCaptureComplete(session.CaptureId, session.SolleViaCallId);
             }
 
             // Fire-and-forget: the drain awaits network waits and must not block the caller. The
@@ -344,14 +335,14 @@ namespace ObmeNo.Connectors.SIPY.Services
                     session.BackendCallTakerParticipantId = callTakerParticipantId;
                     // Identities are pinned before buffering begins, so events replayed before the
                     // socket connects carry the same participant ids.
-                    erv.PinPreConnectionReplayIdentities(
+                    _webSocketManager.PinPreConnectionReplayIdentities(
                         session.CaptureId,
                         session.CallId,
                         callerParticipantId,
                         callTakerParticipantId);
 
                     // Buffer the call event.
-                    erv.BeginBufferedCall(session);
+                    _webSocketManager.BeginBufferedCall(session);
                     // The flag is set before the socket start is scheduled, because
                     // ConnectInternalAsync drops the start when it sees no platform call.
                     session.PlatformCallCreated = true;
@@ -441,12 +432,12 @@ namespace ObmeNo.Connectors.SIPY.Services
 
                 session.BackendCallerParticipantId = callerParticipantId;
                 session.BackendCallTakerParticipantId = callTakerParticipantId;
-                erv.PinPreConnectionReplayIdentities(
+                _webSocketManager.PinPreConnectionReplayIdentities(
                     session.CaptureId,
                     session.CallId,
                     callerParticipantId,
                     callTakerParticipantId);
-                erv.BeginBufferedCall(session);
+                _webSocketManager.BeginBufferedCall(session);
                 session.PlatformCallCreated = true;
                 _ = EnsureWebSocketStartedAsync(session);
                 RaiseBackendCallCreated(session);
@@ -922,7 +913,7 @@ namespace ObmeNo.Connectors.SIPY.Services
 
                 settledPendingParkContinuation = SettlePendingParkContinuation(session);
                 recordStartBeforeEnd = TakeStartCdrAwaitingPark(session);
-                retiringState = erv.CaptureStateForRetirement(session);
+                retiringState = _webSocketManager.CaptureStateForRetirement(session);
                 var endedAt = DateTimeOffset.UtcNow;
                 _xCallIdCorrelationService?.CompleteSession(session, endedAt);
                 if (!session.PlatformCleanupTime.HasValue)
@@ -1007,9 +998,9 @@ namespace ObmeNo.Connectors.SIPY.Services
                 }
 
                 // Finalize local WAV file for local audio dispatch (if local recorder is enabled)
-                if (erw != null && erw.HasRecording(captureId))
+                if (_localAudioRecorder != null && _localAudioRecorder.HasRecording(captureId))
                 {
-                    var wavPath = erw.Finalize(captureId, session.CallId, session.SolleViaCallId);
+                    var wavPath = _localAudioRecorder.Finalize(captureId, session.CallId, session.SolleViaCallId);
                     if (wavPath != null)
                     {
                         session.LocalWavFilePath = wavPath;
@@ -1036,7 +1027,7 @@ namespace ObmeNo.Connectors.SIPY.Services
                     session.CdrFinalized.TrySetResult();
                 }
 
-                await erv.DisconnectForCallAsync(session, retiringState);
+                await _webSocketManager.DisconnectForCallAsync(session, retiringState);
                 liveTeardownCompleted = true;
 
                 LoggerExtensions.CallInformation(_logger, session.CallId, "Call ended successfully");

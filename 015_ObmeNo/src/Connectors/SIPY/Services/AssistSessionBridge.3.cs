@@ -10,7 +10,6 @@ using SolleVia.Sipy.Core;
 using SolleVia.Sipy.Core.SIP;
 using SolleVia.Sipy.Core.SipRec.Contracts;
 using SolleVia.DataAgent.ConnectorContracts;
-using SolleVia.Sipy.Runtime.Sessions;
 using ObmeNo.Core;
 using ObmeNo.Core.Monitoring;
 using ObmeNo.Models.AppConnect;
@@ -20,6 +19,8 @@ using Polly.Retry;
 using Serilog;
 using CallTypeEnum = ObmeNo.Models.Realtime.CallType;
 using PositionEnum = ObmeNo.Models.Realtime.PositionType;
+using SolleVia.Sipy.Runtime.Metadata;
+using DialogState = SolleVia.Sipy.Core.SIP.DialogState;
 
 namespace ObmeNo.Connectors.SIPY.Services
 {
@@ -55,7 +56,7 @@ namespace ObmeNo.Connectors.SIPY.Services
         public Position ResolveExternalPosition(string positionIdentifier, string source, string? callId = null)
         {
             return !string.IsNullOrWhiteSpace(positionIdentifier)
-                ? eru.MapIdentifierToPosition(positionIdentifier, source, callId)
+                ? _positionMapper.MapIdentifierToPosition(positionIdentifier, source, callId)
                 : null;
         }
 
@@ -117,7 +118,7 @@ namespace ObmeNo.Connectors.SIPY.Services
             bool matchedViaWorkstation = false;
             if (!string.IsNullOrEmpty(evt.Workstation))
             {
-                matchedPos = eru.MapIdentifierToPosition(
+                matchedPos = _positionMapper.MapIdentifierToPosition(
                     evt.Workstation, "i3", session.CallId);
                 if (matchedPos != null)
                 {

@@ -1,7 +1,3 @@
-using ObmeNo.Connectors.SIPY.Attachment;
-using ObmeNo.Connectors.SIPY.Enrichment;
-using ObmeNo.Connectors.SIPY.Scripting;
-using ObmeNo.Connectors.SIPY.Telemetry;
 using ObmeNo.Connectors.SIPY.ViperFeed;
 using ObmeNo.Core;
 using ObmeNo.Core.Capabilities;
@@ -9,8 +5,6 @@ using ObmeNo.Models.AppConnect;
 using ObmeNo.Models.Realtime;
 using SolleVia.DataAgent.SipyLineTypes;
 using SolleVia.Sipy.Core;
-using SolleVia.Sipy.Core.Audio;
-using SolleVia.Sipy.Core.Messaging;
 using SolleVia.Sipy.Core.SIP;
 using SolleVia.Sipy.Core.SipRec.Contracts;
 using SolleVia.Sipy.Runtime;

@@ -1,19 +1,11 @@
 using System.Text.RegularExpressions;
-using SolleVia.Persist.Data.Contracts;
-using SolleVia.Persist.Data.Entities;
-using SolleVia.Persist.Data.Enumerations;
 using SolleVia.Sipy.Core.SIP;
 using SolleVia.Sipy.Core.SipRec.Contracts;
 using ObmeNo.Connectors.SIPY.ViperFeed;
 using ObmeNo.Core;
-using ObmeNo.Core.Extensions;
 using ObmeNo.Core.Utils;
-using ObmeNo.Host.Clients;
-using ObmeNo.Host.Connection;
 using ObmeNo.Models.AppConnect;
 using ObmeNo.Models.Data;
-using ObmeNo.Models.PlatformClient.Request;
-using ObmeNo.Services;
 using Polly;
 using Polly.Retry;
 
@@ -289,7 +281,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
         {
             var callerMatch = session.UseCallContextParticipantIdentity
                 ? null
-                : eru.MapParticipantToPositionMatch(
+                : _positionMapper.MapParticipantToPositionMatch(
                     fromParticipant,
                     ParticipantRole.Caller,
                     session.CallId,
@@ -376,7 +368,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
         {
             var callTakerMatch = session.UseCallContextParticipantIdentity
                 ? null
-                : eru.MapParticipantToPositionMatch(
+                : _positionMapper.MapParticipantToPositionMatch(
                     toParticipant,
                     ParticipantRole.CallTaker,
                     session.CallId,
@@ -918,7 +910,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
             var callerMatch = session.UseCallContextParticipantIdentity
                 || (session.UsesXmlSipRecIdentity && !MatchesParticipantRole(caller, true))
                 ? null
-                : eru.MapParticipantToPositionMatch(
+                : _positionMapper.MapParticipantToPositionMatch(
                     caller,
                     ParticipantRole.Caller,
                     session.CallId);
@@ -943,7 +935,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
             var callTakerMatch = session.UseCallContextParticipantIdentity
                 || (session.UsesXmlSipRecIdentity && !MatchesParticipantRole(callTaker, false))
                 ? null
-                : eru.MapParticipantToPositionMatch(
+                : _positionMapper.MapParticipantToPositionMatch(
                     callTaker,
                     ParticipantRole.CallTaker,
                     session.CallId);

@@ -6,11 +6,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using SolleVia.Sipy.Core.RTP;
 using SolleVia.Sipy.Core.SIP;
-using SolleVia.Sipy.Core.SIP.Models;
 using SolleVia.Sipy.Core.SIP.Transfer;
-using ObmeNo.Connectors.SIPY.Protocol;
 using ObmeNo.Models.Realtime;
 using Serilog;
+using DialogState = SolleVia.Sipy.Core.SIP.DialogState;
 
 namespace ObmeNo.Connectors.SIPY.Services;
 

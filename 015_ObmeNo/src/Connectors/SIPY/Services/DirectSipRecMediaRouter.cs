@@ -1,3 +1,4 @@
+using SolleVia.Sipy.Core.SIP;
 using System.Collections.Concurrent;
 using System.Collections.Frozen;
 using SolleVia.Sipy.Core.SipRec.Contracts;

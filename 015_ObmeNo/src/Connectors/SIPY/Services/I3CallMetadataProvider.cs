@@ -1,4 +1,3 @@
-using SolleVia.Sipy.Runtime.Connectors;
 using SolleVia.Sipy.Runtime.Metadata;
 
 namespace ObmeNo.Connectors.SIPY.Services;

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using ObmeNo.Connectors.SIPY.Models;
 using Serilog;
+using SolleVia.Sipy.Runtime.Metadata;
 
 namespace ObmeNo.Connectors.SIPY.Services;
 

@@ -9,14 +9,12 @@ using SolleVia.DataAgent.ConnectorContracts;
 using SolleVia.Sipy.Core.RTP;
 using SolleVia.Sipy.Core.SIP;
 using SolleVia.Sipy.Core.SIP.Transfer;
-using ObmeNo.Data;
 using ObmeNo.Models;
 using ObmeNo.Models.Realtime;
-using ObmeNo.Telephone.Config;
-using ObmeNo.Telephone.Tracking;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using ObmeNo.Connectors.SIPY.Session;
+using SolleVia.Sipy.Runtime.Metadata;
+using DialogState = SolleVia.Sipy.Core.SIP.DialogState;
 
 namespace ObmeNo.Connectors.SIPY.Services
 {
@@ -104,6 +102,11 @@ namespace ObmeNo.Connectors.SIPY.Services
         /// Attempts to initiate a call (send INVITE to backend).
         /// </summary>
         void TryInitiateCall(SipyCallSession session);
+
+        /// <summary>
+        /// Writes the radio upload sidecar next to the session's recorded WAV and uploads it.
+        /// </summary>
+        Task OnSidecarAppendingAsync(SipyCallSession session);
 
         /// <summary>
         /// Handles a SIP transfer according to matrix rules.

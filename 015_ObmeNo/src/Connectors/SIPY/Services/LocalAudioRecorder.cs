@@ -1,3 +1,4 @@
+using SolleVia.Sipy.Core.SIP;
 using System.Collections.Concurrent;
 using ObmeNo.Models.Realtime;
 using NAudio.Wave;

@@ -1,4 +1,3 @@
-using SolleVia.Sipy.Core.Metadata;
 
 namespace ObmeNo.Connectors.SIPY.Services;
 

@@ -1,6 +1,5 @@
 using SolleVia.DataAgent.ConnectorContracts;
 using SolleVia.DataAgent.ConnectorContracts.SipRec;
-using SolleVia.Location.Common;
 using SolleVia.Location.Runtime;
 using Serilog;
 using System.Text;

@@ -1,6 +1,5 @@
 using ObmeNo.Connectors.SIPY.Models;
 using ObmeNo.Core;
-using ObmeNo.Helpers;
 using ObmeNo.Models.AppConnect;
 using Newtonsoft.Json;
 using Serilog;

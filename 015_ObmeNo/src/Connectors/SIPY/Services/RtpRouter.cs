@@ -9,7 +9,6 @@ using SolleVia.Sipy.Core.RTP;
 using SolleVia.Sipy.Core.Buffers;
 using SolleVia.Sipy.Core.SipRec.Contracts;
 using ObmeNo.Connectors.TelephonyBuffer;
-using ObmeNo.CustodyObservations;
 using ObmeNo.Models.Realtime;
 using ObmeNo.Models.Realtime.Messages;
 

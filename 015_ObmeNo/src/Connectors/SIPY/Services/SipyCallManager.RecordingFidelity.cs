@@ -1,10 +1,6 @@
+using SolleVia.Sipy.Core.SIP;
 using System.Collections.Concurrent;
-using SolleVia.Sipy.Core.Dtmf;
-using SolleVia.Sipy.Core.Recordings;
 using SolleVia.Sipy.Core.SipRec.Contracts;
-using SolleVia.Sipy.Core.SipRec.Evaluation;
-using ObmeNo.Connectors.SIPY.Services.Contracts;
-using SolleVia.DataAgent.ConnectorContracts.AgentApi;
 using SrsParticipant = SolleVia.Sipy.Core.SipRec.Contracts.SipRecParticipant;
 using SrsParticipantSource = SolleVia.Sipy.Core.SipRec.Contracts.SipRecParticipantSource;
 using SrsRouteTrace = SolleVia.Sipy.Core.SipRec.Contracts.SipRecRouteTrace;

@@ -5,6 +5,8 @@ using SolleVia.Sipy.Core.SIP;
 using SolleVia.Sipy.Core.SipRec.Contracts;
 using ObmeNo.Models.Realtime;
 using CallType = ObmeNo.Models.Realtime.CallType;
+using SolleVia.Sipy.Runtime.Metadata;
+using DialogState = SolleVia.Sipy.Core.SIP.DialogState;
 
 namespace ObmeNo.Connectors.SIPY.Services;
 

@@ -1,6 +1,5 @@
 using System.IO;
 using SolleVia.Persist;
-using SolleVia.Sipy.Core.Audio.Codecs;
 using ObmeNo.Connectors.TelephonyBuffer;
 using ObmeNo.Models.Realtime.Messages;
 

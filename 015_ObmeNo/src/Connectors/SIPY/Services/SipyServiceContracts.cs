@@ -118,6 +118,7 @@ public enum SipyCallParticipantRole
     CallTaker,
     Supervisor,
     ConferencedParty,
+    Controller,
 }
 
 internal enum SipyNetworkLinkState
@@ -126,3 +127,6 @@ internal enum SipyNetworkLinkState
     Up,
     Down,
 }
+
+/// <summary>The platform position a call participant sits at.</summary>
+public sealed record CallParticipantPosition(long PositionId);

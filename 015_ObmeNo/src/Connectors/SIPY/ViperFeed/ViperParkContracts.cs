@@ -31,6 +31,11 @@ internal enum ViperLegKind
     Ringback,
     LineRetrieve,
     Other,
+    NotParkable,
+    NotViper,
+    ParkService,
+    ParkTimeout,
+    Caller,
 }
 
 internal enum ViperParkLookupStatus
@@ -40,6 +45,32 @@ internal enum ViperParkLookupStatus
     UnknownParkedLeg,
     AwaitingParkedLeg,
     NotYetKnown,
+}
+
+/// <summary>
+/// What a parked-call lookup found for a leg: the status, the park row (when one is known) and the
+/// parked leg it resumes (null when the parked origin is unknown).
+/// </summary>
+internal sealed record ViperParkLookupResult(
+    ViperParkLookupStatus Status,
+    long? ParkId = null,
+    ViperParkRecord? Park = null,
+    ViperParkCallSnapshot? ParkedLeg = null)
+{
+    public static ViperParkLookupResult NotAPickup { get; } = new(ViperParkLookupStatus.NotAPickup);
+
+    public static ViperParkLookupResult NotYetKnown { get; } = new(ViperParkLookupStatus.NotYetKnown);
+
+    public static ViperParkLookupResult For(ViperParkRecord park)
+        => park.ParkedLeg is null
+            ? Unknown(park.ParkId, park)
+            : new(ViperParkLookupStatus.Found, park.ParkId, park, park.ParkedLeg);
+
+    public static ViperParkLookupResult Unknown(long? parkId = null, ViperParkRecord? park = null)
+        => new(ViperParkLookupStatus.UnknownParkedLeg, parkId, park);
+
+    public static ViperParkLookupResult AwaitingParkedLeg(ViperParkRecord park)
+        => new(ViperParkLookupStatus.AwaitingParkedLeg, park.ParkId, park);
 }
 
 internal enum ViperParkOutcome

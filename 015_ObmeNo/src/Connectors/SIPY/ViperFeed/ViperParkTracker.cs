@@ -1,6 +1,5 @@
 using System.Threading.Channels;
 using SolleVia.Sipy.Runtime;
-using ObmeNo.Connectors.SIPY.ViperFeed.Transcript;
 using Quartz;
 using Serilog;
 

@@ -21,13 +21,6 @@ internal sealed record ViperParkCallSnapshot(
 	public ConnectorCallLineType LineType { get; init; }
 }
 
-internal enum ViperLegKind
-{
-	NotParkable,
-	IncomingUnaged,
-	A1AiBoundAged
-}
-
 internal sealed record ViperParkLeg(
 	ViperLegKind Kind,
 	string TrunkChannel,
@@ -77,23 +70,6 @@ internal sealed record ViperParkLeg(
 
 	private static string? NullIfEmpty(string? value)
 		=> string.IsNullOrWhiteSpace(value) ? null : value.Trim();
-}
-
-internal enum ViperParkOutcome
-{
-	Parked,
-	Unparked,
-	Cancelled,
-	Failed
-}
-
-internal enum ViperParkResumption
-{
-	None,
-	CallerMediaSession,
-	FeederAdopt,
-	RerouteMirrorImage,
-	RerouteLegacy
 }
 
 internal sealed record ViperParkRecord(
