@@ -1,9 +1,6 @@
 using SolleVia.Sipy.Core.SIP;
 using System.Collections.Concurrent;
 using SolleVia.Sipy.Core.SipRec.Contracts;
-using SrsParticipant = SolleVia.Sipy.Core.SipRec.Contracts.SipRecParticipant;
-using SrsParticipantSource = SolleVia.Sipy.Core.SipRec.Contracts.SipRecParticipantSource;
-using SrsRouteTrace = SolleVia.Sipy.Core.SipRec.Contracts.SipRecRouteTrace;
 
 namespace ObmeNo.Connectors.SIPY.Services;
 

@@ -1,5 +1,7 @@
 using SolleVia.DataAgent.ConnectorContracts.SipRec;
 using SolleVia.Sipy.Core.SipRec.Contracts;
+using SipRecCallEvent = SolleVia.Sipy.Core.SipRec.Contracts.SipRecCallEvent;
+using SipRecMediaFrame = SolleVia.Sipy.Core.SipRec.Contracts.SipRecMediaFrame;
 using ObmeNo.Models.Realtime;
 
 namespace ObmeNo.Connectors.SIPY.Services;
