@@ -1,0 +1,385 @@
+using SolleVia.DataAgent.ConnectorContracts;
+using ObmeNo.Connectors.SIPY.Models.AxonPrr;
+using SolleVia.Persist;
+using SolleVia.Sipy.Core.Buffers;
+using SolleVia.Sipy.Core.Options;
+using SolleVia.Sipy.Core.Services;
+using SolleVia.Sipy.Core.SIP;
+using SolleVia.Sipy.Core.TCP;
+using SolleVia.Sipy.Runtime.Metadata;
+using ObmeNo.Connectors.SIPY.ConsoleFeed;
+using ObmeNo.Connectors.SIPY.OpenScapeCsta;
+using ObmeNo.Connectors.SIPY.Services;
+using ObmeNo.Connectors.SIPY.ViperFeed;
+using ObmeNo.Connectors.TelephonyBuffer;
+using ObmeNo.Core;
+using ObmeNo.Core.Monitoring;
+using ObmeNo.Models.AppConnect;
+using ObmeNo.Models.Realtime;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace ObmeNo.Connectors.SIPY;
+
+/// <summary>
+/// SIPY audio connector: captures SIP and RTP (live, from a pcap file or in-process SIPREC),
+/// turns dialogs into realtime calls and streams their audio, with optional i3 correlation,
+/// Viper park tracking and OpenScape CSTA metadata.
+/// </summary>
+[Connector(ConnectorVersion, "SIPY_AUDIO")]
+[ConnectorVariable("network_interface", false, typeof(NetworkInterface), "Network Interface", Scope = VariableScope.Both)]
+[ConnectorVariable("Sipy:I3:Enabled", false, typeof(bool), "Enable i3 Logging Listener",
+    DefaultValue = "false", Scope = VariableScope.Both)]
+[ConnectorVariable("Sipy:I3:Port", false, typeof(string), "i3 Listener Port", Scope = VariableScope.Both)]
+[ConnectorVariable("Telephony:Buffer:Enabled", false, typeof(bool), "Enable Telephony Disk Buffer",
+    DefaultValue = "false", Scope = VariableScope.ServerOnly)]
+[ConnectorVariable("Telephony:Buffer:Directory", false, typeof(string),
+    "Telephony Buffer Directory (override)", Scope = VariableScope.Both)]
+public class SipyServiceConnector : IServiceConnector
+{
+    private const int DefaultI3Port = 8090;
+    private const string ConnectorVersion = "1.2.1";
+
+    private readonly Serilog.ILogger _logger;
+    private readonly IServiceScopeFactory _scopeFactory;
+    private readonly IServiceScope _scope;
+    private readonly AppConnectService _appConnectService;
+    private readonly StartupArgs _startupArgs;
+    private readonly TelemetryHelper _telemetryHelper;
+    private readonly SemaphoreSlim _lifecycleGate = new(1, 1);
+
+    private CancellationTokenSource _cancellationTokenSource = new();
+    private ServiceProvider? _sipyServices;
+    private SipyServiceContext? _serviceContext;
+    private SipyCapturePipeline? _pipeline;
+    private SipyWebSocketManager? _webSocketManager;
+    private RtpRouter? _rtpRouter;
+    private CallEventBridge? _callEventBridge;
+    private I3CorrelationService? _i3Correlation;
+    private I3EventListener? _i3Listener;
+    private ViperParkTracker? _viperParkTracker;
+    private OpenScapeCstaAdapter? _openScapeAdapter;
+    private RecoveryAudioBuffer? _recoveryAudioBuffer;
+    private long _locationCapabilityGeneration;
+    private string? _cdrPolicyGenerationId;
+    private bool _started;
+    private bool _disposed;
+
+    public SipyServiceConnector(
+        IServiceScopeFactory scopeFactory,
+        AppConnectService appConnectService,
+        StartupArgs startupArgs,
+        Serilog.ILogger logger,
+        TelemetryHelper telemetryHelper)
+    {
+        _logger = logger.ForContext<SipyServiceConnector>();
+        _scopeFactory = scopeFactory;
+        _scope = _scopeFactory.CreateScope();
+        _appConnectService = appConnectService;
+        _startupArgs = startupArgs;
+        _telemetryHelper = telemetryHelper;
+    }
+
+    public ConnectorDto? Configuration { get; private set; }
+
+    /// <summary>The call's positions, as loaded from the platform.</summary>
+    public PositionMapper? Positions { get; private set; }
+
+    /// <summary>The sessions of the calls this connector is capturing.</summary>
+    public AssistSessionBridge? SessionBridge { get; private set; }
+
+    public event Action<I3LogEvent>? OnI3LocationEvent;
+    public event Action<PublishRecordRequest, PrrCallCorrelationContext>? OnPrrLocationEvent;
+    public event EventHandler<SipyCallLifecycleEventArgs>? BackendCallCreated;
+    public event EventHandler<SipyCallLifecycleEventArgs>? CallEnded;
+
+    /// <summary>Raised when a start or stop moves the location capability to a new generation.</summary>
+    public event Action? LocationCapabilityGenerationChanged;
+
+    public bool IsI3EndpointReady => _i3Listener != null;
+
+    public bool IsPrrDispatchReady => OnPrrLocationEvent != null && _started;
+
+    public long LocationCapabilityGeneration => Interlocked.Read(ref _locationCapabilityGeneration);
+
+    public ConnectorGenerationState GetLocationCapabilityGenerationState(long generation)
+        => _started && generation == LocationCapabilityGeneration
+            ? ConnectorGenerationState.Active
+            : ConnectorGenerationState.Draining;
+
+    public void BindCdrPolicyGeneration(string generationId) => _cdrPolicyGenerationId = generationId;
+
+    public void UpdateConfiguration(ConnectorDto configuration)
+    {
+        Configuration = configuration;
+    }
+
+    public async Task Start()
+    {
+        await _lifecycleGate.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            if (_started) return;
+            if (Configuration == null)
+            {
+                _logger.Warning("Configuration is not set");
+                return;
+            }
+
+            _logger.Information("Starting SIPY Service Connector {Name}", Configuration.Name);
+            _cancellationTokenSource = new CancellationTokenSource();
+            try
+            {
+                await StartCore(Configuration, _cancellationTokenSource.Token).ConfigureAwait(false);
+                _started = true;
+                Interlocked.Increment(ref _locationCapabilityGeneration);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "Failed to start SIPY Service Connector {Name}", Configuration.Name);
+                await StopCore().ConfigureAwait(false);
+                throw;
+            }
+        }
+        finally
+        {
+            _lifecycleGate.Release();
+        }
+        LocationCapabilityGenerationChanged?.Invoke();
+    }
+
+    private async Task StartCore(ConnectorDto configuration, CancellationToken token)
+    {
+        var resolver = new ConnectorVariableResolver(configuration, _scope.ServiceProvider, _logger);
+        var captureSource = resolver.ResolveString("Sipy:Capture:Source", null) ?? "wire";
+        var useDirectSipRec = string.Equals(captureSource, "in_process", StringComparison.OrdinalIgnoreCase);
+        var metricsContext = ConnectorMetricsContext.From(configuration);
+        var loggerFactory = _scope.ServiceProvider.GetRequiredService<ILoggerFactory>();
+
+        var openScapeEnabled = string.Equals(resolver.ResolveString("Sipy:Wire:MetadataProvider", null),
+            "openscape_csta", StringComparison.OrdinalIgnoreCase);
+        var tcpStreamOptions = new TcpStreamOptions();
+        OpenScapeCstaOptions? cstaOptions = null;
+        if (openScapeEnabled)
+        {
+            if (!OpenScapeCstaConfiguration.TryResolve(resolver, captureSource, out tcpStreamOptions, out var resolved, out var error))
+                throw new InvalidOperationException($"Invalid OpenScape CSTA configuration: {error}");
+            cstaOptions = resolved;
+        }
+
+        // The capture graph lives in its own container, one per connector start.
+        var services = new ServiceCollection();
+        SipyServiceRegistration.RegisterSipyServicesInScope(
+            services,
+            resolver.ResolveOptions<RTPOptions>("Sipy:Rtp"),
+            resolver.ResolveOptions<B2BuaCorrelationOptions>("Sipy:B2Bua"),
+            resolver.ResolveOptions<PacketCaptureFilterOptions>("Sipy:Filter"),
+            resolver.ResolveOptions<PacketCaptureDeviceOptions>("Sipy:Device"),
+            resolver.ResolveOptions<SipOptions>("Sipy:Sip"),
+            resolver.ResolveOptions<PacketDecapsulationOptions>("Sipy:Decapsulation"),
+            resolver.ResolveOptions<TransferOptions>("Sipy:Transfer"),
+            tcpStreamOptions,
+            loggerFactory,
+            null,
+            null,
+            _logger);
+        _sipyServices = services.BuildServiceProvider();
+        var userAgentServer = _sipyServices.GetRequiredService<SIPUserAgentServer>();
+        var packetBuffer = _sipyServices.GetRequiredService<PacketBuffer>();
+        _serviceContext = new SipyServiceContext(
+            _sipyServices.GetRequiredService<PacketCaptureService>(),
+            packetBuffer,
+            _sipyServices.GetRequiredService<RTPMediaBuffer>(),
+            userAgentServer);
+
+        _recoveryAudioBuffer = CreateRecoveryAudioBuffer(configuration, resolver, loggerFactory);
+
+        Positions = new PositionMapper(_logger);
+        var positions = await _appConnectService.ListPositions(configuration.Token, token).ConfigureAwait(false);
+        if (positions != null)
+            Positions.UpdatePositions(positions);
+
+        _webSocketManager = new SipyWebSocketManager(_logger, _startupArgs, _telemetryHelper, metricsContext, _recoveryAudioBuffer);
+        var bridge = new AssistSessionBridge(
+            _logger,
+            _appConnectService,
+            Positions,
+            _webSocketManager,
+            _telemetryHelper,
+            metricsContext,
+            new CdrCollectionService(_logger),
+            captureOrigin: useDirectSipRec ? "in_process" : "wire");
+        bridge.Initialize(configuration);
+        bridge.BackendCallCreated += ForwardBackendCallCreated;
+        bridge.CallEnded += ForwardCallEnded;
+        SessionBridge = bridge;
+
+        _rtpRouter = new RtpRouter(_logger, _webSocketManager, audioBufferSink: _recoveryAudioBuffer, sessionBridge: bridge);
+        _callEventBridge = new CallEventBridge(_logger, bridge, _rtpRouter);
+        userAgentServer.OnCallStarted += _callEventBridge.MonitorCall;
+        userAgentServer.OnTransferDetected += _callEventBridge.HandleTransferDetected;
+        userAgentServer.OnCallExpired += _callEventBridge.HandleCallExpired;
+
+        if (resolver.ResolveBool("Sipy:I3:Enabled", false))
+        {
+            _i3Correlation = new I3CorrelationService(_logger, bridge, evt => OnI3LocationEvent?.Invoke(evt),
+                resolver.ResolveInt("Sipy:I3:CorrelationTtlSeconds", 300));
+            bridge.SetI3CorrelationService(_i3Correlation);
+            _i3Listener = new I3EventListener(_logger, resolver.ResolveBool("Sipy:I3:LogEvents", false));
+            _i3Listener.OnEventReceived += _i3Correlation.HandleI3Event;
+            await _i3Listener.StartAsync(resolver.ResolveInt("Sipy:I3:Port", DefaultI3Port),
+                resolver.ResolveBool("Sipy:I3:UseTls", false)).ConfigureAwait(false);
+        }
+
+        if (!ConsoleFeedConfiguration.TryResolve(resolver, captureSource, out var consoleFeed, out var consoleFeedError))
+            throw new InvalidOperationException($"Invalid console feed configuration: {consoleFeedError}");
+        if (consoleFeed.Enabled)
+        {
+            _viperParkTracker = new ViperParkTracker(ViperParkTrackerOptions.For(TimeSpan.FromMinutes(30)), _logger,
+                OpenScapeCstaMetricsContext.From(configuration, ConnectorVersion, _telemetryHelper));
+            bridge.SetViperParkLookup(_viperParkTracker);
+        }
+
+        if (cstaOptions != null)
+        {
+            _openScapeAdapter = new OpenScapeCstaAdapter(
+                packetBuffer,
+                cstaOptions,
+                new SolleVia.OpenScape.Csta.OpenScapeCstaProcessor(cstaOptions.ToProcessorOptions()),
+                _logger,
+                OpenScapeCstaMetricsContext.From(configuration, ConnectorVersion, _telemetryHelper));
+            _openScapeAdapter.Start(token);
+        }
+
+        _pipeline = new SipyCapturePipeline(
+            _logger,
+            _serviceContext,
+            bridge,
+            _startupArgs,
+            token,
+            useDirectSipRec,
+            restartRequested: reason => _logger.Warning("SIPY connector restart requested: {Reason}", reason),
+            captureRestartRequested: reason => _logger.Warning("SIPY capture restart requested: {Reason}", reason));
+        await _pipeline.StartAsync(configuration).ConfigureAwait(false);
+    }
+
+    private RecoveryAudioBuffer? CreateRecoveryAudioBuffer(ConnectorDto configuration, ConnectorVariableResolver resolver, ILoggerFactory loggerFactory)
+    {
+        if (!resolver.ResolveBool("Telephony:Buffer:Enabled", false)) return null;
+
+        var safeName = string.Join("_", (configuration.Name ?? "sipy")
+            .Split(Path.GetInvalidFileNameChars())).Replace(" ", "_");
+        var directoryOverride = resolver.ResolveString("Telephony:Buffer:Directory", null);
+        var directory = string.IsNullOrWhiteSpace(directoryOverride)
+            ? Path.Combine(Environment.CurrentDirectory, safeName, "telephony-buffer")
+            : directoryOverride;
+        var bufferOpts = new AudioBufferOptions
+        {
+            Enabled = true,
+            Directory = directory,
+            RetentionHours = resolver.ResolveInt("Telephony:Buffer:RetentionHours", 24),
+            CleanupIntervalMinutes = resolver.ResolveInt("Telephony:Buffer:CleanupIntervalMinutes", 60),
+        };
+        var sink = new FileSystemAudioBufferSink(directory, bufferOpts, loggerFactory.CreateLogger<FileSystemAudioBufferSink>());
+        var reader = new AudioBufferReader(directory, loggerFactory.CreateLogger<AudioBufferReader>());
+        return new RecoveryAudioBuffer(
+            _logger,
+            sink,
+            reader,
+            sink.PerformStartupReconciliation,
+            bufferOpts.MaxQueuedFramesPerCall + bufferOpts.FlushEveryNFrames + 100,
+            50_000);
+    }
+
+    private void ForwardBackendCallCreated(object? sender, SipyCallLifecycleEventArgs e) => BackendCallCreated?.Invoke(this, e);
+
+    private void ForwardCallEnded(object? sender, SipyCallLifecycleEventArgs e) => CallEnded?.Invoke(this, e);
+
+    /// <summary>Makes the capture pipeline fail as an unexpected crash would (agent diagnostics).</summary>
+    public void ForceCrash(string reason)
+    {
+        if (_pipeline == null)
+            throw new InvalidOperationException("SIPY capture pipeline is not running.");
+        _pipeline.ForceCrash(reason);
+    }
+
+    public async Task Stop()
+    {
+        await _lifecycleGate.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            await StopCore().ConfigureAwait(false);
+        }
+        finally
+        {
+            _lifecycleGate.Release();
+        }
+        LocationCapabilityGenerationChanged?.Invoke();
+    }
+
+    private async Task StopCore()
+    {
+        var wasStarted = _started;
+        _started = false;
+        if (wasStarted)
+            Interlocked.Increment(ref _locationCapabilityGeneration);
+        _cancellationTokenSource.Cancel();
+
+        if (_pipeline != null)
+        {
+            await _pipeline.StopAsync().ConfigureAwait(false);
+            _pipeline.Dispose();
+            _pipeline = null;
+        }
+        if (_openScapeAdapter != null)
+        {
+            await _openScapeAdapter.DisposeAsync().ConfigureAwait(false);
+            _openScapeAdapter = null;
+        }
+        _viperParkTracker?.Dispose();
+        _viperParkTracker = null;
+        if (_i3Listener != null)
+        {
+            await _i3Listener.DisposeAsync().ConfigureAwait(false);
+            _i3Listener = null;
+        }
+        _i3Correlation = null;
+        _callEventBridge = null;
+        _rtpRouter?.Dispose();
+        _rtpRouter = null;
+        if (SessionBridge != null)
+        {
+            SessionBridge.BackendCallCreated -= ForwardBackendCallCreated;
+            SessionBridge.CallEnded -= ForwardCallEnded;
+            SessionBridge.Dispose();
+            SessionBridge = null;
+        }
+        _webSocketManager?.Dispose();
+        _webSocketManager = null;
+        if (_recoveryAudioBuffer != null)
+        {
+            await _recoveryAudioBuffer.DisposeAsync().ConfigureAwait(false);
+            _recoveryAudioBuffer = null;
+        }
+        _serviceContext?.Dispose();
+        _serviceContext = null;
+        if (_sipyServices != null)
+        {
+            await _sipyServices.DisposeAsync().ConfigureAwait(false);
+            _sipyServices = null;
+        }
+        Positions = null;
+        _logger.Information("SIPY Service Connector stopped");
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (_disposed) return;
+        await Stop().ConfigureAwait(false);
+        _disposed = true;
+        _scope.Dispose();
+        _cancellationTokenSource.Dispose();
+        GC.SuppressFinalize(this);
+    }
+}
