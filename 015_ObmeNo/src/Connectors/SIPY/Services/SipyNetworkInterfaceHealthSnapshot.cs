@@ -1,5 +1,12 @@
 namespace ObmeNo.Connectors.SIPY.Services;
 
+public enum SipyNetworkLinkState
+{
+    Unknown,
+    Up,
+    Down,
+}
+
 /// <summary>
 /// Link state and receive counter of the network interface behind a capture device.
 /// </summary>

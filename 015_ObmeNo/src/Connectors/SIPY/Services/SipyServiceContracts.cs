@@ -123,12 +123,5 @@ public enum SipyCallParticipantRole
     Controller,
 }
 
-internal enum SipyNetworkLinkState
-{
-    Unknown,
-    Up,
-    Down,
-}
-
 /// <summary>The platform position a call participant sits at.</summary>
 public sealed record CallParticipantPosition(long PositionId);
