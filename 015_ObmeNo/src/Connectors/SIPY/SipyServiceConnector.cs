@@ -1,4 +1,5 @@
 using SolleVia.DataAgent.ConnectorContracts;
+using SolleVia.DataAgent.ConnectorContracts.SipRec;
 using ObmeNo.Connectors.SIPY.Models.AxonPrr;
 using SolleVia.Persist;
 using SolleVia.Sipy.Core.Buffers;
@@ -57,6 +58,7 @@ public class SipyServiceConnector : IServiceConnector
     private CallEventBridge? _callEventBridge;
     private I3CorrelationService? _i3Correlation;
     private I3EventListener? _i3Listener;
+    private PrrDispatchAdapter? _prrDispatch;
     private ViperParkTracker? _viperParkTracker;
     private OpenScapeCstaAdapter? _openScapeAdapter;
     private RecoveryAudioBuffer? _recoveryAudioBuffer;
@@ -98,7 +100,7 @@ public class SipyServiceConnector : IServiceConnector
 
     public bool IsI3EndpointReady => _i3Listener != null;
 
-    public bool IsPrrDispatchReady => OnPrrLocationEvent != null && _started;
+    public bool IsPrrDispatchReady => _prrDispatch != null;
 
     public long LocationCapabilityGeneration => Interlocked.Read(ref _locationCapabilityGeneration);
 
@@ -232,6 +234,18 @@ public class SipyServiceConnector : IServiceConnector
                 resolver.ResolveBool("Sipy:I3:UseTls", false)).ConfigureAwait(false);
         }
 
+        // PRR records reach SIPY through the host's SIPREC ingress router, when the host has one.
+        if (_scope.ServiceProvider.GetService<ISipRecIngressRouter>() is { } ingressRouter)
+        {
+            var xCallIdCorrelation = new XCallIdCorrelationService(_logger, bridge,
+                (record, context) => OnPrrLocationEvent?.Invoke(record, context));
+            bridge.SetXCallIdCorrelationService(xCallIdCorrelation);
+            _prrDispatch = new PrrDispatchAdapter(_logger, ingressRouter,
+                CncIdMatcherFactory.Create(resolver.ResolveString("Sipy:InProcess:MatchFilter", null), _logger),
+                xCallIdCorrelation, configuration.Name ?? "sipy");
+            _prrDispatch.Start();
+        }
+
         if (!ConsoleFeedConfiguration.TryResolve(resolver, captureSource, out var consoleFeed, out var consoleFeedError))
             throw new InvalidOperationException($"Invalid console feed configuration: {consoleFeedError}");
         if (consoleFeed.Enabled)
@@ -339,6 +353,11 @@ public class SipyServiceConnector : IServiceConnector
         }
         _viperParkTracker?.Dispose();
         _viperParkTracker = null;
+        if (_prrDispatch != null)
+        {
+            await _prrDispatch.DisposeAsync().ConfigureAwait(false);
+            _prrDispatch = null;
+        }
         if (_i3Listener != null)
         {
             await _i3Listener.DisposeAsync().ConfigureAwait(false);
