@@ -1,5 +1,7 @@
 using SolleVia.DataAgent.ConnectorContracts.SipRec;
 using SolleVia.Sipy.Core.SipRec.Contracts;
+using SipRecCallEvent = SolleVia.Sipy.Core.SipRec.Contracts.SipRecCallEvent;
+using SipRecMediaFrame = SolleVia.Sipy.Core.SipRec.Contracts.SipRecMediaFrame;
 using ObmeNo.Models.Realtime;
 
 namespace ObmeNo.Connectors.SIPY.Services;
@@ -118,11 +120,8 @@ public enum SipyCallParticipantRole
     CallTaker,
     Supervisor,
     ConferencedParty,
+    Controller,
 }
 
-internal enum SipyNetworkLinkState
-{
-    Unknown,
-    Up,
-    Down,
-}
+/// <summary>The platform position a call participant sits at.</summary>
+public sealed record CallParticipantPosition(long PositionId);
