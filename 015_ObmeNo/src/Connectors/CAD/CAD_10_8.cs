@@ -1,6 +1,4 @@
-using SolleVia.PlatformClient.Core;
 using ObmeNo.Core;
-using ObmeNo.Core.Factories;
 using ObmeNo.Core.Jobs;
 using ObmeNo.Core.Utils;
 using ObmeNo.Models.CAD;

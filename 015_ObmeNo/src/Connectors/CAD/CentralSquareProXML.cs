@@ -5,7 +5,6 @@ using System.Xml.Linq;
 using ObmeNo.Core;
 using ObmeNo.Core.Jobs;
 using ObmeNo.Core.Utils;
-using ObmeNo.Extensions;
 using ObmeNo.Models;
 using ObmeNo.Models.CAD;
 using ObmeNo.Models.Data;

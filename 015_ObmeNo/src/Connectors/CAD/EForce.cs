@@ -10,7 +10,6 @@ using ObmeNo.Core.Utils;
 using ObmeNo.Models;
 using ObmeNo.Models.CAD;
 using ObmeNo.Models.Data;
-using ObmeNo.Models.Types;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Quartz;

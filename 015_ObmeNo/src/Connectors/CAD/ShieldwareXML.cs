@@ -1,5 +1,4 @@
 using ObmeNo.Core;
-using ObmeNo.Core.Attributes;
 using ObmeNo.Core.Jobs;
 using ObmeNo.Core.Utils;
 using ObmeNo.Models.CAD;

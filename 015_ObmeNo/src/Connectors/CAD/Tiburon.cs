@@ -1,11 +1,9 @@
 using System.ComponentModel.DataAnnotations;
 using System.Globalization;
 using Dapper;
-using SolleVia.DataAgent.ConnectorContracts.Connector;
 using SolleVia.PlatformClient;
 using SolleVia.Sipy.Core;
 using ObmeNo.Core;
-using ObmeNo.Core.Contracts.Connector;
 using ObmeNo.Core.Jobs;
 using ObmeNo.Core.Utils;
 using ObmeNo.Models;

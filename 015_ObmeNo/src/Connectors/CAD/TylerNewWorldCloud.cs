@@ -4,7 +4,6 @@ using System.Net;
 using System.Text;
 using System.Xml.Linq;
 using ObmeNo.Core;
-using ObmeNo.Core.Interfaces;
 using ObmeNo.Core.Jobs;
 using ObmeNo.Core.Utils;
 using ObmeNo.Models.CAD;

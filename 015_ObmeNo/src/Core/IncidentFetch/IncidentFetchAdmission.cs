@@ -1,6 +1,4 @@
 using System.Security.Cryptography;
-using SolleVia.DataAgent.ConnectorContracts.Incidents;
-using SolleVia.DataAgent.ConnectorContracts.V1;
 namespace ObmeNo.Core.IncidentFetch;
 /// <summary>
 /// Outcome of deciding whether an incident fetch request is taken; Reason carries a short machine

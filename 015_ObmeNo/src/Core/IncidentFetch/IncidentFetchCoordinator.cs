@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Threading.Channels;
 using Microsoft.Extensions.Hosting;
 using ObmeNo.Core.Connections;
-using ObmeNo.Core.Security;
 using ObmeNo.Controllers;
 
 namespace ObmeNo.Core.IncidentFetch;

@@ -2,7 +2,6 @@ using System.Net.Security;
 using System.Net.WebSockets;
 using System.Security.Authentication;
 using ObmeNo.Models.CAD;
-using ObmeNo.Services.Connectors.CAD;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
