@@ -228,7 +228,7 @@ public class CISImarsXML(
                 // Records with any other status keep their files, so the same files can be picked
                 // up again next run if they are still inside the lookback window.
                 var filesToDelete = connectorRunResults.ProcessedRecords
-                    .Where(x => x.Status == ConnectorProcessedRecordStatus.SuccessSend)
+                    .Where(x => x.Status == ConnectorProcessedRecord.RecordStatus.SUCCESS)
                     .Where(x => x.Id is not null && pathsById.ContainsKey(x.Id))
                     .Select(x => pathsById[x.Id!]);
                 foreach (var path in filesToDelete)

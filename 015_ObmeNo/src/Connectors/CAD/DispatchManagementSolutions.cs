@@ -132,7 +132,7 @@ public class DispatchManagementSolutions(
                 // for failed, skipped or unmatched records remain, so a later run within the time
                 // window can retry them.
                 var pathsToDelete = result.ProcessedRecords
-                    .Where(x => x.Status == ProcessingStatus.Success && x.Id is not null && pathsById.ContainsKey(x.Id))
+                    .Where(x => x.Status == ConnectorProcessedRecord.RecordStatus.SUCCESS && x.Id is not null && pathsById.ContainsKey(x.Id))
                     .Select(x => pathsById[x.Id!])
                     .ToList();
                 Logger.Verbose("Deleting {Count} files whose data was successfully uploaded", pathsToDelete.Count);

@@ -141,7 +141,7 @@ namespace ObmeNo.Connectors.CAD
             if (heldCount > 0)
             {
                 // Held SysIds that also have a successfully uploaded closed copy in this run
-                var deliveredClosedSysIds = uploadResult.ProcessedRecords.Where(record => record.Status == ProcessingStatus.Success && record.Id != null && heldSysIds.Contains(record.Id)).Select(record => record.Id!).ToHashSet();
+                var deliveredClosedSysIds = uploadResult.ProcessedRecords.Where(record => record.Status == ConnectorProcessedRecord.RecordStatus.SUCCESS && record.Id != null && heldSysIds.Contains(record.Id)).Select(record => record.Id!).ToHashSet();
                 var outstandingSysIds = heldSysIds.Except(deliveredClosedSysIds).ToArray();
                 // Held incidents are not remembered between runs, so they are only picked up again
                 // if their file is rewritten inside the time_back window.
@@ -160,7 +160,7 @@ namespace ObmeNo.Connectors.CAD
                 // back through pathsById; this assumes the upload reports record Ids as SysIds.
                 // Ids not in the map are ignored.
                 var successCounts = uploadResult.ProcessedRecords
-                .Where(p => p.Status == ProcessingStatus.Success && p.Id != null && pathsById.ContainsKey(p.Id))
+                .Where(p => p.Status == ConnectorProcessedRecord.RecordStatus.SUCCESS && p.Id != null && pathsById.ContainsKey(p.Id))
                 .GroupBy(p => pathsById[p.Id!])
                 .ToDictionary(g => g.Key, g => g.Count());
 

@@ -195,7 +195,7 @@ public class IDNetworksXML : CADConnectorJob
                 // so we delete files whose data was successfully uploaded - this avoids silently
                 // deleting files whose data failed (or was intentionally skipped).
                 var filesToDelete = result.ProcessedRecords
-                    .Where(x => x.Status == ConnectorProcessedRecordStatus.Success && x.Id != null && pathsById.ContainsKey(x.Id))
+                    .Where(x => x.Status == ConnectorProcessedRecord.RecordStatus.SUCCESS && x.Id != null && pathsById.ContainsKey(x.Id))
                     .Select(x => pathsById[x.Id!])
                     .ToList();
 

@@ -223,7 +223,7 @@ public class ShieldwareXML : CADConnectorJob
         else
         {
             var successfulIds = baseResults.ProcessedRecords
-                .Where(x => x.Status == ConnectorProcessedRecordStatus.Success && x.Id != null)
+                .Where(x => x.Status == ConnectorProcessedRecord.RecordStatus.SUCCESS && x.Id != null)
                 .ToList();
 
             if (successfulIds.Count == 0)

@@ -241,7 +241,7 @@ public class SymposiumXML : CADConnectorJob
                 // incidents succeeds, even if others in the same file failed. The same path can
                 // come up more than once; deleting an already-deleted file does not throw.
                 IEnumerable<string> pathsToDelete = results.ProcessedRecords
-                    .Where(x => x.Status == ConnectorProcessedRecordStatus.Success
+                    .Where(x => x.Status == ConnectorProcessedRecord.RecordStatus.SUCCESS
                                 && x.Id != null
                                 && pathsById.ContainsKey(x.Id))
                     .Select(x => pathsById[x.Id!]);

@@ -101,7 +101,7 @@ public class SyntheticCAD : CADConnectorJob
 
         // Delete staging files for incidents that succeeded
         HashSet<string> successSysIds = results.ProcessedRecords
-            .Where(r => r.Status == ConnectorProcessedRecordStatus.Success && r.Id != null)
+            .Where(r => r.Status == ConnectorProcessedRecord.RecordStatus.SUCCESS && r.Id != null)
             .Select(r => r.Id!)
             .ToHashSet();
 

@@ -206,7 +206,7 @@ public class ZalviRiaXML(
             // Success and carry a known Id map back to a file.
             var processedToDelete = res
                 .ProcessedRecords.Where(x =>
-                    x.Status == ProcessStatus.Success
+                    x.Status == ConnectorProcessedRecord.RecordStatus.SUCCESS
                     && x.Id != null
                     && pathsById.ContainsKey(x.Id)
                 )
