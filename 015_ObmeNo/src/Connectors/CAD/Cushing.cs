@@ -1,5 +1,6 @@
 using Dapper;
 using ObmeNo.Core;
+using ObmeNo.Core.Jobs;
 using ObmeNo.Core.Utils;
 using ObmeNo.Models.CAD;
 using Microsoft.Data.SqlClient;
