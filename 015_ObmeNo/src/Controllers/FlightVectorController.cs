@@ -79,7 +79,7 @@ public sealed class FlightVectorController : ControllerBase
             // false leaves a still-valid certificate in place.
             if (options!.TlsCertificateMode == FlightVectorTlsCertificateMode.Managed)
             {
-                using var certificate = await managedCertificateService.EnsureServerCertificateAsync(connectorId, options.TlsEndpointAddress, forceRenew: false, cancellationToken);
+                using var certificate = await managedCertificateService.EnsureServerCertificateAsync(connectorId, options.TlsEndpointAddress, forceRenewal: false, cancellationToken);
                 // Only a renewed certificate is handed to a running listener, so a plain status
                 // check in prepare never swaps the live certificate.
                 ApplyReplacementIfRunning(connectorId, certificate);
@@ -88,7 +88,7 @@ public sealed class FlightVectorController : ControllerBase
             {
                 // Manual mode only checks that the thumbprint loads; the certificate is disposed
                 // at once and a failure surfaces as a 400 through the catch below.
-                using var manualServerCertificate = FlightVectorHttpsCertificateLoader.LoadRequired(options.TlsCertificateThumbprint, logger, includeIntermediates: false);
+                using var manualServerCertificate = FlightVectorHttpsCertificateLoader.LoadRequired(options.TlsCertificateThumbprint, logger);
             }
 
             return Ok(await BuildStatus(options, cancellationToken));
@@ -144,7 +144,7 @@ public sealed class FlightVectorController : ControllerBase
         {
             // forceRenew true issues a new server certificate even when the current one is not yet
             // due.
-            using var certificate = await managedCertificateService.EnsureServerCertificateAsync(connectorId, options.TlsEndpointAddress, forceRenew: true, cancellationToken);
+            using var certificate = await managedCertificateService.EnsureServerCertificateAsync(connectorId, options.TlsEndpointAddress, forceRenewal: true, cancellationToken);
             ApplyReplacementIfRunning(connectorId, certificate);
             return Ok(await BuildStatus(options, cancellationToken));
         }
@@ -232,7 +232,7 @@ public sealed class FlightVectorController : ControllerBase
 
         try
         {
-            using var serverCertificate = FlightVectorHttpsCertificateLoader.LoadRequired(options.TlsCertificateThumbprint, logger, includeIntermediates: false);
+            using var serverCertificate = FlightVectorHttpsCertificateLoader.LoadRequired(options.TlsCertificateThumbprint, logger);
             // With no configured endpoint address the SAN check is skipped and the certificate
             // counts as ready.
             bool matchesEndpoint = string.IsNullOrWhiteSpace(options.TlsEndpointAddress)

@@ -180,7 +180,7 @@ public class CSIInfoshare : CADConnectorJob
                 connection,
                 qry,
                 new { TimeBegin = config.TimeBegin.LocalDateTime, TimeEnd = config.TimeEnd.LocalDateTime, ClosedStatus },
-                logLevel: Serilog.Events.LogEventLevel.Warning))
+                logFail: Serilog.Events.LogEventLevel.Warning))
                 .Where(incident => incident.SysId != null)
                 .ToDictionary(incident => incident.SysId!);
 
@@ -215,7 +215,7 @@ public class CSIInfoshare : CADConnectorJob
                 connection,
                 notesQry,
                 new { Ids = incidentIds },
-                logLevel: Serilog.Events.LogEventLevel.Warning);
+                logFail: Serilog.Events.LogEventLevel.Warning);
             List<CADIncidentRecordNote> queryResult = incidentNotesResult.ToList();
             notes = queryResult;
 
@@ -264,7 +264,7 @@ public class CSIInfoshare : CADConnectorJob
                 connection,
                 respondersQry,
                 new { Ids = incidentIds },
-                logLevel: Serilog.Events.LogEventLevel.Warning);
+                logFail: Serilog.Events.LogEventLevel.Warning);
             var queryResult = incidentRespondersResult.ToList();
             responders = queryResult;
 

@@ -199,7 +199,7 @@ public class CentralSquareOneSolution(IHttpClientFactory httpClientFactory, ILog
             {
                 try
                 {
-                    await LoggedQuery<object>(connection, ColumnProbeQuery(sqlConfig.SourceInmain, sqlConfig.ResponseAreaColumn), logLevel: Serilog.Events.LogEventLevel.Debug);
+                    await LoggedQuery<object>(connection, ColumnProbeQuery(sqlConfig.SourceInmain, sqlConfig.ResponseAreaColumn), logFail: Serilog.Events.LogEventLevel.Debug);
                     sqlConfig.ResponseAreaColumnExists = true;
                 }
                 catch (SqlException missing) when (missing.Number == 207)
@@ -215,7 +215,7 @@ public class CentralSquareOneSolution(IHttpClientFactory httpClientFactory, ILog
             // Probe for the optional `inmain.business` column.
             try
             {
-                await LoggedQuery<object>(connection, ColumnProbeQuery(sqlConfig.SourceInmain, LocationNameColumn), logLevel: Serilog.Events.LogEventLevel.Debug);
+                await LoggedQuery<object>(connection, ColumnProbeQuery(sqlConfig.SourceInmain, LocationNameColumn), logFail: Serilog.Events.LogEventLevel.Debug);
                 sqlConfig.LocationNameColumnExists = true;
             }
             catch (Exception e)
@@ -310,7 +310,7 @@ WHERE n.eventid IN({sysIds})";
                         var mpsTimeColumn = MpsPreferredTimeColumn;
                         try
                         {
-                            await LoggedQuery<object>(connection, MedicalProtocolProbeQuery(sqlConfig.SourceIncilog), logLevel: Serilog.Events.LogEventLevel.Debug);
+                            await LoggedQuery<object>(connection, MedicalProtocolProbeQuery(sqlConfig.SourceIncilog), logFail: Serilog.Events.LogEventLevel.Debug);
                         }
                         catch (SqlException missing) when (missing.Number == 207)
                         {

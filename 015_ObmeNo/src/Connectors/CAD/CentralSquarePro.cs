@@ -495,7 +495,7 @@ public class CentralSquarePro : CADConnectorJob
             var finalFilters = (new[] { "username=" + _user, "password=" + password }).Concat(filters).ToArray();
             // The decrypted password is also passed separately to the request helper.
             var response = await HttpUtils.GetRequestSecure(_requestConfig!, _host + "/" + interfaceName + ".json", Logger, finalFilters,
-                new ez<string>(password));
+                new[] { password });
             // Any status other than 200, including other 2xx codes, is logged and treated as no
             // data.
             if (response.StatusCode != System.Net.HttpStatusCode.OK)

@@ -65,12 +65,12 @@ public class Cyrun : CADConnectorJob
     
         // Obtain actual time back based on the potential backfill variables
         var timeInterval = Core.Utils.Utils.CalculateTimeInterval(
-            configuredFixed: QuartzUtils.IsConnectorParameterTrue(context, "time_fixed"),
-            timeBack: QuartzUtils.TrimmedParam(context, "time_back"),
+            timeFixed: QuartzUtils.IsConnectorParameterTrue(context, "time_fixed"),
+            timeBackString: QuartzUtils.TrimmedParam(context, "time_back"),
             defaultTimeBack: DefaultTimeBack,
-            timeBegin: QuartzUtils.TrimmedParam(context, "time_begin"),
-            timeEnd: QuartzUtils.TrimmedParam(context, "time_end"),
-            logger: Logger);
+            beginString: QuartzUtils.TrimmedParam(context, "time_begin"),
+            endString: QuartzUtils.TrimmedParam(context, "time_end"),
+            log: Logger);
 
         DateTimeOffset timeBegin;
         DateTimeOffset timeEnd;

@@ -172,7 +172,7 @@ WHERE
                         // If the notes query fails, the run continues with an empty note list and
                         // the incidents are still uploaded without notes.
                         notes = (await LoggedQuery<CADIncidentRecordNote>(
-                            conn, notesSql, idsParam, logLevel: LogEventLevel.Verbose))
+                            conn, notesSql, idsParam, logFail: LogEventLevel.Verbose))
                             .Where(n => n.IncidentId != null)
                             .ToList();
                     }
@@ -213,7 +213,7 @@ WHERE
                         // event id used for notes, because ActiveUnitHistory links rows through
                         // AssignedAgencyEventId.
                         responderRecords = (await LoggedQuery<ResponderRecord>(
-                            conn, respondersSql, agencyIdsParam, logLevel: LogEventLevel.Verbose))
+                            conn, respondersSql, agencyIdsParam, logFail: LogEventLevel.Verbose))
                             .Where(x => x.IncidentId != null)
                             .ToList();
                     }

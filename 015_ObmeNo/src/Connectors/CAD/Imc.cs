@@ -85,7 +85,7 @@ public class Imc(
         {
             try
             {
-                var personnelRows = await LoggedQuery<PersonnelRow>(connection, "SELECT RTRIM(ID) AS Id, FirstName, LastName FROM PersonnelFileInfo", queryTimeoutSeconds: PersonnelQueryTimeoutSeconds);
+                var personnelRows = await LoggedQuery<PersonnelRow>(connection, "SELECT RTRIM(ID) AS Id, FirstName, LastName FROM PersonnelFileInfo", commandTimeout: PersonnelQueryTimeoutSeconds);
                 foreach (var p in personnelRows)
                 {
                     // Rows with a blank ID are skipped because they can't be looked up.

@@ -57,16 +57,16 @@ public class LETG_CAD_SQL : CADConnectorJob
 
         await using SqlConnection connection = SQLUtils.OpenMSSQLConnection(Logger, context);
 
-        var fixedTime = context.IsConnectorParameterTrue("time_fixed");
-        var timeBackString = context.TrimmedParam("time_back");
-        var timeBeginString = context.TrimmedParam("time_begin");
-        var timeEndString = context.TrimmedParam("time_end");
+        var fixedTime = QuartzUtils.IsConnectorParameterTrue(context, "time_fixed");
+        var timeBackString = QuartzUtils.TrimmedParam(context, "time_back");
+        var timeBeginString = QuartzUtils.TrimmedParam(context, "time_begin");
+        var timeEndString = QuartzUtils.TrimmedParam(context, "time_end");
         var timeInterval = Utils.CalculateTimeInterval(fixedTime, timeBackString, DefaultTimeBack, timeBeginString, timeEndString, Logger);
         DateTimeOffset timeBegin, timeEnd;
-        // Tuple is deconstructed as (TimeBegin, TimeEnd) despite the temp names; order matches
+        // Tuple is deconstructed as (begin, end) despite the temp names; order matches
         // Config, so begin stays before end. A null interval means the parameters could not be
         // parsed, and the run ends with empty results.
-        if( timeInterval is { TimeBegin: var tempTimeEnd, TimeEnd: var tempTimeBegin })
+        if( timeInterval is (var tempTimeEnd, var tempTimeBegin))
         {
             (timeBegin, timeEnd) = (tempTimeEnd, tempTimeBegin);
         }
@@ -325,7 +325,7 @@ public class LETG_CAD_SQL : CADConnectorJob
         // CreateDT is compared as local server time, so the offsets are converted to LocalDateTime
         // first. BETWEEN includes both ends, so an incident exactly on a boundary can appear in
         // two adjacent runs.
-        IEnumerable<CADIncidentRecord> incidentsReader = await LoggedQuery<CADIncidentRecord>(connection, sql, new { TimeBegin = config.TimeBegin.LocalDateTime, TimeEnd = config.TimeEnd.LocalDateTime }, logEventLevel: Serilog.Events.LogEventLevel.Error);
+        IEnumerable<CADIncidentRecord> incidentsReader = await LoggedQuery<CADIncidentRecord>(connection, sql, new { TimeBegin = config.TimeBegin.LocalDateTime, TimeEnd = config.TimeEnd.LocalDateTime }, logFail: Serilog.Events.LogEventLevel.Error);
 
         return incidentsReader.ToList();
     }
@@ -343,7 +343,7 @@ public class LETG_CAD_SQL : CADConnectorJob
 
         try
         {
-            var queryResults = await LoggedQuery<(string, string)>(connection, sql, new { Codes = incidentTypeSet }, logEventLevel: Serilog.Events.LogEventLevel.Verbose);
+            var queryResults = await LoggedQuery<(string, string)>(connection, sql, new { Codes = incidentTypeSet }, logFail: Serilog.Events.LogEventLevel.Verbose);
 
             // A code can match several CodeValue rows or several verbiage rows, so only the first
             // description per code is kept to avoid duplicate keys in ToDictionary.
@@ -383,7 +383,7 @@ public class LETG_CAD_SQL : CADConnectorJob
                 CallTakers = callTakers,
                 LogonRelevanceBegin = logonRelevanceBegin,
                 LogonRelevanceEnd = logonRelevanceEnd
-            }, logEventLevel: Serilog.Events.LogEventLevel.Warning);
+            }, logFail: Serilog.Events.LogEventLevel.Warning);
             return logons.ToList();
         }
         catch (Exception ex)
@@ -410,7 +410,7 @@ public class LETG_CAD_SQL : CADConnectorJob
 
         try
         {
-            var notesResults = await LoggedQuery<CADIncidentRecordNote>(connection, sql, new { SysIds = sysIds }, logEventLevel: Serilog.Events.LogEventLevel.Warning);
+            var notesResults = await LoggedQuery<CADIncidentRecordNote>(connection, sql, new { SysIds = sysIds }, logFail: Serilog.Events.LogEventLevel.Warning);
 
             // Convert to dictionary for easy lookup
             return notesResults
@@ -454,7 +454,7 @@ public class LETG_CAD_SQL : CADConnectorJob
             """;
         try
         {
-            var respondersResults = await LoggedQuery<CADIncidentResponder>(connection, sql, new { SysIds = sysIds }, logEventLevel: Serilog.Events.LogEventLevel.Warning);
+            var respondersResults = await LoggedQuery<CADIncidentResponder>(connection, sql, new { SysIds = sysIds }, logFail: Serilog.Events.LogEventLevel.Warning);
 
             // Convert to dictionary for easy lookup
             return respondersResults

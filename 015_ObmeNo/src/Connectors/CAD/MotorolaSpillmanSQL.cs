@@ -710,7 +710,7 @@ WHERE closed BETWEEN @TimeBegin AND @TimeEnd";
                 {
                     TimeBegin = config.TimeBegin,
                     TimeEnd = config.TimeEnd
-                }, logLevel: LogEventLevel.Error);
+                }, logFail: LogEventLevel.Error);
 
                 cdhistEntries = cdhistResults.ToList();
             }

@@ -46,7 +46,7 @@ public class Pulsium(
         context.MergedJobDataMap.TryGetString("fallback_lookback_hours", out fallbackHoursRaw);
         // Any value that is missing or not a positive integer falls back to 2, and the flag lets
         // the warning below report the raw value.
-        var fallbackHours = StaleCursorLookback.ResolvePositiveIntSetting(fallbackHoursRaw, defaultMinutes: 2, out var fallbackWasInvalid);
+        var fallbackHours = StaleCursorLookback.ResolvePositiveIntSetting(fallbackHoursRaw, defaultValue: 2, out var fallbackWasInvalid);
         if (fallbackWasInvalid)
         {
             Logger.Warning("Invalid fallback_lookback_hours {Raw}; using default 2", fallbackHoursRaw);
@@ -55,7 +55,7 @@ public class Pulsium(
         string? maxHoursRaw;
         context.MergedJobDataMap.TryGetString("max_lookback_hours", out maxHoursRaw);
         // Any value that is missing or not a positive integer falls back to 8.
-        var maxHours = StaleCursorLookback.ResolvePositiveIntSetting(maxHoursRaw, defaultMinutes: 8, out var maxWasInvalid);
+        var maxHours = StaleCursorLookback.ResolvePositiveIntSetting(maxHoursRaw, defaultValue: 8, out var maxWasInvalid);
         if (maxWasInvalid)
         {
             Logger.Warning("Invalid max_lookback_hours {Raw}; using default 8", maxHoursRaw);
@@ -159,7 +159,7 @@ WHERE ch.UTC_CLOSED >= @startParam
                 Logger.Verbose("Executing notes query: {cadNotesQuery}", cadNotesQuery);
                 // The buffered flag is true, so all notes are read before the loop adds them to
                 // incidents.
-                var notesResult = connection.Query<CADIncidentRecordNote>(cadNotesQuery, null, null, true);
+                var notesResult = connection.Query<CADIncidentRecordNote>(cadNotesQuery, buffered: true);
                 foreach (var note in notesResult)
                 {
                     if (note.IncidentId != null)
@@ -207,7 +207,7 @@ FROM [dbo].[UNIT_HISTORY] uh
 WHERE uh.call IN (" + string.Join(",", idList) + @")
 ";
                 Logger.Verbose("Executing responders query: {cadIncidentRespondersQuery}", tempCADIncidentRespondersQuery);
-                var respondersResult = connection.Query<ResponderRecord>(tempCADIncidentRespondersQuery, null, null, true);
+                var respondersResult = connection.Query<ResponderRecord>(tempCADIncidentRespondersQuery, buffered: true);
                 // All status rows for one unit on one incident are merged into a single responder.
                 var grouped = respondersResult.GroupBy(r => new { r.UnitName, r.IncidentId });
                 foreach (var responderGroup in grouped)

@@ -489,7 +489,7 @@ public class RedAlert(
             .Select(x => x.Trim())
             .ToList();
 
-        var utc = context.IsConnectorParameterTrue("utc");
+        var utc = QuartzUtils.IsConnectorParameterTrue(context, "utc");
 
         context.MergedJobDataMap.TryGetString("fallback_lookback_hours", out var fallbackHoursString);
         var fallbackHours = StaleCursorLookback.ResolvePositiveIntSetting(fallbackHoursString, DefaultFallbackHours, out var fallbackHoursInvalid);
@@ -505,7 +505,7 @@ public class RedAlert(
             Logger.Warning("Invalid max_lookback_hours {Raw}; using default {Default}", maxHoursString, DefaultMaxLookbackHours);
         }
 
-        var includeNoUnitCloses = context.IsConnectorParameterTrue("include_calls_without_units");
+        var includeNoUnitCloses = QuartzUtils.IsConnectorParameterTrue(context, "include_calls_without_units");
         var noUnitLookbackMinutes = DefaultNoUnitLookbackMinutes;
         if (includeNoUnitCloses)
         {

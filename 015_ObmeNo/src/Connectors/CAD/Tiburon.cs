@@ -244,11 +244,11 @@ public class Tiburon : CADConnectorJob
         string noLock,
         List<string> agenciesList)
     {
-        var range = ParseBackfillRange(context.TrimmedParam("query.time_begin"), context.TrimmedParam("query.time_end"), Logger);
+        var range = ParseBackfillRange(QuartzUtils.TrimmedParam(context, "query.time_begin"), QuartzUtils.TrimmedParam(context, "query.time_end"), Logger);
         if (range == null) return null;
 
         var (begin, end) = range.Value;
-        var split = ResolveSplitDuration(context.TrimmedParam("query.time_split"));
+        var split = ResolveSplitDuration(QuartzUtils.TrimmedParam(context, "query.time_split"));
         var chunks = Core.Utils.Utils.SplitTimeInterval(begin, end, split);
         // The chunk count is checked before any query runs. For example, a 60-day range with a
         // 1-hour split gives 1440 chunks and is refused.
@@ -345,10 +345,10 @@ public class Tiburon : CADConnectorJob
 
         // NOLOCK is on by default. It is off only when the parameter is set to something that is
         // not true.
-        var nolock = context.TrimmedParam("nolock") == null || context.IsConnectorParameterTrue("nolock");
+        var nolock = QuartzUtils.TrimmedParam(context, "nolock") == null || QuartzUtils.IsConnectorParameterTrue(context, "nolock");
         var noLock = nolock ? "WITH (NOLOCK)" : string.Empty;
 
-        var viewsMode = context.IsConnectorParameterTrue("querytype.useviews");
+        var viewsMode = QuartzUtils.IsConnectorParameterTrue(context, "querytype.useviews");
 
         await using var connection = SQLUtils.OpenMSSQLConnection(Logger, context);
 
@@ -379,7 +379,7 @@ public class Tiburon : CADConnectorJob
             object? rollingLastTimeParam = null;
 
             IEnumerable<CADIncidentRecord> records;
-            if (context.IsConnectorParameterTrue("query.time_fixed"))
+            if (QuartzUtils.IsConnectorParameterTrue(context, "query.time_fixed"))
             {
                 backfillMode = true;
                 var backfillRecords = await QueryViewsModeBackfill(connection, context, incidentView.Trim(), noLock, agenciesList);

@@ -256,11 +256,11 @@ namespace ObmeNo.Connectors.CAD
             var closedCallFilter = ClosedCallFilterKind.ClosedFlag;
             // Disposition takes precedence over closed time. With neither flag set, the ClosedFlag
             // element decides.
-            if (context.IsConnectorParameterTrue("callclosed.disposition"))
+            if (QuartzUtils.IsConnectorParameterTrue(context, "callclosed.disposition"))
             {
                 closedCallFilter = ClosedCallFilterKind.Disposition;
             }
-            else if (context.IsConnectorParameterTrue("callclosed.closedtime"))
+            else if (QuartzUtils.IsConnectorParameterTrue(context, "callclosed.closedtime"))
             {
                 closedCallFilter = ClosedCallFilterKind.ClosedTime;
             }
@@ -283,9 +283,9 @@ namespace ObmeNo.Connectors.CAD
                 deleteFiles,
                 hoursBack,
                 closedCallFilter,
-                context.IsConnectorParameterTrue("incident_type.fire"),
-                context.IsConnectorParameterTrue("incident_type.agency_calltype"),
-                context.IsConnectorParameterTrue("initial_location")
+                QuartzUtils.IsConnectorParameterTrue(context, "incident_type.fire"),
+                QuartzUtils.IsConnectorParameterTrue(context, "incident_type.agency_calltype"),
+                QuartzUtils.IsConnectorParameterTrue(context, "initial_location")
             );
             Logger?.Information("Using {AuthType} for network share access",
                 useIntegratedSecurity ? "integrated security (gMSA)" : "explicit credentials");

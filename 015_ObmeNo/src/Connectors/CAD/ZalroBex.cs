@@ -64,12 +64,12 @@ public class ZalroBex(
         try
         {
         var timeInterval = Utils.CalculateTimeInterval(
-            isFixed: QuartzUtils.IsConnectorParameterTrue(context, "time_fixed"),
-            timeBack: QuartzUtils.TrimmedParam(context, "time_back"),
+            timeFixed: QuartzUtils.IsConnectorParameterTrue(context, "time_fixed"),
+            timeBackString: QuartzUtils.TrimmedParam(context, "time_back"),
             defaultTimeBack: DefaultTimeBack,
-            fixedBeginString: QuartzUtils.TrimmedParam(context, "time_begin"),
-            fixedEndString: QuartzUtils.TrimmedParam(context, "time_end"),
-            logger: Logger);
+            beginString: QuartzUtils.TrimmedParam(context, "time_begin"),
+            endString: QuartzUtils.TrimmedParam(context, "time_end"),
+            log: Logger);
 
         // A null interval means no usable time range could be derived, and the run ends without
         // querying.

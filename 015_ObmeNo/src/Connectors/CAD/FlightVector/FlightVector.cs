@@ -135,8 +135,7 @@ public class FlightVector : IServiceConnector, IReportsStartOutcome
                 _certificateProvider = new FlightVectorServerCertificateProvider(
                     FlightVectorHttpsCertificateLoader.LoadRequired(
                         options.TlsCertificateThumbprint!,
-                        _logger,
-                        requireExportableHardwareProtectedKey: true));
+                        _logger));
             }
             _listener = new FlightVectorWebhookListener(options, spoolStore, _certificateProvider, _logger);
             _cancellationTokenSource = new System.Threading.CancellationTokenSource();
@@ -293,7 +292,7 @@ public class FlightVector : IServiceConnector, IReportsStartOutcome
                 using var result = await _managedCertificateService.EnsureServerCertificateAsync(
                     options.ConnectorId,
                     options.TlsEndpointAddress,
-                    forceNew: false,
+                    forceRenewal: false,
                     cancellationToken);
                 if (result.Renewed)
                 {

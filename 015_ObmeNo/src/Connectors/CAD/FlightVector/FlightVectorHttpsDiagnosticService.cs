@@ -77,8 +77,7 @@ public sealed class FlightVectorHttpsDiagnosticService
             {
                 serverCertificate = FlightVectorHttpsCertificateLoader.LoadRequired(
                     options.TlsCertificateThumbprint,
-                    logger,
-                    allowUntrusted: false);
+                    logger);
             }
 
             steps.Add(Passed(
