@@ -160,6 +160,9 @@ public class RedAlert(
         return row.NoUnitClose || IsReadyForUpload(row);
     }
 
+    // A closed incident is ready for upload.
+    private static bool IsReadyForUpload(CADIncidentRecord record) => record.ClosedAt.HasValue;
+
     // Clamp the no-unit lookback to the documented maximum.
     internal static int ClampNoUnitLookback(int minutes, out bool clamped)
     {
