@@ -58,7 +58,7 @@ public class ShieldwareXML : CADConnectorJob
 
         // A time_back value that is missing or does not parse falls back to one hour without any
         // warning.
-        if (QuartzUtils.TryParseParam<TimeSpan>(context, "time_back", out var timeBack))
+        if (QuartzUtils.TryParseParam<TimeSpan>(context, "time_back", null, out var timeBack))
         {
             config = new()
             {
