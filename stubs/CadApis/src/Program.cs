@@ -1,0 +1,66 @@
+// Stand-in for the HTTP APIs of the CAD sources the agent's API connectors read, serving their
+// routes as the connectors call them and answering from a data file given at its start. A plain
+// ASP.NET Core program for 127.0.0.1; it decides nothing beyond what the file holds.
+//
+//   dotnet run --project stubs/CadApis -- --data cad-apis.json --urls http://127.0.0.1:5096
+//
+// Served so far: ARMS (ArmsApi connector, base URL http://127.0.0.1:5096/arms):
+//   GET /arms/api/v1/incident?eventDateTimeFrom&eventDateTimeTo&pageSize&pageNumber  (X-ApiKey)
+//   GET /arms/api/v1/incident/{id}, /units, /notes
+// Data file: { "Arms": { "ApiKey": "...", "Incidents": [ { "id": "1", "eventDateTime": "2026-01-01T10:00:00Z",
+//   ...detail fields as the connector reads them..., "units": [ ... ], "notes": [ ... ] } ] } }
+
+using System.Globalization;
+using System.Text.Json.Nodes;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.Logging.SetMinimumLevel(LogLevel.Warning).AddFilter("Microsoft.Hosting.Lifetime", LogLevel.Information);
+var dataFile = Path.GetFullPath(builder.Configuration["data"] ?? throw new ArgumentException("--data <file> is required"));
+var app = builder.Build();
+
+JsonObject Section(string name) => JsonNode.Parse(File.ReadAllText(dataFile))?[name] as JsonObject ?? new JsonObject();
+
+bool ArmsAuthorized(HttpRequest request)
+    => Section("Arms")["ApiKey"]?.GetValue<string>() is not { } key || request.Headers["X-ApiKey"] == key;
+
+IEnumerable<JsonObject> ArmsIncidents() => (Section("Arms")["Incidents"] as JsonArray ?? []).OfType<JsonObject>();
+
+app.MapGet("/arms/api/v1/incident", (HttpRequest request, DateTimeOffset? eventDateTimeFrom, DateTimeOffset? eventDateTimeTo, int? pageSize, int? pageNumber) =>
+{
+    if (!ArmsAuthorized(request)) return Results.Unauthorized();
+    var size = pageSize is > 0 ? pageSize.Value : 100;
+    var page = pageNumber is > 0 ? pageNumber.Value : 1;
+    var items = ArmsIncidents()
+        .Where(i => DateTimeOffset.TryParse(i["eventDateTime"]?.GetValue<string>(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var at)
+            && (eventDateTimeFrom is null || at >= eventDateTimeFrom) && (eventDateTimeTo is null || at <= eventDateTimeTo))
+        .OrderBy(i => i["eventDateTime"]?.GetValue<string>(), StringComparer.Ordinal)
+        .Skip((page - 1) * size).Take(size)
+        .Select(i => new JsonObject { ["id"] = i["id"]?.DeepClone(), ["eventDateTime"] = i["eventDateTime"]?.DeepClone() });
+    Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} ARMS list {eventDateTimeFrom:o}..{eventDateTimeTo:o} page {page}");
+    return Results.Json(new JsonObject { ["items"] = new JsonArray(items.ToArray<JsonNode?>()) });
+});
+
+app.MapGet("/arms/api/v1/incident/{id}", (HttpRequest request, string id) =>
+{
+    if (!ArmsAuthorized(request)) return Results.Unauthorized();
+    var incident = ArmsIncidents().FirstOrDefault(i => i["id"]?.ToString() == id);
+    if (incident is null) return Results.NotFound();
+    var detail = (JsonObject)incident.DeepClone();
+    detail.Remove("units");
+    detail.Remove("notes");
+    return Results.Json(detail);
+});
+
+app.MapGet("/arms/api/v1/incident/{id}/{child:regex(^(units|notes)$)}", (HttpRequest request, string id, string child) =>
+{
+    if (!ArmsAuthorized(request)) return Results.Unauthorized();
+    var incident = ArmsIncidents().FirstOrDefault(i => i["id"]?.ToString() == id);
+    if (incident is null) return Results.NotFound();
+    return Results.Json(new JsonObject
+    {
+        ["items"] = incident[child]?.DeepClone() ?? new JsonArray(),
+        ["metadata"] = new JsonObject { ["nextPageUrl"] = null },
+    });
+});
+
+app.Run();
