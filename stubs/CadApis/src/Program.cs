@@ -7,8 +7,11 @@
 // Served so far: ARMS (ArmsApi connector, base URL http://127.0.0.1:5096/arms):
 //   GET /arms/api/v1/incident?eventDateTimeFrom&eventDateTimeTo&pageSize&pageNumber  (X-ApiKey)
 //   GET /arms/api/v1/incident/{id}, /units, /notes
+//   CAD 365 Labs (CAD365LabsApi connector, request URL http://127.0.0.1:5096/cad365labs/incidents):
+//   GET /cad365labs/incidents?StartDate=M-d-yyyy&EndDate=M-d-yyyy  (SecretKey), incidents started in those days
 // Data file: { "Arms": { "ApiKey": "...", "Incidents": [ { "id": "1", "eventDateTime": "2026-01-01T10:00:00Z",
-//   ...detail fields as the connector reads them..., "units": [ ... ], "notes": [ ... ] } ] } }
+//   ...detail fields as the connector reads them..., "units": [ ... ], "notes": [ ... ] } ] },
+//   "Cad365Labs": { "SecretKey": "...", "Incidents": [ { "Id", "StartedAt", "EndedAt", ... } ] } }
 
 using System.Globalization;
 using System.Text.Json.Nodes;
@@ -61,6 +64,21 @@ app.MapGet("/arms/api/v1/incident/{id}/{child:regex(^(units|notes)$)}", (HttpReq
         ["items"] = incident[child]?.DeepClone() ?? new JsonArray(),
         ["metadata"] = new JsonObject { ["nextPageUrl"] = null },
     });
+});
+
+app.MapGet("/cad365labs/incidents", (HttpRequest request, string? startDate, string? endDate) =>
+{
+    var section = Section("Cad365Labs");
+    if (section["SecretKey"]?.GetValue<string>() is { } key && request.Headers["SecretKey"] != key) return Results.Unauthorized();
+    if (!DateTime.TryParseExact(startDate, "M-d-yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var start)
+        || !DateTime.TryParseExact(endDate, "M-d-yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var end))
+        return Results.BadRequest();
+    var items = (section["Incidents"] as JsonArray ?? []).OfType<JsonObject>()
+        .Where(i => DateTime.TryParse(i["StartedAt"]?.GetValue<string>(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var at)
+            && at.Date >= start && at.Date <= end)
+        .Select(i => i.DeepClone());
+    Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} CAD365LABS {startDate}..{endDate}");
+    return Results.Json(new JsonArray(items.ToArray()));
 });
 
 app.Run();
