@@ -1,0 +1,38 @@
+using ObmeNo.Connectors.CAD.FlightVector;
+using Xunit;
+
+namespace ObmeNo.Tests.Cad;
+
+public class FlightVectorParsingTests
+{
+    [Fact]
+    public void AClosedUpdateBecomesAnIncidentClosedAtItsCloseTime()
+    {
+        var result = FlightVectorRequestParser.Parse("""
+            { "number": "FV-7", "callType": "Scene", "closeTime": "2026-12-13T10:30:00Z", "time": "2026-12-13T10:00:00Z",
+              "scenePosition": { "lat": 40.5, "lng": -74.25 }, "reasonForClose": "Done" }
+            """);
+
+        Assert.True(result is { Success: true, IsClosed: true });
+        Assert.Equal("FV-7", result.Incident!.SysId);
+        Assert.Equal("Scene", result.Incident.IncidentType);
+        Assert.Equal(new DateTime(2026, 12, 13, 10, 30, 0), result.Incident.ClosedAt!.Value.ToUniversalTime());
+        Assert.Equal("Done", result.Incident.Disposition);
+    }
+
+    [Theory]
+    [InlineData("""{ "number": "FV-7", "time": "2026-12-13T10:00:00Z" }""", true, null)]
+    [InlineData("""{ "completed": true }""", false, "Closed FlightVector payload is missing required number.")]
+    [InlineData("""[1]""", false, "FlightVector payload must be a JSON object.")]
+    [InlineData("""{ "number": """, false, "Malformed JSON")]
+    public void OpenUpdatesAreSkippedAndBadPayloadsFail(string json, bool success, string? error)
+    {
+        var result = FlightVectorRequestParser.Parse(json);
+
+        Assert.Equal(success, result.Success);
+        Assert.False(result.IsClosed);
+        Assert.Null(result.Incident);
+        if (error is null) Assert.Null(result.Error);
+        else Assert.StartsWith(error, result.Error);
+    }
+}
