@@ -36,3 +36,37 @@ public class FlightVectorParsingTests
         else Assert.StartsWith(error, result.Error);
     }
 }
+
+public class FlightVectorSpoolingTests
+{
+    private sealed class Uploader(Func<string, FlightVectorUploadResult> answer) : IFlightVectorCadUploader
+    {
+        public Task<FlightVectorUploadResult> UploadAsync(ObmeNo.Models.CAD.CADIncidentRecord incident, ObmeNo.Models.AppConnect.ConnectorDto connector, CancellationToken cancellationToken = default)
+            => Task.FromResult(answer(incident.SysId!));
+    }
+
+    [Fact]
+    public async Task APassUploadsClosedIncidentsQuarantinesUnparseableOnesAndKeepsFailedUploadsPending()
+    {
+        var root = Directory.CreateTempSubdirectory("fv-spool-").FullName;
+        var store = new FlightVectorSpoolStore(root);
+        await store.EnqueueAsync("A", """{ "number": "A", "completed": true }""");
+        await store.EnqueueAsync("B", """{ "completed": true }""");
+        await store.EnqueueAsync("C", """{ "number": "C", "completed": true }""");
+        await store.EnqueueAsync("D", """{ "number": "D", "completed": true }""");
+        var connector = new ObmeNo.Models.AppConnect.ConnectorDto { Id = 1, Token = "t", Name = "fv", LogLevel = "Information", Type = "FLIGHT_VECTOR", CronExpression = "", Variables = [] };
+        var uploader = new Uploader(id => id switch
+        {
+            "A" => FlightVectorUploadResult.Uploaded(),
+            "C" => FlightVectorUploadResult.SkippedAlreadyUploaded(),
+            _ => FlightVectorUploadResult.Failed("platform down"),
+        });
+
+        var result = await new FlightVectorSpoolProcessor(store, uploader, () => connector, new Serilog.LoggerConfiguration().CreateLogger()).ProcessPendingAsync();
+
+        Assert.Equal(new FlightVectorSpoolProcessResult(1, 1, 1, 1, 0), result);
+        Assert.Single(store.GetPendingFiles());
+        Assert.Single(store.GetFailedFiles());
+        Directory.Delete(root, true);
+    }
+}
