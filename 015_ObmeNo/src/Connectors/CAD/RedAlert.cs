@@ -160,6 +160,9 @@ public class RedAlert(
         return row.NoUnitClose || IsReadyForUpload(row);
     }
 
+    // A closed incident is ready for upload.
+    private static bool IsReadyForUpload(CADIncidentRecord record) => record.ClosedAt.HasValue;
+
     // Clamp the no-unit lookback to the documented maximum.
     internal static int ClampNoUnitLookback(int minutes, out bool clamped)
     {
@@ -489,7 +492,7 @@ public class RedAlert(
             .Select(x => x.Trim())
             .ToList();
 
-        var utc = context.IsConnectorParameterTrue("utc");
+        var utc = QuartzUtils.IsConnectorParameterTrue(context, "utc");
 
         context.MergedJobDataMap.TryGetString("fallback_lookback_hours", out var fallbackHoursString);
         var fallbackHours = StaleCursorLookback.ResolvePositiveIntSetting(fallbackHoursString, DefaultFallbackHours, out var fallbackHoursInvalid);
@@ -505,7 +508,7 @@ public class RedAlert(
             Logger.Warning("Invalid max_lookback_hours {Raw}; using default {Default}", maxHoursString, DefaultMaxLookbackHours);
         }
 
-        var includeNoUnitCloses = context.IsConnectorParameterTrue("include_calls_without_units");
+        var includeNoUnitCloses = QuartzUtils.IsConnectorParameterTrue(context, "include_calls_without_units");
         var noUnitLookbackMinutes = DefaultNoUnitLookbackMinutes;
         if (includeNoUnitCloses)
         {

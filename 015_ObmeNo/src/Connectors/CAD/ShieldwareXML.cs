@@ -1,5 +1,4 @@
 using ObmeNo.Core;
-using ObmeNo.Core.Attributes;
 using ObmeNo.Core.Jobs;
 using ObmeNo.Core.Utils;
 using ObmeNo.Models.CAD;
@@ -59,7 +58,7 @@ public class ShieldwareXML : CADConnectorJob
 
         // A time_back value that is missing or does not parse falls back to one hour without any
         // warning.
-        if (QuartzUtils.TryParseParam<TimeSpan>(context, "time_back", out var timeBack))
+        if (QuartzUtils.TryParseParam<TimeSpan>(context, "time_back", null, out var timeBack))
         {
             config = new()
             {
@@ -224,7 +223,7 @@ public class ShieldwareXML : CADConnectorJob
         else
         {
             var successfulIds = baseResults.ProcessedRecords
-                .Where(x => x.Status == ConnectorProcessedRecordStatus.Success && x.Id != null)
+                .Where(x => x.Status == ConnectorProcessedRecord.RecordStatus.SUCCESS && x.Id != null)
                 .ToList();
 
             if (successfulIds.Count == 0)
