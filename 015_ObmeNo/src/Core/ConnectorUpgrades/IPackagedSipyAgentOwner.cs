@@ -44,6 +44,11 @@ public interface IPackagedSipyAgentOwner
     IReadOnlyList<LocationSipyProviderGeneration>? GetLocationActivationProviders() => null;
 }
 
+public sealed record LocationSipyProviderGeneration(
+    string InstanceId,
+    string Name,
+    string GenerationId);
+
 internal sealed class SipyPackagedAgentOptions
 {
     public const string SectionName = "ConnectorUpgrades:SipyRuntime";

@@ -4,10 +4,6 @@ using ObmeNo.Connectors.Location;
 using ObmeNo.Core.ConnectorPlugins;
 using ObmeNo.Models.AppConnect;
 namespace ObmeNo.Core.ConnectorUpgrades;
-public sealed record LocationSipyProviderGeneration(
-    string InstanceId,
-    string Name,
-    string GenerationId);
 /// <summary>
 /// Moves built-in Location connectors onto SIPY plugin providers during an upgrade.
 /// </summary>
