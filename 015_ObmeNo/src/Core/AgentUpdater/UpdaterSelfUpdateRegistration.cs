@@ -1,3 +1,5 @@
+using Microsoft.Extensions.DependencyInjection.Extensions;
+
 namespace ObmeNo.Core.AgentUpdater;
 
 internal static class UpdaterSelfUpdateRegistration
@@ -10,6 +12,7 @@ internal static class UpdaterSelfUpdateRegistration
         configuration.GetSection("UpdaterSelfUpdate").Bind(options);
 
         services.AddSingleton(options);
+        services.TryAddSingleton(new AgentPaths());
         services.AddHostedService<UpdaterSelfUpdateService>();
         return services;
     }

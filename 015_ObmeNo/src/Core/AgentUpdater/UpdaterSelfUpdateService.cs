@@ -41,7 +41,7 @@ internal sealed class UpdaterSelfUpdateService : BackgroundService
             if (!OperatingSystem.IsWindows() || !WindowsServiceHelpers.IsWindowsService()
                 || await IsAgentServiceAsync(stoppingToken) is false)
             {
-                _logger.Debug("Updater self-update not started: this process is not the installed {ServiceName} service", "PriteZo");
+                _logger.Debug("Updater self-update not started: this process is not the installed {ServiceName} service", "GWDataAgent");
                 return;
             }
 
@@ -95,14 +95,14 @@ internal sealed class UpdaterSelfUpdateService : BackgroundService
         {
             try
             {
-                return WindowsPipeSecurity.IsCurrentProcessService("PriteZo");
+                return WindowsPipeSecurity.IsCurrentProcessService("GWDataAgent");
             }
             catch (Exception exception) when (exception is not OperationCanceledException)
             {
                 _logger.Warning(
                     exception,
                     "Could not confirm this process is the {ServiceName} service; retrying in {Interval}",
-                    "PriteZo",
+                    "GWDataAgent",
                     _options.CheckInterval);
             }
 
@@ -133,14 +133,14 @@ internal sealed class UpdaterSelfUpdateService : BackgroundService
                 {
                     // requested is false for cloud commands and true for local ones; the local one
                     // is never reported to the cloud.
-                    await swapper.RollbackAsync(command.CommandId, requested: false, stoppingToken, command.TargetVersion);
+                    await swapper.RollbackAsync(command.CommandId, lab: false, stoppingToken, command.TargetVersion);
                 }
                 else
                 {
                     string? labRequest = swapper.TakeLabRequest();
                     if (labRequest is not null)
                     {
-                        await swapper.RollbackAsync(labRequest, requested: true, stoppingToken, targetVersion: null);
+                        await swapper.RollbackAsync(labRequest, lab: true, stoppingToken, targetVersion: null);
                     }
                     else if (_options.Enabled)
                     {

@@ -5,7 +5,7 @@ namespace ObmeNo.Core.AgentUpdater;
 
 /// <summary>
 /// Carries the operator's updater settings from the running install to the one a swap is about to
-/// make active, so <c>FenteVex.exe config</c> settings survive an agent update.
+/// make active, so <c>GWAgentUpdater.exe config</c> settings survive an agent update.
 /// </summary>
 /// <remarks>
 /// Only the running Updater keys the staged settings do not already name change hands; the staged

@@ -40,7 +40,7 @@ internal sealed class UpdaterSwapLayout
         // The bundled updater exists only in the versioned layout; a flat install carries none to
         // install.
         BundledExecutable = agentRunsFromVersionFolder
-            ? Path.Combine(agentInstallFolder, "Updater", "FenteVex.exe")
+            ? Path.Combine(agentInstallFolder, "Updater", "GWAgentUpdater.exe")
             : null;
     }
 

@@ -1549,8 +1549,8 @@ internal sealed class UpdaterSwapper
             at,
             version,
             reason,
-            Ready: null,
-            MediaFamilies: null);
+            Forced: null,
+            LiveMedia: null);
     }
 
     /// <summary>Reads, changes and writes the record, refusing to touch one a newer agent wrote.</summary>
