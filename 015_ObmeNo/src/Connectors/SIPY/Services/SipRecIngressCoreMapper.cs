@@ -56,17 +56,14 @@ internal static class SipRecIngressCoreMapper
                 frame.Packet.Payload),
             frame.OccurredAt);
 
-    /// <summary>
-    /// Every metadata mode other than Xml is treated as equivalent participant headers.
-    /// </summary>
     public static SipRecCallSnapshot ToCore(ConnectorContracts.SipRec.SipRecCallSnapshot snapshot) =>
         new(
             snapshot.CallId,
             snapshot.StartedAt,
             ToCore(snapshot.TenantRouting),
-            snapshot.MetadataMode == ConnectorContracts.SipRec.SipRecMetadataMode.Xml
-                ? Contracts.SipRecMetadataMode.Xml
-                : Contracts.SipRecMetadataMode.EquivalentParticipantHeaders,
+            snapshot.MetadataMode == ConnectorContracts.SipRec.SipRecMetadataMode.Complete
+                ? Contracts.SipRecMetadataMode.Complete
+                : Contracts.SipRecMetadataMode.Partial,
             snapshot.Participants.Select(MapParticipant),
             snapshot.MediaStreams.Select(MapStream),
             snapshot.NenaIdentifiers is null
@@ -138,22 +135,19 @@ internal static class SipRecIngressCoreMapper
     private static Contracts.SipRecCallUpdateKind MapUpdateKind(ConnectorContracts.SipRec.SipRecCallUpdateKind kind) =>
         kind switch
         {
-            ConnectorContracts.SipRec.SipRecCallUpdateKind.MediaStatusUpdated => Contracts.SipRecCallUpdateKind.MediaStatusUpdated,
-            ConnectorContracts.SipRec.SipRecCallUpdateKind.ParticipantsUpdated => Contracts.SipRecCallUpdateKind.ParticipantsUpdated,
-            ConnectorContracts.SipRec.SipRecCallUpdateKind.StreamsUpdated => Contracts.SipRecCallUpdateKind.StreamsUpdated,
-            ConnectorContracts.SipRec.SipRecCallUpdateKind.TenantRoutingCorrected => Contracts.SipRecCallUpdateKind.TenantRoutingCorrected,
+            ConnectorContracts.SipRec.SipRecCallUpdateKind.Reinvite => Contracts.SipRecCallUpdateKind.Reinvite,
+            ConnectorContracts.SipRec.SipRecCallUpdateKind.MetadataEnriched => Contracts.SipRecCallUpdateKind.MetadataEnriched,
+            ConnectorContracts.SipRec.SipRecCallUpdateKind.ParticipantsChanged => Contracts.SipRecCallUpdateKind.ParticipantsChanged,
+            ConnectorContracts.SipRec.SipRecCallUpdateKind.MediaChanged => Contracts.SipRecCallUpdateKind.MediaChanged,
             _ => Contracts.SipRecCallUpdateKind.Other
         };
 
-    /// <summary>
-    /// Unrecognised end reasons fall back to Unknown.
-    /// </summary>
     private static Contracts.SipRecCallEndReason MapEndReason(ConnectorContracts.SipRec.SipRecCallEndReason reason) =>
         reason switch
         {
-            ConnectorContracts.SipRec.SipRecCallEndReason.Completed => Contracts.SipRecCallEndReason.Completed,
-            ConnectorContracts.SipRec.SipRecCallEndReason.Failed => Contracts.SipRecCallEndReason.Failed,
-            ConnectorContracts.SipRec.SipRecCallEndReason.Cancelled => Contracts.SipRecCallEndReason.Cancelled,
-            _ => Contracts.SipRecCallEndReason.Unknown
+            ConnectorContracts.SipRec.SipRecCallEndReason.Bye => Contracts.SipRecCallEndReason.Bye,
+            ConnectorContracts.SipRec.SipRecCallEndReason.Timeout => Contracts.SipRecCallEndReason.Timeout,
+            ConnectorContracts.SipRec.SipRecCallEndReason.ConnectorShutdown => Contracts.SipRecCallEndReason.ConnectorShutdown,
+            _ => Contracts.SipRecCallEndReason.Error
         };
 }
