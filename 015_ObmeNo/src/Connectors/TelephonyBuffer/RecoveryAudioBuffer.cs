@@ -393,9 +393,8 @@ public sealed class RecoveryAudioBuffer : IAudioBufferSink, IAsyncDisposable
                     {
                         if (state.Capture is { } queuedCapture)
                         {
-                            // retainForReplay is false because an ended call can no longer start
-                            // recovery.
-                            queuedCapture.End(endReason, completion, retainForReplay: false);
+                            // A normal end, so the capture is not marked interrupted.
+                            queuedCapture.End(endReason, completion, interrupted: false);
                         }
                         else
                         {
