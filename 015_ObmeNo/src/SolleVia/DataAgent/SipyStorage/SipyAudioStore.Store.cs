@@ -19,6 +19,7 @@ internal sealed class SipyAudioStore : IAudioBufferSink, IAudioBufferReader
     private const string CustodySuffix = ".custody.json";
     private readonly string _baseDir;
     private readonly AudioBufferOptions _options;
+    private readonly SipyStoragePolicy _policy;
     private readonly ILogger _logger;
     private readonly AudioBufferReader _reader;
     private readonly ConcurrentDictionary<string, CallEntry> _calls = new(StringComparer.Ordinal);
@@ -28,17 +29,17 @@ internal sealed class SipyAudioStore : IAudioBufferSink, IAudioBufferReader
     private readonly Task _worker;
     private int _disposed;
 
-    internal SipyAudioStore(string baseDir, AudioBufferOptions options, bool temporaryEnabled, ILogger logger)
+    internal SipyAudioStore(string baseDir, AudioBufferOptions options, SipyStoragePolicy policy, ILogger logger)
     {
         _baseDir = baseDir;
         _options = options;
-        TemporaryEnabled = temporaryEnabled;
+        _policy = policy;
         _logger = logger.ForContext<SipyAudioStore>();
         _reader = new AudioBufferReader(baseDir, NullLogger<AudioBufferReader>.Instance);
         _worker = Task.Run(RunWorkAsync);
     }
 
-    internal bool TemporaryEnabled { get; }
+    internal bool TemporaryEnabled => _policy.TemporaryEnabled;
     internal int QueueCapacity => Math.Max(1, _options.MaxQueuedFramesPerCall);
     internal Action<BufferedFrame>? BeforeQueuedFrameWrite { get; set; }
 
@@ -93,9 +94,9 @@ internal sealed class SipyAudioStore : IAudioBufferSink, IAudioBufferReader
                 TemporaryExpiresAt = TemporaryEnabled
                     ? SipyStoragePolicy.AddHoursClamped(now, SipyStoragePolicy.TemporaryExpiryHours) : null,
                 LegacyMetadataPath = entry.Writer.MetaPath,
-                Retained = _options.Enabled,
-                RetentionHours = _options.RetentionHours,
-                ArchiveUntil = _options.Enabled ? SipyStoragePolicy.AddHoursClamped(now, _options.RetentionHours) : null,
+                Retained = _policy.RetainedEnabled,
+                RetentionHours = _policy.RetentionHours,
+                ArchiveUntil = _policy.RetainedEnabled ? SipyStoragePolicy.AddHoursClamped(now, _policy.RetentionHours) : null,
                 Availability = "CAPTURING",
                 Metadata = meta,
             };
