@@ -2,6 +2,7 @@ using SolleVia.DataAgent.ConnectorContracts;
 using SolleVia.DataAgent.ConnectorContracts.SipRec;
 using ObmeNo.Connectors.SIPY.Models.AxonPrr;
 using SolleVia.Persist;
+using SolleVia.DataAgent.SipyStorage;
 using SolleVia.Sipy.Core.Buffers;
 using SolleVia.Sipy.Core.Options;
 using SolleVia.Sipy.Core.Services;
@@ -280,7 +281,8 @@ public class SipyServiceConnector : IServiceConnector
 
     private RecoveryAudioBuffer? CreateRecoveryAudioBuffer(ConnectorDto configuration, ConnectorVariableResolver resolver, ILoggerFactory loggerFactory)
     {
-        if (!resolver.ResolveBool("Telephony:Buffer:Enabled", false)) return null;
+        var policy = SipyStoragePolicy.Resolve(key => resolver.ResolveString(key, null));
+        if (!policy.CaptureEnabled) return null;
 
         var safeName = string.Join("_", (configuration.Name ?? "sipy")
             .Split(Path.GetInvalidFileNameChars())).Replace(" ", "_");
@@ -295,15 +297,14 @@ public class SipyServiceConnector : IServiceConnector
             RetentionHours = resolver.ResolveInt("Telephony:Buffer:RetentionHours", 24),
             CleanupIntervalMinutes = resolver.ResolveInt("Telephony:Buffer:CleanupIntervalMinutes", 60),
         };
-        var sink = new FileSystemAudioBufferSink(directory, bufferOpts, loggerFactory.CreateLogger<FileSystemAudioBufferSink>());
-        var reader = new AudioBufferReader(directory, loggerFactory.CreateLogger<AudioBufferReader>());
+        var store = new SipyAudioStore(directory, bufferOpts, policy, _logger);
         return new RecoveryAudioBuffer(
             _logger,
-            sink,
-            reader,
-            sink.PerformStartupReconciliation,
-            bufferOpts.MaxQueuedFramesPerCall + bufferOpts.FlushEveryNFrames + 100,
-            50_000);
+            store,
+            store,
+            historyCapacity: bufferOpts.MaxQueuedFramesPerCall + bufferOpts.FlushEveryNFrames + 100,
+            tailCapacity: 50_000,
+            bufferDirectory: directory);
     }
 
     private void ForwardBackendCallCreated(object? sender, SipyCallLifecycleEventArgs e) => BackendCallCreated?.Invoke(this, e);
