@@ -22,30 +22,6 @@ internal sealed record LabInventory(
     IReadOnlyList<AvailableConnectorCapability> HostCapabilities,
     IReadOnlyDictionary<string, string> SharedAssemblies);
 
-internal sealed record LabInstalled(
-    string PackageId,
-    string ContractVersion,
-    string Version,
-    string Kind,
-    string ActiveState,
-    string Digest,
-    ConnectorAssemblyIdentity Adapter,
-    IReadOnlyList<ConnectorAssemblyIdentity> Abi,
-    string CapabilityVersion,
-    string PolicyVersion,
-    IReadOnlyList<ConnectorUpgradeResourcePolicy>? LastKnownGoodResourcePolicies);
-
-internal sealed record LabBuiltIn(
-    string PackageId,
-    string ContractVersion,
-    string Version,
-    string Kind,
-    string ActiveState,
-    string HostApiVersion,
-    IReadOnlyList<ConnectorAssemblyIdentity> Abi,
-    string CapabilityVersion,
-    string PolicyVersion);
-
 /// <summary>
 /// Request for catalog packages compatible with the given inventory, aimed at one target package
 /// and version. BeforeVersion is left out of the JSON when null, so a request without it serializes
@@ -63,19 +39,6 @@ internal sealed record LabCatalogRequest(
 internal sealed record LabCatalogPage(
     IReadOnlyList<LabCompatible> Packages,
     string? NextCursor);
-
-internal sealed record LabCompatible(
-    string PackageId,
-    string Version,
-    string Digest,
-    string Status,
-    ConnectorAssemblyIdentity Adapter,
-    IReadOnlyList<ConnectorAssemblyIdentity> Abi,
-    string CapabilityVersion,
-    string PolicyVersion,
-    uint ArtifactByteCount,
-    IReadOnlyList<ConnectorUpgradeResourcePolicy>? LastKnownGoodResourcePolicies,
-    IReadOnlyList<ConnectorManifestRelease> Releases);
 
 internal sealed record LabRelease(
     ConnectorReleaseSet ReleaseSet,
