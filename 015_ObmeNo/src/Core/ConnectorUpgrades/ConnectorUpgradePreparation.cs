@@ -3,9 +3,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using SolleVia.DataAgent.ConnectorContracts;
 using SolleVia.DataAgent.ConnectorContracts.Manifest;
-using SolleVia.DataAgent.ConnectorContracts.Protocol;
 using SolleVia.DataAgent.UpgradeGraph;
-using SolleVia.PlatformClient.ConnectorPackages;
 using ObmeNo.Core.ConnectorPlugins;
 namespace ObmeNo.Core.ConnectorUpgrades;
 /// <summary>
