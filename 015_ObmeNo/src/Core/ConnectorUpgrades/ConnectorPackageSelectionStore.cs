@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using SolleVia.DataAgent.UpgradeGraph;
 
 namespace ObmeNo.Core.ConnectorUpgrades;
@@ -1644,4 +1645,144 @@ internal sealed class ConnectorPackageSelectionStore
              value.StartsWith("LPT", StringComparison.OrdinalIgnoreCase)) &&
             value[3] is >= '1' and <= '9';
     }
+}
+
+internal static class ConnectorPackageSelectionJson
+{
+    public static JsonSerializerOptions Options { get; } = CreateOptions();
+
+    private static JsonSerializerOptions CreateOptions()
+    {
+        var value = new JsonSerializerOptions
+        {
+            PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+            PropertyNameCaseInsensitive = false,
+            RespectNullableAnnotations = true,
+            UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow,
+            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+            WriteIndented = true,
+        };
+        // Added ahead of the enum converter; the null check applies to the whole selection state
+        // document, not to single properties.
+        value.Converters.Add(new RejectExplicitNullConnectorPackageSelectionConverter());
+        value.Converters.Add(new StrictConnectorPackageSelectionEnumConverter<ConnectorPackageUpgradePhase>());
+        return value;
+    }
+}
+
+internal sealed record ConnectorPackageSelectionState
+{
+    [JsonPropertyName("$schema")]
+    public required string SchemaUri { get; init; }
+    public required string SchemaVersion { get; init; }
+    public required long Revision { get; init; }
+    public required IReadOnlyList<ConnectorPackageFamilySelection> Packages { get; init; }
+
+    /// <summary>
+    /// A new instance on each access, with revision 0 and no packages.
+    /// </summary>
+    public static ConnectorPackageSelectionState Empty => new()
+    {
+        SchemaUri = "urn:sollevia:data-agent:connector-package-selection-state:1.2.0",
+        SchemaVersion = "1.2.0",
+        Revision = 0,
+        Packages = [],
+    };
+}
+
+internal sealed class RejectExplicitNullConnectorPackageSelectionConverter
+    : JsonConverter<ConnectorPackageSelectionState>
+{
+    /// <summary>
+    /// Set so that a top-level JSON null reaches Read and is rejected by the null scan instead of
+    /// becoming a null state.
+    /// </summary>
+    public override bool HandleNull => true;
+
+    public override ConnectorPackageSelectionState Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+    {
+        using var document = JsonDocument.ParseValue(ref reader);
+        // An explicit null anywhere, however deep in objects or arrays, rejects the whole
+        // document; an omitted optional property is still accepted.
+        if (ContainsNull(document.RootElement))
+        {
+            throw new JsonException("Connector package selection state cannot contain explicit JSON null values.");
+        }
+
+        // Deserializing with this converter still present would call Read again and recurse
+        // without end.
+        return JsonSerializer.Deserialize<ConnectorPackageSelectionState>(document.RootElement, WithoutThisConverter(options))
+            ?? throw new JsonException("Connector package selection state cannot be null.");
+    }
+
+    public override void Write(Utf8JsonWriter writer, ConnectorPackageSelectionState value, JsonSerializerOptions options)
+        => JsonSerializer.Serialize(writer, value, WithoutThisConverter(options));
+
+    private static bool ContainsNull(JsonElement element)
+        => element.ValueKind == JsonValueKind.Null
+            || element.ValueKind == JsonValueKind.Object
+                && element.EnumerateObject().Any(property => ContainsNull(property.Value))
+            || element.ValueKind == JsonValueKind.Array
+                && element.EnumerateArray().Any(ContainsNull);
+
+    /// <summary>
+    /// Copies the options and removes every instance of this converter, leaving all other settings
+    /// and converters in place.
+    /// </summary>
+    private static JsonSerializerOptions WithoutThisConverter(JsonSerializerOptions options)
+    {
+        var result = new JsonSerializerOptions(options);
+        for (var index = result.Converters.Count - 1; index >= 0; index--)
+        {
+            if (result.Converters[index] is RejectExplicitNullConnectorPackageSelectionConverter)
+            {
+                result.Converters.RemoveAt(index);
+            }
+        }
+
+        return result;
+    }
+}
+
+internal sealed class StrictConnectorPackageSelectionEnumConverter<TEnum> : JsonConverter<TEnum>
+    where TEnum : struct, Enum
+{
+    /// <summary>
+    /// Names use the camel-case form of each member, for example a member named PendingStage is
+    /// read and written as "pendingStage".
+    /// </summary>
+    private static readonly IReadOnlyDictionary<string, TEnum> ValuesByName = Enum.GetValues<TEnum>()
+        .ToDictionary(value => JsonNamingPolicy.CamelCase.ConvertName(value.ToString()), StringComparer.Ordinal);
+    private static readonly IReadOnlyDictionary<TEnum, string> NamesByValue = ValuesByName
+        .ToDictionary(pair => pair.Value, pair => pair.Key);
+
+    /// <summary>
+    /// Only exact-case string names are accepted; numbers, other casings and unknown names throw.
+    /// </summary>
+    public override TEnum Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+        => reader.TokenType == JsonTokenType.String
+            && reader.GetString() is { } name
+            && ValuesByName.TryGetValue(name, out var value)
+            ? value
+            : throw new JsonException($"Value must be a canonical camel-case name for enum '{typeof(TEnum).Name}'.");
+
+    public override void Write(Utf8JsonWriter writer, TEnum value, JsonSerializerOptions options)
+    {
+        // Values not defined by the enum, such as a cast integer, throw on write rather than being
+        // written as numbers.
+        if (!NamesByValue.TryGetValue(value, out var name))
+        {
+            throw new JsonException($"Value '{value}' is not defined for enum '{typeof(TEnum).Name}'.");
+        }
+
+        writer.WriteStringValue(name);
+    }
+}
+
+internal sealed record ConnectorPackageFamilySelection
+{
+    public required string PackageId { get; init; }
+    public required ConnectorSelectedPackage CurrentKnownGood { get; init; }
+    public ConnectorSelectedPackage? PreviousKnownGood { get; init; }
+    public ConnectorPendingPackageUpgrade? PendingUpgrade { get; init; }
 }
