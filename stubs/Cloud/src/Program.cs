@@ -175,6 +175,7 @@ app.MapPost("/radio/capture/v1/status/session", () => Results.Json(new JsonObjec
     ["reportIntervalSeconds"] = 30,
 }));
 app.MapPost("/radio/capture/v1/status", () => Results.NoContent());
+app.MapPost("/radio/capture/v1/transmissions", () => Results.Accepted());
 var bundles = new ConcurrentDictionary<string, JsonObject>();
 app.MapPut("/radio/capture/v1/archive/bundles/{bundleId}", async (string bundleId, HttpRequest request) =>
 {
@@ -319,7 +320,7 @@ sealed class Definition(string path)
             header = "X-CYDAREL-AUTHORIZATION";
             return Of(capture?["ConfigurationToken"]?.ToString());
         }
-        if (path.StartsWith("/radio/capture/v1/archive/"))
+        if (path.StartsWith("/radio/capture/v1/archive/") || path == "/radio/capture/v1/transmissions")
             return Of(capture?["DeliveryToken"]?.ToString());
         if (path.StartsWith("/radio/capture/v1/") && path != "/radio/capture/v1/enroll")
             return Of(capture?["ConfigurationToken"]?.ToString());
