@@ -1,6 +1,5 @@
 using SolleVia.DataAgent.ConnectorContracts;
 using SolleVia.DataAgent.UpgradeGraph;
-using ObmeNo.Core.Migration;
 
 namespace ObmeNo.Core.ConnectorUpgrades;
 
