@@ -5,6 +5,7 @@ using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
+using ObmeNo.Capture;
 using ObmeNo.Configuration;
 using ObmeNo.Core;
 using ObmeNo.Core.AgentUpdater;
@@ -86,6 +87,9 @@ public partial class Program
         builder.Services.AddDbContext<AppDBContext>(
             options => options.UseSqlite(connectionString),
             ServiceLifetime.Transient);
+        builder.Services.AddCapture(builder.Configuration, stateDirectory);
+        builder.Services.AddSingleton<UpdaterRelay>();
+        builder.Services.AddUpdaterSelfUpdate(builder.Configuration);
 
         builder.Host.ConfigureContainer<ContainerBuilder>(container =>
         {
