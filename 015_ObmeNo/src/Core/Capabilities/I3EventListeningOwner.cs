@@ -36,6 +36,12 @@ internal sealed record I3EndpointDiagnosticSnapshot(
 
 internal sealed class I3EndpointConfigurationException : InvalidOperationException
 {
+    public I3EndpointConfigurationException(IReadOnlyList<string> errors)
+        : base(string.Join(" ", errors))
+    {
+        Errors = errors;
+    }
+
     public IReadOnlyList<string> Errors { get; }
 }
 
@@ -46,10 +52,10 @@ internal sealed class I3EndpointListenerFactory : II3EndpointListenerFactory
     public I3EndpointListenerFactory(ILogger logger) => _logger = logger;
 
     /// <summary>
-    /// Each listener is created with event logging off and direct endpoint mode on, whatever the
+    /// Each listener is created with event logging off and a routed handler required, whatever the
     /// endpoint's own LogEvents setting is.
     /// </summary>
-    public II3EndpointListener Create() => new Adapter(new I3EventListener(_logger, logEvents: false, useDirectEndpoint: true));
+    public II3EndpointListener Create() => new Adapter(new I3EventListener(_logger, logEvents: false, requireRoutedHandler: true));
 
     private sealed class Adapter : II3EndpointListener
     {

@@ -161,14 +161,14 @@ internal sealed class SipRecIngressRouter : ISipRecIngressRouter, IConnectorIngr
         subscriber.SetGenerationState(existing.GenerationState);
       }
       // Router-wide drain or activation overrides both the state in the options and a sibling's
-      // state. A draining generation always starts Disabled.
+      // state. A draining generation always starts Draining.
       if (_drainingGenerations.Contains(subscriber.ProviderGenerationId))
       {
-        subscriber.SetGenerationState(ConnectorGenerationState.Disabled);
+        subscriber.SetGenerationState(ConnectorGenerationState.Draining);
       }
       else if (_activeGenerations.Contains(subscriber.ProviderGenerationId))
       {
-        subscriber.SetGenerationState(ConnectorGenerationState.Enabled);
+        subscriber.SetGenerationState(ConnectorGenerationState.Active);
       }
       // Feeds of one generation share a single order value, taken from the first registered
       // sibling or else from this subscription ID. This order is what picks the newest generation
@@ -234,7 +234,7 @@ internal sealed class SipRecIngressRouter : ISipRecIngressRouter, IConnectorIngr
       foreach (var subscriber in _subscribers.Values.Where(candidate => generations.Contains(
                    candidate.ProviderGenerationId, StringComparer.Ordinal)))
       {
-        subscriber.SetGenerationState(ConnectorGenerationState.Enabled);
+        subscriber.SetGenerationState(ConnectorGenerationState.Active);
       }
     }
   }
@@ -847,11 +847,11 @@ internal sealed class SipRecIngressRouter : ISipRecIngressRouter, IConnectorIngr
       if (!_subscribers.TryGetValue(subscriberId, out var subscriber))
       {
         // Disabling a subscription that was already removed is a no-op.
-        if (state == ConnectorGenerationState.Disabled)
+        if (state == ConnectorGenerationState.Draining)
           return;
         throw new ObjectDisposedException(nameof(ISipRecIngressSubscription));
       }
-      if (state == ConnectorGenerationState.Enabled &&
+      if (state == ConnectorGenerationState.Active &&
           _drainingGenerations.Contains(subscriber.ProviderGenerationId))
       {
         throw new InvalidOperationException(
@@ -875,7 +875,7 @@ internal sealed class SipRecIngressRouter : ISipRecIngressRouter, IConnectorIngr
     foreach (var subscriber in _subscribers.Values.Where(subscriber =>
         string.Equals(subscriber.ProviderGenerationId, providerGenerationId, StringComparison.Ordinal)))
     {
-      subscriber.SetGenerationState(ConnectorGenerationState.Disabled);
+      subscriber.SetGenerationState(ConnectorGenerationState.Draining);
     }
   }
 
@@ -1299,7 +1299,7 @@ internal sealed class SipRecIngressRouter : ISipRecIngressRouter, IConnectorIngr
     public Func<SipRecTenantRouting, bool>? RoutingFilter => _routingFilter;
     public ConnectorGenerationState GenerationState
         => (ConnectorGenerationState)Volatile.Read(ref _generationState);
-    public bool IsActive => GenerationState == ConnectorGenerationState.Enabled;
+    public bool IsActive => GenerationState == ConnectorGenerationState.Active;
 
     public bool Accepts(SipRecIngressMessageKind kind)
     {
@@ -1758,7 +1758,7 @@ internal sealed class SipRecIngressRouter : ISipRecIngressRouter, IConnectorIngr
     public void SetGenerationState(ConnectorGenerationState state)
     {
       // Disabling after disposal is ignored, but enabling after disposal throws.
-      if (state == ConnectorGenerationState.Disabled && Volatile.Read(ref _unsubscribe) is null)
+      if (state == ConnectorGenerationState.Draining && Volatile.Read(ref _unsubscribe) is null)
         return;
       ObjectDisposedException.ThrowIf(Volatile.Read(ref _unsubscribe) is null, this);
       _setGenerationState(state);

@@ -4,6 +4,7 @@ using ObmeNo.Connectors.SIPY;
 using ObmeNo.Connectors.SIPY.Services;
 using ObmeNo.Models.AppConnect;
 using ObmeNo.Models.Data;
+using SolleVia.Sipy.Runtime.Metadata;
 
 #nullable enable
 

@@ -1,12 +1,9 @@
-using Dto.ServiceAppConnect.Location;
 using SolleVia.DataAgent.ConnectorContracts;
 using ObmeNo.Connectors.SIPY;
 using ObmeNo.Core.ConnectorPlugins;
 using ObmeNo.Models.AppConnect;
 using ObmeNo.Models.Location;
 using Newtonsoft.Json;
-using PlatformClient.Contracts.Enums;
-using PlatformClient.SIPY;
 using Serilog;
 using System;
 using System.Collections.Concurrent;

@@ -33,4 +33,5 @@ public static class Metrics
 
     public const string OpenScapeCstaOutcomes = "gw.agent.sipy.openscape_csta.outcomes";
     public const string OpenScapeCstaPositionSources = "gw.agent.sipy.openscape_csta.position_sources";
+    public const string ViperFeedOutcomes = "gw.agent.sipy.viper_feed.outcomes";
 }

@@ -29,7 +29,13 @@ namespace ObmeNo.Models.Realtime
         TRANSFERRED_OUT,
 
         [EnumMember(Value = "TRANSFERRED_IN")]
-        TRANSFERRED_IN
+        TRANSFERRED_IN,
+
+        [EnumMember(Value = "ADMIN")]
+        ADMIN,
+
+        [EnumMember(Value = "ALARM")]
+        ALARM
     }
 
     /// <summary>

@@ -23,8 +23,8 @@ internal sealed record OpenScapeCstaCorrelationUpdate(
     string SolleViaCallId,
     string SipCallId,
     OpenScapeRecordingCallData Call,
-    bool IsNewMatch,
-    bool IsTerminal = false,
+    bool NewlyMatched,
+    bool Completed = false,
     long PublicationSequence = 0);
 
 /// <summary>Outcome of waiting for the OpenScape authority to finish a SIP-first attempt.</summary>

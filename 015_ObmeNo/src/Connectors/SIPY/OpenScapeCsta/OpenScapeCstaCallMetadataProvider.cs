@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using SolleVia.OpenScape.Csta;
 using SolleVia.Sipy.Core.SipRec.Contracts;
 using ObmeNo.Connectors.SIPY.Services;
+using LoggerExtensions = ObmeNo.Connectors.SIPY.Services.LoggerExtensions;
 using ObmeNo.Models.Realtime;
 
 namespace ObmeNo.Connectors.SIPY.OpenScapeCsta;

@@ -234,8 +234,7 @@ public class CallEventBridge : IDisposable
                 timestamp,
                 isEarly: true,
                 isConfirmed: false,
-                isMedia: false,
-                isEnded: false);
+                isCompleted: false);
             _sessionBridge.RegisterCallWithBackendAsync(session);
         }
     }
@@ -278,8 +277,7 @@ public class CallEventBridge : IDisposable
                 timestamp,
                 isEarly: false,
                 isConfirmed: true,
-                isMedia: false,
-                isEnded: false);
+                isCompleted: false);
         }
         // 3. HANDLE MEDIA START (Established)
         // This is the definitive "Go" for resource initiation and recording.
@@ -300,8 +298,7 @@ public class CallEventBridge : IDisposable
                 timestamp,
                 isEarly: false,
                 isConfirmed: false,
-                isMedia: true,
-                isEnded: false);
+                isCompleted: false);
 
             // With a metadata provider, use the 180 Ringing timestamp for the file start time instead of 200 OK,
             // so the call recording begins with the "Ringback" period.
@@ -329,8 +326,7 @@ public class CallEventBridge : IDisposable
                         timestamp,
                         isEarly: false,
                         isConfirmed: false,
-                        isMedia: true,
-                        isEnded: false);
+                        isCompleted: false);
                     RegisterPositionAdmission(captureId, timestamp);
                 }
 
@@ -384,10 +380,9 @@ public class CallEventBridge : IDisposable
                 timestamp,
                 isEarly: false,
                 isConfirmed: false,
-                isMedia: false,
-                isEnded: true,
-                previousState: oldState,
-                newState: newState);
+                isCompleted: true,
+                terminatedFromState: oldState,
+                finalDialogState: newState);
         }
     }
 
@@ -558,7 +553,7 @@ public class CallEventBridge : IDisposable
 
             // Language Line Transfer silence detection
             if (_languageLineTransferProcessor != null
-                && direction is (null or RTPStreamMatchDirection.None)
+                && direction is (null or RTPStreamMatchDirection.Source)
                 && _languageLineTransferProcessor.TryProcess(session, participant, role, rtpPacket))
             {
                 return;

@@ -37,7 +37,7 @@ internal static class CallMetadataProviderFactory
             case "i3":
                 // Without an injected i3 provider this returns a placeholder instead of failing,
                 // so startup continues.
-                return i3Provider ?? new UnavailableCallMetadataProvider(
+                return (ICallMetadataProvider?)i3Provider ?? new UnavailableCallMetadataProvider(
                     "i3",
                     "The i3 metadata provider requires Sipy:I3:Enabled=true; continuing with structural SIPREC metadata.");
             case "prr":

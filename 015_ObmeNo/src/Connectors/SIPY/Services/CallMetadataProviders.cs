@@ -110,7 +110,7 @@ internal sealed class SipRecXmlMetadataProvider : ICallMetadataProvider
         AddValue(businessMetadata, RecordedMediaIdMetadataKey, context.Snapshot.RecordedMediaId);
 
         var patch = new CallMetadataPatch(
-            context.Snapshot.MetadataMode == SipRecMetadataMode.Conference,
+            context.Snapshot.MetadataMode == SipRecMetadataMode.Complete,
             businessMetadata,
             participants);
 

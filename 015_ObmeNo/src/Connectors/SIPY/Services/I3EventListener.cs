@@ -519,7 +519,7 @@ public sealed class I3EventListener : IAsyncDisposable
                 "Failed parsing i3 metadata: {ExceptionType}",
                 name))
             .ParseLogEventsCore(xml);
-        return (result.Events.Select(ToLegacyEvent).ToList(), result.Parsed);
+        return (result.events.Select(ToLegacyEvent).ToList(), result.completeLogEventCoverage);
     }
 
     /// <summary>

@@ -153,7 +153,7 @@ public class PositionMapper : IDisposable
             // Regex sources read a raw SIP message stored on the dialog, so matching waits until
             // the dialog is confirmed; before that the participant stays unmapped and nothing is
             // cached.
-            if (dialog is null || dialog.CurrentState != DialogState.Confirmed) return null;
+            if (dialog is null || dialog.CurrentState != SolleVia.Sipy.Core.SIP.DialogState.Confirmed) return null;
             // INVITE_REGEX reads the initial INVITE and OK_REGEX reads the 200 OK to it; no other
             // wire source reaches this branch.
             string? message = _wireIdentifierSource == WireInviteRegex

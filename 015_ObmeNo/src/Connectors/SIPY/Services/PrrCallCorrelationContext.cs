@@ -48,11 +48,11 @@ public sealed record PrrCallCorrelationContext(
 
         // Incoming SIPY sessions expect the position to be the call-taker side; this flag is
         // compared against the snapshot's IsCallTaker below.
-        var expectedPositionFlow = session.SipRecDirection == SipRecCallDirection.Incoming;
+        var expectedPositionFlow = session.SipRecDirection == SipRecCallDirection.Inbound;
         var authoritativePosition = session.GetPreferredAgentPositionSnapshot();
         // Null when no snapshot exists, and false when the snapshot's call-taker flag disagrees
         // with the session direction, so HasAuthoritativePosition is set only when both agree.
-        var isAuthoritativePositionFlow = authoritativePosition?.IsCallTaker == expectedPositionFlow;
+        var isAuthoritativePositionFlow = !authoritativePosition?.IsCaller == expectedPositionFlow;
         // The position falls back in order: the snapshot's identifier, then the caller or
         // call-taker identifier chosen by the snapshot's IsCallTaker or, without a snapshot, by
         // the session direction. OriginalAni takes precedence over AxonAni.
@@ -62,7 +62,7 @@ public sealed record PrrCallCorrelationContext(
             session.CaptureId,
             session.SolleViaCallId,
             session.OriginalAni ?? session.AxonAni,
-            authoritativePosition?.PositionIdentifier ?? ((authoritativePosition?.IsCallTaker ?? expectedPositionFlow)
+            authoritativePosition?.MatchedIdentifier ?? ((!authoritativePosition?.IsCaller ?? expectedPositionFlow)
                 ? session.CallerIdentifier
                 : session.CallTakerIdentifier),
             authoritativePosition?.Position.Id,

@@ -12,6 +12,6 @@ internal sealed class PrrCallMetadataProvider : ICallMetadataProvider
         cancellationToken.ThrowIfCancellationRequested();
         // Always succeeds with an empty patch, so choosing "prr" adds no call metadata while never
         // reporting a failure.
-        return ValueTask.FromResult(new CallMetadataResult(Name, CallMetadataPatch.Empty(), true));
+        return ValueTask.FromResult(new CallMetadataResult(Name, CallMetadataPatch.Empty(isComplete: false), true));
     }
 }

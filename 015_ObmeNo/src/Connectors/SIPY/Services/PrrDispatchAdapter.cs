@@ -68,7 +68,7 @@ internal sealed class PrrDispatchAdapter : IAsyncDisposable
                 _providerInstanceId,
                 _providerGenerationId,
                 _initialGenerationState,
-                SipRecIngressSubscriptionKind.SipRecRecord,
+                SipRecIngressSubscriptionKind.Prr,
                 routing => CncIdMatcherFactory.MatchesOrReject(_cncIdMatcher, routing.TenantId),
                 OnOverload,
                 1000));

@@ -91,8 +91,8 @@ public class RtpRouter : IDisposable, IDirectSipRecRtpRouter
         // Packets after dispose, or with no session or packet, are ignored without logging.
         if (Volatile.Read(ref _disposed) != 0 || session == null || rtpPacket == null)
             return;
-        // Only inbound-matched streams are routed; a null direction is treated as routable.
-        if (direction.HasValue && direction.Value != RTPStreamMatchDirection.Inbound)
+        // Only source-matched streams (what the participant sends) are routed; a null direction is treated as routable.
+        if (direction.HasValue && direction.Value != RTPStreamMatchDirection.Source)
             return;
         // Payload type 101 is mapped as telephone-event and is never routed as audio.
         if (rtpPacket.Packet.Header.PayloadType == 101)
@@ -583,7 +583,7 @@ public class RtpRouter : IDisposable, IDirectSipRecRtpRouter
         var position = session.RoutingPosition
             ?? (preferred.HasValue ? preferred.Value.Position : null);
         var matchedIdentifier = position?.Id == preferred?.Position.Id
-            ? preferred?.Identifier
+            ? preferred?.MatchedIdentifier
             : null;
         var requestedCaller = session.CallerIdentifier;
         var requestedCallTaker = session.CallTakerIdentifier;
@@ -643,7 +643,7 @@ public class RtpRouter : IDisposable, IDirectSipRecRtpRouter
         {
             // For a remote-originated call the caller identifier is tried first; otherwise the
             // call-taker identifier leads, and the other role is the fallback.
-            var callerIsRemoteOriginator = session.SipRecDirection == SipRecCallDirection.RemoteOriginated;
+            var callerIsRemoteOriginator = session.SipRecDirection == SipRecCallDirection.Inbound;
             authority = session.UseCallContextParticipantIdentity
                 ? "SIPREC_METADATA"
                 : "SIP_SIGNALING";

@@ -643,11 +643,11 @@ namespace ObmeNo.Connectors.SIPY.Services
                     return false;
                 }
                 var openFailedDeviceNames = result.DeviceFailures
-                    .Where(failure => failure.Stage == CaptureDeviceStartFailureStage.OpenCapture)
+                    .Where(failure => failure.Stage == CaptureDeviceStartFailureStage.Open)
                     .Select(failure => failure.DeviceName)
                     .ToArray();
                 var cutoverFailedDeviceNames = result.DeviceFailures
-                    .Where(failure => failure.Stage == CaptureDeviceStartFailureStage.CutoverPublication)
+                    .Where(failure => failure.Stage == CaptureDeviceStartFailureStage.Start)
                     .Select(failure => failure.DeviceName)
                     .ToArray();
                 lock (_captureDeviceStateSync)
@@ -936,12 +936,12 @@ namespace ObmeNo.Connectors.SIPY.Services
                 // list is used.
                 var failedDeviceNames = result.DeviceFailures.Count > 0
                     ? result.DeviceFailures
-                        .Where(failure => failure.Stage == CaptureDeviceStartFailureStage.OpenCapture)
+                        .Where(failure => failure.Stage == CaptureDeviceStartFailureStage.Open)
                         .Select(failure => failure.DeviceName)
                         .ToArray()
                     : result.FailedDeviceNames;
                 var cutoverFailedDeviceNames = result.DeviceFailures
-                    .Where(failure => failure.Stage == CaptureDeviceStartFailureStage.CutoverPublication)
+                    .Where(failure => failure.Stage == CaptureDeviceStartFailureStage.Start)
                     .Select(failure => failure.DeviceName)
                     .ToArray();
                 string[] activeDeviceNames;
