@@ -47,14 +47,14 @@ public sealed record PrrCallCorrelationContext(
         }
 
         // Incoming SIPY sessions expect the position to be the call-taker side; this flag is
-        // compared against the snapshot's IsCallTaker below.
+        // compared against the snapshot's side (not IsCaller) below.
         var expectedPositionFlow = session.SipRecDirection == SipRecCallDirection.Inbound;
         var authoritativePosition = session.GetPreferredAgentPositionSnapshot();
         // Null when no snapshot exists, and false when the snapshot's call-taker flag disagrees
         // with the session direction, so HasAuthoritativePosition is set only when both agree.
         var isAuthoritativePositionFlow = !authoritativePosition?.IsCaller == expectedPositionFlow;
         // The position falls back in order: the snapshot's identifier, then the caller or
-        // call-taker identifier chosen by the snapshot's IsCallTaker or, without a snapshot, by
+        // call-taker identifier chosen by the snapshot's side (not IsCaller) or, without a snapshot, by
         // the session direction. OriginalAni takes precedence over AxonAni.
         return new PrrCallCorrelationContext(
             session.XCallId,
