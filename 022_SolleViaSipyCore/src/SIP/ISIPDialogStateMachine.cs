@@ -36,6 +36,9 @@ public enum DialogState
 
     /// <summary>The dialog has been terminated.</summary>
     Terminated,
+
+    /// <summary>The INVITE was answered with a final failure before any answer.</summary>
+    Rejected,
 }
 
 /// <summary>

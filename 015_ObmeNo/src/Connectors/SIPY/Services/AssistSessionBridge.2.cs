@@ -238,139 +238,6 @@ namespace ObmeNo.Connectors.SIPY.Services
         }
 
         /// <summary>
-        /// Handles asynchronous platform call creation with identifier resolution.
-        /// </summary>
-        private async Task InitiateCallAsync(SipyCallSession session)
-        {
-            try
-            {
-                var callerIdentifier = session.CallerIdentifier;
-                var callTakerIdentifier = session.CallTakerIdentifier;
-
-                LoggerExtensions.CallDebug(_logger, session.CallId, "Initiating call with position resolution. Caller: {Caller}, CallTaker: {CallTaker}",
-                    callerIdentifier ?? "(none)", callTakerIdentifier ?? "(none)");
-
-                // Create minimal participants with identifiers
-                var callerParticipant = session.CallContext?.Caller
-                    ?? SipyCallParticipantContext.FromSip(session.CallerParticipant, SipyCallParticipantRole.Caller);
-                var callTakerParticipant = session.CallContext?.CallTaker
-                    ?? SipyCallParticipantContext.FromSip(session.CallTakerParticipant, SipyCallParticipantRole.CallTaker);
-
-                // These normalized ids are overwritten just below by ResolveParticipantId; only
-                // the ANI resolution side effects on the session carry forward.
-                string callerParticipantId = callerParticipant == null
-                    ? null
-                    : NormalizeParticipantIdentifier(
-                        callerParticipant,
-                        session.UseCallContextParticipantIdentity,
-                        ResolveSipRecAorAni(session, callerParticipant, isCaller: true));
-                string callTakerParticipantId = callTakerParticipant == null
-                    ? null
-                    : NormalizeParticipantIdentifier(
-                        callTakerParticipant,
-                        session.UseCallContextParticipantIdentity,
-                        ResolveSipRecAorAni(session, callTakerParticipant, isCaller: false));
-
-                // With XML or custom SIPREC identity, the participant's canonical address wins
-                // over its participant id.
-                callerParticipantId = ResolveParticipantId(
-                    callerParticipant,
-                    callerIdentifier,
-                    session.CallId,
-                    ParticipantRole.Caller,
-                    session.UsesXmlSipRecIdentity || session.UsesCustomSipRecAni);
-                callTakerParticipantId = ResolveParticipantId(
-                    callTakerParticipant,
-                    callTakerIdentifier,
-                    session.CallId,
-                    ParticipantRole.CallTaker,
-                    session.UsesXmlSipRecIdentity || session.UsesCustomSipRecAni);
-
-                // "lookup-pending" stands in when no ANI is known yet, so the value is never null.
-                var callerAni = ResolveCdrAni(session) ?? callerIdentifier ?? "lookup-pending";
-                var callTakerAni = ResolveCallTakerLookupId(session) ?? callTakerIdentifier ?? "lookup-pending";
-
-                var callerDisplayName = session.CallContext?.Caller?.User
-                    ?? callerIdentifier
-                    ?? session.CallerIdentifier;
-                var callTakerDisplayName = session.CallContext?.CallTaker?.User
-                    ?? callTakerIdentifier
-                    ?? session.CallTakerIdentifier;
-
-                var callerUri = ResolveParticipantUri(callerParticipant, session.UsesCustomSipRecAni ? null : callerIdentifier);
-                var callTakerUri = ResolveParticipantUri(callTakerParticipant, session.UsesCustomSipRecAni ? null : callTakerIdentifier);
-
-                var now = DateTime.UtcNow;
-                var state = session.CurrentState ?? (session.CallState == CallState.Completed
-                    ? "IDLE"
-                    : session.StateName ?? "RINGING");
-                var startTime = session.StartTime ?? session.UpdatedAt;
-                // A default start time falls back to the session's creation time.
-                if (startTime == default)
-                {
-                    startTime = session.CreatedAt;
-                }
-
-                var callerAdditional = BuildAdditionalParticipantInfo(callerParticipant, callerParticipantId);
-                var callTakerAdditional = BuildAdditionalParticipantInfo(callTakerParticipant, callTakerParticipantId);
-
-                var callTakerPosition = session.CallTakerPosition != null
-                    ? new CallParticipantPosition(session.CallTakerPosition.Id)
-                    : null;
-                var callerPosition = session.CallerPosition != null
-                    ? new CallParticipantPosition(session.CallerPosition.Id)
-                    : null;
-
-                // The commit runs under the lifecycle lock so that EndSession, which takes the
-                // same lock, cannot remove the session midway through publishing the call.
-                lock (session.LifecycleLock)
-                {
-                    if (!IsActiveSession(session))
-                    {
-                        LoggerExtensions.CallDebug(_logger, session.CallId, "Skipping platform call creation because session is no longer active");
-                        return;
-                    }
-
-                    session.BackendCallerParticipantId = callerParticipantId;
-                    session.BackendCallTakerParticipantId = callTakerParticipantId;
-                    // Identities are pinned before buffering begins, so events replayed before the
-                    // socket connects carry the same participant ids.
-                    _webSocketManager.PinPreConnectionReplayIdentities(
-                        session.CaptureId,
-                        session.CallId,
-                        callerParticipantId,
-                        callTakerParticipantId);
-
-                    // Buffer the call event.
-                    _webSocketManager.BeginBufferedCall(session);
-                    // The flag is set before the socket start is scheduled, because
-                    // ConnectInternalAsync drops the start when it sees no platform call.
-                    session.PlatformCallCreated = true;
-                    _ = EnsureWebSocketStartedAsync(session);
-                    RaiseBackendCallCreated(session);
-                }
-
-                LoggerExtensions.CallInformation(_logger, session.CallId, "Call initiated successfully (Status: WAITING_TO_CONNECT)");
-            }
-            catch (TaskCanceledException)
-            {
-                // Shutdown-time cancellation: avoid counting as an error.
-                LoggerExtensions.CallDebug(_logger, session.CallId, "Initiate call task canceled due to shutdown");
-                FailPlatformCallStart(session);
-            }
-            catch (OperationCanceledException)
-            {
-                LoggerExtensions.CallDebug(_logger, session.CallId, "Initiate call task canceled due to shutdown");
-                FailPlatformCallStart(session);
-            }
-            catch (Exception ex)
-            {
-                LoggerExtensions.CallError(_logger, session.CallId, ex, "Error initiating call");
-                FailPlatformCallStart(session);
-            }
-        }
-
-        /// <summary>
         /// Rolls back a start that never committed. A call that already committed is left alone,
         /// since the created event has already been raised.
         /// </summary>
@@ -582,8 +449,8 @@ namespace ObmeNo.Connectors.SIPY.Services
         /// </summary>
         private static bool CustomAniUsesCallTaker(SipyCallSession session)
         {
-            return session.SipRecDirection == SipRecCallDirection.OUTBOUND
-                || (session.SipRecDirection == SipRecCallDirection.UNKNOWN && session.CallerPosition != null);
+            return session.SipRecDirection == SipRecCallDirection.Outbound
+                || (session.SipRecDirection == SipRecCallDirection.Unknown && session.CallerPosition != null);
         }
 
         private static string ResolveCustomSipRecAni(SipyCallSession session)
@@ -824,60 +691,6 @@ namespace ObmeNo.Connectors.SIPY.Services
             return true;
         }
 
-        /// <summary>
-        /// Handles mid-call transfer events (SIP REFER) by rebinding confirmed session state
-        /// without recreating capture/backend call context.
-        /// </summary>
-        public async Task HandleTransferAsync(string captureId, SIPCall newCall, TransferResult result)
-        {
-            if (string.IsNullOrWhiteSpace(captureId) || !_sessions.TryGetValue(captureId, out var session))
-            {
-                return;
-            }
-
-            if (newCall == null)
-            {
-                return;
-            }
-
-            try
-            {
-                LoggerExtensions.CallDebug(_logger, session.CallId,
-                    "[REFER] Authoritative session progress detected. NewCallId={NewCallId}",
-                    newCall.Id);
-
-                RebindCallIdentifiers(session, newCall);
-                RebindParticipants(session, newCall.Participants);
-
-                // Transfer-context rebinding: some topologies never emit DialogStateChanged
-                // confirmed events for the transferred leg. In that case, re-evaluate launch
-                // criteria and initiate once if confirmed state and required identifiers/participants are available.
-                if (session.MetadataInitializationReady && ShouldInitiateFromTransferTopology(session, newCall))
-                {
-                    LoggerExtensions.CallInformation(_logger, session.CallId,
-                        "[REFER] Transfer-context criteria met; attempting platform call initiation");
-                    TryInitiateCall(session);
-                }
-
-                try
-                {
-                    // Telemetry failures are contained so the transfer handling above still
-                    // stands.
-                    var telemetry = await session.AwaitSessionProgressForExternalPositionAsync();
-                    await ApplyTransferTelemetryAsync(session, telemetry);
-                }
-                catch (Exception telemetryEx)
-                {
-                    LoggerExtensions.CallWarning(_logger, session.CallId, telemetryEx,
-                        "[REFER] Failed to await post-transfer telemetry");
-                }
-            }
-            catch (Exception ex)
-            {
-                LoggerExtensions.CallError(_logger, session.CallId, ex, "[REFER] Failed to handle transfer event");
-            }
-        }
-
         private async Task EndSession(string captureId)
         {
             if (string.IsNullOrWhiteSpace(captureId))
@@ -897,7 +710,7 @@ namespace ObmeNo.Connectors.SIPY.Services
             var releasesLiveCount = false;
             bool settledPendingParkContinuation;
             bool recordStartBeforeEnd;
-            CallState retiringState;
+            object? retiringState;
             Task captureDrain;
             TerminalCompletion terminalCompletion;
             lock (session.LifecycleLock)
@@ -959,7 +772,7 @@ namespace ObmeNo.Connectors.SIPY.Services
         private async Task FinishEndingSessionAsync(
             string captureId,
             SipyCallSession session,
-            CallState retiringState,
+            object? retiringState,
             Task captureDrain,
             TerminalCompletion terminalCompletion,
             bool recordStartBeforeEnd,
@@ -1005,7 +818,7 @@ namespace ObmeNo.Connectors.SIPY.Services
                     {
                         session.LocalWavFilePath = wavPath;
                         LoggerExtensions.CallInformation(_logger, session.CallId, "Local WAV file ready for upload: {WavPath}", wavPath);
-                        _ = UploadRadioAudio(session);
+                        _ = ((IAssistSessionBridge)this).OnSidecarAppendingAsync(session);
                     }
                 }
 
@@ -1138,47 +951,6 @@ namespace ObmeNo.Connectors.SIPY.Services
             {
                 LineType = ReadLineType(session, null)
             };
-        }
-
-        private async Task UploadRadioAudio(SipyCallSession session)
-        {
-            try
-            {
-                LoggerExtensions.CallDebug(_logger, session.CallId, "Waiting for CCV section completion before uploading radio audio...");
-                await session.CaptureSingleSectionUploadDecisionAsync();
-
-                // Audio that is not chosen for upload is either dropped or left for the
-                // multi-section path.
-                if (session.SingleSectionDecision != Models.AssistWs.SingleSectionDecision.Upload)
-                {
-                    var action = session.SingleSectionDecision == Models.AssistWs.SingleSectionDecision.NoMore ? "dropped" : "held for multi-section upload";
-                    LoggerExtensions.CallInformation(_logger, session.CallId, "Radio audio {Action} because {Section} (RecordingId={RecordingId})", action, session.SingleSectionDecisionReason, session.SingleSectionDecisionRecordingId);
-                    return;
-                }
-
-                var call = session.SipRecCall.CallID;
-                var audioResult = await session.FinalizeSingleSectionCaptureAsync();
-
-                if (audioResult == null || string.IsNullOrEmpty(audioResult.RecordedMediaId))
-                {
-                    LoggerExtensions.CallWarning(_logger, session.CallId, "No CCV section captured for radio audio upload");
-                    return;
-                }
-
-                var upload = await session.UploadSingleSectionCaptureAsync(session.SingleSectionUploadLog);
-                if (upload?.ErrorMessages?.Count > 0)
-                {
-                    LoggerExtensions.CallError(_logger, session.CallId, "Radio audio upload failed: {Errors}", string.Join(", ", upload.ErrorMessages));
-                }
-                else
-                {
-                    LoggerExtensions.CallInformation(_logger, session.CallId, "Radio audio upload completed - Call={CallId}, Recording={RecordingId}", call, audioResult.RecordedMediaId.ToString());
-                }
-            }
-            catch (Exception ex)
-            {
-                LoggerExtensions.CallError(_logger, session.CallId, ex, "Radio audio upload failed");
-            }
         }
 
         /// <summary>
@@ -1356,7 +1128,7 @@ namespace ObmeNo.Connectors.SIPY.Services
 
             // Direction-aware update: For outbound, the Position API resolves the caller (agent).
             // The stored field is CallTakerPosition but semantically holds the caller position in outbound.
-            var isOutbound = session.SipRecDirection == SipRecCallDirection.OUTBOUND;
+            var isOutbound = session.SipRecDirection == SipRecCallDirection.Outbound;
             var attribution = session.TryAttributeExternalPosition(callTakerPosition, positionIdentifier);
             var attributedPosition = attribution.Item1;
             var updated = attribution.Item2;

@@ -99,7 +99,7 @@ namespace ObmeNo.Connectors.SIPY.Services
                         "[i3] Additional participant answered call. " +
                         "Keeping existing {PositionRole} (Workstation={AttributedWorkstation}, Role={AttributedAgentRole}, Operator={AttributedOperator}), " +
                         "ignoring joiner (Agent={Agent}, Workstation={Workstation}, Role={JoinerRole}, Operator={JoinerOperator}, Answered={JoinerTs})",
-                        session.SipRecDirection == SipRecCallDirection.Caller
+                        session.SipRecDirection == SipRecCallDirection.Outbound
                             ? "caller"
                             : "call taker",
                         session.I3Workstation,
@@ -122,7 +122,7 @@ namespace ObmeNo.Connectors.SIPY.Services
                     evt.Workstation, "i3", session.CallId);
                 if (matchedPos != null)
                 {
-                    var isCaller = session.SipRecDirection == SipRecCallDirection.Caller;
+                    var isCaller = session.SipRecDirection == SipRecCallDirection.Outbound;
                     var (attributedPosition, attributedViaWorkstation) =
                         session.TryAttributeExternalPosition(matchedPos, evt.Workstation);
                     // The session keeps its first pinned position. When the returned position
@@ -166,7 +166,7 @@ namespace ObmeNo.Connectors.SIPY.Services
             {
                 _logger.CallInformation(session.CallId,
                     "[i3] {PositionRole} position matched via workstation: PositionId={PositionId}",
-                    session.SipRecDirection == SipRecCallDirection.Caller ? "Caller" : "CallTaker",
+                    session.SipRecDirection == SipRecCallDirection.Outbound ? "Caller" : "CallTaker",
                     matchedPos.Id);
             }
 
@@ -391,13 +391,13 @@ namespace ObmeNo.Connectors.SIPY.Services
             if (session.UsesCustomSipRecAni)
                 return ResolveCustomSipRecAni(session);
 
-            if (session.SipRecDirection == SipRecCallDirection.Caller)
+            if (session.SipRecDirection == SipRecCallDirection.Outbound)
             {
                 return !string.IsNullOrEmpty(session.CallTakerIdentifier)
                     ? session.CallTakerIdentifier : session.CallerIdentifier;
             }
 
-            if (session.SipRecDirection == SipRecCallDirection.CallTaker)
+            if (session.SipRecDirection == SipRecCallDirection.Inbound)
                 return session.CallerIdentifier;
 
             // When the direction is unknown, the call-taker identifier is used only if a caller

@@ -12,6 +12,7 @@ using Microsoft.EntityFrameworkCore;
 using Assist = SolleVia.DataAgent.ConnectorContracts;
 using Serilog;
 using Newtonsoft.Json.Linq;
+using DialogState = SolleVia.Sipy.Core.SIP.DialogState;
 
 namespace ObmeNo.Connectors.SIPY.Services;
 
@@ -202,7 +203,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
 			CallAnsweredAt = session.ConfirmedStateTime,
 			RingDurationMs = CalculateRingDurationMs(session),
 			ConnectorName = _connector?.Name,
-			CallStatus = session.ConfirmedStateTime is null ? CallCdrStatus.RINGING : CallCdrStatus.ANSWERED,
+			CallStatus = session.ConfirmedStateTime is null ? CallCdrStatus.RINGING : CallCdrStatus.CONNECTED,
 			CallType = DetermineCallType(session),
 			CreatedAt = DateTime.UtcNow,
 			Participants = BuildCdrParticipants(session)
@@ -264,7 +265,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
 		// Termination from a pre-answer state counts as cancelled. A rejection counts as missed.
 		// Anything else is failed.
 		if (session.FinalDialogState == DialogState.Terminated &&
-			(session.TerminatedFromState is DialogState.Requested or DialogState.Arriving or DialogState.Proceeding))
+			(session.TerminatedFromState is DialogState.Initial or DialogState.Early or DialogState.Ringing or DialogState.EarlyMedia))
 			return CallCdrStatus.CANCELLED;
 		if (session.FinalDialogState == DialogState.Rejected && session.ConfirmedStateTime is null)
 			return CallCdrStatus.MISSED;
@@ -311,10 +312,10 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
 			return transferredDirection;
 
 		// Check SIPREC direction
-		if (session.SipRecDirection == SipRecCallDirection.SENT)
+		if (session.SipRecDirection == SipRecCallDirection.Outbound)
 			return CallType.OUTGOING;
 
-		if (session.SipRecDirection == SipRecCallDirection.RECEIVED)
+		if (session.SipRecDirection == SipRecCallDirection.Inbound)
 			return CallType.INCOMING;
 
 		// Fall back to position-based logic
@@ -388,7 +389,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
 		}
 		var isOutboundCall = DetermineCallType(session) == CallType.OUTGOING;
 		// A SIPREC SENT call swaps which I3 name labels the caller and the call taker.
-		var isSiprecCall = session.SipRecDirection == SipRecCallDirection.SENT;
+		var isSiprecCall = session.SipRecDirection == SipRecCallDirection.Outbound;
 		// Outbound calls use the raw caller identifier. The corrected ANI applies only to other
 		// directions.
 		var callerNumber = isOutboundCall ? session.CallerIdentifier : ResolveCorrectedAni(session) ?? session.CallerIdentifier;

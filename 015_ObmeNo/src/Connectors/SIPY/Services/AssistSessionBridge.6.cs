@@ -4,35 +4,16 @@ using System.Security.Cryptography;
 using System.Threading.Channels;
 using Autofac;
 using SolleVia.DataAgent.ConnectorContracts;
-using ObmeNo.Connectors.SIPY.Configuration;
-using SolleVia.Persist.Adapter.CallRecords;
 using SolleVia.Sipy.Core;
 using SolleVia.Sipy.Core.SIP;
-using SolleVia.Sipy.Core.SIP.Authentication;
-using SolleVia.Sipy.Core.SIP.Headers;
 using SolleVia.Sipy.Core.SIP.Transfer;
-using SolleVia.Sipy.Core.SdpParsing;
-using SolleVia.Sipy.Core.SeDemuxAdapters;
 using SolleVia.Sipy.Core.SipRec.Contracts;
-using ObmeNo.Connectors.SIPY.AudioSocket;
-using ObmeNo.Connectors.SIPY.Behavioral;
-using ObmeNo.Connectors.SIPY.Behavioral.Policies;
 using ObmeNo.Connectors.SIPY.Models;
-using ObmeNo.Connectors.SIPY.Models.Fulfillment;
-using ObmeNo.Connectors.SIPY.Policies;
-using ObmeNo.Connectors.SIPY.Services.Audio;
-using ObmeNo.Connectors.SIPY.Discovery;
-using ObmeNo.Connectors.SIPY.Gateways;
-using ObmeNo.Connectors.SIPY.Sdp.Policies;
-using ObmeNo.Models.QueryOptions;
 using ObmeNo.Models.Realtime;
-using ObmeNo.Persistence.DbContexts;
-using ObmeNo.Persistence.Entities.Supporting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Polly;
-using PersistenceContract = SolleVia.Persist.Adapter.CallRecords;
-using SipryPersist = SolleVia.Sipy.Core.SipRec.Contracts.Persist;
+using DialogState = SolleVia.Sipy.Core.SIP.DialogState;
 
 namespace ObmeNo.Connectors.SIPY.Services;
 
@@ -46,7 +27,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
     /// <summary>
     /// Handles PBX call transfers detected by SIP REFER messages.
     /// </summary>
-    public async Task HandleTransferAsync(string captureId, TransferResult result, SIPCall newCall)
+    public async Task HandleTransferAsync(string captureId, SIPCall newCall, TransferResult result)
     {
         var newCaptureId = newCall.CaptureId;
         var newSession = newCaptureId != null ? GetSession(newCaptureId) : null;
@@ -331,7 +312,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
         {
             // Start the connector-owned CDR before building the StartRealtimeCall.
             using var cdrOperation = await _cdrPolicy.BeginAsync(
-                new ConnectorCdrCall(session.SolleViaCallId, session.CallId, IsLive: true),
+                new ConnectorCdrCall(session.SolleViaCallId, session.CallId, Recording: true),
                 cancellationToken: _platformOperations.Token);
 
             // Snapshot shared participant state atomically
@@ -386,7 +367,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
                     : session.CallTakerIdentifier;
 
                 var platformCallerPositionOnSipRecFrom = IsPositionOnFromSide(session);
-                var platformDirectionFromSipRec = session.SipRecDirection == SipRecCallDirection.Egress;
+                var platformDirectionFromSipRec = session.SipRecDirection == SipRecCallDirection.Outbound;
 
                 // If I3 headers are present, overlay workstation as caller/calltaker SIP URI per direction-based SIPRec mapping.
                 if (!string.IsNullOrWhiteSpace(session.I3Workstation))
@@ -570,7 +551,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
                     callTakerParticipantContext);
 
                 // Create StartRealtimeCall DTO.
-                // MediaLayout: SipRec when SIPREC created exactly one audio stream.
+                // MediaLayout: MONO when SIPREC created exactly one audio stream.
                 startCallDto = new StartRealtimeCall
                 {
                     SolleViaCallId = session.SolleViaCallId,
@@ -586,8 +567,8 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
                     Participants = participants,
                     Dialogs = dialogs,
                     MediaLayout = session.CallContext?.ActiveAudioStreamCount == 1
-                        ? MediaLayout.SipRec
-                        : MediaLayout.Remote,
+                        ? MediaLayout.MONO
+                        : MediaLayout.DUAL,
                     Cdr = cdrOperation.SourceOwned ? null : BuildStartCallCdr(session)
                 };
             }

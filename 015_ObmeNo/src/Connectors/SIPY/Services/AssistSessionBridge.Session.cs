@@ -92,9 +92,9 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
         var session = UpdateSessionCore(callContext);
 
         // A direct SIPREC session can reach communication before XML identity metadata exists.
-        if (session?.CurrentDialogState == DialogState.Communicating && !session.PlatformCallCreated)
+        if (session?.CurrentDialogState == DialogState.Established && !session.PlatformCallCreated)
         {
-            _ = TryInitiateCall(session);
+            TryInitiateCall(session);
         }
 
         return session;
@@ -253,7 +253,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
             {
                 session.NenaCallId = nenaCallId;
                 _logger.CallInformation(session.CallId, "NENA CallId extracted: {NenaCallId}", nenaCallId);
-                _i3CorrelationService?.TryCorrelate(nenaCallId, session, isNena: true);
+                _i3CorrelationService?.TryCorrelate(nenaCallId, session, keyIsCallIdentifier: true);
             }
 
             if (session.NenaIncidentId is null && dialog.SessionMetadata.TryGetValue("nena-IncidentId", out var nenaIncidentId))
@@ -266,7 +266,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
             {
                 session.RecordedMediaId = recordedMediaId;
                 _logger.CallInformation(session.CallId, "Recorded-Media extracted: {RecordedMediaId}", recordedMediaId);
-                _i3CorrelationService?.TryCorrelate(recordedMediaId, session, isNena: false);
+                _i3CorrelationService?.TryCorrelate(recordedMediaId, session, keyIsCallIdentifier: false);
             }
         }
 
@@ -285,7 +285,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
                     fromParticipant,
                     ParticipantRole.Caller,
                     session.CallId,
-                    hasPlai: hasPlai,
+                    isSyntheticSipRec: hasPlai,
                     dialog: dialog);
             var callerPos = callerMatch?.Position;
 
@@ -323,7 +323,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
                 session.CallerIdentifier = SelectParticipantIdentifier(
                     session.CallerIdentifier,
                     callerIdentifier,
-                    isCallerSide: true);
+                    forceUpdate: false);
             }
 
             if (callerPos != null)
@@ -372,7 +372,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
                     toParticipant,
                     ParticipantRole.CallTaker,
                     session.CallId,
-                    hasPlai: hasPlai,
+                    isSyntheticSipRec: hasPlai,
                     dialog: dialog);
             var callTakerPos = callTakerMatch?.Position;
 
@@ -572,7 +572,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
             session.StartDeferredForPark = false;
             // A transfer-candidate call is started here only if its start was explicitly deferred
             // for the park check.
-            shouldInitiate = session.CurrentDialogState == DialogState.Communicating
+            shouldInitiate = session.CurrentDialogState == DialogState.Established
                 && !session.PlatformCallCreated
                 && (deferredByPark || session.SipCall?.IsTransferCandidate != true);
         }
@@ -819,12 +819,12 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
     {
         if (!string.IsNullOrWhiteSpace(session.RecordedMediaId))
         {
-            _i3CorrelationService?.TryCorrelate(session.RecordedMediaId, session, isNena: false);
+            _i3CorrelationService?.TryCorrelate(session.RecordedMediaId, session, keyIsCallIdentifier: false);
         }
 
         if (!string.IsNullOrWhiteSpace(session.NenaCallId))
         {
-            _i3CorrelationService?.TryCorrelate(session.NenaCallId, session, isNena: true);
+            _i3CorrelationService?.TryCorrelate(session.NenaCallId, session, keyIsCallIdentifier: true);
         }
 
         _i3CorrelationService?.ReplayRetainedCallLevelEvents(session);
@@ -952,7 +952,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
             var resolvedCaller = ResolveCallContextParticipantIdentifier(
                 session,
                 caller,
-                isCallerSide: true);
+                isCaller: true);
             // With custom ANI on the caller side, the resolved caller value overwrites
             // unconditionally, even when null.
             session.CallerIdentifier = session.UsesCustomSipRecAni && !CustomAniUsesCallTaker(session)
@@ -960,7 +960,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
                 : SelectParticipantIdentifier(
                 session.CallerIdentifier,
                 resolvedCaller,
-                isCallerSide: true);
+                forceUpdate: false);
         }
 
         if (callTaker is not null)
@@ -968,15 +968,14 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
             var resolvedCallTaker = ResolveCallContextParticipantIdentifier(
                 session,
                 callTaker,
-                isCallerSide: false);
+                isCaller: false);
             session.CallTakerIdentifier = session.UsesCustomSipRecAni && CustomAniUsesCallTaker(session)
                 ? resolvedCallTaker
                 : SelectParticipantIdentifier(
                 session.CallTakerIdentifier,
                 resolvedCallTaker,
-                isCallerSide: false,
                 // A stale CdrIdentifier must not overrule an absent or invalid CT position.
-                replaceExisting: session.UseCallContextParticipantIdentity
+                forceUpdate: session.UseCallContextParticipantIdentity
                     || session.CallTakerPosition is null);
         }
 

@@ -11,6 +11,7 @@ using ObmeNo.Core.Monitoring;
 using ObmeNo.Core.Utils;
 using ObmeNo.Models.AppConnect;
 using ObmeNo.Models.Realtime;
+using DialogState = SolleVia.Sipy.Core.SIP.DialogState;
 
 namespace ObmeNo.Connectors.SIPY.Services;
 
@@ -404,7 +405,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
                     {
                         SourceCdrAuthority.ObserveVestaDialog(
                             _cdrPolicy,
-                            new ConnectorCdrCall(existing.SolleViaCallId, existing.CallId, dispositionMandatory: false),
+                            new ConnectorCdrCall(existing.SolleViaCallId, existing.CallId, Recording: false),
                             dialog.CallId);
                     }
                     // The platform call starts only once, after the dialog is established, and
@@ -419,7 +420,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
 
             if (shouldInitiate)
             {
-                _ = TryInitiateCall(existing);
+                TryInitiateCall(existing);
             }
 
             return existing;
@@ -460,8 +461,8 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
         {
             if (newSession.PendingParkContinuation is not null)
             {
-                // A park continuation still pending after admission is resolved as unsuccessful.
-                ResolvePendingParkContinuation(newSession, successful: false);
+                // A park continuation still pending after admission is checked again, without a final decision.
+                ResolvePendingParkContinuation(newSession, final: false);
             }
             _logger.CallInformation(callId, "Created session - CallerPos: {CallerPos}, CallTakerPos: {CallTakerPos}",
                 newSession.CallerPosition?.Id.ToString() ?? "none",
@@ -575,7 +576,7 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
             session.RetainedMetadataPatch = replay;
             var updatedContext = currentContext.ApplyMetadata(replay, currentContext);
             session.CallContext = updatedContext;
-            UpdateSessionFromCallContext(session, updatedContext, isCanonicalParticipantRegistration: true);
+            UpdateSessionFromCallContext(session, updatedContext, sessionIsRegistered: true);
         }
     }
 
