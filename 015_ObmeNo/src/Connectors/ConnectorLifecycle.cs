@@ -9,7 +9,7 @@ namespace ObmeNo.Connectors;
 /// </summary>
 internal readonly record struct LiveMediaActivity(
     int? ActiveSessions,
-    DateTimeOffset? LastMediaAt);
+    DateTimeOffset? LastMediaAt = null);
 
 /// <summary>
 /// Stores the time media was last moved as UTC ticks, written and read with

@@ -146,12 +146,16 @@ namespace ObmeNo.Controllers
 				return NotFound("SIPY connector was not found or is not running.");
 			}
 
-			if (sipyConnector.ForceCrash("API request via AgentController"))
+			try
 			{
-				return Ok(new { Message = "Forced crash triggered for SIPY connector. Check logs to ensure automatic restart occurs." });
+				sipyConnector.ForceCrash("API request via AgentController");
+			}
+			catch (InvalidOperationException)
+			{
+				return BadRequest("Unable to force crash SIPY connector because it is not running.");
 			}
 
-			return BadRequest("Unable to force crash SIPY connector because it is not running.");
+			return Ok(new { Message = "Forced crash triggered for SIPY connector. Check logs to ensure automatic restart occurs." });
 		}
 	}
 }

@@ -1633,8 +1633,8 @@ public class AppConnectService
 
                 // Both Sipy selection types derive their options from the full connector
                 // inventory, and they are skipped when no inventory is supplied.
-                case nameof(LocationSipySelection.SipyConnectorInfo):
-                case nameof(LocationSipySelection.SipyConnectorIdInfo):
+                case nameof(SipyConnectorInfo):
+                case LocationSipySelection.IdTypeName:
                     if (agentConnectors is not null)
                         variable.Options = LocationSipySelection.Options(variable, agentConnectors);
                     break;

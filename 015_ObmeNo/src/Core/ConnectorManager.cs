@@ -1207,7 +1207,7 @@ public class ConnectorManager : ICadWriteConnectorDirectory, IUpdaterConnectorSt
                 {
                     // Values of sensitive or credential variables are never logged.
                     if (changedVariable.IsSensitive
-                        || changedVariable.Scope == VariableSourceScope.Credential)
+                        || changedVariable.Scope == VariableScope.Credential)
                     {
                         logger?.Information("HasVariableChanges({ConnectorName}): variable {Key} changed",
                             connectorName, key);
@@ -2400,7 +2400,7 @@ public class ConnectorManager : ICadWriteConnectorDirectory, IUpdaterConnectorSt
             {
                 // The worker is stopped while the connector is still active: report Stopped, not OK.
                 ObmeNo.Connectors.CAD.CentralSquareEnterprise.CstWorkerState.Stopped
-                    => ("not_running", null),
+                    => ("not_running", (string?)null),
                 ObmeNo.Connectors.CAD.CentralSquareEnterprise.CstWorkerState.Ready
                     => ("started", null),
                 _ => ("starting", null)
@@ -2464,7 +2464,7 @@ public class ConnectorManager : ICadWriteConnectorDirectory, IUpdaterConnectorSt
                 _stopping.Keys.Concat(_stopFailed),
                 ReferenceEqualityComparer.Instance);
         }
-        foreach (var connector in connectors.Concat(tracked).Distinct(ReferenceEqualityComparer.Instance))
+        foreach (var connector in connectors.Concat(tracked).Distinct<IConnector>(ReferenceEqualityComparer.Instance))
         {
             if (connector is not ILiveMediaActivitySource source)
             {

@@ -17,4 +17,8 @@ public enum VariableScope
     /// The variable is visible to both client agents and the server.
     /// </summary>
     Both,
+    /// <summary>
+    /// The variable holds a credential; its value is never logged.
+    /// </summary>
+    Credential,
 }

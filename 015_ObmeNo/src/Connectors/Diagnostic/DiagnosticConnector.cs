@@ -191,7 +191,7 @@ namespace ObmeNo.Connectors.Diagnostic
         if (Configuration == null) return;
 
         var resolver = new ConnectorVariableResolver(Configuration, _logger);
-        var rawRequest = resolver.ResolveString("diagnostic_request");
+        var rawRequest = resolver.ResolveString("diagnostic_request", null);
         if (string.IsNullOrWhiteSpace(rawRequest)) return;
 
         DiagnosticRequest request;
@@ -296,7 +296,7 @@ namespace ObmeNo.Connectors.Diagnostic
       CancelAllWindowTimers();
 
       var resolver = new ConnectorVariableResolver(configuration, _logger);
-      var raw = resolver.ResolveString("scheduled_windows");
+      var raw = resolver.ResolveString("scheduled_windows", null);
       if (string.IsNullOrWhiteSpace(raw)) return;
 
       List<ScheduledWindow> windows;
@@ -1110,7 +1110,7 @@ namespace ObmeNo.Connectors.Diagnostic
         names,
         resolver.ResolveInt("rotation_interval_minutes", 10),
         resolver.ResolveInt("max_file_size_mb", 200),
-        resolver.ResolveString("bpf_filter"),
+        resolver.ResolveString("bpf_filter", null),
         resolver.ResolveBool("auto_delete_after_upload", true),
         (long)resolver.ResolveInt("max_total_capture_size_mb", 0) * 1024 * 1024);
     }

@@ -12,7 +12,6 @@ using Quartz;
 using Serilog.Events;
 using Newtonsoft.Json;
 using static Dapper.SqlMapper;
-using Utils = ObmeNo.Core.Utils.Utils;
 
 namespace ObmeNo.Core.Jobs
 {
@@ -237,7 +236,7 @@ namespace ObmeNo.Core.Jobs
             return CurrentJobDataMap != null &&
                    CurrentJobDataMap.TryGetString("cad_received_at_from_earliest_note", out var configuredValue) &&
                    !string.IsNullOrWhiteSpace(configuredValue) &&
-                   Utils.ConvertToBool(configuredValue);
+                   Core.Utils.Utils.ConvertToBool(configuredValue);
         }
 
         /// <summary>

@@ -49,6 +49,24 @@ public static class QuartzUtils
             ? value.Trim() : null;
 
     /// <summary>
+    /// Reads the parameter and parses it as <typeparamref name="T"/> with the given provider (null
+    /// means the current culture). Returns false, with <paramref name="value"/> left default, when
+    /// the parameter is unset, blank or does not parse.
+    /// </summary>
+    public static bool TryParseParam<T>(IJobExecutionContext context, string key, IFormatProvider? provider, out T value)
+        where T : IParsable<T>
+    {
+        if (TrimmedParam(context, key) is { } text && T.TryParse(text, provider, out var parsed))
+        {
+            value = parsed;
+            return true;
+        }
+
+        value = default!;
+        return false;
+    }
+
+    /// <summary>
     /// Returns the parameter as a <see cref="DateTimeOffset"/>, or null when the
     /// parameter is unset or unparseable. With no <paramref name="format"/> it is
     /// parsed with the culture's own rules; with one it must match that
