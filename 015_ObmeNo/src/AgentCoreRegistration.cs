@@ -1,6 +1,12 @@
 using Autofac;
+using ObmeNo.Configuration;
+using ObmeNo.Connectors.CAD.FlightVector;
 using ObmeNo.Core;
+using ObmeNo.Core.AgentUpdater;
+using ObmeNo.Core.Connections;
+using ObmeNo.Core.IncidentFetch;
 using ObmeNo.Core.Jobs;
+using ObmeNo.Core.RecordFetcher;
 
 namespace ObmeNo;
 
@@ -13,9 +19,45 @@ public partial class Program
     static partial void RegisterAgentCore(ContainerBuilder container)
     {
         container.RegisterType<AppConnectService>().InstancePerLifetimeScope();
-        container.RegisterType<ConnectorManager>().SingleInstance();
+        container.RegisterType<ConnectorManager>()
+            .AsSelf()
+            .As<ICadWriteConnectorDirectory>()
+            .As<IUpdaterConnectorStateSource>()
+            .SingleInstance();
         container.RegisterType<TaskManager>().SingleInstance();
         container.RegisterType<InfoJob>();
         container.RegisterType<Worker>().As<IHostedService>().SingleInstance();
+
+        // The CAD local API: the key that marks the hub's own calls, the write dispatcher over the
+        // running connectors, and the incident fetches with the loopback RecordFetcher.
+        container.RegisterType<LocalApiCallerKey>().SingleInstance();
+        container.RegisterType<CadWriteDispatcher>().As<ICadWriteDispatcher>().SingleInstance();
+        container.RegisterType<ConnectorManagerFetchDirectory>().As<IFetchConnectorDirectory>().SingleInstance();
+        container.RegisterType<CadFetchCloud>().As<ICadFetchCloud>().SingleInstance();
+        container.Register(c => new IncidentFetchStaging(
+                Path.Combine(c.Resolve<DataAgentConfiguration>().DataPath, "incident-fetch"), c.Resolve<ILogger>()))
+            .SingleInstance();
+        container.Register(c =>
+            {
+                var hostKey = new ProtectedRecordFetcherHostKey(
+                    Path.Combine(c.Resolve<DataAgentConfiguration>().DataPath, "recordfetcher"), c.Resolve<ILogger>());
+                hostKey.Provision(c.Resolve<IConfiguration>()[RecordFetcherIncidentFetchConnector.SectionName + ":HostKey"]!);
+                return hostKey;
+            })
+            .As<IRecordFetcherHostKey>().SingleInstance();
+        container.Register(c => new RecordFetcherIncidentFetchConnector(
+                c.Resolve<IHttpClientFactory>(),
+                c.Resolve<IRecordFetcherHostKey>(),
+                c.Resolve<IConfiguration>()[RecordFetcherIncidentFetchConnector.SectionName + ":BaseUrl"],
+                c.Resolve<ILogger>()))
+            .As<IIncidentFetchConnector>().SingleInstance();
+        container.RegisterType<IncidentFetchCoordinator>().AsSelf().As<IHostedService>().SingleInstance();
+
+        // FlightVector's certificate and HTTPS diagnostics, shared by the connector and its controller.
+        container.RegisterType<WindowsFlightVectorManagedCertificateRepository>()
+            .As<IFlightVectorManagedCertificateRepository>().SingleInstance();
+        container.RegisterType<FlightVectorManagedCertificateService>().SingleInstance();
+        container.RegisterType<FlightVectorRuntimeRegistry>().SingleInstance();
+        container.RegisterType<FlightVectorHttpsDiagnosticService>().SingleInstance();
     }
 }
