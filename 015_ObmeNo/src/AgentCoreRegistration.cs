@@ -2,7 +2,6 @@ using Autofac;
 using ObmeNo.Configuration;
 using ObmeNo.Connectors.CAD.FlightVector;
 using ObmeNo.Core;
-using ObmeNo.Core.AgentUpdater;
 using ObmeNo.Core.Connections;
 using ObmeNo.Core.IncidentFetch;
 using ObmeNo.Core.Jobs;
@@ -22,7 +21,6 @@ public partial class Program
         container.RegisterType<ConnectorManager>()
             .AsSelf()
             .As<ICadWriteConnectorDirectory>()
-            .As<IUpdaterConnectorStateSource>()
             .SingleInstance();
         container.RegisterType<TaskManager>().SingleInstance();
         container.RegisterType<InfoJob>();
