@@ -14,14 +14,14 @@ internal static class ConnectorReleaseSetSyntax
         IsSegmentedIdentifier(value, "._-");
 
     /// <summary>
-    /// Exactly 64 hex characters; uppercase digits count only when allowUppercase is set.
+    /// Exactly 64 hex characters; uppercase digits count only when acceptUppercase is set.
     /// </summary>
-    public static bool IsSha256(string? value, bool allowUppercase) =>
+    public static bool IsSha256(string? value, bool acceptUppercase) =>
         value is { Length: 64 }
         && value.All(character =>
             char.IsAsciiDigit(character)
             || character is >= 'a' and <= 'f'
-            || (allowUppercase && character is >= 'A' and <= 'F'));
+            || (acceptUppercase && character is >= 'A' and <= 'F'));
 
     private static bool IsSegmentedIdentifier(string? value, string separators)
     {

@@ -20,6 +20,7 @@ internal sealed class LoadedConnectorPlugin : IConnectorRuntimeGeneration, IAsyn
     private volatile string? _activeLifecycleOperation;
     private volatile bool _stopStarted;
     private volatile bool _stopCompleted;
+    private int _retirementStarted;
     private Task? _disposal;
 
     public LoadedConnectorPlugin(
@@ -66,6 +67,25 @@ internal sealed class LoadedConnectorPlugin : IConnectorRuntimeGeneration, IAsyn
         try { return await _plugin.GetHealthAsync(cancellationToken).ConfigureAwait(false); }
         catch (Exception exception) when (exception is not OperationCanceledException)
         { throw new ConnectorPluginLifecycleException("health", exception.GetType().FullName ?? exception.GetType().Name, exception); }
+    }
+
+    /// <summary>
+    /// Reads the plugin's own health while it retires, so a retirement policy can see the work it
+    /// still holds.
+    /// </summary>
+    public ValueTask<ConnectorHealthSnapshot> ReadRetirementHealthAsync(CancellationToken cancellationToken) =>
+        GetHealthAsync(cancellationToken);
+
+    /// <summary>
+    /// Tells the plugin, once, to refuse new work while its existing work drains; a plugin without
+    /// drain control simply keeps running until it is stopped.
+    /// </summary>
+    public void BeginRetirement()
+    {
+        if (Interlocked.Exchange(ref _retirementStarted, 1) == 0 && _plugin is IConnectorGenerationDrainControl drain)
+        {
+            drain.BeginGenerationDrain();
+        }
     }
 
     /// <summary>

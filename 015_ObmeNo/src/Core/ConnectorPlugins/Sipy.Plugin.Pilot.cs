@@ -18,16 +18,16 @@ internal sealed class SipyPluginPilotHostedService(
     ILogger logger) : IHostedService
 {
     private static readonly ConnectorCapabilityPublication SipRecPublication = new(
-        name: "siprec.media-source",
-        version: "1.0.0",
-        providerPackageId: "sollevia.host.siprec-ingress",
-        kind: "host");
+        Name: "siprec.media-source",
+        Version: "1.0.0",
+        ProviderPackageId: "sollevia.host.siprec-ingress",
+        ProviderInstanceId: "host");
 
     private static readonly ConnectorCapabilityPublication I3Publication = new(
-        name: "i3.event-source",
-        version: "1.0.0",
-        providerPackageId: "sollevia.host.i3-ingress",
-        kind: "host");
+        Name: "i3.event-source",
+        Version: "1.0.0",
+        ProviderPackageId: "sollevia.host.i3-ingress",
+        ProviderInstanceId: "host");
 
     private readonly ConnectorPluginPilotOptions _options = options;
     private readonly ConnectorCapabilityRegistry _capabilityRegistry = capabilityRegistry;

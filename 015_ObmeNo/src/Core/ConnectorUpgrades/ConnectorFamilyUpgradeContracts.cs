@@ -5,7 +5,7 @@ internal sealed record ConnectorFamilyUpgradeInstance(
     string InstanceId,
     string ConfigurationRevision,
     bool IsEnabled,
-    IConnectorRuntimeGeneration CurrentGeneration);
+    IConnectorRuntimeGeneration? CurrentGeneration = null);
 
 /// <summary>A family upgrade request for a package release set.</summary>
 internal sealed record ConnectorFamilyUpgradeRequest(

@@ -228,7 +228,7 @@ internal sealed class ConnectorFamilyUpgradeOrchestrator
             return new ConnectorFamilyUpgradeResult(
                 rollbackSafe
                     ? ConnectorFamilyUpgradeStatus.RolledBack
-                    : ConnectorFamilyUpgradeStatus.Blocked,
+                    : ConnectorFamilyUpgradeStatus.RollbackIncomplete,
                 candidates.Select(candidate => candidate.ProviderGenerationId).ToArray(),
                 Array.Empty<ConnectorGenerationRetirementResult>(),
                 diagnostics);
@@ -355,11 +355,11 @@ internal sealed class ConnectorFamilyUpgradeOrchestrator
         }
 
         // The status is Committed only when the durable finalization succeeds. Deferred retirement
-        // or a failed finalize reports Drained.
+        // or a failed finalize reports CommittedWithDeferredRetirement.
         return new ConnectorFamilyUpgradeResult(
             retirementFinalized
                 ? ConnectorFamilyUpgradeStatus.Committed
-                : ConnectorFamilyUpgradeStatus.Drained,
+                : ConnectorFamilyUpgradeStatus.CommittedWithDeferredRetirement,
             candidateGenerationIds,
             retirementResults,
             diagnostics,
@@ -757,9 +757,13 @@ internal static class ConnectorPluginRollbackDefaults
     public static readonly TimeSpan CleanupAttemptTimeout = TimeSpan.FromSeconds(30);
 }
 
-internal sealed class ConnectorCandidateHealthException : InvalidOperationException
+internal sealed class ConnectorCandidateHealthException(
+    string instanceId,
+    string providerGenerationId,
+    ConnectorHealthStatus status)
+    : InvalidOperationException($"Candidate generation '{providerGenerationId}' of connector '{instanceId}' reported health '{status}'.")
 {
-    public string InstanceId { get; }
-    public string ProviderGenerationId { get; }
-    public ConnectorHealthStatus Status { get; }
+    public string InstanceId { get; } = instanceId;
+    public string ProviderGenerationId { get; } = providerGenerationId;
+    public ConnectorHealthStatus Status { get; } = status;
 }

@@ -1178,6 +1178,7 @@ internal sealed class ConnectorPackageSelectionStore
                 nameof(package));
         }
 
+        IReadOnlyList<ConnectorHostConsumerBinding>? consumers = package.HostConsumers;
         ConnectorSelectedPackage normalized = package with
         {
             Sha256 = package.Sha256.ToLowerInvariant(),
@@ -1185,13 +1186,12 @@ internal sealed class ConnectorPackageSelectionStore
             ConfigurationRevision = configurationRevision,
             GraphHash = graphHash,
             StartupProviderPackageIds = startupProviderPackageIds,
+            // Empty consumer lists are stored as null, and lists are sorted by instance ID, so
+            // PackagesEqual sees equivalent inputs as equal and null keeps the file in schema 1.1.0.
+            HostConsumers = consumers is null || consumers.Count == 0
+                ? null
+                : consumers.OrderBy(item => item.InstanceId, StringComparer.OrdinalIgnoreCase).ToArray(),
         };
-        IReadOnlyList<ConnectorHostConsumerBinding>? consumers = package.HostConsumers;
-        // Empty consumer lists are stored as null, and lists are sorted by instance ID, so
-        // PackagesEqual sees equivalent inputs as equal and null keeps the file in schema 1.1.0.
-        normalized.HostConsumers = consumers is null || consumers.Count == 0
-            ? null
-            : consumers.OrderBy(item => item.InstanceId, StringComparer.OrdinalIgnoreCase).ToArray();
         return normalized;
     }
 

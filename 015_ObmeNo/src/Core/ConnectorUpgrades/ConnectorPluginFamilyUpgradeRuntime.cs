@@ -205,10 +205,9 @@ internal sealed class ConnectorPluginFamilyUpgradeRuntime :
             packageDirectory,
             configuration,
             targetInventory.Capabilities,
-            packageGatewaySemanticVersion: "2.0.0",
-            incomingPackageMaxBytesOverride: null,
-            defaultIncomingPackageMaxBytes: 16 * 1024 * 1024,
-            additionalPackages: targetInventory.Packages);
+            hostApiVersion: "2.0.0",
+            maxDependencyManifestBytes: 16 * 1024 * 1024,
+            availablePackages: targetInventory.Packages);
         if (!preflight.IsValid)
         {
             throw new ConnectorPluginCandidatePreflightException(instance.InstanceId, preflight.Errors);

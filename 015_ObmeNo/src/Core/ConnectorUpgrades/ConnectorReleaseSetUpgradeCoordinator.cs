@@ -104,12 +104,14 @@ internal sealed class ConnectorReleaseSetUpgradeCoordinator : IConnectorReleaseS
 
             // The record copy would still share the diagnostics array, so the array is copied too
             // and callers cannot mutate the owned snapshot.
-            var copy = _snapshot with { };
-            copy.Diagnostics = _snapshot.Diagnostics.ToArray();
-            // Retirement recovery is reported only when the runtime also implements the recovery
-            // source; otherwise it is empty, never null.
-            copy.RetirementRecovery = (_runtime as IConnectorRetirementRecoverySource)
-                ?.SnapshotRetirementRecovery() ?? Array.Empty<ConnectorRetirementRecoverySnapshot>();
+            var copy = _snapshot with
+            {
+                Diagnostics = _snapshot.Diagnostics.ToArray(),
+                // Retirement recovery is reported only when the runtime also implements the recovery
+                // source; otherwise it is empty, never null.
+                RetirementRecovery = (_runtime as IConnectorRetirementRecoverySource)
+                    ?.SnapshotRetirementRecovery() ?? Array.Empty<ConnectorRetirementRecoverySnapshot>(),
+            };
             return copy;
         }
     }
@@ -815,11 +817,11 @@ internal sealed class ConnectorReleaseSetUpgradeCoordinator : IConnectorReleaseS
             deferred = FinalizeDeferredRetirementsAsync(releaseSet.ReleaseSetId, packageIds, retirements);
         }
 
-        // Applied means retirements were durably finalized; otherwise the release is active while
+        // Committed means retirements were durably finalized; otherwise the release is active while
         // the old state is still pending.
         var status = finalized
-            ? ConnectorReleaseSetUpgradeStatus.Applied
-            : ConnectorReleaseSetUpgradeStatus.AppliedResidentGenerationPending;
+            ? ConnectorReleaseSetUpgradeStatus.Committed
+            : ConnectorReleaseSetUpgradeStatus.CommittedWithDeferredRetirement;
         UpdateSnapshot(ConnectorUpgradeCoordinatorState.Ready, null, diagnostics);
         return new ConnectorReleaseSetUpgradeResult(releaseSet.ReleaseSetId, status, diagnostics.AsReadOnly(), retirements, deferred);
     }

@@ -10,6 +10,9 @@ internal enum ConnectorStartupRecoveryCondition
     /// </summary>
     PendingCandidateIgnored,
 
+    /// <summary>A staged candidate was not selected; startup retained CurrentKnownGood.</summary>
+    PendingCandidateRolledBack,
+
     /// <summary>Preserved evidence still requires bounded guard release.</summary>
     RollbackBlocked,
 
