@@ -23,7 +23,8 @@ public enum ConnectorPackageDependencyKind
 {
     Bundled,
     HostShared,
-    ConnectorPackage
+    ConnectorPackage,
+    WorkerCapability
 }
 
 /// <summary>

@@ -1,4 +1,3 @@
-using ObmeNo.Core.AppConnect;
 using ObmeNo.Models.AppConnect;
 using System;
 using System.Linq;

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using SolleVia.DataAgent.ConnectorContracts.Manifest;
-using SolleVia.DataAgent.ConnectorContracts.Runtime;
 using SolleVia.DataAgent.UpgradeGraph;
 using ObmeNo.Models.AppConnect;
 

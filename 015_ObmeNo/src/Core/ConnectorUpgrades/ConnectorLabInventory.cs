@@ -1,9 +1,7 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
-using SolleVia.DataAgent.ConnectorContracts.Hosting;
 using SolleVia.DataAgent.ConnectorContracts.Manifest;
-using SolleVia.DataAgent.ConnectorContracts.Security;
 using SolleVia.DataAgent.UpgradeGraph;
 using ObmeNo.Core.ConnectorPlugins;
 using ObmeNo.Models.AppConnect;

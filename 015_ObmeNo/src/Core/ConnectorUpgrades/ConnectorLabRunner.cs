@@ -1,5 +1,4 @@
 using SolleVia.DataAgent.ConnectorContracts.Manifest;
-using SolleVia.DataAgent.RuntimeProcessSupervision;
 using SolleVia.DataAgent.UpgradeGraph;
 using ObmeNo.Core.ConnectorPlugins;
 using ObmeNo.Models.AppConnect;
@@ -117,7 +116,7 @@ internal sealed class ConnectorLabRunner(
                 if (bootstrap.AgentId != authority.AgentId || bootstrap.CloudConfigurationRevision != authority.CloudConfigurationRevision ||
                     bootstrap.ConfigurationRevision != captured.WireInventory.ConfigurationRevision ||
                     bootstrap.Artifact.PackageId != request.TargetPackageId || bootstrap.Artifact.Version != command.Version ||
-                    bootstrap.Artifact.Manifest.PackageDependencies.Any(item => item.Kind != PackageDependencyKind.WorkerCapability))
+                    bootstrap.Artifact.Manifest.PackageDependencies.Any(item => item.Kind != ConnectorPackageDependencyKind.WorkerCapability))
                     return Set(new(command.RequestId, "invalid_catalog_binding"));
                 var artifact = new SolleVia.DataAgent.UpgradeGraph.ConnectorReleaseSetArtifact
                 {
@@ -149,7 +148,7 @@ internal sealed class ConnectorLabRunner(
                 validatedPackageDirectories.Add(result);
                 // v1 rejects graph dependencies and host-transport/native requirements; no ordered spawn set
                 // exists for an unmanaged dependency consumer without a separately approved dependency graph.
-                if (result.Artifact.Manifest.PackageDependencies.Any(item => item.Kind != PackageDependencyKind.WorkerCapability))
+                if (result.Artifact.Manifest.PackageDependencies.Any(item => item.Kind != ConnectorPackageDependencyKind.WorkerCapability))
                     return Set(new(command.RequestId, "unsupported_dependency"));
                 foreach (var instance in captured.Instances)
                 {

@@ -14,7 +14,6 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using SolleVia.DataAgent.ConnectorContracts.Manifest;
-using ObmeNo.Coach;
 using ObmeNo.Core.ConnectorPlugins;
 using ObmeNo.Models.AppConnect;
 using Microsoft.Extensions.DependencyInjection;
