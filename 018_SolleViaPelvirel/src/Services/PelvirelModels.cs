@@ -201,4 +201,15 @@ public class PelvirelPersistedSession
     
     /// <summary>Last time call state was updated</summary>
     public DateTime LastActiveCallUpdate { get; set; }
+
+    /// <summary>Last call status known for this session; <see cref="PelvirelCallStatusPolicy.Provisional"/> rows are not restored</summary>
+    public string? LastKnownCallStatus { get; set; }
+}
+
+/// <summary>
+/// Call status values the session store compares persisted sessions against.
+/// </summary>
+public static class PelvirelCallStatusPolicy
+{
+    public const string Provisional = "Provisional";
 }

@@ -402,7 +402,7 @@ public class PelvirelServiceConnector : IServiceConnector, ILiveMediaActivitySou
                 _staticCapture,
                 options.Value,
                 staticLoggerFactory.CreateLogger<StaticPelvirelInput>(),
-                bufferLimitBytes: 24L * 1024 * 1024);
+                dataCapacityBytes: 24L * 1024 * 1024);
             foreach (var mapping in options.Value.ConsoleMappings)
             {
                 _logger.Information(
@@ -417,7 +417,7 @@ public class PelvirelServiceConnector : IServiceConnector, ILiveMediaActivitySou
         // Create IEventQueue
         var eventQueueLogger = serviceProvider.GetRequiredService<ILogger<InMemoryLrdiEventQueue>>();
         // The LRDI event queue is bounded at 1000 entries.
-        var eventQueue = new InMemoryLrdiEventQueue(eventQueueLogger, maxQueueSize: 1000);
+        var eventQueue = new InMemoryLrdiEventQueue(eventQueueLogger, capacity: 1000);
         _logger.Debug("Created InMemoryLrdiEventQueue");
 
         // Create IPelvirelPositionMapper
@@ -643,7 +643,7 @@ public class PelvirelServiceConnector : IServiceConnector, ILiveMediaActivitySou
 
         // Create and wire managers
         _positionMapper = new PelvirelPositionMapper(_logger);
-        _webSocketManager = new PelvirelWebSocketManager(_logger, _startupArgs, _telemetryHelper, _metricsContext, _recoveryAudioBuffer);
+        _webSocketManager = new PelvirelWebSocketManager(_logger, _startupArgs, _telemetryHelper, _metricsContext.Value, _recoveryAudioBuffer);
         _rtpRouter = new PelvirelRtpRouter(_logger, _webSocketManager, _recoveryAudioBuffer);
         _sessionManager = new PelvirelCallSessionManager(
             _logger,

@@ -47,12 +47,12 @@ public static class SIPRECExtensionParser
                 }
                 catch (Exception ex)
                 {
-                    logger?.LogWarning(ex, "Failed to parse extension data for namespace {Namespace}", namespaceUri);
+                    logger?.Warning(ex, "Failed to parse extension data for namespace {Namespace}", namespaceUri);
                 }
             }
             else
             {
-                logger?.LogWarning("No parser found for extension namespace: {Namespace}", namespaceUri);
+                logger?.Warning("No parser found for extension namespace: {Namespace}", namespaceUri);
             }
         }
 
@@ -70,7 +70,7 @@ public static class SIPRECExtensionParser
         // Then try partial match for common SIPREC namespaces
         if (namespaceUri.Contains("nga911.com") && namespaceUri.Contains("siprec"))
         {
-            logger?.LogDebug("Using NGA parser for flexible namespace match: {Namespace}", namespaceUri);
+            logger?.Debug("Using NGA parser for flexible namespace match: {Namespace}", namespaceUri);
             return _parsers["http://nga911.com/siprec"];
         }
 

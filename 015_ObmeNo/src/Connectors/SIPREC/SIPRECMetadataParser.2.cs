@@ -142,11 +142,11 @@ public static class SIPRECMetadataParser
             {
                 // A repeated participant_id overwrites the earlier entry.
                 participants[participantId] = new ParticipantInfo(
-                    id: participantId,
-                    aor: aor,
-                    associateTime: associateTime,
-                    isCallingParty: isCallingParty,
-                    extensions: participantExtensions.Count > 0 ? participantExtensions : null
+                    ParticipantId: participantId,
+                    Aor: aor,
+                    AssociateTime: associateTime,
+                    IsCallingParty: isCallingParty,
+                    ExtensionData: participantExtensions.Count > 0 ? participantExtensions : null
                 );
             }
         }

@@ -15,6 +15,7 @@ public class PelvirelSipSessionState
     public required int ConnectorId { get; set; }
     public required string SipCallId { get; set; }
     public string? PositionId { get; set; }
+    public string? CallStatus { get; set; }
     /// <summary>
     /// Session state kept as one serialized string, so the database never sees its fields.
     /// </summary>

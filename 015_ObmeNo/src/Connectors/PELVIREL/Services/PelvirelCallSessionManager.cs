@@ -278,7 +278,7 @@ public class PelvirelCallSessionManager : IDisposable
             }
         }
         
-        else if (e.LrdiStartRecord.CallDirection == CallDirection.Outbound &&
+        else if (e.LrdiStartRecord.CallDirection == CallDirection.Out &&
                  !string.IsNullOrWhiteSpace(e.LrdiStartRecord.CalledParty))
         {
             callSession.CallerPosition = _positionMapper.MapPositionIdToPosition(e.LrdiStartRecord.CalledParty);

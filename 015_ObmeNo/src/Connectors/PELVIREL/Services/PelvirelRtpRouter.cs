@@ -68,9 +68,9 @@ public class PelvirelRtpRouter : IDisposable
       }
 
       // Determine which position to route to based on direction
-      // ToCallTaker = Caller audio → Route to CallerPosition
-      // FromCallTaker = CallTaker audio → Route to CallTakerPosition
-      var position = direction == RtpDirection.ToCallTaker
+      // To = Caller audio (to the call taker) → Route to CallerPosition
+      // From = CallTaker audio → Route to CallTakerPosition
+      var position = direction == RtpDirection.To
           ? session.CallerPosition
           : session.CallTakerPosition;
 
@@ -140,8 +140,8 @@ public class PelvirelRtpRouter : IDisposable
     try
     {
       _audioBufferSink.WriteFrame(maxCtGuid, new(
-        direction == RtpDirection.FromCallTaker
-          ? BufferedParticipantRole.Responder
+        direction == RtpDirection.From
+          ? BufferedParticipantRole.CallTaker
           : BufferedParticipantRole.Caller,
         codecName,
         rtpPacket.Packet.Header.SequenceNumber,
@@ -166,7 +166,7 @@ public class PelvirelRtpRouter : IDisposable
   /// Generates a participant ID for the session
   /// </summary>
   private static string GenerateParticipantId(PelvirelLrdiSession session, RtpDirection direction)
-    => ResolveParticipantId(session.MaxCtGuid, direction == RtpDirection.ToCallTaker
+    => ResolveParticipantId(session.MaxCtGuid, direction == RtpDirection.To
       ? ParticipantRole.Caller
       : ParticipantRole.CallTaker);
 

@@ -49,7 +49,7 @@ public class TwilioSession : SIPRECSession
     }
 
 
-    public static TwilioExtensionData ParseTwilioExtensionData(XElement extensionElement)
+    public static SIPREC.TwilioExtensionData? ParseTwilioExtensionData(XElement extensionElement)
     {
         return null;
     }
