@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Security.Cryptography.X509Certificates;
 using ObmeNo.Core;
 using ObmeNo.Core.Jobs;
+using ObmeNo.Core.Utils;
 using ObmeNo.Models.AppConnect.AudioRecording;
 using ObmeNo.Models.Data;
 using Microsoft.EntityFrameworkCore;
@@ -127,6 +128,208 @@ namespace ObmeNo.Connectors.AudioRecorder
             AppConnectService appConnectService, Func<AppDBContext> dbContextFactory)
             : base(httpClientFactory, dbContextFactory, appConnectService, logger)
         {
+        }
+
+        public override async Task<ConnectorRunResults> DoWork(IJobExecutionContext context, Dictionary<string, object> lastRunData)
+        {
+            var result = new ConnectorRunResults();
+            if (Configuration is null)
+            {
+                Logger.Warning("Connector configuration not set");
+                return result;
+            }
+
+            if (!QuartzUtils.CheckParams(Logger, context, "api_key_id", "api_key", "base_uri"))
+            {
+                return result;
+            }
+
+            string Get(string key) => context.MergedJobDataMap.TryGetString(key, out var value) && value is not null ? value.Trim() : string.Empty;
+
+            var timeFixed = ConnectorVariableValue.IsTrue(Get("time_fixed"));
+            var timeBack = ParseTimeSpanOrDefault(Get("time_back"), DefaultTimeBack);
+            DateTimeOffset timeBegin, timeEnd;
+            if (timeFixed)
+            {
+                if (!DateTimeOffset.TryParse(Get("time_begin"), out timeBegin) || !DateTimeOffset.TryParse(Get("time_end"), out timeEnd))
+                {
+                    Logger.Error("Fixed time is set but time_begin or time_end is not a valid datetime");
+                    return result;
+                }
+            }
+            else
+            {
+                timeEnd = DateTimeOffset.Now;
+                (timeBegin, timeEnd) = ApplyWatermarkCursor(timeEnd.Subtract(timeBack), timeEnd, lastRunData, timeBack,
+                    ParseTimeSpanOrDefault(Get("watermark_overlap"), DefaultWatermarkOverlap));
+            }
+
+            if (!Enum.TryParse<PositionSource>(Get("position_phone") is { Length: > 0 } phone ? phone : nameof(PositionSource.Channel), true, out var positionPhone)
+                || !Enum.TryParse<PositionSource>(Get("position_radio") is { Length: > 0 } radio ? radio : nameof(PositionSource.Channel), true, out var positionRadio))
+            {
+                Logger.Error("position_phone and position_radio must be one of 'agentname', 'agentid', 'channel', 'extension'");
+                return result;
+            }
+
+            var interactionTypes = InteractionTypeMap.Where(entry => ConnectorVariableValue.IsTrue(Get(entry.Key))).Select(entry => entry.Value).ToList();
+            var filterEmergencyOnly = ConnectorVariableValue.IsTrue(Get("filter_emergency_only"));
+            var mediaTypeBitmask = Get("media_type_bitmask");
+            List<string>? SplitList(string value) => string.IsNullOrWhiteSpace(value)
+                ? null
+                : value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+            var config = new Config
+            {
+                ConditionsString = Get("conditions_string") is { Length: > 0 } conditions
+                    ? conditions
+                    : DefaultConditionsString(interactionTypes, filterEmergencyOnly, mediaTypeBitmask),
+                FilterEmergencyOnly = filterEmergencyOnly,
+                MediaTypeBitmask = mediaTypeBitmask,
+                PositionPhone = positionPhone,
+                PositionRadio = positionRadio,
+                RequestedColumnsList = EnsureDedupColumns(SplitList(Get("requested_columns"))),
+                TempDir = ResolveTempDirectory(Get("temp_directory"), Configuration.Name, Environment.CurrentDirectory),
+                TimeBegin = timeBegin,
+                TimeEnd = timeEnd,
+                UserId = int.TryParse(Get("user_id"), out var userId) ? userId : 0,
+                QueryTimeoutSeconds = int.TryParse(Get("query_timeout"), out var queryTimeout) ? queryTimeout : 30,
+            };
+            config.RequestedGroupsList = SplitList(Get("requested_groups")) ?? config.RequestedGroupsList;
+            Directory.CreateDirectory(config.TempDir);
+
+            // base_uri names the host; https is assumed unless a scheme is given.
+            var baseUri = Get("base_uri");
+            var httpFactory = new HttpSecurityClientFactory
+            {
+                UserName = Get("api_key_id"),
+                Password = Get("api_key"),
+                UserToken = $"{Get("api_key_id")}:{Get("api_key")}",
+                BaseUrl = EnsureTrailingSlash(baseUri.Contains("://") ? baseUri : "https://" + baseUri),
+            };
+            var tunnelHostname = Get("tunnel_expected_hostname");
+            config.HttpClient = string.IsNullOrEmpty(tunnelHostname)
+                ? httpFactory.CreateClient()
+                : CreateTunnelHttpClient(httpFactory, Logger, tunnelHostname);
+            using var httpClient = config.HttpClient;
+
+            var queryRequestJson = Get("query_request_json");
+            object queryRequest = queryRequestJson.Length > 0
+                ? JsonSerializer.Deserialize<JsonElement>(queryRequestJson)
+                : new DynamicQueryRequest
+                {
+                    UserID = config.UserId,
+                    ConditionsString = config.ConditionsString,
+                    Period = CreateQueryPeriod(config.TimeBegin, config.TimeEnd),
+                    RequestedGroups = config.RequestedGroupsList,
+                    RequestedColumns = config.RequestedColumnsList,
+                    CommandTimoutSeconds = config.QueryTimeoutSeconds,
+                };
+            Logger.Information("Searching Syravex interactions from {TimeBegin} to {TimeEnd}", config.TimeBegin, config.TimeEnd);
+            var dataSet = await PostJson<DataSetResponse>(httpClient, "api/interactions/search", queryRequest);
+            var sessions = dataSet.Sessions ?? [];
+
+            var selection = SelectSessionsForUpload(sessions);
+            Logger.Information("Syravex returned {Count} sessions in {Groups} groups ({Missing} without transaction id, {Duplicates} duplicates, {Redundant} redundant copies)",
+                sessions.Count, selection.Groups.Count, selection.MissingTransactionIdCount, selection.DuplicateTransactionIdCount, selection.RedundantSiblingCount);
+
+            var calls = new Dictionary<string, CFSAudioInfo>(StringComparer.Ordinal);
+            foreach (var session in sessions.Where(session => !string.IsNullOrWhiteSpace(session.transaction_id)))
+            {
+                calls.TryAdd(session.transaction_id, ToAudioInfo(session, config));
+            }
+
+            var uploadedIds = await PrepareSiblingDedupState(selection.Groups);
+            RemoveAlreadyHandledCalls(calls, uploadedIds);
+            var completeLocalRetryIds = calls.Keys.Where(id => File.Exists(GetTempFilePath(config, id))).ToHashSet(StringComparer.Ordinal);
+            SelectGroupUploadCandidates(calls, selection.Groups, completeLocalRetryIds);
+            var groupByTransactionId = selection.Groups
+                .SelectMany(group => group.TransactionIds.Select(id => (id, group)))
+                .ToDictionary(entry => entry.id, entry => entry.group, StringComparer.Ordinal);
+
+            var hasUnsafeFailures = false;
+            foreach (var (transactionId, audioInfo) in calls)
+            {
+                var path = GetTempFilePath(config, transactionId);
+                var uploaded = false;
+                try
+                {
+                    if (!completeLocalRetryIds.Contains(transactionId))
+                    {
+                        await DownloadRecording(httpClient, transactionId, path);
+                    }
+
+                    uploaded = await UploadAudioFile(audioInfo, path, "audio/wav");
+                    if (uploaded && groupByTransactionId.TryGetValue(transactionId, out var group))
+                    {
+                        await MarkSiblingGroupUploaded(group, transactionId);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex, "Error while processing Syravex interaction {TransactionId}", transactionId);
+                }
+
+                // A failed upload keeps its downloaded file, so the next run retries from it.
+                if (uploaded)
+                {
+                    File.Delete(path);
+                }
+                hasUnsafeFailures |= !uploaded;
+                result.ProcessedRecords.Add(new ConnectorProcessedRecord
+                {
+                    Id = transactionId,
+                    ProcessedAt = DateTime.UtcNow,
+                    Status = uploaded ? ConnectorProcessedRecord.RecordStatus.SUCCESS : ConnectorProcessedRecord.RecordStatus.FAILURE,
+                });
+            }
+
+            PersistWatermarkCursor(result, lastRunData, config.TimeEnd, timeFixed, hasUnsafeFailures);
+            return result;
+        }
+
+        private static string GetTempFilePath(Config config, string transactionId) =>
+            Path.Combine(config.TempDir, string.Concat(transactionId.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)) + ".wav");
+
+        // The body is written to a partial file first, so an interrupted download never looks like
+        // a complete local retry.
+        private static async Task DownloadRecording(HttpClient httpClient, string transactionId, string path)
+        {
+            using var response = await PostJsonForResponse(httpClient, $"api/interactions/{Uri.EscapeDataString(transactionId)}/recording", DefaultDownloadRequest);
+            var partialPath = path + ".part";
+            await using (var file = File.Create(partialPath))
+            {
+                await response.Content.CopyToAsync(file);
+            }
+            File.Move(partialPath, path, overwrite: true);
+        }
+
+        private static CFSAudioInfo ToAudioInfo(SessionData session, Config config)
+        {
+            var isRadio = session.interaction_type_id is (int)InteractionType.RadioCall or (int)InteractionType.RadioPtp
+                or (int)InteractionType.RadioSms or (int)InteractionType.RadioAlert;
+            var extension = string.IsNullOrWhiteSpace(session.string_extension) ? session.extension?.ToString() : session.string_extension;
+            var start = session.GetStartTime();
+            var end = session.GetEndTime();
+            return new CFSAudioInfo
+            {
+                CallId = session.transaction_id,
+                Extension = extension,
+                Position = (isRadio ? config.PositionRadio : config.PositionPhone) switch
+                {
+                    PositionSource.AgentId => string.IsNullOrWhiteSpace(session.pbx_login_id) ? session.personal_id?.ToString() : session.pbx_login_id,
+                    PositionSource.AgentName => session.personal_name,
+                    PositionSource.Extension => extension,
+                    _ => session.audio_ch_num?.ToString(),
+                },
+                CallPickupTime = start == DateTime.MinValue ? null : start,
+                CallHangupTime = end == DateTime.MinValue ? null : end,
+                CallDurationMs = session.duration_seconds * 1000L,
+                AniCallerNumber = session.ani,
+                AliAddress = session.ali_street_address,
+                AniLatitude = session.ali_latitude,
+                AniLongitude = session.ali_longitude,
+                CallTakerChannelNum = (int?)session.audio_ch_num,
+                CallType = session.interaction_type,
+            };
         }
 
         // Parse failures are rethrown with only the location and exception type, so the response
