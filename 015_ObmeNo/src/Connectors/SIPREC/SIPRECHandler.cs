@@ -1,7 +1,5 @@
 using ObmeNo.Connectors.RealtimeAudio;
-using ObmeNo.Connectors.SIPREC.Factories;
 using ObmeNo.Connectors.SIPREC.Sessions;
-using ObmeNo.Models.Configuration;
 using ObmeNo.Models.Realtime;
 using NAudio.Codecs;
 using Serilog;
