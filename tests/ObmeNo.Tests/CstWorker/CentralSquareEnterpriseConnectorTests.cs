@@ -11,7 +11,7 @@ public sealed class CentralSquareEnterpriseConnectorTests
     [Fact]
     public async Task AStartedConnectorLogsTheWorkerInAndWritesThroughIt()
     {
-        await using var worker = new Worker(Path.GetTempPath());
+        await using var worker = new WorkerHostTests.Worker(Path.GetTempPath());
         await using var connector = Connector(new Launcher(() => new PipeProcess(worker)));
         await connector.Start();
         await Until(() => connector.IsReadyForWrites);
@@ -48,7 +48,7 @@ public sealed class CentralSquareEnterpriseConnectorTests
     [InlineData("bad", true, "LoginFailed")]
     public async Task AConfigurationErrorOrARefusedLoginIsAFaultAtOnce(string account, bool pipeWorker, string state)
     {
-        await using var worker = new Worker(Path.GetTempPath());
+        await using var worker = new WorkerHostTests.Worker(Path.GetTempPath());
         await using var connector = pipeWorker
             ? Connector(new Launcher(() => new PipeProcess(worker)), account)
             : new CentralSquareEnterpriseConnector(Serilog.Core.Logger.None);
