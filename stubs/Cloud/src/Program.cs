@@ -11,13 +11,15 @@
 //   { "Token": agent token, "Name", "Version", "Connectors": [ConnectorDto as AgentDto.cs declares it],
 //     "Positions": [Position], "RadioTelephonyPositions": [Position], "Poll": agents/v1/poll reply,
 //     "Capture": { "EnrollmentCode", "Definition", "ConfigurationToken", "DeliveryToken",
-//                  "LeaseSeconds", "Sources" } }
+//                  "LeaseSeconds", "Sources", "ReceiptKey" } }
 // The ConnectionsHub (SignalR) is at /hubs/connections; connectors connect with their token.
 // POST /connections/{connectorId}/InvokeLocalApi (or FetchLocalRecord) with a JSON body makes the
 // hub call that method on the agent connected with that connector's token and answers its result.
 
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.SignalR;
@@ -213,9 +215,25 @@ app.MapPut("/radio/capture/v1/archive/bundles/{bundleId}/roles/{role}/parts/{off
     });
 app.MapGet("/radio/capture/v1/archive/bundles/{bundleId}", (string bundleId) =>
     bundles.TryGetValue(bundleId, out var status) ? Results.Json(status) : Results.NotFound(new { code = "ARCHIVE_NOT_FOUND" }));
-// The stand-in signs no receipts and keeps no trust registry.
+// Once every role is complete the receipt is a compact JWS over the bundle status, signed with
+// HMAC-SHA256 under Capture.ReceiptKey from the file (a stand-in key, not the service's); until
+// then it is pending. The stand-in keeps no trust registry.
 app.MapGet("/radio/capture/v1/archive/bundles/{bundleId}/receipt", (string bundleId) =>
-    Results.Json(new { code = "ARCHIVE_PENDING" }, statusCode: bundles.ContainsKey(bundleId) ? 202 : 404));
+{
+    if (!bundles.TryGetValue(bundleId, out var status))
+        return Results.Json(new { code = "ARCHIVE_NOT_FOUND" }, statusCode: 404);
+    lock (status)
+    {
+        if ((status["roles"] as JsonObject)!.Any(role => role.Value?["complete"]?.GetValue<bool>() != true))
+            return Results.Json(new { code = "ARCHIVE_PENDING" }, statusCode: 202);
+        status["state"] = "committed";
+        status["receiptReady"] = true;
+        static string B64(byte[] value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var signed = B64(JsonSerializer.SerializeToUtf8Bytes(new { alg = "HS256", typ = "JWT" })) + "." + B64(Encoding.UTF8.GetBytes(status.ToJsonString()));
+        var key = Encoding.UTF8.GetBytes(definition.Section("Capture")?["ReceiptKey"]?.ToString() ?? "stand-in receipt key");
+        return Results.Text(signed + "." + B64(HMACSHA256.HashData(key, Encoding.ASCII.GetBytes(signed))), "application/jose");
+    }
+});
 app.MapGet("/radio/capture/v1/archive/trust-registry", () =>
     Results.Json(new { code = "ARCHIVE_UNSUPPORTED" }, statusCode: 501));
 
