@@ -5,7 +5,11 @@
 // (.acked, .archived) so a later run offers nothing twice, and answers the archive RPCs for the
 // same files. It decides nothing else.
 //
-//   CaptureService --recordings <dir> [--port 50443] [--insecure] [--instance <guid>]
+//   CaptureService --recordings <dir> [--port 50443] [--insecure] [--instance <guid>] [--pairing-pipe]
+//
+// With --pairing-pipe it also answers the agent's local pairing pipe (sollevia-capture-pairing; a
+// 4-byte little-endian length, then UTF-8 JSON): "capabilities" with its instance id; it pairs
+// nothing, so "pair" and "complete" answer pairing_unsupported.
 //
 // Listens on 127.0.0.1 only. Without --insecure it uses TLS with a self-signed certificate made at
 // start and accepts (and logs) any client certificate.
@@ -44,6 +48,7 @@ builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, p
 }));
 var app = builder.Build();
 app.MapGrpcService<CaptureDeliveryService>();
+if (args.Contains("--pairing-pipe")) _ = LocalPairingPipe.ServeAsync(instance, app.Lifetime.ApplicationStopping);
 app.Run();
 
 static X509Certificate2 SelfSigned()
