@@ -12,12 +12,13 @@ namespace ObmeNo;
 public partial class Program
 {
     /// <summary>
-    /// The cloud service holds the POST/GET fallback state of one scope; the connector manager and
-    /// the task manager live as long as the agent; the worker starts them with the host.
+    /// The cloud service holds the POST/GET fallback and heartbeat state across the info task's
+    /// scopes, so it lives as long as the agent, as do the connector manager and the task manager;
+    /// the worker starts them with the host.
     /// </summary>
     static partial void RegisterAgentCore(ContainerBuilder container)
     {
-        container.RegisterType<AppConnectService>().InstancePerLifetimeScope();
+        container.RegisterType<AppConnectService>().SingleInstance();
         container.RegisterType<ConnectorManager>()
             .AsSelf()
             .As<ICadWriteConnectorDirectory>()

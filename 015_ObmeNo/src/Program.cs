@@ -94,7 +94,8 @@ public partial class Program
         builder.Host.ConfigureContainer<ContainerBuilder>(container =>
         {
             container.RegisterInstance(startupArgs);
-            container.Register(_ => Log.Logger).As<ILogger>();
+            // The agent's logger outlives every scope that takes it, so no scope disposes it.
+            container.Register(_ => Log.Logger).As<ILogger>().ExternallyOwned();
             container.RegisterInstance(TimeProvider.System);
             container.RegisterType<ShutdownStateStore>().As<IShutdownStateStore>().SingleInstance();
 

@@ -454,11 +454,12 @@ public class ConnectorManager : ICadWriteConnectorDirectory, IUpdaterConnectorSt
             _logger.Information("Agent Info for {AgentName} with {ConnectorCount} connectors configured",
                 agent.Name, agent.Connectors.Count);
 
+            // Create or verify system jobs first; an agent with no connectors keeps its info
+            // heartbeat too, so connectors added to it later reach it.
+            await ConfigureSystemJobs();
+
             if (hasConnectors)
             {
-                // Create or verify system jobs first
-                await ConfigureSystemJobs();
-
                 // Then process connectors
                 var applicationSucceeded = await ConfigureConnectorsCore(appliedAgent, _i3EndpointStatus.Error is not null);
                 // A partly failed application leaves the owner un-notified and schedules a retry;

@@ -11,7 +11,8 @@
 //   { "Token": agent token, "Name", "Version", "Connectors": [ConnectorDto as AgentDto.cs declares it],
 //     "Positions": [Position], "RadioTelephonyPositions": [Position], "Poll": agents/v1/poll reply,
 //     "Capture": { "EnrollmentCode", "Definition", "ConfigurationToken", "DeliveryToken",
-//                  "LeaseSeconds", "Sources" } }
+//                  "LeaseSeconds", "Sources" },
+//     "RefusePostInfo": true to refuse POST /u/agent/info (the agent falls back to GET) }
 // The ConnectionsHub (SignalR) is at /hubs/connections; connectors connect with their token.
 // POST /connections/{connectorId}/InvokeLocalApi (or FetchLocalRecord) with a JSON body makes the
 // hub call that method on the agent connected with that connector's token and answers its result.
@@ -68,7 +69,11 @@ app.Use(async (context, next) =>
 
 // Coach host
 app.MapPost("/u/agent/register", () => Results.Json(definition.AgentReply()));
-app.MapMethods("/u/agent/info", ["GET", "POST"], () => Results.Json(definition.AgentReply()));
+// "RefusePostInfo": true in the file answers the POST with 405, as a server without it does.
+app.MapMethods("/u/agent/info", ["GET", "POST"], (HttpRequest request) =>
+    HttpMethods.IsPost(request.Method) && definition.Section("RefusePostInfo")?.GetValue<bool>() == true
+        ? Results.StatusCode(StatusCodes.Status405MethodNotAllowed)
+        : Results.Json(definition.AgentReply()));
 app.MapPut("/u/agent/connector/variables", () => Results.Ok());
 app.MapPost("/u/agent/temp", async (HttpRequest request) =>
     TempUpload(request, (await Body(request))?["Filename"]?.ToString()));

@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Http;
 using ObmeNo.Configuration;
 using ObmeNo.Core.Jobs;
 using ObmeNo.Models.Data;
@@ -17,16 +18,24 @@ namespace ObmeNo.Tests.Core;
 
 /// <summary>
 /// The agent as its start builds it, with its state (database, data and logs) in a folder of its own.
+/// Given a cloud, it starts with --token and every HTTP client it makes is answered by that cloud.
 /// </summary>
-public sealed class AgentHost : WebApplicationFactory<Program>
+public sealed class AgentHost(TestCloud? cloud = null, string? stateDirectory = null) : WebApplicationFactory<Program>
 {
-    public string StateDirectory { get; } = Directory.CreateTempSubdirectory("obmeno-core-").FullName;
+    public string StateDirectory { get; } = stateDirectory ?? Directory.CreateTempSubdirectory("obmeno-core-").FullName;
 
     protected override IHost CreateHost(IHostBuilder builder)
     {
         // Host settings reach Program.Main as "--key=value" arguments.
-        builder.ConfigureHostConfiguration(config =>
-            config.AddInMemoryCollection(new Dictionary<string, string?> { ["state-dir"] = StateDirectory }));
+        var settings = new Dictionary<string, string?> { ["state-dir"] = StateDirectory };
+        if (cloud != null)
+        {
+            settings["token"] = TestCloud.AgentToken;
+            settings["coach-host"] = "http://127.0.0.1:9";
+            builder.ConfigureServices(services => services.ConfigureAll<HttpClientFactoryOptions>(options =>
+                options.HttpMessageHandlerBuilderActions.Add(handler => handler.PrimaryHandler = cloud)));
+        }
+        builder.ConfigureHostConfiguration(config => config.AddInMemoryCollection(settings));
         return base.CreateHost(builder);
     }
 }
