@@ -202,6 +202,9 @@ public partial class Program
     {
         var configuration = new LoggerConfiguration()
             .MinimumLevel.Is(level)
+            // The HTTP clients' own lines only at Warning: at Information they would grow a log
+            // file while the diagnostic connector uploads it with its length fixed.
+            .MinimumLevel.Override("System.Net.Http.HttpClient", Serilog.Events.LogEventLevel.Warning)
             .Enrich.FromLogContext()
             .Enrich.With(new ShortenedSourceContextEnricher())
             .WriteTo.Console()
