@@ -31,7 +31,11 @@ public sealed class TestCloud : HttpMessageHandler
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         var call = $"{request.Method} {request.RequestUri!.AbsolutePath}";
-        Calls.Enqueue((call, request.Content == null ? "" : await request.Content.ReadAsStringAsync(cancellationToken)));
+        var body = request.Content == null ? [] : await request.Content.ReadAsByteArrayAsync(cancellationToken);
+        // As a server does, a body longer or shorter than its declared length is refused.
+        if (request.Content?.Headers.ContentLength is { } length && length != body.Length)
+            return new HttpResponseMessage(HttpStatusCode.BadRequest);
+        Calls.Enqueue((call, Encoding.UTF8.GetString(body)));
         object? reply = call switch
         {
             "POST /u/agent/info" when RefusePostInfo => null,
