@@ -94,7 +94,8 @@ public partial class Program
         builder.Host.ConfigureContainer<ContainerBuilder>(container =>
         {
             container.RegisterInstance(startupArgs);
-            container.Register(_ => Log.Logger).As<ILogger>();
+            // The agent's logger outlives every scope that takes it, so no scope disposes it.
+            container.Register(_ => Log.Logger).As<ILogger>().ExternallyOwned();
             container.RegisterInstance(TimeProvider.System);
             container.RegisterType<ShutdownStateStore>().As<IShutdownStateStore>().SingleInstance();
 
@@ -201,6 +202,9 @@ public partial class Program
     {
         var configuration = new LoggerConfiguration()
             .MinimumLevel.Is(level)
+            // The HTTP clients' own lines only at Warning: at Information they would grow a log
+            // file while the diagnostic connector uploads it with its length fixed.
+            .MinimumLevel.Override("System.Net.Http.HttpClient", Serilog.Events.LogEventLevel.Warning)
             .Enrich.FromLogContext()
             .Enrich.With(new ShortenedSourceContextEnricher())
             .WriteTo.Console()
