@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using ObmeNo.Capture;
 using ObmeNo.Configuration;
+using ObmeNo.Connectors.Location;
 using ObmeNo.Core;
 using ObmeNo.Core.AgentUpdater;
 using ObmeNo.Core.Jobs;
@@ -88,6 +89,7 @@ public partial class Program
             options => options.UseSqlite(connectionString),
             ServiceLifetime.Transient);
         builder.Services.AddCapture(builder.Configuration, stateDirectory);
+        builder.Services.AddLocationServices();
         builder.Services.AddSingleton<UpdaterRelay>();
         builder.Services.AddUpdaterSelfUpdate(builder.Configuration);
 

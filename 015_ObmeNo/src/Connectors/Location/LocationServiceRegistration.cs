@@ -1,6 +1,7 @@
 using System.Reflection;
 using SolleVia.DataAgent.ConnectorContracts;
 using SolleVia.Location.Core.Parsers;
+using ObmeNo.Core;
 using ObmeNo.Core.Capabilities;
 using ObmeNo.Core.ConnectorUpgrades;
 using Microsoft.Extensions.DependencyInjection;
@@ -22,6 +23,10 @@ public static class LocationServiceRegistration
     {
         // Register the SIPY provider capability source used by Location.
         services.AddSingleton<ILocationSipyCapabilitySource, SipyLocationCapabilitySource>();
+
+        // One CDR authority, shared by the VESTA feed and the SIPY connectors' CDR policies.
+        services.AddSingleton<SourceCdrAuthority>();
+        services.AddSingleton<SipyCallCdrPolicyFactory>();
 
         // Register parser discovery service.
         services.AddSingleton<LocationParserResolver>(provider =>
