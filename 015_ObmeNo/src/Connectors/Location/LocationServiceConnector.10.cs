@@ -242,7 +242,7 @@ namespace ObmeNo.Connectors.Location
             // lifecycle events are dropped.
             using var producer = TryEnterBackgroundWorkProducer();
             if (producer is null) return;
-            if (evt.Kind != TelephonyLifecycleEventKind.CallSessionEnded) return;
+            if (evt.Kind != TelephonyLifecycleEventKind.Ended) return;
             _sipyPrrDeliveryQueue?.MarkCompleted(
                 new PrrLocationQueueKey(evt.ProviderGenerationId, evt.CaptureId),
                 evt.OccurredAtUtc);

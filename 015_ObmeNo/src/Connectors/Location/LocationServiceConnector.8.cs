@@ -173,13 +173,13 @@ public partial class LocationServiceConnector : IServiceConnector, IConnector, I
                         if (lease is null)
                             return;
 
-                        if (evt.Kind == TelephonyLifecycleEventKind.BackendCallCreated)
+                        if (evt.Kind == TelephonyLifecycleEventKind.Created)
                         {
                             OnMockCallCreated(evt);
                             return;
                         }
 
-                        // Any event kind other than BackendCallCreated is handled as a call end.
+                        // Any event kind other than Created (the backend call was created) is handled as a call end.
                         OnMockCallEnded(evt);
                     });
 
