@@ -101,6 +101,20 @@ public class LocationConnectorTests
             (delivered.SolleViaCallId, delivered.Source, delivered.Latitude, delivered.Address, delivered.Timestamp));
     }
 
+    [Fact]
+    public async Task MockLocationsFollowACallTheSipyProviderCreatedUntilItEnds()
+    {
+        var sipy = new FakeSipy();
+        await using var connector = Connector(sipy);
+        connector.UpdateConfiguration(Dto(("transport_type", "mock"), ("mock_interval_seconds", "1"), ("fixed_width_mappings", Mappings), ("sipy_connectors", "")));
+        await connector.Start();
+        Assert.NotNull(sipy.Lifecycle);
+        sipy.Lifecycle(new TelephonyLifecycleEvent(TelephonyLifecycleEventKind.Created, "7", "7:1", "call-5", "ref-5", "cap-5", 7, "sipy", sipy, DateTimeOffset.UtcNow));
+        var delivered = await sipy.Delivered.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(("call-5", "MOCK"), (delivered.SolleViaCallId, delivered.Source));
+        Assert.InRange(delivered.Latitude ?? 0, 37.17, 37.20);
+    }
+
     private sealed record PrrDelivery(FakeSipy Sipy, PrrCallCorrelationSnapshot Context, IReadOnlyList<PrrLocationSnapshot> Locations) : ILocationPrrDelivery
     {
         public string ProviderInstanceId => Sipy.ProviderInstanceId;
@@ -209,8 +223,10 @@ public class LocationConnectorTests
     }
 
     private sealed class FakeSipy : ILocationSipyCapabilitySource, ITelephonySessionsCapability, ISipyPositionsCapability,
-        ILocationPrrFeedCapability, ILocationProviderDeliveryContext, ILocationProviderDeliveryLease
+        ILocationPrrFeedCapability, ILocationProviderDeliveryContext, ILocationProviderDeliveryLease, ITelephonyLifecycleCapability
     {
+        public Action<TelephonyLifecycleEvent>? Lifecycle { get; private set; }
+        public IDisposable SubscribeLifecycle(Action<TelephonyLifecycleEvent> handler) { Lifecycle = handler; return this; }
         public Action<ILocationPrrDelivery>? Prr { get; private set; }
         public bool IsPrrFeedReady => true;
         public IDisposable SubscribePrrLocation(Action<ILocationPrrDelivery> handler) { Prr = handler; return this; }
