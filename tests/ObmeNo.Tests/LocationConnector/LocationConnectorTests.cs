@@ -115,6 +115,33 @@ public class LocationConnectorTests
         Assert.InRange(delivered.Latitude ?? 0, 37.17, 37.20);
     }
 
+    [Fact]
+    public async Task HeldLocationFromTheSipyI3FeedIsMatchedByAniAndDelivered()
+    {
+        var sipy = new FakeSipy();
+        await using var connector = Connector(sipy);
+        connector.UpdateConfiguration(Dto(("transport_type", "sipyi3"), ("fixed_width_mappings", Mappings), ("sipy_connectors", "")));
+        await connector.Start();
+        Assert.NotNull(sipy.I3);
+        sipy.I3(new I3Delivery(sipy, new I3LocationEvent("2024-03-15T14:22:05Z", "urn:nena:callid:x",
+            "<locationResponse xmlns=\"urn:ietf:params:xml:ns:geopriv:held\"><presence xmlns=\"urn:ietf:params:xml:ns:pidf\"><tuple><status><geopriv><location-info>" +
+            "<Point xmlns=\"http://www.opengis.net/gml\"><pos>38.2544 -104.6091</pos></Point></location-info></geopriv></status><contact>tel:+17195550142</contact></tuple></presence></locationResponse>")));
+        var delivered = await sipy.Delivered.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(("call-1", "I3_HELD", 38.2544), (delivered.SolleViaCallId, delivered.Source, delivered.Latitude));
+        Assert.Contains("7195550142", sipy.Lookups);
+    }
+
+    private sealed record I3Delivery(FakeSipy Sipy, I3LocationEvent Event) : ILocationI3Delivery
+    {
+        public string ProviderInstanceId => Sipy.ProviderInstanceId;
+        public string ProviderGenerationId => Sipy.ProviderGenerationId;
+        public string ProviderName => Sipy.ProviderName;
+        public ILocationProviderDeliveryContext DeliveryContext => Sipy;
+        public TelephonySessionSnapshot FindSessionByIdentifier(string identifier) => Sipy.FindSessionByIdentifier(identifier);
+        public TelephonySessionSnapshot FindSessionByNenaCallId(string nenaCallId) => null!;
+        public bool IsLocationBlocked(string callTakerIdentifier) => false;
+    }
+
     private sealed record PrrDelivery(FakeSipy Sipy, PrrCallCorrelationSnapshot Context, IReadOnlyList<PrrLocationSnapshot> Locations) : ILocationPrrDelivery
     {
         public string ProviderInstanceId => Sipy.ProviderInstanceId;
@@ -223,8 +250,10 @@ public class LocationConnectorTests
     }
 
     private sealed class FakeSipy : ILocationSipyCapabilitySource, ITelephonySessionsCapability, ISipyPositionsCapability,
-        ILocationPrrFeedCapability, ILocationProviderDeliveryContext, ILocationProviderDeliveryLease, ITelephonyLifecycleCapability
+        ILocationPrrFeedCapability, ILocationProviderDeliveryContext, ILocationProviderDeliveryLease, ITelephonyLifecycleCapability, ILocationI3FeedCapability
     {
+        public Action<ILocationI3Delivery>? I3 { get; private set; }
+        public IDisposable SubscribeI3Location(Action<ILocationI3Delivery> handler) { I3 = handler; return this; }
         public Action<TelephonyLifecycleEvent>? Lifecycle { get; private set; }
         public IDisposable SubscribeLifecycle(Action<TelephonyLifecycleEvent> handler) { Lifecycle = handler; return this; }
         public Action<ILocationPrrDelivery>? Prr { get; private set; }
