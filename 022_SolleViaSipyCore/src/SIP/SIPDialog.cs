@@ -71,7 +71,7 @@ public sealed class SIPDialog : ISIPDialogStateMachine, IDisposable
     /// <summary>Wall clock of the last SIP message seen for the dialog (for expiry).</summary>
     internal DateTime LastSipActivity { get; private set; }
 
-    internal bool IsFinished => CurrentState is DialogState.Completed or DialogState.Terminated;
+    internal bool IsFinished => CurrentState is DialogState.Completed or DialogState.Terminated or DialogState.Rejected;
 
     public event EventHandler<DialogCompletedEventArgs>? OnDialogCompleted;
     public event EventHandler<DialogStateChangedEventArgs>? OnDialogStateChanged;
@@ -135,7 +135,7 @@ public sealed class SIPDialog : ISIPDialogStateMachine, IDisposable
                 }
                 else if (code >= 300)
                 {
-                    Finish(DialogState.Terminated);
+                    Finish(DialogState.Rejected);
                 }
             }
             else if (header.CSeqMethod == SIPMethodsEnum.INVITE && code >= 300 && CurrentState == DialogState.CompletionPending)

@@ -231,8 +231,14 @@ public class SipyServiceConnector : IServiceConnector
             bridge.SetI3CorrelationService(_i3Correlation);
             _i3Listener = new I3EventListener(_logger, resolver.ResolveBool("Sipy:I3:LogEvents", false));
             _i3Listener.OnEventReceived += _i3Correlation.HandleI3Event;
-            await _i3Listener.StartAsync(resolver.ResolveInt("Sipy:I3:Port", DefaultI3Port),
-                resolver.ResolveBool("Sipy:I3:UseTls", false)).ConfigureAwait(false);
+            var i3ListenAddress = resolver.ResolveString("Sipy:I3:ListenAddress", null) ?? "0.0.0.0";
+            var i3Port = resolver.ResolveInt("Sipy:I3:Port", DefaultI3Port);
+            var i3UseTls = resolver.ResolveBool("Sipy:I3:UseTls", false);
+            var i3Path = resolver.ResolveString("Sipy:I3:Path", null);
+            if (string.IsNullOrWhiteSpace(i3Path))
+                await _i3Listener.StartAsync(i3ListenAddress, i3Port, i3UseTls, token).ConfigureAwait(false);
+            else
+                await _i3Listener.StartAsync(i3ListenAddress, i3Port, i3UseTls, i3Path, token).ConfigureAwait(false);
         }
 
         // PRR records reach SIPY through the host's SIPREC ingress router, when the host has one.

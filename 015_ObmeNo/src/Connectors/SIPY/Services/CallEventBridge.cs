@@ -137,7 +137,7 @@ public class CallEventBridge : IDisposable
     }
 
     private static bool IsSourceResolved(DialogState state)
-        => state is DialogState.Completed or DialogState.Terminated;
+        => state is DialogState.Completed or DialogState.Terminated or DialogState.Rejected;
 
     /// <summary>
     /// Monitor a dialog
@@ -370,7 +370,7 @@ public class CallEventBridge : IDisposable
             _logger.CallDebug(callId, "EarlyMedia state detected for CaptureId={CaptureId}", captureId);
         }
         // 5. HANDLE TERMINATION (Bye)
-        else if (newState == DialogState.Completed || newState == DialogState.Terminated)
+        else if (newState == DialogState.Completed || newState == DialogState.Terminated || newState == DialogState.Rejected)
         {
             _logger.CallInformation(callId, "Dialog terminated/completed: {PreviousState} -> {NewState}", oldState, newState);
 
