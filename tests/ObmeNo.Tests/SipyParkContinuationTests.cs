@@ -1,4 +1,6 @@
+using ObmeNo.Connectors.SIPY.Services;
 using ObmeNo.Connectors.SIPY.ViperFeed;
+using SolleVia.DataAgent.ConnectorContracts;
 using ObmeNo.Models.Realtime;
 using Xunit;
 
@@ -6,14 +8,16 @@ namespace ObmeNo.Tests;
 
 public sealed class SipyParkContinuationTests
 {
-    private static readonly SipyCallParticipantContext Caller = new()
-    {
-        CallId = "9242224444-INCOMING-1737561600000",
-        PhoneNumber = "9242224444",
-        Position = "T1001",
-        State = "active",
-        DisplayName = "Test, Caller",
-    };
+    private static readonly SipyCallParticipantContext Caller = new(
+        SourceParticipantId: "9242224444-INCOMING-1737561600000",
+        ParticipantId: "9242224444-INCOMING-1737561600000",
+        Role: SipyCallParticipantRole.Caller,
+        User: "9242224444",
+        DisplayName: "Test, Caller",
+        CanonicalAddress: "sip:9242224444@127.0.0.1",
+        ContactHost: null,
+        PAssertedIdentityUser: null,
+        Metadata: new Dictionary<string, string>());
 
     /// <summary>
     /// Builds a parked leg that varies only in call type and caller position, so each test isolates
@@ -21,17 +25,25 @@ public sealed class SipyParkContinuationTests
     /// </summary>
     private static ViperParkCallSnapshot LegWith(CallType parkedType, Position? position = null) =>
         new(
+            CaptureId: "capture-1",
+            CallId: "call-1",
             SolleViaCallId: "9242224444-INCOMING-1737561600000",
             Caller: Caller,
             CallerAni: "9242224444",
-            CallerPosition: position ?? Position.Undefined,
-            CallType: parkedType,
-            Dnis: "4444444444",
-            AgeMs: null,
-            Wait: 0,
-            SegmentState: 0,
-            TransferPending: false,
-            LineType: ConnectorCallLineType.Ani);
+            CallerPosition: position,
+            CallTakerPosition: null,
+            CallType: parkedType)
+        {
+            LineType = new ConnectorCallLineType("ANI", "sip-header", "test"),
+        };
+
+    /// <summary>A park row of slot UNPARKING1 for the leg, resumed by the given station.</summary>
+    private static ViperParkRecord ParkRow(ViperParkCallSnapshot leg, string? unparkedBy, string? ringbackPosition = null,
+        DateTimeOffset? parkedAt = null) =>
+        new(ParkId: 8, TrunkChannel: "SIP/trunk-1", UniqueCallId: "1737561600.1", NodeAddress: null, ParkSlot: "UNPARKING1",
+            ParkedBy: "T1001", ParkedAt: parkedAt ?? DateTimeOffset.UnixEpoch, ParkedLeg: leg, Outcome: ViperParkOutcome.Pending,
+            EndedAt: null, UnparkedBy: unparkedBy, Resumption: ViperParkResumption.Unpark, PickupLeg: null,
+            RingbackPosition: ringbackPosition, TimedOut: false);
 
     [Fact]
     public void From_CallerLine_MapsUnparkScenario()
@@ -39,7 +51,7 @@ public sealed class SipyParkContinuationTests
         var continuation = SipyParkContinuation.From(
             ViperLegKind.Caller,
             positionOnFromSide: false,
-            new ViperParkLookupResult(8, "JUNE5", LegWith(CallType.INCOMING)));
+            ViperParkLookupResult.For(ParkRow(LegWith(CallType.INCOMING), "JUNE5")));
 
         Assert.Equal(ViperParkResumption.Unpark, continuation.Resumption);
         Assert.False(continuation.PositionOnFromSide);
@@ -62,19 +74,8 @@ public sealed class SipyParkContinuationTests
         var continuation = SipyParkContinuation.From(
             ViperLegKind.Ringback,
             positionOnFromSide: true,
-            new ViperParkLookupResult(8, "UNPARKING1", LegWith(CallType.INCOMING), new ViperParkedCall(
-                ParkId: 8,
-                SolleViaParkId: 19802740,
-                UnparkedBy: "BLW720",
-                RingbackPosition: "T1002",
-                SolleViaCallId: "9242224444-INCOMING-1737561600000",
-                ParkedAt: new DateTimeOffset(2026, 5, 1, 12, 0, 0, TimeSpan.Zero),
-                Caller: Caller,
-                CallerAni: "9242224444",
-                CallerPosition: null,
-                CallType: CallType.INCOMING,
-                Dnis: "4444444444",
-                Wait: 0)));
+            ViperParkLookupResult.For(ParkRow(LegWith(CallType.INCOMING), "BLW720", "T1002",
+                new DateTimeOffset(2026, 5, 1, 12, 0, 0, TimeSpan.Zero))));
 
         Assert.Equal(ViperParkResumption.Ringback, continuation.Resumption);
         Assert.True(continuation.PositionOnFromSide);
@@ -91,7 +92,7 @@ public sealed class SipyParkContinuationTests
         var continuation = SipyParkContinuation.From(
             ViperLegKind.LineRetrieve,
             positionOnFromSide: false,
-            new ViperParkLookupResult(8, "UNPARKING1", LegWith(CallType.ADMIN)));
+            ViperParkLookupResult.For(ParkRow(LegWith(CallType.ADMIN), null)));
 
         Assert.Equal(ViperParkResumption.LineRetrieve, continuation.Resumption);
         Assert.False(continuation.PositionOnFromSide);
@@ -107,7 +108,7 @@ public sealed class SipyParkContinuationTests
         var continuation = SipyParkContinuation.From(
             ViperLegKind.LineRetrieve,
             positionOnFromSide: false,
-            new ViperParkLookupResult(8, "UNPARKING1", LegWith(CallType.OUTGOING)));
+            ViperParkLookupResult.For(ParkRow(LegWith(CallType.OUTGOING), null)));
 
         Assert.Equal(CallType.INCOMING, continuation.CallType);
     }
@@ -118,10 +119,7 @@ public sealed class SipyParkContinuationTests
     [Fact]
     public void From_NoLineRow_YieldsUnknownLegSnapshot()
     {
-        var lookup = new ViperParkLookupResult(
-            ParkId: 8,
-            ParkingLotExten: "UNPARKING1",
-            ParkedLeg: ViperParkCallSnapshot.UnknownLeg(CallType.INCOMING, ConnectorCallLineType.Ani));
+        var lookup = ViperParkLookupResult.For(ParkRow(LegWith(CallType.INCOMING) with { SolleViaCallId = null, Caller = null }, null));
 
         var continuation = SipyParkContinuation.From(
             ViperLegKind.Caller,
@@ -130,8 +128,8 @@ public sealed class SipyParkContinuationTests
 
         Assert.True(continuation.FromUnknownLeg);
         Assert.Null(continuation.ParkedFromCallId);
-        Assert.Equal(SipyCallParticipantContext.Undefined, continuation.Caller);
-        Assert.Equal(Position.Undefined, continuation.CallerPosition);
+        Assert.Null(continuation.Caller);
+        Assert.Null(continuation.CallerPosition);
         Assert.Equal(CallType.INCOMING, continuation.CallType);
     }
 
@@ -144,19 +142,7 @@ public sealed class SipyParkContinuationTests
         var continuation = SipyParkContinuation.From(
             ViperLegKind.Ringback,
             positionOnFromSide: true,
-            new ViperParkLookupResult(8, "UNPARKING1", LegWith(CallType.INCOMING), new ViperParkedCall(
-                ParkId: 8,
-                SolleViaParkId: null,
-                UnparkedBy: "BLW720",
-                RingbackPosition: "T1002",
-                SolleViaCallId: "9242224444-INCOMING-1737561600000",
-                ParkedAt: null,
-                Caller: Caller,
-                CallerAni: "9242224444",
-                CallerPosition: null,
-                CallType: CallType.INCOMING,
-                Dnis: "4444444444",
-                Wait: 0)),
+            ViperParkLookupResult.For(ParkRow(LegWith(CallType.INCOMING), "BLW720", "T1002")),
             station: "T1003");
 
         Assert.Equal("T1003", continuation.UnparkedBy);
