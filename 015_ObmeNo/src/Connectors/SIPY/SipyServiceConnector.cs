@@ -33,6 +33,7 @@ namespace ObmeNo.Connectors.SIPY;
 [ConnectorVariable("Sipy:I3:Enabled", false, typeof(bool), "Enable i3 Logging Listener",
     DefaultValue = "false", Scope = VariableScope.Both)]
 [ConnectorVariable("Sipy:I3:Port", false, typeof(string), "i3 Listener Port", Scope = VariableScope.Both)]
+[ConnectorVariable("Sipy:I3:ListenAddress", false, typeof(string), "i3 Listener Address", Scope = VariableScope.Both)]
 [ConnectorVariable("Sipy:Sip:EnableSipRec", false, typeof(bool), "Convert Captured SIPREC Sessions",
     DefaultValue = "false", Scope = VariableScope.Both)]
 [ConnectorVariable("Telephony:Buffer:Enabled", false, typeof(bool), "Enable Telephony Disk Buffer",
