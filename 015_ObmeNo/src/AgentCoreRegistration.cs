@@ -1,11 +1,17 @@
 using Autofac;
 using ObmeNo.Configuration;
+using ObmeNo.Connectors.RealtimeAudio;
+using ObmeNo.Connectors.RealtimeAudio.Services;
+using ObmeNo.Connectors.SIPY.Services;
 using ObmeNo.Connectors.CAD.FlightVector;
 using ObmeNo.Core;
+using ObmeNo.Core.Capabilities;
 using ObmeNo.Core.Connections;
 using ObmeNo.Core.IncidentFetch;
 using ObmeNo.Core.Jobs;
 using ObmeNo.Core.RecordFetcher;
+using ObmeNo.Models.Realtime;
+using SolleVia.DataAgent.ConnectorContracts.SipRec;
 
 namespace ObmeNo;
 
@@ -50,6 +56,30 @@ public partial class Program
                 c.Resolve<ILogger>()))
             .As<IIncidentFetchConnector>().SingleInstance();
         container.RegisterType<IncidentFetchCoordinator>().AsSelf().As<IHostedService>().SingleInstance();
+
+        // The audio connectors: SIPREC publishes to the one ingress router the SIPY connectors
+        // subscribe to; the realtime sniffer's call handling lives in the connector's own scope,
+        // with a session, its stream processor, file writer and jitter buffers made per call; the
+        // Pelvirel connector takes the SIPY core's capture and buffers from its scope.
+        container.RegisterType<SipRecIngressRouter>().As<ISipRecIngressRouter>().SingleInstance();
+        container.Register(c => c.Resolve<IServiceScopeFactory>().CreateScope()).As<IServiceScope>().InstancePerLifetimeScope();
+        container.RegisterType<CallManager>().InstancePerLifetimeScope();
+        container.RegisterType<RealtimeAudioProcessor>().InstancePerLifetimeScope();
+        container.RegisterType<SIPHandler>().InstancePerLifetimeScope();
+        container.RegisterType<SdpProcessor>().InstancePerLifetimeScope();
+        container.RegisterType<RtpSourceManager>().InstancePerLifetimeScope();
+        container.RegisterType<B2BUADetector>().InstancePerLifetimeScope();
+        container.RegisterType<CallSession>();
+        container.RegisterType<CallWebSocketHandler>();
+        container.RegisterType<AudioStreamProcessor>();
+        container.RegisterType<AudioFileWriter>();
+        container.RegisterType<ObmeNo.Connectors.RealtimeAudio.Services.JitterBuffer.JitterBuffer>();
+        container.Register(c => c.Resolve<RealtimeAudioConfiguration>().JitterBuffer);
+        container.RegisterType<SolleVia.Sipy.Core.Net.FragmentCache>().InstancePerLifetimeScope();
+        container.RegisterType<SolleVia.Sipy.Core.Buffers.PacketBuffer>().InstancePerLifetimeScope();
+        container.RegisterType<SolleVia.Sipy.Core.Buffers.RTPMediaBuffer>().InstancePerLifetimeScope();
+        container.RegisterType<SolleVia.Sipy.Core.Services.PacketCaptureService>().InstancePerLifetimeScope();
+        container.RegisterType<NullCaptureService>().As<SolleVia.Sipy.Core.Services.ICaptureService>().InstancePerLifetimeScope();
 
         // FlightVector's certificate and HTTPS diagnostics, shared by the connector and its controller.
         container.RegisterType<WindowsFlightVectorManagedCertificateRepository>()
