@@ -1,0 +1,265 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging.Abstractions;
+using ObmeNo.Connectors.TelephonyBuffer;
+using ObmeNo.Connectors;
+using ObmeNo.Connectors.AudioRecorder;
+using ObmeNo.Connectors.SIPREC;
+using ObmeNo.Core;
+using ObmeNo.Core.Jobs;
+using ObmeNo.Models.AppConnect;
+using ObmeNo.Models.Data;
+using Quartz;
+using Serilog.Core;
+using SolleVia.Persist;
+using SolleVia.DataAgent.ConnectorContracts;
+using SolleVia.DataAgent.ConnectorContracts.SipRec;
+using Xunit;
+using Rec = SolleVia.SipRec.Core.Server;
+
+namespace ObmeNo.Tests.Audio;
+
+/// <summary>
+/// The agent as its start builds it, its cloud (Coach and Assist hosts) answered by
+/// <see cref="LoopbackCloud"/>, and its state in a folder of its own.
+/// </summary>
+public sealed class AudioAgentHost(LoopbackCloud cloud) : WebApplicationFactory<Program>
+{
+    public string StateDirectory { get; } = Directory.CreateTempSubdirectory("obmeno-audio-").FullName;
+
+    protected override IHost CreateHost(IHostBuilder builder)
+    {
+        builder.ConfigureHostConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["state-dir"] = StateDirectory, ["coach-host"] = cloud.Url, ["assist-host"] = cloud.Url,
+        }));
+        return base.CreateHost(builder);
+    }
+
+    /// <summary>A connector of the given type resolved and configured as ConnectorManager does it.</summary>
+    public T Connector<T>(ConnectorDto dto) where T : IServiceConnector
+    {
+        var connector = (T)Services.CreateScope().ServiceProvider.GetRequiredService(typeof(T));
+        connector.UpdateConfiguration(dto);
+        return connector;
+    }
+
+    public static ConnectorDto Dto(int id, string type, params (string Key, string Value)[] variables) => new()
+    {
+        Id = id, Token = "t" + id, Name = type.ToLowerInvariant() + id, LogLevel = "Debug", Type = type, CronExpression = "0 0 0 1 1 ? 2099", IsActive = true, Version = "1.0.0", TenantName = "tenant",
+        Variables = variables.Select(v => new ConnectorVariable { ConnectorId = id, AttributeKey = v.Key, TypeName = "System.String", Caption = v.Key, Value = v.Value }).ToList(),
+    };
+}
+
+/// <summary>The cloud routes the audio connectors call, on 127.0.0.1, recording what arrives.</summary>
+public sealed class LoopbackCloud : IAsyncDisposable
+{
+    private readonly WebApplication _app;
+    public ConcurrentQueue<string> Requests { get; } = new();
+    public string Url => _app.Urls.First();
+
+    public LoopbackCloud()
+    {
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        _app = builder.Build();
+        _app.Use(async (context, next) => { Requests.Enqueue($"{context.Request.Method} {context.Request.Path}"); await next(); });
+        _app.MapPost("/u/agent/temp", (HttpRequest r) => Results.Json(new { url = $"{Url}/upload/{Guid.NewGuid():N}", objectKey = Guid.NewGuid().ToString("N") }));
+        _app.MapPut("/upload/{key}", () => Results.Ok());
+        _app.MapPost("/u/agent/upload/cfsaudio/{key}", async (HttpRequest r) => Results.Text(await new StreamReader(r.Body).ReadToEndAsync(), "application/json"));
+        _app.StartAsync().GetAwaiter().GetResult();
+    }
+
+    public ValueTask DisposeAsync() => _app.DisposeAsync();
+}
+
+[Collection(nameof(Core.AgentHost))]
+public sealed class AudioConnectorJobTests
+{
+    [Fact]
+    public async Task SiprecConnectorOpensTheCallHandsItsMediaToTheIngressSubscriberAndEndsItOnBye()
+    {
+        await using var cloud = new LoopbackCloud();
+        using var host = new AudioAgentHost(cloud);
+        var connector = host.Connector<SIPRECServiceConnector>(AudioAgentHost.Dto(1301, "SIPREC",
+            ("sip_listen_port", "25062"), ("sip_external_ip", "127.0.0.1"), ("rtp_listen_portrange_start", "26100"), ("rtp_listen_portrange_end", "26199")));
+        await using var subscription = host.Services.GetRequiredService<ISipRecIngressRouter>().Subscribe(new SipRecIngressSubscriptionOptions(
+            "test", "test", "g1", ConnectorGenerationState.Active, SipRecIngressSubscriptionKind.Media, _ => true));
+        await connector.Start();
+        try
+        {
+            using var sip = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            var ok = await SipRec.Send(sip, 25062, SipRec.Invite("job-call"));
+            Assert.StartsWith("SIP/2.0 200", ok);
+            var rtpPort = int.Parse(Regex.Match(ok, @"m=audio (\d+) ").Groups[1].Value);
+            await sip.SendAsync(SipRec.Rtp(7), new IPEndPoint(IPAddress.Loopback, rtpPort));
+            await Task.Delay(300);
+            var toTag = Regex.Match(ok, @"(?m)^To:.*;tag=([^;\r\n]+)").Groups[1].Value;
+            Assert.StartsWith("SIP/2.0 200", await SipRec.Send(sip, 25062, SipRec.Request("BYE", "job-call", 2, toTag, null, "")));
+
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            var received = new List<SipRecIngressMessage>();
+            await foreach (var message in subscription.ReadAllAsync(timeout.Token))
+            {
+                received.Add(message);
+                if (message is SipRecCallEnded) break;
+            }
+
+            Assert.Equal("job-call", Assert.IsType<SipRecCallOpened>(received[0]).Call.CallId);
+            Assert.Equal(7, Assert.Single(received.OfType<SipRecMediaFrame>()).Packet.SequenceNumber);
+            Assert.Equal(SipRecCallEndReason.Bye, ((SipRecCallEnded)received[^1]).Reason);
+        }
+        finally
+        {
+            await connector.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task StandardVlrJobUploadsEachRecordingOfItsFolderThroughTheCloudOnceAcrossRuns()
+    {
+        await using var cloud = new LoopbackCloud();
+        using var host = new AudioAgentHost(cloud);
+        var hour = Path.Combine(host.StateDirectory, "vlr", DateTime.Now.ToString("yyyy/MM/dd/HH"));
+        Directory.CreateDirectory(hour);
+        var startMs = DateTimeOffset.UtcNow.AddMinutes(-10).ToUnixTimeMilliseconds();
+        foreach (var i in new[] { 1, 2 })
+        {
+            await File.WriteAllTextAsync(Path.Combine(hour, $"rec{i}.csv"),
+                $"call_id,channel_name,start_time_ms,duration,call_type,agent_id,caller_number\nvlr-{i},Position {i},{startMs + i},60,911,a{i},305555121{i}\n");
+            await File.WriteAllBytesAsync(Path.Combine(hour, $"rec{i}.wav"), new byte[64]);
+        }
+        var dto = AudioAgentHost.Dto(1305, "SOLLEVIA_STANDARD_VLR", ("directory", Path.Combine(host.StateDirectory, "vlr")));
+        host.CreateClient();
+
+        for (var run = 0; run < 2; run++)
+        {
+            using var scope = host.Services.CreateScope();
+            var data = await scope.ServiceProvider.GetRequiredService<ConnectorJobDataFactory>().GetJobData(dto);
+            data.Put("ConnectorName", dto.Name);
+            data.Put("ConnectorLogLevel", dto.LogLevel);
+            data.Put("TenantName", "tenant");
+            data.Put("ConnectorVersion", dto.Version);
+            var scheduler = host.Services.GetRequiredService<IScheduler>();
+            var job = JobBuilder.Create<SolleViaStandardVlr>().WithIdentity("vlr").UsingJobData(data).Build();
+            await scheduler.ScheduleJob(job, TriggerBuilder.Create().StartNow().Build());
+            for (var i = 0; i < 100 && (await scheduler.CheckExists(job.Key) || (await scheduler.GetCurrentlyExecutingJobs()).Count > 0); i++) await Task.Delay(100);
+        }
+
+        Assert.Equal(2, cloud.Requests.Count(r => r.StartsWith("POST /u/agent/temp")));
+        Assert.Equal(2, cloud.Requests.Count(r => r.StartsWith("PUT /upload/")));
+        Assert.Equal(2, cloud.Requests.Count(r => r.StartsWith("POST /u/agent/upload/cfsaudio/")));
+        using var db = host.Services.GetRequiredService<AppDBContext>();
+        Assert.Equal(["vlr-1", "vlr-2"], db.ConnectorItemLogs.Where(l => l.ConnectorId == 1305 && l.UploadedAt != null).Select(l => l.Key).OrderBy(k => k).ToArray());
+    }
+}
+
+/// <summary>The refusals a SIPREC server answers before it opens a call, and the telephony buffer's recovery.</summary>
+public sealed class AudioRulesTests
+{
+    [Theory]
+    [InlineData(Rec.SipRecCallAdmissionRejection.BadRequest, "400")]
+    [InlineData(Rec.SipRecCallAdmissionRejection.Forbidden, "403")]
+    [InlineData(Rec.SipRecCallAdmissionRejection.NotFound, "404")]
+    [InlineData(Rec.SipRecCallAdmissionRejection.ServiceUnavailable, "503")]
+    public async Task RefusedAdmissionIsAnsweredWithItsStatusAndOpensNoSession(Rec.SipRecCallAdmissionRejection rejection, string status)
+    {
+        int port;
+        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        await using var server = new Rec.SipRecServer(new Rec.SipRecServerOptions(port, 26200, 26298, IPAddress.Loopback),
+            new Observer(), NullLogger.Instance, null, new Refusal(rejection));
+        server.Start();
+        using var sip = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+
+        Assert.StartsWith("SIP/2.0 " + status, await SipRec.Send(sip, port, SipRec.Invite("refused")));
+        Assert.Equal(0, server.ActiveSessionCount);
+        Assert.Equal(0, server.AllocatedPortCount);
+    }
+
+    [Fact]
+    public async Task RecoveryHandsOnTheCallsFramesFromDiskAndMemoryThenItsLiveTailUntilTheCallEnds()
+    {
+        var dir = Directory.CreateTempSubdirectory("obmeno-tbuf-").FullName;
+        var sink = new FileSystemAudioBufferSink(dir, new AudioBufferOptions { Enabled = true, Directory = dir, FlushEveryNFrames = 1 },
+            NullLogger<FileSystemAudioBufferSink>.Instance);
+        await using var buffer = new RecoveryAudioBuffer(Logger.None, sink, new AudioBufferReader(dir, NullLogger<AudioBufferReader>.Instance),
+            sink.PerformStartupReconciliation, historyCapacity: 2);
+        BufferedFrame Frame(ushort seq) => new(BufferedParticipantRole.Caller, "PCMU", seq, seq * 160u, [(byte)seq]);
+        buffer.BeginCall("c1", new CallBufferMetadata { CallId = "c1", StartUtc = DateTimeOffset.UtcNow, Codec = "PCMU" });
+        for (ushort seq = 1; seq <= 3; seq++) buffer.WriteFrame("c1", Frame(seq));
+
+        var start = buffer.BeginRecovery("c1");
+        for (var i = 0; i < 50 && start.Status != RecoveryBufferStartStatus.Ready; i++)
+        {
+            await Task.Delay(100);
+            start = buffer.BeginRecovery("c1");
+        }
+        await using var session = start.Session!;
+        var prefix = session.PrefixFrames.Select(f => f.Sequence).ToArray();
+        for (ushort seq = 4; seq <= 5; seq++) buffer.WriteFrame("c1", Frame(seq));
+        buffer.EndCall("c1", "bye");
+        var tail = new List<ushort>();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        await foreach (var frame in session.TailFrames(timeout.Token)) tail.Add(frame.Sequence);
+
+        Assert.Equal(new ushort[] { 1, 2, 3 }, prefix);
+        Assert.Equal(new ushort[] { 4, 5 }, tail);
+    }
+
+    private sealed class Refusal(Rec.SipRecCallAdmissionRejection rejection) : Rec.ISipRecCallAdmissionPolicy
+    {
+        public Rec.SipRecCallAdmissionDecision Evaluate(Rec.SipRecCallAdmissionContext context) => new(false, rejection, "test");
+    }
+
+    private sealed class Observer : Rec.ISipRecServerObserver
+    {
+        public ValueTask OnObservationAsync(Rec.SipRecServerObservation observation, CancellationToken cancellationToken) => ValueTask.CompletedTask;
+    }
+}
+
+/// <summary>A SIPREC client's messages on 127.0.0.1.</summary>
+internal static class SipRec
+{
+    public static async Task<string> Send(UdpClient client, int port, string message)
+    {
+        await client.SendAsync(Encoding.UTF8.GetBytes(message), new IPEndPoint(IPAddress.Loopback, port));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        while (true)
+        {
+            var text = Encoding.UTF8.GetString((await client.ReceiveAsync(timeout.Token)).Buffer);
+            if (!text.StartsWith("SIP/2.0 1", StringComparison.Ordinal))
+                return text;
+        }
+    }
+
+    public static string Invite(string callId)
+    {
+        var body = "--b1\r\nContent-Type: application/sdp\r\n\r\nv=0\r\no=SRC 1 1 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\n" +
+            "m=audio 20000 RTP/AVP 0\r\na=rtpmap:0 PCMU/8000\r\na=sendonly\r\na=label:1\r\n" +
+            "--b1\r\nContent-Type: application/rs-metadata+xml\r\nContent-Disposition: recording-session\r\n\r\n" +
+            "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<recording xmlns=\"urn:ietf:params:xml:ns:recording:1\"><datamode>complete</datamode>" +
+            "<session session_id=\"s1\"/><participant participant_id=\"p1\"><nameID aor=\"sip:5551234567@127.0.0.1\"/></participant>" +
+            "<stream stream_id=\"st1\" session_id=\"s1\"><label>1</label></stream>" +
+            "<participantstreamassoc participant_id=\"p1\"><send>st1</send></participantstreamassoc></recording>\r\n--b1--\r\n";
+        return Request("INVITE", callId, 1, null, "multipart/mixed;boundary=b1", body);
+    }
+
+    public static string Request(string method, string callId, int cseq, string? toTag, string? contentType, string body) =>
+        $"{method} sip:srs@127.0.0.1 SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.1:5070;branch=z9hG4bK-{callId}-{cseq}\r\n" +
+        $"From: <sip:src@127.0.0.1>;tag=src1\r\nTo: <sip:srs@127.0.0.1>{(toTag is null ? "" : ";tag=" + toTag)}\r\n" +
+        $"Call-ID: {callId}\r\nCSeq: {cseq} {method}\r\nContact: <sip:src@127.0.0.1:5070>\r\nMax-Forwards: 70\r\n" +
+        (method == "INVITE" ? "Require: siprec\r\n" : "") + (contentType is null ? "" : $"Content-Type: {contentType}\r\n") +
+        $"Content-Length: {Encoding.UTF8.GetByteCount(body)}\r\n\r\n" + body;
+
+    public static byte[] Rtp(ushort seq) => [0x80, 0, (byte)(seq >> 8), (byte)seq, 0, 0, 0, 160, 0, 0, 0, 0x42, 0xFF, 0xFF];
+}
