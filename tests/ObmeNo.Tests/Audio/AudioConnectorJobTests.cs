@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
@@ -14,12 +16,16 @@ using Microsoft.Extensions.Logging.Abstractions;
 using ObmeNo.Connectors.TelephonyBuffer;
 using ObmeNo.Connectors;
 using ObmeNo.Connectors.AudioRecorder;
+using ObmeNo.Connectors.RealtimeAudio;
 using ObmeNo.Connectors.SIPREC;
 using ObmeNo.Core;
 using ObmeNo.Core.Jobs;
 using ObmeNo.Models.AppConnect;
 using ObmeNo.Models.Data;
+using PacketDotNet;
 using Quartz;
+using SharpPcap;
+using SharpPcap.LibPcap;
 using Serilog.Core;
 using SolleVia.Persist;
 using SolleVia.DataAgent.ConnectorContracts;
@@ -66,6 +72,7 @@ public sealed class LoopbackCloud : IAsyncDisposable
 {
     private readonly WebApplication _app;
     public ConcurrentQueue<string> Requests { get; } = new();
+    public ConcurrentQueue<string> WebSocketTexts { get; } = new();
     public string Url => _app.Urls.First();
 
     public LoopbackCloud()
@@ -74,6 +81,16 @@ public sealed class LoopbackCloud : IAsyncDisposable
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         _app = builder.Build();
         _app.Use(async (context, next) => { Requests.Enqueue($"{context.Request.Method} {context.Request.Path}"); await next(); });
+        _app.UseWebSockets();
+        _app.Map("/ws/agent/{id}", async (HttpContext context) =>
+        {
+            using var socket = await context.WebSockets.AcceptWebSocketAsync();
+            var buffer = new byte[65536];
+            for (var r = await socket.ReceiveAsync(buffer, default); r.MessageType != WebSocketMessageType.Close; r = await socket.ReceiveAsync(buffer, default))
+                if (r.MessageType == WebSocketMessageType.Text) WebSocketTexts.Enqueue(Encoding.UTF8.GetString(buffer, 0, r.Count));
+        });
+        _app.MapPost("/u/agent/positions", () => Results.Json(Array.Empty<object>()));
+        _app.MapPost("/u/agent/call", () => Results.Json(new { Id = "assist-1" }));
         _app.MapPost("/u/agent/temp", (HttpRequest r) => Results.Json(new { url = $"{Url}/upload/{Guid.NewGuid():N}", objectKey = Guid.NewGuid().ToString("N") }));
         _app.MapPut("/upload/{key}", () => Results.Ok());
         _app.MapPost("/u/agent/upload/cfsaudio/{key}", async (HttpRequest r) => Results.Text(await new StreamReader(r.Body).ReadToEndAsync(), "application/json"));
@@ -123,6 +140,46 @@ public sealed class AudioConnectorJobTests
         {
             await connector.Stop();
         }
+    }
+
+    [Fact]
+    public async Task RealtimeConnectorReplayingAPcapStartsTheCallAndStreamsItsSipAndRtpFramesToTheCloud()
+    {
+        await using var cloud = new LoopbackCloud();
+        using var host = new AudioAgentHost(cloud);
+        var pcap = Path.Combine(host.StateDirectory, "call.pcap");
+        using (var writer = new CaptureFileWriterDevice(pcap))
+        {
+            writer.Open(new DeviceConfiguration { LinkLayerType = LinkLayers.Ethernet });
+            void Udp(string src, int sport, string dst, int dport, byte[] payload)
+            {
+                var ip = new IPv4Packet(IPAddress.Parse(src), IPAddress.Parse(dst)) { TimeToLive = 64, PayloadPacket = new UdpPacket((ushort)sport, (ushort)dport) { PayloadData = payload } };
+                ip.UpdateCalculatedValues();
+                var frame = new EthernetPacket(PhysicalAddress.Parse("02-00-00-00-00-01"), PhysicalAddress.Parse("02-00-00-00-00-02"), EthernetType.IPv4) { PayloadPacket = ip };
+                writer.Write(new RawCapture(LinkLayers.Ethernet, new PosixTimeval(DateTime.UtcNow), frame.Bytes));
+            }
+            string Sdp(string ip, int port) => $"v=0\r\no=- 1 1 IN IP4 {ip}\r\ns=-\r\nc=IN IP4 {ip}\r\nt=0 0\r\nm=audio {port} RTP/AVP 0\r\na=rtpmap:0 PCMU/8000\r\n";
+            string Sip(string first, string toTag, string cseq, string sdp) =>
+                $"{first}\r\nVia: SIP/2.0/UDP 127.0.0.2:5060;branch=z9hG4bK-rt1\r\nFrom: <sip:caller@127.0.0.2>;tag=f1\r\nTo: <sip:taker@127.0.0.1>{toTag}\r\n" +
+                $"Call-ID: rt-call-1\r\nCSeq: {cseq}\r\nContact: <sip:x@127.0.0.2:5060>\r\n" + (sdp.Length > 0 ? "Content-Type: application/sdp\r\n" : "") +
+                $"Content-Length: {sdp.Length}\r\n\r\n{sdp}";
+            Udp("127.0.0.2", 5060, "127.0.0.1", 5060, Encoding.ASCII.GetBytes(Sip("INVITE sip:taker@127.0.0.1 SIP/2.0", "", "1 INVITE", Sdp("127.0.0.2", 30000))));
+            Udp("127.0.0.1", 5060, "127.0.0.2", 5060, Encoding.ASCII.GetBytes(Sip("SIP/2.0 200 OK", ";tag=t1", "1 INVITE", Sdp("127.0.0.1", 30002))));
+            Udp("127.0.0.2", 5060, "127.0.0.1", 5060, Encoding.ASCII.GetBytes(Sip("ACK sip:taker@127.0.0.1 SIP/2.0", ";tag=t1", "1 ACK", "")));
+            for (ushort seq = 1; seq <= 5; seq++) Udp("127.0.0.2", 30000, "127.0.0.1", 30002, SipRec.Rtp(seq));
+        }
+        var dto = AudioAgentHost.Dto(1302, "REALTIME_AUDIO");
+        host.Services.GetRequiredService<StartupArgs>().Properties[dto.Name + "/pcapFile"] = pcap;
+        var connector = host.Connector<RealtimeServiceConnector>(dto);
+
+        await connector.Start();
+        for (var i = 0; i < 100 && !cloud.WebSocketTexts.Any(t => t.Contains("\"rtp\"", StringComparison.OrdinalIgnoreCase)); i++) await Task.Delay(100);
+        await connector.Stop();
+
+        Assert.Contains("POST /u/agent/positions", cloud.Requests);
+        Assert.Contains("POST /u/agent/call", cloud.Requests);
+        Assert.Contains(cloud.WebSocketTexts, t => t.Contains("\"sip\"", StringComparison.OrdinalIgnoreCase));
+        Assert.Contains(cloud.WebSocketTexts, t => t.Contains("\"rtp\"", StringComparison.OrdinalIgnoreCase));
     }
 
     [Fact]
