@@ -16,6 +16,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using ObmeNo.Connectors.TelephonyBuffer;
 using ObmeNo.Connectors;
 using ObmeNo.Connectors.AudioRecorder;
+using ObmeNo.Connectors.PELVIREL;
 using ObmeNo.Connectors.RealtimeAudio;
 using ObmeNo.Connectors.SIPREC;
 using ObmeNo.Core;
@@ -147,27 +148,7 @@ public sealed class AudioConnectorJobTests
     {
         await using var cloud = new LoopbackCloud();
         using var host = new AudioAgentHost(cloud);
-        var pcap = Path.Combine(host.StateDirectory, "call.pcap");
-        using (var writer = new CaptureFileWriterDevice(pcap))
-        {
-            writer.Open(new DeviceConfiguration { LinkLayerType = LinkLayers.Ethernet });
-            void Udp(string src, int sport, string dst, int dport, byte[] payload)
-            {
-                var ip = new IPv4Packet(IPAddress.Parse(src), IPAddress.Parse(dst)) { TimeToLive = 64, PayloadPacket = new UdpPacket((ushort)sport, (ushort)dport) { PayloadData = payload } };
-                ip.UpdateCalculatedValues();
-                var frame = new EthernetPacket(PhysicalAddress.Parse("02-00-00-00-00-01"), PhysicalAddress.Parse("02-00-00-00-00-02"), EthernetType.IPv4) { PayloadPacket = ip };
-                writer.Write(new RawCapture(LinkLayers.Ethernet, new PosixTimeval(DateTime.UtcNow), frame.Bytes));
-            }
-            string Sdp(string ip, int port) => $"v=0\r\no=- 1 1 IN IP4 {ip}\r\ns=-\r\nc=IN IP4 {ip}\r\nt=0 0\r\nm=audio {port} RTP/AVP 0\r\na=rtpmap:0 PCMU/8000\r\n";
-            string Sip(string first, string toTag, string cseq, string sdp) =>
-                $"{first}\r\nVia: SIP/2.0/UDP 127.0.0.2:5060;branch=z9hG4bK-rt1\r\nFrom: <sip:caller@127.0.0.2>;tag=f1\r\nTo: <sip:taker@127.0.0.1>{toTag}\r\n" +
-                $"Call-ID: rt-call-1\r\nCSeq: {cseq}\r\nContact: <sip:x@127.0.0.2:5060>\r\n" + (sdp.Length > 0 ? "Content-Type: application/sdp\r\n" : "") +
-                $"Content-Length: {sdp.Length}\r\n\r\n{sdp}";
-            Udp("127.0.0.2", 5060, "127.0.0.1", 5060, Encoding.ASCII.GetBytes(Sip("INVITE sip:taker@127.0.0.1 SIP/2.0", "", "1 INVITE", Sdp("127.0.0.2", 30000))));
-            Udp("127.0.0.1", 5060, "127.0.0.2", 5060, Encoding.ASCII.GetBytes(Sip("SIP/2.0 200 OK", ";tag=t1", "1 INVITE", Sdp("127.0.0.1", 30002))));
-            Udp("127.0.0.2", 5060, "127.0.0.1", 5060, Encoding.ASCII.GetBytes(Sip("ACK sip:taker@127.0.0.1 SIP/2.0", ";tag=t1", "1 ACK", "")));
-            for (ushort seq = 1; seq <= 5; seq++) Udp("127.0.0.2", 30000, "127.0.0.1", 30002, SipRec.Rtp(seq));
-        }
+        var pcap = CallPcap.Write(Path.Combine(host.StateDirectory, "call.pcap"), "", 5, 0);
         var dto = AudioAgentHost.Dto(1302, "REALTIME_AUDIO");
         host.Services.GetRequiredService<StartupArgs>().Properties[dto.Name + "/pcapFile"] = pcap;
         var connector = host.Connector<RealtimeServiceConnector>(dto);
@@ -180,6 +161,39 @@ public sealed class AudioConnectorJobTests
         Assert.Contains("POST /u/agent/call", cloud.Requests);
         Assert.Contains(cloud.WebSocketTexts, t => t.Contains("\"sip\"", StringComparison.OrdinalIgnoreCase));
         Assert.Contains(cloud.WebSocketTexts, t => t.Contains("\"rtp\"", StringComparison.OrdinalIgnoreCase));
+    }
+
+    [Fact]
+    public async Task PelvirelConnectorJoinsTheCapturedInviteToItsLrdiStartStreamsItsAudioAndKeepsTheSessionAcrossARestart()
+    {
+        await using var cloud = new LoopbackCloud();
+        using var host = new AudioAgentHost(cloud);
+        var dto = AudioAgentHost.Dto(1303, "PELVIREL_AUDIO", ("Pelvirel:CaptureMode", "Sip"), ("Pelvirel:LrdiListener:Mode", "Active"), ("Pelvirel:LrdiListener:Port", "26601"));
+        var properties = host.Services.GetRequiredService<StartupArgs>().Properties;
+        properties[dto.Name + "/pcapFile"] = CallPcap.Write(Path.Combine(host.StateDirectory, "call.pcap"), "X-MaxCT-GUID: g1\r\n", 150, 20);
+        using var lrdi = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        async Task LrdiStart(int port) => await lrdi.SendAsync(Encoding.ASCII.GetBytes("P1|START|I|grp|q|911|3055551212|||1 Main St|||||esn|g1|user1|Pos1|\n"), new IPEndPoint(IPAddress.Loopback, port));
+        int Rows() { using var db = host.Services.GetRequiredService<AppDBContext>(); return db.PelvirelSipSessionStates.Count(r => r.ConnectorId == 1303); }
+
+        // The replaying connector stops the agent once its capture file is done, so the second
+        // instance, which loads the session from SQLite, starts beside it on another LRDI port.
+        var first = host.Connector<PelvirelServiceConnector>(dto);
+        await first.Start();
+        for (var i = 0; i < 100 && Rows() == 0; i++) await Task.Delay(50);
+        await LrdiStart(26601);
+        for (var i = 0; i < 100 && cloud.WebSocketTexts.IsEmpty; i++) await Task.Delay(50);
+        properties.Remove(dto.Name + "/pcapFile");
+        dto.Variables.Single(v => v.AttributeKey == "Pelvirel:LrdiListener:Port").Value = "26602";
+        var second = host.Connector<PelvirelServiceConnector>(dto);
+        await second.Start();
+        await LrdiStart(26602);
+        for (var i = 0; i < 100 && cloud.Requests.Count(r => r == "POST /u/agent/call") < 2; i++) await Task.Delay(50);
+        await second.Stop();
+        await first.Stop();
+
+        Assert.NotEmpty(cloud.WebSocketTexts);
+        Assert.Equal(1, Rows());
+        Assert.Equal(2, cloud.Requests.Count(r => r == "POST /u/agent/call"));
     }
 
     [Fact]
@@ -281,6 +295,34 @@ public sealed class AudioRulesTests
     private sealed class Observer : Rec.ISipRecServerObserver
     {
         public ValueTask OnObservationAsync(Rec.SipRecServerObservation observation, CancellationToken cancellationToken) => ValueTask.CompletedTask;
+    }
+}
+
+/// <summary>A captured call, 127.0.0.2 calling 127.0.0.1: INVITE, 200 OK and ACK with SDP, then the caller's RTP.</summary>
+internal static class CallPcap
+{
+    public static string Write(string path, string extraHeader, int rtpPackets, int rtpGapMs)
+    {
+        using var writer = new CaptureFileWriterDevice(path);
+        writer.Open(new DeviceConfiguration { LinkLayerType = LinkLayers.Ethernet });
+        var at = DateTime.UtcNow;
+        void Udp(string src, int sport, string dst, int dport, byte[] payload, int afterMs = 0)
+        {
+            var ip = new IPv4Packet(IPAddress.Parse(src), IPAddress.Parse(dst)) { TimeToLive = 64, PayloadPacket = new UdpPacket((ushort)sport, (ushort)dport) { PayloadData = payload } };
+            ip.UpdateCalculatedValues();
+            var frame = new EthernetPacket(PhysicalAddress.Parse("02-00-00-00-00-01"), PhysicalAddress.Parse("02-00-00-00-00-02"), EthernetType.IPv4) { PayloadPacket = ip };
+            writer.Write(new RawCapture(LinkLayers.Ethernet, new PosixTimeval(at = at.AddMilliseconds(afterMs)), frame.Bytes));
+        }
+        string Sdp(string ip, int port) => $"v=0\r\no=- 1 1 IN IP4 {ip}\r\ns=-\r\nc=IN IP4 {ip}\r\nt=0 0\r\nm=audio {port} RTP/AVP 0\r\na=rtpmap:0 PCMU/8000\r\n";
+        byte[] Sip(string first, string toTag, string cseq, string sdp) => Encoding.ASCII.GetBytes(
+            $"{first}\r\nVia: SIP/2.0/UDP 127.0.0.2:5060;branch=z9hG4bK-rt1\r\nFrom: <sip:caller@127.0.0.2>;tag=f1\r\nTo: <sip:taker@127.0.0.1>{toTag}\r\n" +
+            $"Call-ID: rt-call-1\r\nCSeq: {cseq}\r\nContact: <sip:x@127.0.0.2:5060>\r\n{extraHeader}" + (sdp.Length > 0 ? "Content-Type: application/sdp\r\n" : "") +
+            $"Content-Length: {sdp.Length}\r\n\r\n{sdp}");
+        Udp("127.0.0.2", 5060, "127.0.0.1", 5060, Sip("INVITE sip:taker@127.0.0.1 SIP/2.0", "", "1 INVITE", Sdp("127.0.0.2", 30000)));
+        Udp("127.0.0.1", 5060, "127.0.0.2", 5060, Sip("SIP/2.0 200 OK", ";tag=t1", "1 INVITE", Sdp("127.0.0.1", 30002)));
+        Udp("127.0.0.2", 5060, "127.0.0.1", 5060, Sip("ACK sip:taker@127.0.0.1 SIP/2.0", ";tag=t1", "1 ACK", ""));
+        for (ushort seq = 1; seq <= rtpPackets; seq++) Udp("127.0.0.2", 30000, "127.0.0.1", 30002, SipRec.Rtp(seq), rtpGapMs);
+        return path;
     }
 }
 
