@@ -61,6 +61,25 @@ public sealed class AudioAgentHost(LoopbackCloud cloud) : WebApplicationFactory<
         return connector;
     }
 
+    /// <summary>Runs a recorder job twice through the agent's scheduler with the job data ConnectorManager gives it.</summary>
+    public async Task RunJobTwice<T>(ConnectorDto dto) where T : IJob
+    {
+        CreateClient();
+        var scheduler = Services.GetRequiredService<IScheduler>();
+        for (var run = 0; run < 2; run++)
+        {
+            using var scope = Services.CreateScope();
+            var data = await scope.ServiceProvider.GetRequiredService<ConnectorJobDataFactory>().GetJobData(dto);
+            data.Put("ConnectorName", dto.Name);
+            data.Put("ConnectorLogLevel", dto.LogLevel);
+            data.Put("TenantName", dto.TenantName);
+            data.Put("ConnectorVersion", dto.Version);
+            var job = JobBuilder.Create<T>().WithIdentity(dto.Name).UsingJobData(data).Build();
+            await scheduler.ScheduleJob(job, TriggerBuilder.Create().StartNow().Build());
+            for (var i = 0; i < 100 && (await scheduler.CheckExists(job.Key) || (await scheduler.GetCurrentlyExecutingJobs()).Count > 0); i++) await Task.Delay(100);
+        }
+    }
+
     public static ConnectorDto Dto(int id, string type, params (string Key, string Value)[] variables) => new()
     {
         Id = id, Token = "t" + id, Name = type.ToLowerInvariant() + id, LogLevel = "Debug", Type = type, CronExpression = "0 0 0 1 1 ? 2099", IsActive = true, Version = "1.0.0", TenantName = "tenant",
@@ -92,6 +111,9 @@ public sealed class LoopbackCloud : IAsyncDisposable
         });
         _app.MapPost("/u/agent/positions", () => Results.Json(Array.Empty<object>()));
         _app.MapPost("/u/agent/call", () => Results.Json(new { Id = "assist-1" }));
+        _app.MapPost("/api/interactions/search", () => Results.Text("{\"Sessions\":[" + string.Join(",", new[] { 1, 2 }.Select(i =>
+            $"{{\"transaction_id\":\"tx-{i}\",\"audio_start_time_gmt\":\"{DateTimeOffset.UtcNow.AddMinutes(-5):O}\",\"duration_seconds\":60,\"audio_ch_num\":{i},\"interaction_type_id\":1}}")) + "]}", "application/json"));
+        _app.MapPost("/api/interactions/{id}/recording", () => Results.Bytes(new byte[64], "audio/wav"));
         _app.MapPost("/u/agent/temp", (HttpRequest r) => Results.Json(new { url = $"{Url}/upload/{Guid.NewGuid():N}", objectKey = Guid.NewGuid().ToString("N") }));
         _app.MapPut("/upload/{key}", () => Results.Ok());
         _app.MapPost("/u/agent/upload/cfsaudio/{key}", async (HttpRequest r) => Results.Text(await new StreamReader(r.Body).ReadToEndAsync(), "application/json"));
@@ -197,6 +219,21 @@ public sealed class AudioConnectorJobTests
     }
 
     [Fact]
+    public async Task SyravexApiJobDownloadsEachSearchedInteractionAndUploadsItOnceAcrossRuns()
+    {
+        await using var cloud = new LoopbackCloud();
+        using var host = new AudioAgentHost(cloud);
+        var dto = AudioAgentHost.Dto(1304, "SYRAVEX_API", ("api_key_id", "id"), ("api_key", "key"), ("base_uri", cloud.Url),
+            ("temp_directory", Path.Combine(host.StateDirectory, "syravex")), ("interactions_include_phone", "true"));
+
+        await host.RunJobTwice<SyravexApi>(dto);
+
+        Assert.Equal(2, cloud.Requests.Count(r => r == "POST /api/interactions/search"));
+        Assert.Equal(2, cloud.Requests.Count(r => r.StartsWith("POST /api/interactions/tx-")));
+        Assert.Equal(2, cloud.Requests.Count(r => r.StartsWith("POST /u/agent/upload/cfsaudio/")));
+    }
+
+    [Fact]
     public async Task StandardVlrJobUploadsEachRecordingOfItsFolderThroughTheCloudOnceAcrossRuns()
     {
         await using var cloud = new LoopbackCloud();
@@ -211,21 +248,8 @@ public sealed class AudioConnectorJobTests
             await File.WriteAllBytesAsync(Path.Combine(hour, $"rec{i}.wav"), new byte[64]);
         }
         var dto = AudioAgentHost.Dto(1305, "SOLLEVIA_STANDARD_VLR", ("directory", Path.Combine(host.StateDirectory, "vlr")));
-        host.CreateClient();
 
-        for (var run = 0; run < 2; run++)
-        {
-            using var scope = host.Services.CreateScope();
-            var data = await scope.ServiceProvider.GetRequiredService<ConnectorJobDataFactory>().GetJobData(dto);
-            data.Put("ConnectorName", dto.Name);
-            data.Put("ConnectorLogLevel", dto.LogLevel);
-            data.Put("TenantName", "tenant");
-            data.Put("ConnectorVersion", dto.Version);
-            var scheduler = host.Services.GetRequiredService<IScheduler>();
-            var job = JobBuilder.Create<SolleViaStandardVlr>().WithIdentity("vlr").UsingJobData(data).Build();
-            await scheduler.ScheduleJob(job, TriggerBuilder.Create().StartNow().Build());
-            for (var i = 0; i < 100 && (await scheduler.CheckExists(job.Key) || (await scheduler.GetCurrentlyExecutingJobs()).Count > 0); i++) await Task.Delay(100);
-        }
+        await host.RunJobTwice<SolleViaStandardVlr>(dto);
 
         Assert.Equal(2, cloud.Requests.Count(r => r.StartsWith("POST /u/agent/temp")));
         Assert.Equal(2, cloud.Requests.Count(r => r.StartsWith("PUT /upload/")));
