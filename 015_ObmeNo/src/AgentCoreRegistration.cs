@@ -1,5 +1,6 @@
 using Autofac;
 using ObmeNo.Configuration;
+using ObmeNo.Connectors.CAD.CentralSquareEnterprise;
 using ObmeNo.Connectors.CAD.FlightVector;
 using ObmeNo.Core;
 using ObmeNo.Core.Connections;
@@ -30,6 +31,18 @@ public partial class Program
         // running connectors, and the incident fetches with the loopback RecordFetcher.
         container.RegisterType<LocalApiCallerKey>().SingleInstance();
         container.RegisterType<CadWriteDispatcher>().As<ICadWriteDispatcher>().SingleInstance();
+        // The hub's calls: one hub client per active connector, handing InvokeLocalApi to the local
+        // API and FetchLocalRecord to the connectors' record sources.
+        container.RegisterType<LocalApiInvoker>().SingleInstance();
+        container.RegisterType<LocalRecordDispatcher>().SingleInstance();
+        container.RegisterType<ConnectionsHubClients>().As<IHostedService>().SingleInstance();
+        // The CAD write connector's worker launcher (staging folder as the attachment root) and timings.
+        container.Register(c => new CstWorkerLauncher(c.Resolve<CadAttachmentDownloader>().StagingDirectory))
+            .As<ICstWorkerLauncher>().SingleInstance();
+        container.RegisterInstance(CstConnectorTimings.Default);
+        container.Register(c => new CentralSquareEnterpriseConnector(c.Resolve<ILogger>(), c.Resolve<ICstWorkerLauncher>(),
+                c.Resolve<TimeProvider>(), c.Resolve<CstConnectorTimings>(), c.Resolve<CadAttachmentDownloader>()))
+            .AsSelf().InstancePerLifetimeScope();
         container.RegisterType<ConnectorManagerFetchDirectory>().As<IFetchConnectorDirectory>().SingleInstance();
         container.RegisterType<CadFetchCloud>().As<ICadFetchCloud>().SingleInstance();
         container.Register(c => new IncidentFetchStaging(

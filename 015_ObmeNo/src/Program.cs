@@ -9,6 +9,7 @@ using ObmeNo.Capture;
 using ObmeNo.Configuration;
 using ObmeNo.Core;
 using ObmeNo.Core.AgentUpdater;
+using ObmeNo.Core.Connections;
 using ObmeNo.Core.Jobs;
 using ObmeNo.Core.Logging;
 using ObmeNo.Core.Monitoring;
@@ -90,6 +91,10 @@ public partial class Program
         builder.Services.AddCapture(builder.Configuration, stateDirectory);
         builder.Services.AddSingleton<UpdaterRelay>();
         builder.Services.AddUpdaterSelfUpdate(builder.Configuration);
+        var hubConfig = Bind<ConnectionsHubConfiguration>(builder.Configuration, ConnectionsHubConfiguration.SectionName);
+        builder.Services.AddCadAttachments(builder.Configuration, dataAgentConfiguration.DataPath,
+            TimeSpan.FromSeconds(hubConfig.LocalApiTimeoutSeconds), hubEnabled: !string.IsNullOrWhiteSpace(hubConfig.Url),
+            Log.Logger, startupArgs.DataCenter);
 
         builder.Host.ConfigureContainer<ContainerBuilder>(container =>
         {
