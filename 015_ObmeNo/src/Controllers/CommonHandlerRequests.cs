@@ -10,7 +10,7 @@ namespace ObmeNo.Controllers;
 [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
 public sealed record CadCreateIncidentBody(
     string OperationId,
-    string AgencyName,
+    string? AgencyName,
     string? DefaultAgencyName,
     string ProblemNatureName,
     string? Location,
@@ -22,7 +22,7 @@ public sealed record CadCreateIncidentBody(
     string? MethodOfCallReceived,
     string? TimeOccurred,
     string? Narrative,
-    string ReferenceId
+    string? ReferenceId
 );
 
 /// <summary>
@@ -42,7 +42,7 @@ public sealed record CadUpdateIncidentBody(
 [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
 public sealed record CadNarrativeBody(
     string OperationId,
-    string CadIncidentId,
+    string? CadIncidentId,
     string? IncidentNumber,
     string Text
 );
