@@ -36,10 +36,7 @@ public partial class Program
         container.RegisterType<LocalApiInvoker>().SingleInstance();
         container.RegisterType<LocalRecordDispatcher>().SingleInstance();
         container.RegisterType<ConnectionsHubClients>().As<IHostedService>().SingleInstance();
-        // The CAD write connector's worker launcher (staging folder as the attachment root) and timings.
-        container.Register(c => new CstWorkerLauncher(c.Resolve<CadAttachmentDownloader>().StagingDirectory))
-            .As<ICstWorkerLauncher>().SingleInstance();
-        container.RegisterInstance(CstConnectorTimings.Default);
+        // The CAD write connector over its worker launcher and timings (registered with AddCadAttachments).
         container.Register(c => new CentralSquareEnterpriseConnector(c.Resolve<ILogger>(), c.Resolve<ICstWorkerLauncher>(),
                 c.Resolve<TimeProvider>(), c.Resolve<CstConnectorTimings>(), c.Resolve<CadAttachmentDownloader>()))
             .AsSelf().InstancePerLifetimeScope();

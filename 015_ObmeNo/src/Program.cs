@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using ObmeNo.Capture;
 using ObmeNo.Configuration;
+using ObmeNo.Connectors.CAD.CentralSquareEnterprise;
 using ObmeNo.Core;
 using ObmeNo.Core.AgentUpdater;
 using ObmeNo.Core.Connections;
@@ -95,6 +96,10 @@ public partial class Program
         builder.Services.AddCadAttachments(builder.Configuration, dataAgentConfiguration.DataPath,
             TimeSpan.FromSeconds(hubConfig.LocalApiTimeoutSeconds), hubEnabled: !string.IsNullOrWhiteSpace(hubConfig.Url),
             Log.Logger, startupArgs.DataCenter);
+        // The CAD write connector's worker launcher, with the attachment staging folder as its root, and timings.
+        builder.Services.AddSingleton<ICstWorkerLauncher>(provider =>
+            new CstWorkerLauncher(provider.GetRequiredService<CadAttachmentDownloader>().StagingDirectory));
+        builder.Services.AddSingleton(CstConnectorTimings.Default);
 
         builder.Host.ConfigureContainer<ContainerBuilder>(container =>
         {

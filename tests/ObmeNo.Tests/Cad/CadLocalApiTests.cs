@@ -1,0 +1,63 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using ObmeNo.Connectors.CAD.CentralSquareEnterprise;
+using ObmeNo.Core;
+using ObmeNo.Core.Connections;
+using ObmeNo.Models.AppConnect;
+using ObmeNo.Tests.Core;
+using ObmeNo.Tests.CstWorker;
+using Xunit;
+
+namespace ObmeNo.Tests.Cad;
+
+[Collection(nameof(AgentHost))]
+public sealed class CadLocalApiTests
+{
+    [Fact]
+    public async Task CadCallsNotFromTheHubAreRefusedAndAHubCreateReachesTheWriteConnectorsWorker()
+    {
+        await using var worker = new WorkerHostTests.Worker(Path.GetTempPath());
+        using var host = new AgentHost().WithWebHostBuilder(b => b.ConfigureTestServices(s =>
+            s.AddSingleton<ICstWorkerLauncher>(new Launcher(() => new WorkerHostTests.PipeProcess(worker)))));
+        var client = host.CreateClient();
+        var create = new { operationId = "op1", problemNatureName = "Fire", location = "1 Main St", referenceId = "r1" };
+
+        var direct = await client.PostAsJsonAsync("/api/cad/incident/create", create);
+        var directFetch = await client.PostAsJsonAsync("/api/cad/incident/fetch", new { });
+        var directNarrative = await client.PostAsJsonAsync("/api/cad/narrative", new { operationId = "op2", cadIncidentId = "42", text = "t" });
+
+        await host.Services.GetRequiredService<ConnectorManager>().UpdateConnectors(new AgentDto
+        {
+            Name = "cad", Version = 1, ProductVersion = "1",
+            Connectors = [new() { Id = 1, Token = "t", Name = "cse", LogLevel = "Information", Type = "CENTRAL_SQUARE_ENTERPRISE", CronExpression = "", IsActive = true,
+                Variables = [new() { ConnectorId = 1, AttributeKey = "cad_service_account", TypeName = "string", Caption = "", Value = "svc" }] }]
+        });
+        var key = host.Services.GetRequiredService<LocalApiCallerKey>();
+        HttpResponseMessage hub;
+        var waited = 0;
+        do
+        {
+            await Task.Delay(100);
+            using var request = new HttpRequestMessage(HttpMethod.Post, "/api/cad/incident/create") { Content = JsonContent.Create(create) };
+            request.Headers.Add(LocalApiCallerKey.KeyHeader, key.Value);
+            request.Headers.Add(LocalApiCallerKey.ConnectorHeader, "1");
+            hub = await client.SendAsync(request);
+        }
+        while (hub.StatusCode == HttpStatusCode.ServiceUnavailable && (waited += 100) < 10_000);
+        var created = await hub.Content.ReadFromJsonAsync<JsonElement>();
+
+        Assert.Equal([HttpStatusCode.Forbidden, HttpStatusCode.Forbidden, HttpStatusCode.Forbidden],
+            [direct.StatusCode, directFetch.StatusCode, directNarrative.StatusCode]);
+        Assert.Equal(HttpStatusCode.OK, hub.StatusCode);
+        Assert.Equal("42", created.GetProperty("cadIncidentId").GetString());
+        Assert.Contains("create 1 Main St r1", worker.Session.Calls);
+    }
+
+    private sealed class Launcher(Func<ICstWorkerProcess> start) : ICstWorkerLauncher
+    {
+        public ICstWorkerProcess Start(string cadInstallPath) => start();
+    }
+}
