@@ -9,9 +9,13 @@
 //   GET /arms/api/v1/incident/{id}, /units, /notes
 //   CAD 365 Labs (CAD365LabsApi connector, request URL http://127.0.0.1:5096/cad365labs/incidents):
 //   GET /cad365labs/incidents?StartDate=M-d-yyyy&EndDate=M-d-yyyy  (SecretKey), incidents started in those days
+//   10-8 (CAD_10_8 connector, http.uri http://127.0.0.1:5096/cad108):
+//   GET /cad108?timeFrom&timeTo (Unix seconds; Basic auth), incidents whose timestamp or timestamp_closed lies between
 // Data file: { "Arms": { "ApiKey": "...", "Incidents": [ { "id": "1", "eventDateTime": "2026-01-01T10:00:00Z",
 //   ...detail fields as the connector reads them..., "units": [ ... ], "notes": [ ... ] } ] },
-//   "Cad365Labs": { "SecretKey": "...", "Incidents": [ { "Id", "StartedAt", "EndedAt", ... } ] } }
+//   "Cad365Labs": { "SecretKey": "...", "Incidents": [ { "Id", "StartedAt", "EndedAt", ... } ] },
+//   "Cad108": { "Username": "...", "Password": "...", "Incidents": [ { "id", "idPrefix", "timestamp": "<unix s>",
+//     "timestamp_closed", ...fields as the connector reads them..., "comments": [ ... ], "units": [ ... ] } ] } }
 
 using System.Globalization;
 using System.Text.Json.Nodes;
@@ -78,6 +82,21 @@ app.MapGet("/cad365labs/incidents", (HttpRequest request, string? startDate, str
             && at.Date >= start && at.Date <= end)
         .Select(i => i.DeepClone());
     Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} CAD365LABS {startDate}..{endDate}");
+    return Results.Json(new JsonArray(items.ToArray()));
+});
+
+app.MapGet("/cad108", (HttpRequest request, long? timeFrom, long? timeTo) =>
+{
+    var section = Section("Cad108");
+    var expected = "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(
+        $"{section["Username"]?.GetValue<string>()}:{section["Password"]?.GetValue<string>()}"));
+    if (request.Headers.Authorization != expected) return Results.Unauthorized();
+    if (timeFrom is null || timeTo is null) return Results.BadRequest();
+    bool Within(JsonNode? value) => long.TryParse(value?.ToString(), out var at) && at >= timeFrom && at <= timeTo;
+    var items = (section["Incidents"] as JsonArray ?? []).OfType<JsonObject>()
+        .Where(i => Within(i["timestamp"]) || Within(i["timestamp_closed"]))
+        .Select(i => i.DeepClone());
+    Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} CAD108 {timeFrom}..{timeTo}");
     return Results.Json(new JsonArray(items.ToArray()));
 });
 
