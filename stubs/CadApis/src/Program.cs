@@ -11,11 +11,16 @@
 //   GET /cad365labs/incidents?StartDate=M-d-yyyy&EndDate=M-d-yyyy  (SecretKey), incidents started in those days
 //   10-8 (CAD_10_8 connector, http.uri http://127.0.0.1:5096/cad108):
 //   GET /cad108?timeFrom&timeTo (Unix seconds; Basic auth), incidents whose timestamp or timestamp_closed lies between
+//   CentralSquare Pro API (CENTRAL_SQUARE_PRO_API connector, base_uri http://127.0.0.1:5096/cspro):
+//   POST /cspro/api/token (password grant form) -> access_token; POST /cspro/api/cad/v1/cfs_core/search
+//   {from_date, to_date} (Bearer), calls whose incidentDateTime lies between; GET /cspro/api/cad/v1/cfs_analytics/{cfsNumber}
 // Data file: { "Arms": { "ApiKey": "...", "Incidents": [ { "id": "1", "eventDateTime": "2026-01-01T10:00:00Z",
 //   ...detail fields as the connector reads them..., "units": [ ... ], "notes": [ ... ] } ] },
 //   "Cad365Labs": { "SecretKey": "...", "Incidents": [ { "Id", "StartedAt", "EndedAt", ... } ] },
 //   "Cad108": { "Username": "...", "Password": "...", "Incidents": [ { "id", "idPrefix", "timestamp": "<unix s>",
-//     "timestamp_closed", ...fields as the connector reads them..., "comments": [ ... ], "units": [ ... ] } ] } }
+//     "timestamp_closed", ...fields as the connector reads them..., "comments": [ ... ], "units": [ ... ] } ] },
+//   "CentralSquarePro": { "Username", "Password", "Calls": [ { "cfsNumber", "incidentDateTime", ...cfs_core fields...,
+//     "analytics": { "unit": [ ... ] } } ] } }
 
 using System.Globalization;
 using System.Text.Json.Nodes;
@@ -98,6 +103,49 @@ app.MapGet("/cad108", (HttpRequest request, long? timeFrom, long? timeTo) =>
         .Select(i => i.DeepClone());
     Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} CAD108 {timeFrom}..{timeTo}");
     return Results.Json(new JsonArray(items.ToArray()));
+});
+
+var csproTokens = new HashSet<string>();
+app.MapPost("/cspro/api/token", async (HttpRequest request) =>
+{
+    var section = Section("CentralSquarePro");
+    var form = await request.ReadFormAsync();
+    if (form["grant_type"] != "password" || form["username"] != section["Username"]?.GetValue<string>()
+        || form["password"] != section["Password"]?.GetValue<string>())
+        return Results.BadRequest(new { error = "invalid_grant" });
+    var token = Guid.NewGuid().ToString("N");
+    lock (csproTokens) csproTokens.Add(token);
+    return Results.Json(new JsonObject { ["access_token"] = token, ["token_type"] = "bearer" });
+});
+
+bool CsproAuthorized(HttpRequest request)
+{
+    var header = request.Headers.Authorization.ToString();
+    lock (csproTokens) return header.StartsWith("Bearer ", StringComparison.Ordinal) && csproTokens.Contains(header[7..]);
+}
+
+IEnumerable<JsonObject> CsproCalls() => (Section("CentralSquarePro")["Calls"] as JsonArray ?? []).OfType<JsonObject>();
+
+app.MapPost("/cspro/api/cad/v1/cfs_core/search", async (HttpRequest request) =>
+{
+    if (!CsproAuthorized(request)) return Results.Unauthorized();
+    var window = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync());
+    if (!DateTimeOffset.TryParse(window?["from_date"]?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var from)
+        || !DateTimeOffset.TryParse(window?["to_date"]?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var to))
+        return Results.BadRequest();
+    var calls = CsproCalls()
+        .Where(c => DateTimeOffset.TryParse(c["incidentDateTime"]?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var at)
+            && at >= from && at <= to)
+        .Select(c => { var copy = (JsonObject)c.DeepClone(); copy.Remove("analytics"); return (JsonNode)copy; });
+    Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} CSPRO search {from:o}..{to:o}");
+    return Results.Json(new JsonObject { ["previous"] = null, ["next"] = null, ["cfs_cores"] = new JsonArray(calls.ToArray()) });
+});
+
+app.MapGet("/cspro/api/cad/v1/cfs_analytics/{cfsNumber}", (HttpRequest request, string cfsNumber) =>
+{
+    if (!CsproAuthorized(request)) return Results.Unauthorized();
+    var call = CsproCalls().FirstOrDefault(c => c["cfsNumber"]?.ToString() == cfsNumber);
+    return call is null ? Results.NotFound() : Results.Json(call["analytics"]?.DeepClone() ?? new JsonObject());
 });
 
 app.Run();
