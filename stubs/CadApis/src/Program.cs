@@ -20,7 +20,8 @@
 //   "Cad108": { "Username": "...", "Password": "...", "Incidents": [ { "id", "idPrefix", "timestamp": "<unix s>",
 //     "timestamp_closed", ...fields as the connector reads them..., "comments": [ ... ], "units": [ ... ] } ] },
 //   "CentralSquarePro": { "Username", "Password", "Calls": [ { "cfsNumber", "incidentDateTime", ...cfs_core fields...,
-//     "analytics": { "unit": [ ... ] } } ] } }
+//     "analytics": { "unit": [ ... ] } } ] },
+//   "Mark43": { "Username", "Token", "Events": [ { "cadCommonEventId", "eventStartDateUtc", ...event fields... } ] } }
 
 using System.Globalization;
 using System.Text.Json.Nodes;
@@ -146,6 +147,23 @@ app.MapGet("/cspro/api/cad/v1/cfs_analytics/{cfsNumber}", (HttpRequest request, 
     if (!CsproAuthorized(request)) return Results.Unauthorized();
     var call = CsproCalls().FirstOrDefault(c => c["cfsNumber"]?.ToString() == cfsNumber);
     return call is null ? Results.NotFound() : Results.Json(call["analytics"]?.DeepClone() ?? new JsonObject());
+});
+
+app.MapGet("/mark43/external/cad/events", (HttpRequest request, DateTimeOffset? start_date_utc, DateTimeOffset? end_date_utc, int? from, int? size) =>
+{
+    var section = Section("Mark43");
+    var expected = "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(
+        $"{section["Username"]?.GetValue<string>()}:{section["Token"]?.GetValue<string>()}"));
+    if (request.Headers.Authorization != expected) return Results.Unauthorized();
+    if (start_date_utc is null || end_date_utc is null) return Results.BadRequest();
+    var events = (section["Events"] as JsonArray ?? []).OfType<JsonObject>()
+        .Where(e => DateTimeOffset.TryParse(e["eventStartDateUtc"]?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var at)
+            && at >= start_date_utc && at <= end_date_utc)
+        .OrderBy(e => e["eventStartDateUtc"]?.ToString(), StringComparer.Ordinal)
+        .Skip(from is > 0 ? from.Value : 0).Take(size is > 0 ? size.Value : 25)
+        .Select(e => e.DeepClone());
+    Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} MARK43 events {start_date_utc:o}..{end_date_utc:o} from {from}");
+    return Results.Json(new JsonObject { ["data"] = new JsonArray(events.ToArray()) });
 });
 
 app.Run();
