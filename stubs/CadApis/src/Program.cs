@@ -21,7 +21,8 @@
 //     "timestamp_closed", ...fields as the connector reads them..., "comments": [ ... ], "units": [ ... ] } ] },
 //   "CentralSquarePro": { "Username", "Password", "Calls": [ { "cfsNumber", "incidentDateTime", ...cfs_core fields...,
 //     "analytics": { "unit": [ ... ] } } ] },
-//   "Mark43": { "Username", "Token", "Events": [ { "cadCommonEventId", "eventStartDateUtc", ...event fields... } ] } }
+//   "Mark43": { "Username", "Token", "Events": [ { "cadCommonEventId", "eventStartDateUtc", ...event fields... } ] },
+//   "CentralSquareProJson": { "Username", "Password", "Interfaces": { "solleviaincidents": [ { "CFS_number", ... } ], ... } } }
 
 using System.Globalization;
 using System.Text.Json.Nodes;
@@ -164,6 +165,21 @@ app.MapGet("/mark43/external/cad/events", (HttpRequest request, DateTimeOffset? 
         .Select(e => e.DeepClone());
     Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} MARK43 events {start_date_utc:o}..{end_date_utc:o} from {from}");
     return Results.Json(new JsonObject { ["data"] = new JsonArray(events.ToArray()) });
+});
+
+app.MapGet("/csprojson/{file}", (HttpRequest request, string file) =>
+{
+    var section = Section("CentralSquareProJson");
+    if (request.Query["username"] != section["Username"]?.GetValue<string>() || request.Query["password"] != section["Password"]?.GetValue<string>())
+        return Results.Unauthorized();
+    if (!file.EndsWith(".json", StringComparison.Ordinal) || section["Interfaces"]?[file[..^5]] is not JsonArray rows)
+        return Results.NotFound();
+    var filters = request.Query.Where(q => q.Key is not ("username" or "password")).ToList();
+    var matching = rows.OfType<JsonObject>()
+        .Where(row => filters.All(f => row[f.Key]?.ToString() == f.Value.ToString()))
+        .Select(row => row.DeepClone());
+    Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} CSPROJSON {file} {string.Join('&', filters.Select(f => f.Key + "=" + f.Value))}");
+    return Results.Json(new JsonObject { ["data"] = new JsonArray(matching.ToArray()) });
 });
 
 app.Run();
