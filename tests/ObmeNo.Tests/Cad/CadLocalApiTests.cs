@@ -1,6 +1,10 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using ObmeNo.Connectors.CAD.CentralSquareEnterprise;
@@ -54,6 +58,61 @@ public sealed class CadLocalApiTests
         Assert.Equal(HttpStatusCode.OK, hub.StatusCode);
         Assert.Equal("42", created.GetProperty("cadIncidentId").GetString());
         Assert.Contains("create 1 Main St r1", worker.Session.Calls);
+    }
+
+    [Fact]
+    public async Task TheConnectionsHubReachesTheLocalApiAndRecordsThroughEachConnectorsOwnConnection()
+    {
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        var connections = new ConcurrentDictionary<string, string>();
+        builder.Services.AddSignalR();
+        builder.Services.AddSingleton(connections);
+        await using var hub = builder.Build();
+        hub.MapHub<ConnectionsHub>("/hubs/connections");
+        await hub.StartAsync();
+
+        Environment.SetEnvironmentVariable("ConnectionsHub__Url", hub.Urls.First() + "/hubs/connections");
+        using var host = new AgentHost();
+        host.UseKestrel(0);
+        try
+        {
+            host.StartServer();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ConnectionsHub__Url", null);
+        }
+        await host.Services.GetRequiredService<ConnectorManager>().UpdateConnectors(new AgentDto
+        {
+            Name = "cad", Version = 1, ProductVersion = "1",
+            Connectors = [new() { Id = 4, Token = "arms-token", Name = "arms", LogLevel = "Information", Type = "ARMS_API", CronExpression = "0 0 0 1 1 ? 2099", IsActive = true, Variables = [] }]
+        });
+        for (var waited = 0; !connections.ContainsKey("arms-token") && waited < 10_000; waited += 100)
+            await Task.Delay(100);
+        var client = hub.Services.GetRequiredService<IHubContext<ConnectionsHub>>().Clients.Client(connections["arms-token"]);
+
+        var write = await client.InvokeAsync<JsonElement>("InvokeLocalApi",
+            new { method = "POST", path = "/api/cad/narrative", body = new { operationId = "op", cadIncidentId = "7", text = "t" } }, default);
+        var record = await client.InvokeAsync<JsonElement>("FetchLocalRecord", new { kind = "incident" }, default);
+
+        // ARMS reads incidents and writes none: the dispatcher answers for connector 4 that it cannot.
+        Assert.Equal(501, write.GetProperty("statusCode").GetInt32());
+        Assert.Contains("not_supported_by_vendor", write.GetProperty("body").GetString());
+        Assert.Equal("not_supported_by_vendor", record.GetProperty("error").GetString());
+    }
+
+    /// <summary>The hub, knowing each connection by the connector token it presented.</summary>
+    private sealed class ConnectionsHub(ConcurrentDictionary<string, string> connections) : Hub
+    {
+        public override Task OnConnectedAsync()
+        {
+            var bearer = Context.GetHttpContext()!.Request.Headers["X-GW-AUTHORIZATION"].ToString();
+            connections[bearer["Bearer ".Length..]] = Context.ConnectionId;
+            return Task.CompletedTask;
+        }
+
+        public void Heartbeat() { }
     }
 
     private sealed class Launcher(Func<ICstWorkerProcess> start) : ICstWorkerLauncher
