@@ -22,7 +22,9 @@
 //   "CentralSquarePro": { "Username", "Password", "Calls": [ { "cfsNumber", "incidentDateTime", ...cfs_core fields...,
 //     "analytics": { "unit": [ ... ] } } ] },
 //   "Mark43": { "Username", "Token", "Events": [ { "cadCommonEventId", "eventStartDateUtc", ...event fields... } ] },
-//   "CentralSquareProJson": { "Username", "Password", "Interfaces": { "solleviaincidents": [ { "CFS_number", ... } ], ... } } }
+//   "CentralSquareProJson": { "Username", "Password", "Interfaces": { "solleviaincidents": [ { "CFS_number", ... } ], ... } },
+//   "EForce": { "User", "Token", "Endpoints": { "Information/GetCalls": [ { "CallNumber", "CallDate": "MM/dd/yyyy HH:mm:ss" } ],
+//     "Information/GetCall": [ ... ], "Information/GetCallTakers": [ ... ], ... } } }
 
 using System.Globalization;
 using System.Text.Json.Nodes;
@@ -180,6 +182,30 @@ app.MapGet("/csprojson/{file}", (HttpRequest request, string file) =>
         .Select(row => row.DeepClone());
     Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} CSPROJSON {file} {string.Join('&', filters.Select(f => f.Key + "=" + f.Value))}");
     return Results.Json(new JsonObject { ["data"] = new JsonArray(matching.ToArray()) });
+});
+
+app.MapMethods("/eforce/{iface}/{endpoint}", ["GET", "POST"], (HttpRequest request, string iface, string endpoint) =>
+{
+    var section = Section("EForce");
+    if (request.Headers.Authorization != "Bearer " + section["Token"]?.GetValue<string>() || request.Headers["caduser"] != section["User"]?.GetValue<string>())
+        return Results.Unauthorized();
+    if (section["Endpoints"]?[iface + "/" + endpoint] is not JsonArray rows)
+        return Results.NotFound();
+    // The connector sends the offset's '+' unescaped, so it arrives as a space.
+    DateTime? When(string key) => DateTime.TryParse(request.Query[key].ToString().Replace(' ', '+'), CultureInfo.InvariantCulture,
+        DateTimeStyles.AdjustToUniversal, out var at) ? at : null;
+    var (start, end) = (When("start"), When("end"));
+    var fields = request.Query.Where(q => q.Key is not ("start" or "end")).ToList();
+    var matching = rows.OfType<JsonObject>()
+        .Where(row => fields.All(f => row.FirstOrDefault(p => string.Equals(p.Key, f.Key, StringComparison.OrdinalIgnoreCase)).Value?.ToString() == f.Value.ToString()))
+        .Where(row => start is null || end is null
+            || DateTime.TryParseExact(row["CallDate"]?.ToString(), "MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var at)
+               && at >= start && at <= end)
+        .Select(row => row.DeepClone()).ToArray();
+    Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} EFORCE {request.Method} {iface}/{endpoint}{request.QueryString}");
+    if (iface == "Information" && endpoint == "GetCall")
+        return matching.Length == 0 ? Results.NotFound() : Results.Json(matching[0]);
+    return Results.Json(new JsonArray(matching));
 });
 
 app.Run();
