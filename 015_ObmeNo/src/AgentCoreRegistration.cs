@@ -1,9 +1,10 @@
 using Autofac;
 using ObmeNo.Configuration;
+using ObmeNo.Connectors.CAD.CentralSquareEnterprise;
+using ObmeNo.Connectors.CAD.FlightVector;
 using ObmeNo.Connectors.RealtimeAudio;
 using ObmeNo.Connectors.RealtimeAudio.Services;
 using ObmeNo.Connectors.SIPY.Services;
-using ObmeNo.Connectors.CAD.FlightVector;
 using ObmeNo.Core;
 using ObmeNo.Core.Capabilities;
 using ObmeNo.Core.Connections;
@@ -37,6 +38,15 @@ public partial class Program
         // running connectors, and the incident fetches with the loopback RecordFetcher.
         container.RegisterType<LocalApiCallerKey>().SingleInstance();
         container.RegisterType<CadWriteDispatcher>().As<ICadWriteDispatcher>().SingleInstance();
+        // The hub's calls: one hub client per active connector, handing InvokeLocalApi to the local
+        // API and FetchLocalRecord to the connectors' record sources.
+        container.RegisterType<LocalApiInvoker>().SingleInstance();
+        container.RegisterType<LocalRecordDispatcher>().SingleInstance();
+        container.RegisterType<ConnectionsHubClients>().As<IHostedService>().SingleInstance();
+        // The CAD write connector over its worker launcher and timings (registered with AddCadAttachments).
+        container.Register(c => new CentralSquareEnterpriseConnector(c.Resolve<ILogger>(), c.Resolve<ICstWorkerLauncher>(),
+                c.Resolve<TimeProvider>(), c.Resolve<CstConnectorTimings>(), c.Resolve<CadAttachmentDownloader>()))
+            .AsSelf().InstancePerLifetimeScope();
         container.RegisterType<ConnectorManagerFetchDirectory>().As<IFetchConnectorDirectory>().SingleInstance();
         container.RegisterType<CadFetchCloud>().As<ICadFetchCloud>().SingleInstance();
         container.Register(c => new IncidentFetchStaging(

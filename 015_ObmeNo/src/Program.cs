@@ -7,9 +7,11 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using ObmeNo.Capture;
 using ObmeNo.Configuration;
+using ObmeNo.Connectors.CAD.CentralSquareEnterprise;
 using ObmeNo.Connectors.Location;
 using ObmeNo.Core;
 using ObmeNo.Core.AgentUpdater;
+using ObmeNo.Core.Connections;
 using ObmeNo.Core.Jobs;
 using ObmeNo.Core.Logging;
 using ObmeNo.Core.Monitoring;
@@ -92,6 +94,14 @@ public partial class Program
         builder.Services.AddLocationServices();
         builder.Services.AddSingleton<UpdaterRelay>();
         builder.Services.AddUpdaterSelfUpdate(builder.Configuration);
+        var hubConfig = Bind<ConnectionsHubConfiguration>(builder.Configuration, ConnectionsHubConfiguration.SectionName);
+        builder.Services.AddCadAttachments(builder.Configuration, dataAgentConfiguration.DataPath,
+            TimeSpan.FromSeconds(hubConfig.LocalApiTimeoutSeconds), hubEnabled: !string.IsNullOrWhiteSpace(hubConfig.Url),
+            Log.Logger, startupArgs.DataCenter);
+        // The CAD write connector's worker launcher, with the attachment staging folder as its root, and timings.
+        builder.Services.AddSingleton<ICstWorkerLauncher>(provider =>
+            new CstWorkerLauncher(provider.GetRequiredService<CadAttachmentDownloader>().StagingDirectory));
+        builder.Services.AddSingleton(CstConnectorTimings.Default);
 
         builder.Host.ConfigureContainer<ContainerBuilder>(container =>
         {

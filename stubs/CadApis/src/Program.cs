@@ -9,9 +9,22 @@
 //   GET /arms/api/v1/incident/{id}, /units, /notes
 //   CAD 365 Labs (CAD365LabsApi connector, request URL http://127.0.0.1:5096/cad365labs/incidents):
 //   GET /cad365labs/incidents?StartDate=M-d-yyyy&EndDate=M-d-yyyy  (SecretKey), incidents started in those days
+//   10-8 (CAD_10_8 connector, http.uri http://127.0.0.1:5096/cad108):
+//   GET /cad108?timeFrom&timeTo (Unix seconds; Basic auth), incidents whose timestamp or timestamp_closed lies between
+//   CentralSquare Pro API (CENTRAL_SQUARE_PRO_API connector, base_uri http://127.0.0.1:5096/cspro):
+//   POST /cspro/api/token (password grant form) -> access_token; POST /cspro/api/cad/v1/cfs_core/search
+//   {from_date, to_date} (Bearer), calls whose incidentDateTime lies between; GET /cspro/api/cad/v1/cfs_analytics/{cfsNumber}
 // Data file: { "Arms": { "ApiKey": "...", "Incidents": [ { "id": "1", "eventDateTime": "2026-01-01T10:00:00Z",
 //   ...detail fields as the connector reads them..., "units": [ ... ], "notes": [ ... ] } ] },
-//   "Cad365Labs": { "SecretKey": "...", "Incidents": [ { "Id", "StartedAt", "EndedAt", ... } ] } }
+//   "Cad365Labs": { "SecretKey": "...", "Incidents": [ { "Id", "StartedAt", "EndedAt", ... } ] },
+//   "Cad108": { "Username": "...", "Password": "...", "Incidents": [ { "id", "idPrefix", "timestamp": "<unix s>",
+//     "timestamp_closed", ...fields as the connector reads them..., "comments": [ ... ], "units": [ ... ] } ] },
+//   "CentralSquarePro": { "Username", "Password", "Calls": [ { "cfsNumber", "incidentDateTime", ...cfs_core fields...,
+//     "analytics": { "unit": [ ... ] } } ] },
+//   "Mark43": { "Username", "Token", "Events": [ { "cadCommonEventId", "eventStartDateUtc", ...event fields... } ] },
+//   "CentralSquareProJson": { "Username", "Password", "Interfaces": { "solleviaincidents": [ { "CFS_number", ... } ], ... } },
+//   "EForce": { "User", "Token", "Endpoints": { "Information/GetCalls": [ { "CallNumber", "CallDate": "MM/dd/yyyy HH:mm:ss" } ],
+//     "Information/GetCall": [ ... ], "Information/GetCallTakers": [ ... ], ... } } }
 
 using System.Globalization;
 using System.Text.Json.Nodes;
@@ -79,6 +92,120 @@ app.MapGet("/cad365labs/incidents", (HttpRequest request, string? startDate, str
         .Select(i => i.DeepClone());
     Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} CAD365LABS {startDate}..{endDate}");
     return Results.Json(new JsonArray(items.ToArray()));
+});
+
+app.MapGet("/cad108", (HttpRequest request, long? timeFrom, long? timeTo) =>
+{
+    var section = Section("Cad108");
+    var expected = "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(
+        $"{section["Username"]?.GetValue<string>()}:{section["Password"]?.GetValue<string>()}"));
+    if (request.Headers.Authorization != expected) return Results.Unauthorized();
+    if (timeFrom is null || timeTo is null) return Results.BadRequest();
+    bool Within(JsonNode? value) => long.TryParse(value?.ToString(), out var at) && at >= timeFrom && at <= timeTo;
+    var items = (section["Incidents"] as JsonArray ?? []).OfType<JsonObject>()
+        .Where(i => Within(i["timestamp"]) || Within(i["timestamp_closed"]))
+        .Select(i => i.DeepClone());
+    Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} CAD108 {timeFrom}..{timeTo}");
+    return Results.Json(new JsonArray(items.ToArray()));
+});
+
+var csproTokens = new HashSet<string>();
+app.MapPost("/cspro/api/token", async (HttpRequest request) =>
+{
+    var section = Section("CentralSquarePro");
+    var form = await request.ReadFormAsync();
+    if (form["grant_type"] != "password" || form["username"] != section["Username"]?.GetValue<string>()
+        || form["password"] != section["Password"]?.GetValue<string>())
+        return Results.BadRequest(new { error = "invalid_grant" });
+    var token = Guid.NewGuid().ToString("N");
+    lock (csproTokens) csproTokens.Add(token);
+    return Results.Json(new JsonObject { ["access_token"] = token, ["token_type"] = "bearer" });
+});
+
+bool CsproAuthorized(HttpRequest request)
+{
+    var header = request.Headers.Authorization.ToString();
+    lock (csproTokens) return header.StartsWith("Bearer ", StringComparison.Ordinal) && csproTokens.Contains(header[7..]);
+}
+
+IEnumerable<JsonObject> CsproCalls() => (Section("CentralSquarePro")["Calls"] as JsonArray ?? []).OfType<JsonObject>();
+
+app.MapPost("/cspro/api/cad/v1/cfs_core/search", async (HttpRequest request) =>
+{
+    if (!CsproAuthorized(request)) return Results.Unauthorized();
+    var window = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync());
+    if (!DateTimeOffset.TryParse(window?["from_date"]?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var from)
+        || !DateTimeOffset.TryParse(window?["to_date"]?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var to))
+        return Results.BadRequest();
+    var calls = CsproCalls()
+        .Where(c => DateTimeOffset.TryParse(c["incidentDateTime"]?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var at)
+            && at >= from && at <= to)
+        .Select(c => { var copy = (JsonObject)c.DeepClone(); copy.Remove("analytics"); return (JsonNode)copy; });
+    Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} CSPRO search {from:o}..{to:o}");
+    return Results.Json(new JsonObject { ["previous"] = null, ["next"] = null, ["cfs_cores"] = new JsonArray(calls.ToArray()) });
+});
+
+app.MapGet("/cspro/api/cad/v1/cfs_analytics/{cfsNumber}", (HttpRequest request, string cfsNumber) =>
+{
+    if (!CsproAuthorized(request)) return Results.Unauthorized();
+    var call = CsproCalls().FirstOrDefault(c => c["cfsNumber"]?.ToString() == cfsNumber);
+    return call is null ? Results.NotFound() : Results.Json(call["analytics"]?.DeepClone() ?? new JsonObject());
+});
+
+app.MapGet("/mark43/external/cad/events", (HttpRequest request, DateTimeOffset? start_date_utc, DateTimeOffset? end_date_utc, int? from, int? size) =>
+{
+    var section = Section("Mark43");
+    var expected = "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(
+        $"{section["Username"]?.GetValue<string>()}:{section["Token"]?.GetValue<string>()}"));
+    if (request.Headers.Authorization != expected) return Results.Unauthorized();
+    if (start_date_utc is null || end_date_utc is null) return Results.BadRequest();
+    var events = (section["Events"] as JsonArray ?? []).OfType<JsonObject>()
+        .Where(e => DateTimeOffset.TryParse(e["eventStartDateUtc"]?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var at)
+            && at >= start_date_utc && at <= end_date_utc)
+        .OrderBy(e => e["eventStartDateUtc"]?.ToString(), StringComparer.Ordinal)
+        .Skip(from is > 0 ? from.Value : 0).Take(size is > 0 ? size.Value : 25)
+        .Select(e => e.DeepClone());
+    Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} MARK43 events {start_date_utc:o}..{end_date_utc:o} from {from}");
+    return Results.Json(new JsonObject { ["data"] = new JsonArray(events.ToArray()) });
+});
+
+app.MapGet("/csprojson/{file}", (HttpRequest request, string file) =>
+{
+    var section = Section("CentralSquareProJson");
+    if (request.Query["username"] != section["Username"]?.GetValue<string>() || request.Query["password"] != section["Password"]?.GetValue<string>())
+        return Results.Unauthorized();
+    if (!file.EndsWith(".json", StringComparison.Ordinal) || section["Interfaces"]?[file[..^5]] is not JsonArray rows)
+        return Results.NotFound();
+    var filters = request.Query.Where(q => q.Key is not ("username" or "password")).ToList();
+    var matching = rows.OfType<JsonObject>()
+        .Where(row => filters.All(f => row[f.Key]?.ToString() == f.Value.ToString()))
+        .Select(row => row.DeepClone());
+    Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} CSPROJSON {file} {string.Join('&', filters.Select(f => f.Key + "=" + f.Value))}");
+    return Results.Json(new JsonObject { ["data"] = new JsonArray(matching.ToArray()) });
+});
+
+app.MapMethods("/eforce/{iface}/{endpoint}", ["GET", "POST"], (HttpRequest request, string iface, string endpoint) =>
+{
+    var section = Section("EForce");
+    if (request.Headers.Authorization != "Bearer " + section["Token"]?.GetValue<string>() || request.Headers["caduser"] != section["User"]?.GetValue<string>())
+        return Results.Unauthorized();
+    if (section["Endpoints"]?[iface + "/" + endpoint] is not JsonArray rows)
+        return Results.NotFound();
+    // The connector sends the offset's '+' unescaped, so it arrives as a space.
+    DateTime? When(string key) => DateTime.TryParse(request.Query[key].ToString().Replace(' ', '+'), CultureInfo.InvariantCulture,
+        DateTimeStyles.AdjustToUniversal, out var at) ? at : null;
+    var (start, end) = (When("start"), When("end"));
+    var fields = request.Query.Where(q => q.Key is not ("start" or "end")).ToList();
+    var matching = rows.OfType<JsonObject>()
+        .Where(row => fields.All(f => row.FirstOrDefault(p => string.Equals(p.Key, f.Key, StringComparison.OrdinalIgnoreCase)).Value?.ToString() == f.Value.ToString()))
+        .Where(row => start is null || end is null
+            || DateTime.TryParseExact(row["CallDate"]?.ToString(), "MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var at)
+               && at >= start && at <= end)
+        .Select(row => row.DeepClone()).ToArray();
+    Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} EFORCE {request.Method} {iface}/{endpoint}{request.QueryString}");
+    if (iface == "Information" && endpoint == "GetCall")
+        return matching.Length == 0 ? Results.NotFound() : Results.Json(matching[0]);
+    return Results.Json(new JsonArray(matching));
 });
 
 app.Run();
