@@ -127,6 +127,12 @@ public partial class Program
                 .Where(t => t.GetCustomAttribute<ConnectorAttribute>() != null)
                 .AsSelf()
                 .InstancePerLifetimeScope();
+            // A scheduled connector job is a new instance per run, with the logger FlexibleJobFactory
+            // passes, so two connectors of one type never share a run's configuration.
+            container.RegisterAssemblyTypes(typeof(Program).Assembly)
+                .Where(t => t.IsAssignableTo(typeof(ConnectorJob)) && t.GetCustomAttribute<ConnectorAttribute>() != null)
+                .AsSelf()
+                .InstancePerDependency();
             container.Register(c =>
                 {
                     var scheduler = new StdSchedulerFactory().GetScheduler().GetAwaiter().GetResult();
