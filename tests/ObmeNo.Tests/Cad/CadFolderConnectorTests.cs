@@ -1,0 +1,50 @@
+using Microsoft.Extensions.DependencyInjection;
+using ObmeNo.Models.Data;
+using Quartz;
+using Xunit;
+
+namespace ObmeNo.Tests.Cad;
+
+[Collection("AgentHost")]
+public class CadFolderConnectorTests
+{
+    private static string Incident(int n) => $"""
+        <Incident><SysId>FW-{n}</SysId><Number>26-{n}</Number><IncidentType>MEDICAL</IncidentType><Agency>EMS</Agency>
+          <CallReceivedTime>2026-01-02T03:0{n}:00</CallReceivedTime><ClosedAt>2026-01-02T04:0{n}:00</ClosedAt>
+          <Notes><CADIncidentRecordNote><Note>note {n}</Note><NoteAt>2026-01-02T03:0{n}:30</NoteAt></CADIncidentRecordNote></Notes>
+        </Incident>
+        """;
+
+    [Fact]
+    public async Task AFolderConnectorUploadsItsIncidentsOnceAndThenOnlyTheNewOne()
+    {
+        using var host = new CadAgentHost();
+        var folder = Directory.CreateDirectory(Path.Combine(host.StateDirectory, "drop")).FullName;
+        var empty = Directory.CreateDirectory(Path.Combine(host.StateDirectory, "empty")).FullName;
+        File.WriteAllText(Path.Combine(folder, "1.xml"), Incident(1));
+        File.WriteAllText(Path.Combine(folder, "2.xml"), Incident(2));
+        var start = DateTime.UtcNow;
+
+        await host.Start(
+            CadAgentHost.Connector(1, "FIRSTWATCH", new() { ["directory"] = folder }),
+            CadAgentHost.Connector(2, "FIRSTWATCH", new() { ["directory"] = empty }));
+        var first = await host.WaitForRun(1, start);
+        var emptyRun = await host.WaitForRun(2, start);
+
+        File.WriteAllText(Path.Combine(folder, "3.xml"), Incident(3));
+        await host.Services.GetRequiredService<IScheduler>().TriggerJob(new JobKey("FIRSTWATCH:1", "Connectors"));
+        var second = await host.WaitForRun(1, first.LastRunEndAt!.Value);
+
+        Assert.Equal(2, first.NumRecordsUploaded);
+        Assert.Equal(0, emptyRun.NumRecordsUploaded);
+        Assert.DoesNotContain(host.Cloud.Uploads, u => u.Token == "Bearer token-2");
+        var lines = host.Cloud.Uploads.Select(u => u.Body.Split('\n', StringSplitOptions.RemoveEmptyEntries)).ToList();
+        Assert.Equal(2, lines.Count);
+        Assert.Equal(["FW-1", "FW-2"], lines[0].Select(l => Newtonsoft.Json.Linq.JObject.Parse(l)["SysId"]!.ToString()).Order());
+        Assert.Contains("\"CallReceivedTime\":\"2026-01-02T03:01:00\"", lines[0].Single(l => l.Contains("FW-1")));
+        Assert.Equal("FW-3", Newtonsoft.Json.Linq.JObject.Parse(lines[1].Single())["SysId"]!.ToString());
+        Assert.Contains("2026-01-02T04:03:00", second.Data);
+        using var db = host.Services.GetRequiredService<AppDBContext>();
+        Assert.Equal(3, db.ConnectorItemLogs.Count(l => l.ConnectorId == 1 && l.UploadedAt != null));
+    }
+}
