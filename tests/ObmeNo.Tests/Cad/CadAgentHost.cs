@@ -66,6 +66,7 @@ public sealed class CadAgentHost : WebApplicationFactory<Program>
     public sealed class CloudHandler : HttpMessageHandler
     {
         public List<(string Token, string Body)> Uploads { get; } = [];
+        public bool RefuseUploads { get; set; }
         private readonly Dictionary<string, string> _tokens = [];
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
@@ -82,6 +83,7 @@ public sealed class CadAgentHost : WebApplicationFactory<Program>
             }
             if (request.Method == HttpMethod.Put && path.StartsWith("/upload/"))
             {
+                if (RefuseUploads) return new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
                 var body = await request.Content!.ReadAsStringAsync(cancellationToken);
                 lock (Uploads) Uploads.Add((_tokens[path["/upload/".Length..]], body));
                 return new HttpResponseMessage(HttpStatusCode.OK);
