@@ -42,7 +42,7 @@ public sealed class CadAgentHost : WebApplicationFactory<Program>
         return Services.GetRequiredService<ConnectorManager>().UpdateConnectors(new AgentDto { Name = "cad", Connectors = [.. connectors] });
     }
 
-    public static ConnectorDto Connector(int id, string type, Dictionary<string, string> variables) => new()
+    public static ConnectorDto Connector(int id, string type, Dictionary<string, string?> variables) => new()
     {
         Id = id, Token = $"token-{id}", Name = $"cad-{id}", LogLevel = "Verbose", Type = type,
         CronExpression = "0 0 0 1 1 ? 2099", IsActive = true,
