@@ -9,6 +9,7 @@ using ObmeNo.Capture;
 using ObmeNo.Configuration;
 using ObmeNo.Core;
 using ObmeNo.Core.AgentUpdater;
+using ObmeNo.Core.ConnectorUpgrades;
 using ObmeNo.Core.Jobs;
 using ObmeNo.Core.Logging;
 using ObmeNo.Core.Monitoring;
@@ -36,6 +37,11 @@ public partial class Program
 
     public static int Main(string[] args)
     {
+        if (args.Length == 1 && args[0] == UpdaterLabRollback.Verb)
+        {
+            return UpdaterLabRollback.Queue(new AgentPaths().InstallRoot, Console.Out);
+        }
+
         // The web host's own options (--urls, and those a test host passes) are not the agent's.
         var (agentArgs, hostArgs) = SplitHostArgs(args);
         var parsed = CommandLineParser.Parse(agentArgs);
@@ -90,6 +96,13 @@ public partial class Program
         builder.Services.AddCapture(builder.Configuration, stateDirectory);
         builder.Services.AddSingleton<UpdaterRelay>();
         builder.Services.AddUpdaterSelfUpdate(builder.Configuration);
+        builder.Services.AddAgentUpgradePoll(builder.Configuration, startupArgs);
+        builder.Services.AddConnectorReleaseSetUpgrades(dataAgentConfiguration.DataPath);
+        var sipyRuntimeOptions = Bind<SipyPackagedAgentOptions>(builder.Configuration, SipyPackagedAgentOptions.SectionName);
+        builder.Services.AddSipyPackagedAgentRuntime(sipyRuntimeOptions, false, startupArgs.RealtimeHost ?? "");
+        builder.Services.AddConnectorLab(
+            Bind<ConnectorLabOptions>(builder.Configuration, ConnectorLabOptions.SectionName),
+            sipyRuntimeOptions.Enabled, false, startupArgs, dataAgentConfiguration.DataPath);
 
         builder.Host.ConfigureContainer<ContainerBuilder>(container =>
         {
