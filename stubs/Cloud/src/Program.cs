@@ -10,6 +10,9 @@
 // The definition file (re-read when it changes; a higher Version makes the agent sync):
 //   { "Token": agent token, "Name", "Version", "Connectors": [ConnectorDto as AgentDto.cs declares it],
 //     "Positions": [Position], "RadioTelephonyPositions": [Position], "Poll": agents/v1/poll reply,
+//     "Upgrades": { "Authority": upgrade-authorization reply, "Catalog": catalog page, "NextCursor",
+//                   "ReleaseSet": release-sets reply, "Bootstrap": bootstrap reply,
+//                   "ArtifactFolder": folder served at /artifacts/{name} },
 //     "Capture": { "EnrollmentCode", "Definition", "ConfigurationToken", "DeliveryToken",
 //                  "LeaseSeconds", "Sources" } }
 // The ConnectionsHub (SignalR) is at /hubs/connections; connectors connect with their token.
@@ -132,6 +135,23 @@ app.Map("/ws/agent/{id}", async (HttpContext context, string id) =>
 });
 
 // Connections host
+// Connector upgrade catalog (the connector lab): the Coach's authority and the catalog's replies
+// come from the definition's "Upgrades" section as they stand; a missing one answers 404.
+app.MapGet("/u/agent/upgrade-authorization", () => Upgrades("Authority"));
+app.MapPost("/upgrades/v1/catalog", (HttpResponse response) =>
+{
+    if (definition.Section("Upgrades")?["NextCursor"] is { } cursor)
+        response.Headers["X-GW-Catalog-Next-Cursor"] = cursor.ToString();
+    return Upgrades("Catalog");
+});
+app.MapPost("/upgrades/v1/release-sets", () => Upgrades("ReleaseSet"));
+app.MapPost("/upgrades/v1/bootstrap", () => Upgrades("Bootstrap"));
+app.MapGet("/artifacts/{name}", (string name) =>
+    definition.Section("Upgrades")?["ArtifactFolder"]?.ToString() is { } folder && File.Exists(Path.Combine(folder, Path.GetFileName(name)))
+        ? Results.File(Path.Combine(folder, Path.GetFileName(name)), "application/zip")
+        : Results.NotFound());
+IResult Upgrades(string name) => definition.Section("Upgrades")?[name] is { } reply ? Results.Json(reply) : Results.NotFound();
+
 app.MapPost("/agents/v1/poll", () => Results.Json(definition.Section("Poll") ?? new JsonObject()));
 app.MapPost("/cad/v1/incident-fetches/{operationId}/result", () => Results.Ok());
 app.MapPost("/cad/v1/incident-fetches/{operationId}/repair", () => Results.Json(new JsonObject()));
@@ -310,6 +330,8 @@ sealed class Definition(string path)
             return Of(agent);
         if (path.StartsWith("/u/") || path.StartsWith("/cad/") || path.StartsWith("/hubs/"))
             return Of([agent, .. (current["Connectors"] as JsonArray ?? new JsonArray()).Select(c => c?["Token"]?.ToString())]);
+        if (path.StartsWith("/upgrades/"))
+            return Of(agent);
         if (path == "/agents/v1/poll")
         {
             header = "X-CYDAREL-AUTHORIZATION";
