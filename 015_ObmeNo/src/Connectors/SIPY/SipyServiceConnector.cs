@@ -215,7 +215,8 @@ public class SipyServiceConnector : IServiceConnector
             _telemetryHelper,
             metricsContext,
             new CdrCollectionService(_logger),
-            captureOrigin: useDirectSipRec ? "in_process" : "wire");
+            captureOrigin: useDirectSipRec ? "in_process" : "wire",
+            cdrPolicy: _scope.ServiceProvider.GetService<SipyCallCdrPolicyFactory>()?.ForConnector(configuration, _cdrPolicyGenerationId));
         bridge.Initialize(configuration);
         bridge.BackendCallCreated += ForwardBackendCallCreated;
         bridge.CallEnded += ForwardCallEnded;
