@@ -113,7 +113,13 @@ public class SipyServiceConnector : IServiceConnector
             ? ConnectorGenerationState.Active
             : ConnectorGenerationState.Draining;
 
-    public void BindCdrPolicyGeneration(string generationId) => _cdrPolicyGenerationId = generationId;
+    public void BindCdrPolicyGeneration(string generationId)
+    {
+        _cdrPolicyGenerationId = generationId;
+        // The CDR route is keyed by the connector token (SipyCallCdrPolicyFactory.ForConnector).
+        if (Configuration?.Token is { } token)
+            _scope.ServiceProvider.GetService<SourceCdrAuthority>()?.BindGeneration(token, generationId);
+    }
 
     public void UpdateConfiguration(ConnectorDto configuration)
     {
@@ -216,7 +222,7 @@ public class SipyServiceConnector : IServiceConnector
             metricsContext,
             new CdrCollectionService(_logger),
             captureOrigin: useDirectSipRec ? "in_process" : "wire",
-            cdrPolicy: _scope.ServiceProvider.GetService<SipyCallCdrPolicyFactory>()?.ForConnector(configuration, _cdrPolicyGenerationId));
+            cdrPolicy: _scope.ServiceProvider.GetService<SipyCallCdrPolicyFactory>()?.ForConnector(configuration));
         bridge.Initialize(configuration);
         bridge.BackendCallCreated += ForwardBackendCallCreated;
         bridge.CallEnded += ForwardCallEnded;
