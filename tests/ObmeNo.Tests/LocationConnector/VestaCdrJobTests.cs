@@ -1,0 +1,108 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.Json;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using ObmeNo.Core;
+using ObmeNo.Models.AppConnect;
+using ObmeNo.Models.Data;
+using Xunit;
+
+namespace ObmeNo.Tests.LocationConnector;
+
+/// <summary>
+/// A SIPY_AUDIO connector replaying vesta-sip.pcap (sipp on lo, one answered call whose Call-ID is the
+/// VESTA leg id 719555014200001@127.0.0.1) beside a LOCATION connector replaying vesta-cdr.pcap (tcpdump
+/// on lo: a VESTA server 127.0.0.2:9000 sending Created, ALI, Answered and Released for that leg to the
+/// console 127.0.0.1), both as ConnectorManager creates them. Needs libpcap.
+/// </summary>
+[Collection("AgentHost")]
+public class VestaCdrJobTests
+{
+    private sealed class Agent(string cloud, Dictionary<string, string?> settings) : WebApplicationFactory<Program>
+    {
+        protected override IHost CreateHost(IHostBuilder builder)
+        {
+            builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(settings));
+            builder.ConfigureHostConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["state-dir"] = Directory.CreateTempSubdirectory("obmeno-vesta-").FullName,
+                ["coach-host"] = cloud, ["assist-host"] = cloud, ["prop"] = "sipy/pcapFile=" + Pcap("vesta-sip.pcap")
+            }));
+            return base.CreateHost(builder);
+        }
+    }
+
+    private static string Pcap(string name, [CallerFilePath] string source = "") => Path.Combine(Path.GetDirectoryName(source)!, name);
+
+    /// <summary>Records every request; hands out one position and a platform call id.</summary>
+    private static async Task Serve(HttpListener cloud, ConcurrentQueue<(string Path, JsonElement Body)> requests)
+    {
+        while (cloud.IsListening)
+        {
+            var context = await cloud.GetContextAsync();
+            var path = context.Request.HttpMethod + " " + context.Request.Url!.AbsolutePath;
+            var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
+            if (body.StartsWith('{')) requests.Enqueue((path, JsonDocument.Parse(body).RootElement));
+            context.Response.Close(Encoding.UTF8.GetBytes(path switch
+            {
+                "POST /u/agent/positions" => "[{\"Id\":1,\"Name\":\"Pos1\",\"Identifier\":\"sipp\"}]",
+                "POST /u/agent/call" => "{\"Id\":\"platform-call-1\",\"PositionId\":1}",
+                _ => "{}"
+            }), false);
+        }
+    }
+
+    private static ConnectorDto Connector(int id, string name, string type, Dictionary<string, string> variables) => new()
+    {
+        Id = id, Token = name + "-token", Name = name, LogLevel = "Information", Type = type, CronExpression = "0 0 * * * ?", IsActive = true,
+        Variables = variables.Select(v => new ConnectorVariable { ConnectorId = id, AttributeKey = v.Key, TypeName = "String", Caption = v.Key, Value = v.Value }).ToList()
+    };
+
+    [Fact]
+    public async Task VestaCaptureSendsTheSipyCallsRegisterCdrAndAliOnTheSipyRoute()
+    {
+        var requests = new ConcurrentQueue<(string Path, JsonElement Body)>();
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var cloud = new HttpListener();
+        cloud.Prefixes.Add($"http://127.0.0.1:{port}/");
+        cloud.Start();
+        _ = Serve(cloud, requests);
+        using var agent = new Agent($"http://127.0.0.1:{port}", new() { ["Location:Capture:PcapFile"] = Pcap("vesta-cdr.pcap") });
+        await agent.Services.GetRequiredService<ConnectorManager>().UpdateConnectors(new AgentDto
+        {
+            Name = "vesta", Version = 1, ProductVersion = "1",
+            Connectors =
+            [
+                Connector(11, "sipy", "SIPY_AUDIO", []),
+                Connector(41, "vesta", "LOCATION", new()
+                {
+                    ["transport_type"] = "capture", ["enable_cdr_parsing"] = "true", ["capture_filter_ip"] = "127.0.0.2",
+                    ["capture_filter_port"] = "9000", ["network_interface"] = "lo", ["sipy_connectors"] = "sipy"
+                })
+            ]
+        });
+
+        JsonElement[] Bodies(string path) => requests.Where(r => r.Path == path).Select(r => r.Body).ToArray();
+        for (var i = 0; i < 300 && !(Bodies("POST /u/agent/location/record").Length > 0 && Bodies("PATCH /u/agent/call/platform-call-1/cdr").Any(c => c.TryGetProperty("callAnsweredAt", out _))); i++)
+            await Task.Delay(100);
+
+        // The VESTA leg matched the SIPY call on the SIPY connector's CDR route: registered with the
+        // source's start time and patched under the platform call id with the source's answer time.
+        Assert.Contains(Bodies("POST /u/agent/call/register"), r => r.GetProperty("startTime").ValueKind == JsonValueKind.String
+            && r.GetProperty("callId").GetString() == "platform-call-1");
+        Assert.Contains(Bodies("PATCH /u/agent/call/platform-call-1/cdr"), c => c.TryGetProperty("callAnsweredAt", out var answered)
+            && answered.GetDateTimeOffset() == DateTimeOffset.Parse("2026-12-14T03:12:12.007Z"));
+        var ali = Assert.Single(Bodies("POST /u/agent/location/record"), r => r.GetProperty("source").GetString() == "ALI");
+        Assert.Equal(("platform-call-1", "719-555-0142", 38.2544, -104.6091, "PUEBLO"), (ali.GetProperty("callId").GetString(), ali.GetProperty("ani").GetString(),
+            ali.GetProperty("latitude").GetDouble(), ali.GetProperty("longitude").GetDouble(), ali.GetProperty("city").GetString()));
+    }
+}
