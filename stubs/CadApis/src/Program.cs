@@ -14,6 +14,10 @@
 //   CentralSquare Pro API (CENTRAL_SQUARE_PRO_API connector, base_uri http://127.0.0.1:5096/cspro):
 //   POST /cspro/api/token (password grant form) -> access_token; POST /cspro/api/cad/v1/cfs_core/search
 //   {from_date, to_date} (Bearer), calls whose incidentDateTime lies between; GET /cspro/api/cad/v1/cfs_analytics/{cfsNumber}
+//   Spillman (MOTOROLA_SPILLMAN connector, spillman.host http://127.0.0.1:5096/spillman):
+//   POST /spillman, a text/xml PublicSafetyEnvelope (Basic auth) whose <Query> names one table; its children are field
+//   filters (search_type equal_to, or greater_than on "HH:mm:ss MM/dd/yyyy" times) and joined tables (parentField,
+//   childField, innerJoin) holding the same; answers <Response> with one element per row, joined rows nested in it
 // Data file: { "Arms": { "ApiKey": "...", "Incidents": [ { "id": "1", "eventDateTime": "2026-01-01T10:00:00Z",
 //   ...detail fields as the connector reads them..., "units": [ ... ], "notes": [ ... ] } ] },
 //   "Cad365Labs": { "SecretKey": "...", "Incidents": [ { "Id", "StartedAt", "EndedAt", ... } ] },
@@ -22,12 +26,15 @@
 //   "CentralSquarePro": { "Username", "Password", "Calls": [ { "cfsNumber", "incidentDateTime", ...cfs_core fields...,
 //     "analytics": { "unit": [ ... ] } } ] },
 //   "Mark43": { "Username", "Token", "Events": [ { "cadCommonEventId", "eventStartDateUtc", ...event fields... } ] },
+//   "Spillman": { "Username", "Password", "Tables": { "CADMasterCallTable": [ { "RecordNumber", "TimeDateReported", ... } ],
+//     "CADCallHistoryTable": [ { "MasterTableKey", "WhenCallWasClosed", ... } ], ...one flat row per object... } },
 //   "CentralSquareProJson": { "Username", "Password", "Interfaces": { "solleviaincidents": [ { "CFS_number", ... } ], ... } },
 //   "EForce": { "User", "Token", "Endpoints": { "Information/GetCalls": [ { "CallNumber", "CallDate": "MM/dd/yyyy HH:mm:ss" } ],
 //     "Information/GetCall": [ ... ], "Information/GetCallTakers": [ ... ], ... } } }
 
 using System.Globalization;
 using System.Text.Json.Nodes;
+using System.Xml.Linq;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.SetMinimumLevel(LogLevel.Warning).AddFilter("Microsoft.Hosting.Lifetime", LogLevel.Information);
@@ -206,6 +213,55 @@ app.MapMethods("/eforce/{iface}/{endpoint}", ["GET", "POST"], (HttpRequest reque
     if (iface == "Information" && endpoint == "GetCall")
         return matching.Length == 0 ? Results.NotFound() : Results.Json(matching[0]);
     return Results.Json(new JsonArray(matching));
+});
+
+app.MapPost("/spillman", async (HttpRequest request) =>
+{
+    var section = Section("Spillman");
+    var expected = "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(
+        $"{section["Username"]?.GetValue<string>()}:{section["Password"]?.GetValue<string>()}"));
+    if (request.Headers.Authorization != expected) return Results.Text("Invalid username or password", statusCode: 401);
+    var query = XDocument.Parse(await new StreamReader(request.Body).ReadToEndAsync()).Descendants("Query").Elements().FirstOrDefault();
+    if (query is null || query.Descendants().Any(e => e.Attribute("search_type")?.Value is { } type && type is not ("equal_to" or "greater_than")))
+        return Results.BadRequest();
+    var tables = section["Tables"] as JsonObject ?? new JsonObject();
+
+    static bool Matches(string? value, XElement filter)
+    {
+        if (filter.Attribute("search_type")!.Value == "equal_to") return value == filter.Value;
+        const string format = "HH:mm:ss MM/dd/yyyy";
+        return DateTime.TryParseExact(value, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out var at)
+            && DateTime.TryParseExact(filter.Value, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out var from)
+            && at > from;
+    }
+
+    // Rows of the query's table that pass its filters, each with its joined rows nested under their table's name;
+    // an innerJoin with no matching row drops the row.
+    IEnumerable<XElement> Rows(XElement table, Func<JsonObject, bool> joinedTo) =>
+        (tables[table.Name.LocalName] as JsonArray ?? []).OfType<JsonObject>().Where(joinedTo)
+            .Where(row => table.Elements().Where(e => e.Attribute("search_type") is not null).All(f => Matches(row[f.Name.LocalName]?.ToString(), f)))
+            .Select(row =>
+            {
+                var element = new XElement(table.Name.LocalName, row.Select(p => new XElement(p.Key, p.Value?.ToString())));
+                foreach (var join in table.Elements().Where(e => e.Attribute("parentField") is not null))
+                {
+                    var parentValue = row[join.Attribute("parentField")!.Value]?.ToString();
+                    var childField = join.Attribute("childField")?.Value ?? "";
+                    var children = Rows(join, child => parentValue is not null && child[childField]?.ToString() == parentValue).ToList();
+                    if (children.Count == 0 && join.Attribute("innerJoin")?.Value == "true") return null;
+                    element.Add(children);
+                }
+                return element;
+            })
+            .OfType<XElement>();
+
+    var rows = Rows(query, _ => true).ToList();
+    Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} SPILLMAN {query.Name.LocalName} "
+        + string.Join(' ', query.Descendants().Where(e => e.Attribute("search_type") is not null).Select(f => $"{f.Name.LocalName} {f.Attribute("search_type")!.Value} '{f.Value}'"))
+        + $" -> {rows.Count}");
+    var envelope = new XElement("PublicSafetyEnvelope", new XAttribute("version", "1.0"),
+        new XElement("PublicSafety", new XAttribute("id", ""), new XElement("Response", rows)));
+    return Results.Content(envelope.ToString(), "text/xml");
 });
 
 app.Run();
