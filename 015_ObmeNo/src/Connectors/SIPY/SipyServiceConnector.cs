@@ -9,6 +9,7 @@ using SolleVia.Sipy.Core.Services;
 using SolleVia.Sipy.Core.SIP;
 using SolleVia.Sipy.Core.TCP;
 using SolleVia.Sipy.Runtime.Metadata;
+using SolleVia.Viper;
 using ObmeNo.Connectors.SIPY.ConsoleFeed;
 using ObmeNo.Connectors.SIPY.OpenScapeCsta;
 using ObmeNo.Connectors.SIPY.Services;
@@ -36,6 +37,26 @@ namespace ObmeNo.Connectors.SIPY;
 [ConnectorVariable("Sipy:I3:ListenAddress", false, typeof(string), "i3 Listener Address", Scope = VariableScope.Both)]
 [ConnectorVariable("Sipy:Sip:EnableSipRec", false, typeof(bool), "Convert Captured SIPREC Sessions",
     DefaultValue = "false", Scope = VariableScope.Both)]
+[ConnectorVariable("Sipy:Capture:Source", false, typeof(string), "Capture Source (wire or in_process)",
+    Scope = VariableScope.Both)]
+[ConnectorVariable("Sipy:ConsoleFeed:Type", false, typeof(string), "Console Feed Type (none or viper)",
+    Scope = VariableScope.Both)]
+[ConnectorVariable("Sipy:ConsoleFeed:ServerIpAddresses", false, typeof(string), "Console Feed Server IP Addresses",
+    Scope = VariableScope.Both)]
+[ConnectorVariable("Sipy:ConsoleFeed:Port", false, typeof(string), "Console Feed Port", Scope = VariableScope.Both)]
+[ConnectorVariable("Sipy:Wire:MetadataProvider", false, typeof(string), "Wire Call Metadata Provider",
+    Scope = VariableScope.Both)]
+[ConnectorVariable("Sipy:OpenScapeCsta:ServerIpAddresses", false, typeof(string), "OpenScape CSTA Server IP Addresses",
+    Scope = VariableScope.Both)]
+[ConnectorVariable("Sipy:OpenScapeCsta:ClientIpAddresses", false, typeof(string), "OpenScape CSTA Client IP Addresses",
+    Scope = VariableScope.Both)]
+[ConnectorVariable("Sipy:OpenScapeCsta:Port", false, typeof(string), "OpenScape CSTA Port", Scope = VariableScope.Both)]
+[ConnectorVariable("Sipy:OpenScapeCsta:PositionIdentifier", false, typeof(string),
+    "OpenScape Position Identifier (agent_id or subscriber_number)", Scope = VariableScope.Both)]
+[ConnectorVariable("Sipy:OpenScapeCsta:AgentFeedServerIpAddresses", false, typeof(string),
+    "OpenScape Agent Feed Server IP Addresses", Scope = VariableScope.Both)]
+[ConnectorVariable("Sipy:OpenScapeCsta:AgentFeedPort", false, typeof(string), "OpenScape Agent Feed Port",
+    Scope = VariableScope.Both)]
 [ConnectorVariable("Telephony:Buffer:Enabled", false, typeof(bool), "Enable Telephony Disk Buffer",
     DefaultValue = "false", Scope = VariableScope.ServerOnly)]
 [ConnectorVariable("Telephony:Buffer:Directory", false, typeof(string),
@@ -65,6 +86,8 @@ public class SipyServiceConnector : IServiceConnector
     private PrrDispatchAdapter? _prrDispatch;
     private ViperParkTracker? _viperParkTracker;
     private OpenScapeCstaAdapter? _openScapeAdapter;
+    private OpenScapeCstaCallMetadataProvider? _openScapeMetadata;
+    private readonly List<TcpApplicationStreamSubscription> _consoleFeedSubscriptions = [];
     private RecoveryAudioBuffer? _recoveryAudioBuffer;
     private long _locationCapabilityGeneration;
     private string? _cdrPolicyGenerationId;
@@ -222,7 +245,10 @@ public class SipyServiceConnector : IServiceConnector
         SessionBridge = bridge;
 
         _rtpRouter = new RtpRouter(_logger, _webSocketManager, audioBufferSink: _recoveryAudioBuffer, sessionBridge: bridge);
-        _callEventBridge = new CallEventBridge(_logger, bridge, _rtpRouter);
+        if (cstaOptions != null)
+            _openScapeMetadata = new OpenScapeCstaCallMetadataProvider(bridge, cstaOptions, "siprec.local", _logger,
+                OpenScapeCstaMetricsContext.From(configuration, ConnectorVersion, _telemetryHelper));
+        _callEventBridge = new CallEventBridge(_logger, bridge, _rtpRouter, wireCallMetadataProvider: _openScapeMetadata);
         userAgentServer.OnCallStarted += _callEventBridge.MonitorCall;
         userAgentServer.OnTransferDetected += _callEventBridge.HandleTransferDetected;
         userAgentServer.OnCallExpired += _callEventBridge.HandleCallExpired;
@@ -263,6 +289,7 @@ public class SipyServiceConnector : IServiceConnector
             _viperParkTracker = new ViperParkTracker(ViperParkTrackerOptions.For(TimeSpan.FromMinutes(30)), _logger,
                 OpenScapeCstaMetricsContext.From(configuration, ConnectorVersion, _telemetryHelper));
             bridge.SetViperParkLookup(_viperParkTracker);
+            StartConsoleFeed(packetBuffer, consoleFeed, _viperParkTracker, token);
         }
 
         if (cstaOptions != null)
@@ -272,7 +299,9 @@ public class SipyServiceConnector : IServiceConnector
                 cstaOptions,
                 new SolleVia.OpenScape.Csta.OpenScapeCstaProcessor(cstaOptions.ToProcessorOptions()),
                 _logger,
-                OpenScapeCstaMetricsContext.From(configuration, ConnectorVersion, _telemetryHelper));
+                OpenScapeCstaMetricsContext.From(configuration, ConnectorVersion, _telemetryHelper),
+                onCallData: _openScapeMetadata!.ObserveCstaCall,
+                onCleanup: _openScapeMetadata.SweepExpired);
             _openScapeAdapter.Start(token);
         }
 
@@ -286,6 +315,25 @@ public class SipyServiceConnector : IServiceConnector
             restartRequested: reason => _logger.Warning("SIPY connector restart requested: {Reason}", reason),
             captureRestartRequested: reason => _logger.Warning("SIPY capture restart requested: {Reason}", reason));
         await _pipeline.StartAsync(configuration).ConfigureAwait(false);
+    }
+
+    /// <summary>Sniffs the console feed's TCP streams from the capture and hands its park events to the tracker.</summary>
+    private void StartConsoleFeed(PacketBuffer packetBuffer, ConsoleFeedOptions consoleFeed, IViperParkEventSink sink, CancellationToken token)
+    {
+        var processor = new ViperConsoleFeedProcessor(new ViperConsoleFeedOptions());
+        foreach (var server in consoleFeed.ServerAddresses)
+        {
+            var subscription = packetBuffer.SubscribeToTcpApplicationStreams(new TcpApplicationStreamSubscriptionOptions(
+                $"viper-console-feed-{server}",
+                new TcpApplicationStreamFilter { SourceAddress = server, SourcePort = consoleFeed.Port, IncludeReverseDirection = true }));
+            _consoleFeedSubscriptions.Add(subscription);
+            _ = Task.Run(async () =>
+            {
+                await foreach (var message in subscription.ReadAllAsync(token).ConfigureAwait(false))
+                    foreach (var parkEvent in processor.Process(message).Events)
+                        sink.Observe(parkEvent);
+            }, CancellationToken.None);
+        }
     }
 
     private RecoveryAudioBuffer? CreateRecoveryAudioBuffer(ConnectorDto configuration, ConnectorVariableResolver resolver, ILoggerFactory loggerFactory)
@@ -361,8 +409,13 @@ public class SipyServiceConnector : IServiceConnector
             await _openScapeAdapter.DisposeAsync().ConfigureAwait(false);
             _openScapeAdapter = null;
         }
+        foreach (var subscription in _consoleFeedSubscriptions)
+            await subscription.DisposeAsync().ConfigureAwait(false);
+        _consoleFeedSubscriptions.Clear();
         _viperParkTracker?.Dispose();
         _viperParkTracker = null;
+        _openScapeMetadata?.Dispose();
+        _openScapeMetadata = null;
         if (_prrDispatch != null)
         {
             await _prrDispatch.DisposeAsync().ConfigureAwait(false);
