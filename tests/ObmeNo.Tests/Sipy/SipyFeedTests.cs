@@ -70,5 +70,10 @@ public sealed class SipyFeedTests(SipyFeedRun run) : IClassFixture<SipyFeedRun>
         Assert.True(run.Field<OpenScapeCstaProcessor>(adapter, "_processor").TryGetCall("C100", out var call));
         Assert.Equal(("R100", "5551234", "2001", "2001"),
             (call!.ProviderRecordingCallId, call.RecordingSourceNumber, call.RecordingDestinationNumber, call.AgentExtension));
+        // The call data reached the metadata provider's correlator, which retired C100 when the SIP call
+        // ended (the replay's old capture times keep the two from matching).
+        var metadata = run.Field<OpenScapeCstaCallMetadataProvider>(run.Connector, "_openScapeMetadata");
+        var retired = run.Field<OpenScapeCstaCallCorrelator>(metadata, "_correlator").GetSafetyGuardCounts();
+        Assert.Equal((1, 1), (retired.ProviderTombstones, retired.CaptureTombstones));
     }
 }
