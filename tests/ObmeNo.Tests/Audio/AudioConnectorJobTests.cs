@@ -257,6 +257,23 @@ public sealed class AudioConnectorJobTests
         using var db = host.Services.GetRequiredService<AppDBContext>();
         Assert.Equal(["vlr-1", "vlr-2"], db.ConnectorItemLogs.Where(l => l.ConnectorId == 1305 && l.UploadedAt != null).Select(l => l.Key).OrderBy(k => k).ToArray());
     }
+
+    [Fact]
+    public async Task NiceArchiveJobSkipsItsUploadedRecordingsOnTheSecondRunInsteadOfCountingThemAgain()
+    {
+        await using var cloud = new LoopbackCloud();
+        using var host = new AudioAgentHost(cloud);
+        var day = Path.Combine(host.StateDirectory, "nice", DateTime.Now.ToString("yyyy-MM-dd"));
+        foreach (var i in new[] { 1, 2 })
+            await File.WriteAllBytesAsync(Path.Combine(Directory.CreateDirectory(Path.Combine(day, $"POS{i}")).FullName, $"narc-{i}.wav"), new byte[64]);
+        var dto = AudioAgentHost.Dto(1306, "NICE_ARCHIVE", ("nice.directory", Path.Combine(host.StateDirectory, "nice")), ("calltaker.positions", "POS1,POS2"));
+
+        await host.RunJobTwice<NICEArchive>(dto);
+
+        Assert.Equal(2, cloud.Requests.Count(r => r.StartsWith("POST /u/agent/upload/cfsaudio/")));
+        using var db = host.Services.GetRequiredService<AppDBContext>();
+        Assert.Equal(0, db.ConnectorLastRun.Single(r => r.ConnectorId == 1306).NumRecordsUploaded);
+    }
 }
 
 /// <summary>The refusals a SIPREC server answers before it opens a call, and the telephony buffer's recovery.</summary>

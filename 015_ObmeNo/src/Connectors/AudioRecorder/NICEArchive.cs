@@ -148,9 +148,8 @@ public class NICEArchive : AudioRecorderJob
 
             foreach (var wavFile in wavFiles)
             {
-               // The full path is the dedupe key, so the same recording reached by a different
-               // path is uploaded again.
-               var fileKey = wavFile;
+               // The dedupe key is the call id the upload logs (the file name without extension).
+               var fileKey = Path.GetFileNameWithoutExtension(wavFile);
                if (processedFilePaths.Contains(fileKey))
                {
                   Logger.Verbose("Skipping already processed file: {wavFile}", wavFile);
@@ -159,7 +158,7 @@ public class NICEArchive : AudioRecorderJob
 
                try
                {
-                  var callId = Path.GetFileNameWithoutExtension(wavFile);
+                  var callId = fileKey;
                   // The file's last write time stands in for hang-up time, in local time.
                   var callHangupTime = File.GetLastWriteTime(wavFile);
                   var callReceivedTime = await CalculateCallReceivedTime(wavFile, callHangupTime);
