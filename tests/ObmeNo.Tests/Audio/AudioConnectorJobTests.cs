@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics.Metrics;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -21,6 +22,7 @@ using ObmeNo.Connectors.RealtimeAudio;
 using ObmeNo.Connectors.SIPREC;
 using ObmeNo.Core;
 using ObmeNo.Core.Jobs;
+using ObmeNo.Core.Monitoring;
 using ObmeNo.Models.AppConnect;
 using ObmeNo.Models.Data;
 using PacketDotNet;
@@ -93,6 +95,8 @@ public sealed class LoopbackCloud : IAsyncDisposable
     private readonly WebApplication _app;
     public ConcurrentQueue<string> Requests { get; } = new();
     public ConcurrentQueue<string> WebSocketTexts { get; } = new();
+    /// <summary>Objects of the path-style S3 bucket "bucket" the SYNTHETIC_VLR job reads.</summary>
+    public ConcurrentDictionary<string, string> S3 { get; } = new();
     public string Url => _app.Urls.First();
 
     public LoopbackCloud()
@@ -117,6 +121,10 @@ public sealed class LoopbackCloud : IAsyncDisposable
         _app.MapPost("/u/agent/temp", (HttpRequest r) => Results.Json(new { url = $"{Url}/upload/{Guid.NewGuid():N}", objectKey = Guid.NewGuid().ToString("N") }));
         _app.MapPut("/upload/{key}", () => Results.Ok());
         _app.MapPost("/u/agent/upload/cfsaudio/{key}", async (HttpRequest r) => Results.Text(await new StreamReader(r.Body).ReadToEndAsync(), "application/json"));
+        _app.MapGet("/bucket", (string prefix) => Results.Text("<ListBucketResult xmlns=\"http://s3.amazonaws.com/doc/2006-03-01/\"><Name>bucket</Name><IsTruncated>false</IsTruncated>"
+            + string.Concat(S3.Keys.Where(k => k.StartsWith(prefix)).Select(k => $"<Contents><Key>{k}</Key><Size>{S3[k].Length}</Size></Contents>")) + "</ListBucketResult>", "application/xml"));
+        _app.MapGet("/bucket/{**key}", (string key) => S3.TryGetValue(key, out var body) ? Results.Text(body) : Results.NotFound());
+        _app.MapDelete("/bucket/{**key}", (string key) => { S3.TryRemove(key, out _); return Results.NoContent(); });
         _app.StartAsync().GetAwaiter().GetResult();
     }
 
@@ -256,6 +264,35 @@ public sealed class AudioConnectorJobTests
         Assert.Equal(2, cloud.Requests.Count(r => r.StartsWith("POST /u/agent/upload/cfsaudio/")));
         using var db = host.Services.GetRequiredService<AppDBContext>();
         Assert.Equal(["vlr-1", "vlr-2"], db.ConnectorItemLogs.Where(l => l.ConnectorId == 1305 && l.UploadedAt != null).Select(l => l.Key).OrderBy(k => k).ToArray());
+    }
+
+    [Fact]
+    public async Task SyntheticVlrJobUploadsEachStagedCallOnceAndARunOverTheEmptiedStagingSucceeds()
+    {
+        await using var cloud = new LoopbackCloud();
+        using var host = new AudioAgentHost(cloud);
+        foreach (var i in new[] { 1, 2 })
+        {
+            cloud.S3[$"audio/{i}.webm"] = "webm";
+            cloud.S3[$"synthetic-ready/t/call-metadata-{i}.json"] = $"{{\"type\":\"CALL\",\"callId\":\"vlr-{i}\",\"position\":\"P{i}\",\"audioS3Key\":\"audio/{i}.webm\",\"audioS3Bucket\":\"bucket\"}}";
+        }
+        var dto = AudioAgentHost.Dto(1306, "SYNTHETIC_VLR", ("bucket", "bucket"), ("region", "us-east-1"));
+        var failures = 0;
+        using var meters = new MeterListener { InstrumentPublished = (i, l) => { if (i.Name == Metrics.ConnectorExecutions) l.EnableMeasurementEvents(i); } };
+        meters.SetMeasurementEventCallback<long>((_, _, tags, _) =>
+        {
+            if (tags.ToArray().Any(t => Equals(t.Value, dto.Name)) && tags.ToArray().Any(t => Equals(t.Value, "failure"))) Interlocked.Increment(ref failures);
+        });
+        meters.Start();
+        Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL", cloud.Url);
+        Environment.SetEnvironmentVariable("AWS_ACCESS_KEY_ID", "test");
+        Environment.SetEnvironmentVariable("AWS_SECRET_ACCESS_KEY", "test");
+        try { await host.RunJobTwice<SyntheticVLR>(dto); }
+        finally { foreach (var name in new[] { "AWS_ENDPOINT_URL", "AWS_ACCESS_KEY_ID", "AWS_SECRET_ACCESS_KEY" }) Environment.SetEnvironmentVariable(name, null); }
+
+        Assert.Equal(2, cloud.Requests.Count(r => r.StartsWith("POST /u/agent/upload/cfsaudio/")));
+        Assert.Equal(["audio/1.webm", "audio/2.webm"], cloud.S3.Keys.Order().ToArray());
+        Assert.Equal(0, failures);
     }
 }
 

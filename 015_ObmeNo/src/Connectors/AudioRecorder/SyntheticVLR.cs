@@ -206,7 +206,7 @@ public class SyntheticVLR : AudioRecorderJob
             };
 
             var response = await s3.ListObjectsV2Async(listRequest);
-            keys.AddRange(response.S3Objects.Where(o => matches(o.Key)).Select(o => o.Key));
+            keys.AddRange((response.S3Objects ?? []).Where(o => matches(o.Key)).Select(o => o.Key));
             // All pages are read before any processing, so the returned list is complete; an empty
             // listing gives an empty list and the run returns no records.
             continuationToken = response.IsTruncated == true ? response.NextContinuationToken : null;
