@@ -13,6 +13,9 @@ public static class WindowsPipeSecurity
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool GetNamedPipeServerProcessId(SafeHandle pipe, out uint processId);
 
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool GetNamedPipeClientProcessId(SafeHandle pipe, out uint processId);
+
     /// <summary>Whether the pipe's server is the running process of the named service.</summary>
     public static bool IsServedByService(NamedPipeClientStream pipe, string service)
     {
@@ -22,6 +25,17 @@ public static class WindowsPipeSecurity
         }
 
         return ServiceProcessId(service) is var processId && processId != 0 && processId == serverProcessId;
+    }
+
+    /// <summary>Whether the pipe's client is the running process of the named service.</summary>
+    public static bool IsClientService(NamedPipeServerStream pipe, string service)
+    {
+        if (!GetNamedPipeClientProcessId(pipe.SafePipeHandle, out var clientProcessId))
+        {
+            throw new Win32Exception();
+        }
+
+        return ServiceProcessId(service) is var processId && processId != 0 && processId == clientProcessId;
     }
 
     /// <summary>Whether this process is the running process of the named service.</summary>

@@ -100,6 +100,11 @@ public partial class Program
         builder.Services.AddLocationServices();
         builder.Services.AddSingleton<UpdaterRelay>();
         builder.Services.AddUpdaterSelfUpdate(builder.Configuration);
+        builder.Services.AddSingleton<AgentRuntimeStatus>();
+        builder.Services.AddHostedService(provider => new UpdaterPipeService(provider.GetRequiredService<UpdaterRelay>(),
+            provider.GetRequiredService<AgentRuntimeStatus>(), provider.GetRequiredService<ConnectorManager>(),
+            provider.GetService<RadioDeliveryActivity>(), provider.GetRequiredService<AgentPaths>(), stateDirectory, "1.1.9",
+            provider.GetRequiredService<ILogger>()));
         var hubConfig = Bind<ConnectionsHubConfiguration>(builder.Configuration, ConnectionsHubConfiguration.SectionName);
         builder.Services.AddCadAttachments(builder.Configuration, dataAgentConfiguration.DataPath,
             TimeSpan.FromSeconds(hubConfig.LocalApiTimeoutSeconds), hubEnabled: !string.IsNullOrWhiteSpace(hubConfig.Url),
