@@ -73,6 +73,8 @@ public partial class Program
         // with a session, its stream processor, file writer and jitter buffers made per call; the
         // Pelvirel connector takes the SIPY core's capture and buffers from its scope.
         container.RegisterType<SipRecIngressRouter>().As<ISipRecIngressRouter>().SingleInstance();
+        // The host-owned i3 endpoints the SIPY connectors and the packaged SIPY runtime share.
+        container.RegisterType<I3EndpointRegistry>().AsSelf().SingleInstance();
         container.Register(c => c.Resolve<IServiceScopeFactory>().CreateScope()).As<IServiceScope>().InstancePerLifetimeScope();
         container.RegisterType<CallManager>().InstancePerLifetimeScope();
         container.RegisterType<RealtimeAudioProcessor>().InstancePerLifetimeScope();
