@@ -16,6 +16,8 @@
 //     "Capture": { "EnrollmentCode", "Definition", "ConfigurationToken", "DeliveryToken",
 //                  "LeaseSeconds", "Sources", "ReceiptKey" },
 //     "RefusePostInfo": true to refuse POST /u/agent/info (the agent falls back to GET) }
+// --drop-call-socket-after <n>: the first /ws/agent/{id} socket of each call is closed by the
+// stand-in after n frames (a dropped call websocket; the agent's reconnect opens the next one).
 // The ConnectionsHub (SignalR) is at /hubs/connections; connectors connect with their token.
 // POST /connections/{connectorId}/InvokeLocalApi (or FetchLocalRecord) with a JSON body makes the
 // hub call that method on the agent connected with that connector's token and answers its result.
@@ -107,6 +109,8 @@ app.MapPost("/u/agent/language-line/transfer-attempt", () => Results.Ok());
 app.MapPost("/u/agent/positions", () => Results.Json(definition.Section("Positions") ?? new JsonArray()));
 app.MapPost("/u/agent/positions/radio-telephony", () =>
     Results.Json(definition.Section("RadioTelephonyPositions") ?? definition.Section("Positions") ?? new JsonArray()));
+var dropCallSocketAfter = builder.Configuration.GetValue<int?>("drop-call-socket-after");
+var droppedCallSockets = new ConcurrentDictionary<string, bool>();
 app.Map("/ws/agent/{id}", async (HttpContext context, string id) =>
 {
     if (!context.WebSockets.IsWebSocketRequest)
@@ -132,6 +136,12 @@ app.Map("/ws/agent/{id}", async (HttpContext context, string id) =>
             await File.WriteAllBytesAsync(store.NewPath("WS", $"/ws/agent/{id}", text ? ".json" : ".bin"), message.ToArray());
             message.SetLength(0);
             frames++;
+            if (frames == dropCallSocketAfter && droppedCallSockets.TryAdd(id, true))
+            {
+                await socket.CloseOutputAsync(WebSocketCloseStatus.EndpointUnavailable, "dropped by the stand-in", CancellationToken.None);
+                Log($"WS /ws/agent/{id} dropped after {frames} frames");
+                break;
+            }
         }
     }
     catch (Exception e) when (e is WebSocketException or OperationCanceledException)

@@ -206,7 +206,8 @@ public class SipyServiceConnector : IServiceConnector
         if (positions != null)
             Positions.UpdatePositions(positions);
 
-        _webSocketManager = new SipyWebSocketManager(_logger, _startupArgs, _telemetryHelper, metricsContext, _recoveryAudioBuffer);
+        _webSocketManager = new SipyWebSocketManager(_logger, _startupArgs, _telemetryHelper, metricsContext, _recoveryAudioBuffer,
+            callId => _appConnectService.RequestCallOwnershipTakeoverAsync(configuration.Token, callId));
         var bridge = new AssistSessionBridge(
             _logger,
             _appConnectService,

@@ -28,6 +28,7 @@ public class SipyWebSocketManager : IWebSocketConnectionManager, IDisposable
     private readonly ConnectorMetricsContext _metricsContext;
     private readonly ILogger _logger;
     private readonly ConcurrentDictionary<string, CallState> _callStates = new(StringComparer.Ordinal);
+    private readonly Func<string, Task<CallOwnershipTakeoverResult>>? _requestTakeover;
     private volatile bool _disposed;
 
     public SipyWebSocketManager(
@@ -35,8 +36,10 @@ public class SipyWebSocketManager : IWebSocketConnectionManager, IDisposable
         StartupArgs startupArgs,
         TelemetryHelper telemetryHelper,
         ConnectorMetricsContext metricsContext,
-        RecoveryAudioBuffer? recoveryAudioBuffer = null)
+        RecoveryAudioBuffer? recoveryAudioBuffer = null,
+        Func<string, Task<CallOwnershipTakeoverResult>>? requestTakeover = null)
     {
+        _requestTakeover = requestTakeover;
         _startupArgs = startupArgs;
         _telemetryHelper = telemetryHelper;
         _metricsContext = metricsContext;
@@ -157,7 +160,76 @@ public class SipyWebSocketManager : IWebSocketConnectionManager, IDisposable
     {
         _logger.Error("WebSocket for {CaptureId} ended: {Reason} ({CloseStatus} {CloseDescription})", captureId, reason, closeStatus, closeDescription);
         RecordWebSocketError(reason);
+        // With the telephony buffer on, a live call's dropped socket is taken over again and the
+        // buffered frames replayed, then the live tail; otherwise the call drains as it ends.
+        if (_requestTakeover != null && RecoveryAudioBuffer != null && !_disposed
+            && _callStates.TryGetValue(captureId, out CallState? state) && state.BufferBegun && !state.CaptureComplete
+            && !string.IsNullOrEmpty(state.SolleViaCallId) && state.Connection is { } dropped
+            && Interlocked.CompareExchange(ref state.Connection, null, dropped) == dropped)
+        {
+            state.ReplayTask = RecoverAsync(captureId, state, dropped);
+            return;
+        }
         ForceCompleteDrain(captureId);
+    }
+
+    /// <summary>
+    /// Asks the cloud to hand the call's ownership over again, opens a new socket and replays the
+    /// call's buffered frames (disk, then memory) and then its live tail until the call ends.
+    /// </summary>
+    private async Task RecoverAsync(string captureId, CallState state, CallWebSocketConnection dropped)
+    {
+        string solleViaCallId = state.SolleViaCallId!;
+        CallWebSocketConnection? connection = null;
+        try
+        {
+            // Off the dropped socket's receive loop; its unsent queue is replayed from the buffer.
+            await Task.Yield();
+            dropped.ClearQueue();
+            dropped.Dispose();
+            state.ResetQueuedCount();
+            CallOwnershipTakeoverResult takeover = await _requestTakeover!(solleViaCallId).ConfigureAwait(false);
+            if (!takeover.IsSuccess)
+            {
+                _logger.Warning("Ownership takeover for {CaptureId} refused: {StatusCode} {Code}", captureId, (int)takeover.StatusCode, takeover.Code);
+                ForceCompleteDrain(captureId);
+                return;
+            }
+
+            RecoveryBufferStartResult start = RecoveryAudioBuffer!.BeginRecovery(solleViaCallId);
+            if (start.Session is not { } session)
+            {
+                _logger.Warning("Telephony buffer replay for {CaptureId} unavailable: {Status} {Reason}", captureId, start.Status, start.DegradedReason);
+                ForceCompleteDrain(captureId);
+                return;
+            }
+
+            await using (session.ConfigureAwait(false))
+            {
+                try
+                {
+                    connection = new CallWebSocketConnection(_logger, state.CallId ?? captureId, captureId, solleViaCallId, _startupArgs, this);
+                    await connection.ConnectAsync().ConfigureAwait(false);
+                    state.Replaying = true;
+                    state.Connection = connection;
+                    RecordWebSocketConnection();
+                    _logger.Information("Replaying buffered audio for SIPY call {CaptureId} over a new WebSocket", captureId);
+                    var pump = new SipyReplayBatchPump(role => state.Identities[role], connection.SendReplayBatchAsync);
+                    await pump.RunAsync(session, connection.ClosedToken).ConfigureAwait(false);
+                    _logger.Information("Telephony buffer replay complete for SIPY call {CaptureId}", captureId);
+                }
+                finally
+                {
+                    state.Replaying = false;
+                    RecoveryAudioBuffer.ReleaseRecovery(solleViaCallId, session);
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex, "Telephony buffer replay for SIPY call {CaptureId} failed", captureId);
+            ForceCompleteDrain(captureId);
+        }
     }
 
     public void NotifySendDuration(double elapsedTotalMilliseconds, string name)
@@ -258,6 +330,10 @@ public class SipyWebSocketManager : IWebSocketConnectionManager, IDisposable
     /// </summary>
     internal void SendRtpPacketAndPersist(SipyCallSession session, RTPMessage rtpMessage, BufferedParticipantRole role, Func<bool> persistenceAdmitted)
     {
+        CallState state = GetOrCreateState(session.CaptureId);
+        state.Identities.TryAdd(role, (rtpMessage.ParticipantId, rtpMessage.DialogId));
+        // While a replay runs, the frames the buffer admitted reach the socket as its live tail.
+        if (state.Replaying && persistenceAdmitted()) return;
         SendRtpPacket(session, rtpMessage);
     }
 
@@ -285,6 +361,10 @@ public class SipyWebSocketManager : IWebSocketConnectionManager, IDisposable
             try { RecoveryAudioBuffer.EndCall(state.SolleViaCallId, "CALL_ENDED"); }
             catch (Exception ex) { _logger.Warning(ex, "Unable to end telephony buffer for {CaptureId}", session.CaptureId); }
         }
+
+        // The ended call completes the replay's tail; its last frames go out before the socket closes.
+        if (state.ReplayTask is { } replay)
+            await Task.WhenAny(replay, Task.Delay(RecoveryDrainTimeout)).ConfigureAwait(false);
 
         if (state.Connection is { } connection)
         {
@@ -343,6 +423,9 @@ public class SipyWebSocketManager : IWebSocketConnectionManager, IDisposable
         public string? CallerParticipantId { get; set; }
         public string? CallTakerParticipantId { get; set; }
         public volatile bool CaptureComplete;
+        public volatile bool Replaying;
+        public Task? ReplayTask;
+        public ConcurrentDictionary<BufferedParticipantRole, (string ParticipantId, string DialogId)> Identities { get; } = new();
         public ConcurrentQueue<MessageBase> PreConnectionQueue { get; } = new();
         public TaskCompletionSource<bool> OpenTcs { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public TaskCompletionSource<bool> DrainedTcs { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
