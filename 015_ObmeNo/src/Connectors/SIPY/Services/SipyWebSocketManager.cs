@@ -196,9 +196,15 @@ public class SipyWebSocketManager : IWebSocketConnectionManager, IDisposable
                 return;
             }
 
+            // From here the buffer carries every admitted frame: those before the recovery boundary
+            // as its prefix, the later ones as its tail.
+            state.Replaying = true;
             RecoveryBufferStartResult start = RecoveryAudioBuffer!.BeginRecovery(solleViaCallId);
+            state.PreConnectionQueue.Clear();
+            state.ResetQueuedCount();
             if (start.Session is not { } session)
             {
+                state.Replaying = false;
                 _logger.Warning("Telephony buffer replay for {CaptureId} unavailable: {Status} {Reason}", captureId, start.Status, start.DegradedReason);
                 ForceCompleteDrain(captureId);
                 return;
@@ -210,7 +216,6 @@ public class SipyWebSocketManager : IWebSocketConnectionManager, IDisposable
                 {
                     connection = new CallWebSocketConnection(_logger, state.CallId ?? captureId, captureId, solleViaCallId, _startupArgs, this);
                     await connection.ConnectAsync().ConfigureAwait(false);
-                    state.Replaying = true;
                     state.Connection = connection;
                     RecordWebSocketConnection();
                     _logger.Information("Replaying buffered audio for SIPY call {CaptureId} over a new WebSocket", captureId);
