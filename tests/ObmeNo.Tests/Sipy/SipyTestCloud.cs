@@ -23,8 +23,10 @@ public sealed class SipyTestCloud : IAsyncDisposable
     public ConcurrentQueue<(string CallId, string Frame)> Frames { get; } = new();
     public string Url { get; }
 
-    public SipyTestCloud(JsonArray variables)
+    /// <param name="dropSocketAfter">When set, the first websocket of each call is closed after that many text frames.</param>
+    public SipyTestCloud(JsonArray variables, int dropSocketAfter = 0)
     {
+        var dropped = new ConcurrentDictionary<string, bool>();
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = Path.GetTempPath() });
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         _app = builder.Build();
@@ -61,7 +63,11 @@ public sealed class SipyTestCloud : IAsyncDisposable
                 if (result.MessageType == WebSocketMessageType.Close)
                     await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
                 else if (result.MessageType == WebSocketMessageType.Text)
+                {
                     Frames.Enqueue((id, Encoding.UTF8.GetString(buffer, 0, result.Count)));
+                    if (Frames.Count(f => f.CallId == id) == dropSocketAfter && dropped.TryAdd(id, true))
+                        await socket.CloseOutputAsync(WebSocketCloseStatus.EndpointUnavailable, "dropped", CancellationToken.None);
+                }
             }
         });
         _app.MapFallback(() => Results.Ok());
