@@ -27,12 +27,13 @@ public sealed class SipyRecoveryTests
         host.CreateClient();
         await cloud.WaitUntil(() => cloud.Bodies("PATCH /u/agent/call/").Length == 3);
 
-        var answered = cloud.Frames.GroupBy(f => f.CallId)
-            .Single(g => g.Count(f => f.Frame.Contains("\"Type\":\"rtp\"")) == 2 && g.Any(f => f.Frame.Contains("rtp_batch")));
-        var replayed = answered.Where(f => f.Frame.Contains("rtp_batch"))
-            .SelectMany(f => JsonDocument.Parse(f.Frame).RootElement.GetProperty("frames").EnumerateArray()).ToArray();
+        // The answered call (three frames each way) replays all six from the buffer, in one batch a participant.
+        var answered = cloud.Frames.GroupBy(f => f.CallId).Select(g => (CallId: g.Key, Replayed: g.Where(f => f.Frame.Contains("rtp_batch"))
+            .SelectMany(f => JsonDocument.Parse(f.Frame).RootElement.GetProperty("frames").EnumerateArray()).ToArray()))
+            .Single(c => c.Replayed.Length == 6);
+        var replayed = answered.Replayed;
 
-        Assert.Single(cloud.Bodies($"POST /u/agent/call/{answered.Key}/reconnect"));
+        Assert.Single(cloud.Bodies($"POST /u/agent/call/{answered.CallId}/reconnect"));
         Assert.Equal(6, replayed.Length);
         Assert.All(replayed, frame => Assert.Equal(240, frame.GetProperty("payloadLength").GetInt32()));
     }
