@@ -183,6 +183,8 @@ public sealed class AudioConnectorJobTests
         host.Services.GetRequiredService<StartupArgs>().Properties[dto.Name + "/pcapFile"] = pcap;
         var connector = host.Connector<RealtimeServiceConnector>(dto);
 
+        // ConnectorManager restarts a connector whose settings changed with Stop, then Start.
+        await connector.Stop();
         await connector.Start();
         for (var i = 0; i < 100 && !cloud.WebSocketTexts.Any(t => t.Contains("\"rtp\"", StringComparison.OrdinalIgnoreCase)); i++) await Task.Delay(100);
         await connector.Stop();
