@@ -133,10 +133,8 @@ public partial class Program
             container.RegisterInstance(monitoringConfiguration);
             container.RegisterInstance(Bind<AppConnectConfiguration>(builder.Configuration, AppConnectConfiguration.SectionName));
             container.RegisterInstance(Bind<HttpClientConfiguration>(builder.Configuration, HttpClientConfiguration.SectionName));
-            container.RegisterInstance(Bind<ConnectionsHubConfiguration>(builder.Configuration, ConnectionsHubConfiguration.SectionName));
+            container.RegisterInstance(hubConfig);
             container.RegisterInstance(Bind<RealtimeAudioConfiguration>(builder.Configuration, "RealtimeAudio"));
-            container.RegisterInstance(ConnectionsEndpoint.Resolve(
-                builder.Configuration[ConnectionsEndpoint.BaseUrlSetting], startupArgs.DataCenter, startupArgs.Host, out _));
 
             container.RegisterInstance(Channel.CreateUnbounded<AgentDto>());
             container.RegisterInstance(Channel.CreateUnbounded<InfoRequest>());
