@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using ObmeNo.Core.ConnectorPlugins;
+using SolleVia.DataAgent.AgentPayload;
 using SolleVia.DataAgent.ConnectorContracts.Manifest;
 using SolleVia.DataAgent.UpgradeGraph;
 
@@ -162,11 +163,15 @@ internal sealed class ConnectorArtifactStager(HttpClient httpClient, ConnectorAr
         using var archive = ZipFile.OpenRead(archivePath);
         if (archive.Entries.Count > _limits.MaxEntryCount) { return "The archive holds too many entries."; }
         if (archive.Entries.Sum(static entry => entry.Length) > _limits.MaxExpandedBytes) { return "The archive expands beyond the staging limit."; }
-        var root = Path.GetFullPath(destination) + Path.DirectorySeparatorChar;
+        // The agent's shared archive entry rules: no path leaving the folder, no reserved names, no links.
         foreach (var entry in archive.Entries)
         {
-            var path = Path.GetFullPath(Path.Combine(root, entry.FullName));
-            if (!path.StartsWith(root, StringComparison.Ordinal) || entry.FullName == ArchiveFileName) { return "An archive entry path is not allowed."; }
+            try
+            {
+                ArchiveEntryRules.RejectLinkedEntry(entry);
+                if (ArchiveEntryRules.NormalizePath(entry.FullName, entry.FullName.EndsWith('/')) == ArchiveFileName) { return "An archive entry path is not allowed."; }
+            }
+            catch (ArchiveEntryException) { return "An archive entry path is not allowed."; }
         }
         archive.ExtractToDirectory(destination);
         return null;
