@@ -233,10 +233,7 @@ public interface ITelephonySessionLookup
 public enum TelephonyLifecycleEventKind
 {
     Created,
-    Ended,
-    RingStart,
-    BackendCallCreated,
-    CallSessionEnded
+    Ended
 }
 
 [ConnectorCapabilityContract("sipy.positions", "1.0.0")]

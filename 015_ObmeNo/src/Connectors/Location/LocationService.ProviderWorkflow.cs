@@ -308,9 +308,10 @@ public partial class LocationServiceConnector
                         // anything.
                         using var backgroundWork = TryEnterBackgroundWorkProducer();
                         if (backgroundWork is null) return;
-                        // Only RingStart schedules a fallback; every other event kind is treated
-                        // as the end of the call and cancels it.
-                        if (evt.Kind == TelephonyLifecycleEventKind.RingStart)
+                        // Only Created (the SIPY connector creates the backend call while the
+                        // call rings) schedules a fallback; every other event kind is treated as
+                        // the end of the call and cancels it.
+                        if (evt.Kind == TelephonyLifecycleEventKind.Created)
                         {
                             ScheduleEarlyPhaseFallback(evt);
                         }
