@@ -115,6 +115,30 @@ public class LocationConnectorTests
         Assert.InRange(delivered.Latitude ?? 0, 37.17, 37.20);
     }
 
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task EarlyPhaseLocationFollowsACreatedCallAfterTheDelayUnlessTheCallEndsFirst(bool endsFirst)
+    {
+        var sipy = new FakeSipy();
+        await using var connector = Connector(sipy);
+        connector.UpdateConfiguration(Dto(("transport_type", "tcp-server"), ("tcp_listen_port", FreePort().ToString()), ("fixed_width_mappings", Mappings),
+            ("sipy_connectors", ""), ("enable_early_phase_location", "true"), ("early_phase_delay_seconds", "1"),
+            ("early_phase_location", "38.2544,-104.6091,PUEBLO,CO,1200 N MAIN ST")));
+        await connector.Start();
+        Assert.NotNull(sipy.Lifecycle);
+        var created = DateTimeOffset.UtcNow;
+        foreach (var kind in endsFirst ? [TelephonyLifecycleEventKind.Created, TelephonyLifecycleEventKind.Ended] : new[] { TelephonyLifecycleEventKind.Created })
+            sipy.Lifecycle(new TelephonyLifecycleEvent(kind, "7", "7:1", "call-6", "ref-6", "cap-6", 7, "sipy", sipy, DateTimeOffset.UtcNow));
+        await Task.WhenAny(sipy.Delivered.Task, Task.Delay(3000));
+        Assert.Equal(!endsFirst, sipy.Delivered.Task.IsCompleted);
+        if (endsFirst) return;
+        var delivered = await sipy.Delivered.Task;
+        Assert.Equal(("call-6", "EARLY_PHASE", 38.2544, -104.6091, "PUEBLO", "7"),
+            (delivered.SolleViaCallId, delivered.Source, delivered.Latitude, delivered.Longitude, delivered.City, delivered.PositionId));
+        Assert.True(delivered.Timestamp - created >= TimeSpan.FromSeconds(1));
+    }
+
     [Fact]
     public async Task HeldLocationFromTheSipyI3FeedIsMatchedByAniAndDelivered()
     {

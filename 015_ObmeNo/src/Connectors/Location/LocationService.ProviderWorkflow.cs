@@ -308,9 +308,9 @@ public partial class LocationServiceConnector
                         // anything.
                         using var backgroundWork = TryEnterBackgroundWorkProducer();
                         if (backgroundWork is null) return;
-                        // Only Created (the SIPY connector creates the backend call while the
-                        // call rings) schedules a fallback; every other event kind is treated as
-                        // the end of the call and cancels it.
+                        // Only Created (the SIPY connector creates the backend call once the
+                        // call is answered and its media starts) schedules a fallback; every other
+                        // event kind is treated as the end of the call and cancels it.
                         if (evt.Kind == TelephonyLifecycleEventKind.Created)
                         {
                             ScheduleEarlyPhaseFallback(evt);
