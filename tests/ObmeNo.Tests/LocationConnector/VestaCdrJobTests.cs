@@ -19,12 +19,13 @@ namespace ObmeNo.Tests.LocationConnector;
 /// A SIPY_AUDIO connector replaying vesta-sip.pcap (sipp on lo, one answered call whose Call-ID is the
 /// VESTA leg id 719555014200001@127.0.0.1) beside a LOCATION connector replaying vesta-cdr.pcap (tcpdump
 /// on lo: a VESTA server 127.0.0.2:9000 sending Created, ALI, Answered and Released for that leg to the
-/// console 127.0.0.1), both as ConnectorManager creates them. Needs libpcap.
+/// console 127.0.0.1), both as ConnectorManager creates them; and a SIPY_AUDIO connector replaying
+/// ../Sipy/sipy-calls.pcap with its i3 listener beside a LOCATION connector on its HELD feed. Needs libpcap.
 /// </summary>
 [Collection("AgentHost")]
 public class VestaCdrJobTests
 {
-    private sealed class Agent(string cloud, Dictionary<string, string?> settings) : WebApplicationFactory<Program>
+    private sealed class Agent(string cloud, Dictionary<string, string?> settings, string sipyPcap = "vesta-sip.pcap") : WebApplicationFactory<Program>
     {
         protected override IHost CreateHost(IHostBuilder builder)
         {
@@ -32,7 +33,7 @@ public class VestaCdrJobTests
             builder.ConfigureHostConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string?>
             {
                 ["state-dir"] = Directory.CreateTempSubdirectory("obmeno-vesta-").FullName,
-                ["coach-host"] = cloud, ["assist-host"] = cloud, ["prop"] = "sipy/pcapFile=" + Pcap("vesta-sip.pcap")
+                ["coach-host"] = cloud, ["assist-host"] = cloud, ["prop"] = "sipy/pcapFile=" + Pcap(sipyPcap)
             }));
             return base.CreateHost(builder);
         }
@@ -104,5 +105,52 @@ public class VestaCdrJobTests
         var ali = Assert.Single(Bodies("POST /u/agent/location/record"), r => r.GetProperty("source").GetString() == "ALI");
         Assert.Equal(("platform-call-1", "719-555-0142", 38.2544, -104.6091, "PUEBLO"), (ali.GetProperty("callId").GetString(), ali.GetProperty("ani").GetString(),
             ali.GetProperty("latitude").GetDouble(), ali.GetProperty("longitude").GetDouble(), ali.GetProperty("city").GetString()));
+    }
+
+    [Fact]
+    public async Task HeldResponseSentBeforeTheSipRecCallIsPushedOnThatCallThroughTheSipyI3Listener()
+    {
+        var requests = new ConcurrentQueue<(string Path, JsonElement Body)>();
+        var ports = Enumerable.Range(0, 2).Select(_ => new TcpListener(IPAddress.Loopback, 0)).ToArray();
+        foreach (var l in ports) l.Start();
+        var (port, i3Port) = (((IPEndPoint)ports[0].LocalEndpoint).Port, ((IPEndPoint)ports[1].LocalEndpoint).Port);
+        foreach (var l in ports) l.Stop();
+        using var cloud = new HttpListener();
+        cloud.Prefixes.Add($"http://127.0.0.1:{port}/");
+        cloud.Start();
+        _ = Serve(cloud, requests);
+        using var agent = new Agent($"http://127.0.0.1:{port}", [], Path.Combine("..", "Sipy", "sipy-calls.pcap"));
+        _ = agent.Services.GetRequiredService<ConnectorManager>().UpdateConnectors(new AgentDto
+        {
+            Name = "held", Version = 1, ProductVersion = "1",
+            Connectors =
+            [
+                Connector(11, "sipy", "SIPY_AUDIO", new()
+                {
+                    ["Sipy:Sip:EnableSipRec"] = "true", ["Sipy:I3:Enabled"] = "true", ["Sipy:I3:ListenAddress"] = "127.0.0.1", ["Sipy:I3:Port"] = i3Port.ToString()
+                }),
+                Connector(41, "held", "LOCATION", new() { ["transport_type"] = "sipyi3", ["parser_type"] = "ali-tabular", ["sipy_connectors"] = "sipy" })
+            ]
+        });
+
+        // The HELDresponse comes before the replay's SIPREC call carrying its NENA call id, so it waits for that call.
+        const string held = "<LogEvent xmlns=\"urn:nena:xml:ns:LoggingDataTypes\"><eventType>HELDresponse</eventType><callIdentifier>urn:nena:callid:sipy-i3-1:psap.example</callIdentifier>" +
+            "<held><locationResponse xmlns=\"urn:ietf:params:xml:ns:geopriv:held\"><presence xmlns=\"urn:ietf:params:xml:ns:pidf\"><tuple><status><geopriv><location-info>" +
+            "<Point xmlns=\"http://www.opengis.net/gml\"><pos>38.2544 -104.6091</pos></Point></location-info></geopriv></status><contact>tel:+17195550142</contact></tuple></presence></locationResponse></held></LogEvent>";
+        using var i3 = new HttpClient();
+        for (var i = 0; i < 200; i++)
+        {
+            try { if ((await i3.PostAsync($"http://127.0.0.1:{i3Port}/", new StringContent(held))).IsSuccessStatusCode) break; }
+            catch (HttpRequestException) { }
+            await Task.Delay(50);
+        }
+
+        JsonElement[] Records() => requests.Where(r => r.Path == "POST /u/agent/location/record").Select(r => r.Body).ToArray();
+        for (var i = 0; i < 200 && Records().Length == 0; i++)
+            await Task.Delay(100);
+        var record = Assert.Single(Records());
+        Assert.Equal(("I3_HELD", "1-9103@127.0.0.1", "7195550142", 38.2544), (record.GetProperty("source").GetString(),
+            record.GetProperty("referenceCallId").GetString(), record.GetProperty("ani").GetString(), record.GetProperty("latitude").GetDouble()));
+        Assert.False(string.IsNullOrEmpty(record.GetProperty("callId").GetString()));
     }
 }

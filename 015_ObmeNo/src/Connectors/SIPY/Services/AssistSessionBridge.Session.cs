@@ -239,6 +239,9 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
     {
         // Set SipCall if not already set
         session.SipCall ??= sipCall;
+        // A not-yet-registered session skips i3 correlation here; the creation path correlates
+        // after admission, so a deferred HELDresponse finds the session by its NENA call id.
+        var sessionIsRegistered = ReferenceEquals(GetSession(session.CaptureId), session);
 
         // The presence of a SIPREC active-audio-stream count, even zero, is passed on as the PLAI
         // hint for position matching.
@@ -253,7 +256,8 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
             {
                 session.NenaCallId = nenaCallId;
                 _logger.CallInformation(session.CallId, "NENA CallId extracted: {NenaCallId}", nenaCallId);
-                _i3CorrelationService?.TryCorrelate(nenaCallId, session, keyIsCallIdentifier: true);
+                if (sessionIsRegistered)
+                    _i3CorrelationService?.TryCorrelate(nenaCallId, session, keyIsCallIdentifier: true);
             }
 
             if (session.NenaIncidentId is null && dialog.SessionMetadata.TryGetValue("nena-IncidentId", out var nenaIncidentId))
@@ -266,7 +270,8 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
             {
                 session.RecordedMediaId = recordedMediaId;
                 _logger.CallInformation(session.CallId, "Recorded-Media extracted: {RecordedMediaId}", recordedMediaId);
-                _i3CorrelationService?.TryCorrelate(recordedMediaId, session, keyIsCallIdentifier: false);
+                if (sessionIsRegistered)
+                    _i3CorrelationService?.TryCorrelate(recordedMediaId, session, keyIsCallIdentifier: false);
             }
         }
 

@@ -459,6 +459,10 @@ public partial class AssistSessionBridge : IAssistSessionBridge, IDisposable, IA
         // Admission can fail when another caller registered the same capture id concurrently.
         if (TryAdmitSession(captureId, newSession))
         {
+            if (newSession.NenaCallId is { } nenaCallId)
+                _i3CorrelationService?.TryCorrelate(nenaCallId, newSession, keyIsCallIdentifier: true);
+            if (newSession.RecordedMediaId is { } recordedMediaId)
+                _i3CorrelationService?.TryCorrelate(recordedMediaId, newSession, keyIsCallIdentifier: false);
             if (newSession.PendingParkContinuation is not null)
             {
                 // A park continuation still pending after admission is checked again, without a final decision.
