@@ -11,8 +11,7 @@ public enum ConnectorHealthStatus
     Degraded,
     Draining,
     Stopped,
-    Unhealthy,
-    Ready
+    Unhealthy
 }
 
 public enum ConnectorGenerationState

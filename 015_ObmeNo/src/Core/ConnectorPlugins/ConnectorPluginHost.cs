@@ -141,14 +141,14 @@ internal sealed class ConnectorPluginHost
         if (_shuttingDown) { throw new InvalidOperationException("The connector plugin host is shutting down."); }
         ArgumentNullException.ThrowIfNull(package);
         ArgumentException.ThrowIfNullOrWhiteSpace(instanceId);
-        var generationId = string.Create(CultureInfo.InvariantCulture, $"{package.Manifest.PackageId}/{package.Manifest.PackageVersion}/{instanceId}/{Guid.NewGuid():N}");
+        var generationId = string.Create(CultureInfo.InvariantCulture, $"{package.Manifest.PackageId}:{package.Manifest.PackageVersion}:{instanceId}:{Guid.NewGuid():N}");
         var loadContext = new PluginLoadContext(package, generationId);
         LoadedConnectorPlugin? loaded = null;
         try
         {
             var assembly = loadContext.LoadFromAssemblyPath(Path.GetFullPath(package.EntryAssemblyPath));
             var entryType = assembly.GetType(package.Manifest.EntryType, throwOnError: true)!;
-            var plugin = (IConnectorPlugin)Activator.CreateInstance(entryType)!;
+            var plugin = (IConnectorPlugin)Activator.CreateInstance(entryType, new ConnectorIdentity(package.Manifest.PackageId, package.Manifest.PackageVersion, package.Manifest.ConnectorType, instanceId))!;
             loaded = new LoadedConnectorPlugin(plugin, loadContext, generationId, _registry);
             var binding = _bindings.Bind(instanceId, generationId);
             var context = new HostContext(generationId, _registry, _logger.ForContext("ProviderGenerationId", generationId), binding, _cdrPolicies?.ForPackage(binding, generationId));

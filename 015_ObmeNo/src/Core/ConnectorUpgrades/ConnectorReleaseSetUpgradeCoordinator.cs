@@ -412,7 +412,7 @@ internal sealed class ConnectorReleaseSetUpgradeCoordinator : IConnectorReleaseS
                     foreach (var candidate in candidates)
                     {
                         var health = await candidate.GetHealthAsync(cancellationToken).ConfigureAwait(false);
-                        if (health.Status != ConnectorHealthStatus.Ready)
+                        if (health.Status != ConnectorHealthStatus.Healthy)
                         {
                             throw new ConnectorCandidateHealthException(
                                 candidate.InstanceId,
