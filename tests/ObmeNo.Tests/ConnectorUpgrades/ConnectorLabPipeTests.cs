@@ -2,7 +2,9 @@ using System.IO.Pipes;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Http;
 using ObmeNo.Core.ConnectorUpgrades;
 using ObmeNo.Tests.Core;
 using Xunit;
@@ -12,29 +14,36 @@ namespace ObmeNo.Tests.ConnectorUpgrades;
 [Collection(nameof(AgentHost))]
 public class ConnectorLabPipeTests
 {
-    /// <summary>The agent with the lab on; its Coach, platform and catalog origins are closed ports.</summary>
-    private sealed class LabAgentHost : WebApplicationFactory<Program>
+    /// <summary>The agent with the lab on; its Coach, platform and catalog origins are closed ports, or answered by
+    /// <paramref name="cloud"/> (the lab's catalog client and every client of the HTTP client factory).</summary>
+    internal sealed class LabAgentHost(HttpMessageHandler? cloud = null, string? stateDirectory = null) : WebApplicationFactory<Program>
     {
-        public string StateDirectory { get; } = Directory.CreateTempSubdirectory("obmeno-lab-").FullName;
+        public string StateDirectory { get; } = stateDirectory ?? Directory.CreateTempSubdirectory("obmeno-lab-").FullName;
 
         protected override IHost CreateHost(IHostBuilder builder)
         {
             builder.ConfigureHostConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string?>
             {
-                ["state-dir"] = StateDirectory, ["coach-host"] = "https://127.0.0.1:5179", ["assist-host"] = "https://127.0.0.1:5179"
+                ["state-dir"] = StateDirectory, ["coach-host"] = "https://127.0.0.1:5179", ["assist-host"] = "https://127.0.0.1:5179",
+                ["token"] = cloud is null ? null : "lab-token"
             }));
+            if (cloud is not null)
+                builder.ConfigureServices(services => services
+                    .AddSingleton(new ConnectorLabCatalogClient(new HttpClient(cloud, false), new Uri("https://127.0.0.1:5179/"), new Uri("https://127.0.0.1:5179/")))
+                    .ConfigureAll<HttpClientFactoryOptions>(options => options.HttpMessageHandlerBuilderActions.Add(handler => handler.PrimaryHandler = cloud)));
             return base.CreateHost(builder);
         }
     }
 
-    private static async Task<string> SendAsync(string dataPath, string operation, string? requestId = null)
+    private static async Task<string> SendAsync(string dataPath, string operation, string? requestId = null) =>
+        (await SendAsync(dataPath, new ConnectorLabCommand(operation, requestId, requestId is null ? null : "1.1.0", requestId is null ? null : new string('a', 64)))).Outcome;
+
+    internal static async Task<ConnectorLabStatus> SendAsync(string dataPath, ConnectorLabCommand command)
     {
         await using var pipe = new NamedPipeClientStream(".", ConnectorLabProtocol.PipeName(dataPath), PipeDirection.InOut, PipeOptions.Asynchronous);
         await pipe.ConnectAsync(5000);
-        var command = new ConnectorLabCommand(operation, requestId, requestId is null ? null : "1.1.0", requestId is null ? null : new string('a', 64));
         await ConnectorLabProtocol.WriteAsync(pipe, JsonSerializer.SerializeToUtf8Bytes(command, ConnectorLabCatalogClient.Wire), CancellationToken.None);
-        var answer = JsonSerializer.Deserialize<ConnectorLabStatus>(await ConnectorLabProtocol.ReadAsync(pipe, 32 * 1024, CancellationToken.None), ConnectorLabCatalogClient.Wire);
-        return answer!.Outcome;
+        return JsonSerializer.Deserialize<ConnectorLabStatus>(await ConnectorLabProtocol.ReadAsync(pipe, 32 * 1024, CancellationToken.None), ConnectorLabCatalogClient.Wire)!;
     }
 
     [Fact]
