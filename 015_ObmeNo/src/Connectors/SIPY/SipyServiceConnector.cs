@@ -84,6 +84,7 @@ public class SipyServiceConnector : IServiceConnector
     private I3CorrelationService? _i3Correlation;
     private I3EventListener? _i3Listener;
     private PrrDispatchAdapter? _prrDispatch;
+    private DirectSipRecDispatchAdapter? _directSipRecDispatch;
     private ViperParkTracker? _viperParkTracker;
     private OpenScapeCstaAdapter? _openScapeAdapter;
     private OpenScapeCstaCallMetadataProvider? _openScapeMetadata;
@@ -284,10 +285,17 @@ public class SipyServiceConnector : IServiceConnector
             var xCallIdCorrelation = new XCallIdCorrelationService(_logger, bridge,
                 (record, context) => OnPrrLocationEvent?.Invoke(record, context));
             bridge.SetXCallIdCorrelationService(xCallIdCorrelation);
-            _prrDispatch = new PrrDispatchAdapter(_logger, ingressRouter,
-                CncIdMatcherFactory.Create(resolver.ResolveString("Sipy:InProcess:MatchFilter", null), _logger),
+            var cncIdMatcher = CncIdMatcherFactory.Create(resolver.ResolveString("Sipy:InProcess:MatchFilter", null), _logger);
+            _prrDispatch = new PrrDispatchAdapter(_logger, ingressRouter, cncIdMatcher,
                 xCallIdCorrelation, configuration.Name ?? "sipy");
             _prrDispatch.Start();
+            // The in-process capture source takes its calls and media from the same router.
+            if (useDirectSipRec)
+            {
+                _directSipRecDispatch = new DirectSipRecDispatchAdapter(_logger, ingressRouter, cncIdMatcher, bridge,
+                    new DirectSipRecMediaRouter(_logger, bridge, _rtpRouter), configuration.Name ?? "sipy");
+                _directSipRecDispatch.Start();
+            }
         }
 
         if (!ConsoleFeedConfiguration.TryResolve(resolver, captureSource, out var consoleFeed, out var consoleFeedError))
@@ -424,6 +432,11 @@ public class SipyServiceConnector : IServiceConnector
         _viperParkTracker = null;
         _openScapeMetadata?.Dispose();
         _openScapeMetadata = null;
+        if (_directSipRecDispatch != null)
+        {
+            await _directSipRecDispatch.DisposeAsync().ConfigureAwait(false);
+            _directSipRecDispatch = null;
+        }
         if (_prrDispatch != null)
         {
             await _prrDispatch.DisposeAsync().ConfigureAwait(false);
