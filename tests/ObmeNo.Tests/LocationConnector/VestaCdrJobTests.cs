@@ -11,6 +11,7 @@ using Microsoft.Extensions.Hosting;
 using ObmeNo.Core;
 using ObmeNo.Models.AppConnect;
 using ObmeNo.Models.Data;
+using SolleVia.DataAgent.ConnectorContracts.SipRec;
 using Xunit;
 
 namespace ObmeNo.Tests.LocationConnector;
@@ -20,7 +21,9 @@ namespace ObmeNo.Tests.LocationConnector;
 /// VESTA leg id 719555014200001@127.0.0.1) beside a LOCATION connector replaying vesta-cdr.pcap (tcpdump
 /// on lo: a VESTA server 127.0.0.2:9000 sending Created, ALI, Answered and Released for that leg to the
 /// console 127.0.0.1), both as ConnectorManager creates them; and a SIPY_AUDIO connector replaying
-/// ../Sipy/sipy-calls.pcap with its i3 listener beside a LOCATION connector on its HELD feed. Needs libpcap.
+/// ../Sipy/sipy-calls.pcap with its i3 listener beside a LOCATION connector on its HELD feed; and an
+/// in-process SIPY_AUDIO connector taking a SIPREC call and its PRR from the host's ingress router beside a
+/// LOCATION connector on its PRR feed. Needs libpcap.
 /// </summary>
 [Collection("AgentHost")]
 public class VestaCdrJobTests
@@ -152,5 +155,46 @@ public class VestaCdrJobTests
         Assert.Equal(("I3_HELD", "1-9103@127.0.0.1", "7195550142", 38.2544), (record.GetProperty("source").GetString(),
             record.GetProperty("referenceCallId").GetString(), record.GetProperty("ani").GetString(), record.GetProperty("latitude").GetDouble()));
         Assert.False(string.IsNullOrEmpty(record.GetProperty("callId").GetString()));
+    }
+
+    [Fact]
+    public async Task PrrOfAnInProcessSipRecCallIsPushedOnThatCallThroughTheSipyPrrFeed()
+    {
+        var requests = new ConcurrentQueue<(string Path, JsonElement Body)>();
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var cloud = new HttpListener();
+        cloud.Prefixes.Add($"http://127.0.0.1:{port}/");
+        cloud.Start();
+        _ = Serve(cloud, requests);
+        using var agent = new Agent($"http://127.0.0.1:{port}", new() { ["Sipy:InProcess:MatchFilter"] = "CNC1" });
+        await agent.Services.GetRequiredService<ConnectorManager>().UpdateConnectors(new AgentDto
+        {
+            Name = "prr", Version = 1, ProductVersion = "1",
+            Connectors =
+            [
+                Connector(11, "sipy", "SIPY_AUDIO", new() { ["Sipy:Capture:Source"] = "in_process" }),
+                Connector(41, "prr", "LOCATION", new() { ["transport_type"] = "sipyprr", ["parser_type"] = "ali-tabular", ["sipy_connectors"] = "sipy" })
+            ]
+        });
+
+        // What the SIPREC connector publishes for an INVITE carrying X-Call-ID and X-Tenant-ID, then for the Axon PRR of that call.
+        var router = agent.Services.GetRequiredService<ISipRecIngressRouter>();
+        await router.PublishAsync(new SipRecCallOpened(new SipRecCallSnapshot("inproc-1", DateTimeOffset.UtcNow,
+            new SipRecTenantRouting("127.0.0.1", 5060, null, "CNC1"), SipRecMetadataMode.Complete,
+            [new("caller", SipRecParticipantRole.Caller), new("sipp", SipRecParticipantRole.CallTaker)], xCallId: "xcall-1"), DateTimeOffset.UtcNow));
+        const string prr = "{\"fullRecord\":{\"record\":{\"recordID\":\"CNC1_xcall-1\",\"report\":{\"cncID\":\"CNC1\"},\"reportUpdates\":{\"userLocations\":" +
+            "[{\"locationTimestamp\":1710512525000,\"civicLocation\":{\"latitude\":38.2544,\"longitude\":-104.6091,\"formattedAddress\":\"1200 N Main St\"}}]}}}}";
+        await router.PublishAsync(new SipRecPrrRecord("CNC1_xcall-1", "xcall-1", "CNC1", prr, DateTimeOffset.UtcNow));
+
+        JsonElement[] Records() => requests.Where(r => r.Path == "POST /u/agent/location/record").Select(r => r.Body).ToArray();
+        for (var i = 0; i < 100 && Records().Length == 0; i++)
+            await Task.Delay(100);
+        var record = Assert.Single(Records());
+        Assert.Equal(("PRR_LOCATION", "inproc-1", "1200 N Main St", 38.2544), (record.GetProperty("source").GetString(),
+            record.GetProperty("referenceCallId").GetString(), record.GetProperty("address").GetString(), record.GetProperty("latitude").GetDouble()));
+        Assert.Contains(requests, r => r.Path == "POST /u/agent/call/register" && r.Body.GetProperty("callId").GetString() == record.GetProperty("callId").GetString());
     }
 }
