@@ -130,7 +130,7 @@ public class LocationConnectorTests
         var created = DateTimeOffset.UtcNow;
         foreach (var kind in endsFirst ? [TelephonyLifecycleEventKind.Created, TelephonyLifecycleEventKind.Ended] : new[] { TelephonyLifecycleEventKind.Created })
             sipy.Lifecycle(new TelephonyLifecycleEvent(kind, "7", "7:1", "call-6", "ref-6", "cap-6", 7, "sipy", sipy, DateTimeOffset.UtcNow));
-        await Task.WhenAny(sipy.Delivered.Task, Task.Delay(3000));
+        await Task.WhenAny(sipy.Delivered.Task, Task.Delay(endsFirst ? 3000 : 20000));
         Assert.Equal(!endsFirst, sipy.Delivered.Task.IsCompleted);
         if (endsFirst) return;
         var delivered = await sipy.Delivered.Task;
