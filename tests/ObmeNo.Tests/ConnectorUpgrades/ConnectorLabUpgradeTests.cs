@@ -219,9 +219,8 @@ public class ConnectorLabUpgradeTests
             }
             finally
             {
-                // The agent's stop waits until the running generation is retired and unloaded, which it never is yet
-                // (SipyPackagedAgentHostedService.AwaitCleanupAsync); the test does not wait for it.
-                await Task.WhenAny(Task.Run(second.Dispose), Task.Delay(TimeSpan.FromSeconds(5)));
+                // The agent's stop waits until every generation is retired and its load context collected.
+                second.Dispose();
             }
         }
         finally

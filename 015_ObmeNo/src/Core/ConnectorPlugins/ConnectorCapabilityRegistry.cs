@@ -135,7 +135,17 @@ internal sealed class ConnectorCapabilityRegistry : IConnectorCapabilityRegistry
 
     private void Release(Entry entry)
     {
-        lock (_gate) { entry.Leases--; }
+        lock (_gate) { if (--entry.Leases == 0 && entry.Withdrawn) { _entries.Remove(entry); } }
+    }
+
+    /// <summary>
+    /// Withdraws every publication a disposed generation left behind, so no entry keeps its code loaded.
+    /// </summary>
+    public void WithdrawGeneration(string providerGenerationId)
+    {
+        Entry[] left;
+        lock (_gate) { left = _entries.Where(entry => !entry.Host && !entry.Withdrawn && entry.ProviderGenerationId == providerGenerationId).ToArray(); }
+        foreach (var entry in left) { Withdraw(entry); }
     }
 
     private void Withdraw(Entry entry)

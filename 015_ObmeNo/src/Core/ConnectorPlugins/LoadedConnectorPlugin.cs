@@ -12,7 +12,7 @@ namespace ObmeNo.Core.ConnectorPlugins;
 /// </summary>
 internal sealed class LoadedConnectorPlugin : IConnectorRuntimeGeneration, IAsyncDisposable
 {
-    private readonly IConnectorPlugin _plugin;
+    private IConnectorPlugin _plugin;
     private readonly ConnectorCapabilityRegistry _registry;
     private readonly WeakReference _loadContext;
     private AssemblyLoadContext? _ownedLoadContext;
@@ -31,6 +31,7 @@ internal sealed class LoadedConnectorPlugin : IConnectorRuntimeGeneration, IAsyn
         Func<string, IReadOnlyList<SipRecIngressSubscriberSnapshot>>? sipRecSubscribers = null)
     {
         _plugin = plugin;
+        Identity = plugin.Identity;
         _ownedLoadContext = loadContext;
         _loadContext = new WeakReference(loadContext, trackResurrection: true);
         ProviderGenerationId = providerGenerationId;
@@ -38,9 +39,9 @@ internal sealed class LoadedConnectorPlugin : IConnectorRuntimeGeneration, IAsyn
         _sipRecSubscribers = sipRecSubscribers ?? (_ => Array.Empty<SipRecIngressSubscriberSnapshot>());
     }
 
-    public ConnectorIdentity Identity => _plugin.Identity;
+    public ConnectorIdentity Identity { get; }
 
-    public string InstanceId => _plugin.Identity.InstanceId;
+    public string InstanceId => Identity.InstanceId;
 
     public string ProviderGenerationId { get; }
 
@@ -131,6 +132,9 @@ internal sealed class LoadedConnectorPlugin : IConnectorRuntimeGeneration, IAsyn
     private async Task DisposeCoreAsync()
     {
         await RunAsync("dispose", () => _plugin.DisposeAsync()).ConfigureAwait(false);
+        // Nothing of the disposed plugin may stay reachable, or its load context is never collected.
+        _registry.WithdrawGeneration(ProviderGenerationId);
+        _plugin = null!;
         var loadContext = Interlocked.Exchange(ref _ownedLoadContext, null);
         if (loadContext?.IsCollectible is true) { loadContext.Unload(); }
     }
