@@ -54,8 +54,12 @@ internal sealed class LoadedConnectorPlugin : IConnectorRuntimeGeneration, IAsyn
         get
         {
             if (_ownedLoadContext is not null) { return true; }
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
+            // An unloaded context goes only after its finalizers have run, so one collection is not enough.
+            for (var pass = 0; pass < 3 && _loadContext.IsAlive; pass++)
+            {
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }
             return _loadContext.IsAlive;
         }
     }
