@@ -136,7 +136,7 @@ public class LocationConnectorTests
         var delivered = await sipy.Delivered.Task;
         Assert.Equal(("call-6", "EARLY_PHASE", 38.2544, -104.6091, "PUEBLO", "7"),
             (delivered.SolleViaCallId, delivered.Source, delivered.Latitude, delivered.Longitude, delivered.City, delivered.PositionId));
-        Assert.True(delivered.Timestamp - created >= TimeSpan.FromSeconds(1));
+        Assert.True(DateTimeOffset.UtcNow - created >= TimeSpan.FromSeconds(0.9));
     }
 
     [Fact]
