@@ -1,4 +1,5 @@
 using System.IO.Pipes;
+using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
@@ -40,10 +41,19 @@ public class ConnectorLabPipeTests
 
     internal static async Task<ConnectorLabStatus> SendAsync(string dataPath, ConnectorLabCommand command)
     {
-        await using var pipe = new NamedPipeClientStream(".", ConnectorLabProtocol.PipeName(dataPath), PipeDirection.InOut, PipeOptions.Asynchronous);
-        await pipe.ConnectAsync(5000);
-        await ConnectorLabProtocol.WriteAsync(pipe, JsonSerializer.SerializeToUtf8Bytes(command, ConnectorLabCatalogClient.Wire), CancellationToken.None);
-        return JsonSerializer.Deserialize<ConnectorLabStatus>(await ConnectorLabProtocol.ReadAsync(pipe, 32 * 1024, CancellationToken.None), ConnectorLabCatalogClient.Wire)!;
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                await using var pipe = new NamedPipeClientStream(".", ConnectorLabProtocol.PipeName(dataPath), PipeDirection.InOut, PipeOptions.Asynchronous);
+                await pipe.ConnectAsync(5000);
+                await ConnectorLabProtocol.WriteAsync(pipe, JsonSerializer.SerializeToUtf8Bytes(command, ConnectorLabCatalogClient.Wire), CancellationToken.None);
+                return JsonSerializer.Deserialize<ConnectorLabStatus>(await ConnectorLabProtocol.ReadAsync(pipe, 32 * 1024, CancellationToken.None), ConnectorLabCatalogClient.Wire)!;
+            }
+            // On Unix a pipe is a socket whose listener closes when its last server instance is disposed; a client
+            // that connected just before is reset before the server accepted it, so it sends the command again.
+            catch (IOException ex) when (attempt < 3 && ex.InnerException is SocketException { SocketErrorCode: SocketError.ConnectionReset }) { }
+        }
     }
 
     [Fact]
