@@ -25,6 +25,7 @@ public class RTPMediaBuffer : IMediaBuffer
     private readonly TelemetryHelper? _telemetryHelper;
     private readonly ConcurrentDictionary<IMediaBuffer.RTPPacketReceived, RTPPacketListener> RTPPacketListeners = [];
     private readonly RTPDeduplicator _deduplicator = new();
+    private readonly object _dispatchSync = new();
 
     /// <summary>
     /// A [ThreadStatic] field's inline initializer would run only for the first thread, so
@@ -216,9 +217,13 @@ public class RTPMediaBuffer : IMediaBuffer
         }
 
         // The index is updated before replay so that packets processed from now on reach the
-        // listener live, while replay delivers what was buffered earlier.
-        UpdateListenerIndex(listener, filterCopy, true);
-        ReplayBufferedPackets(listener, filterCopy);
+        // listener live, while replay delivers what was buffered earlier. Both run under the lock
+        // ProcessPacket holds, so a packet in flight is either replayed or dispatched live, once.
+        lock (_dispatchSync)
+        {
+            UpdateListenerIndex(listener, filterCopy, true);
+            ReplayBufferedPackets(listener, filterCopy);
+        }
     }
 
     /// <summary>
@@ -399,6 +404,11 @@ public class RTPMediaBuffer : IMediaBuffer
     }
 
     private void ProcessPacket(RTPPacket rtpPacket)
+    {
+        lock (_dispatchSync) DispatchAndBufferPacket(rtpPacket);
+    }
+
+    private void DispatchAndBufferPacket(RTPPacket rtpPacket)
     {
         // Dispatch to all matching listeners
         var connectionInfo = rtpPacket.ConnectionInfo;

@@ -69,10 +69,23 @@ public sealed class SipRecServerTests
     private static SipRecServerOptions Options(int sipPort) =>
         new(sipPort, RtpRangeStart, RtpRangeEnd, IPAddress.Loopback);
 
+    /// <summary>SipRecServer listens on its SIP port over UDP and TCP, so the port is free for both.</summary>
     private static int FreeUdpPort()
     {
-        using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        while (true)
+        {
+            using var tcp = new TcpListener(IPAddress.Loopback, 0);
+            tcp.Start();
+            var port = ((IPEndPoint)tcp.LocalEndpoint).Port;
+            try
+            {
+                using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
+                return port;
+            }
+            catch (SocketException)
+            {
+            }
+        }
     }
 
     private static async Task<string> Send(UdpClient client, int port, string message)
