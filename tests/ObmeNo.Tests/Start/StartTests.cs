@@ -4,6 +4,8 @@ using Xunit;
 
 namespace ObmeNo.Tests.Start;
 
+// The start sets the process-wide Serilog logger, so it runs with the other agent hosts, not beside them.
+[Collection(nameof(Core.AgentHost))]
 public class StartTests
 {
     [Fact]
