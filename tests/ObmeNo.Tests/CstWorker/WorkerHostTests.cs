@@ -95,7 +95,7 @@ public sealed class WorkerHostTests : IDisposable
         // With the output held, the initialize reply stalls the SDK loop: 8 requests fill the
         // inbox, the next 64 are answered busy, and one more overloads the worker.
         await using var worker = new Worker(Root, holdOutput: true);
-        var closed = new TaskCompletionSource();
+        var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         worker.Host.InputClosed += () => closed.TrySetResult();
         await worker.SendAsync(Init);
         await worker.Log.WaitForAsync("initialized");

@@ -15,7 +15,8 @@ public class LocationTransportTests
     private static async Task<string[]> Collect(ILocationTransport transport, int count, Func<Task> send)
     {
         var records = new ConcurrentQueue<string>();
-        var done = new TaskCompletionSource();
+        // The test goes on off the transport's dispatch: stopping it from inside that dispatch waits on itself.
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         transport.DataReceived += (_, e) =>
         {
             records.Enqueue(Encoding.ASCII.GetString(e.RawData.Span));

@@ -216,7 +216,7 @@ public class LocationConnectorTests
     public async Task PrrLocationIsRetriedUntilDeliveredAndDuplicatesAreIgnored()
     {
         var attempts = new ConcurrentQueue<long>();
-        var delivered = new TaskCompletionSource();
+        var delivered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         await using var queue = new PrrLocationDeliveryQueue(Serilog.Core.Logger.None, (item, _) =>
         {
             attempts.Enqueue(item.Request.Timestamp.ToUnixTimeSeconds());
