@@ -150,6 +150,9 @@ public class CoreJobsTests
     [Fact]
     public async Task TheLogHubStreamsTheAgentsLogToItsListeners()
     {
+        // A host that ended before closes the static logger when its Main returns; once that is done,
+        // it cannot close the logger this host's start sets.
+        SpinWait.SpinUntil(() => ReferenceEquals(Serilog.Log.Logger, Serilog.Core.Logger.None), TimeSpan.FromSeconds(10));
         using var host = new AgentHost();
         host.CreateClient();
         var received = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
