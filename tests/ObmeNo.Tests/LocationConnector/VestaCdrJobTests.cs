@@ -44,6 +44,24 @@ public class VestaCdrJobTests
 
     private static string Pcap(string name, [CallerFilePath] string source = "") => Path.Combine(Path.GetDirectoryName(source)!, name);
 
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    /// <summary>The cloud on a free loopback port at <paramref name="url"/>, served by <see cref="Serve"/>.</summary>
+    private static HttpListener StartCloud(ConcurrentQueue<(string Path, JsonElement Body)> requests, out string url)
+    {
+        url = $"http://127.0.0.1:{FreePort()}";
+        var cloud = new HttpListener();
+        cloud.Prefixes.Add(url + "/");
+        cloud.Start();
+        _ = Serve(cloud, requests);
+        return cloud;
+    }
+
     /// <summary>Records every request; hands out one position and a platform call id.</summary>
     private static async Task Serve(HttpListener cloud, ConcurrentQueue<(string Path, JsonElement Body)> requests)
     {
@@ -72,15 +90,8 @@ public class VestaCdrJobTests
     public async Task VestaCaptureSendsTheSipyCallsRegisterCdrAndAliOnTheSipyRoute()
     {
         var requests = new ConcurrentQueue<(string Path, JsonElement Body)>();
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        using var cloud = new HttpListener();
-        cloud.Prefixes.Add($"http://127.0.0.1:{port}/");
-        cloud.Start();
-        _ = Serve(cloud, requests);
-        using var agent = new Agent($"http://127.0.0.1:{port}", new() { ["Location:Capture:PcapFile"] = Pcap("vesta-cdr.pcap") });
+        using var cloud = StartCloud(requests, out var url);
+        using var agent = new Agent(url, new() { ["Location:Capture:PcapFile"] = Pcap("vesta-cdr.pcap") });
         await agent.Services.GetRequiredService<ConnectorManager>().UpdateConnectors(new AgentDto
         {
             Name = "vesta", Version = 1, ProductVersion = "1",
@@ -114,15 +125,9 @@ public class VestaCdrJobTests
     public async Task HeldResponseSentBeforeTheSipRecCallIsPushedOnThatCallThroughTheSipyI3Listener()
     {
         var requests = new ConcurrentQueue<(string Path, JsonElement Body)>();
-        var ports = Enumerable.Range(0, 2).Select(_ => new TcpListener(IPAddress.Loopback, 0)).ToArray();
-        foreach (var l in ports) l.Start();
-        var (port, i3Port) = (((IPEndPoint)ports[0].LocalEndpoint).Port, ((IPEndPoint)ports[1].LocalEndpoint).Port);
-        foreach (var l in ports) l.Stop();
-        using var cloud = new HttpListener();
-        cloud.Prefixes.Add($"http://127.0.0.1:{port}/");
-        cloud.Start();
-        _ = Serve(cloud, requests);
-        using var agent = new Agent($"http://127.0.0.1:{port}", [], Path.Combine("..", "Sipy", "sipy-calls.pcap"));
+        using var cloud = StartCloud(requests, out var url);
+        var i3Port = FreePort();
+        using var agent = new Agent(url, [], Path.Combine("..", "Sipy", "sipy-calls.pcap"));
         _ = agent.Services.GetRequiredService<ConnectorManager>().UpdateConnectors(new AgentDto
         {
             Name = "held", Version = 1, ProductVersion = "1",
@@ -161,15 +166,8 @@ public class VestaCdrJobTests
     public async Task PrrOfAnInProcessSipRecCallIsPushedOnThatCallThroughTheSipyPrrFeed()
     {
         var requests = new ConcurrentQueue<(string Path, JsonElement Body)>();
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        using var cloud = new HttpListener();
-        cloud.Prefixes.Add($"http://127.0.0.1:{port}/");
-        cloud.Start();
-        _ = Serve(cloud, requests);
-        using var agent = new Agent($"http://127.0.0.1:{port}", new() { ["Sipy:InProcess:MatchFilter"] = "CNC1" });
+        using var cloud = StartCloud(requests, out var url);
+        using var agent = new Agent(url, new() { ["Sipy:InProcess:MatchFilter"] = "CNC1" });
         await agent.Services.GetRequiredService<ConnectorManager>().UpdateConnectors(new AgentDto
         {
             Name = "prr", Version = 1, ProductVersion = "1",
