@@ -1,3 +1,6 @@
+// Stand-in for the recorder vendor's security client (HttpSecurityClientFactory and its handler),
+// which the SYRAVEX_API connector names and which is not available here. It sends the user token
+// as a plain bearer; the vendor's own sign-in is not rebuilt.
 using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
