@@ -1,3 +1,9 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using ObmeNo.Configuration;
 using ObmeNo.Connectors.CAD.FlightVector;
 using Xunit;
 
@@ -68,5 +74,43 @@ public class FlightVectorSpoolingTests
         Assert.Single(store.GetPendingFiles());
         Assert.Single(store.GetFailedFiles());
         Directory.Delete(root, true);
+    }
+}
+
+public class FlightVectorWebhookTests
+{
+    [Fact]
+    public async Task TheWebhookAnswersWrongCredentials401ABadPayload400AndAClosedIncident202()
+    {
+        using var key = RSA.Create(2048);
+        var certificate = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
+        using var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        // Joined as FlightVector.Start joins it, with the test's certificate where manual mode reads LocalMachine\My.
+        var options = FlightVectorConnectorOptions.FromConfiguration(CadAgentHost.Connector(1, "FLIGHT_VECTOR", new()
+        {
+            ["listener_port"] = port.ToString(), ["webhook_username"] = "fv", ["webhook_password"] = "pw",
+            ["tls_certificate_thumbprint"] = certificate.Thumbprint, ["spool_directory"] = Directory.CreateTempSubdirectory("fv-hook-").FullName
+        }), new DataAgentConfiguration());
+        var spool = new FlightVectorSpoolStore(options.SpoolDirectory);
+        spool.EnsureDirectories();
+        await using var listener = new FlightVectorWebhookListener(options, spool, new FlightVectorServerCertificateProvider(certificate), Serilog.Core.Logger.None);
+        await listener.StartAsync();
+        using var client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+        async Task<HttpStatusCode> Post(string credentials, string body)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, $"https://127.0.0.1:{port}/flightvector") { Content = new StringContent(body) };
+            request.Headers.Authorization = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials)));
+            return (await client.SendAsync(request)).StatusCode;
+        }
+
+        Assert.Equal(HttpStatusCode.Unauthorized, await Post("fv:wrong", """{ "number": "FV-7", "completed": true }"""));
+        Assert.Equal(HttpStatusCode.BadRequest, await Post("fv:pw", "[1]"));
+        Assert.Equal(HttpStatusCode.Accepted, await Post("fv:pw", """{ "number": "FV-7", "completed": true }"""));
+        Assert.Single(spool.GetPendingFiles());
+        Assert.Single(spool.GetRejectedFiles());
     }
 }

@@ -67,7 +67,7 @@ public sealed class FlightVectorWebhookListener : IAsyncDisposable
             builder.Logging.ClearProviders();
 
             _app = builder.Build();
-            _app.MapPost("/" + _options.ListenerPath, HandlePostAsync);
+            _app.MapPost("/" + _options.ListenerPath, (Delegate)HandlePostAsync);
             _app.MapGet("/" + _options.ListenerPath + "/health", () => Results.Ok("FlightVector listener running"));
 
             await _app.StartAsync(_cts.Token);
