@@ -124,8 +124,9 @@ public partial class Program
         builder.Host.ConfigureContainer<ContainerBuilder>(container =>
         {
             container.RegisterInstance(startupArgs);
-            // The agent's logger outlives every scope that takes it, so no scope disposes it.
-            container.Register(_ => Log.Logger).As<ILogger>().ExternallyOwned();
+            // The scope's logger: the connector's own in the scope ConnectorManager set it for, else
+            // the agent's, which outlives every scope that takes it; no scope disposes either.
+            container.Register(c => c.Resolve<CustomLogger>().Logger).As<ILogger>().ExternallyOwned();
             container.RegisterInstance(TimeProvider.System);
             container.RegisterType<ShutdownStateStore>().As<IShutdownStateStore>().SingleInstance();
 

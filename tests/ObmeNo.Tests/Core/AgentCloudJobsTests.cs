@@ -74,8 +74,8 @@ public class AgentCloudJobsTests
     private static List<ConnectorHeartbeat> States(AgentHost host) =>
         host.Services.GetRequiredService<ConnectorManager>().GetRunningConnectorStates() ?? [];
 
-    private static string AgentLog(AgentHost host) => string.Concat(
-        Directory.GetFiles(Path.Combine(host.StateDirectory, "data", "logs")).Select(file =>
+    private static string AgentLog(AgentHost host, string files = "*") => string.Concat(
+        Directory.GetFiles(Path.Combine(host.StateDirectory, "data", "logs"), files).Select(file =>
         {
             using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
             return reader.ReadToEnd();
@@ -158,10 +158,36 @@ public class AgentCloudJobsTests
         using var host = new AgentHost(cloud);
         host.CreateClient();
 
-        await Until(() => cloud.Count("POST /u/agent/upload/diagnostic") == 1);
+        // The agent's log and the connector's own.
+        await Until(() => cloud.Count("POST /u/agent/upload/diagnostic") == 2);
 
-        Assert.Contains("\"Category\":\"logs\"", cloud.Calls.Single(c => c.Call == "POST /u/agent/diagnostic/temp").Body);
-        Assert.Contains("Previous shutdown", cloud.Calls.Single(c => c.Call == "PUT /upload/logs").Body);
+        Assert.All(cloud.Calls.Where(c => c.Call == "POST /u/agent/diagnostic/temp"), c => Assert.Contains("\"Category\":\"logs\"", c.Body));
+        Assert.Contains(cloud.Calls, c => c.Call == "PUT /upload/logs" && c.Body.Contains("Previous shutdown"));
+    }
+
+    [Fact]
+    public async Task EachServiceConnectorLogsToItsOwnFileAtItsOwnLevelAndTheAgentsLinesStayInTheAgentLog()
+    {
+        ConnectorDto Windowed(int id, string logLevel)
+        {
+            var connector = Diagnostic(id, Variable(id, "scheduled_windows",
+                $"[{{\"Id\":\"w{id}\",\"What\":\"logs\",\"StartAt\":\"2020-01-01T00:00:00Z\",\"EndAt\":\"2020-01-01T01:00:00Z\"}}]"));
+            connector.LogLevel = logLevel;
+            return connector;
+        }
+        var cloud = new TestCloud { Agent = new AgentDto { Name = "agent", Version = 1, Connectors = [Windowed(11, "Debug"), Windowed(12, "Warning")] } };
+        using var host = new AgentHost(cloud);
+        host.CreateClient();
+
+        // A Debug line: below the agent's Information, within each connector's own level.
+        await Until(() => AgentLog(host, "diag 11-*").Contains("Skipping elapsed scheduled window w11")
+                          && AgentLog(host, "diag 12-*").Contains("Skipping elapsed scheduled window w12"));
+
+        Assert.DoesNotContain("w12", AgentLog(host, "diag 11-*"));
+        Assert.DoesNotContain("w11", AgentLog(host, "diag 12-*"));
+        Assert.DoesNotContain("Skipping elapsed", AgentLog(host, "agent-*"));
+        Assert.Contains("Configuring service connector diag 12", AgentLog(host, "agent-*"));
+        Assert.DoesNotContain("Configuring service connector", AgentLog(host, "diag 1*"));
     }
 
     [Fact]
