@@ -95,6 +95,8 @@ public sealed class LoopbackCloud : IAsyncDisposable
     private readonly WebApplication _app;
     public ConcurrentQueue<string> Requests { get; } = new();
     public ConcurrentQueue<string> WebSocketTexts { get; } = new();
+    /// <summary>How long a call websocket stays unread once accepted, so the agent's frames queue behind it.</summary>
+    public TimeSpan WebSocketReadDelay { get; init; }
     /// <summary>Objects of the path-style S3 bucket "bucket" the SYNTHETIC_VLR job reads.</summary>
     public ConcurrentDictionary<string, string> S3 { get; } = new();
     public string Url => _app.Urls.First();
@@ -109,6 +111,7 @@ public sealed class LoopbackCloud : IAsyncDisposable
         _app.Map("/ws/agent/{id}", async (HttpContext context) =>
         {
             using var socket = await context.WebSockets.AcceptWebSocketAsync();
+            await Task.Delay(WebSocketReadDelay);
             var buffer = new byte[65536];
             for (var r = await socket.ReceiveAsync(buffer, default); r.MessageType != WebSocketMessageType.Close; r = await socket.ReceiveAsync(buffer, default))
                 if (r.MessageType == WebSocketMessageType.Text) WebSocketTexts.Enqueue(Encoding.UTF8.GetString(buffer, 0, r.Count));
@@ -174,11 +177,14 @@ public sealed class AudioConnectorJobTests
     }
 
     [Fact]
-    public async Task RealtimeConnectorReplayingAPcapStartsTheCallAndStreamsItsSipAndRtpFramesToTheCloud()
+    public async Task RealtimeConnectorReplayingAPcapStartsTheCallAndStreamsItsSipAndRtpFramesToTheCloudItsByeLast()
     {
-        await using var cloud = new LoopbackCloud();
+        // The cloud reads the call's socket only after 2 s, so much of the call's 14 MB of audio,
+        // more than the socket buffers hold, and its BYE are still queued in the agent when the
+        // 200 OK to BYE ends the call.
+        await using var cloud = new LoopbackCloud { WebSocketReadDelay = TimeSpan.FromSeconds(2) };
         using var host = new AudioAgentHost(cloud);
-        var pcap = CallPcap.Write(Path.Combine(host.StateDirectory, "call.pcap"), "", 5, 0);
+        var pcap = CallPcap.Write(Path.Combine(host.StateDirectory, "call.pcap"), "", 900, 0, payloadBytes: 16000, bye: true);
         var dto = AudioAgentHost.Dto(1302, "REALTIME_AUDIO");
         host.Services.GetRequiredService<StartupArgs>().Properties[dto.Name + "/pcapFile"] = pcap;
         var connector = host.Connector<RealtimeServiceConnector>(dto);
@@ -186,13 +192,14 @@ public sealed class AudioConnectorJobTests
         // ConnectorManager restarts a connector whose settings changed with Stop, then Start.
         await connector.Stop();
         await connector.Start();
-        for (var i = 0; i < 100 && !cloud.WebSocketTexts.Any(t => t.Contains("\"rtp\"", StringComparison.OrdinalIgnoreCase)); i++) await Task.Delay(100);
+        for (var i = 0; i < 150 && !cloud.WebSocketTexts.Any(t => t.Contains("BYE sip:")); i++) await Task.Delay(100);
         await connector.Stop();
 
         Assert.Contains("POST /u/agent/positions", cloud.Requests);
         Assert.Contains("POST /u/agent/call", cloud.Requests);
         Assert.Contains(cloud.WebSocketTexts, t => t.Contains("\"sip\"", StringComparison.OrdinalIgnoreCase));
         Assert.Contains(cloud.WebSocketTexts, t => t.Contains("\"rtp\"", StringComparison.OrdinalIgnoreCase));
+        Assert.Contains("BYE sip:", cloud.WebSocketTexts.Last());
     }
 
     [Fact]
@@ -378,10 +385,10 @@ public sealed class AudioRulesTests
     }
 }
 
-/// <summary>A captured call, 127.0.0.2 calling 127.0.0.1: INVITE, 200 OK and ACK with SDP, then the caller's RTP.</summary>
+/// <summary>A captured call, 127.0.0.2 calling 127.0.0.1: INVITE, 200 OK and ACK with SDP, then the caller's RTP (and BYE, 200 OK).</summary>
 internal static class CallPcap
 {
-    public static string Write(string path, string extraHeader, int rtpPackets, int rtpGapMs)
+    public static string Write(string path, string extraHeader, int rtpPackets, int rtpGapMs, int payloadBytes = 0, bool bye = false)
     {
         using var writer = new CaptureFileWriterDevice(path);
         writer.Open(new DeviceConfiguration { LinkLayerType = LinkLayers.Ethernet });
@@ -401,7 +408,12 @@ internal static class CallPcap
         Udp("127.0.0.2", 5060, "127.0.0.1", 5060, Sip("INVITE sip:taker@127.0.0.1 SIP/2.0", "", "1 INVITE", Sdp("127.0.0.2", 30000)));
         Udp("127.0.0.1", 5060, "127.0.0.2", 5060, Sip("SIP/2.0 200 OK", ";tag=t1", "1 INVITE", Sdp("127.0.0.1", 30002)));
         Udp("127.0.0.2", 5060, "127.0.0.1", 5060, Sip("ACK sip:taker@127.0.0.1 SIP/2.0", ";tag=t1", "1 ACK", ""));
-        for (ushort seq = 1; seq <= rtpPackets; seq++) Udp("127.0.0.2", 30000, "127.0.0.1", 30002, SipRec.Rtp(seq), rtpGapMs);
+        for (ushort seq = 1; seq <= rtpPackets; seq++) Udp("127.0.0.2", 30000, "127.0.0.1", 30002, [.. SipRec.Rtp(seq), .. new byte[payloadBytes]], rtpGapMs);
+        if (bye)
+        {
+            Udp("127.0.0.2", 5060, "127.0.0.1", 5060, Sip("BYE sip:taker@127.0.0.1 SIP/2.0", ";tag=t1", "2 BYE", ""), 1000);
+            Udp("127.0.0.1", 5060, "127.0.0.2", 5060, Sip("SIP/2.0 200 OK", ";tag=t1", "2 BYE", ""));
+        }
         return path;
     }
 }

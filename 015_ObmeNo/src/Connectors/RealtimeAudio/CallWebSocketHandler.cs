@@ -9,7 +9,8 @@ namespace ObmeNo.Connectors.RealtimeAudio;
 
 /// <summary>
 /// Owns the WebSocket connection of one realtime call: SIP and RTP messages sent before the
-/// connection is open are buffered and flushed once it opens.
+/// connection is open are buffered and flushed once it opens; frames still queued when the call
+/// ends are sent before the connection closes, as PelvirelWebSocketManager drains them.
 /// </summary>
 public class CallWebSocketHandler : IWebSocketConnectionManager, IAsyncDisposable
 {
@@ -18,6 +19,8 @@ public class CallWebSocketHandler : IWebSocketConnectionManager, IAsyncDisposabl
     private readonly StartupArgs _startupArgs;
     private readonly ConcurrentQueue<MessageBase> _preConnectionQueue = new();
     private readonly object _connectLock = new();
+    private readonly TaskCompletionSource<bool> _drainedTcs = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private long _queuedMessageCount;
     private CallSession? _callSession;
     private CallWebSocketConnection? _connection;
     private volatile bool _disposed;
@@ -69,6 +72,7 @@ public class CallWebSocketHandler : IWebSocketConnectionManager, IAsyncDisposabl
             // Buffered messages go out first, in the order they were sent.
             while (_preConnectionQueue.TryDequeue(out var buffered))
             {
+                Interlocked.Increment(ref _queuedMessageCount);
                 connection.Enqueue(buffered);
             }
         }
@@ -88,6 +92,9 @@ public class CallWebSocketHandler : IWebSocketConnectionManager, IAsyncDisposabl
         {
             if (_connection != null)
             {
+                // Counted here and uncounted by NotifyMessageSent, which the connection calls once
+                // per frame, sent or dropped.
+                Interlocked.Increment(ref _queuedMessageCount);
                 _connection.SendMessage(message);
                 return Task.CompletedTask;
             }
@@ -106,6 +113,10 @@ public class CallWebSocketHandler : IWebSocketConnectionManager, IAsyncDisposabl
 
     public void NotifyMessageSent(string callId)
     {
+        if (Interlocked.Decrement(ref _queuedMessageCount) <= 0 && _disposed)
+        {
+            _drainedTcs.TrySetResult(true);
+        }
     }
 
     public void NotifyConnectionQueueDrop(string connectionQueueOverflow, string captureId)
@@ -151,6 +162,13 @@ public class CallWebSocketHandler : IWebSocketConnectionManager, IAsyncDisposabl
         {
             try
             {
+                // Queued frames (the call's BYE last) go out first; after 10 s it closes anyway.
+                if (Interlocked.Read(ref _queuedMessageCount) > 0
+                    && await Task.WhenAny(_drainedTcs.Task, Task.Delay(TimeSpan.FromSeconds(10))).ConfigureAwait(false) != _drainedTcs.Task)
+                {
+                    _logger.Warning("CallId: {CallId} - Drain timeout; closing WebSocket anyway", _callSession?.CallId);
+                }
+
                 await connection.DisconnectAsync().ConfigureAwait(false);
             }
             catch (Exception ex)
