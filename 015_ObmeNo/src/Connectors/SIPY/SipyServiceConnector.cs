@@ -150,12 +150,18 @@ public class SipyServiceConnector : IServiceConnector
         Configuration = configuration;
     }
 
-    public async Task Start()
+    public Task Start() => Start(restartOf: null);
+
+    /// <param name="restartOf">For a restart the pipeline asked for: the token of the start it belongs to. The
+    /// connector is stopped first, and left alone once that start has stopped (or failed).</param>
+    private async Task Start(CancellationToken? restartOf)
     {
         await _lifecycleGate.WaitAsync().ConfigureAwait(false);
         try
         {
+            if (restartOf?.IsCancellationRequested == true) return;
             ObjectDisposedException.ThrowIf(_disposed, this);
+            if (restartOf != null) await StopCore().ConfigureAwait(false);
             if (_started) return;
             if (Configuration == null)
             {
@@ -328,9 +334,67 @@ public class SipyServiceConnector : IServiceConnector
             _startupArgs,
             token,
             useDirectSipRec,
-            restartRequested: reason => _logger.Warning("SIPY connector restart requested: {Reason}", reason),
-            captureRestartRequested: reason => _logger.Warning("SIPY capture restart requested: {Reason}", reason));
+            // The pipeline asks from inside its own work (under its locks); each request runs apart.
+            restartRequested: reason => _ = Task.Run(() => RestartAsync(reason, token)),
+            captureRestartRequested: reason => _ = Task.Run(() => RestartCaptureAsync(reason, token)),
+            captureDeviceHealthMonitor: new SipyCaptureDeviceHealthMonitor(_logger));
         await _pipeline.StartAsync(configuration).ConfigureAwait(false);
+    }
+
+    private async Task RestartAsync(string reason, CancellationToken token)
+    {
+        _logger.Warning("SIPY connector restart requested: {Reason}", reason);
+        try
+        {
+            await Start(restartOf: token).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex, "SIPY connector restart failed");
+        }
+    }
+
+    /// <summary>
+    /// Restarts the live capture with the current configuration, under the lifecycle gate as start and stop.
+    /// A pipeline whose capture could not start refuses a restart, so it is started again after the health
+    /// monitor's poll interval (a start that fails asks again); a restart that did not succeed (deferred) is
+    /// tried again after that interval. Either ends once the connector stops.
+    /// </summary>
+    private async Task RestartCaptureAsync(string reason, CancellationToken token)
+    {
+        _logger.Warning("SIPY capture restart requested: {Reason}", reason);
+        try
+        {
+            for (var wait = _pipeline?.IsActive != true; ; wait = true)
+            {
+                if (wait)
+                    await Task.Delay(SipyCaptureDeviceHealthMonitor.PollInterval, token).ConfigureAwait(false);
+                await _lifecycleGate.WaitAsync(token).ConfigureAwait(false);
+                try
+                {
+                    if (token.IsCancellationRequested || _pipeline is not { } pipeline || Configuration is not { } configuration)
+                        return;
+                    if (!pipeline.IsActive)
+                    {
+                        await pipeline.StartAsync(configuration).ConfigureAwait(false);
+                        return;
+                    }
+                    if (await pipeline.RestartLiveCaptureAsync(configuration).ConfigureAwait(false))
+                        return;
+                }
+                finally
+                {
+                    _lifecycleGate.Release();
+                }
+            }
+        }
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
+        {
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex, "SIPY capture restart failed");
+        }
     }
 
     /// <summary>Sniffs the console feed's TCP streams from the capture and hands its park events to the tracker.</summary>

@@ -24,7 +24,7 @@ internal sealed class SipyCaptureDeviceHealthMonitor
         IReadOnlyList<string> ActiveDeviceNames,
         IReadOnlyList<string> RetryableDeviceNames);
 
-    private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(30);
+    internal static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(30);
 
     private readonly ILogger _logger;
     private readonly Func<IReadOnlyCollection<string>> _presentDeviceNames;
