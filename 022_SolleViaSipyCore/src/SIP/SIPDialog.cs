@@ -114,7 +114,8 @@ public sealed class SIPDialog : ISIPDialogStateMachine, IDisposable
             var code = response.StatusCode;
             if (header.CSeqMethod == SIPMethodsEnum.INVITE && CurrentState < DialogState.Confirmed)
             {
-                if (code is > 100 and < 200 || code is >= 200 and < 300)
+                // A final refusal that arrives in Initial passes through Early first, as any other refused dialog.
+                if (code is > 100 and < 200 || code is >= 200 and < 300 || code >= 300 && CurrentState == DialogState.Initial)
                 {
                     if (CurrentState == DialogState.Initial)
                     {

@@ -158,3 +158,26 @@ public sealed class SipyConnectorJobTests(SipyReplayRun run) : IClassFixture<Sip
     public void OwnershipTakeover_ErrorCodeIsReadFromTheBodyOrNull(string body, string? code)
         => Assert.Equal(code, AppConnectService.ParseCallOwnershipTakeoverErrorCode(body));
 }
+
+/// <summary>
+/// sipy-busy.pcap (sipp on lo): one call answered 100 Trying, then 486 Busy Here with no ringing before it; an
+/// OPTIONS a second later keeps the refusal off the end of the replay.
+/// </summary>
+[Collection(nameof(AgentHost))]
+public sealed class SipyRefusedCallTests
+{
+    private static string Pcap([CallerFilePath] string source = "") => Path.Combine(Path.GetDirectoryName(source)!, "sipy-busy.pcap");
+
+    [Fact]
+    public async Task CallRefusedBeforeRinging_IsRegisteredAndGetsAMissedCdr()
+    {
+        await using var cloud = new SipyTestCloud([]);
+        await using var host = new SipyAgentHost(cloud, $"sipy-test/pcapFile={Pcap()}");
+        host.CreateClient();
+        await cloud.WaitUntil(() => cloud.Bodies("PATCH /u/agent/call/").Length == 1);
+
+        Assert.Single(cloud.Bodies("POST /u/agent/call/register"));
+        var cdr = JsonDocument.Parse(Assert.Single(cloud.Bodies("PATCH /u/agent/call/"))).RootElement;
+        Assert.Equal(("1-9074@127.0.0.1", "MISSED"), (cdr.GetProperty("CallId").GetString(), cdr.GetProperty("CallStatus").GetString()));
+    }
+}
