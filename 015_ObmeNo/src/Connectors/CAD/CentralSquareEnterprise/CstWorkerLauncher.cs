@@ -4,11 +4,12 @@ using System.IO.Pipes;
 namespace ObmeNo.Connectors.CAD.CentralSquareEnterprise;
 
 /// <summary>
-/// Starts CstWorker.exe from the agent's folder with two anonymous pipes, once the worker folder
-/// and the CAD install folder pass the trust check.
+/// Starts CstWorker.exe from its own folder beside the agent with two anonymous pipes, once the
+/// worker folder and the CAD install folder pass the trust check.
 /// </summary>
 internal sealed class CstWorkerLauncher(string? attachmentDropRoot = null) : ICstWorkerLauncher
 {
+    internal const string WorkerFolder = "CstWorker";
     internal const string WorkerFile = "CstWorker.exe";
 
     public ICstWorkerProcess Start(string cadInstallPath)
@@ -20,11 +21,11 @@ internal sealed class CstWorkerLauncher(string? attachmentDropRoot = null) : ICs
             throw new CstWorkerConfigurationException("unsupported_platform", "The CentralSquare Enterprise worker runs on Windows only.", Environment.OSVersion.Platform.ToString());
         }
 
-        var workerFolder = AppContext.BaseDirectory;
+        var workerFolder = Path.Combine(AppContext.BaseDirectory, WorkerFolder);
         var worker = Path.Combine(workerFolder, WorkerFile);
         if (!File.Exists(worker))
         {
-            throw new CstWorkerConfigurationException("worker_missing", "The CentralSquare Enterprise worker is not installed beside the agent.", WorkerFile);
+            throw new CstWorkerConfigurationException("worker_missing", "The CentralSquare Enterprise worker is not installed in its folder beside the agent.", Path.Combine(WorkerFolder, WorkerFile));
         }
 
         // Both folders hold code the worker runs under the agent's account.
