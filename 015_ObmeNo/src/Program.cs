@@ -251,7 +251,10 @@ public partial class Program
                 shared: true);
         if (rollingMemorySink != null)
         {
-            configuration.WriteTo.Sink(rollingMemorySink);
+            // A connector's events reach the sink once, through the connector's own logger at its
+            // cloud level.
+            configuration.WriteTo.Conditional(e => !e.Properties.ContainsKey(LogContextProperties.ConnectorName),
+                sink => sink.Sink(rollingMemorySink));
         }
 
         return configuration.CreateLogger();

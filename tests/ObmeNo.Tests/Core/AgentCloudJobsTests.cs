@@ -191,6 +191,36 @@ public class AgentCloudJobsTests
     }
 
     [Fact]
+    public async Task EachConnectorLineReachesTheLogStreamOnceAndOnlyAtItsConnectorsLevel()
+    {
+        // As in the log hub test: a host that ended before must have closed the static logger first.
+        SpinWait.SpinUntil(() => ReferenceEquals(Serilog.Log.Logger, Serilog.Core.Logger.None), TimeSpan.FromSeconds(10));
+        ConnectorDto Active(int id, string logLevel)
+        {
+            // A running window without 'what': an Information line on resume, then a Warning.
+            var connector = Diagnostic(id, Variable(id, "scheduled_windows",
+                $"[{{\"Id\":\"a{id}\",\"StartAt\":\"2020-01-01T00:00:00Z\",\"EndAt\":\"{DateTime.UtcNow.AddHours(1):O}\"}}]"));
+            connector.LogLevel = logLevel;
+            return connector;
+        }
+        var cloud = new TestCloud { Agent = new AgentDto { Name = "agent", Version = 1, Connectors = [Active(11, "Debug"), Active(12, "Warning")] } };
+        using var host = new AgentHost(cloud);
+        host.CreateClient();
+        var sink = host.Services.GetRequiredService<ObmeNo.Core.Logging.RollingMemorySink>();
+        bool Streamed(string window, string level) => sink.GetRecentLogs().Any(l => l.Message.Contains(window) && l.Level == level);
+
+        await Until(() => Streamed("a11", "Warning") && Streamed("a12", "Warning"));
+        await Task.Delay(500);
+
+        // The window is armed twice (configuration and start), so a line twice over is one event twice: same time.
+        var logs = sink.GetRecentLogs().ToList();
+        Assert.Empty(logs.GroupBy(l => (l.Timestamp, l.Message)).Where(same => same.Count() > 1));
+        Assert.True(Streamed("a11", "Information"));
+        Assert.False(Streamed("a12", "Information"));
+        Assert.Contains(logs, l => l.Message.StartsWith("Configuring service connector") && l.Message.Contains("diag 12"));
+    }
+
+    [Fact]
     public async Task TheAgentAndConnectorControllersWorkOnTheRegisteredAgent()
     {
         var cloud = new TestCloud { Agent = new AgentDto { Name = "agent", Version = 1, Connectors = [Diagnostic(11)] } };
