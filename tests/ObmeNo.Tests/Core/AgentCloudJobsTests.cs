@@ -71,6 +71,13 @@ public class AgentCloudJobsTests
         LastModifiedAt = DateTime.UtcNow
     };
 
+    private static ConnectorDto Windowed(int id, string logLevel, string window)
+    {
+        var connector = Diagnostic(id, Variable(id, "scheduled_windows", $"[{window}]"));
+        connector.LogLevel = logLevel;
+        return connector;
+    }
+
     private static List<ConnectorHeartbeat> States(AgentHost host) =>
         host.Services.GetRequiredService<ConnectorManager>().GetRunningConnectorStates() ?? [];
 
@@ -168,14 +175,9 @@ public class AgentCloudJobsTests
     [Fact]
     public async Task EachServiceConnectorLogsToItsOwnFileAtItsOwnLevelAndTheAgentsLinesStayInTheAgentLog()
     {
-        ConnectorDto Windowed(int id, string logLevel)
-        {
-            var connector = Diagnostic(id, Variable(id, "scheduled_windows",
-                $"[{{\"Id\":\"w{id}\",\"What\":\"logs\",\"StartAt\":\"2020-01-01T00:00:00Z\",\"EndAt\":\"2020-01-01T01:00:00Z\"}}]"));
-            connector.LogLevel = logLevel;
-            return connector;
-        }
-        var cloud = new TestCloud { Agent = new AgentDto { Name = "agent", Version = 1, Connectors = [Windowed(11, "Debug"), Windowed(12, "Warning")] } };
+        ConnectorDto Elapsed(int id, string logLevel) =>
+            Windowed(id, logLevel, $"{{\"Id\":\"w{id}\",\"What\":\"logs\",\"StartAt\":\"2020-01-01T00:00:00Z\",\"EndAt\":\"2020-01-01T01:00:00Z\"}}");
+        var cloud = new TestCloud { Agent = new AgentDto { Name = "agent", Version = 1, Connectors = [Elapsed(11, "Debug"), Elapsed(12, "Warning")] } };
         using var host = new AgentHost(cloud);
         host.CreateClient();
 
@@ -195,14 +197,9 @@ public class AgentCloudJobsTests
     {
         // As in the log hub test: a host that ended before must have closed the static logger first.
         SpinWait.SpinUntil(() => ReferenceEquals(Serilog.Log.Logger, Serilog.Core.Logger.None), TimeSpan.FromSeconds(10));
-        ConnectorDto Active(int id, string logLevel)
-        {
-            // A running window without 'what': an Information line on resume, then a Warning.
-            var connector = Diagnostic(id, Variable(id, "scheduled_windows",
-                $"[{{\"Id\":\"a{id}\",\"StartAt\":\"2020-01-01T00:00:00Z\",\"EndAt\":\"{DateTime.UtcNow.AddHours(1):O}\"}}]"));
-            connector.LogLevel = logLevel;
-            return connector;
-        }
+        // A running window without 'what': an Information line on resume, then a Warning.
+        ConnectorDto Active(int id, string logLevel) =>
+            Windowed(id, logLevel, $"{{\"Id\":\"a{id}\",\"StartAt\":\"2020-01-01T00:00:00Z\",\"EndAt\":\"{DateTime.UtcNow.AddHours(1):O}\"}}");
         var cloud = new TestCloud { Agent = new AgentDto { Name = "agent", Version = 1, Connectors = [Active(11, "Debug"), Active(12, "Warning")] } };
         using var host = new AgentHost(cloud);
         host.CreateClient();
