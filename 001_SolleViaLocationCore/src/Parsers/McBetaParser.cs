@@ -434,10 +434,11 @@ public partial class McBetaParser : ILocationParser
 
       if (fullCityString.Contains('*'))
       {
-        // Part before the first * is taken as ESRK, the remainder as city
-        var parts = fullCityString.Split('*', 2);
+        // First word is taken as ESRK, the remainder (including edge text) as city; a star right
+        // after the ESRK, as in "1234*PUEBLO", is dropped
+        var parts = fullCityString.Split(' ', 2);
         esrk = parts[0].Trim();
-        city = parts.Length > 1 ? NormalizeWhitespace(parts[1].Trim()) : null;
+        city = parts.Length > 1 ? NormalizeWhitespace(parts[1].TrimStart(' ', '*').Trim()) : null;
       }
       else
       {
@@ -511,7 +512,8 @@ public partial class McBetaParser : ILocationParser
     if (coordMatches.Count < 2)
       return null;
 
-    // The two numbers are passed in the order found, without checking their ranges.
+    // The two numbers are taken in the order found; a first value outside the latitude range marks
+    // the longitude-first layout and the pair is swapped.
     if (!double.TryParse(coordMatches[0].Value, CultureInfo.InvariantCulture, out var first) ||
         !double.TryParse(coordMatches[1].Value, CultureInfo.InvariantCulture, out var second))
     {
@@ -530,6 +532,11 @@ public partial class McBetaParser : ILocationParser
     if (!string.IsNullOrEmpty(uncertaintyStr) && int.TryParse(uncertaintyStr, out var uncertaintyInt))
     {
       uncertainty = uncertaintyInt;
+    }
+
+    if (Math.Abs(first) > 90 && Math.Abs(second) <= 90)
+    {
+      (first, second) = (second, first);
     }
 
     return LocationCoordinates.FromLatLong(first, second, uncertainty);

@@ -43,6 +43,11 @@ public class LocationParserTests
             "7195550142"
         },
         {
+            new McBetaParser(),
+            "\x02" + @"C01\(719) 555-0142 WPH2 03/15 14:22\VERIZON WIRELESS 800-555-1212\1200 N MAIN ST P#719-555-0199\- North Sector\\ESN 123\CO WGS84 PUEBLO\TEL=VZW\-104.60910 +38.25440 25\PSAP=PUEBLO1\**WIRELESS**" + "\x03",
+            "7195550142"
+        },
+        {
             new NenaCpnDisplayParser(),
             "001 CPN=(719) 555-0142 (719) 555-0199 14:22 03/15/24\nWPH2 PUEBLO            CO\nX=-104.60910 Y=+38.25440\nTELCO ID=VZW",
             "7195550142"
