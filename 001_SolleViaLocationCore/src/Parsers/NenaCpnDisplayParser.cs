@@ -43,7 +43,7 @@ public partial class NenaCpnDisplayParser : ILocationParser
 
     // Address and Sector - pattern: Street Name - Direction SECTOR
     // Example: "HWY- WEST SECTOR"
-    [GeneratedRegex(@"([A-Z][\w\-]+(?:\s+[\w\-]+)*)\s*-\s*([NSEW]+\s*SECTOR)", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"([A-Z][\w\-]+(?:[ \t]+[\w\-]+)*)\s*-\s*((?:(?:NORTH|SOUTH|EAST|WEST|[NSEW])\s*)+SECTOR)", RegexOptions.IgnoreCase)]
     private static partial Regex AddressSectorRegex();
 
     // Station ID (line 1 starts with station number) - NENA-03-002 v1 section 12.7 lines 7-8
@@ -52,7 +52,7 @@ public partial class NenaCpnDisplayParser : ILocationParser
 
     // Street address ending in a common street suffix
     // Example: "ATLANTA HWY"
-    [GeneratedRegex(@"([A-Z][\-\w\s]+(?:HWY|ST|AVE|RD|DR|BLVD|LN|CT|WAY|PL|CIR|PKWY)[\w\s\-]*)", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"([A-Z][\-\w \t]+\b(?:HWY|ST|AVE|RD|DR|BLVD|LN|CT|WAY|PL|CIR|PKWY)\b[\w \t\-]*)", RegexOptions.IgnoreCase)]
     private static partial Regex StreetAddressRegex();
 
     // Carrier name pattern - NENA Section 12.7 line 7
@@ -283,9 +283,9 @@ public partial class NenaCpnDisplayParser : ILocationParser
             var contMatch = Regex.Match(afterLat, @"^\s*(\d+)");
             if (contMatch.Success)
             {
-                // "Y=33.7" followed by "490" on the next line becomes "33.7.490", which then fails
-                // to parse; "Y=33." followed by "7490" becomes "33.7490".
-                latStr = latStr.TrimEnd('.') + "." + contMatch.Groups[1].Value;
+                // "Y=33.7" followed by "490" on the next line becomes "33.7490"; "Y=33." followed
+                // by "7490" becomes "33.7490".
+                latStr = latStr + contMatch.Groups[1].Value;
             }
         }
 

@@ -52,6 +52,11 @@ public class LocationParserTests
             "001 CPN=(719) 555-0142 (719) 555-0199 14:22 03/15/24\nWPH2 PUEBLO            CO\nX=-104.60910 Y=+38.25440\nTELCO ID=VZW",
             "7195550142"
         },
+        {
+            new NenaCpnDisplayParser(),
+            "001 CPN=(719) 555-0142 (719) 555-0199 14:22 03/15/24\nWPH2 PUEBLO            CO\nX=-104.60910 Y=+38.25\n440\nTELCO ID=VZW",
+            "7195550142"
+        },
         { new HeldResponseParser(), Held, "7195550142" },
     };
 
