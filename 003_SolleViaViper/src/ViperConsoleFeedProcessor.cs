@@ -94,8 +94,7 @@ public sealed class ViperConsoleFeedProcessor
     {
         lock (_gate)
         {
-            // Only idle streams holding a partial block are removed; this result never carries
-            // events.
+            // Every idle stream is removed; this result never carries events.
             int expired = _streams.SweepExpired();
             IReadOnlyList<ViperConsoleFeedDiagnostic> diagnostics =
                 expired <= 0

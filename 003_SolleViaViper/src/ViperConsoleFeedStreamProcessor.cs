@@ -93,11 +93,10 @@ internal sealed class ViperConsoleFeedStreamProcessor(
     public int SweepExpired()
     {
         DateTimeOffset now = _timeProvider.GetUtcNow();
-        // Streams between whole blocks are never expired; only a half-built block that has been
-        // idle for the timeout is dropped.
+        // Any stream idle for the timeout is dropped, whether or not it holds a half-built block.
         var expired = _streams
             .Where(pair =>
-                pair.Value.Framer.HasPartialBlock && now - pair.Value.LastActivity >= _idleTimeout
+                now - pair.Value.LastActivity >= _idleTimeout
             )
             .Select(pair => pair.Key)
             .ToArray();
