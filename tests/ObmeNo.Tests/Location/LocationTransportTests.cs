@@ -64,6 +64,33 @@ public class LocationTransportTests
     }
 
     [Fact]
+    public async Task IdleTimeoutRecordWhoseConsumerThrowsIsReportedAsTransportError()
+    {
+        var server = new TcpServerTransport(
+            new TcpServerOptions { FramingStrategy = FramingStrategy.IdleTimeout, ListenAddress = "127.0.0.1", ListenPort = 0, ClientIdleTimeoutMs = 200 },
+            NullLogger<TcpServerTransport>.Instance);
+        var reported = new TaskCompletionSource<TransportErrorEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+        server.DataReceived += (_, _) => throw new InvalidOperationException("consumer failed");
+        server.TransportError += (_, e) => reported.TrySetResult(e);
+        await server.StartAsync();
+        try
+        {
+            using var client = new TcpClient();
+            await client.ConnectAsync(IPAddress.Loopback, server.BoundPort);
+            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes("REC1\n"));
+
+            // The record is handed over by the idle timer; the consumer's exception must not end the process.
+            var error = await reported.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.IsType<InvalidOperationException>(error.Exception);
+        }
+        finally
+        {
+            await server.StopAsync();
+            await server.DisposeAsync();
+        }
+    }
+
+    [Fact]
     public async Task TcpClientReadsFromDevice()
     {
         var device = new TcpListener(IPAddress.Loopback, 0);

@@ -711,7 +711,7 @@ public abstract class BaseLocationTransport : ILocationTransport
 
             // Dispatched outside _bufferLock but inside _dispatchLock, which keeps it ordered with
             // records from reads.
-            DispatchIfCurrent(dispatchGuard, () => DataReceived?.Invoke(this, args));
+            DispatchRecord(args, dispatchGuard);
         }
     }
 
