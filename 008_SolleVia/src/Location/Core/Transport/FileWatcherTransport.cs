@@ -149,6 +149,7 @@ public class FileWatcherTransport : ILocationTransport, IAsyncDisposable
             _logger.LogError(ex, "Access denied to watch directory: {Directory}. Check permissions or grant Full Disk Access on macOS.", _options.WatchDirectory);
             RaiseTransportError(ex, $"Access denied to directory: {_options.WatchDirectory}. Check permissions.", false);
             // Start failures leave IsRunning false, so a later StartAsync can try again.
+            _cts?.Cancel();
             _watcher?.Dispose();
             _watcher = null;
         }
@@ -156,6 +157,7 @@ public class FileWatcherTransport : ILocationTransport, IAsyncDisposable
         {
             _logger.LogError(ex, "Failed to start file watcher on {Directory}", _options.WatchDirectory);
             RaiseTransportError(ex, $"Failed to start file watcher: {ex.Message}", false);
+            _cts?.Cancel();
             _watcher?.Dispose();
             _watcher = null;
         }
