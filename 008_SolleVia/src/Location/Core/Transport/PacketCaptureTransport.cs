@@ -741,8 +741,21 @@ public class PacketCaptureTransport : BaseLocationTransport
         {
             // Blocking is required: the failure has to stay reserved until this run's cleanup has
             // fully drained.
-            CompleteStopCleanupAsync(cleanup)
-                .GetAwaiter().GetResult();
+            try
+            {
+                CompleteStopCleanupAsync(cleanup)
+                    .GetAwaiter().GetResult();
+            }
+            catch (Exception cleanupEx)
+            {
+                Logger.LogError(
+                    cleanupEx,
+                    "Error retiring failed packet capture run");
+                // The reported exception keeps both the original fault and the cleanup error.
+                captureFailure = captureFailure is null
+                    ? cleanupEx
+                    : new AggregateException(captureFailure, cleanupEx);
+            }
         }
         _lifecycleGate.Wait();
         bool restartable;
