@@ -145,8 +145,8 @@ public static class I3MetadataProjector
 
     private static string? FirstValue(params string?[] values)
     {
-        // Unlike FirstMeaningful, this accepts "." as a real value.
-        return values.FirstOrDefault(value => !string.IsNullOrWhiteSpace(value));
+        // Like FirstMeaningful, this skips ".", which Add would drop anyway.
+        return values.FirstOrDefault(value => !string.IsNullOrWhiteSpace(value) && value != ".");
     }
 
     private static string? FirstMeaningful(params string?[] values)
