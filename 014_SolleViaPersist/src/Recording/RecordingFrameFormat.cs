@@ -253,8 +253,13 @@ public static class RecordingFrameFormat
         var readCrc = BinaryPrimitives.ReadUInt32LittleEndian(span[position..]);
         var computedCrc = Crc32.Compute(span[..position]);
 
-        frame = new RecordingFrame(sequence, DateTimeOffset.FromUnixTimeMilliseconds(sourceMs), payload);
         crcOk = computedCrc == readCrc;
+        if (!crcOk)
+        {
+            return true;
+        }
+
+        frame = new RecordingFrame(sequence, DateTimeOffset.FromUnixTimeMilliseconds(sourceMs), payload);
         return true;
     }
 

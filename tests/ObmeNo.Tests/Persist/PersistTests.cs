@@ -57,6 +57,28 @@ public class PersistTests
     }
 
     [Fact]
+    public async Task OrphanCleanupRebuildsTheSidecarFromTheFramesBeforeADamagedOne()
+    {
+        var dir = TempDir();
+        var codec = Path.Combine(dir, "rec1.codec");
+        await using (var file = File.Create(codec))
+        {
+            await RecordingFrameFormat.WriteHeaderAsync(file, DateTimeOffset.UtcNow, "PCMU", 20, CancellationToken.None);
+            for (long seq = 1; seq <= 3; seq++)
+                await RecordingFrameFormat.WriteFrameAsync(file, new RecordingFrame(seq, DateTimeOffset.UtcNow, new byte[] { 1, 2, 3 }), CancellationToken.None);
+        }
+        // The last frame's timestamp bytes are damaged (frame = 4 length + 8 sequence + 8 timestamp + 4 length + 3 payload + 4 CRC bytes).
+        var bytes = File.ReadAllBytes(codec);
+        bytes.AsSpan(bytes.Length - 31 + 12, 8).Fill(0x7f);
+        File.WriteAllBytes(codec, bytes);
+
+        new RecordingOrphanCleanupService(NullLogger<RecordingOrphanCleanupService>.Instance).Run(dir);
+
+        var metadata = JsonSerializer.Deserialize<RecordingMetadata>(File.ReadAllText(Path.Combine(dir, "rec1.meta.json")))!;
+        Assert.Equal(2, metadata.Audio.FrameCount);
+    }
+
+    [Fact]
     public async Task RetentionRemovesAnExpiredUploadedRecordingAndKeepsAPendingOne()
     {
         var dir = TempDir();
