@@ -270,7 +270,8 @@ public sealed class ManagedCaptureService(ManagedCaptureOptions managed, Capture
         }
         finally
         {
-            await StopConsumerAsync().ConfigureAwait(false);
+            try { await StopConsumerAsync().ConfigureAwait(false); }
+            catch (Exception error) { logger.Error("Managed Capture {ConnectionId} stopped ({FailureType})", binding.ConnectionId, error.GetType().Name); }
         }
 
         async Task StopConsumerAsync()
