@@ -365,10 +365,19 @@ public class Eventide(
         try
         {
             string? excludedPositions = null;
+            string[]? positionList = null;
 
             if (!string.IsNullOrEmpty(positions))
             {
-                excludedPositions = $" AND {positions}";
+                positionList = positions.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                if (positionList.Length > 0)
+                {
+                    excludedPositions = $" AND TRIM({positionField}) = ANY(@Positions)";
+                }
+                else
+                {
+                    positionList = null;
+                }
             }
 
             await using var connection = PostgreSQLUtils.OpenPostgreSQLConnection(Logger, host, user, password, database, useSsl);
@@ -396,7 +405,8 @@ public class Eventide(
 
             Logger.Verbose("Executing incidents query: {query}", query);
 
-            var results = (await connection.QueryAsync<EventideRecord>(query))
+            var results = (await connection.QueryAsync<EventideRecord>(query,
+                    positionList is null ? null : new { Positions = positionList }))
                 .Where(r => !string.IsNullOrWhiteSpace(r.ChannelName))
                 .ToList();
 
