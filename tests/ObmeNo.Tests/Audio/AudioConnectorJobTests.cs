@@ -293,6 +293,24 @@ public sealed class AudioConnectorJobTests
     }
 
     [Fact]
+    public async Task HigherGroundJobSkipsARecordingWhoseNameItCannotDecodeAndUploadsTheOthers()
+    {
+        await using var cloud = new LoopbackCloud();
+        using var host = new AudioAgentHost(cloud);
+        var day = Directory.CreateDirectory(Path.Combine(host.StateDirectory, "hg", DateTime.Now.ToString("yyyyMMdd"))).FullName;
+        await File.WriteAllBytesAsync(Path.Combine(day, "0E1001A.wav"), new byte[64]);
+        // The newest recording is read first.
+        await Task.Delay(50);
+        await File.WriteAllBytesAsync(Path.Combine(day, "notes.wav"), new byte[64]);
+        var dto = AudioAgentHost.Dto(1307, "HIGHER_GROUND", ("directory", Path.Combine(host.StateDirectory, "hg")), ("hg.flex", "false"),
+            ("timeoffset.minutes", "0"), ("timeoffset.seconds", "0"), ("username", ""), ("password", ""));
+
+        await host.RunJobTwice<HigherGround>(dto);
+
+        Assert.Equal(1, cloud.Requests.Count(r => r.StartsWith("POST /u/agent/upload/cfsaudio/")));
+    }
+
+    [Fact]
     public async Task SyntheticVlrJobUploadsEachStagedCallOnceAndARunOverTheEmptiedStagingSucceeds()
     {
         await using var cloud = new LoopbackCloud();

@@ -179,8 +179,18 @@ namespace ObmeNo.Connectors.AudioRecorder
                             // The folder name must be exactly an eight-character yyyyMMdd date.
                             // Otherwise this throws inside the per-file loop, so every file in
                             // that folder is logged as an error and skipped.
-                            var containerDateTime = ParseRecordingGroupName(Path.GetFileName(archivalDirectory));
-                            var recordingInfo = DecodeFilename(containerDateTime, audioFile.Name);
+                            DateTime containerDateTime;
+                            RecordingInfo recordingInfo;
+                            try
+                            {
+                                containerDateTime = ParseRecordingGroupName(Path.GetFileName(archivalDirectory));
+                                recordingInfo = DecodeFilename(containerDateTime, audioFile.Name);
+                            }
+                            catch (Exception e)
+                            {
+                                Logger.Error(e, "Could not parse {FileName}", audioFile);
+                                continue;
+                            }
                             // The dedupe key is the folder date plus the file name without ".wav",
                             // so names that repeat on other days stay distinct. It must match the
                             // Key stored in ConnectorItemLogs or files are uploaded again.
