@@ -311,6 +311,23 @@ public sealed class AudioConnectorJobTests
     }
 
     [Fact]
+    public async Task NiceJobMatchingByCvsc04UploadsTheRecordingWhenTwoCdrRowsShareItsKey()
+    {
+        await using var cloud = new LoopbackCloud();
+        using var host = new AudioAgentHost(cloud);
+        var day = Directory.CreateDirectory(Path.Combine(host.StateDirectory, "nice", DateTime.Now.ToString("yyyy-MM-dd"))).FullName;
+        await File.WriteAllBytesAsync(Path.Combine(day, "vox-1.wav"), new byte[64]);
+        await File.WriteAllTextAsync(Path.Combine(day, "calls.csv"),
+            "CVSKEY,CVSTYP,CVSLCT,CHNNA0,CVSC04\ncdr-1,CDR,,POS1,K1\ncdr-2,CDR,,POS1,K1\nvox-1,VOX,vox-1.wav,POS1,K1\n");
+        var dto = AudioAgentHost.Dto(1309, "NICE", ("nice.directory", Path.Combine(host.StateDirectory, "nice")), ("cdr_records_by_CVSC04", "true"),
+            ("position.field", "CHNNA0"), ("timeoffset.minutes", "0"), ("timeoffset.seconds", "0"));
+
+        await host.RunJobTwice<NICE>(dto);
+
+        Assert.Contains(cloud.Requests, r => r.StartsWith("POST /u/agent/upload/cfsaudio/"));
+    }
+
+    [Fact]
     public async Task SyntheticVlrJobUploadsEachStagedCallOnceAndARunOverTheEmptiedStagingSucceeds()
     {
         await using var cloud = new LoopbackCloud();

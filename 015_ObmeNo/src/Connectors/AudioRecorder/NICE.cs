@@ -1079,12 +1079,11 @@ namespace ObmeNo.Connectors.AudioRecorder;
 		{
 			var cdrList = dataItems.Where(IsCdr).ToList();
 			int matchedCdrCount = cdrList.Count;
-			// ToDictionary throws on a duplicate CVSC04 among CDR rows. Process catches nothing
-			// around the matcher call, so that exception ends the whole run rather than just the
-			// file.
+			// When several CDR rows share a CVSC04 value, the first of them is used for matching.
 			var cdrByCvsc04 = cdrList
 				.Where(cdr => !String.IsNullOrWhiteSpace(cdr.CVSC04))
-				.ToDictionary(cdr => cdr.CVSC04!, cdr => cdr);
+				.GroupBy(cdr => cdr.CVSC04!)
+				.ToDictionary(g => g.Key, g => g.First());
 
 			var result = dataItems
 				.Except(cdrList)
