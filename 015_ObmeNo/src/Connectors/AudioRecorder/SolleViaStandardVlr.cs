@@ -156,12 +156,41 @@ public class SolleViaStandardVlr : AudioRecorderJob
         ).ToList();
 
         // Collect all files to process first
-        var filesToProcess = CollectFilesFromDirectory(connectorConfig.Directory, timeBegin, timeEnd, processedIds, positionsIncludedList);
+        bool retryDeletes = connectorConfig.DeleteFiles && connectorConfig.DeleteFilesOnlyOlderThan24H;
+        var filesToProcess = CollectFilesFromDirectory(connectorConfig.Directory, timeBegin, timeEnd,
+            retryDeletes ? new List<string>() : processedIds, positionsIncludedList);
+        if (retryDeletes)
+        {
+            // Calls already uploaded are not sent again; their files are deleted once old enough.
+            foreach (var uploaded in filesToProcess.Where(f => processedIds.Contains(f.DataItem.CallId!)))
+            {
+                DeleteUploadedFileIfOld(uploaded);
+            }
+            filesToProcess.RemoveAll(f => processedIds.Contains(f.DataItem.CallId!));
+        }
 
         Logger.Information("Collected {Count} files to process", filesToProcess.Count);
 
         // Batch upload all collected files
         await BatchUploadFiles(result, connectorConfig, filesToProcess);
+    }
+
+    private void DeleteUploadedFileIfOld(FileToProcess file)
+    {
+        try
+        {
+            if (File.GetCreationTime(file.WavPath) >= DateTime.Now.AddDays(-1))
+            {
+                return;
+            }
+
+            File.Delete(file.WavPath);
+            File.Delete(file.CsvPath);
+        }
+        catch (Exception ex)
+        {
+            Logger.Warning(ex, "Could not delete files: {WavFile}, {CsvFile}", file.WavPath, file.CsvPath);
+        }
     }
 
     private List<FileToProcess> CollectFilesFromDirectory(string rootDirectory, DateTime timeBegin, DateTime timeEnd,
@@ -440,7 +469,7 @@ public class SolleViaStandardVlr : AudioRecorderJob
                         {
                             // Only the recording's creation time is checked, and the sheet is
                             // deleted or kept along with it. Files kept because they are too young
-                            // are skipped on later runs once the call id is recorded as uploaded.
+                            // are deleted on a later run while they stay inside the time window.
                             var fileCreationTime = File.GetCreationTime(file.WavPath);
                             shouldDelete = fileCreationTime < DateTime.Now.AddDays(-1);
                         }
