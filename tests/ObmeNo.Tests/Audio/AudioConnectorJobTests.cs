@@ -328,6 +328,31 @@ public sealed class AudioConnectorJobTests
     }
 
     [Fact]
+    public async Task StancilJobGoesOnToYesterdaysFolderWhenTodaysHasNoIndexYet()
+    {
+        await using var cloud = new LoopbackCloud();
+        using var host = new AudioAgentHost(cloud);
+        Directory.CreateDirectory(Path.Combine(host.StateDirectory, "stancil", DateTime.Now.ToString("yyyy-MM-dd")));
+        var yesterday = Directory.CreateDirectory(Path.Combine(host.StateDirectory, "stancil", DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd"))).FullName;
+        await File.WriteAllBytesAsync(Path.Combine(yesterday, "rec1.wav"), new byte[64]);
+        using (var index = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={Path.Combine(yesterday, "INDEX.SQX")};Pooling=False"))
+        {
+            index.Open();
+            using var create = index.CreateCommand();
+            create.CommandText = "CREATE TABLE Recordings (Id INTEGER, StartDateTime REAL, RelativePath TEXT, FileName TEXT, CallGroup TEXT);"
+                + "CREATE TABLE RecordingAttribute (Id INTEGER, AttributeName TEXT, AttributeValue TEXT);"
+                + $"INSERT INTO Recordings VALUES (1, {ObmeNo.Core.Utils.DateTimeUtils.ConvertToJulianDate(DateTime.Now.AddDays(-1)).ToString(System.Globalization.CultureInfo.InvariantCulture)}, 'C:\\Stancil\\', 'rec1.wav', NULL);"
+                + "INSERT INTO RecordingAttribute VALUES (1, 'channelname', 'POS1');";
+            create.ExecuteNonQuery();
+        }
+        var dto = AudioAgentHost.Dto(1308, "STANCIL", ("directory", Path.Combine(host.StateDirectory, "stancil")));
+
+        await host.RunJobTwice<Stancil>(dto);
+
+        Assert.Equal(1, cloud.Requests.Count(r => r.StartsWith("POST /u/agent/upload/cfsaudio/")));
+    }
+
+    [Fact]
     public async Task SyntheticVlrJobUploadsEachStagedCallOnceAndARunOverTheEmptiedStagingSucceeds()
     {
         await using var cloud = new LoopbackCloud();

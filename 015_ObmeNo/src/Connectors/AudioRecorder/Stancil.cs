@@ -204,10 +204,18 @@ public class Stancil : AudioRecorderJob
             }
             else
             {
-                recordingList = await ProcessSqliteIndex(archivalDirectory);
+                try
+                {
+                    recordingList = await ProcessSqliteIndex(archivalDirectory);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex, "Error processing SQLite index file in {archivalDirectory}", archivalDirectory);
+                    recordingList = new List<Recording>();
+                }
             }
 
-            // An empty list covers a missing or unreadable XML index as well as a folder with no
+            // An empty list covers a missing or unreadable index as well as a folder with no
             // recordings.
             if (recordingList.Count == 0)
             {
