@@ -971,22 +971,23 @@ AND i.descript LIKE '%Street%'";
             // The bounds are sent as local DateTime parameters to match the monolithic query's
             // local-time strings.
             var inmain = await LoggedQuery<Inmain>(connection, query, new { TimeBegin = queryStart.LocalDateTime, TimeEnd = queryEnd.LocalDateTime });
-            var incidentRecords = inmain.Select(inmain => MapInmain(inmain, config));
-            // Any() runs the Select once and AddRange runs it again, so MapInmain is called twice
-            // per row.
+            var incidentRecords = inmain.Select(inmain => MapInmain(inmain, config))
+                .Where(x => !incidents.Exists(i => i.SysId == x.SysId)).ToList();
+            // The rows are mapped once, so the lookup below holds the same objects as incidents.
+            // An incident that an earlier interval already returned (closed on the shared bound)
+            // is kept from that interval only.
             if (incidentRecords.Any())
             {
                 incidents.AddRange(incidentRecords);
-                // incidents accumulates across every query interval, so this lookup is rebuilt
-                // from all incidents gathered so far and not just this interval's. A duplicate
-                // SysId across intervals, or a null SysId, makes ToDictionary throw and fails the
-                // whole run.
-                var incidentsLookup = incidents.ToDictionary(x => x.SysId);
+                // The lookup and the sub-queries cover only this interval's incidents, so those
+                // of earlier intervals are not queried again. A null SysId makes ToDictionary
+                // throw and fails the whole run.
+                var incidentsLookup = incidentRecords.ToDictionary(x => x.SysId);
 
                 // Query subdata related to 'incident' ids
                 var sysIds = new
                 {
-                    Ids = incidents.Where(x => x.SysId is not null).Select(x => x.SysId)
+                    Ids = incidentRecords.Where(x => x.SysId is not null).Select(x => x.SysId)
                 };
                 if (!config.ExcludeSystem1)
                 {
@@ -997,7 +998,12 @@ FROM {config.SourceSystem1}
 WHERE userid IN @Ids";
                     // userid to username is a strict dictionary, so a duplicate userid among the
                     // call takers throws and fails the run.
-                    var calltakers = (await LoggedQuery<System1>(connection, calltakerQuery, new { Ids = incidents.Where(x => x.CallTakerId is not null).Select(x => x.CallTakerId) })).ToDictionary(x => x.userid, x => x.username);
+                    var calltakerRows = new List<System1>();
+                    foreach (var batch in incidentRecords.Where(x => x.CallTakerId is not null).Select(x => x.CallTakerId).Distinct().Chunk(MpsIdBatchSize))
+                    {
+                        calltakerRows.AddRange(await LoggedQuery<System1>(connection, calltakerQuery, new { Ids = batch }));
+                    }
+                    var calltakers = calltakerRows.ToDictionary(x => x.userid, x => x.username);
                     // Need the user's actual name, can't count on the calltaker field being correct
                     foreach (var incident in incidents)
                     {
@@ -1017,10 +1023,12 @@ WHERE userid IN @Ids";
 FROM {config.SourceIncilog}
 WHERE inci_id IN @Ids
 AND unitperid <> 0";
-                var responders = (await LoggedQuery<IncilogPersonnel>(
-                    connection,
-                    responderQuery,
-                    sysIds))
+                var responderLogs = new List<IncilogPersonnel>();
+                foreach (var batch in sysIds.Ids.Chunk(MpsIdBatchSize))
+                {
+                    responderLogs.AddRange(await LoggedQuery<IncilogPersonnel>(connection, responderQuery, new { Ids = batch }));
+                }
+                var responders = responderLogs
                     // Group `IncilogPersonnel` records by (incident ID, unitper ID)
                     // These form the 'Responders' that make up the 'incidents' model
                     .GroupBy(log => (log.inci_id, log.unitperid))
@@ -1078,10 +1086,11 @@ AND unitperid <> 0";
 FROM {config.SourceUnitper}
 WHERE unitperid in @Ids
 AND unitperid <> 0";
-                var unitpers = await LoggedQuery<Unitper>(
-                    connection,
-                    personnelQuery,
-                    new { Ids = responders.Where(x => x.unitperId is not null).Select(x => x.unitperId) });
+                var unitpers = new List<Unitper>();
+                foreach (var batch in responders.Where(x => x.unitperId is not null).Select(x => x.unitperId).Distinct().Chunk(MpsIdBatchSize))
+                {
+                    unitpers.AddRange(await LoggedQuery<Unitper>(connection, personnelQuery, new { Ids = batch }));
+                }
                 // DistinctBy keeps the first row per unitperid, so a unit with several officers
                 // maps to just one of them.
                 Dictionary<string, string?> unitperMap = unitpers.DistinctBy(x => x.unitperid).ToDictionary(x => x.unitperid!, x => x.officerid);
@@ -1095,10 +1104,11 @@ AND unitperid <> 0";
     emlname
 FROM {config.SourceEmmain}
 WHERE empl_id IN @Ids";
-                var depts = await LoggedQuery<Emmain>(
-                    connection,
-                    deptQuery,
-                    new { Ids = unitperMap.Values.Where(officerid => officerid is not null) });
+                var depts = new List<Emmain>();
+                foreach (var batch in unitperMap.Values.Where(officerid => officerid is not null).Distinct().Chunk(MpsIdBatchSize))
+                {
+                    depts.AddRange(await LoggedQuery<Emmain>(connection, deptQuery, new { Ids = batch }));
+                }
                 // Create mapping
                 Dictionary<string, Emmain> map = depts.ToDictionary(x => x.empl_id!);
                 // Map personnel-related fields
@@ -1212,7 +1222,7 @@ WHERE empl_id IN @Ids";
     inm.calltime AS 'IncidentDate',
     LTRIM(RTRIM(inm.closecode)) AS 'Disposition',
     inm.case_id AS 'CaseNumber',
-    {(config.UseStreetForLocation ? "RTRIM(inm.street)" : "CONVERT(VARCHAR(10), FLOOR(inm.streetno)) + ' ' + ISNULL(inm.streetonly,'') + ' ' + ISNULL(inm.apt,'')")} AS 'Location',
+    {(config.UseStreetForLocation ? "RTRIM(inm.street)" : "ISNULL(CONVERT(VARCHAR(10), FLOOR(inm.streetno)) + ' ', '') + ISNULL(inm.streetonly,'') + ' ' + ISNULL(inm.apt,'')")} AS 'Location',
     inm.priority AS 'Priority',
     CASE
     WHEN ISNUMERIC(inm.latitude) = 1 THEN CAST(inm.latitude AS float)
