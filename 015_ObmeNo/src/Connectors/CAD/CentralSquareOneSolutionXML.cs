@@ -88,6 +88,19 @@ namespace ObmeNo.Connectors.CAD
                 // skipped or duplicate-superseded files stay.
                 if (uploadSuccess && shouldDeleteFiles)
                 {
+                    ConnectToSharedFolder? shareConnection = null;
+                    try
+                    {
+                        if (connectorConfig != null && IsNetworkShare(connectorConfig.Directory) && !connectorConfig.UseIntegratedSecurity)
+                        {
+                            shareConnection = new ConnectToSharedFolder(connectorConfig.Directory, new System.Net.NetworkCredential(connectorConfig.Username, connectorConfig.Password));
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Warning(ex, "Could not connect to network share {Directory} to delete files", connectorConfig?.Directory);
+                    }
+
                     incidentRecords.ForEach(x =>
                     {
                         try
@@ -108,6 +121,8 @@ namespace ObmeNo.Connectors.CAD
                             Logger.Warning("Could not delete {fileName}", x.Metadata);
                         }
                     });
+
+                    shareConnection?.Dispose();
                 }
             }
 
