@@ -307,18 +307,18 @@ public class CentralSquarePro : CADConnectorJob
             auditInterfaceName = string.IsNullOrWhiteSpace(auditInterfaceName)
                 ? "solleviaincidentaudit"
                 : auditInterfaceName.Trim();
-            // Most-recent mode queries by the call taker's name rather than the incident, so it
+            // Most-recent mode queries by the call taker's username rather than the incident, so it
             // runs even when the incident number is absent from audit records.
             if (useMostRecentForAudit)
             {
-                // Without a call taker name there is nothing to query by, and CallPosition stays
+                // Without a call taker username there is nothing to query by, and CallPosition stays
                 // unset.
-                if (cadIncidentRecord.CallTakerName != null)
+                if (cadIncidentRecord.CallTakerId != null)
                 {
                     // The name can contain spaces or punctuation, so it is escaped before going
                     // into the query string.
-                    var escapedUsername = Uri.EscapeDataString(cadIncidentRecord.CallTakerName);
-                    Logger.Verbose("Sending audit interface request with username: {unescapedUsername}, escaped version: {escapedUsername}", cadIncidentRecord.CallTakerName, escapedUsername);
+                    var escapedUsername = Uri.EscapeDataString(cadIncidentRecord.CallTakerId);
+                    Logger.Verbose("Sending audit interface request with username: {unescapedUsername}, escaped version: {escapedUsername}", cadIncidentRecord.CallTakerId, escapedUsername);
                     result = await FetchJson(auditInterfaceName, ["Username=" + escapedUsername]);
                     Logger.Verbose("Audits interface returned {auditCount} records", result?.Count() ?? 0);
                 }
