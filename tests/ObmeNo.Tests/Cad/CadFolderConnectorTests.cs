@@ -47,4 +47,23 @@ public class CadFolderConnectorTests
         using var db = host.Services.GetRequiredService<AppDBContext>();
         Assert.Equal(3, db.ConnectorItemLogs.Count(l => l.ConnectorId == 1 && l.UploadedAt != null));
     }
+
+    [Fact]
+    public async Task ACentralSquareProXmlConnectorKeepsItsFileWhenTheUploadIsRefused()
+    {
+        using var host = new CadAgentHost();
+        var folder = Directory.CreateDirectory(Path.Combine(host.StateDirectory, "pro")).FullName;
+        var file = Path.Combine(folder, "1.xml");
+        File.WriteAllText(file, """
+            <Event><EventDetails><CadInciNumber>P-1</CadInciNumber><EventStartTime>2026-01-02T03:00:00</EventStartTime>
+              <EventCompletedTime>2026-01-02T04:00:00</EventCompletedTime></EventDetails></Event>
+            """);
+        host.Cloud.RefuseUploads = true;
+        var start = DateTime.UtcNow;
+
+        await host.Start(CadAgentHost.Connector(3, "CENTRAL_SQUARE_PRO_XML", new() { ["directory"] = folder, ["delete_files"] = "true" }));
+        await host.WaitForRun(3, start);
+
+        Assert.True(File.Exists(file));
+    }
 }

@@ -100,9 +100,9 @@ public class CentralSquareProXML(
                         maxClosedTime = carRecord.ClosedAt.Value;
                 }
 
-                // Deletion follows the upload but does not check its result. Files are removed
-                // even when the upload failed, as long as DeleteFiles is set.
-                if (connectorConfig?.DeleteFiles ?? false)
+                // Deletion follows the upload and only happens when it succeeded. Files are kept
+                // when the upload failed, even if DeleteFiles is set.
+                if (success && (connectorConfig?.DeleteFiles ?? false))
                 {
                     // Metadata holds the source file path from ProcessSingleXmlFile. A failed
                     // delete is only logged, so one file cannot stop the rest from being removed.
