@@ -111,23 +111,23 @@ namespace ObmeNo.Connectors.CAD
 	                            SELECT CallID, Agency, CallYear, TerminalUnit, BadgeName, EntryTime, 
 			                            ROW_NUMBER() OVER (PARTITION BY CallID, Agency, CallYear ORDER BY EntryTime) as rn
 	                            FROM dbo.CallLog
-	                            WHERE Event = 'CLOSE CALL' AND CallYear = YEAR(GETDATE())
+	                            WHERE Event = 'CLOSE CALL'
                             ) cl1 ON ccm.CallID = cl1.CallID AND ccm.Agency = cl1.Agency AND ccm.CallYear = cl1.CallYear AND cl1.rn = 1
                             LEFT OUTER JOIN (
 	                            SELECT CallID, Agency, CallYear, TerminalUnit, BadgeName, EntryTime,
 			                            ROW_NUMBER() OVER (PARTITION BY CallID, Agency, CallYear ORDER BY EntryTime) as rn
 	                            FROM dbo.CallLog
-	                            WHERE Event = 'CALL CREATE' AND CallYear = YEAR(GETDATE())
+	                            WHERE Event = 'CALL CREATE'
                             ) cl2 ON ccm.CallID = cl2.CallID AND ccm.Agency = cl2.Agency AND ccm.CallYear = cl2.CallYear AND cl2.rn = 1
                             LEFT OUTER JOIN dbo.StaffMember sm WITH(NOLOCK) on cl1.BadgeName = sm.UserID
                             LEFT OUTER JOIN (
-	                            SELECT CallID, Phone1, Given1, Name,
-			                            ROW_NUMBER() OVER (PARTITION BY CallID ORDER BY Sequence) as rn
+	                            SELECT CallID, Agency, CallYear, Phone1, Given1, Name,
+			                            ROW_NUMBER() OVER (PARTITION BY CallID, Agency, CallYear ORDER BY Sequence) as rn
 	                            FROM dbo.CallPerson
-                            ) cp ON ccm.CallID = cp.CallID AND cp.rn = 1
+                            ) cp ON ccm.CallID = cp.CallID AND ccm.Agency = cp.Agency AND ccm.CallYear = cp.CallYear AND cp.rn = 1
                             LEFT OUTER JOIN dbo.Agency ag WITH(NOLOCK) on ccm.Agency = ag.AgencyID
                             LEFT OUTER JOIN dbo.ListUCR ucr WITH(NOLOCK) on ccm.UCRCode1 = ucr.Code
-                            where ccm.ReportedDate BETWEEN @TimeBegin AND @TimeEnd and ccm.CallYear = YEAR(GETDATE());";
+                            where ccm.ReportedDate BETWEEN @TimeBegin AND @TimeEnd;";
 
 					Logger.Verbose("Executing incidents query: {query}", query);
 
@@ -216,12 +216,12 @@ namespace ObmeNo.Connectors.CAD
                         FROM CallNarrative cn WITH (NOLOCK)
                         WHERE cn.CallId IN @CallIds 
                             AND cn.Agency IN @Agencies
-                            AND cn.CallYear = YEAR(GETDATE())
+                            AND cn.CallYear BETWEEN YEAR(@TimeBegin) AND YEAR(@TimeEnd)
                             AND cn.Text IS NOT NULL
                             AND cn.Text <> '';";
 
 							Logger.Verbose("Executing comments query: {query}", commentsQuery);
-							IEnumerable<CADIncidentRecordNote> incidentRecordNotes = sqlConnection.Query<CADIncidentRecordNote>(commentsQuery, new { CallIds = callIdsList, Agencies = agenciesList });
+							IEnumerable<CADIncidentRecordNote> incidentRecordNotes = sqlConnection.Query<CADIncidentRecordNote>(commentsQuery, new { CallIds = callIdsList, Agencies = agenciesList, TimeBegin = timeBegin.LocalDateTime, TimeEnd = timeEnd.LocalDateTime });
 
 							foreach (CADIncidentRecordNote note in incidentRecordNotes)
 							{
