@@ -66,4 +66,37 @@ public class CadFolderConnectorTests
 
         Assert.True(File.Exists(file));
     }
+
+    private static string DispatchNowIncident(string id) => $"""<Root><NewObjects><Response SequenceNumber="{id}"/></NewObjects></Root>""";
+
+    [Fact]
+    public async Task DispatchNowKeepsTheFilesOfARefusedUpload()
+    {
+        using var host = new CadAgentHost();
+        var file = Path.Combine(Directory.CreateDirectory(Path.Combine(host.StateDirectory, "drop")).FullName, "1.xml");
+        File.WriteAllText(file, DispatchNowIncident("DN-1"));
+        host.Cloud.RefuseUploads = true;
+        var start = DateTime.UtcNow;
+
+        await host.Start(CadAgentHost.Connector(1, "DISPATCH_NOW", new() { ["directory"] = Path.GetDirectoryName(file), ["delete_files"] = "true" }));
+        await host.WaitForRun(1, start);
+
+        Assert.True(File.Exists(file));
+    }
+
+    [Fact]
+    public async Task ALockedDispatchNowFileIsSkippedAndTheOthersAreUploaded()
+    {
+        using var host = new CadAgentHost();
+        var folder = Directory.CreateDirectory(Path.Combine(host.StateDirectory, "drop")).FullName;
+        File.WriteAllText(Path.Combine(folder, "1.xml"), DispatchNowIncident("DN-1"));
+        File.WriteAllText(Path.Combine(folder, "2.xml"), DispatchNowIncident("DN-2"));
+        using var locked = new FileStream(Path.Combine(folder, "2.xml"), FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+        var start = DateTime.UtcNow;
+
+        await host.Start(CadAgentHost.Connector(1, "DISPATCH_NOW", new() { ["directory"] = folder }));
+        await host.WaitForRun(1, start);
+
+        Assert.Equal("DN-1", Newtonsoft.Json.Linq.JObject.Parse(host.Cloud.Uploads.Single().Body)["SysId"]!.ToString());
+    }
 }

@@ -95,7 +95,7 @@ public class DispatchNow(IHttpClientFactory httpClientFactory, Serilog.ILogger l
                     }
                 }
 
-                if (connectorConfig?.DeleteFiles == true)
+                if (uploadSuccessful && connectorConfig?.DeleteFiles == true)
                 {
                     incidentRecords.ForEach(x =>
                     {
@@ -272,7 +272,16 @@ public class DispatchNow(IHttpClientFactory httpClientFactory, Serilog.ILogger l
         Logger.Debug("Processing XML file: {FilePath}", filePath);
 
         // The whole file is read into memory and trimmed before invalid characters are removed.
-        var text = File.ReadAllText(filePath);
+        string text;
+        try
+        {
+            text = File.ReadAllText(filePath);
+        }
+        catch (IOException ex)
+        {
+            Logger.Error(ex, "Failed to read XML file: {FilePath}", filePath);
+            return null;
+        }
         text = text.Trim();
 
         var xmlContent = RemoveInvalidXmlCharacters(text);
