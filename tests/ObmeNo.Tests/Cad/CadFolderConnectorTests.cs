@@ -99,4 +99,19 @@ public class CadFolderConnectorTests
 
         Assert.Equal("DN-1", Newtonsoft.Json.Linq.JObject.Parse(host.Cloud.Uploads.Single().Body)["SysId"]!.ToString());
     }
+
+    [Fact]
+    public async Task FirstWatchKeepsTheFilesOfARefusedUpload()
+    {
+        using var host = new CadAgentHost();
+        var file = Path.Combine(Directory.CreateDirectory(Path.Combine(host.StateDirectory, "drop")).FullName, "1.xml");
+        File.WriteAllText(file, Incident(1));
+        host.Cloud.RefuseUploads = true;
+        var start = DateTime.UtcNow;
+
+        await host.Start(CadAgentHost.Connector(1, "FIRSTWATCH", new() { ["directory"] = Path.GetDirectoryName(file), ["delete_files"] = "true" }));
+        await host.WaitForRun(1, start);
+
+        Assert.True(File.Exists(file));
+    }
 }

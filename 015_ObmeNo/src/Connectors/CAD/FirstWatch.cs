@@ -102,10 +102,10 @@ namespace ObmeNo.Connectors.CAD
                     }
                 }
 
-                // Deletion runs whether or not the upload succeeded, so with delete_files on,
-                // files from a failed upload are still removed. Metadata holds each record's
+                // Deletion runs only when the upload succeeded, so with delete_files on,
+                // files from a failed upload are kept. Metadata holds each record's
                 // source file path, set in ProcessSingleXmlFile.
-                if (connectorConfig?.DeleteFiles == true)
+                if (success && connectorConfig?.DeleteFiles == true)
                 {
                     incidentRecords.ForEach(x =>
                     {
