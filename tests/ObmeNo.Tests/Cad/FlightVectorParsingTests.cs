@@ -26,6 +26,17 @@ public class FlightVectorParsingTests
         Assert.Equal("Done", result.Incident.Disposition);
     }
 
+    [Fact]
+    public void AFlightPlanEntryThatIsNoObjectIsSkipped()
+    {
+        var result = FlightVectorRequestParser.Parse("""
+            { "number": "FV-8", "completed": true, "assetCallSign": "LF1", "flightPlan": [null, { "departTime": "2026-12-13T10:05:00Z" }] }
+            """);
+
+        Assert.True(result is { Success: true, IsClosed: true });
+        Assert.Equal(new DateTime(2026, 12, 13, 10, 5, 0), result.Incident!.Responders.Single().DispatchedAt!.Value.ToUniversalTime());
+    }
+
     [Theory]
     [InlineData("""{ "number": "FV-7", "time": "2026-12-13T10:00:00Z" }""", true, null)]
     [InlineData("""{ "completed": true }""", false, "Closed FlightVector payload is missing required number.")]

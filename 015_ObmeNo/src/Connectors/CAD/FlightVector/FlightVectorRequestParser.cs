@@ -226,6 +226,11 @@ public static class FlightVectorRequestParser
         {
             foreach (var waypoint in flightPlan.EnumerateArray())
             {
+                if (waypoint.ValueKind != JsonValueKind.Object)
+                {
+                    continue;
+                }
+
                 if (!dispatchedAt.HasValue)
                 {
                     if (TryGetDate(waypoint, "departTime", out var depart, out var error) && depart.HasValue)
