@@ -81,7 +81,7 @@ public sealed class FlightVectorWebhookListener : IAsyncDisposable
             // does not hit "already running".
             try
             {
-                await DisposeAsync();
+                await CleanupAsync(disposeCertificateProvider: false);
             }
             catch (Exception disposeEx)
             {
@@ -169,6 +169,11 @@ public sealed class FlightVectorWebhookListener : IAsyncDisposable
     /// </summary>
     public async ValueTask DisposeAsync()
     {
+        await CleanupAsync(disposeCertificateProvider: true);
+    }
+
+    private async ValueTask CleanupAsync(bool disposeCertificateProvider)
+    {
         try
         {
             if (_cts is not null)
@@ -195,7 +200,10 @@ public sealed class FlightVectorWebhookListener : IAsyncDisposable
         {
             _cts?.Dispose();
             _cts = null;
-            _certificateProvider.Dispose();
+            if (disposeCertificateProvider)
+            {
+                _certificateProvider.Dispose();
+            }
         }
     }
 }
