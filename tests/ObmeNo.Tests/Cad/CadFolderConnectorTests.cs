@@ -114,4 +114,22 @@ public class CadFolderConnectorTests
 
         Assert.True(File.Exists(file));
     }
+
+    [Fact]
+    public async Task HexagonXmlKeepsEveryUnitOfTheEvent()
+    {
+        using var host = new CadAgentHost();
+        var folder = Directory.CreateDirectory(Path.Combine(host.StateDirectory, "drop")).FullName;
+        File.WriteAllText(Path.Combine(folder, "1.xml"), """
+            <Root><EVENT><EID>E1</EID></EVENT><AEVEN><NUM_1>H-1</NUM_1></AEVEN>
+              <UN_HI_LIST><UN_HI><EID>E1</EID><UNID>M1</UNID></UN_HI><UN_HI><EID>E1</EID><UNID>M2</UNID></UN_HI></UN_HI_LIST></Root>
+            """);
+        var start = DateTime.UtcNow;
+
+        await host.Start(CadAgentHost.Connector(1, "HEXAGON_XML", new() { ["directory"] = folder, ["require_closed"] = null, ["use_first_common_event_call"] = null }));
+        await host.WaitForRun(1, start);
+
+        var responders = Newtonsoft.Json.Linq.JObject.Parse(host.Cloud.Uploads.Single().Body)["Responders"]!;
+        Assert.Equal(["M1", "M2"], responders.Select(r => r["UnitName"]!.ToString()));
+    }
 }

@@ -469,9 +469,10 @@ namespace ObmeNo.Connectors.CAD
                 {
                     string? unitEid = XmlUtils.Value(unitHistoryEntry, "EID");
                     if (unitEid == null) { continue; }
-                    // Unit history rows are keyed by their EID. The first row for a key creates
+                    // Unit history rows are keyed by their EID and UNID. The first row for a key creates
                     // the responder, and later rows fill in status times on it.
-                    var responder = incidentRecord.Responders.Where(x => x.IncidentId == unitEid).FirstOrDefault();
+                    string? unitName = XmlUtils.Value(unitHistoryEntry, "UNID");
+                    var responder = incidentRecord.Responders.Where(x => x.IncidentId == unitEid && x.UnitName == unitName).FirstOrDefault();
                     if (responder == null)
                     {
                         string? personnelID = XmlUtils.Value(unitHistoryEntry, "UN_HI_PERSL_LIST", "UN_HI_PERSL", "EMPID");
