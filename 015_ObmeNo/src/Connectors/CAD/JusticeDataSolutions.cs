@@ -137,8 +137,8 @@ public class JusticeDataSolutions : CADConnectorJob
                                            a.agencytype                                       AS "AgencyType",
                                            Concat(c.calldate, ' ', timereceived) :: timestamp AS "IncidentDate",
                                            c.calldispocode                                    AS "Disposition",
-                                           Coalesce(Concat(ad.block, ' ', ad.streetdir, ' ', ad.street, ' ',
-                                           ad.streettype), c.locationcode)                    AS "Location",
+                                           Coalesce(NULLIF(TRIM(Concat(ad.block, ' ', ad.streetdir, ' ', ad.street, ' ',
+                                           ad.streettype)), ''), c.locationcode)              AS "Location",
                                            NULL                                               AS "Priority",
                                            c.latitude                                         AS "Latitude",
                                            c.longitude                                        AS "Longitude",
@@ -149,7 +149,7 @@ public class JusticeDataSolutions : CADConnectorJob
                                            NULL                                               AS "CallReceivedtime",
                                            NULL                                               AS "CallPickupTime",
                                            NULL                                               AS "CallHangupTime",
-                                           Concat(c.cleardate, ' ', timecleared) :: timestamp AS "ClosedAt",
+                                           {CombinedTimestamp("c.cleardate", "timecleared")} AS "ClosedAt",
                                            c.comment                                          AS "Metadata"
                                     FROM   tdt_recman.callmaster c
                                            INNER JOIN tdt_core.agency a
@@ -260,7 +260,7 @@ public class JusticeDataSolutions : CADConnectorJob
         return await DoPlainUpload(incidentRecords.Values, lastRunData);
     }
 
-    // Concatenates a callofficer date column and a time column into one timestamp. Blank or NULL inputs
+    // Concatenates a date column and a time column into one timestamp. Blank or NULL inputs
     // stay NULL, so a responder who was never on scene reads as NULL rather than aborting the whole query.
     internal static string CombinedTimestamp(string dateColumn, string timeColumn) =>
         $"CASE WHEN NULLIF(TRIM({dateColumn}::text), '') IS NULL OR NULLIF(TRIM({timeColumn}::text), '') IS NULL " +
