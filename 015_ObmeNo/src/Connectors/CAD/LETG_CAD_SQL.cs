@@ -305,7 +305,7 @@ public class LETG_CAD_SQL : CADConnectorJob
                 SELECT TOP (1) cl.HouseNumber, cl.StreetName, cl.Suffix, cl.City, cl.Latitude, cl.Longitude
                 FROM CADLocation cl
                 WHERE cl.CADEventID = ce.ID
-                ORDER BY cl.CreateDT ASC
+                ORDER BY cl.CreateDT DESC
             ) cl
             -- OUTER APPLY TOP 1 prevents row multiplication when an event has multiple callers or case numbers.
             OUTER APPLY (
