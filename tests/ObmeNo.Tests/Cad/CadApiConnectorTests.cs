@@ -94,6 +94,27 @@ public sealed class CadApiConnectorTests
             await Task.Delay(100);
 
         Assert.Equal("WS-7", Newtonsoft.Json.Linq.JObject.Parse(Assert.Single(uploads).Trim())["CallPosition"]!.ToString());
+    public async Task ASpillmanConnectorUploadsEveryCallOfAResponseThatRepeatsOne()
+    {
+        var closed = DateTime.Now.AddHours(-1).ToString("HH:mm:ss MM/dd/yyyy");
+        string Call(string number) =>
+            $"<CADMasterCallTable><RecordNumber>{number}</RecordNumber><CADCallHistoryTable><WhenCallWasClosed>{closed}</WhenCallWasClosed></CADCallHistoryTable></CADMasterCallTable>";
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        await using var server = builder.Build();
+        server.MapPost("/spillman", async (HttpRequest request) => Results.Text("<PublicSafetyEnvelope><PublicSafety><Response>"
+            + ((await new StreamReader(request.Body).ReadToEndAsync()).Contains("CADCallCommentsTable") ? "" : Call("1") + Call("1") + Call("2"))
+            + "</Response></PublicSafety></PublicSafetyEnvelope>", "text/xml"));
+        await server.StartAsync();
+
+        using var host = new CadAgentHost();
+        var start = DateTime.UtcNow;
+        await host.Start(CadAgentHost.Connector(1, "MOTOROLA_SPILLMAN",
+            new() { ["spillman.host"] = server.Urls.First() + "/spillman", ["spillman.user"] = "u", ["spillman.password"] = "p" }));
+        await host.WaitForRun(1, start);
+
+        var lines = Assert.Single(host.Cloud.Uploads).Body.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(["1", "2"], lines.Select(l => Newtonsoft.Json.Linq.JObject.Parse(l)["SysId"]!.ToString()).Order());
     }
 
     /// <summary>The agent with its own state folder and the cloud's hosts at <paramref name="cloud"/>.</summary>

@@ -431,9 +431,9 @@ public class MotorolaSpillman : CADConnectorJob
                     incident.Notes.AddRange(recordNotes[sysId]);
                 }
 
-                // Add throws on a duplicate record number; the outer catch then stops the loop,
-                // and only the incidents collected so far are uploaded.
-                incidents.Add(incident.SysId, incident);
+                // A repeated record number keeps the first incident collected for it.
+                if (!incidents.TryAdd(incident.SysId, incident))
+                    Logger.Warning("Duplicate record number {SysId} in response; keeping the first occurrence", incident.SysId);
             }
 
             var notesCount = incidents.Values.Count(x => x.Notes.Count > 0);
