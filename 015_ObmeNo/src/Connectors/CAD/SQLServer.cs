@@ -152,13 +152,17 @@ public class SQLServer(IHttpClientFactory httpClientFactory, ILogger logger, App
         }
 
         // Every query in this block reads #callIds, a local temp table that is visible only to the
-        // session that created it. All of these queries must therefore run on this same open
-        // connection, and the table must already exist in that session before this point.
+        // session that created it. The table is created and filled at the start of this block,
+        // so all of these queries must run on this same open connection.
         if (incidentRecords.Any())
         {
             // Temp Table of CallIds
             try
             {
+                await connection.ExecuteAsync("CREATE TABLE #callIds (CallID NVARCHAR(MAX))");
+                await connection.ExecuteAsync("INSERT INTO #callIds (CallID) VALUES (@CallID)",
+                    incidentRecords.Keys.Select(k => new { CallID = k }));
+
                 string callIdQuery = @"SELECT
 	                cu.CallID AS 'IncidentId',
 	                p.IDNumber AS 'PersonnelId',
