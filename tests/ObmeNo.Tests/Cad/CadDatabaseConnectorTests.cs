@@ -110,19 +110,16 @@ public class CadDatabaseConnectorTests
         await using (var db = new OdbcConnection(server.ConnectionString))
         {
             db.Open();
-            // The calls query reads its hour unit as a bare word and its dates through GETDATE and DATEADD.
             foreach (var sql in new[]
             {
                 $"DROP DATABASE IF EXISTS {database}", $"CREATE DATABASE {database}", $"USE {database}",
-                "CREATE TABLE call_reporting (`Call Number` text, `Actual Call Type` text, `Call Type` text, `Date Time Reported` datetime, Location text, `Call Source` text, `Call Taker` text, `Call Taker Desc` text, `Police Agency` text, `Police Priority` text, Disposition text, `Fire Agency` text, `Fire Priority` text, `Fire Disposition` text, `Ambulance Agency` text, `Ambulance Priority` text, `Ambulance Disposition` text, `Other Agency` text, `Other Priority` text, `Other Disposition` text, `RP PHONE` text, `RP Work Phone` text, `RP Cell Phone` text, hour text DEFAULT 'hour')",
+                "CREATE TABLE call_reporting (`Call Number` text, `Actual Call Type` text, `Call Type` text, `Date Time Reported` datetime, Location text, `Call Source` text, `Call Taker` text, `Call Taker Desc` text, `Police Agency` text, `Police Priority` text, Disposition text, `Fire Agency` text, `Fire Priority` text, `Fire Disposition` text, `Ambulance Agency` text, `Ambulance Priority` text, `Ambulance Disposition` text, `Other Agency` text, `Other Priority` text, `Other Disposition` text, `RP PHONE` text, `RP Work Phone` text, `RP Cell Phone` text)",
                 "CREATE TABLE cadlog (`Call Number` text, `Transaction Code` text, `Date Time Stamp` datetime, `Workstation Number` text, `Unit ID` text, `User Id` text)",
                 "CREATE TABLE call_reporting_remarks (`Call Number` text, `Remark Number` text, Remark text, `Date Time Updated` datetime, `Updated By` text)",
                 "CREATE TABLE call_reporting_units (`Call Number` text, `Unit ID` text, `Officer 1` text, `Officer 2` text, `Date Time Dispatched` datetime, `Time Enroute` datetime, `Time Arrived` datetime, `Time Cleared` datetime)",
-                "CREATE FUNCTION GETDATE() RETURNS datetime NOT DETERMINISTIC RETURN NOW()",
-                "CREATE FUNCTION DATEADD(unit text, n int, d datetime) RETURNS datetime DETERMINISTIC RETURN IF(unit = 'hour', d + INTERVAL n HOUR, NULL)",
                 "INSERT INTO call_reporting (`Call Number`, `Actual Call Type`, `Police Agency`, `Police Priority`, Disposition, `Ambulance Agency`, `Ambulance Priority`, `Ambulance Disposition`, `RP Cell Phone`) VALUES ('S1', 'FIGHT', 'SPD', '2', 'RPT', 'EMS', '1', 'TX', '555'), ('S2', 'NOISE', 'SPD', '3', 'GOA', NULL, NULL, NULL, NULL)",
-                "INSERT INTO cadlog VALUES ('S1', '215', NOW(), 'WS1', 'U1', 'd1'), ('S1', '223', NOW(), 'WS1', NULL, 'd1'), ('S1', '171', NOW(), NULL, 'U1', 'd1'), ('S2', '215', NOW(), 'WS2', NULL, 'd2'), ('S2', '203', NOW() - INTERVAL 3 HOUR, 'WS2', NULL, 'd2')",
-                "INSERT INTO call_reporting_units (`Call Number`, `Unit ID`, `Officer 1`, `Officer 2`) VALUES ('S1', 'U1', 'A', 'B')",
+                "INSERT INTO cadlog VALUES ('S1', '215', NOW(), 'WS1', 'U1', 'd1'), ('S1', '223', NOW(), 'WS1', NULL, 'd1'), ('S1', '171', NOW(), NULL, 'U1', 'd1'), ('S1', '171', NOW(), NULL, 'U2', 'd1'), ('S2', '215', NOW(), 'WS2', NULL, 'd2'), ('S2', '203', NOW() - INTERVAL 3 HOUR, 'WS2', NULL, 'd2')",
+                "INSERT INTO call_reporting_units (`Call Number`, `Unit ID`, `Officer 1`, `Officer 2`) VALUES ('S1', 'U1', 'A', 'B'), ('S1', 'U2', 'C', NULL)",
                 "INSERT INTO call_reporting_remarks VALUES ('S1', '1', 'crowd', NOW(), 'ct1')"
             })
                 await db.ExecuteAsync(sql);
@@ -139,7 +136,7 @@ public class CadDatabaseConnectorTests
         var s1 = Newtonsoft.Json.Linq.JObject.Parse(host.Cloud.Uploads.Single().Body);
         Assert.Equal(("S1", "SPD,EMS", "Police,Ambulance", "2,1", ",,555", "WS1"), (s1["SysId"]!.ToString(), s1["Agency"]!.ToString(),
             s1["AgencyType"]!.ToString(), s1["Priority"]!.ToString(), s1["CallerNumber"]!.ToString(), s1["CallPosition"]!.ToString()));
-        Assert.Equal("A,B", s1["Responders"]![0]!["PersonnelId"]!.ToString());
+        Assert.Equal(["A,B", "C"], s1["Responders"]!.Select(r => r["PersonnelId"]!.ToString()).Order());
         Assert.Equal("crowd", s1["Notes"]![0]!["Note"]!.ToString());
     }
 }

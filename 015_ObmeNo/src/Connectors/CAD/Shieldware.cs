@@ -97,7 +97,7 @@ public class Shieldware(IHttpClientFactory httpClientFactory, ILogger logger, Ap
                     -- 203: Filed; 223: Closed
                     AND finished.`transaction code` IN ('203','223')
                 WHERE
-                    finished.`Date Time Stamp` > DATEADD(hour, -2, GETDATE())
+                    finished.`Date Time Stamp` > DATE_SUB(NOW(), INTERVAL 2 HOUR)
 
             """;
 
@@ -203,7 +203,7 @@ public class Shieldware(IHttpClientFactory httpClientFactory, ILogger logger, Ap
                      SELECT
                          l.`Call number` AS 'IncidentId',
                          l.`Unit Id` AS 'UnitName',
-                         CONCAT(u.`Officer 1`, ',', u.`Officer 2`) AS 'PersonnelId',
+                         CONCAT_WS(',', u.`Officer 1`, u.`Officer 2`) AS 'PersonnelId',
                          l.`User Id` AS 'DispatchedBy',
                          u.`Date Time Dispatched` AS 'DispatchedAt',
                          u.`Time Enroute` AS 'EnrouteAt',
