@@ -94,7 +94,17 @@ public class SouthernSoftware(
             // Delete files if configured
             if (uploadingSucceeded && (connectorConfig?.DeleteFiles ?? false))
             {
-                this.DeleteProcessedFiles(incidentRecords);
+                try
+                {
+                    using var deleteConnection = IsNetworkShare(connectorConfig!.Directory)
+                        ? new ConnectToSharedFolder(connectorConfig.Directory, new NetworkCredential(connectorConfig.Username, connectorConfig.Password))
+                        : null;
+                    this.DeleteProcessedFiles(incidentRecords);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Warning(ex, "Could not connect to {Directory} to delete processed files", connectorConfig!.Directory);
+                }
             }
 
             // The checkpoint advances only when the upload succeeded and at least one incident had
@@ -213,7 +223,7 @@ public class SouthernSoftware(
             var networkShareAccessCredentials = new NetworkCredential(config.Username, config.Password);
             Logger.Debug("Connecting to network share {Directory} as {Username}", config.Directory, config.Username);
             // The share connection is held only for the duration of reading. Later file deletion
-            // runs after it has been disposed.
+            // opens its own connection.
             using var networkConnection = new ConnectToSharedFolder(config.Directory, networkShareAccessCredentials);
             Logger.Verbose("Successfully connected to network share {Directory}", config.Directory);
             var localIncidents = this.ProcessDirectory(config, noteIncludeInitialComment);
@@ -345,9 +355,18 @@ public class SouthernSoftware(
 
     private SouthernSoftwareParsedIncidentSnapshot? ParseXmlSnapshot(string filePath, ConnectorConfig config, bool noteIncludeInitialComment)
     {
-        // A malformed file throws here and the exception is not caught per file. It aborts the
-        // whole directory pass, and records parsed so far in ProcessDirectory are discarded.
-        var xmlDoc = XDocument.Load(filePath);
+        // A malformed or unreadable file is logged and skipped so the rest of the directory pass
+        // continues.
+        XDocument xmlDoc;
+        try
+        {
+            xmlDoc = XDocument.Load(filePath);
+        }
+        catch (Exception ex) when (ex is System.Xml.XmlException or IOException)
+        {
+            Logger.Warning(ex, "Skipping unreadable XML file {filePath}", filePath);
+            return null;
+        }
         var root = xmlDoc.Root;
 
         if (root == null)
