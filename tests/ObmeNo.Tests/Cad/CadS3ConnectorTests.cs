@@ -11,7 +11,7 @@ public class CadS3ConnectorTests
     private const string Key = "synthetic-ready/run1/cad.jsonl";
 
     /// <summary>The S3 calls the connector makes, path-style, for one bucket holding <see cref="Key"/>.</summary>
-    private static async Task ServeBucket(HttpListener listener, List<string> deleted)
+    private static async Task ServeBucket(HttpListener listener, List<string> deleted, string between)
     {
         while (listener.IsListening)
         {
@@ -22,8 +22,9 @@ public class CadS3ConnectorTests
             {
                 "GET" when path == "/cad-bucket" || path == "/cad-bucket/" =>
                     $"""<ListBucketResult xmlns="http://s3.amazonaws.com/doc/2006-03-01/"><Name>cad-bucket</Name><KeyCount>1</KeyCount><IsTruncated>false</IsTruncated><Contents><Key>{Key}</Key><Size>1</Size></Contents></ListBucketResult>""",
-                "GET" => """
+                "GET" => $$"""
                     {"sysId":"S3-1","number":"1","closedAt":"2026-01-02T04:01:00"}
+                    {{between}}
                     {"sysId":"S3-2","number":"2","closedAt":"2026-01-02T04:02:00"}
                     """,
                 _ => null
@@ -35,8 +36,11 @@ public class CadS3ConnectorTests
         }
     }
 
-    [Fact]
-    public async Task TheS3ConnectorUploadsTheStagedRecordsAndDeletesTheirFile()
+    /// <summary>Every valid record of the file is uploaded, also when a line between them is <paramref name="between"/>.</summary>
+    [Theory]
+    [InlineData("")]
+    [InlineData("""{"sysId":"S3-9","number":""")]
+    public async Task TheS3ConnectorUploadsTheStagedRecordsAndDeletesTheirFile(string between)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -45,7 +49,7 @@ public class CadS3ConnectorTests
         using var listener = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
         listener.Start();
         var deleted = new List<string>();
-        var serving = ServeBucket(listener, deleted);
+        var serving = ServeBucket(listener, deleted, between);
         Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL", $"http://127.0.0.1:{port}");
         Environment.SetEnvironmentVariable("AWS_ACCESS_KEY_ID", "test");
         Environment.SetEnvironmentVariable("AWS_SECRET_ACCESS_KEY", "test");

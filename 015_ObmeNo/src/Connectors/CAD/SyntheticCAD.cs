@@ -69,9 +69,18 @@ public class SyntheticCAD : CADConnectorJob
 
                 foreach (string line in content.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 {
-                    // A line that is not valid JSON throws and abandons the rest of that file.
+                    // A line that is not valid JSON is logged and skipped, and the rest of the file is still read.
                     // Records already added from the file are kept and uploaded.
-                    CADIncidentRecord? incident = JsonSerializer.Deserialize<CADIncidentRecord>(line, JsonOptions);
+                    CADIncidentRecord? incident;
+                    try
+                    {
+                        incident = JsonSerializer.Deserialize<CADIncidentRecord>(line, JsonOptions);
+                    }
+                    catch (JsonException ex)
+                    {
+                        Logger.Warning(ex, "Skipping malformed CAD record in {Key}", key);
+                        continue;
+                    }
                     if (incident?.SysId == null)
                     {
                         Logger.Warning("Skipping malformed CAD record in {Key}", key);
