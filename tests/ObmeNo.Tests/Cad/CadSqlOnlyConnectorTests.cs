@@ -43,4 +43,24 @@ public class CadSqlOnlyConnectorTests
         Assert.Null(i3.Number);
         Assert.Equal("LAW/EMS", i3.AgencyType);
     }
+
+    [Fact]
+    public void AStoredProcedureRowRepeatedOrWithoutACallIdLeavesOneIncidentPerCall()
+    {
+        var tyler = new TylerNewWorldEnterprise(null!, Serilog.Core.Logger.None, null!, null!);
+        var config = new TylerNewWorldEnterprise.Config
+        {
+            ActionId = "1", UseAgencyDescriptionFn = false, AgencyFnDbPrefix = null, BeatAreaTypeId = null, UseOriDescription = false,
+            UseOriDepartment = false, AppendORIID = false, LastTime = null, QueryIntervals = null, IgnoreIncludedAgencies = true,
+            IncludedAgencies = [], IncludeExtraTimes = false, IncludeNatureOfCall = false, NatureLineDestination = "note",
+            IncludePremiseAlerts = false, UseNameForNoteBy = false, UseIncidentUserIdAsCallTakerId = false, IncludeInitialLocation = false,
+            UseClassOfServiceAsCallSource = false, StoredProcedure = "sollevia", CommandTimeout = null, TrainingCadNullIncident = false,
+            UseInitialIncidentType = false, IncludeCallsWithoutIncident = false
+        };
+
+        var incidents = tyler.BuildIncidentsFromIdiosyncratic(config, [new() { SysId = "1" }, new() { SysId = "1" }, new() { SysId = null }, new() { SysId = "2" }],
+            [], [], null, null);
+
+        Assert.Equal(["1", "2"], incidents.Select(i => i.SysId));
+    }
 }

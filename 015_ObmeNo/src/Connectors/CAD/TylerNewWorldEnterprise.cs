@@ -806,7 +806,7 @@ public class TylerNewWorldEnterprise : CADConnectorJob
 
         // This id list is shared by the responder, note, alert, initial-location and action
         // queries, so all of them are limited to the calls being uploaded.
-        var idsParam = new { Ids = incidents.Select(x => x.SysId) };
+        var idsParam = new { Ids = incidents.Select(x => x.SysId!).ToList() };
 
         if (config.UseIncidentUserIdAsCallTakerId)
         {
@@ -849,7 +849,7 @@ public class TylerNewWorldEnterprise : CADConnectorJob
         // whose failure aborts the run.
         try
         {
-            var queriedResponders = (await LoggedQuery<CADIncidentResponder>(connection, RespondersQuery, idsParam, config.CommandTimeout)).ToList();
+            var queriedResponders = await QueryByIdChunks<CADIncidentResponder>(connection, RespondersQuery, "Ids", idsParam.Ids, config.CommandTimeout);
             var responderUsersById = await QueryUsers(queriedResponders.Where(r => r.DispatchedBy != null).Select(r => r.DispatchedBy!), connection, config.CommandTimeout);
             foreach (var responder in queriedResponders)
                 responder.DispatchedBy = LoginIdOrRaw(responder.DispatchedBy, responderUsersById);
@@ -863,7 +863,7 @@ public class TylerNewWorldEnterprise : CADConnectorJob
         IEnumerable<CADIncidentRecordNote> notes = Enumerable.Empty<CADIncidentRecordNote>();
         try
         {
-            var queriedNotes = (await LoggedQuery<CADIncidentRecordNote>(connection, NotesQuery, idsParam, config.CommandTimeout)).ToList();
+            var queriedNotes = await QueryByIdChunks<CADIncidentRecordNote>(connection, NotesQuery, "Ids", idsParam.Ids, config.CommandTimeout);
             if (config.UseNameForNoteBy)
             {
                 var noteUsersById = await QueryUsers(queriedNotes.Where(n => n.NoteBy != null).Select(n => n.NoteBy!), connection, config.CommandTimeout);
@@ -882,7 +882,7 @@ public class TylerNewWorldEnterprise : CADConnectorJob
         {
             try
             {
-                var queriedAlerts = (await LoggedQuery<Alert>(connection, PremiseAlertsQuery, idsParam, config.CommandTimeout)).ToList();
+                var queriedAlerts = await QueryByIdChunks<Alert>(connection, PremiseAlertsQuery, "Ids", idsParam.Ids, config.CommandTimeout);
                 var alertUsersById = await QueryUsers(queriedAlerts.Where(a => a.LoginId != null).Select(a => a.LoginId!), connection, config.CommandTimeout);
                 foreach (var alert in queriedAlerts)
                     alert.LoginId = LoginIdOrRaw(alert.LoginId, alertUsersById);
@@ -917,7 +917,7 @@ public class TylerNewWorldEnterprise : CADConnectorJob
             try
             {
                 // Tuple columns map by position: CallID, InitialLocation, LogDateTime.
-                var locationChangeRecords = (await LoggedQuery<(string CallID, string InitialLocation, DateTime? LogDateTime)>(connection, initialLocationQuery, idsParam, config.CommandTimeout)).ToList();
+                var locationChangeRecords = await QueryByIdChunks<(string CallID, string InitialLocation, DateTime? LogDateTime)>(connection, initialLocationQuery, "Ids", idsParam.Ids, config.CommandTimeout);
                 // The earliest location-change row per call is used.
                 var firstLocationByCallId = locationChangeRecords
                     .GroupBy(r => r.CallID)
@@ -1461,7 +1461,7 @@ public class TylerNewWorldEnterprise : CADConnectorJob
         var results = new List<ActionLogEntry>();
         try
         {
-            results = (await LoggedQuery<ActionLogEntry>(connection, query, new { SysIds = sysIds }, commandTimeout)).ToList();
+            results = await QueryByIdChunks<ActionLogEntry>(connection, query, "SysIds", sysIds, commandTimeout);
         }
         catch (Exception ex)
         {
@@ -1677,7 +1677,9 @@ public class TylerNewWorldEnterprise : CADConnectorJob
             }
 
             return incident;
-        }).ToDictionary(incident => incident.SysId!);
+        }).Where(incident => incident.SysId != null)
+            .GroupBy(incident => incident.SysId!)
+            .ToDictionary(g => g.Key, g => g.First());
 
         var appliedInitialTypeCount = ApplyIncidentTypePreference(finalIncidents.Values, config.UseInitialIncidentType);
         if (config.UseInitialIncidentType && finalIncidents.Count > 0)

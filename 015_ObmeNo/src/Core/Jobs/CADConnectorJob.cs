@@ -460,6 +460,23 @@ namespace ObmeNo.Core.Jobs
         }
 
         /// <summary>
+        /// <see cref="LoggedQuery{T}"/> over a long id list, bound to the list parameter
+        /// <paramref name="paramName"/>. SQL Server accepts at most 2100 parameters per command, so
+        /// the ids are sent in batches of 2000 and the rows of all batches are returned together.
+        /// </summary>
+        protected async Task<List<T>> QueryByIdChunks<T>(IDbConnection connection, string query, string paramName, IEnumerable<string> ids, int? commandTimeout = null, LogEventLevel logFail = LogEventLevel.Error)
+        {
+            var results = new List<T>();
+            foreach (var chunk in ids.Chunk(2000))
+            {
+                var parameters = new Dapper.DynamicParameters();
+                parameters.Add(paramName, chunk);
+                results.AddRange(await LoggedQuery<T>(connection, query, parameters, commandTimeout, logFail));
+            }
+            return results;
+        }
+
+        /// <summary>
         /// This method fills the field relatedSysId in the incident data with the SysId of an
         /// earlier logged record that has the same correlationKey and a different SysId
         /// </summary>
