@@ -1,6 +1,8 @@
 using System.Data.Odbc;
 using Dapper;
+using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
+using Quartz;
 using Xunit;
 
 namespace ObmeNo.Tests.Cad;
@@ -64,6 +66,9 @@ public class CadDatabaseConnectorTests
     /// <summary>JUSTICE_DATA_SOLUTIONS with a call that is still open and has no address row.</summary>
     [CadServerFact("CAD_TEST_POSTGRES")]
     public async Task ThePostgreSqlConnectorUploadsAnOpenCallWithoutAddressAtItsLocationCode()
+    /// <summary>VERSATERM's views-mode backfill on a fresh database of the server CAD_TEST_POSTGRES names.</summary>
+    [CadServerFact("CAD_TEST_POSTGRES")]
+    public async Task TheViewsBackfillUploadsNothingWhileItsUnitsCannotBeRead()
     {
         var server = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("CAD_TEST_POSTGRES"));
         var database = "cad" + Guid.NewGuid().ToString("N")[..8];
@@ -96,6 +101,33 @@ public class CadDatabaseConnectorTests
 
         var j3 = Newtonsoft.Json.Linq.JObject.Parse(host.Cloud.Uploads.Single().Body);
         Assert.Equal(("J3", "MALL"), (j3["SysId"]!.ToString(), j3["Location"]!.ToString()));
+        await using var db = new NpgsqlConnection(server.ConnectionString);
+        await db.ExecuteAsync("""
+            CREATE TABLE sollevia_calls(sysid text, "Number" text, "IncidentType" text, "CallerNumber" text, "CallerName" text, "Agency" text,
+              "AgencyType" text, incidentdate timestamp, "Disposition" text, "Location" text, "Latitude" text, "Longitude" text, "CallPosition" text,
+              "CallTakerId" text, "CallTakerName" text, "CallSource2" text, "CallReceivedTime" timestamp, "CallPickupTime" timestamp,
+              "CallHangupTime" timestamp, "ClosedAt" timestamp);
+            CREATE TABLE sollevia_remarks("NoteId" int, sysid text, "Note" text, "NoteBy" text, "NoteAt" timestamp);
+            INSERT INTO sollevia_calls (sysid, "Number", "ClosedAt") VALUES ('V1', '26-1', '2026-01-01 10:00');
+            """);
+        using var host = new CadAgentHost();
+        var start = DateTime.UtcNow;
+
+        await host.Start(CadAgentHost.Connector(7, "VERSATERM", new() { ["db.host"] = $"{server.Host}:{server.Port}", ["db.user"] = server.Username!,
+            ["db.password"] = server.Password!, ["db.database"] = database, ["querytype.useviews"] = "true", ["query.time_fixed"] = "true",
+            ["query.time_begin"] = "2026-01-01 00:00", ["query.time_end"] = "2026-01-02 00:00" }));
+        var failed = await host.WaitForRun(7, start);
+        Assert.Empty(host.Cloud.Uploads);
+
+        await db.ExecuteAsync("""
+            CREATE TABLE sollevia_units(sysid text, "PersonnelId" text, "UnitName" text, "DispatcherId" text, "DispatchedAt" timestamp,
+              "EnrouteAt" timestamp, "ArrivedAt" timestamp, "ClearedAt" timestamp);
+            INSERT INTO sollevia_units (sysid, "UnitName") VALUES ('V1', 'E1');
+            """);
+        await host.Services.GetRequiredService<IScheduler>().TriggerJob(new JobKey("VERSATERM:7", "Connectors"));
+        await host.WaitForRun(7, failed.LastRunEndAt!.Value);
+        var v1 = Newtonsoft.Json.Linq.JObject.Parse(host.Cloud.Uploads.Single().Body);
+        Assert.Equal("E1", v1["Responders"]![0]!["UnitName"]!.ToString());
     }
 
     /// <summary>SHIELDWARE through its default ODBC driver name on the MySQL-dialect server CAD_TEST_MARIADB names

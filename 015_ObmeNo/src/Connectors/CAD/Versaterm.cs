@@ -949,6 +949,7 @@ public class Versaterm : CADConnectorJob
                     }
                     catch (Exception e)
                     {
+                        unitsQueryFailed = true;
                         Logger.Error("Error executing sollevia_units query: {e}", e);
                     }
 
@@ -981,6 +982,7 @@ public class Versaterm : CADConnectorJob
                     }
                     catch (Exception e)
                     {
+                        notesQueryFailed = true;
                         Logger.Error("Error executing sollevia_remarks query: {e}", e);
                     }
                 }
