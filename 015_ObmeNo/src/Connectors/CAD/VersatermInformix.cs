@@ -31,7 +31,8 @@ public class VersatermInformix : CADConnectorJob
     }
 
     /// <summary>
-    /// Pulls incidents closed in the last 30 minutes from both the cc_* and cl_* table families,
+    /// Pulls incidents closed since the saved start point (or in the last 30 minutes when none is
+    /// saved) from both the cc_* and cl_* table families,
     /// attaches notes and units, then uploads. Overlapping windows across runs rely on the upload
     /// step to handle repeats.
     /// </summary>
@@ -65,10 +66,15 @@ public class VersatermInformix : CADConnectorJob
 
         try
         {
-            // The 30-minute window is computed by the database clock (CURRENT), not this host's
-            // clock. Only the cc branch filters out retro-added records.
+            // Without a saved start point, the 30-minute window is computed by the database clock
+            // (CURRENT), not this host's clock. Only the cc branch filters out retro-added records.
+            var sinceCc = LastClosedTimeQueriedValue.HasValue ? "?sinceCc?" : "(CURRENT - 30 UNITS MINUTE)";
+            var sinceCl = LastClosedTimeQueriedValue.HasValue ? "?sinceCl?" : "(CURRENT - 30 UNITS MINUTE)";
+            var queryParams = LastClosedTimeQueriedValue is { } since
+                ? new { sinceCc = since, sinceCl = since }
+                : null;
             var cadQuery =
-                """
+                $"""
                 select 
                     trim(cc.rin) as SysId,
                     cc.jurisdiction || cc.occ_year || '-' || cc.occ_num as Number,
@@ -101,7 +107,7 @@ public class VersatermInformix : CADConnectorJob
                 where 
                     nvl(cs.cc_relation,'null') in ('null', '+') 
                     and cs.retro_add = 'N' 
-                    and cs.clear_time >= (CURRENT - 30 UNITS MINUTE)
+                    and cs.clear_time >= {sinceCc}
                 union all
                 select 
                     trim(cl.rin) as SysId,
@@ -133,10 +139,10 @@ public class VersatermInformix : CADConnectorJob
                     left outer join trans t on t.tab_name = 'how_received' and cl.how_received = t.code
                 where 
                     nvl(cl.cl_relation,'null') in ('null', '+') 
-                    and cl.clear_time >= (CURRENT - 30 UNITS MINUTE);
+                    and cl.clear_time >= {sinceCl};
                 """;
             Logger.Verbose("Executing incidents query: {query}", cadQuery);
-            var queriedIncidents = await connection.QueryAsync<CADIncidentRecord>(cadQuery);
+            var queriedIncidents = await connection.QueryAsync<CADIncidentRecord>(cadQuery, queryParams);
             // Rows with no SysId are dropped, and duplicate SysIds keep only the first row, so
             // later lookups by incident id hit at most one record.
             incidentRecords = queriedIncidents
