@@ -45,6 +45,7 @@ namespace ObmeNo.Connectors.Diagnostic
     private readonly MonitoringConfiguration _monitoringConfiguration;
     private CancellationTokenSource _cancellationTokenSource;
     private readonly SemaphoreSlim _stopLock;
+    private readonly SemaphoreSlim _startLock;
     private bool _disposed;
     private readonly StartOutcomeTracker _startOutcome;
 
@@ -74,6 +75,8 @@ namespace ObmeNo.Connectors.Diagnostic
     // Per-window timers for scheduled collection windows
     private readonly List<(ScheduledWindow Window, Timer StartTimer, Timer EndTimer)> _scheduledWindowTimers;
     private readonly object _windowTimersLock;
+    // IDs of scheduled windows whose start action has already run; guarded by _windowTimersLock
+    private readonly HashSet<string> _startedWindowIds;
 
     public DiagnosticConnector(AppConnectService appConnectService, DataAgentConfiguration dataAgentConfiguration,
       MonitoringConfiguration monitoringConfiguration, StartupArgs startupArgs, ILogger logger)
@@ -85,12 +88,14 @@ namespace ObmeNo.Connectors.Diagnostic
       _monitoringConfiguration = monitoringConfiguration;
       _cancellationTokenSource = new CancellationTokenSource();
       _stopLock = new SemaphoreSlim(1, 1);
+      _startLock = new SemaphoreSlim(1, 1);
       _startOutcome = new StartOutcomeTracker();
       _captureDevices = new List<ILiveDevice>();
       _writerLock = new object();
       _rotationLock = new SemaphoreSlim(1, 1);
       _scheduledWindowTimers = new List<(ScheduledWindow, Timer, Timer)>();
       _windowTimersLock = new object();
+      _startedWindowIds = new HashSet<string>();
     }
 
     StartOutcome IReportsStartOutcome.LatestStartOutcome => _startOutcome.Latest;
@@ -173,6 +178,8 @@ namespace ObmeNo.Connectors.Diagnostic
     {
       _logger.Information("Stopping Diagnostic Connector");
       CancelAllWindowTimers();
+      lock (_windowTimersLock)
+        _startedWindowIds.Clear();
       await StopInternalAsync().ConfigureAwait(false);
     }
 
@@ -323,8 +330,11 @@ namespace ObmeNo.Connectors.Diagnostic
           continue;
         }
 
-        // Fire resume immediately if the window is already in progress
-        if (window.StartAt <= now)
+        // Fire resume immediately if the window is already in progress and its start has not run yet
+        bool alreadyStarted;
+        lock (_windowTimersLock)
+          alreadyStarted = window.StartAt <= now && !_startedWindowIds.Add(window.Id);
+        if (window.StartAt <= now && !alreadyStarted)
         {
           _logger.Information("Resuming active scheduled window {WindowId} (started {StartAt})", window.Id, window.StartAt);
           // For a window that is already running, resume happens immediately and the start timer
@@ -337,7 +347,12 @@ namespace ObmeNo.Connectors.Diagnostic
         var endFireIn = window.EndAt - now;
 
         var startTimer = new Timer(
-          _ => _ = Task.Run(() => OnWindowStart(window, isResume: false)),
+          _ =>
+          {
+            lock (_windowTimersLock)
+              _startedWindowIds.Add(window.Id);
+            _ = Task.Run(() => OnWindowStart(window, isResume: false));
+          },
           null,
           startFireIn == System.Threading.Timeout.InfiniteTimeSpan ? -1L : (long)startFireIn.TotalMilliseconds,
           -1L);
@@ -473,6 +488,7 @@ namespace ObmeNo.Connectors.Diagnostic
           entry.EndTimer.Dispose();
           _scheduledWindowTimers.Remove(entry);
         }
+        _startedWindowIds.Remove(window.Id);
       }
     }
 
@@ -708,6 +724,7 @@ namespace ObmeNo.Connectors.Diagnostic
 
     private async Task<bool> StartCaptureAsync()
     {
+      await _startLock.WaitAsync().ConfigureAwait(false);
       try
       {
         // Stop any existing capture
@@ -762,6 +779,10 @@ namespace ObmeNo.Connectors.Diagnostic
         // The catch tears down any devices and writer that were partly opened.
         await StopInternalAsync().ConfigureAwait(false);
         return false;
+      }
+      finally
+      {
+        _startLock.Release();
       }
     }
 
