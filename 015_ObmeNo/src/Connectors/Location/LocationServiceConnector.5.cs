@@ -84,7 +84,7 @@ public partial class LocationServiceConnector : IServiceConnector, IVariableOpti
             
             if (!parseResult.Success)
             {
-                _logger.Warning("Failed to parse location data: {Error}. RawData: {RawData}", parseResult.Error, rawText);
+                _logger.Warning("Failed to parse location data: {Error}", parseResult.Error);
                 return;
             }
             
