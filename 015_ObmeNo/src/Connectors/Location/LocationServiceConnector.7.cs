@@ -81,7 +81,14 @@ namespace ObmeNo.Connectors.Location
 
             if (_pendingEarlyPhaseFallbacks.TryRemove(solleViaCallId, out var pending))
             {
-                pending.CancellationTokenSource.Cancel();
+                try
+                {
+                    pending.CancellationTokenSource.Cancel();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // The fallback task already finished and released its token source.
+                }
                 _logger.Debug("Canceled Early Phase Location for call {SolleViaCallId}: {Reason}", solleViaCallId, reason);
             }
 
