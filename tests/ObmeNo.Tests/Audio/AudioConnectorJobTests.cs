@@ -18,13 +18,16 @@ using ObmeNo.Connectors.TelephonyBuffer;
 using ObmeNo.Connectors;
 using ObmeNo.Connectors.AudioRecorder;
 using ObmeNo.Connectors.PELVIREL;
+using ObmeNo.Connectors.PELVIREL.Models;
 using ObmeNo.Connectors.RealtimeAudio;
 using ObmeNo.Connectors.SIPREC;
 using ObmeNo.Core;
 using ObmeNo.Core.Jobs;
+using ObmeNo.Core.Logging;
 using ObmeNo.Core.Monitoring;
 using ObmeNo.Models.AppConnect;
 using ObmeNo.Models.Data;
+using ObmeNo.Models.Realtime.Messages;
 using PacketDotNet;
 using Quartz;
 using SharpPcap;
@@ -35,6 +38,7 @@ using SolleVia.DataAgent.ConnectorContracts;
 using SolleVia.DataAgent.ConnectorContracts.SipRec;
 using Xunit;
 using Rec = SolleVia.SipRec.Core.Server;
+using Pelvirel = ObmeNo.Connectors.PELVIREL.Services;
 
 namespace ObmeNo.Tests.Audio;
 
@@ -432,6 +436,34 @@ public sealed class AudioRulesTests
 
         Assert.Equal(new ushort[] { 1, 2, 3 }, prefix);
         Assert.Equal(new ushort[] { 4, 5 }, tail);
+    }
+
+    [Fact]
+    public async Task PelvirelAudioSentWhileTheFirstConnectFailsGoesOutOnTheNextConnectAndTheCallDrains()
+    {
+        await using var cloud = new LoopbackCloud();
+        using var refusing = new TcpListener(IPAddress.Loopback, 0);
+        refusing.Start();
+        var args = new StartupArgs("agent", "token", "test", cloud.Url, $"http://127.0.0.1:{((IPEndPoint)refusing.LocalEndpoint).Port}");
+        using var manager = new Pelvirel.PelvirelWebSocketManager(Logger.None, args, new TelemetryHelper(new AgentNameEnricher()),
+            new ConnectorMetricsContext("pelvirel", "PELVIREL_AUDIO", "1.0.0", "tenant"));
+        var session = new PelvirelLrdiSession { MaxCtGuid = "g1", PositionId = "Pos1", AssistCallId = "assist-1" };
+
+        // The first connect is answered 503 only after a frame was sent while it was connecting.
+        var connecting = manager.ConnectForCallAsync(session);
+        using (var refused = await refusing.AcceptTcpClientAsync())
+        {
+            manager.SendRtpPacket(session, new RTPMessage { ParticipantId = "p1", DialogId = "d1", Encoding = "PCMU", Sequence = 1, Timestamp = 160, Data = [0xFF] });
+            await refused.GetStream().WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 503 Service Unavailable\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+            await connecting;
+        }
+        args.RealtimeHost = cloud.Url;
+        await manager.ConnectForCallAsync(session);
+        manager.NotifyCaptureComplete("g1");
+
+        Assert.True(await manager.WaitUntilDrainedAsync("g1", TimeSpan.FromSeconds(10)));
+        for (var i = 0; i < 100 && cloud.WebSocketTexts.IsEmpty; i++) await Task.Delay(50);
+        Assert.Contains(cloud.WebSocketTexts, t => t.Contains("\"rtp\"", StringComparison.OrdinalIgnoreCase));
     }
 
     private sealed class Refusal(Rec.SipRecCallAdmissionRejection rejection) : Rec.ISipRecCallAdmissionPolicy

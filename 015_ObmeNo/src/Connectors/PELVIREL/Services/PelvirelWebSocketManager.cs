@@ -247,7 +247,7 @@ public class PelvirelWebSocketManager : IWebSocketConnectionManager, IDisposable
         }
 
         CallState state = GetOrCreateState(session.MaxCtGuid);
-        if (state.Connection is { } connection)
+        if (state.Connection is { } connection && state.OpenTcs.Task.IsCompletedSuccessfully)
         {
             // Frames sent over a live connection are counted here and uncounted by
             // NotifyMessageSent, so drain completion depends on that callback firing once per
@@ -291,6 +291,15 @@ public class PelvirelWebSocketManager : IWebSocketConnectionManager, IDisposable
         // Counting after the enqueue means the count is 1 on the first buffered frame of a call,
         // which drives the "queued first RTP message" log.
         long bufferedCount = state.IncrementQueuedCount();
+        if (state.OpenTcs.Task.IsCompletedSuccessfully && state.Connection is { } openConnection)
+        {
+            // The connection opened and flushed while this frame was being buffered.
+            while (state.PreConnectionQueue.TryDequeue(out MessageBase? pending))
+            {
+                openConnection.Enqueue(pending);
+            }
+        }
+
         if (bufferedCount == 1)
         {
             _logger.Debug(
