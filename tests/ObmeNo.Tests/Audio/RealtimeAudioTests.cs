@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
+using NAudio.Wave;
 using ObmeNo.Configuration;
 using ObmeNo.Connectors.RealtimeAudio;
 using ObmeNo.Connectors.RealtimeAudio.Services;
@@ -78,6 +79,25 @@ public sealed class RealtimeAudioTests
 
         for (var i = 0; i < 300 && released.Count < 3; i++) await Task.Delay(10);
         Assert.Equal(new ushort[] { 10, 11, 12 }, released.ToArray());
+    }
+
+    [Fact]
+    public void WavRecordingKeepsTheAudioAfterTheRtpTimestampWraps()
+    {
+        var dir = Directory.CreateTempSubdirectory("obmeno-wav-").FullName;
+        var session = NewSession("wrap");
+        var taker = session.GetOrCreateParticipant("TAKER", "sip:taker@127.0.0.1");
+        var writer = new AudioFileWriter(new DataAgentConfiguration { DataPath = dir }, new RealtimeAudioConfiguration { EnableWavFileCreation = true }, Logger.None, session);
+        for (var i = 0; i < 1500; i++)
+            writer.WriteToWavFile(new RTPPacketInfo
+            {
+                Encoding = AudioEncodings.G711U, SequenceNumber = (ushort)i, Timestamp = unchecked(uint.MaxValue - 750 * 160 + 1 + (uint)i * 160), Payload = new byte[160],
+                ParticipantId = taker.Id, DialogId = "d", SourceEndpoint = new IPEndPoint(IPAddress.Loopback, 1), DestinationEndpoint = new IPEndPoint(IPAddress.Loopback, 2)
+            });
+        writer.Dispose();
+
+        using var wav = new WaveFileReader(Path.Combine(dir, "audio", $"wrap_TAKER_{taker.Id}.wav"));
+        Assert.Equal(1500 * 160, wav.SampleCount);
     }
 
     [Theory]
