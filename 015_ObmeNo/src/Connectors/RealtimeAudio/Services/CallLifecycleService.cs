@@ -65,11 +65,11 @@ namespace ObmeNo.Connectors.RealtimeAudio.Services
             
             try
             {
-                // The bool result is not checked; a false return such as no main dialog or a null
-                // server reply leaves ServerInitError false, so the call is still made Active.
-                await StartCallOnServer(callSession);
+                // A false return such as no main dialog or a null server reply is handled as an
+                // initiation error, the same as ServerInitError.
+                var started = await StartCallOnServer(callSession);
 
-                if (!callSession.ServerInitError)
+                if (started && !callSession.ServerInitError)
                 {
                     // If the state changed while the server call was awaited, for example to
                     // Ending, it is not overwritten to Active.
