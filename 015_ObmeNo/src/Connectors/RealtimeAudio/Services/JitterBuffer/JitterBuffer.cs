@@ -22,10 +22,13 @@ public class JitterBuffer : IDisposable, IAsyncDisposable
    private readonly ILogger _logger;
    private readonly JitterBufferConfiguration _config;
    /// <summary>
-   /// Keyed by the 16-bit RTP sequence number as a plain uint, so a wrap from 65535 to 0 sorts the
-   /// new packets ahead of the old ones.
+   /// Keyed by the 16-bit RTP sequence number as a uint and ordered with wrap-aware comparison, so a
+   /// wrap from 65535 to 0 keeps the new packets after the old ones.
    /// </summary>
-   private readonly SortedList<uint, RTPPacketInfo> _packetBuffer = new();
+   private readonly SortedList<uint, RTPPacketInfo> _packetBuffer = new(Comparer<uint>.Create(SeqDiff));
+   private uint? _lastDeliveredSeq;
+
+   private static int SeqDiff(uint a, uint b) => unchecked((int)(short)(a - b));
    private readonly CancellationTokenSource _cts = new();
    private readonly Task _processingTask;
    private readonly ReaderWriterLockSlim _bufferLock = new(LockRecursionPolicy.NoRecursion);
@@ -82,6 +85,13 @@ public class JitterBuffer : IDisposable, IAsyncDisposable
       _bufferLock.EnterWriteLock();
       try
       {
+         // Late packet: this or a higher sequence was already delivered
+         if (_lastDeliveredSeq.HasValue && SeqDiff((uint)packet.SequenceNumber, _lastDeliveredSeq.Value) <= 0)
+         {
+            lock (_metricsLock) Metrics.PacketsDropped++;
+            return false;
+         }
+
          // Duplicate packet
          if (_packetBuffer.ContainsKey((uint)packet.SequenceNumber))
          {
@@ -147,7 +157,7 @@ public class JitterBuffer : IDisposable, IAsyncDisposable
    private void UpdateJitterMetrics(RTPPacketInfo packet)
    {
       // RFC 3550 interarrival jitter calculation
-      var rtpDiff = (packet.Timestamp - _lastRtpTimestamp) * 1000.0 / ClockRate;
+      var rtpDiff = unchecked((int)(packet.Timestamp - _lastRtpTimestamp)) * 1000.0 / ClockRate;
       var arrivalDiff = (packet.ArrivalTime - _lastRtpTime).TotalMilliseconds;
       var instantJitter = Math.Abs(arrivalDiff - rtpDiff);
 
@@ -234,6 +244,7 @@ public class JitterBuffer : IDisposable, IAsyncDisposable
       {
          foreach (var packet in packetsToDeliver)
             _packetBuffer.Remove((uint)packet.SequenceNumber);
+         _lastDeliveredSeq = (uint)packetsToDeliver[^1].SequenceNumber;
          lock (_metricsLock) Metrics.CurrentBufferSize = _packetBuffer.Count;
       }
       finally
