@@ -18,6 +18,7 @@ namespace ObmeNo.Connectors.RealtimeAudio.Sources
         private readonly CancellationTokenSource _cancellationTokenSource = new();
         private volatile int _packetsInProcess;
         private Task? _replayTask;
+        private bool _stopped;
 
         /// <summary>
         /// Speed multiplier for packet replay (1.0 = original speed)
@@ -60,6 +61,12 @@ namespace ObmeNo.Connectors.RealtimeAudio.Sources
 
         public void StopCapture()
         {
+            if (_stopped)
+            {
+                return;
+            }
+            _stopped = true;
+
             _logger.Debug("Stopping capture");
             _cancellationTokenSource.Cancel();
 
