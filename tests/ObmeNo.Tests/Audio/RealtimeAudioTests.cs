@@ -1,13 +1,17 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Text;
 using NAudio.Wave;
 using ObmeNo.Configuration;
 using ObmeNo.Connectors.RealtimeAudio;
 using ObmeNo.Connectors.RealtimeAudio.Services;
+using ObmeNo.Core.Logging;
 using JitterBuffer = ObmeNo.Connectors.RealtimeAudio.Services.JitterBuffer.JitterBuffer;
 using ObmeNo.Models.Realtime;
+using PacketDotNet;
 using Serilog.Core;
+using SharpPcap;
 using SIPSorcery.SIP;
 using Xunit;
 
@@ -98,6 +102,30 @@ public sealed class RealtimeAudioTests
 
         using var wav = new WaveFileReader(Path.Combine(dir, "audio", $"wrap_TAKER_{taker.Id}.wav"));
         Assert.Equal(1500 * 160, wav.SampleCount);
+    }
+
+    [Fact]
+    public void AFragmentCapturedTwiceStillReassemblesItsSipMessage()
+    {
+        var sip = Encoding.ASCII.GetBytes("OPTIONS sip:taker@127.0.0.1 SIP/2.0\r\n" + new string('x', 2000) + "\r\n\r\n");
+        var udp = new UdpPacket(5060, 5060) { PayloadData = sip };
+        var datagram = udp.Bytes;
+        RawCapture Fragment(int from, int length, bool more)
+        {
+            var ip = new IPv4Packet(IPAddress.Parse("127.0.0.2"), IPAddress.Parse("127.0.0.1")) { Id = 7, TimeToLive = 64, Protocol = PacketDotNet.ProtocolType.Udp, FragmentOffset = from / 8, FragmentFlags = (ushort)(more ? 1 : 0), PayloadData = datagram[from..(from + length)] };
+            ip.UpdateCalculatedValues();
+            var frame = new EthernetPacket(PhysicalAddress.Parse("02-00-00-00-00-01"), PhysicalAddress.Parse("02-00-00-00-00-02"), EthernetType.IPv4) { PayloadPacket = ip };
+            return new RawCapture(LinkLayers.Ethernet, new PosixTimeval(DateTime.UtcNow), frame.Bytes);
+        }
+        var reassembler = new UdpReassembler();
+        UdpReassemblyResult Process(RawCapture raw) => reassembler.ProcessPacket(raw, Packet.ParsePacket(raw.LinkLayerType, raw.Data).Extract<IPv4Packet>(), new PacketCounterEnricher());
+
+        var first = Fragment(0, 1480, more: true);
+        Process(first);
+        Process(first);
+        var result = Process(Fragment(1480, datagram.Length - 1480, more: false));
+
+        Assert.Equal(sip, result.ReassembledUdpPacket?.PayloadData);
     }
 
     [Theory]

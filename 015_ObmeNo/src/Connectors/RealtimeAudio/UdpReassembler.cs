@@ -73,7 +73,10 @@ namespace ObmeNo.Connectors.RealtimeAudio
             var newFragment = new FragmentInfo(rawCapture);
 
 
-            value.Add(newFragment);
+            if (!value.Any(f => f.ParsedIPv4Packet.FragmentOffset == newFragment.ParsedIPv4Packet.FragmentOffset))
+            {
+                value.Add(newFragment);
+            }
 
             if (TryReassemble(key, value, out var reassembledUdp, out var rawList))
             {
