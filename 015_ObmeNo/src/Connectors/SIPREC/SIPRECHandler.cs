@@ -110,7 +110,7 @@ namespace ObmeNo.Connectors.SIPREC
                     && callSession != null;
 
                 DateTime? lastSeen = session.RTPMediaStreams.
-                    Aggregate<RTPMediaStream, DateTime?>(null, (current, stream) => stream.LastCommunication ?? current ?? DateTime.MinValue);
+                    Aggregate<RTPMediaStream, DateTime?>(null, (current, stream) => (stream.LastCommunication ?? DateTime.MinValue) > (current ?? DateTime.MinValue) ? stream.LastCommunication : current ?? DateTime.MinValue);
                 
                 if (callSessionExists && lastSeen.GetValueOrDefault(DateTime.MinValue) <= DateTime.MinValue) 
                 { // no RTP data so nothing to timeout
@@ -564,50 +564,57 @@ namespace ObmeNo.Connectors.SIPREC
         #region BYE Related Methods
         private async void HandleSIPRECBye(SIPEndPoint localEndPoint, SIPEndPoint remoteEndPoint, SIPRequest sipRequest)
         {
-            if (_activeSessions.TryRemove(sipRequest.Header.CallId, out var session))
+            try
             {
-                var sessionDuration = DateTime.UtcNow - session.StartTime;
-                _logger.Information("CallId {callId} received BYE. Duration: {duration:mm\\:ss}, packets received: {packets}", 
-                    session.CallId, sessionDuration, session.PacketCount);
+                if (_activeSessions.TryRemove(sipRequest.Header.CallId, out var session))
+                {
+                    var sessionDuration = DateTime.UtcNow - session.StartTime;
+                    _logger.Information("CallId {callId} received BYE. Duration: {duration:mm\\:ss}, packets received: {packets}", 
+                        session.CallId, sessionDuration, session.PacketCount);
 
-                CloseSessionReleasePorts(session, "Received BYE.");
+                    CloseSessionReleasePorts(session, "Received BYE.");
+                }
+
+                CallSession call = null;
+                Dialog dialog = null;
+                if (_callManager.TryGetCall(sipRequest.Header.CallId, out call) && call != null)
+                {
+                    dialog = call.GetMainDialog();
+                }
+
+                // Send 200 OK response
+                var response = SIPResponse.GetResponse(sipRequest, SIPResponseStatusCodesEnum.Ok, null);
+                _sipTransport.SendResponseAsync(response);
+
+                // Handle call termination
+                if (call != null && dialog != null)
+                {
+                    // Update dialog
+                    dialog.FromParticipantState = ParticipantState.LEFT;
+                    dialog.ToParticipantState = ParticipantState.LEFT;
+                    dialog.IsActive = false;
+                    dialog.State = DialogState.Terminated;
+                    dialog.TerminationReason = "BYE received";
+                    dialog.LastSeen = DateTime.UtcNow;
+                    
+                    // Notify state change
+                    call.NotifyDialogStateChanged(dialog.Id, DialogState.Terminated, "BYE received");
+
+                    _callManager.BeginEndCall(call.CallId);
+
+                    // Update dialog state
+                    dialog.State = DialogState.Terminated;
+                    dialog.TerminationReason = "200 OK to BYE";
+                    call.NotifyDialogStateChanged(dialog.Id, DialogState.Terminated, "200 OK to BYE");
+
+                    call.State = CallState.Ending;
+
+                    _callManager.EndCall(call, true);
+                }
             }
-
-            CallSession call = null;
-            Dialog dialog = null;
-            if (_callManager.TryGetCall(sipRequest.Header.CallId, out call) && call != null)
+            catch (Exception ex)
             {
-                dialog = call.GetMainDialog();
-            }
-
-            // Send 200 OK response
-            var response = SIPResponse.GetResponse(sipRequest, SIPResponseStatusCodesEnum.Ok, null);
-            _sipTransport.SendResponseAsync(response);
-
-            // Handle call termination
-            if (call != null && dialog != null)
-            {
-                // Update dialog
-                dialog.FromParticipantState = ParticipantState.LEFT;
-                dialog.ToParticipantState = ParticipantState.LEFT;
-                dialog.IsActive = false;
-                dialog.State = DialogState.Terminated;
-                dialog.TerminationReason = "BYE received";
-                dialog.LastSeen = DateTime.UtcNow;
-                
-                // Notify state change
-                call.NotifyDialogStateChanged(dialog.Id, DialogState.Terminated, "BYE received");
-
-                _callManager.BeginEndCall(call.CallId);
-
-                // Update dialog state
-                dialog.State = DialogState.Terminated;
-                dialog.TerminationReason = "200 OK to BYE";
-                call.NotifyDialogStateChanged(dialog.Id, DialogState.Terminated, "200 OK to BYE");
-
-                call.State = CallState.Ending;
-
-                _callManager.EndCall(call, true);
+                _logger.Warning($"Error handling SIP BYE request: {ex}");
             }
         }
         #endregion
@@ -763,7 +770,7 @@ namespace ObmeNo.Connectors.SIPREC
             string addrType = $"IP4 {ipAddress}"; // Default to IPv4
             if (ipAddress.AddressFamily == AddressFamily.InterNetworkV6)
             {
-                addrType = $"IP6 [{ipAddress}]"; // For IPv6, we need to use square brackets
+                addrType = $"IP6 {ipAddress}"; // For IPv6, SDP uses the address without square brackets
             }
 
             var streamSdp = new StringBuilder();
