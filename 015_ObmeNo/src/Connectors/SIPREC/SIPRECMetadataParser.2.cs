@@ -183,8 +183,8 @@ public static class SIPRECMetadataParser
                 foreach (var assoc in streamAssocs)
                 {
                     var participantId = assoc.Attribute("participant_id")?.Value;
-                    var sendId = assoc.Element(XName.Get("send", SIPREC_NAMESPACE))?.Value;
-                    var recvId = assoc.Element(XName.Get("recv", SIPREC_NAMESPACE))?.Value;
+                    var sendId = assoc.Elements(XName.Get("send", SIPREC_NAMESPACE)).Select(e => e.Value).FirstOrDefault(v => v == streamId);
+                    var recvId = assoc.Elements(XName.Get("recv", SIPREC_NAMESPACE)).Select(e => e.Value).FirstOrDefault(v => v == streamId);
 
                     // Associations naming an unknown or discarded participant are ignored.
                     if (participantId != null && participants.TryGetValue(participantId, out var currentParticipant))
