@@ -418,6 +418,7 @@ public class SIPRECServiceConnector : IServiceConnector, ILiveMediaActivitySourc
         CancellationToken cancellationToken
     )
     {
+        SipRecServer? publishedServer = null;
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -479,6 +480,7 @@ public class SIPRECServiceConnector : IServiceConnector, ILiveMediaActivitySourc
                 _sipRecServer = server;
                 _bridgeObserver = observer;
                 _tlsCertificate = tlsCertificate;
+                publishedServer = server;
             }
             catch
             {
@@ -542,7 +544,51 @@ public class SIPRECServiceConnector : IServiceConnector, ILiveMediaActivitySourc
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.Error(ex, "Error starting ServiceConnector/SipRecServer");
+            if (publishedServer is not null)
+            {
+                await ReleasePublishedServerAsync(publishedServer);
+            }
             throw;
+        }
+    }
+
+    // Detaches and disposes what a failed start attempt published. The certificate field is only
+    // cleared, because Start still owns the certificate and reuses it for the next attempt.
+    private async Task ReleasePublishedServerAsync(SipRecServer server)
+    {
+        // If a concurrent Stop already took the server, that Stop disposes the published parts.
+        if (Interlocked.CompareExchange(ref _sipRecServer, null, server) != server)
+        {
+            return;
+        }
+
+        var observer = Interlocked.Exchange(ref _bridgeObserver, null);
+        Interlocked.Exchange(ref _tlsCertificate, null);
+        var axonWebSocketClient = Interlocked.Exchange(ref _axonWebSocketClient, null);
+        try
+        {
+            if (axonWebSocketClient is not null)
+            {
+                axonWebSocketClient.OnRecordReceived -= HandleAxonRecordReceived;
+                await axonWebSocketClient.DisposeAsync();
+            }
+
+            try
+            {
+                await server.StopAsync(default);
+            }
+            finally
+            {
+                await server.DisposeAsync();
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.Warning(ex, "Error releasing SIPREC components after a failed start attempt");
+        }
+        finally
+        {
+            observer?.Dispose();
         }
     }
 
