@@ -262,7 +262,7 @@ public abstract class SIPRECSession : IDisposable
             {
                 // Metadata is matched to SDP streams by a=label value. Unmatched streams keep
                 // StreamData unset.
-                if (metadata.StreamsByLabel.TryGetValue(stream.Label, out var streamData))
+                if (stream.Label != null && metadata.StreamsByLabel.TryGetValue(stream.Label, out var streamData))
                 {
                     stream.StreamData = streamData;
                     _logger.Debug("SIPREC meta data matches {label} to {aor}", stream.Label,streamData.ReceivingParticipant.Aor);
