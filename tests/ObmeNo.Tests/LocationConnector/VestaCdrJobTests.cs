@@ -195,4 +195,18 @@ public class VestaCdrJobTests
             record.GetProperty("referenceCallId").GetString(), record.GetProperty("address").GetString(), record.GetProperty("latitude").GetDouble()));
         Assert.Contains(requests, r => r.Path == "POST /u/agent/call/register" && r.Body.GetProperty("callId").GetString() == record.GetProperty("callId").GetString());
     }
+
+    /// <summary>A PRR of an incoming call with no matched position names the call taker, whose blocking rule applies.</summary>
+    [Fact]
+    public void PrrContextOfAnIncomingCallWithoutAPositionNamesTheCallTaker()
+    {
+        var session = new ObmeNo.Connectors.SIPY.Services.SipyCallSession
+        {
+            CallId = "call-1", CaptureId = "cap-1", SolleViaCallId = "sv-1", XCallId = "xcall-1",
+            SipRecDirection = SolleVia.Sipy.Core.SipRec.Contracts.SipRecCallDirection.Inbound,
+            CallerIdentifier = "7195550142", CallTakerIdentifier = "1001"
+        };
+
+        Assert.Equal("1001", ObmeNo.Connectors.SIPY.Services.PrrCallCorrelationContext.FromSession(session).PositionIdentifier);
+    }
 }

@@ -63,8 +63,8 @@ public sealed record PrrCallCorrelationContext(
             session.SolleViaCallId,
             session.OriginalAni ?? session.AxonAni,
             authoritativePosition?.MatchedIdentifier ?? ((!authoritativePosition?.IsCaller ?? expectedPositionFlow)
-                ? session.CallerIdentifier
-                : session.CallTakerIdentifier),
+                ? session.CallTakerIdentifier
+                : session.CallerIdentifier),
             authoritativePosition?.Position.Id,
             completedAtUtc)
         {
