@@ -10,7 +10,7 @@ internal sealed class PrrDispatchAdapter : IAsyncDisposable
 {
     private static readonly TimeSpan OverloadLogInterval = TimeSpan.FromSeconds(10);
     private readonly ILogger _logger;
-    private readonly CancellationTokenSource _cancellation;
+    private CancellationTokenSource _cancellation;
 
     private ISipRecIngressRouter _bridge;
     private ICncIdMatcher _cncIdMatcher;
@@ -58,6 +58,12 @@ internal sealed class PrrDispatchAdapter : IAsyncDisposable
             return;
         }
 
+        if (_cancellation.IsCancellationRequested)
+        {
+            _cancellation.Dispose();
+            _cancellation = new CancellationTokenSource();
+        }
+
         try
         {
             // The tenant filter runs in the router, so only records whose routing tenant the CNC
@@ -99,8 +105,8 @@ internal sealed class PrrDispatchAdapter : IAsyncDisposable
         }
 
         // Cancelling first ends the ReadAllAsync enumeration so the consumer task can complete
-        // when awaited below. The token source is never reset, so after a stop a new Start gets an
-        // already-cancelled token.
+        // when awaited below. Start replaces a cancelled token source, so after a stop a new Start
+        // gets a fresh token.
         await _cancellation.CancelAsync().ConfigureAwait(false);
 
         if (_subscription is not null)
