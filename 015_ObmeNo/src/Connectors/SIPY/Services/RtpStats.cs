@@ -12,6 +12,7 @@ public class RtpStats
     public long PacketsLost;
     public DateTime LastPacketTime;
     public ushort LastSequenceNumber;
+    private readonly DateTime _startTime = DateTime.UtcNow;
 
     public double GetLossRate()
     {
@@ -21,9 +22,9 @@ public class RtpStats
 
     public double GetBitrate()
     {
-        // Elapsed time runs from the last packet to now, so the rate keeps falling while no
-        // packets arrive.
-        var elapsed = (DateTime.UtcNow - LastPacketTime).TotalSeconds;
+        // Elapsed time runs from when these stats were created to now, so the rate keeps falling
+        // while no packets arrive.
+        var elapsed = (DateTime.UtcNow - _startTime).TotalSeconds;
         if (elapsed > 0 && PacketCount > 0)
         {
             return (ByteCount * 8) / elapsed;
