@@ -295,6 +295,7 @@ public sealed class XCallIdCorrelationService : IDisposable
                     {
                         eventContext = _correlations.TryGet(CorrelationScope, record.XCallId, out var current)
                             && current.IsCompleted
+                            && current.Context.CaptureId == session.CaptureId
                             ? MergeCompletedEventContext(current, record)
                             : BuildCompletedEventContext(
                                 PrrCallCorrelationContext.FromSession(session, DateTimeOffset.UtcNow),
