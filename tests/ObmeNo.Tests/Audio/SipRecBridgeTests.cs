@@ -40,6 +40,28 @@ public sealed class SipRecBridgeTests
         Assert.Equal(Ingress.SipRecCallEndReason.Bye, Assert.IsType<Ingress.SipRecCallEnded>(received[2]).Reason);
     }
 
+    /// <summary>A call opening for a PRR reservation reaches the owner listed after one that is draining.</summary>
+    [Fact]
+    public async Task CallOpenedForAReservedPrrReachesTheOwnerListedAfterADrainingOne()
+    {
+        await using var router = new ObmeNo.Core.Capabilities.SipRecIngressRouter();
+        Ingress.ISipRecIngressSubscription Feed(string provider, Ingress.SipRecIngressSubscriptionKind kind) => router.Subscribe(new Ingress.SipRecIngressSubscriptionOptions(
+            $"{provider}-{kind}", provider, provider + "1", SolleVia.DataAgent.ConnectorContracts.ConnectorGenerationState.Active, kind, _ => true));
+        var draining = (Ingress.ISipRecIngressDrainableSubscription)Feed("a", Ingress.SipRecIngressSubscriptionKind.Media);
+        Feed("a", Ingress.SipRecIngressSubscriptionKind.Prr);
+        Feed("b", Ingress.SipRecIngressSubscriptionKind.Media);
+        Feed("b", Ingress.SipRecIngressSubscriptionKind.Prr);
+        var at = DateTimeOffset.UtcNow;
+        await router.PublishAsync(new Ingress.SipRecPrrRecord("CNC1_x", "x", "CNC1", "{}", at));
+        draining.CompleteAfterQueuedMessages();
+
+        var opened = await router.PublishAsync(new Ingress.SipRecCallOpened(new Ingress.SipRecCallSnapshot("call-1", at,
+            new Ingress.SipRecTenantRouting("127.0.0.1", 5060, null, "CNC1"), Ingress.SipRecMetadataMode.Complete,
+            [new("p-taker", Ingress.SipRecParticipantRole.CallTaker)], xCallId: "x"), at));
+
+        Assert.Equal(["b-Media"], opened.TargetSubscriberIds);
+    }
+
     private sealed class RecordingRouter : Ingress.ISipRecIngressRouter
     {
         public Channel<Ingress.SipRecIngressMessage> Published { get; } = Channel.CreateUnbounded<Ingress.SipRecIngressMessage>();

@@ -566,11 +566,22 @@ internal sealed class SipRecIngressRouter : ISipRecIngressRouter, IConnectorIngr
       return null;
     }
 
-    var subscriber = candidates.FirstOrDefault(
-        candidate => filterMatches?.ContainsKey(candidate) != true);
-    // A subscriber with no filter has completed or is quiescing. The loop stops at it, so
-    // candidates after it are not evaluated in this pass.
-    if (subscriber?.RoutingFilter is not { } routingFilter)
+    Subscriber? subscriber = null;
+    Func<SipRecTenantRouting, bool>? routingFilter = null;
+    foreach (var candidate in candidates)
+    {
+      if (filterMatches?.ContainsKey(candidate) == true)
+        continue;
+      // A subscriber with no filter has completed or is quiescing. It is skipped and counts as
+      // unmatched, so candidates after it are still evaluated.
+      if (candidate.RoutingFilter is { } candidateFilter)
+      {
+        subscriber = candidate;
+        routingFilter = candidateFilter;
+        break;
+      }
+    }
+    if (subscriber is null || routingFilter is null)
       return null;
 
     AcquireCallbackLocked(subscriber);
