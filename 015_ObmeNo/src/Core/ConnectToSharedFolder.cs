@@ -11,6 +11,7 @@ namespace ObmeNo.Core;
 public class ConnectToSharedFolder : IDisposable
 {
 	readonly string? _networkName;
+	readonly bool _connected;
 
 	[DllImport(dllName: "mpr.dll", EntryPoint = "WNetAddConnection2")]
 	private static extern int WNetAddConnection2(NetResource? netResource, string? password, string? username, int flags);
@@ -42,6 +43,8 @@ public class ConnectToSharedFolder : IDisposable
 			// A non-zero return is the Win32 error code, carried into the exception.
 			throw new Win32Exception(result, "Error connecting to remote share");
 		}
+
+		_connected = true;
 	}
 
 	~ConnectToSharedFolder()
@@ -61,7 +64,10 @@ public class ConnectToSharedFolder : IDisposable
 	/// </summary>
 	protected virtual void Dispose(bool disposing)
 	{
-		WNetCancelConnection2(_networkName, 0, true);
+		if (_connected)
+		{
+			WNetCancelConnection2(_networkName, 0, true);
+		}
 	}
 
 	/// <summary>
