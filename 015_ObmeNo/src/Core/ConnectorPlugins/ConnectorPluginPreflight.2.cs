@@ -163,7 +163,12 @@ internal static class ConnectorPluginPreflight
 
         if (File.Exists(entryAssemblyPath))
         {
-            ValidateEntryPointMetadata(entryAssemblyPath, manifest.EntryType, errors);
+            // The entry-point check builds a resolver that reads deps.json, so it also waits for
+            // the size check to pass.
+            if (dependencyManifestInspectable || !File.Exists(dependencyManifestPath))
+            {
+                ValidateEntryPointMetadata(entryAssemblyPath, manifest.EntryType, errors);
+            }
             RejectHostImplementationReferences(entryAssemblyPath, errors);
         }
         // The closure is parsed only after the size check passed, so an oversized deps.json is
