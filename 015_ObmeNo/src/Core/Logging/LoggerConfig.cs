@@ -235,6 +235,7 @@ namespace ObmeNo.Core.Logging
                 // the value is only the text up to the second, e.g. "env:prod:eu" gives env =
                 // prod.
                 var splitTag = tag.Split(":");
+                if (splitTag.Length < 2) continue;
                 var tagKey = splitTag[0];
                 var tagValue = splitTag[1];
                 // An existing property with the same key wins over the tag. When two tags share a
