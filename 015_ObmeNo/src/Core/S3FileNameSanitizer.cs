@@ -38,7 +38,9 @@ public static class S3FileNameSanitizer
         var nameWithoutExtension = Path.GetFileNameWithoutExtension(originalFileName);
         
         // First: Base64 encode the filename
-        var sanitizedName = S3FileNameSanitizer.SanitizeForS3(nameWithoutExtension);
+        var sanitizedName = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(nameWithoutExtension))
+            .Replace("+", "-")
+            .Replace("/", "_");
         
         // Second resolution only, so two calls with the same name in one second give the same
         // result.
