@@ -97,7 +97,7 @@ public static partial class OracleDiscoveryScript
             UNION ALL SELECT 'Responders', 'ArrivedAt', 'Unit arrived timestamp.' FROM dual
             UNION ALL SELECT 'Responders', 'ClearedAt', 'Unit cleared timestamp.' FROM dual
         )
-        ORDER BY TargetArea, FieldName;
+        ORDER BY TargetArea, FieldName
 
         -- Shared metadata CTE
         -- Repeated intentionally because Oracle does not share CTEs across statements
