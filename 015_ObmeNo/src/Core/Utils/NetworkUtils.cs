@@ -115,6 +115,12 @@ public static class NetworkUtils
     /// </summary>
     private static bool IsPublicIPv6(IPAddress ipAddress)
     {
+        // IPv4-mapped IPv6 addresses (::ffff:a.b.c.d) are classified by their IPv4 part
+        if (ipAddress.IsIPv4MappedToIPv6)
+        {
+            return IsPublicIPv4(ipAddress.MapToIPv4());
+        }
+
         byte[] bytes = ipAddress.GetAddressBytes();
 
         // Loopback (::1) - NOT public
@@ -193,6 +199,12 @@ public static class NetworkUtils
         // label.
         if (ipAddress.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
         {
+            // IPv4-mapped IPv6 addresses (::ffff:a.b.c.d) are described by their IPv4 part
+            if (ipAddress.IsIPv4MappedToIPv6)
+            {
+                return GetIPAddressTypeDescription(ipAddress.MapToIPv4());
+            }
+
             // IPv6 type detection
             if (ipAddress.Equals(IPAddress.IPv6Loopback))
             {
