@@ -459,7 +459,8 @@ public partial class WavUtils
                     writer = new WaveFileWriter(outputFile, reader.WaveFormat);
                 }
                 int indexRead;
-                while ((indexRead = reader.Read(buffer, 0, buffer.Length)) > 0)
+                var count = buffer.Length - buffer.Length % reader.WaveFormat.BlockAlign;
+                while ((indexRead = reader.Read(buffer, 0, count)) > 0)
                 {
                     writer.Write(buffer, 0, indexRead);
                 }
