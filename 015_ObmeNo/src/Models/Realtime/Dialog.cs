@@ -26,10 +26,10 @@ public class Dialog
     public bool IsOnHold { get; set; }
     public DialogState State { get; set; }
     /// <summary>
-    /// True once any one signal shows activity: a Confirmed state, the IsActive flag, or either
-    /// participant in ACTIVE.
+    /// True once any one signal shows activity: a recorded answer time, a Confirmed state, the
+    /// IsActive flag, or either participant in ACTIVE.
     /// </summary>
-    public bool WasEverActive => State == DialogState.Confirmed || IsActive || 
+    public bool WasEverActive => AnsweredTime.HasValue || State == DialogState.Confirmed || IsActive || 
                                 FromParticipantState == ParticipantState.ACTIVE ||
                                 ToParticipantState == ParticipantState.ACTIVE;
     public DateTime FirstSeen { get; set; }
