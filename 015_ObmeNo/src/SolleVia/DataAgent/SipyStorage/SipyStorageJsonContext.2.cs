@@ -8,7 +8,6 @@ namespace SolleVia.DataAgent.SipyStorage;
 [LowerCamelCasePropertyNaming]
 [JsonSourceGenerationOptions(
     Converters = new[] { typeof(SipyAudioStore.LogJsonConverter), typeof(SipyAudioStore.NullableLogJsonConverter) },
-    Locations = new[] { GenerationLocation.RootAttribute },
     UseStringEnumConverter = true)]
 // State machine types
 [JsonSerializable(typeof(SipyAudioStore.Custody))]
