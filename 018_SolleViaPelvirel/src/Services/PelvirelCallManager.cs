@@ -583,7 +583,15 @@ public class PelvirelCallManager
     {
         // The stop time is set once here. Both the event and the metadata file compute their
         // durations from it.
-        call.Status = PelvirelCallStatus.Stopping;
+        lock (call)
+        {
+            if (call.Status == PelvirelCallStatus.Stopping || call.Status == PelvirelCallStatus.Completed)
+            {
+                return;
+            }
+
+            call.Status = PelvirelCallStatus.Stopping;
+        }
         call.StopTime = DateTime.UtcNow;
         call.StopRecord = stopRecord;
 
