@@ -84,18 +84,13 @@ public class HardcodedPelvirelPositionMapper : IPelvirelPositionMapper
 /// </summary>
 public class InMemoryLrdiEventQueue : ILrdiEventQueue
 {
-    /// <summary>
-    /// Not readonly because Clear replaces the channel.
-    /// </summary>
-    private System.Threading.Channels.Channel<LrdiRecord> _channel;
+    private readonly System.Threading.Channels.Channel<LrdiRecord> _channel;
     private readonly Microsoft.Extensions.Logging.ILogger<InMemoryLrdiEventQueue> _logger;
-    private readonly int _capacity;
     private readonly System.Threading.Lock _clearLock = new();
 
     public InMemoryLrdiEventQueue(Microsoft.Extensions.Logging.ILogger<InMemoryLrdiEventQueue> logger, int capacity = 1000)
     {
         _logger = logger;
-        _capacity = capacity;
         var options = new System.Threading.Channels.BoundedChannelOptions(capacity)
         {
             FullMode = System.Threading.Channels.BoundedChannelFullMode.Wait,
@@ -164,15 +159,9 @@ public class InMemoryLrdiEventQueue : ILrdiEventQueue
         // without it.
         lock (_clearLock)
         {
-            var options = new System.Threading.Channels.BoundedChannelOptions(_capacity)
-            {
-                FullMode = System.Threading.Channels.BoundedChannelFullMode.Wait,
-                SingleReader = false,
-                SingleWriter = false
-            };
-            // Clearing swaps in a fresh channel; a reader or writer already waiting on the old one
-            // keeps using it, and its records are not moved over.
-            _channel = System.Threading.Channels.Channel.CreateBounded<LrdiRecord>(options);
+            // Clearing drains the current channel in place, so a reader or writer already waiting
+            // keeps using the same channel and sees later records.
+            while (_channel.Reader.TryRead(out _)) { }
             _logger.LogInformation("Cleared LRDI event queue");
         }
     }
