@@ -115,7 +115,7 @@ public partial class PelvirelSipSessionTracker : IDisposable
 					_sessions.Persist(existingSession);
 				}
 			}
-			else if (packet.Request is { Method: SIPMethodsEnum.INVITE } requestForSdp && requestForSdp.Body is not null)
+			else if (packet.Request is { Method: SIPMethodsEnum.INVITE } requestForSdp && requestForSdp.Body is not null && existingSession.FromEndpoint is null)
 			{
 				this._logger.LogDebug("Processing SDP from INVITE request for existing session {CallId}", packet.CallId);
 				if (ExtractAndCacheSdp(requestForSdp.Body, existingSession, packet.CallId))

@@ -240,6 +240,32 @@ public sealed class AudioConnectorJobTests
     }
 
     [Fact]
+    public void PelvirelTrackerTakesTheToEndpointFromTheAnswerWhenTheInviteIsRetransmitted()
+    {
+        using var tracker = new SolleVia.Pelvirel.Services.PelvirelSipSessionTracker(NullLoggerFactory.Instance,
+            Microsoft.Extensions.Options.Options.Create(new SolleVia.Pelvirel.Options.PelvirelOptions()),
+            new SolleVia.Pelvirel.Services.HardcodedPelvirelPositionMapper(NullLogger<SolleVia.Pelvirel.Services.HardcodedPelvirelPositionMapper>.Instance));
+        SolleVia.Sipy.Core.SIP.SIPPacket Sip(string src, string dst, string first, string toTag, int port)
+        {
+            var sdp = $"v=0\r\no=- 1 1 IN IP4 {src}\r\ns=-\r\nc=IN IP4 {src}\r\nt=0 0\r\nm=audio {port} RTP/AVP 0\r\n";
+            var message = $"{first}\r\nVia: SIP/2.0/UDP 127.0.0.2:5060;branch=z9hG4bK-rt2\r\nFrom: <sip:caller@127.0.0.2>;tag=f1\r\nTo: <sip:taker@127.0.0.1>{toTag}\r\n" +
+                $"Call-ID: rt-call-2\r\nCSeq: 1 INVITE\r\nContent-Type: application/sdp\r\nContent-Length: {sdp.Length}\r\n\r\n{sdp}";
+            var ip = new IPv4Packet(IPAddress.Parse(src), IPAddress.Parse(dst)) { TimeToLive = 64, PayloadPacket = new UdpPacket(5060, 5060) { PayloadData = Encoding.ASCII.GetBytes(message) } };
+            Assert.True(SolleVia.Sipy.Core.Extensions.IPPacketExtensions.TryExtractSIPPacket(ip, out var packet));
+            return packet!;
+        }
+
+        // The INVITE is retransmitted before the callee answers.
+        tracker.ProcessSipPacket(Sip("127.0.0.2", "127.0.0.1", "INVITE sip:taker@127.0.0.1 SIP/2.0", "", 30000));
+        tracker.ProcessSipPacket(Sip("127.0.0.2", "127.0.0.1", "INVITE sip:taker@127.0.0.1 SIP/2.0", "", 30000));
+        tracker.ProcessSipPacket(Sip("127.0.0.1", "127.0.0.2", "SIP/2.0 200 OK", ";tag=t1", 30002));
+
+        var session = tracker.GetSessionByCallId("rt-call-2")!;
+        Assert.Equal(("127.0.0.2", (ushort)30000), (session.FromEndpoint!.IpAddress, session.FromEndpoint.Port));
+        Assert.Equal(("127.0.0.1", (ushort)30002), (session.ToEndpoint!.IpAddress, session.ToEndpoint.Port));
+    }
+
+    [Fact]
     public async Task SyravexApiJobDownloadsEachSearchedInteractionAndUploadsItOnceAcrossRuns()
     {
         await using var cloud = new LoopbackCloud();
