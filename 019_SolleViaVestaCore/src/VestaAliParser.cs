@@ -102,9 +102,9 @@ internal static partial class VestaAliParser
         double? confidence = NumberField(@"(\d+)%\s*sure");
         string? carrierCode = Field(@"CBN[ \t]+[+\d-]+[ \t]+(\S+)", rows[0]);
         string? provider = esn >= 0 ? Field(@"^(.+?)\s+ESN\s+", rows[esn]) : null;
-        // A provider starting with CBN means ESN shares the first row with the callback number, so
-        // the carrier code is used instead.
-        if (provider?.StartsWith("CBN", StringComparison.OrdinalIgnoreCase) == true)
+        // ESN on the first row, or a provider starting with CBN, means ESN shares a row with the
+        // callback number, so the carrier code is used instead.
+        if (esn == 0 || provider?.StartsWith("CBN", StringComparison.OrdinalIgnoreCase) == true)
             provider = null;
 
         return new VestaAliRecord(rows.ToArray(), raw,
