@@ -82,7 +82,7 @@ public sealed class VestaFeedDecoder : ICallFeedDecoder, IDisposable
             if (sourceServer == destinationServer)
             {
                 diagnostics.Add(new VestaDiagnostic("unconfigured-direction", flowId));
-                return new([], [], diagnostics);
+                return new([], calls.Values.ToArray(), diagnostics);
             }
 
             VestaDirection direction = sourceServer ? VestaDirection.Outbound : VestaDirection.Inbound;
@@ -137,6 +137,7 @@ public sealed class VestaFeedDecoder : ICallFeedDecoder, IDisposable
                 // A flow first seen past offset zero or mid-stream may begin inside a frame, so
                 // the framer starts in resync mode.
                 flow.Framer.Reset(context.StartedMidstream || context.Offset != 0);
+                flow.NextOffset = context.Offset;
                 _flows[flowId] = flow;
             }
 
