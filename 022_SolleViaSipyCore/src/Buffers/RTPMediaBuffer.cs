@@ -355,19 +355,19 @@ public class RTPMediaBuffer : IMediaBuffer
         try
         {
             // TryWrite fails when the channel is full or completed. Either way the packet falls
-            // through to WriteAsync, which waits for space without blocking the caller.
+            // through to WriteAsync, and the caller waits until there is space.
             if (_buffer.Writer.TryWrite(packet))
             {
                 return;
             }
 
-            // Slow path: channel is full, must await asynchronously
+            // Slow path: channel is full, the caller waits for the write to finish
             var vt = _buffer.Writer.WriteAsync(packet);
             if (!vt.IsCompletedSuccessfully)
             {
-                // A pending write is left to finish in the background. AwaitWriteAsync observes it
-                // so that a closed channel or write error is logged instead of going unobserved.
-                _ = AwaitWriteAsync(vt);
+                // The pending write is waited for, so at most one write is outstanding.
+                // AwaitWriteAsync logs a closed channel or write error.
+                AwaitWriteAsync(vt).GetAwaiter().GetResult();
             }
         }
         catch (ChannelClosedException)
@@ -428,8 +428,8 @@ public class RTPMediaBuffer : IMediaBuffer
             foreach (var listener in sourceListeners)
             {
                 // A listener indexed under both the source and the destination endpoint gets the
-                // packet once, with Source direction, because the source lookup runs first.
-                if (dispatched.Add(listener))
+                // packet once; a filter accepting the source wins because the source lookup runs first.
+                if (!dispatched.Contains(listener))
                 {
                     // The direction comes from which endpoint key matched. The listener's filters
                     // still decide on direction mode and SSRC.
@@ -445,7 +445,7 @@ public class RTPMediaBuffer : IMediaBuffer
             foreach (var listener in destListeners)
             {
                 // Each listener receives the packet at most once
-                if (dispatched.Add(listener))
+                if (!dispatched.Contains(listener))
                 {
                     DispatchPacketToListenerFast(rtpPacket, listener, RTPStreamMatchDirection.Destination);
                 }
@@ -635,8 +635,19 @@ public class RTPMediaBuffer : IMediaBuffer
                     continue;
                 }
 
+                // Check the filter's endpoint against the packet endpoint for this direction
+                var info = packet.ConnectionInfo;
+                var endpointMatch = direction == RTPStreamMatchDirection.Source
+                    ? EndpointMatches(filter.IP, filter.Port, info.SourceIPAddress, info.SourcePort)
+                    : EndpointMatches(filter.IP, filter.Port, info.DestinationIPAddress, info.DestinationPort);
+                if (!endpointMatch)
+                {
+                    continue;
+                }
+
                 // Same once-per-packet rule as DispatchPacketToListener: the first filter that
-                // accepts this direction and SSRC wins.
+                // accepts this endpoint, direction and SSRC wins.
+                _dispatchedCache?.Add(listener);
                 listener.Callback(packet, direction);
                 return;
             }
