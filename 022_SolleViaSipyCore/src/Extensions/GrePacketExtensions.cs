@@ -210,7 +210,7 @@ public static class GrePacketExtensions
         switch (outerPacket)
         {
             case IPv4Packet ipv4:
-                ipHeaderLength = ipv4.HeaderLength;
+                ipHeaderLength = ipv4.HeaderLength * 4;
                 break;
             case IPv6Packet ipv6:
                 ipHeaderLength = ipv6.HeaderLength;
