@@ -273,7 +273,7 @@ internal sealed class SIPDialogNegotiator
         // gets None, so TryHandleAnswerFromAckOrPrack never matches it.
         var expectedAnswer = method == SIPMethodsEnum.INVITE ? ExpectedAnswerKind.AckOrPrack : ExpectedAnswerKind.None;
         RecordPendingOffer(role, method, cseqNumber, OfferSource.Response, expectedAnswer, body,
-            belongsToProvisionalInvite: method == SIPMethodsEnum.INVITE && response.StatusCode < 200,
+            belongsToProvisionalInvite: method == SIPMethodsEnum.INVITE && response.StatusCode < 200 && response.Header?.RSeq is >= 0,
             provisionalResponseRSeq: response.Header?.RSeq is >= 0 ? response.Header.RSeq : (int?)null);
     }
 

@@ -126,6 +126,67 @@ public sealed class SipCaptureTests
         Assert.Contains("m=audio 20000", packet.Request!.Body);
     }
 
+    [Fact]
+    public async Task LateOfferCallWithAnUnreliableProvisionalOfferTakesTheCallersAnswerFromTheAck()
+    {
+        using var packets = new PacketBuffer(NullLogger<PacketBuffer>.Instance, new FragmentCache(NullLogger<FragmentCache>.Instance));
+        using var media = new RTPMediaBuffer(NullLogger<RTPMediaBuffer>.Instance, Options.Create(new RTPOptions()));
+        using var uas = new SIPUserAgentServer(NullLogger<SIPUserAgentServer>.Instance);
+        packets.OnSIPPacketReceived += uas.BufferSIPPacket;
+        packets.OnRTPPacketReceived += media.BufferRTPPacket;
+        var calls = new ConcurrentQueue<SIPCall>();
+        uas.OnCallStarted += (call, _, _) => calls.Enqueue(call);
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var tasks = new[] { packets.ProcessBuffer(cts.Token), media.ProcessBuffer(cts.Token), uas.ProcessBuffer(media, cts.Token) };
+
+        // The INVITE carries no offer; the PBX offers in a 183 without RSeq and again in the 200,
+        // and the caller answers in the ACK.
+        const string callId = "call-3@127.0.0.10";
+        Udp(packets, CallerIp, 5060, PbxIp, 5060, Message($"INVITE sip:5000@{PbxIp} SIP/2.0", callId, 1, "INVITE", null, null));
+        Udp(packets, PbxIp, 5060, CallerIp, 5060, Message("SIP/2.0 183 Session Progress", callId, 1, "INVITE", "tag-b", Sdp(PbxIp, 30000)));
+        Udp(packets, PbxIp, 5060, CallerIp, 5060, Ok(callId, "INVITE", 1, Sdp(PbxIp, 30000)));
+        Udp(packets, CallerIp, 5060, PbxIp, 5060, Message($"ACK sip:5000@{PbxIp} SIP/2.0", callId, 1, "ACK", "tag-b", Sdp(CallerIp, 20000)));
+        var dialog = await WaitFor(() => calls.SingleOrDefault()?.Dialogs.Values.SingleOrDefault(d => d.CurrentState == DialogState.Established && d.From.MediaPort != null));
+
+        var received = new ConcurrentBag<ushort>();
+        dialog.From.SubscribeAndReplayBufferedPackets((_, _, packet, _) => received.Add(packet.Packet.Header.SequenceNumber));
+        Udp(packets, CallerIp, 20000, PbxIp, 30000, Rtp(1, 0x1111));
+        await WaitFor(() => received.IsEmpty ? null : "received");
+        Assert.Equal(new ushort[] { 1 }, received);
+        cts.Cancel();
+        await Task.WhenAll(tasks).ContinueWith(_ => { });
+    }
+
+    [Fact]
+    public async Task SipInsideGreOverIpv6IsDecapsulatedAndReachesTheSipListener()
+    {
+        using var packets = new PacketBuffer(NullLogger<PacketBuffer>.Instance, new FragmentCache(NullLogger<FragmentCache>.Instance),
+            decapsulationOptions: Options.Create(new PacketDecapsulationOptions { EnableGreDecapsulation = true }));
+        var received = new ConcurrentQueue<SIPPacket>();
+        packets.OnSIPPacketReceived += received.Enqueue;
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var task = packets.ProcessBuffer(cts.Token);
+
+        var udp = new UdpPacket(5060, 5060) { PayloadData = Encoding.ASCII.GetBytes(Invite("gre-1@127.0.0.10")) };
+        var inner = new IPv4Packet(IPAddress.Parse(CallerIp), IPAddress.Parse(PbxIp)) { PayloadPacket = udp, TimeToLive = 64 };
+        udp.UpdateCalculatedValues();
+        inner.UpdateCalculatedValues();
+        inner.UpdateIPChecksum();
+        // A GRE header without flags, carrying IPv4 (EtherType 0x0800).
+        byte[] gre = [0x00, 0x00, 0x08, 0x00, .. inner.Bytes];
+        var outer = new IPv6Packet(IPAddress.IPv6Loopback, IPAddress.IPv6Loopback) { NextHeader = ProtocolType.Gre, HopLimit = 64, PayloadData = gre };
+        outer.UpdateCalculatedValues();
+        var ethernet = new EthernetPacket(PhysicalAddress.Parse("02-00-00-00-00-01"), PhysicalAddress.Parse("02-00-00-00-00-02"), EthernetType.IPv6)
+        {
+            PayloadPacket = outer,
+        };
+        packets.BufferPacket(new RawCapture(LinkLayers.Ethernet, new PosixTimeval(DateTime.UtcNow), ethernet.Bytes));
+        packets.Complete();
+        await task;
+
+        Assert.Equal("gre-1@127.0.0.10", Assert.Single(received).CallId);
+    }
+
     private static async Task<T> WaitFor<T>(Func<T?> probe) where T : class
     {
         for (var i = 0; i < 200; i++)
