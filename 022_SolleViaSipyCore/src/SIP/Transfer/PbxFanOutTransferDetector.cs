@@ -252,12 +252,16 @@ public sealed class PbxFanOutTransferDetector : ITransferDetector
 
     public void RemoveCorrelationValues(string callId)
     {
-        // Removes every key indexed for this Call-ID. Unknown Call-IDs do nothing.
+        // Removes every key indexed for this Call-ID that no later call has taken over. Unknown Call-IDs do nothing.
         if (_callIdToKeys.TryRemove(callId, out List<string>? keys))
         {
             foreach (var key in keys)
             {
-                _correlationIndex.TryRemove(key, out _);
+                if (_correlationIndex.TryGetValue(key, out TrackedCall? tracked) &&
+                    string.Equals(tracked.CallId, callId, StringComparison.Ordinal))
+                {
+                    _correlationIndex.TryRemove(new KeyValuePair<string, TrackedCall>(key, tracked));
+                }
             }
         }
     }
