@@ -743,6 +743,9 @@ public sealed class SipRecPacketConverter
                         {
                             ParseParticipant(participantReader, participants);
                         }
+                        // Disposing the subtree reader leaves the outer reader on the participant
+                        // end tag, or on the element itself when it is empty; this Read moves past it.
+                        reader.Read();
                         break;
                     case "stream":
                         ParseStream(reader, streams);

@@ -11,6 +11,7 @@ using SolleVia.Sipy.Core.Net;
 using SolleVia.Sipy.Core.Options;
 using SolleVia.Sipy.Core.RTP;
 using SolleVia.Sipy.Core.SIP;
+using SolleVia.Sipy.Core.SipRec;
 using Xunit;
 
 namespace ObmeNo.Tests.Sip;
@@ -153,6 +154,34 @@ public sealed class SipCaptureTests
         Udp(packets, CallerIp, 20000, PbxIp, 30000, Rtp(1, 0x1111));
         await WaitFor(() => received.IsEmpty ? null : "received");
         Assert.Equal(new ushort[] { 1 }, received);
+        cts.Cancel();
+        await Task.WhenAll(tasks).ContinueWith(_ => { });
+    }
+
+    [Fact]
+    public async Task SipRecInviteWhoseMetadataHasAnEmptyParticipantStillStartsTheCall()
+    {
+        using var packets = new PacketBuffer(NullLogger<PacketBuffer>.Instance, new FragmentCache(NullLogger<FragmentCache>.Instance));
+        using var media = new RTPMediaBuffer(NullLogger<RTPMediaBuffer>.Instance, Options.Create(new RTPOptions()));
+        var converter = new SipRecPacketConverter(NullLogger<SipRecPacketConverter>.Instance, new SipRecPacketBuilder(new SipRecDialogBuilder()));
+        using var uas = new SIPUserAgentServer(NullLogger<SIPUserAgentServer>.Instance, sipRecConverter: converter);
+        packets.OnSIPPacketReceived += uas.BufferSIPPacket;
+        var started = new TaskCompletionSource<SIPCall>(TaskCreationOptions.RunContinuationsAsynchronously);
+        uas.OnCallStarted += (call, _, _) => started.TrySetResult(call);
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var tasks = new[] { packets.ProcessBuffer(cts.Token), uas.ProcessBuffer(media, cts.Token) };
+
+        const string metadata = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<recording xmlns=\"urn:ietf:params:xml:ns:recording:1\">" +
+            "<datamode>complete</datamode><session session_id=\"s1\"/>" +
+            $"<participant participant_id=\"p1\"><nameID aor=\"sip:911@{CallerIp}\"/></participant><participant participant_id=\"p2\"/>" +
+            "<stream stream_id=\"st1\" session_id=\"s1\"><label>1</label></stream></recording>";
+        var body = $"--b1\r\nContent-Type: application/sdp\r\n\r\n{Sdp(CallerIp, 20000)}\r\n" +
+            $"--b1\r\nContent-Type: application/rs-metadata+xml\r\nContent-Disposition: recording-session\r\n\r\n{metadata}\r\n--b1--\r\n";
+        var invite = Message($"INVITE sip:srs@{PbxIp} SIP/2.0", "rec-1@127.0.0.10", 1, "INVITE", null, null)
+            .Replace("Content-Length: 0\r\n\r\n", $"Content-Type: multipart/mixed;boundary=b1\r\nContent-Length: {body.Length}\r\n\r\n{body}");
+        Udp(packets, CallerIp, 5060, PbxIp, 5060, invite);
+
+        await started.Task.WaitAsync(TimeSpan.FromSeconds(10));
         cts.Cancel();
         await Task.WhenAll(tasks).ContinueWith(_ => { });
     }
