@@ -213,7 +213,7 @@ public static class GrePacketExtensions
                 ipHeaderLength = ipv4.HeaderLength * 4;
                 break;
             case IPv6Packet ipv6:
-                ipHeaderLength = ipv6.HeaderLength;
+                ipHeaderLength = ipv6.HeaderLength * 4;
                 break;
             default:
                 logger?.LogTrace("Unsupported outer IP packet type");
