@@ -369,11 +369,12 @@ WHERE n.eventid IN({sysIds})";
                         {
                             // Failures are swallowed on purpose. An empty count result means no
                             // incident gets AdditionalContext.
-                            incidentsWithAlertCounts = await LoggedQuery<IncidentWithAlertCounts>(connection, AlertCountsQuery(sqlConfig),
-                                new
-                                {
-                                    SysIds = incidentsLookup.Keys
-                                });
+                            var alertCounts = new List<IncidentWithAlertCounts>();
+                            foreach (var batch in MpsIdBatches(incidentsLookup.Keys))
+                            {
+                                alertCounts.AddRange(await LoggedQuery<IncidentWithAlertCounts>(connection, AlertCountsQuery(sqlConfig), new { SysIds = batch }));
+                            }
+                            incidentsWithAlertCounts = alertCounts;
                         }
                         catch
                         {
@@ -387,11 +388,12 @@ WHERE n.eventid IN({sysIds})";
                         {
                             try
                             {
-                                alertSelections = await LoggedQuery<AlertSelection>(connection, AlertSelectionsQuery(sqlConfig),
-                                    new
-                                    {
-                                        SysIds = incidentsWithAlertCounts.Select(x => x.IncidentId)
-                                    });
+                                var selections = new List<AlertSelection>();
+                                foreach (var batch in MpsIdBatches(incidentsWithAlertCounts.Select(x => x.IncidentId!)))
+                                {
+                                    selections.AddRange(await LoggedQuery<AlertSelection>(connection, AlertSelectionsQuery(sqlConfig), new { SysIds = batch }));
+                                }
+                                alertSelections = selections;
                             }
                             catch
                             {
@@ -479,7 +481,11 @@ WHERE n.eventid IN({sysIds})";
                 {
                     try
                     {
-                        var initialLocationRows = (await LoggedQuery<IncilogStreetEntry>(connection, InitialLocationQuery(sqlConfig.SourceIncilog), new { SysIds = incidentsLookup.Keys })).ToList();
+                        var initialLocationRows = new List<IncilogStreetEntry>();
+                        foreach (var batch in MpsIdBatches(incidentsLookup.Keys))
+                        {
+                            initialLocationRows.AddRange(await LoggedQuery<IncilogStreetEntry>(connection, InitialLocationQuery(sqlConfig.SourceIncilog), new { SysIds = batch }));
+                        }
                         var applied = 0;
                         // Rows are grouped per incident, so each incident's ENT and CHG history is
                         // resolved on its own.
@@ -1148,13 +1154,11 @@ WHERE empl_id IN @Ids";
                 {
                     try
                     {
-                        var externalLogs = await LoggedQuery<IncilogPersonnel>(connection,
-                            ExternalAgencyQuery(config.SourceIncilog),
-                            new
-                            {
-                                Ids = sysIds.Ids,
-                                Codes = config.ExternalAgencyCodes,
-                            });
+                        var externalLogs = new List<IncilogPersonnel>();
+                        foreach (var batch in sysIds.Ids.Chunk(MpsIdBatchSize))
+                        {
+                            externalLogs.AddRange(await LoggedQuery<IncilogPersonnel>(connection, ExternalAgencyQuery(config.SourceIncilog), new { Ids = batch, Codes = config.ExternalAgencyCodes }));
+                        }
                         var externalResponders = externalLogs
                             .GroupBy(log => (log.inci_id, log.unitperid))
                             .Select(group =>
