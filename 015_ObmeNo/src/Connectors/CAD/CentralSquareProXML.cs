@@ -104,6 +104,21 @@ public class CentralSquareProXML(
                 // when the upload failed, even if DeleteFiles is set.
                 if (success && (connectorConfig?.DeleteFiles ?? false))
                 {
+                    // The share connection made for reading was closed when reading ended, so a
+                    // share with explicit credentials is connected again for the deletes.
+                    ConnectToSharedFolder? deleteConnection = null;
+                    try
+                    {
+                        if (IsNetworkShare(connectorConfig.Directory) && !connectorConfig.UseIntegratedSecurity)
+                        {
+                            deleteConnection = new ConnectToSharedFolder(connectorConfig.Directory, new NetworkCredential(connectorConfig.Username, connectorConfig.Password));
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Warning(ex, "Could not connect to network share {Directory} to delete files", connectorConfig.Directory);
+                    }
+
                     // Metadata holds the source file path from ProcessSingleXmlFile. A failed
                     // delete is only logged, so one file cannot stop the rest from being removed.
                     incidentRecords.ForEach(x =>
@@ -123,6 +138,8 @@ public class CentralSquareProXML(
                             //File may not have existed. Ignore
                         }
                     });
+
+                    deleteConnection?.Dispose();
                 }
 
                 // The checkpoint only advances when the upload succeeded and at least one record
