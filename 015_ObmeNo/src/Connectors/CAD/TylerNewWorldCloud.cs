@@ -157,6 +157,21 @@ namespace ObmeNo.Connectors.CAD
                 // successfulCallIds stays empty and every source file is kept for a later run.
                 if (deleteFiles && successfulCallIds.Any())
                 {
+                    // The share connection made for reading was closed when reading ended, so a
+                    // share with explicit credentials is connected again for the deletes.
+                    ConnectToSharedFolder? deleteConnection = null;
+                    try
+                    {
+                        if (IsNetworkShare(connectorConfig!.Directory) && !connectorConfig.UseIntegratedSecurity)
+                        {
+                            deleteConnection = new ConnectToSharedFolder(connectorConfig.Directory, new NetworkCredential(connectorConfig.Username, connectorConfig.Password));
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger?.Warning(ex, "Could not connect to network share {Directory} to delete files", connectorConfig!.Directory);
+                    }
+
                     // Get all files associated with successfully processed calls
                     var filesToDelete = successfulCallIds
                         .SelectMany(callId => GetAllFilesForCall(callId, allParsedXmls))
@@ -178,6 +193,7 @@ namespace ObmeNo.Connectors.CAD
                         }
                     }
                     Logger?.Information("Deleted {Count} files after successful upload", filesToDelete.Count);
+                    deleteConnection?.Dispose();
                 }
                 else if (deleteFiles && !uploadSuccess)
                 {
