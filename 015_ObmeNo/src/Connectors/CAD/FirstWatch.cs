@@ -107,6 +107,21 @@ namespace ObmeNo.Connectors.CAD
                 // source file path, set in ProcessSingleXmlFile.
                 if (success && connectorConfig?.DeleteFiles == true)
                 {
+                    // The share connection made for reading was closed when reading ended, so a
+                    // share is connected again for the deletes.
+                    ConnectToSharedFolder? deleteConnection = null;
+                    try
+                    {
+                        if (IsNetworkShare(connectorConfig.Directory))
+                        {
+                            deleteConnection = new ConnectToSharedFolder(connectorConfig.Directory, new NetworkCredential(connectorConfig.Username, connectorConfig.Password));
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Warning(ex, "Could not connect to network share {Directory} to delete files", connectorConfig.Directory);
+                    }
+
                     incidentRecords.ForEach(x =>
                     {
                         try
@@ -125,6 +140,8 @@ namespace ObmeNo.Connectors.CAD
                             Logger.Warning("Could not delete {fileName}", x.Metadata);
                         }
                     });
+
+                    deleteConnection?.Dispose();
                 }
 
                 // The new watermark is stored only when the upload succeeded and some record had
