@@ -97,6 +97,21 @@ public class DispatchNow(IHttpClientFactory httpClientFactory, Serilog.ILogger l
 
                 if (uploadSuccessful && connectorConfig?.DeleteFiles == true)
                 {
+                    // The share connection made for reading was closed when reading ended, so a
+                    // share is connected again for the deletes.
+                    ConnectToSharedFolder? deleteConnection = null;
+                    try
+                    {
+                        if (IsNetworkShare(connectorConfig.Directory))
+                        {
+                            deleteConnection = new ConnectToSharedFolder(connectorConfig.Directory, new NetworkCredential(connectorConfig.Username, connectorConfig.Password));
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Warning(ex, "Could not connect to network share {Directory} to delete files", connectorConfig.Directory);
+                    }
+
                     incidentRecords.ForEach(x =>
                     {
                         try
@@ -111,6 +126,8 @@ public class DispatchNow(IHttpClientFactory httpClientFactory, Serilog.ILogger l
                             Logger.Warning("Could not delete {fileName}", x.Metadata);
                         }
                     });
+
+                    deleteConnection?.Dispose();
                 }
             }
 
