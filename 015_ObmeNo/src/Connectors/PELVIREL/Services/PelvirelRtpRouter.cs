@@ -274,6 +274,7 @@ public class RtpStats
   public long PacketsLost;
   public DateTime LastPacketTime;
   public ushort LastSequenceNumber;
+  private readonly DateTime _startTime = DateTime.UtcNow;
 
   public double GetLossRate()
   {
@@ -283,9 +284,9 @@ public class RtpStats
 
   public double GetBitrate()
   {
-    // Elapsed is measured from the last packet, not the first, so this is not the stream's average
-    // rate.
-    var elapsed = (DateTime.UtcNow - LastPacketTime).TotalSeconds;
+    // Elapsed is measured from when these stats were created, at the first packet, so this is the
+    // stream's average rate.
+    var elapsed = (DateTime.UtcNow - _startTime).TotalSeconds;
     return elapsed > 0 && PacketCount > 0 ? (ByteCount * 8.0) / elapsed : 0.0;
   }
 }
