@@ -222,6 +222,9 @@ public class B2BUADetector
     {
         if (!IPAddress.TryParse(ip, out var address))
             return false;
+        // An IPv4-mapped IPv6 address (::ffff:a.b.c.d) is checked by its IPv4 part.
+        if (address.IsIPv4MappedToIPv6)
+            address = address.MapToIPv4();
 
         // Only the first two bytes are inspected, as IPv4 octets.
         var bytes = address.GetAddressBytes();
