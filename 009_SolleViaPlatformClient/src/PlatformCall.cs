@@ -171,11 +171,13 @@ namespace SolleVia.PlatformClient
         public PlatformDialogState State { get; init; }
 
         /// <summary>
-        ///   Broader than current State — also covers participant-level ACTIVE
-        ///   signals. A dialog that rang without answer has none of these set.
+        ///   Broader than current State — also covers a recorded answer time and
+        ///   participant-level ACTIVE signals. A dialog that rang without answer has none of
+        ///   these set.
         /// </summary>
         [JsonIgnore]
         public bool WasEverActive =>
+            AnsweredTime.HasValue ||
             State == PlatformDialogState.Confirmed ||
             IsActive ||
             FromParticipantState == PlatformParticipantState.Connected ||
