@@ -312,7 +312,7 @@ public class SipyWebSocketManager : IWebSocketConnectionManager, IDisposable
     {
         if (_disposed) return;
         CallState state = GetOrCreateState(session.CaptureId);
-        if (state.Connection is { } connection)
+        if (state.Connection is { } connection && state.OpenTcs.Task.IsCompletedSuccessfully)
         {
             state.IncrementQueuedCount();
             connection.SendMessage(rtpMessage);
@@ -327,6 +327,12 @@ public class SipyWebSocketManager : IWebSocketConnectionManager, IDisposable
         }
         state.PreConnectionQueue.Enqueue(rtpMessage);
         state.IncrementQueuedCount();
+        if (state.OpenTcs.Task.IsCompletedSuccessfully && state.Connection is { } openConnection)
+        {
+            // The connection opened and flushed while this frame was being buffered.
+            while (state.PreConnectionQueue.TryDequeue(out MessageBase? pending))
+                openConnection.Enqueue(pending);
+        }
     }
 
     /// <summary>
