@@ -389,7 +389,7 @@ WHERE EventNum IN @SysIds";
 
         try
         {
-            var notes = await LoggedQuery<CADIncidentRecordNote>(connection, query, new { SysIds = sysIds }, null, LogEventLevel.Warning);
+            var notes = await QueryByIdChunks<CADIncidentRecordNote>(connection, query, "SysIds", sysIds, null, LogEventLevel.Warning);
 
             // Rows without an incident id cannot be attached and are dropped. Grouping gives each
             // incident all of its notes in one array.
@@ -422,10 +422,11 @@ WHERE EventNum IN @SysIds";
 
         try
         {
-            var responders = await LoggedQuery<CADIncidentResponder>(
+            var responders = await QueryByIdChunks<CADIncidentResponder>(
                 connection,
                 query,
-                new { SysIds = sysIds },
+                "SysIds",
+                sysIds,
                 null,
                 LogEventLevel.Warning);
 
