@@ -894,10 +894,12 @@ public class Versaterm : CADConnectorJob
 
                         Logger.Verbose("Executing sollevia_calls query: {query}", cadIncidentQuery);
                         var cadIncidentRecords = await connection.QueryAsync<CADIncidentRecord>(cadIncidentQuery);
-                        // ToDictionary requires unique, non-null SysIds. A repeated or null SysId
-                        // throws here, and the catch below ends the run incomplete with the
-                        // previous state kept.
-                        incidentRecords = cadIncidentRecords.ToDictionary(p => p.SysId);
+                        // Grouping keeps the first row for each SysId, and rows with an empty
+                        // SysId are dropped.
+                        incidentRecords = cadIncidentRecords
+                            .Where(record => !string.IsNullOrEmpty(record.SysId))
+                            .GroupBy(record => record.SysId!)
+                            .ToDictionary(group => group.Key, group => group.First());
                         foreach (var cadIncidentRecord in incidentRecords.Values)
                         {
                             HydrateAdditionalIncidentFields(cadIncidentRecord, Logger);
