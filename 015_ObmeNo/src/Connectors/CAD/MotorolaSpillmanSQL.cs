@@ -263,14 +263,13 @@ namespace ObmeNo.Connectors.CAD
                     config.SourceNMMain,
                     config.UseComplainant,
                     config.SkipCdhist);
-                var parameters = !config.SkipCdhist
-                    ? (object) new { SysIds = sysIds }
-                    : new
+                var incidentResults = !config.SkipCdhist
+                    ? await QueryByIdChunks<CADIncidentRecord>(connection, query, "SysIds", sysIds)
+                    : await LoggedQuery<CADIncidentRecord>(connection, query, new
                     {
                         TimeBegin = config.TimeBegin,
                         ReadyThrough = readyThrough
-                    };
-                var incidentResults = await LoggedQuery<CADIncidentRecord>(connection, query, parameters);
+                    });
                 // The query already bounds modwhen. This second filter also drops null or MinValue
                 // modwhen rows, which keeps every uploaded record at or before readyThrough.
                 // Duplicate SysIds keep the first row returned.
@@ -351,7 +350,7 @@ namespace ObmeNo.Connectors.CAD
 
                     Logger.Verbose("Executing comments query: {query}", sql);
 
-                    var notes = connection.Query<CADIncidentRecordNote>(sql, new { SysIds = incidentRecords.Keys.ToList() });
+                    var notes = await QueryByIdChunks<CADIncidentRecordNote>(connection, sql, "SysIds", incidentRecords.Keys);
                     var incidentsByTrimmedId = TrimmedIncidentLookup(incidentRecords.Values);
                     var unmatchedNotes = 0;
                     foreach (var note in notes)
@@ -391,10 +390,11 @@ namespace ObmeNo.Connectors.CAD
 
                     Logger.Verbose("Executing PowerPhone secondary call taker query: {query}", sql);
 
-                    var secondaryCallTakers = await LoggedQuery<PowerPhoneSecondaryCallTakerAdditionalPersonnelRecord>(
+                    var secondaryCallTakers = await QueryByIdChunks<PowerPhoneSecondaryCallTakerAdditionalPersonnelRecord>(
                         connection,
                         sql,
-                        new { SysIds = incidentRecords.Keys.ToList() });
+                        "SysIds",
+                        incidentRecords.Keys);
                     var secondaryCallTakerList = secondaryCallTakers.ToList();
                     Logger.Verbose("Query returned {Count} PowerPhone secondary call takers.", secondaryCallTakerList.Count);
 
@@ -426,7 +426,7 @@ namespace ObmeNo.Connectors.CAD
 
                     Logger.Verbose("Executing responders query: {query}", sql);
 
-                    var rawResponders = connection.Query<ResponderRecord>(sql, new { SysIds = incidentRecords.Keys.ToList() });
+                    var rawResponders = await QueryByIdChunks<ResponderRecord>(connection, sql, "SysIds", incidentRecords.Keys);
                     var responderRecordsList = rawResponders.ToList();
                     var unmappedCodeCounts = statusCodes.CountUnmapped(
                         responderRecordsList.Select(r => r.Status));
