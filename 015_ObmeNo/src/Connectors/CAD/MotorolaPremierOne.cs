@@ -534,8 +534,8 @@ public class MotorolaPremierOne : CADConnectorJob
         if (involvedCallerFallback)
         {
             var outcome = await QueryCallerCandidates(
-                sql => LoggedQuery<CallerCandidate>(connection, sql,
-                    idsParam, commandTimeout, LogEventLevel.Verbose),
+                async sql => await QueryByIdChunks<CallerCandidate>(connection, sql,
+                    "SysIds", idsParam.SysIds, commandTimeout, LogEventLevel.Verbose),
                 false, mvIncidentView, mvIncidentPersonView, appendCallerRelationship);
             LogCallerQueryOutcome(outcome, "views", incidentRecords.Count, appendCallerRelationship,
                 commandTimeout, failures);
@@ -546,9 +546,9 @@ public class MotorolaPremierOne : CADConnectorJob
         {
             try
             {
-                callerCandidates = await LoggedQuery<CallerCandidate>(connection,
+                callerCandidates = await QueryByIdChunks<CallerCandidate>(connection,
                     CallerQueryString(false, mvIncidentView, mvIncidentPersonView,
-                        includeRelationship: appendCallerRelationship), idsParam, commandTimeout,
+                        includeRelationship: appendCallerRelationship), "SysIds", idsParam.SysIds, commandTimeout,
                     LogEventLevel.Verbose);
             }
             catch
@@ -557,9 +557,9 @@ public class MotorolaPremierOne : CADConnectorJob
                 // IncidentPerson view
                 try
                 {
-                    callerCandidates = await LoggedQuery<CallerCandidate>(connection,
+                    callerCandidates = await QueryByIdChunks<CallerCandidate>(connection,
                         CallerQueryString(false, mvIncidentView, mvIncidentPersonView, noSeqNum: true,
-                            includeRelationship: appendCallerRelationship), idsParam, commandTimeout,
+                            includeRelationship: appendCallerRelationship), "SysIds", idsParam.SysIds, commandTimeout,
                         LogEventLevel.Verbose);
                 }
                 catch (Exception e)
@@ -767,8 +767,8 @@ public class MotorolaPremierOne : CADConnectorJob
         if (involvedCallerFallback)
         {
             var outcome = await QueryCallerCandidates(
-                sql => LoggedQuery<CallerCandidate>(connection, sql,
-                    idsParam, commandTimeout, LogEventLevel.Verbose),
+                async sql => await QueryByIdChunks<CallerCandidate>(connection, sql,
+                    "SysIds", idsParam.SysIds, commandTimeout, LogEventLevel.Verbose),
                 true, null, null, appendCallerRelationship);
             LogCallerQueryOutcome(outcome, "tables", normalIncidents.Count, appendCallerRelationship,
                 commandTimeout, failures);
@@ -780,9 +780,9 @@ public class MotorolaPremierOne : CADConnectorJob
             try
             {
                 callerCandidates =
-                    await LoggedQuery<CallerCandidate>(connection,
+                    await QueryByIdChunks<CallerCandidate>(connection,
                         CallerQueryString(true, noSeqNum: false, includeRelationship: appendCallerRelationship),
-                        idsParam, commandTimeout, LogEventLevel.Verbose);
+                        "SysIds", idsParam.SysIds, commandTimeout, LogEventLevel.Verbose);
             }
             catch
             {
@@ -790,9 +790,9 @@ public class MotorolaPremierOne : CADConnectorJob
                 try
                 {
                     callerCandidates =
-                        await LoggedQuery<CallerCandidate>(connection,
+                        await QueryByIdChunks<CallerCandidate>(connection,
                             CallerQueryString(true, noSeqNum: true, includeRelationship: appendCallerRelationship),
-                            idsParam, commandTimeout, LogEventLevel.Verbose);
+                            "SysIds", idsParam.SysIds, commandTimeout, LogEventLevel.Verbose);
                 }
                 catch (Exception e)
                 {
@@ -1600,10 +1600,15 @@ public class MotorolaPremierOne : CADConnectorJob
                 ORDER BY ih.Timestamp DESC
                 """;
 
-            var parameters = new { IncidentRecordIds = incidentRecordIds, ConsoleIdPattern = consoleIdPattern };
+            // SQL Server accepts at most 2100 parameters per command, so the ids are sent in batches.
+            var results = new List<CallTakerLastIncidentTypeRecord>();
+            foreach (var batch in incidentRecordIds.Chunk(2000))
+            {
+                var parameters = new { IncidentRecordIds = batch, ConsoleIdPattern = consoleIdPattern };
 
-            var results = (await LoggedQuery<CallTakerLastIncidentTypeRecord>(connection, queryString,
-                parameters, IncidentQueryTimeout(commandTimeout), LogEventLevel.Warning)).ToList();
+                results.AddRange(await LoggedQuery<CallTakerLastIncidentTypeRecord>(connection, queryString,
+                    parameters, IncidentQueryTimeout(commandTimeout), LogEventLevel.Warning));
+            }
 
             Logger.Verbose("Call taker last incident type query returned {Count} rows for {IncidentCount} incidents",
                 results.Count(), incidentRecords.Count);
@@ -1745,12 +1750,11 @@ public class MotorolaPremierOne : CADConnectorJob
             // Metadata holds the incident key cast to text by the main views query. Comparing both
             // sides as VARCHAR avoids mismatched key types.
             var incidentKeys = incidentRecords.Values.Where(x => x.Metadata is not null).Select(x => x.Metadata);
-            var eventKeysParams = new {IncidentKeys = incidentKeys};
-
-            var associations = await LoggedQuery<IncidentEventAssociation>(connection, eventKeysQuery, eventKeysParams,
+            var associations = await QueryByIdChunks<IncidentEventAssociation>(connection, eventKeysQuery, "IncidentKeys", incidentKeys!,
                 commandTimeout, LogEventLevel.Verbose);
+            // DISTINCT holds within one batch only, so keys repeated across batches are dropped here.
             var eventKeys = associations.Where(a => !string.IsNullOrEmpty(a.EventKey))
-                .Select(a => a.EventKey).ToList();
+                .Select(a => a.EventKey).Distinct().ToList();
 
             // Incidents with no parent event stop here, which saves the second query.
             if (!eventKeys.Any())
@@ -1767,10 +1771,8 @@ public class MotorolaPremierOne : CADConnectorJob
                                          WHERE CAST(a.EventKey AS VARCHAR(50)) IN @EventKeys
                                          """;
 
-            var relatedIncidentsParams = new {EventKeys = eventKeys};
-
-            var allAssocations = (await LoggedQuery<IncidentEventAssociation>(connection,
-                relatedIncidentsQuery, relatedIncidentsParams, commandTimeout, LogEventLevel.Verbose)).ToList();
+            var allAssocations = (await QueryByIdChunks<IncidentEventAssociation>(connection,
+                relatedIncidentsQuery, "EventKeys", eventKeys!, commandTimeout, LogEventLevel.Verbose)).ToList();
 
             var groupedByEventKey = allAssocations
                 .Where(a => !string.IsNullOrEmpty(a.EventKey) && !string.IsNullOrEmpty(a.IncidentKey))
