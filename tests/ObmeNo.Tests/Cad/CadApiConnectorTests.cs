@@ -66,34 +66,6 @@ public sealed class CadApiConnectorTests
     }
 
     [Fact]
-    public async Task ACentralSquareProConnectorInMostRecentAuditModeFindsTheCallPositionByTheCallTakersUsername()
-    {
-        var uploads = new ConcurrentQueue<string>();
-        var builder = WebApplication.CreateBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
-        await using var server = builder.Build();
-        server.MapPost("/u/agent/cad-broker/temp", () => Results.Json(new { url = server.Urls.First() + "/upload/k", objectKey = "k" }));
-        server.MapPut("/upload/k", async (HttpRequest request) => uploads.Enqueue(await new StreamReader(request.Body).ReadToEndAsync()));
-        server.MapGet("/cad/solleviaincidents.json", () => Results.Text(
-            """{"data":[{"CFS_number":"C-1","Username":"jdoe","Call_Taker_Name":"Jane Doe","CFS_Date_Time":"01/02/26 03:00:00"}]}""", "application/json"));
-        server.MapGet("/cad/solleviaincidentaudit.json", (HttpRequest request) => Results.Text(request.Query["Username"].Contains("jdoe")
-            ? """{"data":[{"Computer_Name":"WS-7","Username":"jdoe","Date":"01/02/26 03:00:05"}]}""" : """{"data":[]}""", "application/json"));
-        server.MapGet("/cad/{other}", () => Results.Text("""{"data":[]}""", "application/json"));
-        await server.StartAsync();
-
-        using var host = new CloudAgentHost(server.Urls.First());
-        host.CreateClient();
-        await host.Services.GetRequiredService<ConnectorManager>().UpdateConnectors(new AgentDto
-        {
-            Name = "cad", Version = 1, ProductVersion = "1",
-            Connectors = [new() { Id = 3, Token = "t", Name = "cspro", LogLevel = "Information", Type = "CENTRAL_SQUARE_PRO", CronExpression = "0 0 0 1 1 ? 2099", IsActive = true,
-                Variables = new[] { ("host", server.Urls.First() + "/cad"), ("username", "u"), ("password", "p"), ("usemostrecentaudit", "true") }
-                    .Select(v => new ConnectorVariable { ConnectorId = 3, AttributeKey = v.Item1, TypeName = "String", Caption = "", Value = v.Item2 }).ToList() }]
-        });
-        for (var waited = 0; uploads.IsEmpty && waited < 20_000; waited += 100)
-            await Task.Delay(100);
-
-        Assert.Equal("WS-7", Newtonsoft.Json.Linq.JObject.Parse(Assert.Single(uploads).Trim())["CallPosition"]!.ToString());
     public async Task ASpillmanConnectorUploadsEveryCallOfAResponseThatRepeatsOne()
     {
         var closed = DateTime.Now.AddHours(-1).ToString("HH:mm:ss MM/dd/yyyy");
@@ -128,5 +100,36 @@ public sealed class CadApiConnectorTests
             }));
             return base.CreateHost(builder);
         }
+    }
+
+    [Fact]
+    public async Task ACentralSquareProConnectorInMostRecentAuditModeFindsTheCallPositionByTheCallTakersUsername()
+    {
+        var uploads = new ConcurrentQueue<string>();
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        await using var server = builder.Build();
+        server.MapPost("/u/agent/cad-broker/temp", () => Results.Json(new { url = server.Urls.First() + "/upload/k", objectKey = "k" }));
+        server.MapPut("/upload/k", async (HttpRequest request) => uploads.Enqueue(await new StreamReader(request.Body).ReadToEndAsync()));
+        server.MapGet("/cad/solleviaincidents.json", () => Results.Text(
+            """{"data":[{"CFS_number":"C-1","Username":"jdoe","Call_Taker_Name":"Jane Doe","CFS_Date_Time":"01/02/26 03:00:00"}]}""", "application/json"));
+        server.MapGet("/cad/solleviaincidentaudit.json", (HttpRequest request) => Results.Text(request.Query["Username"].Contains("jdoe")
+            ? """{"data":[{"Computer_Name":"WS-7","Username":"jdoe","Date":"01/02/26 03:00:05"}]}""" : """{"data":[]}""", "application/json"));
+        server.MapGet("/cad/{other}", () => Results.Text("""{"data":[]}""", "application/json"));
+        await server.StartAsync();
+
+        using var host = new CloudAgentHost(server.Urls.First());
+        host.CreateClient();
+        await host.Services.GetRequiredService<ConnectorManager>().UpdateConnectors(new AgentDto
+        {
+            Name = "cad", Version = 1, ProductVersion = "1",
+            Connectors = [new() { Id = 3, Token = "t", Name = "cspro", LogLevel = "Information", Type = "CENTRAL_SQUARE_PRO", CronExpression = "0 0 0 1 1 ? 2099", IsActive = true,
+                Variables = new[] { ("host", server.Urls.First() + "/cad"), ("username", "u"), ("password", "p"), ("usemostrecentaudit", "true") }
+                    .Select(v => new ConnectorVariable { ConnectorId = 3, AttributeKey = v.Item1, TypeName = "String", Caption = "", Value = v.Item2 }).ToList() }]
+        });
+        for (var waited = 0; uploads.IsEmpty && waited < 20_000; waited += 100)
+            await Task.Delay(100);
+
+        Assert.Equal("WS-7", Newtonsoft.Json.Linq.JObject.Parse(Assert.Single(uploads).Trim())["CallPosition"]!.ToString());
     }
 }

@@ -63,9 +63,6 @@ public class CadDatabaseConnectorTests
         Assert.Equal("first", j1["Notes"]![0]!["Note"]!.ToString());
     }
 
-    /// <summary>JUSTICE_DATA_SOLUTIONS with a call that is still open and has no address row.</summary>
-    [CadServerFact("CAD_TEST_POSTGRES")]
-    public async Task ThePostgreSqlConnectorUploadsAnOpenCallWithoutAddressAtItsLocationCode()
     /// <summary>VERSATERM's views-mode backfill on a fresh database of the server CAD_TEST_POSTGRES names.</summary>
     [CadServerFact("CAD_TEST_POSTGRES")]
     public async Task TheViewsBackfillUploadsNothingWhileItsUnitsCannotBeRead()
@@ -75,32 +72,6 @@ public class CadDatabaseConnectorTests
         await using (var admin = new NpgsqlConnection(server.ConnectionString))
             await admin.ExecuteAsync($"CREATE DATABASE {database}");
         server.Database = database;
-        await using (var db = new NpgsqlConnection(server.ConnectionString))
-            await db.ExecuteAsync("""
-                CREATE SCHEMA tdt_recman; CREATE SCHEMA tdt_core;
-                CREATE TABLE tdt_core.agency(id int, agencycode text, agencytype text);
-                CREATE TABLE tdt_core.addr(id int, block text, streetdir text, street text, streettype text);
-                CREATE TABLE tdt_core.person(id int, firstname text, lastname text);
-                CREATE TABLE tdt_core.officer(id int, badgeno text, personid int);
-                CREATE TABLE tdt_core.phone(id int, area text, local text, num text);
-                CREATE TABLE tdt_recman.callmaster(id text, callno text, calltype text, agencyid int, calltoaddrid int, dispatcherid int,
-                  callerid int, calltophoneid int, calldate date, timereceived time, calldispocode text, locationcode text, latitude text,
-                  longitude text, howreceived text, cleardate date, timecleared time, comment text);
-                CREATE TABLE tdt_recman.callofficer(callid text, officerid int, dispatchdate date, timedispatched time, enroutedate date,
-                  timeenrouted time, arrivedate date, timearrived time, cleardate date, timecleared time);
-                INSERT INTO tdt_core.agency VALUES (1, 'CPD', 'POLICE');
-                INSERT INTO tdt_recman.callmaster (id, callno, calltype, agencyid, calldate, timereceived, locationcode) VALUES
-                  ('J3', 'C3', 'THEFT', 1, (localtimestamp - interval '30 minutes')::date, (localtimestamp - interval '30 minutes')::time, 'MALL');
-                """);
-        using var host = new CadAgentHost();
-        var start = DateTime.UtcNow;
-
-        await host.Start(CadAgentHost.Connector(4, "JUSTICE_DATA_SOLUTIONS", new() { ["db.host"] = $"{server.Host}:{server.Port}", ["db.user"] = server.Username!,
-            ["db.password"] = server.Password!, ["db.database"] = database }));
-        await host.WaitForRun(4, start);
-
-        var j3 = Newtonsoft.Json.Linq.JObject.Parse(host.Cloud.Uploads.Single().Body);
-        Assert.Equal(("J3", "MALL"), (j3["SysId"]!.ToString(), j3["Location"]!.ToString()));
         await using var db = new NpgsqlConnection(server.ConnectionString);
         await db.ExecuteAsync("""
             CREATE TABLE sollevia_calls(sysid text, "Number" text, "IncidentType" text, "CallerNumber" text, "CallerName" text, "Agency" text,
@@ -170,5 +141,42 @@ public class CadDatabaseConnectorTests
             s1["AgencyType"]!.ToString(), s1["Priority"]!.ToString(), s1["CallerNumber"]!.ToString(), s1["CallPosition"]!.ToString()));
         Assert.Equal(["A,B", "C"], s1["Responders"]!.Select(r => r["PersonnelId"]!.ToString()).Order());
         Assert.Equal("crowd", s1["Notes"]![0]!["Note"]!.ToString());
+    }
+
+    /// <summary>JUSTICE_DATA_SOLUTIONS with a call that is still open and has no address row.</summary>
+    [CadServerFact("CAD_TEST_POSTGRES")]
+    public async Task ThePostgreSqlConnectorUploadsAnOpenCallWithoutAddressAtItsLocationCode()
+    {
+        var server = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("CAD_TEST_POSTGRES"));
+        var database = "cad" + Guid.NewGuid().ToString("N")[..8];
+        await using (var admin = new NpgsqlConnection(server.ConnectionString))
+            await admin.ExecuteAsync($"CREATE DATABASE {database}");
+        server.Database = database;
+        await using (var db = new NpgsqlConnection(server.ConnectionString))
+            await db.ExecuteAsync("""
+                CREATE SCHEMA tdt_recman; CREATE SCHEMA tdt_core;
+                CREATE TABLE tdt_core.agency(id int, agencycode text, agencytype text);
+                CREATE TABLE tdt_core.addr(id int, block text, streetdir text, street text, streettype text);
+                CREATE TABLE tdt_core.person(id int, firstname text, lastname text);
+                CREATE TABLE tdt_core.officer(id int, badgeno text, personid int);
+                CREATE TABLE tdt_core.phone(id int, area text, local text, num text);
+                CREATE TABLE tdt_recman.callmaster(id text, callno text, calltype text, agencyid int, calltoaddrid int, dispatcherid int,
+                  callerid int, calltophoneid int, calldate date, timereceived time, calldispocode text, locationcode text, latitude text,
+                  longitude text, howreceived text, cleardate date, timecleared time, comment text);
+                CREATE TABLE tdt_recman.callofficer(callid text, officerid int, dispatchdate date, timedispatched time, enroutedate date,
+                  timeenrouted time, arrivedate date, timearrived time, cleardate date, timecleared time);
+                INSERT INTO tdt_core.agency VALUES (1, 'CPD', 'POLICE');
+                INSERT INTO tdt_recman.callmaster (id, callno, calltype, agencyid, calldate, timereceived, locationcode) VALUES
+                  ('J3', 'C3', 'THEFT', 1, (localtimestamp - interval '30 minutes')::date, (localtimestamp - interval '30 minutes')::time, 'MALL');
+                """);
+        using var host = new CadAgentHost();
+        var start = DateTime.UtcNow;
+
+        await host.Start(CadAgentHost.Connector(4, "JUSTICE_DATA_SOLUTIONS", new() { ["db.host"] = $"{server.Host}:{server.Port}", ["db.user"] = server.Username!,
+            ["db.password"] = server.Password!, ["db.database"] = database }));
+        await host.WaitForRun(4, start);
+
+        var j3 = Newtonsoft.Json.Linq.JObject.Parse(host.Cloud.Uploads.Single().Body);
+        Assert.Equal(("J3", "MALL"), (j3["SysId"]!.ToString(), j3["Location"]!.ToString()));
     }
 }

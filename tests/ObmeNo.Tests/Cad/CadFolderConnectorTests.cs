@@ -49,6 +49,22 @@ public class CadFolderConnectorTests
     }
 
     [Fact]
+    public async Task AFolderConnectorUploadsTheIncidentsBesideAFileCutShort()
+    {
+        using var host = new CadAgentHost();
+        var folder = Directory.CreateDirectory(Path.Combine(host.StateDirectory, "drop")).FullName;
+        File.WriteAllText(Path.Combine(folder, "1.xml"), "<CFS><CFSNumber>SS-1</CFSNumber><ClosedOn>2026-01-02T04:01:00</ClosedOn></CFS>");
+        File.WriteAllText(Path.Combine(folder, "2.xml"), "<CFS><CFSNumber>SS-2</CFSNumber><Clos");
+        var start = DateTime.UtcNow;
+
+        await host.Start(CadAgentHost.Connector(1, "SOUTHERN_SOFTWARE", new() { ["directory"] = folder }));
+        var run = await host.WaitForRun(1, start);
+
+        Assert.Equal(1, run.NumRecordsUploaded);
+        Assert.Equal("SS-1", Newtonsoft.Json.Linq.JObject.Parse(host.Cloud.Uploads.Single().Body)["SysId"]!.ToString());
+    }
+
+    [Fact]
     public async Task ACentralSquareProXmlConnectorKeepsItsFileWhenTheUploadIsRefused()
     {
         using var host = new CadAgentHost();
@@ -131,18 +147,5 @@ public class CadFolderConnectorTests
 
         var responders = Newtonsoft.Json.Linq.JObject.Parse(host.Cloud.Uploads.Single().Body)["Responders"]!;
         Assert.Equal(["M1", "M2"], responders.Select(r => r["UnitName"]!.ToString()));
-    public async Task AFolderConnectorUploadsTheIncidentsBesideAFileCutShort()
-    {
-        using var host = new CadAgentHost();
-        var folder = Directory.CreateDirectory(Path.Combine(host.StateDirectory, "drop")).FullName;
-        File.WriteAllText(Path.Combine(folder, "1.xml"), "<CFS><CFSNumber>SS-1</CFSNumber><ClosedOn>2026-01-02T04:01:00</ClosedOn></CFS>");
-        File.WriteAllText(Path.Combine(folder, "2.xml"), "<CFS><CFSNumber>SS-2</CFSNumber><Clos");
-        var start = DateTime.UtcNow;
-
-        await host.Start(CadAgentHost.Connector(1, "SOUTHERN_SOFTWARE", new() { ["directory"] = folder }));
-        var run = await host.WaitForRun(1, start);
-
-        Assert.Equal(1, run.NumRecordsUploaded);
-        Assert.Equal("SS-1", Newtonsoft.Json.Linq.JObject.Parse(host.Cloud.Uploads.Single().Body)["SysId"]!.ToString());
     }
 }
