@@ -3,8 +3,7 @@ using SolleVia.DataAgent.UpdaterPipe;
 namespace SolleVia.DataAgent.Updater.Status;
 
 /// <summary>
-/// Append-only lab evidence (<c>reports.log</c>) and the durable lifecycle log
-/// (DataAgent-Updater.md "Durable Status").
+/// Append-only lab evidence (<c>reports.log</c>) and the durable lifecycle log.
 /// </summary>
 internal sealed class LabReports(UpdaterLayout layout, TimeProvider time, ILogger<LabReports> logger) : IStatusSink
 {

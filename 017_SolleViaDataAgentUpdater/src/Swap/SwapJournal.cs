@@ -3,7 +3,7 @@ using SolleVia.DataAgent.UpdaterPipe.Service;
 
 namespace SolleVia.DataAgent.Updater.Swap;
 
-/// <summary>The durable record of an in-flight swap (spec 7.3.1). Rewritten atomically after each
+/// <summary>The durable record of an in-flight swap. Rewritten atomically after each
 /// successful step so a half-done swap has a deterministic undo (the undo steps in <see cref="SwapExecutor"/>).
 /// Every property is <c>init</c>-only.</summary>
 internal sealed record SwapJournal
@@ -45,7 +45,7 @@ internal sealed record SwapJournal
         this.SchemaVersion = SchemaVersion;
     }
 
-    /// <summary>Swap identifier. Monitoring lines attribute to it from STARTING until ACTIVE (spec 8.1).</summary>
+    /// <summary>Swap identifier. Monitoring lines attribute to it from STARTING until ACTIVE.</summary>
     public string OperationId { get; init; }
 
     /// <summary>The pipe command that started the execution, for the single terminal reply.</summary>
@@ -63,8 +63,8 @@ internal sealed record SwapJournal
     public string FromImagePath { get; init; }
     public string ToImagePath { get; init; }
 
-    /// <summary>The absolute ProgramData state folder of the service being updated (both Lab and Production,
-    /// spec 3.4), so a resumed swap restarts the service whose <c>version.json</c> the old binary wrote.</summary>
+    /// <summary>The absolute ProgramData state folder of the service being updated (both Lab and Production),
+    /// so a resumed swap restarts the service whose <c>version.json</c> the old binary wrote.</summary>
     public string StateFolder { get; init; }
 
     /// <summary>Captured before the Lab early phase disables the service, so the final restore can
@@ -80,9 +80,9 @@ internal sealed record SwapJournal
     public string SnapshotFolder { get; init; }
 
     /// <summary>Readiness judged from the pre-start baseline HELLO (connector list, attach-blocker), applied to
-    /// an <i>early</i>-loaded new binary (spec 12.3) so this updater applies the same rule the new binary applies
+    /// an <i>early</i>-loaded new binary so this updater applies the same rule the new binary applies
     /// once it owns the gate. Note the new binary's own gate still sees the updater's historical row until it
-    /// restarts the whole chain — a known, documented conversion limit (<c>docs/updater/implementation-notes.md</c> N27).</summary>
+    /// restarts the whole chain — a known conversion limit.</summary>
     public GateBaseline Baseline { get; init; }
 
     /// <summary>
@@ -93,29 +93,29 @@ internal sealed record SwapJournal
     public IReadOnlyList<MediaFamilyActivity> LiveMedia { get; init; }
     public SwapStep Step { get; init; }
 
-    /// <summary>The ordered, sanitized chain of undo-step failures while finishing a rollback (swap-flow S50-5).
+    /// <summary>The ordered, sanitized chain of undo-step failures while finishing a rollback.
     /// Newline-joined, each entry a sanitized <c>ExecutableName: message</c>; null when undo has made no
     /// progress. Accumulated across the automatic first pass and every later resume, so a later pass appends
     /// its own failures to the record already established instead of resetting it.</summary>
     public string? FailureReason { get; init; }
 
     /// <summary>True while <see cref="Step"/> <c>Failed</c> / <c>Quarantined</c> because the previous version
-    /// could not be restored — the Rollback pipe state's distinguishing flag (spec 10.1).</summary>
+    /// could not be restored — the Rollback pipe state's distinguishing flag.</summary>
     public bool RestoreFailed { get; init; }
 
-    /// <summary>Automatic pass followed by automatic resume — the at-most-one recovery budget (spec 7.4).</summary>
+    /// <summary>Automatic pass followed by automatic resume — the at-most-one recovery budget.</summary>
     public int Recoveries { get; init; }
 
     /// <summary>A budget-granted resume found the original install already consumed, so it ran the one
-    /// approved install-consuming undo (spec 7.4 / 12.5). Only the not-also-payload-intact path arms this;
+    /// approved install-consuming undo. Only the not-also-payload-intact path arms this;
     /// the budget-exhausting resume stays restore-only and goes straight to the terminal hold.</summary>
     public bool LastResort { get; init; }
 
-    /// <summary>Swap execution, <c>Install</c> deployment (spec 9.1), or <c>Rollback</c> (spec 7.1).
+    /// <summary>Swap execution, <c>Install</c> deployment, or <c>Rollback</c>.
     /// Deliberately unrelated to <see cref="LastResort"/>: the terminal can be either kind.</summary>
     public SwapKind Kind { get; init; }
 
-    /// <summary>The version of the journal's own wire format (spec 6.1 note 4).</summary>
+    /// <summary>The version of the journal's own wire format.</summary>
     public int SchemaVersion { get; init; }
 
     /// <summary>
@@ -154,7 +154,7 @@ internal sealed record SwapJournal
 }
 
 /// <summary>The decision-bearing header of a journal written under an unrecognized schema version, retained so a
-/// duplicate can still be recognized by command identifier even though none of its steps can be run (spec 6.1 note 4).</summary>
+/// duplicate can still be recognized by command identifier even though none of its steps can be run.</summary>
 internal sealed record NewerJournal
 {
     /// <summary>

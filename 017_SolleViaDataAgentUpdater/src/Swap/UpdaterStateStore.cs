@@ -6,9 +6,8 @@ namespace SolleVia.DataAgent.Updater.Swap;
 internal sealed record InstalledVersion(string Version, string ImagePath);
 
 /// <summary>
-/// The updater's own pointer — <c>current</c> and <c>rollbackTarget</c>: two <i>immutable</i> version directories
-/// (DataAgent-Updater-Policy.md "Two Persisted Pointers"; the per-image pins in DataAgent-Updater.md). On
-/// the machine the pointers are <c>ProgramData\…\state\state.json</c>.
+/// The updater's own pointer — <c>current</c> and <c>rollbackTarget</c>: two <i>immutable</i> version directories.
+/// On the machine the pointers are <c>ProgramData\…\state\state.json</c>.
 /// </summary>
 /// <remarks>
 /// Every field is nullable on its own: a fail-safe entry leaves <c>current</c> empty, and first-install bootstrap has no
