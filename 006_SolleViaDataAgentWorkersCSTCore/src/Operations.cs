@@ -176,7 +176,7 @@ namespace SolleVia.DataAgent.Workers.CST.Core
     /// </summary>
     /// <remarks>
     /// The codes are the worker's own, and are what the responder reports as a capability error
-    /// (its <c>INTEROP_ERROR</c> catalogue in cadmessaging-design.md, section Errors). Detail
+    /// (its <c>INTEROP_ERROR</c> catalogue). Detail
     /// carries the value that failed to resolve and never a request payload or connection string.
     /// </remarks>
     public sealed class CstSdkException : Exception
