@@ -132,8 +132,7 @@ public static class ClaimExt
     /// </summary>
     public static string? ClaimValue(this IEnumerable<Claim> claims, string type)
     {
-        var value = claims.SingleOrDefault(c => c.Type.Equals(type, StringComparison.OrdinalIgnoreCase))?.Value;
-        return value;
+        return claims.SingleOrDefault(c => c.Type.Equals(type, StringComparison.OrdinalIgnoreCase))?.Value;
     }
     /// <summary>
     /// Returns null when the claim is missing or its text does not convert to T; conversion errors
