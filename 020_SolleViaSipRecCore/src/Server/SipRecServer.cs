@@ -70,7 +70,7 @@ public sealed class SipRecServer : IAsyncDisposable
         observer,
         logger,
         sipMessageObserved,
-        (ISipRecCallAdmissionPolicy?)null)
+        null)
     {
     }
 
@@ -2011,7 +2011,7 @@ public sealed class SipRecServer : IAsyncDisposable
             var media = item.Source;
             // The payload list comes from the offer. Codecs follow as rtpmap lines, then the
             // negotiated crypto answer.
-            var payloadTypes = media.PayloadTypes.Count > 0 ? media.PayloadTypes : media.MediaType.Equals("audio", StringComparison.OrdinalIgnoreCase) ? [0, 8] : (IReadOnlyList<int>)[96];
+            var payloadTypes = media.PayloadTypes.Count > 0 ? media.PayloadTypes : media.MediaType.Equals("audio", StringComparison.OrdinalIgnoreCase) ? [0, 8] : [96];
             var advertisedPort = item.IsDisabled ? 0 : item.LocalRtpPort;
             sb.AppendLine($"m={media.MediaType} {advertisedPort} {media.Protocol} {string.Join(' ', payloadTypes)}");
             foreach (var codec in item.Codecs)
