@@ -25,8 +25,8 @@ public sealed class SipRecServer : IAsyncDisposable
     private readonly ISipRecCallAdmissionPolicy? _admissionPolicy;
     private readonly ILogger _logger;
     private readonly RtpPortAllocator _portAllocator;
-    private readonly int _initialInviteAdmissionCapacity = 10_000;
-    private readonly int _initialInviteLoadShedCapacity = 10_000;
+    private readonly int _initialInviteAdmissionCapacity = DefaultInitialInviteAdmissionCapacity;
+    private readonly int _initialInviteLoadShedCapacity = DefaultInitialInviteLoadShedCapacity;
     private readonly long _initialInviteAdmissionLifetimeMilliseconds = DefaultInitialInviteAdmissionLifetimeMilliseconds;
     private readonly Func<long> _initialInviteAdmissionTickProvider = static () => Environment.TickCount64;
     private readonly ConcurrentDictionary<string, ActiveSession> _sessions = new(StringComparer.Ordinal);
