@@ -9,7 +9,7 @@ public sealed record SipRecIngressSubscriptionOptions(
 	SipRecIngressSubscriptionKind SubscriptionKind,
 	Func<SipRecTenantRouting, bool> TenantRoutingFilter,
 	Action<SipRecIngressSubscriberOverload>? OnOverload = null,
-	int Capacity = 100_000);
+	int Capacity = ISipRecIngressRouter.DefaultSubscriberCapacity);
 
 /// <summary>
 /// Identifies one owned call by the route it arrived on and its call ID.
