@@ -20,15 +20,15 @@ public static class ArchiveEntryRules
 
         // A directory entry must end in exactly one '/'; "a/b//" leaves "a/b/" and fails the next
         // check.
-        var withoutDirectorier = isDirectory ? value[..^1] : value;
-        if (withoutDirectorier.Length == 0 || withoutDirectorier.EndsWith('/'))
+        var withoutTrailingSlash = isDirectory ? value[..^1] : value;
+        if (withoutTrailingSlash.Length == 0 || withoutTrailingSlash.EndsWith('/'))
         {
             throw new ArchiveEntryException(ArchiveEntryException.UnsafePath,
                 "Archive contains an invalid directory path.");
         }
 
         // Splitting also catches "a//b", whose empty middle segment fails validation.
-        var segments = withoutDirectorier.Split('/');
+        var segments = withoutTrailingSlash.Split('/');
         foreach (var segment in segments)
         {
             ValidateSegment(segment);
