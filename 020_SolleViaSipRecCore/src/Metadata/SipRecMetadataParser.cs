@@ -112,7 +112,7 @@ public static class SipRecMetadataParser
             // Only the first participantsessionassoc for this id is used. Its associate-time takes
             // precedence over one inside the participant element.
             XElement? association = sessionParticipants.FirstOrDefault(association => association.Attribute("participant_id")?.Value == participantId);
-            var hmps = extensionData.Values.OfType<SipRecNgaExtensionData>().FirstOrDefault();
+            var nga = extensionData.Values.OfType<SipRecNgaExtensionData>().FirstOrDefault();
             var twilio = extensionData.Values.OfType<SipRecTwilioExtensionData>().FirstOrDefault();
             var acme = extensionData.Values.OfType<SipRecAcmeExtensionData>().FirstOrDefault();
             XElement? nameId = participantElement.Element(xmlNamespace + "nameID");
@@ -122,7 +122,7 @@ public static class SipRecMetadataParser
                 string.IsNullOrWhiteSpace(nameId?.Value) ? null : nameId.Value.Trim(),
                 ParseDateTime(association?.Element(xmlNamespace + "associate-time")?.Value)
                     ?? ParseDateTime(participantElement.Element(xmlNamespace + "associate-time")?.Value),
-                hmps?.CallingParty
+                nga?.CallingParty
                     ?? twilio?.CallingParty ?? acme?.CallingParty,
                 extensionData.Count == 0 ? null : extensionData)
             {
@@ -275,17 +275,17 @@ public static class SipRecMetadataParser
     /// </summary>
     static ISipRecExtensionData MergeExtensionData(ISipRecExtensionData existing, ISipRecExtensionData incoming)
     {
-        if (existing is SipRecNgaExtensionData hmps && incoming is SipRecNgaExtensionData hmpsUpdate)
+        if (existing is SipRecNgaExtensionData nga && incoming is SipRecNgaExtensionData ngaUpdate)
         {
             return new SipRecNgaExtensionData(
-                MergeValue(hmps.UserAgent, hmpsUpdate.UserAgent),
-                hmpsUpdate.CallingParty ?? hmps.CallingParty,
-                MergeValue(hmps.CallId, hmpsUpdate.CallId),
-                MergeValue(hmps.NenaCallId, hmpsUpdate.NenaCallId),
-                MergeValue(hmps.NenaIncidentId, hmpsUpdate.NenaIncidentId),
-                MergeValue(hmps.To, hmpsUpdate.To),
-                MergeValue(hmps.From, hmpsUpdate.From),
-                MergeValue(hmps.PAssertedIdentity, hmpsUpdate.PAssertedIdentity));
+                MergeValue(nga.UserAgent, ngaUpdate.UserAgent),
+                ngaUpdate.CallingParty ?? nga.CallingParty,
+                MergeValue(nga.CallId, ngaUpdate.CallId),
+                MergeValue(nga.NenaCallId, ngaUpdate.NenaCallId),
+                MergeValue(nga.NenaIncidentId, ngaUpdate.NenaIncidentId),
+                MergeValue(nga.To, ngaUpdate.To),
+                MergeValue(nga.From, ngaUpdate.From),
+                MergeValue(nga.PAssertedIdentity, ngaUpdate.PAssertedIdentity));
         }
 
         if (existing is SipRecTwilioExtensionData twilio && incoming is SipRecTwilioExtensionData twilioUpdate)
