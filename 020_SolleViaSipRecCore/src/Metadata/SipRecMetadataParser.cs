@@ -378,17 +378,16 @@ public static class SipRecMetadataParser
                 continue;
             }
 
-            string vendorNs2 = namespaceUri;
             if (element.Name.LocalName == "extensiondata")
             {
-                yield return (element, vendorNs2);
+                yield return (element, namespaceUri);
             }
-            else if (FindExtensionParser(vendorNs2) != null
+            else if (FindExtensionParser(namespaceUri) != null
                 && !element.Ancestors().Any(ancestor =>
-                    string.Equals(ancestor.Name.NamespaceName, vendorNs2, StringComparison.OrdinalIgnoreCase)
+                    string.Equals(ancestor.Name.NamespaceName, namespaceUri, StringComparison.OrdinalIgnoreCase)
                     && FindExtensionParser(ancestor.Name.NamespaceName) != null))
             {
-                yield return (element, vendorNs2);
+                yield return (element, namespaceUri);
             }
         }
     }

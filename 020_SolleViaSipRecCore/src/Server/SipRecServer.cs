@@ -1305,10 +1305,9 @@ public sealed class SipRecServer : IAsyncDisposable
             var stableStreamId = labeledStream?.StreamId;
             if (string.IsNullOrWhiteSpace(stableStreamId))
                 stableStreamId = string.IsNullOrWhiteSpace(sdpStream.Label) ? $"stream-{index + 1}" : sdpStream.Label;
-            var candidateKey = stableStreamId;
             // A stream is matched first by stable id, then by an existing stream with the same SDP
             // label.
-            if (!existingMediaByKey.TryGetValue(candidateKey, out var existingMedia))
+            if (!existingMediaByKey.TryGetValue(stableStreamId, out var existingMedia))
             {
                 existingMedia = existingMediaByKey.Values.FirstOrDefault(candidate => string.Equals(candidate.Source.Label, sdpStream.Label, StringComparison.Ordinal));
             }
@@ -1322,9 +1321,9 @@ public sealed class SipRecServer : IAsyncDisposable
             }
             else
             {
-                media[candidateKey] = ActiveMedia.Create(sdpStream, labeledStream, stableStreamId, flavor, participants, cryptoPolicy);
+                media[stableStreamId] = ActiveMedia.Create(sdpStream, labeledStream, stableStreamId, flavor, participants, cryptoPolicy);
                 // A new stream is keyed by its stable id and placed in offer order only once.
-                AddInOfferOrderOnce(candidateKey);
+                AddInOfferOrderOnce(stableStreamId);
             }
         }
 
