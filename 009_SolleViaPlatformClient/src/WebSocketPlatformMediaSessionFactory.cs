@@ -91,10 +91,9 @@ public sealed class WebSocketPlatformMediaSessionFactory : IPlatformMediaSession
   {
     System.ArgumentNullException.ThrowIfNull(context);
     System.ArgumentException.ThrowIfNullOrWhiteSpace(solleViaCallId);
-    var escapedCallId = solleViaCallId;
     // A call ID of "." or ".." would survive escaping unchanged and could be resolved as a dot
     // segment, moving the endpoint out of the prefix.
-    if (escapedCallId is "." or "..")
+    if (solleViaCallId is "." or "..")
     {
       throw new System.ArgumentException(
           "The platform call ID must not be a URI dot segment.", nameof(solleViaCallId));
