@@ -2353,11 +2353,10 @@ public sealed partial class PacketCaptureSource : IDisposable
         TaskCompletionSource<bool> completionSource,
         ICaptureDevice? deviceToCleanup)
     {
-        var generation = completionSource;
         IReadOnlyCollection<ICaptureDevice> devices = deviceToCleanup is null
             ? Array.Empty<ICaptureDevice>()
             : new ReadOnlyCollection<ICaptureDevice>([deviceToCleanup]);
-        CleanupCompletedGeneration(generation, devices);
+        CleanupCompletedGeneration(completionSource, devices);
     }
 
     private void CleanupAfterMultiDeviceCompletion(
