@@ -1,13 +1,40 @@
+using System.Threading;
+using System.Threading.Tasks;
+
 namespace ObmeNo.Core.IncidentFetch;
 
-/// <summary>The runtime-issued authority for the manifest and artifacts.</summary>
-public sealed record CadFetchUploadGrant(
-    string Scope,
-    DateTimeOffset ExpiresAt,
-    long MaximumBytes,
-    int MaximumArtifacts,
-    string? UploadUrl = null,
-    string? ObjectKey = null);
+/// <summary>
+/// Reports one complete result and, when needed, fetches a push-independent
+/// actionable repair for the exact preserved frame.
+/// </summary>
+public interface ICadFetchCloud
+{
+    /// <summary>
+    /// Uploads the file at <paramref name="path"/> to the supplied upload URL.
+    /// </summary>
+    Task UploadAsync(
+        string uploadUrl,
+        string path,
+        string contentType,
+        CancellationToken cancellationToken);
 
-/// <summary>Immediate collector reply/control shape.</summary>
-public sealed record CadFetchDispatchAccepted(bool Accepted, string? Reason = null);
+    /// <summary>
+    /// Reports one complete result with the bearer token issued for the
+    /// operation and returns the response status code.
+    /// </summary>
+    Task<int> ReportAsync(
+        string token,
+        string resultPath,
+        CadFetchResultManifest manifest,
+        CancellationToken cancellationToken);
+
+    /// <summary>
+    /// POSTs the caller's exact preserved frame to the repair route using
+    /// the supplied operation token and operation identifier.
+    /// </summary>
+    Task<CadFetchCloudResponse> RequestRepairAsync(
+        string token,
+        string operationId,
+        byte[] body,
+        CancellationToken cancellationToken);
+}
