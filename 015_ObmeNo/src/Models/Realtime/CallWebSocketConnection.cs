@@ -336,16 +336,16 @@ public class CallWebSocketConnection : IDisposable
 			_wsManager.NotifyMessageSent(_captureId);
 			_wsManager.NotifySendDuration(stopwatch.Elapsed.TotalMilliseconds, message.GetType().Name);
 		}
-		catch (Exception exceptionObj)
+		catch (Exception exception)
 		{
 			_wsManager.NotifyMessageSent(_captureId);
 			if (_disconnecting)
 			{
-				_logger.CallDebug(_callId, exceptionObj, "Send failed during disconnect for {MessageType} message", message.GetType().Name);
+				_logger.CallDebug(_callId, exception, "Send failed during disconnect for {MessageType} message", message.GetType().Name);
 			}
 			else
 			{
-				_logger.CallWarning(_callId, exceptionObj, "Error sending {MessageType} message", message.GetType().Name);
+				_logger.CallWarning(_callId, exception, "Error sending {MessageType} message", message.GetType().Name);
 				_wsManager.NotifyConnectionError("send_failed");
 				_wsManager.HandleFatalConnectionError("send_failed", _captureId);
 				// After a send failure the connection is treated as dead, and cancelling stops
@@ -519,14 +519,14 @@ public class CallWebSocketConnection : IDisposable
 		catch (OperationCanceledException)
 		{
 		}
-		catch (Exception exceptionObj)
+		catch (Exception exception)
 		{
 			if (_disconnecting)
 			{
-				_logger.CallDebug(_callId, exceptionObj, "Send loop ended during disconnect");
+				_logger.CallDebug(_callId, exception, "Send loop ended during disconnect");
 				return;
 			}
-			_logger.CallWarning(_callId, exceptionObj, "Send loop faulted");
+			_logger.CallWarning(_callId, exception, "Send loop faulted");
 			_wsManager.HandleFatalConnectionError("send_loop_fault", _captureId);
 			return;
 		}
@@ -588,9 +588,9 @@ public class CallWebSocketConnection : IDisposable
 					_logger.CallDebug(_callId, "WebSocket state changed to {State} while waiting for send lock, skipping close", state);
 				}
 			}
-			catch (Exception exceptionObj)
+			catch (Exception exception)
 			{
-				_logger.CallWarning(_callId, exceptionObj, "Error closing WebSocket gracefully");
+				_logger.CallWarning(_callId, exception, "Error closing WebSocket gracefully");
 				try
 				{
 					ws.Abort();
@@ -628,9 +628,9 @@ public class CallWebSocketConnection : IDisposable
 			{
 				await _receiveTask;
 			}
-			catch (Exception exceptionObj3)
+			catch (Exception exception)
 			{
-				_logger.CallDebug(_callId, exceptionObj3, "Receive task faulted during disconnect");
+				_logger.CallDebug(_callId, exception, "Receive task faulted during disconnect");
 			}
 		}
 		if (_sendTask != null)
@@ -639,9 +639,9 @@ public class CallWebSocketConnection : IDisposable
 			{
 				await _sendTask;
 			}
-			catch (Exception exceptionObj4)
+			catch (Exception exception)
 			{
-				_logger.CallDebug(_callId, exceptionObj4, "Send task faulted during disconnect");
+				_logger.CallDebug(_callId, exception, "Send task faulted during disconnect");
 			}
 		}
 	}
@@ -696,9 +696,9 @@ public class CallWebSocketConnection : IDisposable
 		{
 			_webSocket?.Abort();
 		}
-		catch (Exception exceptionObj)
+		catch (Exception exception)
 		{
-			_logger.CallDebug(_callId, exceptionObj, "Error aborting WebSocket during dispose");
+			_logger.CallDebug(_callId, exception, "Error aborting WebSocket during dispose");
 		}
 		try
 		{
@@ -708,9 +708,9 @@ public class CallWebSocketConnection : IDisposable
 				_logger.CallWarning(_callId, "Receive task did not complete within timeout during dispose");
 			}
 		}
-		catch (Exception exceptionObj3)
+		catch (Exception exception)
 		{
-			_logger.CallDebug(_callId, exceptionObj3, "Error waiting for receive task during dispose");
+			_logger.CallDebug(_callId, exception, "Error waiting for receive task during dispose");
 		}
 		try
 		{
@@ -719,12 +719,12 @@ public class CallWebSocketConnection : IDisposable
 				_logger.CallWarning(_callId, "Send task did not complete within timeout during dispose");
 			}
 		}
-		catch (Exception exceptionObj4)
+		catch (Exception exception)
 		{
-			_logger.CallDebug(_callId, exceptionObj4, "Error waiting for send task during dispose");
+			_logger.CallDebug(_callId, exception, "Error waiting for send task during dispose");
 		}
 		try { _readinessTask?.Wait(TimeSpan.FromSeconds(10.0)); }
-		catch (Exception exceptionObj9) { _logger.CallDebug(_callId, exceptionObj9, "Error waiting for readiness sender during dispose"); }
+		catch (Exception exception) { _logger.CallDebug(_callId, exception, "Error waiting for readiness sender during dispose"); }
 		try
 		{
 			Thread.Sleep(100);
@@ -760,9 +760,9 @@ public class CallWebSocketConnection : IDisposable
 		{
 			_webSocket?.Dispose();
 		}
-		catch (Exception exceptionObj5)
+		catch (Exception exception)
 		{
-			_logger.CallDebug(_callId, exceptionObj5, "Error disposing WebSocket resources");
+			_logger.CallDebug(_callId, exception, "Error disposing WebSocket resources");
 		}
 	}
 }
