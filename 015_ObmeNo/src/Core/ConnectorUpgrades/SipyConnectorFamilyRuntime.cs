@@ -79,8 +79,7 @@ internal sealed class SipyConnectorFamilyRuntime : IConnectorReleaseSetFamilyRun
         // LoadCurrentKnownGoodAsync calls LoadOwnedCandidateAsync directly.
         if (!_allowReleaseSetUpgrades)
             throw new NotSupportedException("The SIPY lab composition restores verified selections only; a production new-work probe and dependent adapters are required before live upgrades.");
-        var candidate = await LoadOwnedCandidateAsync(selected, instance, inventory, cancellationToken).ConfigureAwait(false);
-        return candidate;
+        return await LoadOwnedCandidateAsync(selected, instance, inventory, cancellationToken).ConfigureAwait(false);
     }
 
     private async ValueTask<IConnectorRuntimeGeneration> LoadOwnedCandidateAsync(ConnectorSelectedPackage selected, ConnectorFamilyUpgradeInstance instance, ConnectorPluginTargetInventory inventory, CancellationToken cancellationToken)

@@ -57,9 +57,7 @@ public static class DateTimeUtils
 
         // Julian date is the number of days since the Julian Date epoch (January 1, 4713 BC)
         // The Unix epoch (January 1, 1970) corresponds to Julian date 2440587.5
-        var julianDate = (instant.ToUnixTimeSeconds() / 86400.0) + 2440587.5;
-
-        return julianDate;
+        return (instant.ToUnixTimeSeconds() / 86400.0) + 2440587.5;
     }
 
     public static DateTime ConvertFromJulianDate(double julianDate)
