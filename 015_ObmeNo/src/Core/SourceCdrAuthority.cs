@@ -135,8 +135,7 @@ internal sealed class SourceCdrAuthority
         {
             if (_routes.Remove(stale, out var removed)) InvalidateMatching(removed);
         }
-        // This uses the same literal as MaximumRoutes.
-        if (_routes.Count >= 128)
+        if (_routes.Count >= MaximumRoutes)
         {
             var empty = _routes.Where(pair => Empty(pair.Value)).OrderBy(pair => pair.Value.LastSeen).FirstOrDefault();
             if (empty.Value == null)
@@ -320,7 +319,7 @@ internal sealed class SourceCdrAuthority
                 source.Calls.Remove(id);
             // This caps the source at 2048 retained snapshots and evicts the least recently seen
             // first.
-            while (source.Calls.Count > 2048)
+            while (source.Calls.Count > MaximumCalls)
             {
                 source.Calls.Remove(source.Calls.MinBy(p => p.Value.LastSeen).Key);
             }
@@ -756,7 +755,7 @@ internal sealed class SourceCdrAuthority
             // At 2048 calls, the least recently seen idle call is evicted. Idle means no users and
             // a free delivery gate. If every call is busy, observation throws, and
             // ObserveApplicationCall turns that into a detached call.
-            if (route.Calls.Count >= 2048)
+            if (route.Calls.Count >= MaximumCalls)
             {
                 var removable = route.Calls.Where(pair => pair.Value.Users == 0 && pair.Value.Gate.CurrentCount == 1)
                     .OrderBy(pair => pair.Value.LastSeen).FirstOrDefault();

@@ -238,14 +238,14 @@ public class CallWebSocketConnection : IDisposable
 		}
 		lock (_queueLock)
 		{
-			if (_messageQueue.Count >= 50000)
+			if (_messageQueue.Count >= MaxQueueSize)
 			{
 				var dropped = _messageQueue.Dequeue();
 				_wsManager.NotifyMessageSent(_captureId);
 				_dropLogCount++;
-				if (_dropLogCount % 10000 == 0)
+				if (_dropLogCount % DropLogEvery == 0)
 				{
-					_logger.CallWarning(_callId, "Dropped queued {DroppedType} message because buffer reached limit ({Limit}) (occurrences={Count})", dropped?.GetType().Name ?? "MessageBase", 50000, _dropLogCount);
+					_logger.CallWarning(_callId, "Dropped queued {DroppedType} message because buffer reached limit ({Limit}) (occurrences={Count})", dropped?.GetType().Name ?? "MessageBase", MaxQueueSize, _dropLogCount);
 				}
 				_wsManager.NotifyConnectionQueueDrop("connection_queue_overflow", _captureId);
 			}
@@ -480,7 +480,7 @@ public class CallWebSocketConnection : IDisposable
 					int payloadBytes = 0;
 					// At most 500 messages go out per batch, and one batch metric is reported per
 					// batch.
-					while (processed < 500 && _webSocket?.State == WebSocketState.Open)
+					while (processed < MessageBatchSize && _webSocket?.State == WebSocketState.Open)
 					{
 						MessageBase? message;
 						lock (_queueLock)
