@@ -31,7 +31,7 @@ public class SerialPortController : ControllerBase
         }
         catch (Exception ex)
         {
-            return Problem(ex.Message, null, (int)StatusCodes.Status424FailedDependency, "Error");
+            return Problem(ex.Message, null, StatusCodes.Status424FailedDependency, "Error");
         }
     }
 

@@ -362,7 +362,7 @@ internal sealed class SipyPackagedCutoverReadiness
             // Any one candidate that is unhealthy, not accepting acquisitions, or refusing fresh
             // ingress work fails the whole cutover. Readiness is logged only when every candidate
             // passes; an empty list passes at once.
-            if (health.Status != ConnectorHealthStatus.Healthy || !snapshot.AcceptingAcquisitions || !((IConnectorIngressAdmissionGate)_registry).AcceptsFreshWork(candidate.ProviderGenerationId))
+            if (health.Status != ConnectorHealthStatus.Healthy || !snapshot.AcceptingAcquisitions || !_registry.AcceptsFreshWork(candidate.ProviderGenerationId))
                 throw new InvalidOperationException("A SIPY candidate is unhealthy or not ready to accept fresh work.");
         }
         _logger?.Information("SIPY cutover readiness succeeded for {ReleaseSetId}; enabled instances={InstanceCount}",

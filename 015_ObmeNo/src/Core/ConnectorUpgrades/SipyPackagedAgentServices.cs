@@ -188,7 +188,7 @@ namespace ObmeNo.Core.ConnectorUpgrades
             // Resolve the policy flags twice: first exactly, then through a
             // resolver whose overrides project either name onto the complete pair.
             var resolver = new ConnectorVariableResolver(
-                effective, scope.ServiceProvider, null, (IReadOnlyDictionary<string, string>?)null);
+                effective, scope.ServiceProvider, null, null);
             var firstPolicyFlags = CapturePolicyFlags(effective, resolver);
             var aliasedPolicyFlags = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var ctx in new[] {
