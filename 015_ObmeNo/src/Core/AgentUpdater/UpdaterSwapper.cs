@@ -1336,9 +1336,9 @@ internal sealed class UpdaterSwapper
             // pass the new one. An install requires Ready to be true, while a rollback only
             // rejects an explicit false, so a missing Ready still passes.
             bool healthy =
-                contact is { LastRequestAt: var seenAt, Version: var version2 }
+                contact is { LastRequestAt: var seenAt, Version: var reportedVersion }
                 && seenAt > since
-                && version2 == version
+                && reportedVersion == version
                 && (requireReady ? contact.Ready == true : contact.Ready is not false);
 
             // Once a running process id has been taken, any later poll showing the service not

@@ -730,31 +730,31 @@ internal sealed class SipRecIngressRouter : ISipRecIngressRouter, IConnectorIngr
 
     var callMessageId = GetCallId(message);
     if (callMessageId is null ||
-        !_callRoutes.TryGetValue(callMessageId, out var route2) ||
-        route2.AwaitingOpen)
+        !_callRoutes.TryGetValue(callMessageId, out var callRoute) ||
+        callRoute.AwaitingOpen)
       return [];
 
     if (message is SipRecCallEvent ended)
     {
       // StartedAt tells apart two calls that reuse one call ID, and the sequence must rise
       // strictly, so replayed or reordered events are dropped.
-      if (route2.StartedAt != ended.Call.StartedAt ||
-          route2.Ended ||
-          ended.Sequence <= route2.LastSequence)
+      if (callRoute.StartedAt != ended.Call.StartedAt ||
+          callRoute.Ended ||
+          ended.Sequence <= callRoute.LastSequence)
       {
         // Events from another call instance, after the end, or with a stale
         // sequence are dropped.
         return [];
       }
-      route2.LastSequence = ended.Sequence;
+      callRoute.LastSequence = ended.Sequence;
       if (message is SipRecCallEnded)
         CompleteCallLocked(callMessageId);
     }
-    else if (route2.Ended)
+    else if (callRoute.Ended)
     {
       return [];
     }
-    return route2.Targets;
+    return callRoute.Targets;
   }
 
   private SubscriberTarget[] SelectGenerationTargets(

@@ -194,7 +194,7 @@ internal sealed class ConnectorLabRunner(
             }
             Set(new(command.RequestId, "executing", command.Version));
             // Only the rebind path reaches this call, so releaseSet has been assigned here.
-            var result2 = await coordinator.ExecuteAsync(new ConnectorReleaseSetUpgradeRequest(new ConnectorUpgradePackagePreparationRequest
+            var upgradeResult = await coordinator.ExecuteAsync(new ConnectorReleaseSetUpgradeRequest(new ConnectorUpgradePackagePreparationRequest
             {
                 ReleaseSet = releaseSet,
                 CurrentAgent = captured.Resolution,
@@ -202,8 +202,8 @@ internal sealed class ConnectorLabRunner(
                 AvailableCapabilities = captured.WireInventory.HostCapabilities
             })
             { AgentConfiguration = captured.Agent }, token).ConfigureAwait(false);
-            return Set(new(command.RequestId, result2.Status.ToString(), command.Version, null, null,
-                result2.Diagnostics.Select(item => item.Code).Distinct().ToArray()));
+            return Set(new(command.RequestId, upgradeResult.Status.ToString(), command.Version, null, null,
+                upgradeResult.Diagnostics.Select(item => item.Code).Distinct().ToArray()));
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {

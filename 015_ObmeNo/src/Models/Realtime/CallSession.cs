@@ -151,9 +151,9 @@ public class CallSession : IAsyncDisposable, IDisposable
     public Dialog? GetDialogByKey(string dialogKeyFromMessage)
     {
         // Attempt 1: Exact match with the provided key
-        if (DialogIdByDialogKeys.TryGetValue(dialogKeyFromMessage, out var dialogId1))
+        if (DialogIdByDialogKeys.TryGetValue(dialogKeyFromMessage, out var exactDialogId))
         {
-            return Dialogs.TryGetValue(dialogId1, out var d1) ? d1 : null;
+            return Dialogs.TryGetValue(exactDialogId, out var dialog) ? dialog : null;
         }
 
         // Attempt 2: Try with swapped remote tags if exact match fails
@@ -171,12 +171,12 @@ public class CallSession : IAsyncDisposable, IDisposable
             // Build the key with the last two parts swapped: "callId|remoteIdFromMsg|remoteTagFromMsg"
             var canonicalKey = $"{msgCallId}|{msgRemoteId}|{msgRemoteTag}";
 
-            if (DialogIdByDialogKeys.TryGetValue(canonicalKey, out var dialogId2))
+            if (DialogIdByDialogKeys.TryGetValue(canonicalKey, out var swappedDialogId))
             {
                 _logger.Debug(
                     "CallId: {CallId} - Dialog found using swapped tags. Original key from message: {OriginalKey}, Matched canonical key: {MatchedKey}",
                     msgCallId, dialogKeyFromMessage, canonicalKey);
-                return Dialogs.TryGetValue(dialogId2, out var d2) ? d2 : null;
+                return Dialogs.TryGetValue(swappedDialogId, out var dialog) ? dialog : null;
             }
         }
 
