@@ -42,21 +42,20 @@ internal sealed record SipyStoragePolicy(
     /// </summary>
     public static bool IsRetentionSupported(int hours, DateTimeOffset now) =>
         hours >= 0
-        && hours <= (DateTimeOffset.MaxValue.UtcTicks - now.UtcTicks) / 36_000_000_000L
-        && hours <= (now.UtcTicks - DateTimeOffset.MinValue.UtcTicks) / 36_000_000_000L;
+        && hours <= (DateTimeOffset.MaxValue.UtcTicks - now.UtcTicks) / TimeSpan.TicksPerHour
+        && hours <= (now.UtcTicks - DateTimeOffset.MinValue.UtcTicks) / TimeSpan.TicksPerHour;
 
     /// <summary>
     /// Hours past either end of the DateTimeOffset range clamp to MaxValue or MinValue instead of
-    /// letting AddHours throw. 36_000_000_000 is ticks per hour (10,000,000 ticks per second ×
-    /// 3600).
+    /// letting AddHours throw.
     /// </summary>
     public static DateTimeOffset AddHoursClamped(DateTimeOffset timestamp, int hours)
     => hours >= 0
-           && hours > (DateTimeOffset.MaxValue.UtcTicks - timestamp.UtcTicks) / 36_000_000_000L
+           && hours > (DateTimeOffset.MaxValue.UtcTicks - timestamp.UtcTicks) / TimeSpan.TicksPerHour
         ? DateTimeOffset.MaxValue
         : hours < 0
           && -(long)hours > (timestamp.UtcTicks - DateTimeOffset.MinValue.UtcTicks)
-          / 36_000_000_000L
+          / TimeSpan.TicksPerHour
             ? DateTimeOffset.MinValue
             : timestamp.ToUniversalTime().AddHours(hours);
 
