@@ -9,8 +9,8 @@ namespace SolleVia.Persist.Recording;
 ///
 /// v1.0.0 deletion policy (intentionally narrow):
 /// - Only Uploaded recordings whose EndUtc is older than RetentionHours are eligible.
-/// - Pending recordings (still being uploaded) are never deleted regardless of age — an upload may be pending for days during a long-running outage, and deleting the audio out from under it would permanently lose the recording (plan doc §4.3).
-/// - Failed recordings are also never deleted by elapsed time alone regardless of age — an analyst may still need to inspect or manually recover them (plan doc §4.3, §7.3).
+/// - Pending recordings (still being uploaded) are never deleted regardless of age — an upload may be pending for days during a long-running outage, and deleting the audio out from under it would permanently lose the recording.
+/// - Failed recordings are also never deleted by elapsed time alone regardless of age — an analyst may still need to inspect or manually recover them.
 /// - AbandonedRecordingHours (RecordingBufferOptions) is treated as INFORMATIONAL ONLY and is not used to drive any deletion decision in this service. It is reserved for a future explicit operator-driven archive/discard policy. This avoids deleting recordings that are still actively uploading (which could be days old during a long outage).
 /// </summary>
 public sealed class RecordingRetentionService : IAsyncDisposable
