@@ -103,18 +103,18 @@ public class AliTabularParser : ILocationParser
             houseNumber = TrimOrNull(Slice(l6, 1, 4));
 
             // Format varies: "STREET_NAME - SUBURB" or "STREET_NAME"
-            var histRaw = TrimOrNull(Slice(l6, 20, 44));
-            if (histRaw is not null)
+            var streetRaw = TrimOrNull(Slice(l6, 20, 44));
+            if (streetRaw is not null)
             {
-                var sep = histRaw.IndexOf(" - ", StringComparison.Ordinal);
+                var sep = streetRaw.IndexOf(" - ", StringComparison.Ordinal);
                 if (sep >= 0)
                 {
-                    address = histRaw[..sep].Trim();
-                    sector = histRaw[(sep + 3)..].Trim();
+                    address = streetRaw[..sep].Trim();
+                    sector = streetRaw[(sep + 3)..].Trim();
                 }
                 else
                 {
-                    address = histRaw;
+                    address = streetRaw;
                 }
             }
 
@@ -192,10 +192,10 @@ public class AliTabularParser : ILocationParser
         if (lines.Length >= 20)
         {
             // Locate "GLTY:" first, then slice everything after it to end of line
-            var l19 = lines[19];
-            var gltyIdx = l19.IndexOf("GLTY:", StringComparison.Ordinal);
+            var l20 = lines[19];
+            var gltyIdx = l20.IndexOf("GLTY:", StringComparison.Ordinal);
             if (gltyIdx >= 0)
-                locationTechnology = TrimOrNull(l19[(gltyIdx + 5)..]);
+                locationTechnology = TrimOrNull(l20[(gltyIdx + 5)..]);
             else
                 warnings.Add("GLTY label not found on line 20 — LocationTechnology not set");
         }
@@ -204,9 +204,9 @@ public class AliTabularParser : ILocationParser
         // Date at cols 6-15 (MM/dd/yyyy), time at cols 17-28 (HH:mm:ss.ff)
         if (sourceTimestamp is null && lines.Length >= 21)
         {
-            var l20 = lines[20];
-            var nowDateRaw = TrimOrNull(Slice(l20, 6, 15));
-            var nowTimeRaw = TrimOrNull(Slice(l20, 17, 28));
+            var l21 = lines[20];
+            var nowDateRaw = TrimOrNull(Slice(l21, 6, 15));
+            var nowTimeRaw = TrimOrNull(Slice(l21, 17, 28));
             if (nowDateRaw is not null && nowTimeRaw is not null &&
                 DateTime.TryParseExact(
                     nowDateRaw + " " + nowTimeRaw, "MM/dd/yyyy HH:mm:ss.ff",

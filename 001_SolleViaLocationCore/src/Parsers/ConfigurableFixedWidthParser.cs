@@ -409,9 +409,9 @@ public partial class ConfigurableFixedWidthParser : ILocationParser
 
                     if (xyMatch.Groups["acc"].Success)
                     {
-                        if (int.TryParse(xyMatch.Groups["acc"].Value, CultureInfo.InvariantCulture, out var accStr))
+                        if (int.TryParse(xyMatch.Groups["acc"].Value, CultureInfo.InvariantCulture, out var parsedAccuracy))
                         {
-                            accuracy = accStr;
+                            accuracy = parsedAccuracy;
                         }
                         else
                         {
@@ -447,9 +447,9 @@ public partial class ConfigurableFixedWidthParser : ILocationParser
 
                 if (match.Groups[3].Success)
                 {
-                    if (int.TryParse(match.Groups[3].Value, CultureInfo.InvariantCulture, out var accStr))
+                    if (int.TryParse(match.Groups[3].Value, CultureInfo.InvariantCulture, out var parsedAccuracy))
                     {
-                        accuracy = accStr;
+                        accuracy = parsedAccuracy;
                     }
                     else
                     {
