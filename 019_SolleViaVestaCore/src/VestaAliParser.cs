@@ -50,7 +50,7 @@ internal static partial class VestaAliParser
 
         string? locationLine = locality < 0 ? null : rows[locality];
         Match? timestamp = rows.Select(line => TimestampRow().Match(line)).FirstOrDefault(m => m.Success);
-        DateTimeOffset? osmTimestamp = null;
+        DateTimeOffset? sourceTimestamp = null;
         if (timestamp is not null
             && DateTime.TryParseExact(
                 timestamp.Groups["date"].Value + " " + timestamp.Groups["clock"].Value,
@@ -79,11 +79,11 @@ internal static partial class VestaAliParser
             try
             {
                 if (offsetHours is not null)
-                    osmTimestamp = new DateTimeOffset(sourceLocal, TimeSpan.FromHours(offsetHours.Value));
+                    sourceTimestamp = new DateTimeOffset(sourceLocal, TimeSpan.FromHours(offsetHours.Value));
                 else if (zoneText.Length == 0
                          && !sourceZone.IsInvalidTime(sourceLocal)
                          && !sourceZone.IsAmbiguousTime(sourceLocal))
-                    osmTimestamp = new DateTimeOffset(sourceLocal, sourceZone.GetUtcOffset(sourceLocal));
+                    sourceTimestamp = new DateTimeOffset(sourceLocal, sourceZone.GetUtcOffset(sourceLocal));
             }
             catch (ArgumentException)
             {
@@ -122,7 +122,7 @@ internal static partial class VestaAliParser
             accuracyMeters is >= 0 ? accuracyMeters : null,
             confidence is >= 0 and <= 100 ? confidence : null,
             Field("LocTechn:([^\n]+)", null),
-            osmTimestamp) { CarrierCode = carrierCode };
+            sourceTimestamp) { CarrierCode = carrierCode };
 
         // A null text searches raw, so a leading ^ anchors at the start of rows[0].
         string? Field(string pattern, string? text = null)

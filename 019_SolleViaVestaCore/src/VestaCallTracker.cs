@@ -469,7 +469,7 @@ internal sealed class VestaCallTracker
         var ringingEnd = Max(legs.Select(l => l.Dequeued));
         // Comparisons with null are false in C#, so a missing time never counts as an ordering
         // violation on its own.
-        bool order = end < completion.Start || completion.Start < arrival || end < arrival
+        bool outOfOrder = end < completion.Start || completion.Start < arrival || end < arrival
             || ringingEnd < ringingStart
             || legs.Any(l => l.Queued < arrival || l.Queued > end || l.Dequeued < arrival || l.Dequeued > end
                 || (l.Dequeued < l.Queued || l.Connected < l.Created || l.Answered < l.Created || l.Released < l.Created || l.Released < l.Connected || l.Released < l.Answered));
@@ -477,7 +477,7 @@ internal sealed class VestaCallTracker
         var offsets = legs.Where(leg => leg.MinimumClockOffset is not null).ToArray();
         bool validTiming = offsets.Length == 0
             || offsets.Max(leg => leg.MaximumClockOffset) - offsets.Min(leg => leg.MinimumClockOffset) <= TimeSpan.FromMinutes(5);
-        bool evidencePartial = partial || order || !validTiming;
+        bool evidencePartial = partial || outOfOrder || !validTiming;
         return new VestaCallSnapshot(
             _options.SourceId,
             first.Id,
@@ -505,10 +505,10 @@ internal sealed class VestaCallTracker
                 // ACD-suffixed legs are queue/ring peers, and in a queued
                 // inbound call the root record is not a conversation leg
                 // either, so neither presents queue wait as answer time.
-                bool featureLineage = AcdParentId(leg.Id) is not null;
-                bool series = !call.Outbound && legs.Any(l => l.QueueObserved || l.Queue is not null);
-                bool conversation = !featureLineage && (!series || leg.Id != call.Id);
-                return new VestaCallLegSnapshot(leg.Id, featureLineage, leg.Created, leg.Answered ?? (conversation ? leg.Connected : null), leg.Released, leg.Position)
+                bool isAcd = AcdParentId(leg.Id) is not null;
+                bool queuedInbound = !call.Outbound && legs.Any(l => l.QueueObserved || l.Queue is not null);
+                bool conversation = !isAcd && (!queuedInbound || leg.Id != call.Id);
+                return new VestaCallLegSnapshot(leg.Id, isAcd, leg.Created, leg.Answered ?? (conversation ? leg.Connected : null), leg.Released, leg.Position)
                 {
                     IsConversation = conversation
                 };

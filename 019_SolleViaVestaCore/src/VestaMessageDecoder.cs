@@ -198,7 +198,7 @@ internal static partial class VestaMessageDecoder
         return [.. values];
     }
 
-    private static ushort U(ReadOnlySpan<byte> bytes, int offset) => BinaryPrimitives.ReadUInt16LittleEndian(bytes[offset..]);
+    private static ushort UInt16At(ReadOnlySpan<byte> bytes, int offset) => BinaryPrimitives.ReadUInt16LittleEndian(bytes[offset..]);
 
     private static VestaTimestamp Timestamp(ReadOnlySpan<byte> body, TimeZoneInfo zone)
     {
@@ -208,14 +208,14 @@ internal static partial class VestaMessageDecoder
         // hour, minute, second and millisecond, with the weekday at byte 4.
         for (var offset = 0; offset + 16 <= body.Length; offset++)
         {
-            var b = body.Slice(offset, 16);
-            var year = U(b, 0);
-            var month = U(b, 2);
-            var day = U(b, 6);
-            var hour = U(b, 8);
-            var minute = U(b, 10);
-            var second = U(b, 12);
-            var millisecond = U(b, 14);
+            var systemTime = body.Slice(offset, 16);
+            var year = UInt16At(systemTime, 0);
+            var month = UInt16At(systemTime, 2);
+            var day = UInt16At(systemTime, 6);
+            var hour = UInt16At(systemTime, 8);
+            var minute = UInt16At(systemTime, 10);
+            var second = UInt16At(systemTime, 12);
+            var millisecond = UInt16At(systemTime, 14);
             if (year < 1601 || year > 9999 || month is < 1 or > 12 || day is < 1 or > 31)
             {
                 continue;
@@ -229,7 +229,7 @@ internal static partial class VestaMessageDecoder
                 var local = new DateTime(year, month, day, hour, minute, second, millisecond, DateTimeKind.Unspecified);
                 // A weekday that does not match the date counts as unrecognized, which removes
                 // most chance matches.
-                if ((int)local.DayOfWeek != U(b, 4))
+                if ((int)local.DayOfWeek != UInt16At(systemTime, 4))
                 {
                     unrecognized = true;
                     continue;
