@@ -62,19 +62,19 @@ namespace SolleVia.Viper
             // A connection with no recorded position starts at -1, so every retained event for the
             // call counts as unseen by it.
             long consumed = call.Positions.GetValueOrDefault(connection, -1L);
-            foreach (ReportedEvent event_ in call.Events)
+            foreach (ReportedEvent reportedEvent in call.Events)
             {
                 // Only events newer than this connection's position can match, so a connection
                 // that reports the same signature twice in a row gets a new sequence the second
                 // time instead of being suppressed.
-                if (event_.Sequence <= consumed || event_.Signature != signature)
+                if (reportedEvent.Sequence <= consumed || reportedEvent.Signature != signature)
                 {
                     continue;
                 }
 
                 // On a match the connection jumps to the matched sequence, skipping any older
                 // unmatched events it had not yet seen.
-                call.Advance(connection, event_.Sequence, _maximumConnectionsPerCall);
+                call.Advance(connection, reportedEvent.Sequence, _maximumConnectionsPerCall);
                 return true;
             }
 
