@@ -48,7 +48,7 @@ internal sealed class OpenScapeAgentFeedStreamProcessor
             return new OpenScapeAgentFeedFrameBatch([], null, 0, false, null);
         }
 
-        string? pairingError = null;
+        string? offsetError = null;
         if (!_streams.TryGetValue(message.Connection, out var state))
         {
             // New connections are refused once the cap is reached; connections already tracked
@@ -67,7 +67,7 @@ internal sealed class OpenScapeAgentFeedStreamProcessor
             state.Decoder.BeginResynchronization(message.StreamOffset != 0);
             if (message.StreamOffset != 0)
             {
-                pairingError = "agent_feed_unexpected_stream_offset";
+                offsetError = "agent_feed_unexpected_stream_offset";
             }
 
             state.NextOffset = message.StreamOffset;
@@ -91,7 +91,7 @@ internal sealed class OpenScapeAgentFeedStreamProcessor
         {
             state.Decoder.BeginResynchronization(true);
             state.NextOffset = message.StreamOffset;
-            pairingError = "agent_feed_unexpected_stream_offset";
+            offsetError = "agent_feed_unexpected_stream_offset";
         }
 
         // Advance past the bytes handed to the decoder; checked arithmetic throws on long overflow
@@ -101,11 +101,11 @@ internal sealed class OpenScapeAgentFeedStreamProcessor
         var result = state.Decoder.Append(data, message.CaptureTimestamp);
         // The offset error takes the primary slot and any decoder error is moved to the front of
         // AdditionalErrors, so neither is lost.
-        if (pairingError is not null)
+        if (offsetError is not null)
         {
             return result with
             {
-                Error = pairingError,
+                Error = offsetError,
                 AdditionalErrors = result.Error is null
                     ? result.AdditionalErrors
                     : [result.Error, .. result.AdditionalErrors ?? []]

@@ -525,21 +525,21 @@ internal sealed class OpenScapeCstaCallGraph
         // another pair, and is then dropped.
         if (_originalCallByRecorderCall.TryGetValue(message.CallId, out string? existingOriginalCallId))
         {
-            if (_transactions.TryGetValue(transactionKey, out TransactionEntry? ambiguousTransaction))
+            if (_transactions.TryGetValue(transactionKey, out TransactionEntry? existingTransaction))
             {
-                if (ambiguousTransaction.Ambiguous)
+                if (existingTransaction.Ambiguous)
                 {
                     return new OpenScapeCstaStateResult(OpenScapeCstaStateOutcome.Conflict, "ambiguous_transaction", null);
                 }
 
                 // && binds tighter than ||, so each half reads as "a side is set and differs".
                 // Either half alone marks the token as reused.
-                if (ambiguousTransaction.OriginalCallId is not null
-                    && !StringComparer.Ordinal.Equals(ambiguousTransaction.OriginalCallId, existingOriginalCallId)
-                    || ambiguousTransaction.RecorderCallId is not null
-                    && !StringComparer.Ordinal.Equals(ambiguousTransaction.RecorderCallId, message.CallId))
+                if (existingTransaction.OriginalCallId is not null
+                    && !StringComparer.Ordinal.Equals(existingTransaction.OriginalCallId, existingOriginalCallId)
+                    || existingTransaction.RecorderCallId is not null
+                    && !StringComparer.Ordinal.Equals(existingTransaction.RecorderCallId, message.CallId))
                 {
-                    return MarkTransactionAmbiguous(transactionKey, ambiguousTransaction);
+                    return MarkTransactionAmbiguous(transactionKey, existingTransaction);
                 }
             }
 

@@ -78,10 +78,10 @@ internal sealed class OpenScapeCstaParser
                 _ => throw new InvalidOperationException("Unsupported CSTA message type.")
             };
             XElement? connection = Child(root, connectionName);
-            string? bridgedCallId = Value(connection, "callID");
+            string? callId = Value(connection, "callID");
             // Every supported type must carry a callID under its own connection element. Without
             // one, the message is malformed.
-            if (string.IsNullOrWhiteSpace(bridgedCallId))
+            if (string.IsNullOrWhiteSpace(callId))
             {
                 return Malformed("missing_call_id", root.Name.LocalName);
             }
@@ -92,7 +92,7 @@ internal sealed class OpenScapeCstaParser
                 record.CaptureTimestamp,
                 record.Connection,
                 record.Association,
-                bridgedCallId,
+                callId,
                 Value(connection, "deviceID"),
                 Value(root, "monitorCrossRefID"),
                 ParseNestedDevice(root, "answeringDevice", "deviceIdentifier"),
