@@ -100,9 +100,7 @@ public sealed class OpenScapeCstaProcessor
             }
             if (framed.Resynchronized > 0)
             {
-                const string resyncReason = "agent_feed_resynchronized";
-                const string resyncEventType = "agent_feed";
-                var key = (OpenScapeCstaOutcome.Decoded, resyncReason, resyncEventType);
+                var key = (OpenScapeCstaOutcome.Decoded, "agent_feed_resynchronized", "agent_feed");
                 // This is assigned, not added, because the stream processor already reports the
                 // total for the message.
                 diagnostics[key] = framed.Resynchronized;
@@ -111,9 +109,7 @@ public sealed class OpenScapeCstaProcessor
             // diagnostic.
             if (framed.Resynchronizing && !message.Data.IsEmpty)
             {
-                const string scanningReason = "agent_feed_resync_scanning";
-                const string resyncScanEvent = "agent_feed";
-                var key = (OpenScapeCstaOutcome.Ignored, scanningReason, resyncScanEvent);
+                var key = (OpenScapeCstaOutcome.Ignored, "agent_feed_resync_scanning", "agent_feed");
                 diagnostics[key] = 1;
             }
             foreach (var record in framed.Records)

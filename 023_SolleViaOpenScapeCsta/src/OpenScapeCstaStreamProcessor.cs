@@ -272,10 +272,8 @@ internal sealed class OpenScapeCstaStreamProcessor
         AssociationEndpoints endpoints,
         DateTimeOffset now)
     {
-        OpenScapeCstaEndpoint first = endpoints.First;
-        OpenScapeCstaEndpoint second = endpoints.Second;
         AssociationState result = new(
-            new(first, second, checked(++_nextAssociationGeneration)),
+            new(endpoints.First, endpoints.Second, checked(++_nextAssociationGeneration)),
             now);
         _associations.Add(endpoints, result);
         return result;

@@ -385,8 +385,7 @@ internal static class OpenScapeAgentFeedParser
         out string value,
         out int after)
     {
-        const string empty = "";
-        value = empty;
+        value = "";
         after = at;
         if (at + 4 > end)
             return false;
