@@ -22,8 +22,8 @@ internal sealed class OpenScapeCstaFrameDecoder
     {
         // A record needs at least the header and one body byte, so limits below 9 could never
         // admit one.
-        ArgumentOutOfRangeException.ThrowIfLessThan(maximumRecordBytes, 9);
-        ArgumentOutOfRangeException.ThrowIfLessThan(maximumBufferedBytes, 9);
+        ArgumentOutOfRangeException.ThrowIfLessThan(maximumRecordBytes, OpenScapeCstaProcessorOptions.MinimumRecordBytes);
+        ArgumentOutOfRangeException.ThrowIfLessThan(maximumBufferedBytes, OpenScapeCstaProcessorOptions.MinimumRecordBytes);
         _maximumRecordBytes = maximumRecordBytes;
         _maximumBufferedBytes = maximumBufferedBytes;
     }
