@@ -63,17 +63,17 @@ public sealed class AudioBufferReader : IAudioBufferReader
                 try
                 {
                     var json = File.ReadAllText(metaPath);
-                    var metaJson = JsonSerializer.Deserialize<CallBufferMetadata>(json);
-                    if (metaJson is null) continue;
+                    var meta = JsonSerializer.Deserialize<CallBufferMetadata>(json);
+                    if (meta is null) continue;
 
-                    if (!string.Equals(metaJson.CallId, callId, StringComparison.Ordinal)) continue;
+                    if (!string.Equals(meta.CallId, callId, StringComparison.Ordinal)) continue;
 
                     // Rebuilds the same file-safe base name the writer derives from the call id,
                     // so the default frames file name can be found when the sidecar does not
                     // record one.
                     var safeKey = string.Join(
-                        "_", metaJson.CallId.Split(Path.GetInvalidFileNameChars()));
-                    return BuildBufferedCall(metaPath, safeKey, metaJson);
+                        "_", meta.CallId.Split(Path.GetInvalidFileNameChars()));
+                    return BuildBufferedCall(metaPath, safeKey, meta);
                 }
                 catch (Exception ex)
                 {
@@ -103,16 +103,16 @@ public sealed class AudioBufferReader : IAudioBufferReader
                 try
                 {
                     var json = File.ReadAllText(metaPath);
-                    var metaJson = JsonSerializer.Deserialize<CallBufferMetadata>(json);
-                    if (metaJson is null) continue;
+                    var meta = JsonSerializer.Deserialize<CallBufferMetadata>(json);
+                    if (meta is null) continue;
 
                     // An AssistCallId of null never equals a non-null id under ordinal comparison,
                     // so sidecars without an assist correlation are never matched here.
-                    if (!string.Equals(metaJson.AssistCallId, id, StringComparison.Ordinal)) continue;
+                    if (!string.Equals(meta.AssistCallId, id, StringComparison.Ordinal)) continue;
 
                     var safeKey = string.Join(
-                        "_", metaJson.CallId.Split(Path.GetInvalidFileNameChars()));
-                    return BuildBufferedCall(metaPath, safeKey, metaJson);
+                        "_", meta.CallId.Split(Path.GetInvalidFileNameChars()));
+                    return BuildBufferedCall(metaPath, safeKey, meta);
                 }
                 catch (Exception ex)
                 {
