@@ -29,7 +29,7 @@ internal static class Crc32
 
         foreach (var b in data)
         {
-            crc = (uint)(Table[(byte)(crc ^ b)] ^ (crc >> 8));
+            crc = Table[(byte)(crc ^ b)] ^ (crc >> 8);
         }
 
         return crc ^ 0xFFFFFFFFu;
