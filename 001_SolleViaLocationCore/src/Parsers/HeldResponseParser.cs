@@ -168,13 +168,12 @@ public sealed class HeldResponseParser : ILocationParser
             if (streetName is not null || streetSuffix is not null)
             {
                 // Name comes before suffix, e.g. RD "Main" and STS "St" give "Main St".
-                var address = (streetSuffix, streetName) switch
+                record.Address ??= (streetSuffix, streetName) switch
                 {
                     (null, var name) => name,
-                    (var sfx, null) => sfx,
-                    (var sfx, var name) => $"{name} {sfx}"
+                    (var suffix, null) => suffix,
+                    (var suffix, var name) => $"{name} {suffix}"
                 };
-                record.Address ??= address;
             }
 
             // Prefix the house number unless the address already starts with it as a separate
@@ -195,13 +194,12 @@ public sealed class HeldResponseParser : ILocationParser
             // Combine ServiceType + Mobility (e.g. "connectedcar/static")
             if (serviceType is not null || serviceMobility is not null)
             {
-                var svc = (serviceType, serviceMobility) switch
+                record.ClassOfService ??= (serviceType, serviceMobility) switch
                 {
                     (null, var mobility) => mobility,
                     (var type, null) => type,
                     (var type, var mobility) => $"{type}/{mobility}"
                 };
-                record.ClassOfService ??= svc;
             }
 
             record.RawData = rawData;
