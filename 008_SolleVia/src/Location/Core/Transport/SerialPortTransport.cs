@@ -1217,7 +1217,7 @@ public class SerialPortTransport : BaseLocationTransport
         var exponent = Math.Min(attempt - 1, 30);
         return (int)Math.Min(
             (long)_options.ReconnectDelayMs << exponent,
-            (long)ReconnectDelayCapMs);
+            ReconnectDelayCapMs);
     }
 
     private string GetAvailablePorts()
