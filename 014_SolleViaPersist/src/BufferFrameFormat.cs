@@ -39,7 +39,7 @@ public static class BufferFrameFormat
 
         stream.Write(Magic, 0, Magic.Length);
 
-        BinaryPrimitives.WriteUInt16LittleEndian(scratch, (ushort)SchemaVersion);
+        BinaryPrimitives.WriteUInt16LittleEndian(scratch, SchemaVersion);
         stream.Write(scratch[..2]);
 
         BinaryPrimitives.WriteUInt16LittleEndian(scratch, (ushort)callIdBytes.Length);

@@ -27,7 +27,7 @@ public static class RecordingFrameFormat
 
         Magic.CopyTo(span);
         position += Magic.Length;
-        BinaryPrimitives.WriteUInt16LittleEndian(span[position..], (ushort)SchemaVersion);
+        BinaryPrimitives.WriteUInt16LittleEndian(span[position..], SchemaVersion);
         position += 2;
         BinaryPrimitives.WriteInt64LittleEndian(span[position..], startUtc.ToUnixTimeMilliseconds());
         position += 8;
