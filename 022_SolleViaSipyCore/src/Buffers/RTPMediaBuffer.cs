@@ -517,7 +517,7 @@ public class RTPMediaBuffer : IMediaBuffer
 
         if (filter.Port is not null)
         {
-            match = match && info.SourcePort == (int?)filter.Port;
+            match = match && info.SourcePort == filter.Port;
         }
 
         if (match)
@@ -543,7 +543,7 @@ public class RTPMediaBuffer : IMediaBuffer
 
         if (filter.Port is not null)
         {
-            match = match && info.DestinationPort == (int?)filter.Port;
+            match = match && info.DestinationPort == filter.Port;
         }
 
         if (match)

@@ -239,7 +239,7 @@ internal sealed class SIPDialogNegotiator
                         _pendingOfferBody!,
                         body,
                         finalResponseCanReplaceAnswer: true,
-                        response.Header?.RSeq is >= 0 ? response.Header.RSeq : (int?)null);
+                        response.Header?.RSeq is >= 0 ? response.Header.RSeq : null);
                     PublishProvisionalCandidate(_provisionalInviteExchange);
                     // From here on, responses to this INVITE CSeq are handled by
                     // TryHandleProvisionalInviteResponse, not by the pending-offer checks.
@@ -274,7 +274,7 @@ internal sealed class SIPDialogNegotiator
         var expectedAnswer = method == SIPMethodsEnum.INVITE ? ExpectedAnswerKind.AckOrPrack : ExpectedAnswerKind.None;
         RecordPendingOffer(role, method, cseqNumber, OfferSource.Response, expectedAnswer, body,
             belongsToProvisionalInvite: method == SIPMethodsEnum.INVITE && response.StatusCode < 200 && response.Header?.RSeq is >= 0,
-            provisionalResponseRSeq: response.Header?.RSeq is >= 0 ? response.Header.RSeq : (int?)null);
+            provisionalResponseRSeq: response.Header?.RSeq is >= 0 ? response.Header.RSeq : null);
     }
 
     private static bool HasSdp(SIPRequest request) => HasSdp(request.Header?.ContentType, request.Body);
