@@ -120,9 +120,9 @@ public class PelvirelCorrelationService
         // Try ANI + phone number correlation as fallback
         if (!string.IsNullOrWhiteSpace(lrdiRecord.Ani))
         {
-            // Despite its name, this step never compares ANI values; it matches on PositionId
-            // among recent sessions, so it cannot succeed without a PositionId on the record.
-            var aniMatch = TryCorrelateByAni(lrdiRecord);
+            // This step never compares ANI values; it matches on PositionId among recent
+            // sessions, so it cannot succeed without a PositionId on the record.
+            var aniMatch = TryCorrelateByRecentPositionId(lrdiRecord);
             if (aniMatch.Success)
             {
                 // Logged at warning level because this is the weakest match and may attach the
@@ -173,7 +173,7 @@ public class PelvirelCorrelationService
     /// <summary>
     /// ANI fallback correlation: matches a recent session with the same PositionId within the correlation window.
     /// </summary>
-    private CorrelationResult TryCorrelateByAni(LrdiRecord record)
+    private CorrelationResult TryCorrelateByRecentPositionId(LrdiRecord record)
     {
         // Sessions are first narrowed by the tracker to those within CorrelationWindowSeconds; the
         // per-session time check below always passes, so this call is the only time limit on this
