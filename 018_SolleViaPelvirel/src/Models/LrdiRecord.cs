@@ -100,7 +100,7 @@ public record LrdiRecord
     /// <summary>Encoded message body from LRDI (raw format preservation)</summary>
     public string? MessageBody { get; init; }
 
-    // ========== Phase 1.0 Fields (LATLONG, EXTNUM, TDDDATA) ==========
+    // ========== LATLONG, EXTNUM and TDDDATA Fields ==========
 
     /// <summary>Source of location data (0=ALI, 1=CAD, 2=AVL, 3=Manual, 4=WPH, 5=Tablet, 6=Direct, 7=Unknown)</summary>
     public LocationSource LocationSource { get; init; }
