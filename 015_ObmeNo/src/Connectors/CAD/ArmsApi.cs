@@ -354,13 +354,11 @@ public class ArmsApi : CADConnectorJob
             if (incidentId == null)
                 return new List<UnitItem>();
 
-            var items = await FetchChildPages(client, config,
+            return await FetchChildPages(client, config,
                 config.BaseUri + "/api/v1/incident/" + incidentId + "/units",
                 (UnitsResponse response) => response?.Items,
                 (UnitsResponse response) => response?.Metadata?.NextPageUrl,
                 "units");
-
-            return items;
         }
 
         internal async Task<List<NoteItem>> FetchNotes(HttpClient client, ConnectorConfig config, string? incidentId)
@@ -368,13 +366,11 @@ public class ArmsApi : CADConnectorJob
             if (incidentId == null)
                 return new List<NoteItem>();
 
-            var items = await FetchChildPages(client, config,
+            return await FetchChildPages(client, config,
                 config.BaseUri + "/api/v1/incident/" + incidentId + "/notes",
                 (NotesResponse response) => response?.Items,
                 (NotesResponse response) => response?.Metadata?.NextPageUrl,
                 "notes");
-
-            return items;
         }
 
         private async Task<List<TItem>> FetchChildPages<TResponse, TItem>(

@@ -84,9 +84,7 @@ public class CAD365LabsApi(
         }
 
         // Upload data
-        var uploadResults = await DoPlainUpload(incidentRecords, lastRunData);
-
-        return uploadResults;
+        return await DoPlainUpload(incidentRecords, lastRunData);
     }
 
     private bool ValidateConfiguration(IJobExecutionContext context, out ConnectorConfig? config)

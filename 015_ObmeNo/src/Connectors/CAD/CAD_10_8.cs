@@ -98,9 +98,7 @@ namespace ObmeNo.Connectors.CAD
             Logger.Verbose("Converted into {Count} CADIncidentRecord objects", incidents.Count());
 
             // Upload
-            var results = await DoPlainUpload(incidents, lastRunData);
-
-            return results;
+            return await DoPlainUpload(incidents, lastRunData);
         }
 
         /// <summary>
@@ -132,8 +130,7 @@ namespace ObmeNo.Connectors.CAD
 
             Logger.Verbose("Sending GET request to {Uri}", req.RequestUri);
             
-            HttpResponseMessage result = await config.Client.SendAsync(req);
-            return result;
+            return await config.Client.SendAsync(req);
         }
 
         /// <summary>
@@ -240,9 +237,7 @@ namespace ObmeNo.Connectors.CAD
             DateTime utcTime = DateTimeOffset.FromUnixTimeSeconds(value).DateTime;
 
             // Set UTC kind
-            DateTime toReturn = DateTime.SpecifyKind(utcTime, DateTimeKind.Utc);
-
-            return toReturn;
+            return DateTime.SpecifyKind(utcTime, DateTimeKind.Utc);
         }
 
         private string EnsureTrailingSlash(string input)

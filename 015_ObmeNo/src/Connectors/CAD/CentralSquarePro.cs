@@ -508,8 +508,7 @@ public class CentralSquarePro : CADConnectorJob
             var json = JToken.Parse(responseData);
             // Only the "data" element is returned. If it is missing, the result is null and
             // callers treat it as "nothing found".
-            var resultJson = json["data"];
-            return resultJson;
+            return json["data"];
         }
         catch (Exception exc)
         {

@@ -180,9 +180,7 @@ namespace ObmeNo.Connectors.CAD
             {
                 updatedLastRunData = new() { [BearerTokenValue] = config.BearerToken };
             }
-            var results = await DoPlainUpload(incidents, lastRunData, updatedLastRunData);
-
-            return results;
+            return await DoPlainUpload(incidents, lastRunData, updatedLastRunData);
         }
 
         #region Custom Functions

@@ -196,9 +196,7 @@ public class Cyrun : CADConnectorJob
             }
         }
 
-        var results = await DoPlainUpload(incidents, lastRunData);
-
-        return results;
+        return await DoPlainUpload(incidents, lastRunData);
 	}
 
     private void ApplyLogons(IEnumerable<LogonsRow> logons, IEnumerable<CADIncidentRecord> incidents)

@@ -1133,9 +1133,8 @@ public class MotorolaPremierOne : CADConnectorJob
             async query =>
             {
                 Logger.Verbose("Executing premise hazards query: {query}", query);
-                var result = await connection.QueryAsync<PremiseHazardRecord>(query,
+                return await connection.QueryAsync<PremiseHazardRecord>(query,
                     commandTimeout: commandTimeout);
-                return result;
             },
             incidentRecords, includeType, commandTimeout, failures, Logger, hold);
     }
@@ -1292,8 +1291,7 @@ public class MotorolaPremierOne : CADConnectorJob
         // The later of the two cutoffs wins, which holds fewer incidents. The result is converted
         // to local time because RouteClosedTime is compared as local wall-clock time everywhere in
         // this class.
-        var releaseBefore = (inputCutoff > hazardCutoff ? inputCutoff : hazardCutoff).ToLocalTime().DateTime;
-        return releaseBefore;
+        return (inputCutoff > hazardCutoff ? inputCutoff : hazardCutoff).ToLocalTime().DateTime;
     }
 
     private async Task<IReadOnlyDictionary<string, DateTime?>> LoadRouteClosedTimes(

@@ -473,8 +473,7 @@ public class MotorolaSpillman : CADConnectorJob
         }
         
         // Upload
-        var uploadEvent = await DoPlainUpload(incidents.Values, lastRunData);
-        return uploadEvent;
+        return await DoPlainUpload(incidents.Values, lastRunData);
     }
 
     internal static void ProcessMainRadioLog(XElement item, CADIncidentRecord incident, SpillmanStatusCodes statusCodes)
@@ -1040,8 +1039,7 @@ public class MotorolaSpillman : CADConnectorJob
             Logger.Error("HTTP {StatusCode}: {ErrorContent}", response.StatusCode, errorContent);
             return null;
         }
-        var raw = await response.Content.ReadAsStringAsync();
-        return raw;
+        return await response.Content.ReadAsStringAsync();
     }
 
     /// <summary>

@@ -945,8 +945,7 @@ public class RedAlert(
         Logger.Information("RedAlert upload: {Count} incidents", incidents.Count);
 
         // Process incident upload
-        var uploadRes = await DoPlainUpload(incidents.Values, lastRunData);
-        return uploadRes;
+        return await DoPlainUpload(incidents.Values, lastRunData);
     }
 
     // A resolved call taker: Id is the value emitted as callTakerId, Name the display name.

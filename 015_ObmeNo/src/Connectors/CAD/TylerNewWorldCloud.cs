@@ -687,11 +687,10 @@ namespace ObmeNo.Connectors.CAD
             if (dispositions == null) return null;
 
             // Find dispositions where Description is "Call Completed"
-            var closedDispositions = dispositions
+            return dispositions
                 .Elements(XName.Get("CallDisposition", root.Name.NamespaceName))
                 .Where(element => string.Equals(GetElementValue(element, "Description"), "Call Completed", StringComparison.OrdinalIgnoreCase))
                 .FirstOrDefault();
-            return closedDispositions;
         }
 
         private static string? GetPriorityFromAgencyContext(XElement root)
