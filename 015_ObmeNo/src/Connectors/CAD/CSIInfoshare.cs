@@ -419,13 +419,13 @@ public class CSIInfoshare : CADConnectorJob
         string? value = QuartzUtils.TrimmedParam(context, key);
         if (value == null)
         {
-            return (DateTimeOffset?)null;
+            return null;
         }
 
         // The input has no offset, so it is read as server-local time and then converted to UTC.
         // For example, "2024-03-01 08:00" entered on a UTC+2 server becomes 06:00 UTC.
         return DateTimeOffset.TryParseExact(value, format, null, System.Globalization.DateTimeStyles.AssumeLocal | System.Globalization.DateTimeStyles.AdjustToUniversal, out DateTimeOffset result)
-            ? (DateTimeOffset?)result
-            : (DateTimeOffset?)null;
+            ? result
+            : null;
     }
 }
