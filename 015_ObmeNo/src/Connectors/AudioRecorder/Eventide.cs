@@ -405,12 +405,10 @@ public class Eventide(
 
             Logger.Verbose("Executing incidents query: {query}", query);
 
-            var results = (await connection.QueryAsync<EventideRecord>(query,
+            return (await connection.QueryAsync<EventideRecord>(query,
                     positionList is null ? null : new { Positions = positionList }))
                 .Where(r => !string.IsNullOrWhiteSpace(r.ChannelName))
                 .ToList();
-
-            return results;
         }
         catch (Exception e)
         {

@@ -314,10 +314,7 @@ namespace ObmeNo.Connectors.AudioRecorder
         {
             if (dateTime == null) return null;
 
-            var originalTime = dateTime.Value;
-            var adjustedTime = originalTime.Add(offset);
-
-            return adjustedTime;
+            return dateTime.Value.Add(offset);
         }
 
         /// <summary>

@@ -245,11 +245,9 @@ public class Stancil : AudioRecorderJob
         // Because the WHERE clause filters on ra, the LEFT JOIN acts as an inner join. Recordings
         // without a "channelname" attribute are excluded. StartDateTime is read as a Julian date
         // number.
-        var recordingList = connection.Query<Recording>(
+        return connection.Query<Recording>(
                     "SELECT ra.AttributeValue AS 'ChannelName', r.StartDateTime, r.RelativePath, r.FileName, r.CallGroup FROM Recordings r LEFT OUTER JOIN RecordingAttribute ra ON ra.Id = r.Id WHERE ra.AttributeName = 'channelname';")
             .ToList();
-
-        return recordingList;
     }
 
     private async Task<List<Recording>> ProcessXmlIndex(string archivalDirectory)
@@ -643,8 +641,6 @@ public class Stancil : AudioRecorderJob
         
         await using var dbContext = this.DbContextFactory();
 
-        var result = await dbContext.ConnectorItemLogs.AsNoTracking().AnyAsync(x => x.ConnectorId == this.Configuration.Id && x.Key == id && x.UploadedAt != null);
-
-        return result;
+        return await dbContext.ConnectorItemLogs.AsNoTracking().AnyAsync(x => x.ConnectorId == this.Configuration.Id && x.Key == id && x.UploadedAt != null);
     }
 }

@@ -612,10 +612,8 @@ public class Syravex : AudioRecorderJob
 
         // Matching is by case-insensitive substring, not equality. For example, the filter "10"
         // matches the positions "10", "101" and "A10".
-        var result = callTakerPositionList.Any(
+        return callTakerPositionList.Any(
             s => position.Contains(s, StringComparison.OrdinalIgnoreCase));
-
-        return result;
     }
 
     private async Task<CFSAudioInfo> MapFromXml(RecordingFile recordingFile, ConnectorConfig config)

@@ -36,7 +36,7 @@ public class SyntheticDataContext : DbContext
     public static SyntheticDataContext New()
     {
         var context = new SyntheticDataContext();
-        var status = context.Database.EnsureCreated();
+        context.Database.EnsureCreated();
         return context;
     }
     
