@@ -281,7 +281,7 @@ public class FlightVector : IServiceConnector, IReportsStartOutcome
         FlightVectorConnectorOptions options,
         System.Threading.CancellationToken cancellationToken)
     {
-        var interval = TimeSpan.FromHours(24);
+        var interval = TimeSpan.FromHours(FlightVectorConnectorDefaults.CertificateMaintenanceIntervalHours);
         while (!cancellationToken.IsCancellationRequested)
         {
             // Waits first, since Start has just ensured a certificate. The check then runs every

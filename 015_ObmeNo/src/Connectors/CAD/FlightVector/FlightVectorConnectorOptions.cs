@@ -38,11 +38,11 @@ public sealed record FlightVectorConnectorOptions(
 
     public static FlightVectorConnectorOptions FromConfiguration(ConnectorDto connector, DataAgentConfiguration dataAgentConfiguration)
     {
-        var listenerPort = GetInt(connector, "listener_port", 5101);
+        var listenerPort = GetInt(connector, "listener_port", FlightVectorConnectorDefaults.ListenerPort);
         var listenerPath = NormalizePath(GetString(connector, "listener_path", "flightvector") ?? "flightvector");
-        var retryIntervalMinutes = GetInt(connector, "retry_interval_minutes", 5);
-        var spoolRetentionHours = GetInt(connector, "spool_retention_hours", 72);
-        var spoolCleanupIntervalMinutes = GetInt(connector, "spool_cleanup_interval_minutes", 60);
+        var retryIntervalMinutes = GetInt(connector, "retry_interval_minutes", FlightVectorConnectorDefaults.RetryIntervalMinutes);
+        var spoolRetentionHours = GetInt(connector, "spool_retention_hours", FlightVectorConnectorDefaults.SpoolRetentionHours);
+        var spoolCleanupIntervalMinutes = GetInt(connector, "spool_cleanup_interval_minutes", FlightVectorConnectorDefaults.SpoolCleanupIntervalMinutes);
         var spoolDirectory = GetString(connector, "spool_directory");
         var tlsCertificateThumbprint = GetString(connector, "tls_certificate_thumbprint");
         var tlsEndpointAddress = GetString(connector, "tls_endpoint_address");

@@ -156,7 +156,7 @@ public sealed class FlightVectorManagedCertificateService
 
             // Backdating NotBefore by 5 minutes tolerates clock skew between this host and the
             // peer validating the certificate.
-            root = _repository.CreateRoot(connectorId, now.AddMinutes(-5), now.AddYears(10));
+            root = _repository.CreateRoot(connectorId, now.AddMinutes(-5), now.AddYears(FlightVectorConnectorDefaults.RootCertificateLifetimeYears));
             rootCreated = true;
             _logger.Information(
                 "Created FlightVector managed root certificate for connector {ConnectorId}; fingerprint={RootFingerprint}, expires={RootNotAfter}",
@@ -187,11 +187,11 @@ public sealed class FlightVectorManagedCertificateService
                 // Leaf lifetime is the shorter of one year and one day before the root expires, so
                 // a leaf never outlives its issuer. Example: with the root expiring in 200 days,
                 // notAfter becomes now + 199 days.
-                var notAfter = Min(now.AddDays(365), new DateTimeOffset(root.NotAfter.ToUniversalTime()).AddDays(-1));
+                var notAfter = Min(now.AddDays(FlightVectorConnectorDefaults.ServerCertificateLifetimeDays), new DateTimeOffset(root.NotAfter.ToUniversalTime()).AddDays(-1));
                 // A leaf that would already fall inside the 60-day renewal window would be renewed
                 // again on every call, so issuance stops and an explicit root migration is
                 // required.
-                if (notAfter <= now.AddDays(60))
+                if (notAfter <= now.AddDays(FlightVectorConnectorDefaults.CertificateRenewalWindowDays))
                 {
                     throw new InvalidOperationException("The FlightVector managed root is too close to expiration to issue another server certificate. Replace the root through an explicit trust migration before it expires.");
                 }
@@ -260,7 +260,7 @@ public sealed class FlightVectorManagedCertificateService
         // Superseded certificates are kept until the active one has been valid for 7 days, so a
         // peer still presenting or pinning the previous certificate keeps working through the
         // switch. Before then nothing is deleted.
-        if (now < new DateTimeOffset(activeCertificate.NotBefore.ToUniversalTime()).AddDays(7))
+        if (now < new DateTimeOffset(activeCertificate.NotBefore.ToUniversalTime()).AddDays(FlightVectorConnectorDefaults.PreviousCertificateRetentionDays))
         {
             return;
         }
@@ -330,7 +330,7 @@ public sealed class FlightVectorManagedCertificateService
     /// Renewal is due once the certificate expires within 60 days of now, inclusive.
     /// </summary>
     private static bool IsRenewalDue(X509Certificate2 certificate, DateTimeOffset now) =>
-        new DateTimeOffset(certificate.NotAfter.ToUniversalTime()) <= now.AddDays(60);
+        new DateTimeOffset(certificate.NotAfter.ToUniversalTime()) <= now.AddDays(FlightVectorConnectorDefaults.CertificateRenewalWindowDays);
 
     /// <summary>
     /// Order matters: an operator request wins, then a missing certificate, then the expiry window;
