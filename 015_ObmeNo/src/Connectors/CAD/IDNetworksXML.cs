@@ -323,12 +323,12 @@ public class IDNetworksXML : CADConnectorJob
 
             var personnelId = Val(person, NS_IDN + "PersonnelId");
 
-            var dispatchedBy2 = dispatchedBy;
+            var unitDispatchedBy = dispatchedBy;
 
-            if (dispatchedBy2 == null)
+            if (unitDispatchedBy == null)
             {
                 var assignedReportNumberElement = El(unit, NS_IDN + "AssignedReportNumber");
-                dispatchedBy2 = Val(assignedReportNumberElement, NS_IDN + "CreationAuthor");
+                unitDispatchedBy = Val(assignedReportNumberElement, NS_IDN + "CreationAuthor");
             }
 
             incidentRecord.Responders.Add(new CADIncidentResponder
@@ -342,7 +342,7 @@ public class IDNetworksXML : CADConnectorJob
                 EnrouteAt = ParseDateTime(Val(unit, NS_IDN + "UnitEnRouteDateTime"), timeOffset, logger),
                 ArrivedAt = ParseDateTime(Val(unit, NS_IDN + "UnitOnSceneDateTime"), timeOffset, logger),
                 ClearedAt = ParseDateTime(Val(unit, NS_IDN + "UnitClearedDateTime"), timeOffset, logger),
-                DispatchedBy = dispatchedBy2
+                DispatchedBy = unitDispatchedBy
             });
         }
 

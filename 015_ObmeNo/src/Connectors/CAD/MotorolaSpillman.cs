@@ -782,7 +782,7 @@ public class MotorolaSpillman : CADConnectorJob
 
         var loginLogItems = new List<LoginLog>();
         
-        var requestString1 = $"""
+        var usernameRequest = $"""
             <?xml version="1.0" encoding="UTF-8"?>
             <PublicSafetyEnvelope version="1.0">
                 <MessageIdentification>1</MessageIdentification>
@@ -800,7 +800,7 @@ public class MotorolaSpillman : CADConnectorJob
             </PublicSafetyEnvelope>
             """;
         
-        var response = await MakeRequest(context, requestString1);
+        var response = await MakeRequest(context, usernameRequest);
         
         context.MergedJobDataMap.TryGetString(lookupKey, out var machineNames);
         machineNames ??= string.Empty;
@@ -846,8 +846,8 @@ public class MotorolaSpillman : CADConnectorJob
                 continue;
 
             // Matching is a case-insensitive substring test, so 'CAD' matches 'CAD01' and 'XCAD2'.
-            var d = machineNamesList.Any(s => computerName.Contains(s, StringComparison.OrdinalIgnoreCase));
-            if (d)
+            var matchesMachineName = machineNamesList.Any(s => computerName.Contains(s, StringComparison.OrdinalIgnoreCase));
+            if (matchesMachineName)
             {
                 var item = new LoginLog
                 {
@@ -877,7 +877,7 @@ public class MotorolaSpillman : CADConnectorJob
         // The LoginID query is only tried when the username query kept nothing.
         if (loginLogItems.Count == 0 && !string.IsNullOrWhiteSpace(loginId))
         {
-            var requestString2 = $"""
+            var loginIdRequest = $"""
                 <?xml version="1.0" encoding="UTF-8"?>
                 <PublicSafetyEnvelope version="1.0">
                     <MessageIdentification>1</MessageIdentification>
@@ -895,18 +895,18 @@ public class MotorolaSpillman : CADConnectorJob
                 </PublicSafetyEnvelope>
                 """;
             
-            var response2 = await MakeRequest(context, requestString2);
+            var loginIdResponse = await MakeRequest(context, loginIdRequest);
 
-            if (response2 != null)
+            if (loginIdResponse != null)
             {
-                var responseRows2 = TryParseResponseElements(response2);
-                if (responseRows2 is null)
+                var loginIdResponseRows = TryParseResponseElements(loginIdResponse);
+                if (loginIdResponseRows is null)
                 {
                     Logger.Verbose(
                         "CP-1035 diag: LoginID fallback response was not valid XML for {Username} (length {UsernameLength}). Raw response: {RawResponse}",
                         username,
                         username.Length,
-                        TruncateForLog(response2));
+                        TruncateForLog(loginIdResponse));
                     // An unparseable fallback response discards nothing kept so far, because this
                     // branch is only reached with an empty list.
                     return new();
@@ -914,10 +914,10 @@ public class MotorolaSpillman : CADConnectorJob
 
                 Logger.Verbose(
                     "LoginID fallback found {Count} loginLog records for {Username}",
-                    responseRows2.Count,
+                    loginIdResponseRows.Count,
                     username);
 
-                if (responseRows2.Count == 0)
+                if (loginIdResponseRows.Count == 0)
                 {
                     Logger.Verbose(
                         "CP-1035 diag: LoginID fallback returned no rows for {Username} (length {UsernameLength}) since {FromDate} ({LookbackDays}d lookback). Raw response: {RawResponse}",
@@ -925,17 +925,17 @@ public class MotorolaSpillman : CADConnectorJob
                         username.Length,
                         formattedFromDate,
                         LoginLogLookbackDays,
-                        TruncateForLog(response2));
+                        TruncateForLog(loginIdResponse));
                 }
 
-                foreach (var x in responseRows2)
+                foreach (var x in loginIdResponseRows)
                 {
                     var computerName = x.Element("ComputerName")?.Value;
 
                     if (!string.IsNullOrWhiteSpace(computerName))
                     {
-                        var d = machineNamesList.Any(s => computerName.Contains(s, StringComparison.OrdinalIgnoreCase));
-                        if (d)
+                        var matchesMachineName = machineNamesList.Any(s => computerName.Contains(s, StringComparison.OrdinalIgnoreCase));
+                        if (matchesMachineName)
                         {
                             var item = new LoginLog
                             {
