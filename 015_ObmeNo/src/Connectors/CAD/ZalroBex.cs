@@ -111,7 +111,7 @@ public class ZalroBex(
         // because after mapping the final type would already be filled in.
         var incidents = incidentRows.Select(MapIncident).ToList();
 
-        // CP-1109: FINALDISPATCHCODE can resolve blank, so IncidentType falls back to InitialIncidentType.
+        // FINALDISPATCHCODE can resolve blank, so IncidentType falls back to InitialIncidentType.
         var typeFallbackCount = incidentRows.Count(x =>
             string.IsNullOrWhiteSpace(x.IncidentType) && !string.IsNullOrWhiteSpace(x.InitialIncidentType));
         if (typeFallbackCount > 0)
@@ -640,7 +640,7 @@ public class ZalroBex(
           )
         """;
 
-    // CAD usernames for the call takers, keyed by COMPLAINTID. CP-1127 swaps these in for the
+    // CAD usernames for the call takers, keyed by COMPLAINTID. These are swapped in for the
     // numeric PERSONNEL.PF_NAMEID, which is stable but means nothing to a 911 operator. Same
     // call-taker pick as CallTakerNamesQuery so the username and the name always describe the
     // same person. The USERS join mirrors NoteAuthorUserNamesQuery; a call taker with no
