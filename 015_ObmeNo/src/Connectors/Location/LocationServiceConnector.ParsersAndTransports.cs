@@ -50,8 +50,7 @@ public partial class LocationServiceConnector : IServiceConnector
 
         // Use standard parser factory for named parser types
         var parserLogger = _loggerFactory.CreateLogger<LocationServiceConnector>();
-        var parser = LocationServiceRegistration.CreateParser(config.ParserType, parserLogger);
-        return parser;
+        return LocationServiceRegistration.CreateParser(config.ParserType, parserLogger);
     }
 
     /// <summary>
