@@ -33,7 +33,7 @@ public partial class LocationServiceConnector
             // Checks run every 10 minutes with a 10-minute threshold, so after data stops the
             // first warning comes 10 to 20 minutes later, then one on every later tick until data
             // arrives.
-            if (elapsed.TotalMinutes >= 10)
+            if (elapsed.TotalMinutes >= SerialDataSilenceThresholdMinutes)
             {
                 _logger.Warning(
                     "Serial transport on {Port} has been open {ElapsedMinutes:F0} min with no data received",

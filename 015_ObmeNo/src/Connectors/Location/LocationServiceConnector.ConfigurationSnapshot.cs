@@ -115,7 +115,7 @@ public partial class LocationServiceConnector : IServiceConnector, IVariableOpti
         var tcpPort = resolver.ResolveInt("tcp_port", DefaultTcpListenPort);
         var tcpListenAddress = resolver.ResolveString("tcp_listen_address", DefaultTcpListenAddress);
         var tcpListenPort = resolver.ResolveInt("tcp_listen_port", DefaultTcpListenPort);
-        var tcpMaxClients = resolver.ResolveInt("tcp_max_clients", 4);
+        var tcpMaxClients = resolver.ResolveInt("tcp_max_clients", DefaultTcpMaxClients);
         var watchDirectory = resolver.ResolveString("watch_directory", string.Empty);
 
         if (transportType == TransportTypeSerial && string.IsNullOrWhiteSpace(serialPortName))
@@ -210,14 +210,14 @@ public partial class LocationServiceConnector : IServiceConnector, IVariableOpti
 
         var framingStrategy = resolver.ResolveString("framing_strategy", FramingStrategy.StxEtx.ToString());
         var parsedFramingStrategy = ParseFramingStrategy(framingStrategy ?? string.Empty);
-        var idleTimeoutMs = resolver.ResolveInt("idle_timeout_ms", 500);
+        var idleTimeoutMs = resolver.ResolveInt("idle_timeout_ms", DefaultIdleTimeoutMs);
 
         // Sipy correlation is only meaningful with location parsing enabled, so the setting is
         // ignored otherwise.
         var enableSipyCorrelation = enableLocationParsing
             && resolver.ResolveBool("enable_sipy_correlation", false);
         var enableAgentFastMatch = resolver.ResolveBool("enable_agent_fast_match", true);
-        var correlationWindowMs = resolver.ResolveInt("correlation_window_ms", 5000);
+        var correlationWindowMs = resolver.ResolveInt("correlation_window_ms", DefaultCorrelationWindowMs);
         var correlationMode = resolver.ResolveString("correlation_mode", string.Empty) ?? string.Empty;
         var sipyConnectors = resolver.ResolveString("sipy_connectors", string.Empty) ?? string.Empty;
         var sipyConnectorIds = LocationSipySelection.ReadIds(configuration);
@@ -227,7 +227,7 @@ public partial class LocationServiceConnector : IServiceConnector, IVariableOpti
         // CreateDisabledEarlyPhaseLocationConfig with the default 5-second delay.
         var earlyPhaseLocation = new EarlyPhaseLocationConfig(
             false,
-            5,
+            DefaultEarlyPhaseDelaySeconds,
             null,
             null,
             null,
@@ -326,7 +326,7 @@ public partial class LocationServiceConnector : IServiceConnector, IVariableOpti
         // The out parameters must be assigned on every path. These defaults are what non-serial
         // transports receive.
         baudRate = DefaultBaudRate;
-        dataBits = 8;
+        dataBits = DefaultSerialDataBits;
         stopBits = StopBits.One;
         parity = Parity.None;
         handshake = Handshake.None;
@@ -341,7 +341,7 @@ public partial class LocationServiceConnector : IServiceConnector, IVariableOpti
         }
 
         baudRate = resolver.ResolveInt("serial_baud_rate", DefaultBaudRate);
-        dataBits = resolver.ResolveInt("serial_data_bits", 8);
+        dataBits = resolver.ResolveInt("serial_data_bits", DefaultSerialDataBits);
         dtrEnable = resolver.ResolveBool("serial_dtr_enable", false);
         rtsEnable = resolver.ResolveBool("serial_rts_enable", false);
 
@@ -406,7 +406,7 @@ public partial class LocationServiceConnector : IServiceConnector, IVariableOpti
         out EarlyPhaseLocationConfig config)
     {
         var enabled = resolver.ResolveBool("enable_early_phase_location", false);
-        var delaySeconds = resolver.ResolveInt("early_phase_delay_seconds", 5);
+        var delaySeconds = resolver.ResolveInt("early_phase_delay_seconds", DefaultEarlyPhaseDelaySeconds);
         // When the feature is off, no delay or location validation happens. A nonsensical delay is
         // silently normalized instead.
         if (!enabled)
@@ -456,7 +456,7 @@ public partial class LocationServiceConnector : IServiceConnector, IVariableOpti
         // carries a positive delay.
         return new EarlyPhaseLocationConfig(
             false,
-            delaySeconds > 0 ? delaySeconds : 5,
+            delaySeconds > 0 ? delaySeconds : DefaultEarlyPhaseDelaySeconds,
             null,
             null,
             null,

@@ -78,7 +78,7 @@ public partial class LocationServiceConnector : IServiceConnector, IConnector, I
 
             // The buffer holds at most 10 distinct records; once full, a new record takes the slot
             // of the oldest one by ReceivedAt, not by insertion order.
-            if (_indexDiscoveryBuffer.Count < 10)
+            if (_indexDiscoveryBuffer.Count < IndexDiscoveryBufferCapacity)
             {
                 _indexDiscoveryBuffer.Add(record);
             }

@@ -141,7 +141,7 @@ public partial class LocationServiceConnector : IServiceConnector
             FramingStrategy = config.FramingStrategy,
             IdleTimeoutMs = config.IdleTimeoutMs,
             AutoReconnect = true,
-            ReconnectDelayMs = 5000
+            ReconnectDelayMs = DefaultReconnectDelayMs
         };
 
         _logger.Information(
@@ -177,7 +177,7 @@ public partial class LocationServiceConnector : IServiceConnector
             FramingStrategy = config.FramingStrategy,
             IdleTimeoutMs = config.IdleTimeoutMs,
             AutoReconnect = true,
-            ReconnectDelayMs = 5000
+            ReconnectDelayMs = DefaultReconnectDelayMs
         };
 
         _logger.Information(
@@ -233,7 +233,7 @@ public partial class LocationServiceConnector : IServiceConnector
             ProcessExistingFiles = true,
             FramingStrategy = config.FramingStrategy,
             ProcessedAction = SolleVia.Location.Core.Options.FileProcessedAction.None,
-            FileStabilityDelayMs = 500
+            FileStabilityDelayMs = DefaultFileStabilityDelayMs
         };
 
         _logger.Information(
