@@ -14,25 +14,7 @@ public class CadDatabaseConnectorTests
     [CadServerFact("CAD_TEST_POSTGRES")]
     public async Task ThePostgreSqlConnectorUploadsTheCallsOfItsWindowWithTheirOfficers()
     {
-        var server = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("CAD_TEST_POSTGRES"));
-        var database = "cad" + Guid.NewGuid().ToString("N")[..8];
-        await using (var admin = new NpgsqlConnection(server.ConnectionString))
-            await admin.ExecuteAsync($"CREATE DATABASE {database}");
-        server.Database = database;
-        await using (var db = new NpgsqlConnection(server.ConnectionString))
-            await db.ExecuteAsync("""
-                CREATE SCHEMA tdt_recman; CREATE SCHEMA tdt_core;
-                CREATE TABLE tdt_core.agency(id int, agencycode text, agencytype text);
-                CREATE TABLE tdt_core.addr(id int, block text, streetdir text, street text, streettype text);
-                CREATE TABLE tdt_core.person(id int, firstname text, lastname text);
-                CREATE TABLE tdt_core.officer(id int, badgeno text, personid int);
-                CREATE TABLE tdt_core.phone(id int, area text, local text, num text);
-                CREATE TABLE tdt_recman.callmaster(id text, callno text, calltype text, agencyid int, calltoaddrid int, dispatcherid int,
-                  callerid int, calltophoneid int, calldate date, timereceived time, calldispocode text, locationcode text, latitude text,
-                  longitude text, howreceived text, cleardate date, timecleared time, comment text);
-                CREATE TABLE tdt_recman.callofficer(callid text, officerid int, dispatchdate date, timedispatched time, enroutedate date,
-                  timeenrouted time, arrivedate date, timearrived time, cleardate date, timecleared time);
-                INSERT INTO tdt_core.agency VALUES (1, 'CPD', 'POLICE');
+        var server = await JusticeDataSolutionsDatabase("""
                 INSERT INTO tdt_core.person VALUES (1, 'Olga', 'Officer');
                 INSERT INTO tdt_core.officer VALUES (1, 'U77', 1);
                 INSERT INTO tdt_recman.callmaster (id, callno, calltype, agencyid, calldate, timereceived, cleardate, timecleared, comment) VALUES
@@ -48,9 +30,9 @@ public class CadDatabaseConnectorTests
 
         await host.Start(
             CadAgentHost.Connector(4, "JUSTICE_DATA_SOLUTIONS", new() { ["db.host"] = $"{server.Host}:{server.Port}", ["db.user"] = server.Username!,
-                ["db.password"] = server.Password!, ["db.database"] = database }),
+                ["db.password"] = server.Password!, ["db.database"] = server.Database }),
             CadAgentHost.Connector(5, "JUSTICE_DATA_SOLUTIONS", new() { ["db.host"] = $"{server.Host}:{server.Port}", ["db.user"] = server.Username!,
-                ["db.password"] = "wrong", ["db.database"] = database }));
+                ["db.password"] = "wrong", ["db.database"] = server.Database }));
         var run = await host.WaitForRun(4, start);
         await host.WaitForRun(5, start);
 
@@ -147,25 +129,7 @@ public class CadDatabaseConnectorTests
     [CadServerFact("CAD_TEST_POSTGRES")]
     public async Task ThePostgreSqlConnectorUploadsAnOpenCallWithoutAddressAtItsLocationCode()
     {
-        var server = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("CAD_TEST_POSTGRES"));
-        var database = "cad" + Guid.NewGuid().ToString("N")[..8];
-        await using (var admin = new NpgsqlConnection(server.ConnectionString))
-            await admin.ExecuteAsync($"CREATE DATABASE {database}");
-        server.Database = database;
-        await using (var db = new NpgsqlConnection(server.ConnectionString))
-            await db.ExecuteAsync("""
-                CREATE SCHEMA tdt_recman; CREATE SCHEMA tdt_core;
-                CREATE TABLE tdt_core.agency(id int, agencycode text, agencytype text);
-                CREATE TABLE tdt_core.addr(id int, block text, streetdir text, street text, streettype text);
-                CREATE TABLE tdt_core.person(id int, firstname text, lastname text);
-                CREATE TABLE tdt_core.officer(id int, badgeno text, personid int);
-                CREATE TABLE tdt_core.phone(id int, area text, local text, num text);
-                CREATE TABLE tdt_recman.callmaster(id text, callno text, calltype text, agencyid int, calltoaddrid int, dispatcherid int,
-                  callerid int, calltophoneid int, calldate date, timereceived time, calldispocode text, locationcode text, latitude text,
-                  longitude text, howreceived text, cleardate date, timecleared time, comment text);
-                CREATE TABLE tdt_recman.callofficer(callid text, officerid int, dispatchdate date, timedispatched time, enroutedate date,
-                  timeenrouted time, arrivedate date, timearrived time, cleardate date, timecleared time);
-                INSERT INTO tdt_core.agency VALUES (1, 'CPD', 'POLICE');
+        var server = await JusticeDataSolutionsDatabase("""
                 INSERT INTO tdt_recman.callmaster (id, callno, calltype, agencyid, calldate, timereceived, locationcode) VALUES
                   ('J3', 'C3', 'THEFT', 1, (localtimestamp - interval '30 minutes')::date, (localtimestamp - interval '30 minutes')::time, 'MALL');
                 """);
@@ -173,10 +137,36 @@ public class CadDatabaseConnectorTests
         var start = DateTime.UtcNow;
 
         await host.Start(CadAgentHost.Connector(4, "JUSTICE_DATA_SOLUTIONS", new() { ["db.host"] = $"{server.Host}:{server.Port}", ["db.user"] = server.Username!,
-            ["db.password"] = server.Password!, ["db.database"] = database }));
+            ["db.password"] = server.Password!, ["db.database"] = server.Database }));
         await host.WaitForRun(4, start);
 
         var j3 = Newtonsoft.Json.Linq.JObject.Parse(host.Cloud.Uploads.Single().Body);
         Assert.Equal(("J3", "MALL"), (j3["SysId"]!.ToString(), j3["Location"]!.ToString()));
+    }
+
+    /// <summary>A fresh database of the server CAD_TEST_POSTGRES names, with the JUSTICE_DATA_SOLUTIONS tables, agency 1 and <paramref name="rows"/>.</summary>
+    private static async Task<NpgsqlConnectionStringBuilder> JusticeDataSolutionsDatabase(string rows)
+    {
+        var server = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("CAD_TEST_POSTGRES"));
+        var database = "cad" + Guid.NewGuid().ToString("N")[..8];
+        await using (var admin = new NpgsqlConnection(server.ConnectionString))
+            await admin.ExecuteAsync($"CREATE DATABASE {database}");
+        server.Database = database;
+        await using var db = new NpgsqlConnection(server.ConnectionString);
+        await db.ExecuteAsync("""
+            CREATE SCHEMA tdt_recman; CREATE SCHEMA tdt_core;
+            CREATE TABLE tdt_core.agency(id int, agencycode text, agencytype text);
+            CREATE TABLE tdt_core.addr(id int, block text, streetdir text, street text, streettype text);
+            CREATE TABLE tdt_core.person(id int, firstname text, lastname text);
+            CREATE TABLE tdt_core.officer(id int, badgeno text, personid int);
+            CREATE TABLE tdt_core.phone(id int, area text, local text, num text);
+            CREATE TABLE tdt_recman.callmaster(id text, callno text, calltype text, agencyid int, calltoaddrid int, dispatcherid int,
+              callerid int, calltophoneid int, calldate date, timereceived time, calldispocode text, locationcode text, latitude text,
+              longitude text, howreceived text, cleardate date, timecleared time, comment text);
+            CREATE TABLE tdt_recman.callofficer(callid text, officerid int, dispatchdate date, timedispatched time, enroutedate date,
+              timeenrouted time, arrivedate date, timearrived time, cleardate date, timecleared time);
+            INSERT INTO tdt_core.agency VALUES (1, 'CPD', 'POLICE');
+            """ + rows);
+        return server;
     }
 }
