@@ -16,7 +16,7 @@ public class CadS3ConnectorTests
         while (listener.IsListening)
         {
             HttpListenerContext context;
-            try { context = await listener.GetContextAsync(); } catch (Exception) when (!listener.IsListening) { return; }
+            try { context = await listener.GetContextAsync(); } catch (Exception e) when (e is ObjectDisposedException || !listener.IsListening) { return; }
             var path = context.Request.Url!.AbsolutePath;
             var body = context.Request.HttpMethod switch
             {
