@@ -166,7 +166,13 @@ public class CoreJobsTests
         });
         await connection.StartAsync();
 
-        Serilog.Log.Warning("hub test line {Number}", 42);
+        // The hub puts a connection into its listeners' group only after the handshake that ends
+        // StartAsync, so the line is written again until it arrives.
+        for (var waited = 0; !received.Task.IsCompleted && waited < 10_000; waited += 200)
+        {
+            Serilog.Log.Warning("hub test line {Number}", 42);
+            await Task.WhenAny(received.Task, Task.Delay(200));
+        }
 
         var log = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal("Warning", log.GetProperty("level").GetString());
