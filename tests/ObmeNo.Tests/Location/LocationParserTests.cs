@@ -114,25 +114,7 @@ public class LocationParserTests
     [Fact]
     public void DecodesVestaAliFrame()
     {
-        var server = IPAddress.Parse("127.0.0.2");
-        using var decoder = new CallFeedParserRegistry().Create("vesta-9000", new VestaDecoderOptions
-        {
-            SourceId = "test",
-            SourceTimeZone = TimeZoneInfo.Utc,
-            ServerAddresses = [server],
-        });
-        var ali = Encoding.ASCII.GetBytes("719-555-0142 CBN 719-555-0199 VZW       ESN 123 Y=+38.25440 X=-104.60910");
-        byte[] body = [0x0E, 0x0C, 0x00, 0x02, 0x00, .. ali];
-        byte[] frame = [0x02, (byte)(body.Length >> 8), (byte)body.Length, .. body];
-
-        var result = decoder.Decode(new LocationDataReceivedEventArgs
-        {
-            RawData = frame,
-            ReceivedAt = At,
-            CaptureStream = new CaptureStreamContext(Guid.NewGuid(), new IPEndPoint(server, 9000), new IPEndPoint(IPAddress.Loopback, 40000), 0, false),
-        });
-
-        var message = Assert.Single(result.Messages);
+        var message = DecodeVestaAli("719-555-0142 CBN 719-555-0199 VZW       ESN 123 Y=+38.25440 X=-104.60910");
         Assert.Equal(VestaDirection.Outbound, message.Stream.Direction);
         Assert.Equal("719-555-0142", message.Ali!.Pani);
         Assert.Equal(38.2544, message.Ali.Latitude!.Value, 4);
@@ -141,6 +123,14 @@ public class LocationParserTests
     [Fact]
     public void VestaAliWithEsnOnTheCallbackRowReportsTheCarrierCode()
     {
+        // The first 40-character row holds the callback number, the carrier code and the ESN.
+        var message = DecodeVestaAli("719-555-0142 CBN 7195550199 VZW ESN 123 Y=+38.25440 X=-104.60910");
+        Assert.Equal(("123", "VZW"), (message.Ali!.Esn, message.Ali.Carrier));
+    }
+
+    /// <summary>The one message a Vesta decoder for server 127.0.0.2 makes of an outbound ALI frame holding <paramref name="ali"/>.</summary>
+    private static VestaMessage DecodeVestaAli(string ali)
+    {
         var server = IPAddress.Parse("127.0.0.2");
         using var decoder = new CallFeedParserRegistry().Create("vesta-9000", new VestaDecoderOptions
         {
@@ -148,9 +138,7 @@ public class LocationParserTests
             SourceTimeZone = TimeZoneInfo.Utc,
             ServerAddresses = [server],
         });
-        // The first 40-character row holds the callback number, the carrier code and the ESN.
-        var ali = Encoding.ASCII.GetBytes("719-555-0142 CBN 7195550199 VZW ESN 123 Y=+38.25440 X=-104.60910");
-        byte[] body = [0x0E, 0x0C, 0x00, 0x02, 0x00, .. ali];
+        byte[] body = [0x0E, 0x0C, 0x00, 0x02, 0x00, .. Encoding.ASCII.GetBytes(ali)];
         byte[] frame = [0x02, (byte)(body.Length >> 8), (byte)body.Length, .. body];
 
         var result = decoder.Decode(new LocationDataReceivedEventArgs
@@ -160,7 +148,7 @@ public class LocationParserTests
             CaptureStream = new CaptureStreamContext(Guid.NewGuid(), new IPEndPoint(server, 9000), new IPEndPoint(IPAddress.Loopback, 40000), 0, false),
         });
 
-        var message = Assert.Single(result.Messages);
-        Assert.Equal(("123", "VZW"), (message.Ali!.Esn, message.Ali.Carrier));
+        return Assert.Single(result.Messages);
     }
+
 }
