@@ -40,7 +40,8 @@ namespace SolleVia.DataAgent.Workers.CST.Core
             }
             if (hasAddress)
             {
-                // The address is validated without a caller location.
+                // No caller location is passed here: the create callback validates the address
+                // against the command's own CallerLocation when given null.
                 var cadIncidentId = create(command.Address, null);
                 if (cadIncidentId != 0)
                     return (cadIncidentId, IncidentLocationSource.Address);
