@@ -95,7 +95,7 @@ internal static partial class VestaMessageDecoder
             incidentValues,
             strings,
             queue,
-            kind == VestaEventKind.Answered ? position : null,
+            kind is VestaEventKind.Answered or VestaEventKind.Information ? position : null,
             kind == VestaEventKind.Information ? position : null,
             ani,
             Timestamp(body, options.SourceTimeZone),

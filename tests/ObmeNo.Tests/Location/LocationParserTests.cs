@@ -128,8 +128,19 @@ public class LocationParserTests
         Assert.Equal(("123", "VZW"), (message.Ali!.Esn, message.Ali.Carrier));
     }
 
+    [Fact]
+    public void VestaInformationCallEventKeepsItsPosition()
+    {
+        // Call event 10269 with action 2, holding position 1001.
+        var message = DecodeVesta([0x28, 0x1D, 0x00, 0x02, 0x02, 0x00, .. Encoding.ASCII.GetBytes("1001"), 0x00]);
+        Assert.Equal((VestaEventKind.Information, "1001"), (message.Kind, message.Position));
+    }
+
     /// <summary>The one message a Vesta decoder for server 127.0.0.2 makes of an outbound ALI frame holding <paramref name="ali"/>.</summary>
-    private static VestaMessage DecodeVestaAli(string ali)
+    private static VestaMessage DecodeVestaAli(string ali) => DecodeVesta([0x0E, 0x0C, 0x00, 0x02, 0x00, .. Encoding.ASCII.GetBytes(ali)]);
+
+    /// <summary>The one message a Vesta decoder for server 127.0.0.2 makes of an outbound frame holding <paramref name="body"/>.</summary>
+    private static VestaMessage DecodeVesta(byte[] body)
     {
         var server = IPAddress.Parse("127.0.0.2");
         using var decoder = new CallFeedParserRegistry().Create("vesta-9000", new VestaDecoderOptions
@@ -138,7 +149,6 @@ public class LocationParserTests
             SourceTimeZone = TimeZoneInfo.Utc,
             ServerAddresses = [server],
         });
-        byte[] body = [0x0E, 0x0C, 0x00, 0x02, 0x00, .. Encoding.ASCII.GetBytes(ali)];
         byte[] frame = [0x02, (byte)(body.Length >> 8), (byte)body.Length, .. body];
 
         var result = decoder.Decode(new LocationDataReceivedEventArgs
