@@ -1108,8 +1108,7 @@ namespace ObmeNo.Connectors.AudioRecorder;
 
 			// Except compares by reference here, because NICEDataItem does not override equality.
 			// Every non-CDR row therefore becomes a key exactly once. Two VOX rows may point at
-			// the same CDR, and MergeCdrAndVox then rewrites that one CDR instance for each of
-			// them.
+			// the same CDR, and MergeCdrAndVox then gives each of them its own copy of that CDR.
 			var result = dataItems
 				.Except(cdrList)
 				.ToDictionary(
@@ -1155,8 +1154,8 @@ namespace ObmeNo.Connectors.AudioRecorder;
 			return result;
 		}
 
-		// Combines a matched CDR record with its VOX record (taking the VOX file location);
-		// an unmatched VOX record is returned on its own.
+		// Combines a copy of a matched CDR record with its VOX record (taking the VOX file
+		// location); an unmatched VOX record is returned on its own.
 		internal static NICEDataItem? MergeCdrAndVox(NICEDataItem? cdr, NICEDataItem? vox)
 		{
 			if (cdr == null || vox == null)
@@ -1170,8 +1169,10 @@ namespace ObmeNo.Connectors.AudioRecorder;
 				return vox;
 			}
 
-			// The CDR keeps its own Id and metadata but takes over the VOX audio path. The upload
-			// then uses the CDR key as the call id.
+			// The copy keeps the CDR's Id and metadata but takes over the VOX audio path, so VOX
+			// rows that match the same CDR keep their own files. The upload then uses the CDR key
+			// as the call id, under which only the first of those files that uploads is sent.
+			cdr = cdr.Clone();
 			cdr.Location = vox.Location;
 			cdr.FromCdrRow = true;
 
@@ -1269,5 +1270,7 @@ namespace ObmeNo.Connectors.AudioRecorder;
 			/// <summary>Metadata indicating whether the object is a CDR record or not.</summary>
 			[Ignore]
 			public bool FromCdrRow { get; set; } = false;
+
+			public NICEDataItem Clone() => (NICEDataItem)MemberwiseClone();
 		}
 	}
