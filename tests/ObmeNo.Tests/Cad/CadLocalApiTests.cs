@@ -1,9 +1,12 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.WebSockets;
+using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
@@ -101,6 +104,130 @@ public sealed class CadLocalApiTests
         Assert.Contains("not_supported_by_vendor", write.GetProperty("body").GetString());
         Assert.Equal("not_supported_by_vendor", record.GetProperty("error").GetString());
     }
+
+    [Fact]
+    public async Task TheConnectionsHubClientTriesAgainWhenItsFirstLinkDropsBeforeTheHandshake()
+    {
+        var connected = new TaskCompletionSource();
+        await using var hub = await StartLinkHub(async (link, context, socket) =>
+        {
+            if (link == 1)
+            {
+                context.Abort();
+                return;
+            }
+            await Receive(socket);
+            await Send(socket, "{}");
+            connected.TrySetResult();
+            while (await Receive(socket) != null) { }
+        });
+
+        using var host = await StartAgentOn(hub);
+
+        // The second attempt comes 10 seconds after the first.
+        await connected.Task.WaitAsync(TimeSpan.FromSeconds(25));
+    }
+
+    [Fact]
+    public async Task TheConnectionsHubClientHeartbeatsOnAfterTheLinkClosesUnderAHeartbeat()
+    {
+        var heartbeatOnSecondLink = new TaskCompletionSource();
+        await using var hub = await StartLinkHub(async (link, context, socket) =>
+        {
+            await Receive(socket);
+            await Send(socket, "{}");
+            while (await Receive(socket) is { } message)
+            {
+                if (!message.Contains("\"Heartbeat\""))
+                    continue;
+                // The first link is closed normally while its heartbeat waits for an answer.
+                if (link == 1)
+                {
+                    await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, default);
+                    return;
+                }
+                var invocation = message.Split('\u001e').First(m => m.Contains("\"Heartbeat\""));
+                var id = JsonDocument.Parse(invocation).RootElement.GetProperty("invocationId").GetString();
+                await Send(socket, $$"""{"type":3,"invocationId":"{{id}}"}""");
+                heartbeatOnSecondLink.TrySetResult();
+            }
+        });
+
+        using var host = await StartAgentOn(hub, heartbeatSeconds: "5");
+
+        await heartbeatOnSecondLink.Task.WaitAsync(TimeSpan.FromSeconds(25));
+    }
+
+    /// <summary>
+    /// An endpoint at /hubs/connections that speaks the hub's JSON protocol over WebSockets itself, so a
+    /// test can end a link where a restart or a proxy would; links are counted from 1.
+    /// </summary>
+    private static async Task<WebApplication> StartLinkHub(Func<int, HttpContext, WebSocket, Task> serve)
+    {
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        var hub = builder.Build();
+        hub.UseWebSockets();
+        var links = 0;
+        hub.MapPost("/hubs/connections/negotiate", () => Results.Text(
+            """{"connectionId":"c","negotiateVersion":0,"availableTransports":[{"transport":"WebSockets","transferFormats":["Text"]}]}""",
+            "application/json"));
+        hub.Map("/hubs/connections", async context =>
+            await serve(Interlocked.Increment(ref links), context, await context.WebSockets.AcceptWebSocketAsync()));
+        await hub.StartAsync();
+        return hub;
+    }
+
+    /// <summary>The agent with ConnectionsHub:Url at the hub and one active connector.</summary>
+    private static async Task<AgentHost> StartAgentOn(WebApplication hub, string? heartbeatSeconds = null)
+    {
+        Environment.SetEnvironmentVariable("ConnectionsHub__Url", hub.Urls.First() + "/hubs/connections");
+        Environment.SetEnvironmentVariable("ConnectionsHub__HeartbeatIntervalSeconds", heartbeatSeconds);
+        var host = new AgentHost();
+        host.UseKestrel(0);
+        try
+        {
+            host.StartServer();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ConnectionsHub__Url", null);
+            Environment.SetEnvironmentVariable("ConnectionsHub__HeartbeatIntervalSeconds", null);
+        }
+        await host.Services.GetRequiredService<ConnectorManager>().UpdateConnectors(new AgentDto
+        {
+            Name = "cad", Version = 1, ProductVersion = "1",
+            Connectors = [new() { Id = 4, Token = "arms-token", Name = "arms", LogLevel = "Information", Type = "ARMS_API", CronExpression = "0 0 0 1 1 ? 2099", IsActive = true, Variables = [] }]
+        });
+        return host;
+    }
+
+    /// <summary>One text message, or null once the link is closed.</summary>
+    private static async Task<string?> Receive(WebSocket socket)
+    {
+        var buffer = new byte[4096];
+        var text = new StringBuilder();
+        WebSocketReceiveResult result;
+        do
+        {
+            try
+            {
+                result = await socket.ReceiveAsync(buffer, default);
+            }
+            catch (WebSocketException)
+            {
+                return null;
+            }
+            if (result.MessageType == WebSocketMessageType.Close)
+                return null;
+            text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+        }
+        while (!result.EndOfMessage);
+        return text.ToString();
+    }
+
+    private static Task Send(WebSocket socket, string message) =>
+        socket.SendAsync(Encoding.UTF8.GetBytes(message + "\u001e"), WebSocketMessageType.Text, true, default);
 
     /// <summary>The hub, knowing each connection by the connector token it presented.</summary>
     private sealed class ConnectionsHub(ConcurrentDictionary<string, string> connections) : Hub
