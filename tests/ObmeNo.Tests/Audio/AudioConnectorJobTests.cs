@@ -511,6 +511,22 @@ public sealed class AudioRulesTests
         Assert.Contains(cloud.WebSocketTexts, t => t.Contains("\"rtp\"", StringComparison.OrdinalIgnoreCase));
     }
 
+    [Fact]
+    public void PelvirelLossCountsTheGapOnceWhenItsPacketArrivesLate()
+    {
+        using var router = new Pelvirel.PelvirelRtpRouter(Logger.None, null!);
+        var session = new PelvirelLrdiSession { MaxCtGuid = "g1", PositionId = "Pos1" };
+        SolleVia.Sipy.Core.RTP.RTPPacket Packet(ushort seq) => new() { Packet = new SIPSorcery.Net.RTPPacket([0x80, 0, (byte)(seq >> 8), (byte)seq, 0, 0, 0, 160, 0, 0, 0, 7, 0xFF]) };
+
+        // 3 arrives after 4, as a reordering network delivers it.
+        foreach (ushort seq in new ushort[] { 1, 2, 4, 3, 5 })
+            router.RouteRtpPacket(session, "g1", Packet(seq), SolleVia.Pelvirel.Events.RtpDirection.To);
+
+        var stats = router.GetStats("g1", SolleVia.Pelvirel.Events.RtpDirection.To)!;
+        Assert.Equal(5, stats.PacketCount);
+        Assert.Equal(1, stats.PacketsLost);
+    }
+
     private sealed class Refusal(Rec.SipRecCallAdmissionRejection rejection) : Rec.ISipRecCallAdmissionPolicy
     {
         public Rec.SipRecCallAdmissionDecision Evaluate(Rec.SipRecCallAdmissionContext context) => new(false, rejection, "test");

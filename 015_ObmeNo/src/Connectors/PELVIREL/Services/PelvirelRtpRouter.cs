@@ -218,9 +218,12 @@ public class PelvirelRtpRouter : IDisposable
       var expectedSeq = (ushort)(stats.LastSequenceNumber + 1);
       if (currentSeq != expectedSeq)
       {
-        // Unsigned subtraction handles wrap: last 65535, current 1 gives expected 0 and a loss of
-        // 1; a reordered older packet counts as nearly 65535 lost.
-        var lost = (ushort)(currentSeq - expectedSeq);
+        // The signed 16-bit difference handles wrap: last 65535, current 1 gives expected 0 and a
+        // loss of 1. A late or repeated packet lies behind the expected one: it counts no loss and
+        // leaves the last sequence, so the next in-order packet is not counted lost.
+        var lost = (short)(currentSeq - expectedSeq);
+        if (lost < 0)
+          return;
         Interlocked.Add(ref stats.PacketsLost, lost);
       }
     }
