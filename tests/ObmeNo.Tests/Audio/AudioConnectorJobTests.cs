@@ -39,6 +39,8 @@ using SolleVia.DataAgent.ConnectorContracts.SipRec;
 using Xunit;
 using Rec = SolleVia.SipRec.Core.Server;
 using Pelvirel = ObmeNo.Connectors.PELVIREL.Services;
+using SipyServices = ObmeNo.Connectors.SIPY.Services;
+using SipRecCore = SolleVia.Sipy.Core.SipRec.Contracts;
 
 namespace ObmeNo.Tests.Audio;
 
@@ -523,6 +525,27 @@ public sealed class AudioRulesTests
             router.RouteRtpPacket(session, "g1", Packet(seq), SolleVia.Pelvirel.Events.RtpDirection.To);
 
         var stats = router.GetStats("g1", SolleVia.Pelvirel.Events.RtpDirection.To)!;
+        Assert.Equal(5, stats.PacketCount);
+        Assert.Equal(1, stats.PacketsLost);
+    }
+
+    [Fact]
+    public void SipyStatsOfADirectSipRecStreamAreFoundByCaptureAndRoleAndCountALatePacketsGapOnce()
+    {
+        using var manager = new SipyServices.SipyWebSocketManager(Logger.None, new StartupArgs("agent", "token", "test", "http://127.0.0.1:9", "http://127.0.0.1:9"),
+            new TelemetryHelper(new AgentNameEnricher()), new ConnectorMetricsContext("sipy", "SIPY_AUDIO", "1.0.0", "tenant"));
+        using var router = new SipyServices.RtpRouter(Logger.None, manager);
+        var route = new SipyServices.DirectSipRecRouteDescriptor(
+            new SipyServices.SipyCallSession { CallId = "c1", CaptureId = "cap1", SolleViaCallId = "v1", RoutingPosition = new ObmeNo.Models.Realtime.Position { Id = 1, Name = "Pos1" } },
+            "s1", "p1", SolleVia.Sipy.Core.SIP.ParticipantRole.Caller);
+        SipRecCore.SipRecMediaFrame Frame(ushort seq) => new("c1", "s1", "p1", SipRecCore.SipRecParticipantRole.Caller,
+            new("127.0.0.2", 30000), new("127.0.0.1", 30002), new(0), new(0, seq, seq * 160u, 7, false, new byte[] { 0xFF }), DateTimeOffset.UtcNow);
+
+        // 3 arrives after 4, as a reordering network delivers it.
+        foreach (ushort seq in new ushort[] { 1, 2, 4, 3, 5 })
+            router.RouteDirectMediaFrame(route, Frame(seq));
+
+        var stats = router.GetStats("cap1", SolleVia.Sipy.Core.SIP.ParticipantRole.Caller)!;
         Assert.Equal(5, stats.PacketCount);
         Assert.Equal(1, stats.PacketsLost);
     }

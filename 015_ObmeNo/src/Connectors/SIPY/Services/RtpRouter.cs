@@ -919,10 +919,13 @@ public class RtpRouter : IDisposable, IDirectSipRecRtpRouter
             ushort expected = (ushort)(stats.LastSequenceNumber + 1);
             if (seq != expected)
             {
-                // Loss uses ushort arithmetic, so wraparound counts forward. Last 65535, next 2
-                // gives expected 0 and lost 2, while a reordered older packet, such as 5 after 10,
-                // adds 65530.
-                ushort lost = (ushort)(seq - expected);
+                // Loss uses the signed 16-bit difference, so wraparound counts forward: last 65535,
+                // next 2 gives expected 0 and lost 2. A late or repeated packet, such as 5 after 10,
+                // counts no loss and leaves the last sequence, so the next in-order packet is not
+                // counted lost.
+                short lost = (short)(seq - expected);
+                if (lost < 0)
+                    return count;
                 Interlocked.Add(ref stats.PacketsLost, lost);
             }
         }
@@ -931,10 +934,9 @@ public class RtpRouter : IDisposable, IDirectSipRecRtpRouter
     }
 
     /// <summary>
-    /// GetStats looks up the exact key, and the key written above is "captureId:Role", so a bare
-    /// capture id finds nothing.
+    /// Statistics are kept per capture and role, under the "captureId:Role" key written above.
     /// </summary>
-    public RtpStats? GetStats(string captureId) => _stats.TryGetValue(captureId, out var stats) ? stats : null;
+    public RtpStats? GetStats(string captureId, ParticipantRole role) => _stats.TryGetValue($"{captureId}:{role}", out var stats) ? stats : null;
 
     public void ClearStats(string captureId)
     {
