@@ -105,6 +105,36 @@ public sealed class RealtimeAudioTests
     }
 
     [Fact]
+    public void MultichannelRecordingPlacesEachParticipantByWhenItsFirstPacketArrived()
+    {
+        var dir = Directory.CreateTempSubdirectory("obmeno-wav-").FullName;
+        var session = NewSession("two");
+        var caller = session.GetOrCreateParticipant("CALLER", "sip:caller@127.0.0.2");
+        var taker = session.GetOrCreateParticipant("TAKER", "sip:taker@127.0.0.1");
+        session.AddOrUpdateDialog(new Dialog { Id = "d", CallId = "two", FromTag = "f1", ToTag = "t1", FromParticipantId = caller.Id, ToParticipantId = taker.Id, State = DialogState.Confirmed });
+        var writer = new AudioFileWriter(new DataAgentConfiguration { DataPath = dir }, new RealtimeAudioConfiguration { EnableWavFileCreation = true }, Logger.None, session);
+        var start = DateTime.UtcNow;
+        void Send(string participantId, uint rtpBase, int i, int firstArrivalMs)
+            => writer.WriteToWavFile(new RTPPacketInfo
+            {
+                Encoding = AudioEncodings.G711U, SequenceNumber = (ushort)i, Timestamp = rtpBase + (uint)i * 160, Payload = new byte[160],
+                ParticipantId = participantId, DialogId = "d", SourceEndpoint = new IPEndPoint(IPAddress.Loopback, 1), DestinationEndpoint = new IPEndPoint(IPAddress.Loopback, 2),
+                ArrivalTime = start.AddMilliseconds(firstArrivalMs + i * 20)
+            });
+
+        // Each source starts its RTP timestamps from its own base; the taker's first packet arrives 100 ms after the caller's.
+        for (var i = 0; i < 50; i++)
+        {
+            Send(caller.Id, 3_000_000, i, 0);
+            Send(taker.Id, 40_000, i, 100);
+        }
+        writer.Dispose();
+
+        using var wav = new WaveFileReader(Path.Combine(dir, "audio", "two_multichannel.wav"));
+        Assert.Equal(800 + 50 * 160, wav.SampleCount);
+    }
+
+    [Fact]
     public void AFragmentCapturedTwiceStillReassemblesItsSipMessage()
     {
         var sip = Encoding.ASCII.GetBytes("OPTIONS sip:taker@127.0.0.1 SIP/2.0\r\n" + new string('x', 2000) + "\r\n\r\n");
