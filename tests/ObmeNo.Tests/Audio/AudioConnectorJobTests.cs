@@ -347,14 +347,8 @@ public sealed class AudioConnectorJobTests
     {
         await using var cloud = new LoopbackCloud();
         using var host = new AudioAgentHost(cloud);
-        var day = Directory.CreateDirectory(Path.Combine(host.StateDirectory, "nice", DateTime.Now.ToString("yyyy-MM-dd"))).FullName;
-        await File.WriteAllBytesAsync(Path.Combine(day, "vox-1.wav"), new byte[64]);
-        await File.WriteAllTextAsync(Path.Combine(day, "calls.csv"),
-            "CVSKEY,CVSTYP,CVSLCT,CHNNA0,CVSC04\ncdr-1,CDR,,POS1,K1\ncdr-2,CDR,,POS1,K1\nvox-1,VOX,vox-1.wav,POS1,K1\n");
-        var dto = AudioAgentHost.Dto(1309, "NICE", ("nice.directory", Path.Combine(host.StateDirectory, "nice")), ("cdr_records_by_CVSC04", "true"),
-            ("position.field", "CHNNA0"), ("timeoffset.minutes", "0"), ("timeoffset.seconds", "0"));
 
-        await host.RunJobTwice<NICE>(dto);
+        await RunNiceJobMatchingByCvsc04Twice(host, 1309, "cdr-1,CDR,,POS1,K1\ncdr-2,CDR,,POS1,K1\nvox-1,VOX,vox-1.wav,POS1,K1\n");
 
         Assert.Contains(cloud.Requests, r => r.StartsWith("POST /u/agent/upload/cfsaudio/"));
     }
@@ -364,18 +358,24 @@ public sealed class AudioConnectorJobTests
     {
         await using var cloud = new LoopbackCloud();
         using var host = new AudioAgentHost(cloud);
-        var day = Directory.CreateDirectory(Path.Combine(host.StateDirectory, "nice", DateTime.Now.ToString("yyyy-MM-dd"))).FullName;
-        await File.WriteAllBytesAsync(Path.Combine(day, "vox-1.wav"), new byte[64]);
-        await File.WriteAllTextAsync(Path.Combine(day, "calls.csv"),
-            "CVSKEY,CVSTYP,CVSLCT,CHNNA0,CVSC04\ncdr-1,CDR,,POS1,K1\nvox-1,VOX,vox-1.wav,POS1,K1\nvox-2,VOX,vox-2.wav,POS1,K1\n");
-        var dto = AudioAgentHost.Dto(1310, "NICE", ("nice.directory", Path.Combine(host.StateDirectory, "nice")), ("cdr_records_by_CVSC04", "true"),
-            ("position.field", "CHNNA0"), ("timeoffset.minutes", "0"), ("timeoffset.seconds", "0"));
 
-        await host.RunJobTwice<NICE>(dto);
+        await RunNiceJobMatchingByCvsc04Twice(host, 1310, "cdr-1,CDR,,POS1,K1\nvox-1,VOX,vox-1.wav,POS1,K1\nvox-2,VOX,vox-2.wav,POS1,K1\n");
 
         Assert.Equal(1, cloud.Requests.Count(r => r.StartsWith("POST /u/agent/upload/cfsaudio/")));
         using var db = host.Services.GetRequiredService<AppDBContext>();
         Assert.Equal(["cdr-1"], db.ConnectorItemLogs.Where(l => l.ConnectorId == 1310 && l.UploadedAt != null).Select(l => l.Key).ToArray());
+    }
+
+    /// <summary>Runs the NICE job twice, matching by CVSC04, over today's CSV of <paramref name="rows"/> with vox-1.wav on disk.</summary>
+    private static async Task RunNiceJobMatchingByCvsc04Twice(AudioAgentHost host, int connectorId, string rows)
+    {
+        var day = Directory.CreateDirectory(Path.Combine(host.StateDirectory, "nice", DateTime.Now.ToString("yyyy-MM-dd"))).FullName;
+        await File.WriteAllBytesAsync(Path.Combine(day, "vox-1.wav"), new byte[64]);
+        await File.WriteAllTextAsync(Path.Combine(day, "calls.csv"), "CVSKEY,CVSTYP,CVSLCT,CHNNA0,CVSC04\n" + rows);
+        var dto = AudioAgentHost.Dto(connectorId, "NICE", ("nice.directory", Path.Combine(host.StateDirectory, "nice")), ("cdr_records_by_CVSC04", "true"),
+            ("position.field", "CHNNA0"), ("timeoffset.minutes", "0"), ("timeoffset.seconds", "0"));
+
+        await host.RunJobTwice<NICE>(dto);
     }
 
     [Fact]
